@@ -11,7 +11,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
     {
         private readonly object _mutex;
 
-        public LockRelease(object mutex, string description)
+        public LockRelease(object mutex, string description = null)
         {
             this._mutex = mutex;
             Monitor.Exit(mutex);

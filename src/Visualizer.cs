@@ -755,7 +755,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
             else
             {
                 if (_swSconvInitNeededTrans || _redrawAllTrans)
-                    return ParamsChanged(_swSconvInitNeededTrans, _redrawAllTrans);
+                    ParamsChanged(_swSconvInitNeededTrans, _redrawAllTrans);
             }
             return ProcessMgr.TransactionResult.Success;
         }

@@ -44,6 +44,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.Common
 		public VSpeckle1FilterProxyNative(int blocks, ImagePP imagePP)
 		{
 			this._handle = VSpeckle1Thread_CreateFilter(blocks, imagePP.Handle);
+			ImagePPNetCallBack.RegisterCallback(this._handle, imagePP, ImagePPNetCallBack.NativeAlgType.VSpeckle1ThreadAlg);
 		}
 
 		/// <summary>
@@ -70,6 +71,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.Common
 			{
 				IntPtr temp = this._handle;
 				this._handle = IntPtr.Zero;
+				ImagePPNetCallBack.UnRegisterCallback(temp, ImagePPNetCallBack.NativeAlgType.VSpeckle1ThreadAlg);
 				VSpeckle1Thread_Delete(temp);
 			}
 		}

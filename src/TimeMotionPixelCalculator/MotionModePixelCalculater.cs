@@ -11,38 +11,6 @@ using Alsaren.Infrastructure.DataTypes;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionPixelCalculator
 {
-    internal interface ITimeMotionPixelCalculater
-    {
-        bool AlignTimeMotionLeft { get; set; }
-        double CurrentHorizontalSweep { get; }
-        double CurrentTimeAtLeftEdge { get; set; }
-        double NewTimeAtLeftEdge { get; set; }
-        bool IsHorizontalSweepChanged { get; }
-        bool IsScrollAbsolute { get; set; }
-        bool IsTimeAtLeftEdgeChanged { get; }
-        double NewHorizontalSweep { get; set; }
-
-        int StartPixelPos { get; set; }
-
-        double TimeAtRightEdge { get; }
-
-        IntRect ViewPort { get; set; }
-
-        void ApplyNewHorizontalSweep();
-
-        //从StartPixelPos开始,找到endTime在不断滚动的背景下出现的横坐标
-        bool ComputeLiveDisplayRange(double endTime, int viewPortWidth, out int endPixelPos, out bool wrapAround);
-
-        //计算C mode的动画播放，数据和图的范围
-        bool ComputeReplayDisplayRange(TimeMotionParam mmParameter, ref ProcessUnitParam<bool> redrawAll, out double startTime, out double endTime, out int dataShift);
-
-        void InitHorizontalSweep(double horizontalSweep);
-        void InitRedraw(double endTime, bool keepCineDisplay, DataModelBase timeController, double liveBaseTime);
-        void InitTimeAtLeftEdge(double value);
-        void MoveToRightEdge();
-        void Reset();
-    }
-
     internal class TimeMotionPixelCalculater : ITimeMotionPixelCalculater
     {
         private int _startPixelPos;
