@@ -4,7 +4,6 @@ using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
-using ProcessMgr = Alsaren.DataManager.Process.ProcessUnits;
 
 namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 {

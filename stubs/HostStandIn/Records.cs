@@ -84,6 +84,12 @@ namespace Alsaren.DataManager.ImageBuffer
             Marshal.Copy(bytes, 0, _data.Start, Math.Min(bytes.Length, _data.Length));
         }
 
+        /// <summary>Copies the samples of another frame, vector by vector.</summary>
+        public void CopyFrameData(Frame source)
+        {
+            CopyData(FrameAddress(), VectorIncrement, source.FrameAddress(), source.VectorIncrement, Math.Min(GridSize.Y, source.GridSize.Y) * Math.Max(1, Math.Min(GridSize.Z, source.GridSize.Z)));
+        }
+
         /// <summary>Copies vectors from one buffer to another, each with its own stride.</summary>
         public static void CopyData(IntPtr destination, int destinationIncrement, IntPtr source, int sourceIncrement, int vectors)
         {
@@ -116,6 +122,15 @@ namespace Alsaren.DataManager.ImageBuffer
                 _frames.Add(frame);
             }
             return frame;
+        }
+
+        public int TotalFrames()
+        {
+            lock (_frames)
+            {
+                _frames.RemoveAll(f => f.IsDisposed);
+                return _frames.Count;
+            }
         }
 
         public bool HasData()

@@ -1,0 +1,42 @@
+using System.Linq;
+using Alsaren.DataManager.Base;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter;
+using ProcessMgr;
+using Xunit;
+
+namespace DisplayLib.Tests
+{
+    public class FlowFilterTests
+    {
+        [Fact]
+        public void Flow3DCorrFilterCopiesTheInputAsFlow3DRGB()
+        {
+            var host = new HostDrive(new Flow3DCorrFilterImpl(new ImagePP()), ModeType.Flow3D);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.NotSupported, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 3));
+            var data = Enumerable.Range(0, 4 * 2 * 3).Select(i => (byte)(i * 5)).ToArray();
+            host.PutFrame(10, new IVector3D(4, 2), SampleTypeEnum.Flow3DRGB, data);
+
+            var output = host.Unit.Update(10.0);
+
+            Assert.NotNull(output);
+            Assert.Equal(SampleTypeEnum.Flow3DRGB, output.SampleType);
+            Assert.Equal(data, output.ToArray().Take(data.Length).ToArray());
+            Assert.Same(output, host.Mode.ProcessingOutput.GetFrame(new TimeStamp(10)));
+        }
+
+        [Fact]
+        public void FilterAnswersOnlyForItsOwnRecordsAndOnlyOnceInitialized()
+        {
+            var host = new HostDrive(new Flow3DCorrFilterImpl(new ImagePP()), ModeType.Flow3D);
+            Assert.Equal(ParamResult.NotInited, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 3));
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.NotMine, host.Unit.SetParam(new DataModelBase(), RecordParams.FlowBaseline, 3));
+            Assert.Null(host.Unit.Update(10.0));
+        }
+    }
+}
