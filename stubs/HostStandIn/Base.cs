@@ -10,7 +10,7 @@ using Alsaren.DataManager.Threads;
 
 namespace Alsaren.DataManager.Base
 {
-    public class ObjectBase
+    public partial class ObjectBase
     {
     }
 
@@ -20,7 +20,7 @@ namespace Alsaren.DataManager.Base
     /// Keeps every parameter as a list of (time, value) pairs; a read at a time gets the last
     /// value set at or before it. Values set without a time hold from the start.
     /// </summary>
-    public class DataModelBase : ObjectBase
+    public partial class DataModelBase : ObjectBase
     {
         private readonly Dictionary<RecordParams, List<KeyValuePair<double, object>>> _parameters =
             new Dictionary<RecordParams, List<KeyValuePair<double, object>>>();
@@ -166,7 +166,7 @@ namespace Alsaren.DataManager.Base
     }
 
     /// <summary>A parameter with a current and a pending value.</summary>
-    public class ProcessUnitParam<T>
+    public partial class ProcessUnitParam<T>
     {
         public ProcessUnitParam(T value)
         {
@@ -204,7 +204,7 @@ namespace Alsaren.DataManager.Base
     }
 
     /// <summary>Value conversions for parameters handed in as objects.</summary>
-    public static class VarParam
+    public static partial class VarParam
     {
         public static Type VType(Type type)
         {
@@ -268,7 +268,7 @@ namespace Alsaren.DataManager.Threads
     }
 
     /// <summary>A lock per wait kind, taken with Wait and given back with Release.</summary>
-    public class Locker
+    public partial class Locker
     {
         private readonly SemaphoreSlim _written = new SemaphoreSlim(1, 1);
 
@@ -277,7 +277,7 @@ namespace Alsaren.DataManager.Threads
         public void Release(WaitKindEnum kind) { _written.Release(); }
     }
 
-    public static class WaitFor
+    public static partial class WaitFor
     {
         public static IDisposable Create(Locker locker, WaitKindEnum kind)
         {

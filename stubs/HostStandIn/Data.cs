@@ -7,7 +7,7 @@ using Alsaren.DataManager.Base;
 namespace Alsaren.DataManager.Data
 {
     /// <summary>A data-manager time in milliseconds.</summary>
-    public struct TimeStamp : IEquatable<TimeStamp>, IComparable<TimeStamp>
+    public partial struct TimeStamp : IEquatable<TimeStamp>, IComparable<TimeStamp>
     {
         private readonly double _value;
 
@@ -51,7 +51,7 @@ namespace Alsaren.DataManager.Data
         public override string ToString() { return _value.ToString(CultureInfo.InvariantCulture); }
     }
 
-    public struct TimeInterval
+    public partial struct TimeInterval
     {
         public static readonly TimeInterval EmptyTimeInterval = new TimeInterval(TimeStamp.ErrorTime, TimeStamp.ErrorTime);
 
@@ -65,7 +65,7 @@ namespace Alsaren.DataManager.Data
     }
 
     /// <summary>An integer grid size or position with up to three dimensions.</summary>
-    public struct IVector3D : IEquatable<IVector3D>
+    public partial struct IVector3D : IEquatable<IVector3D>
     {
         public IVector3D(int x, int y, int z) { X = x; Y = y; Z = z; }
 
@@ -106,7 +106,7 @@ namespace Alsaren.DataManager.Data
     }
 
     /// <summary>A notification from a data model: what changed, who sent it and a value.</summary>
-    public class DataManageMessage
+    public partial class DataManageMessage
     {
         public DataManageMessage(UpdateIdEnum description, ObjectBase sourceObject, object value = null, TimeStamp time = default)
         {

@@ -2599,7 +2599,7 @@ namespace ProcessMgr
     }
 
     /// <summary>Tells success codes from failure codes (failures are negative).</summary>
-    public static class ResultCheck
+    public static partial class ResultCheck
     {
         public static bool SUCCEEDED(ParamResult result) { return (int)result >= 0; }
 

@@ -18,7 +18,7 @@ namespace Alsaren.Infrastructure
     }
 
     /// <summary>Writes log lines to standard error.</summary>
-    public static class Logger
+    public static partial class Logger
     {
         private static readonly object _sync = new object();
 
@@ -65,7 +65,7 @@ namespace Alsaren.Infrastructure
     }
 
     /// <summary>Resource look-ups: every value is the default the caller gives.</summary>
-    public static class ResourceManager
+    public static partial class ResourceManager
     {
         public static T GetValue<T>(string section, string key, T defaultValue)
         {
@@ -77,7 +77,7 @@ namespace Alsaren.Infrastructure
 namespace Alsaren.Infrastructure.Times
 {
     /// <summary>Elapsed time since construction.</summary>
-    public class CpuClock
+    public partial class CpuClock
     {
         private readonly Stopwatch _watch = Stopwatch.StartNew();
 
@@ -87,7 +87,7 @@ namespace Alsaren.Infrastructure.Times
 
 namespace Alsaren.Infrastructure.DataTypes
 {
-    public struct IntSize
+    public partial struct IntSize
     {
         public IntSize(int width, int height) { Width = width; Height = height; }
 
@@ -96,7 +96,7 @@ namespace Alsaren.Infrastructure.DataTypes
         public int Height { get; set; }
     }
 
-    public struct IntRect : IEquatable<IntRect>
+    public partial struct IntRect : IEquatable<IntRect>
     {
         public IntRect(int x, int y, int width, int height) { X = x; Y = y; Width = width; Height = height; }
 
@@ -150,7 +150,7 @@ namespace Alsaren.Infrastructure.UtilityService
     using System.Threading.Tasks;
 
     /// <summary>Runs work items on the thread pool and waits for them.</summary>
-    public class AsyncTaskManager
+    public partial class AsyncTaskManager
     {
         private readonly List<Task> _tasks = new List<Task>();
         private CancellationTokenSource _cancel = new CancellationTokenSource();

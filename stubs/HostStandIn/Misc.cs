@@ -6,7 +6,7 @@ using Alsaren.DataManager.Utilities;
 
 namespace Alsaren.DataTypes
 {
-    public struct DPoint
+    public partial struct DPoint
     {
         public DPoint(double x, double y) { X = x; Y = y; }
 
@@ -21,7 +21,7 @@ namespace Alsaren.DataTypes
 namespace Alsaren.DataManager.GraphTransform
 {
     /// <summary>A colour look-up table: Length entries of 4 bytes in unmanaged memory.</summary>
-    public class ColorTable : IDisposable
+    public partial class ColorTable : IDisposable
     {
         private readonly NativeArray _data;
 
@@ -48,7 +48,7 @@ namespace Alsaren.DataManager.GraphTransform
 namespace Alsaren.ScanHq.Utilities
 {
     /// <summary>A growable sequence with C++ style PushBack.</summary>
-    public class Vector<T> : List<T>
+    public partial class Vector<T> : List<T>
     {
         public void PushBack(T item) { Add(item); }
     }
@@ -65,7 +65,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
     }
 
     /// <summary>The realtime thread that sends a frame event.</summary>
-    public class RealtimeProcessThreadContext : Base.ObjectBase
+    public partial class RealtimeProcessThreadContext : Base.ObjectBase
     {
         public RealtimeProcessThreadContext(int currentIdx, int totalThreads)
         {

@@ -13,7 +13,7 @@ using Alsaren.Infrastructure.DataTypes;
 namespace Alsaren.DataManager.Records
 {
     /// <summary>Checks the memory a frame uses; the stand-in only checks the range is allocated.</summary>
-    public class Allocator
+    public partial class Allocator
     {
         public bool VerifyHeap(IntPtr address, int size, string callerName)
         {
@@ -22,14 +22,14 @@ namespace Alsaren.DataManager.Records
     }
 
     /// <summary>One exam's record: its parameters and its mode records.</summary>
-    public class Record : DataModelBase
+    public partial class Record : DataModelBase
     {
         public Allocator Allocator { get; } = new Allocator();
 
         public List<Modes.ModeRecord> ModeRecords { get; } = new List<Modes.ModeRecord>();
     }
 
-    public class LiveRecord : Record
+    public partial class LiveRecord : Record
     {
     }
 }
@@ -37,7 +37,7 @@ namespace Alsaren.DataManager.Records
 namespace Alsaren.DataManager.Modes
 {
     /// <summary>The kind of a mode record, compared by reference.</summary>
-    public sealed class ModeType
+    public sealed partial class ModeType
     {
         public static readonly ModeType BMode = new ModeType("BMode", false, true, 2);
         public static readonly ModeType Tissue2D = new ModeType("Tissue2D", false, true, 2);
@@ -74,7 +74,7 @@ namespace Alsaren.DataManager.Modes
     }
 
     /// <summary>One mode of a record: its raw input, its processing output and where it renders.</summary>
-    public class ModeRecord : DataModelBase
+    public partial class ModeRecord : DataModelBase
     {
         private readonly List<int> _inputIds = new List<int>();
 
@@ -104,7 +104,7 @@ namespace Alsaren.DataManager.Modes
     }
 
     /// <summary>A mode record of live scanning; it raises the realtime processing events.</summary>
-    public class LiveModeRecord : ModeRecord
+    public partial class LiveModeRecord : ModeRecord
     {
         public LiveModeRecord(ModeType kind) : base(kind) { }
 

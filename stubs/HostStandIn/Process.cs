@@ -18,7 +18,7 @@ namespace Alsaren.DataManager.Process
     /// The imaging parameter store of a system: values by section and tag. A native library gets
     /// its Handle; reads that find nothing give the default.
     /// </summary>
-    public class ImagePP : IDisposable
+    public partial class ImagePP : IDisposable
     {
         private readonly Dictionary<(string, string), object> _values = new Dictionary<(string, string), object>();
         private GCHandle _self;
@@ -92,7 +92,7 @@ namespace Alsaren.DataManager.Process
         }
     }
 
-    public static class ImagePPEx
+    public static partial class ImagePPEx
     {
         /// <summary>The section suffix of a mode: its description.</summary>
         public static string GetModeSuffix(string modeDescription, string defaultSuffix = null)
@@ -107,7 +107,7 @@ namespace Alsaren.DataManager.Process
         }
     }
 
-    public class ProcessUnitId
+    public partial class ProcessUnitId
     {
         public ProcessUnitId(string name) { Name = name; }
 
@@ -122,7 +122,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
     using Alsaren.DataManager.Modes;
 
     /// <summary>What a unit writes into a mode record's output.</summary>
-    public class OutputSetting
+    public partial class OutputSetting
     {
         public SampleTypeEnum SampleType { get; set; } = SampleTypeEnum.Unset;
     }

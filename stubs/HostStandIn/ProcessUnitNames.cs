@@ -1,7 +1,7 @@
 // Stand-in for the host's list of process unit names.
 namespace Alsaren.DataManager.Process
 {
-    public static class ProcessUnitNames
+    public static partial class ProcessUnitNames
     {
         public static readonly ProcessUnitId AtiFilter = new ProcessUnitId("AtiFilter");
         public static readonly ProcessUnitId CBISpeckleContrast = new ProcessUnitId("CBISpeckleContrast");

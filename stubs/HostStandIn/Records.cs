@@ -24,7 +24,7 @@ namespace Alsaren.DataManager.ImageBuffer
     /// One frame: GridSize.X samples on each of GridSize.Y vectors (beams) and GridSize.Z planes,
     /// each vector VectorIncrement bytes apart in its own unmanaged buffer.
     /// </summary>
-    public class Frame : IDisposable
+    public partial class Frame : IDisposable
     {
         private NativeArray _data;
 
@@ -110,7 +110,7 @@ namespace Alsaren.DataManager.ImageBuffer
     }
 
     /// <summary>Allocates frames and tells whether frames are waiting in it.</summary>
-    public class FrameBuffer
+    public partial class FrameBuffer
     {
         private readonly List<Frame> _frames = new List<Frame>();
 
@@ -152,7 +152,7 @@ namespace Alsaren.DataManager.ImageBuffer
     }
 
     /// <summary>A copy of a frame's samples kept for later, or a reference to its memory.</summary>
-    public class FrameCache : IDisposable
+    public partial class FrameCache : IDisposable
     {
         private NativeArray _copy;
         private readonly Frame _frame;
@@ -229,7 +229,7 @@ namespace Alsaren.DataManager.Processing
     using Alsaren.DataManager.ImageBuffer;
 
     /// <summary>Holds the frames of one stage (raw input or processing output) by time.</summary>
-    public class ProcessingCache : DataModelBase
+    public partial class ProcessingCache : DataModelBase
     {
         private readonly List<Frame> _frames = new List<Frame>();
         private readonly FrameBuffer _frameBuffer = new FrameBuffer();

@@ -12,7 +12,7 @@ using Alsaren.Infrastructure.DataTypes;
 namespace Alsaren.DataManager.Render
 {
     /// <summary>Where a mode record is rendered, and the time intervals it shows.</summary>
-    public class RenderRecord : DataModelBase
+    public partial class RenderRecord : DataModelBase
     {
         private readonly Dictionary<string, TimeInterval> _intervals = new Dictionary<string, TimeInterval>();
 
@@ -38,7 +38,7 @@ namespace Alsaren.DataManager.Render
     }
 
     /// <summary>The output cache of a display unit.</summary>
-    public class RenderCache : DataModelBase
+    public partial class RenderCache : DataModelBase
     {
     }
 
@@ -47,7 +47,7 @@ namespace Alsaren.DataManager.Render
     }
 
     /// <summary>The pixels of one display unit: a back buffer of PixelWidth x PixelHeight.</summary>
-    public class BitmapInfo : IDisposable
+    public partial class BitmapInfo : IDisposable
     {
         private static readonly ConditionalWeakTable<object, BitmapInfo> _byOwner = new ConditionalWeakTable<object, BitmapInfo>();
 
@@ -136,7 +136,7 @@ namespace Alsaren.DataManager.Render
     }
 
     /// <summary>Gives each owner's bitmap the size of its region.</summary>
-    public class RenderManager : IRenderManager
+    public partial class RenderManager : IRenderManager
     {
         private readonly Dictionary<object, IntRect> _regions = new Dictionary<object, IntRect>();
 
@@ -172,7 +172,7 @@ namespace Alsaren.DataManager.Render
 
 namespace Alsaren.DataManager.GraphTransform
 {
-    public static class DisplaySetting
+    public static partial class DisplaySetting
     {
         /// <summary>Bytes per pixel for a number of bits per pixel.</summary>
         public static int GetPixelSize(int bitsPerPixel)
@@ -191,7 +191,7 @@ namespace Alsaren.DataManager.GraphTransform
 namespace Alsaren.DataManager.Memory
 {
     /// <summary>Unmanaged bytes with an address per offset.</summary>
-    public class NativeBuffer : IDisposable
+    public partial class NativeBuffer : IDisposable
     {
         private readonly Utilities.NativeArray _array;
 
@@ -221,7 +221,7 @@ namespace Alsaren.DataManager.Memory
     }
 
     /// <summary>Memory copies on addresses; Copy moves overlapping ranges correctly.</summary>
-    public static class NativeMemory
+    public static partial class NativeMemory
     {
         public static unsafe void Copy(IntPtr destination, IntPtr source, int length)
         {

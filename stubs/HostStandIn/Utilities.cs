@@ -8,7 +8,7 @@ using Alsaren.Infrastructure.Collections;
 namespace Alsaren.DataManager.Utilities
 {
     /// <summary>A block of zeroed unmanaged memory, freed on dispose.</summary>
-    public class NativeArray : IDisposable
+    public partial class NativeArray : IDisposable
     {
         public NativeArray(int length)
         {
@@ -45,7 +45,7 @@ namespace Alsaren.DataManager.Utilities
 namespace Alsaren.Infrastructure.Collections
 {
     /// <summary>A list that raises an event when it changes.</summary>
-    public class NotificationList<T> : IReadableList<T>, IList<T>
+    public partial class NotificationList<T> : IReadableList<T>, IList<T>
     {
         private readonly List<T> _items = new List<T>();
 
@@ -89,7 +89,7 @@ namespace Alsaren.Infrastructure.Collections
 
 namespace Alsaren.Utilities
 {
-    public static class NumericTools
+    public static partial class NumericTools
     {
         public static bool AlmostEquals(double a, double b, double tolerance)
         {
