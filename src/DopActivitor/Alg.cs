@@ -6,7 +6,6 @@ using Alsaren.ProcessUnits.DisplayLib.Common;
 using Alsaren.ProcessUnits.DisplayLib.FlowActivitor;
 using Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter;
 using Alsaren.ProcessUnits.DisplayLib.SmoothFilter;
-using Alsaren.GraphTransform;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV;
 using Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Alsaren.Collections;
 using Alsaren.DataManager.Infrastructure;
-using Alsaren.Geometry;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
 

@@ -50,6 +50,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
                 throw new ArgumentNullException(nameof(imagePP));
 
             _handle = FlowCorrFilterAlgorithm_Create(imagePP.Handle);
+            ImagePPNetCallBack.RegisterCallback(_handle, imagePP, ImagePPNetCallBack.NativeAlgType.FlowCorrFilterAlgorithm);
         }
 
         public void Dispose()
@@ -58,6 +59,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
             {
                 var h = _handle;
                 _handle = IntPtr.Zero;
+                ImagePPNetCallBack.UnRegisterCallback(h, ImagePPNetCallBack.NativeAlgType.FlowCorrFilterAlgorithm);
                 FlowCorrFilterAlgorithm_Release(h);
             }
         }
@@ -139,6 +141,54 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
                 newFrame, fixedNewWeight);
 
             return result;
+        }
+
+        /// <summary>
+        /// Same split as the Windows binding: the high byte of each table entry goes to the power
+        /// plane and the low byte to the vector plane.
+        /// </summary>
+        public unsafe void ConvertFlowFrame(IntPtr inputPtr, IntPtr codedTable, IntPtr powPtr, IntPtr vecPtr, int vectorSize, int inputVectorIncrement, int outputVectorIncrement, int numberOfVectors, FImModesEnum displayMode)
+        {
+            var pCodedTable = (ushort*)codedTable;
+
+            if (displayMode == FImModesEnum.ColorFlowMap ||
+                displayMode == FImModesEnum.ColorAngioMap)
+            {
+                for (var i = 0; i < numberOfVectors; i++)
+                {
+                    var pInData = (ushort*)(inputPtr + (i * inputVectorIncrement));
+                    var pOutData = (ushort*)(vecPtr + (i * outputVectorIncrement));
+                    for (var j = 0; j < vectorSize; j++)
+                    {
+                        var dataValue = (uint)(*pInData);
+                        dataValue &= 0x0000FFFF;
+                        *pOutData = *(ushort*)((ulong)pCodedTable + dataValue * 2);
+
+                        pInData++;
+                        pOutData++;
+                    }
+                }
+            }
+            else
+            {
+                for (var i = 0; i < numberOfVectors; i++)
+                {
+                    var pInData = (uint*)(inputPtr + (i * inputVectorIncrement));
+                    var pOutData = (ushort*)(vecPtr + (i * outputVectorIncrement));
+                    var pPowData = (ushort*)(powPtr + (i * outputVectorIncrement));
+                    for (var j = 0; j < vectorSize; j++)
+                    {
+                        uint dataValue = (uint)*pInData;
+                        dataValue &= 0x0FFFFF;             // Mask off the Rx and Ry power-set bits
+                        var origData = *(ushort*)((ulong)pCodedTable + dataValue * 2);
+                        *pPowData = (ushort)((origData >> 8) & 0xFF);
+                        *pOutData = (ushort)(origData & 0xFF);
+                        pInData++;
+                        pOutData++;
+                        pPowData++;
+                    }
+                }
+            }
         }
 
         /// <summary>
