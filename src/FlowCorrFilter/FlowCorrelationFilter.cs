@@ -8,7 +8,6 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using ModeType = Alsaren.DataManager.Modes.ModeType;
-using ProcessMgr = Alsaren.DataManager.Process.ProcessUnits;
 
 namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 {
@@ -63,7 +62,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
             _emptyAffine = new float[9];
         }
 
-        public override void PropagateOutputSetting(ModeRecord modeRecord, ProcessMgr.OutputSetting setting)
+        public override void PropagateOutputSetting(ModeRecord modeRecord, Alsaren.DataManager.Process.ProcessUnits.OutputSetting setting)
         {
             // Only settings for this unit's own mode record can switch it to RxRy power input, and
             // once set the flag is never cleared here.

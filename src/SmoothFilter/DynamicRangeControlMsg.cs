@@ -3,8 +3,6 @@ using System.Linq;
 
 using ProcessMgr;
 
-using Alsaren.GraphTransform;
-using Alsaren.ImagePP;
 using Alsaren.ImageMapLib;
 using Alsaren.Infrastructure;
 using Alsaren.DataManager;

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Process;
@@ -154,10 +155,42 @@ namespace Alsaren.DataManager.Modes
         public double ShiftY;
     }
 
-    /// <summary>Settings of the automatic dynamic range control, passed by reference to native code.</summary>
+    /// <summary>
+    /// Settings and state of the automatic dynamic range control, passed by reference to native
+    /// code. The TGC points, splice and focus positions are fixed arrays of MaxPoints; the getters
+    /// give those arrays themselves, the setters copy into them.
+    /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public partial class DynamicRangeParms
     {
+        public const int MaxPoints = 64;
+
+        public RunModeEnum _runMode;
+        public int _autoDRTurnOn, _autoDRBase, _autoDRTurnPoint, _binNum, _blockBHoleSize, _blockHeight, _blockTHoleSize, _isContrastDR, _focusSize, _spliceSize, _kernalHeight, _kernelx, _kernely, _lastCompoundAngles, _minBlockHeight, _minWidthThresh, _numOfBlocks, _numOfFrameAverage, _recentBufferNum, _skipWidth, _tdVSharpen, _totalTgcPorts;
+        public float _autoDRGama, _blockBrightDefault, _blockBrightPercent, _blockDarkDefault, _blockDarkPercent, _compSlope, _drCoeffC, _drThreshC, _drTurnPointInA, _drTurnPointInB, _drTurnPointInC, _drTurnPointInC2, _drTurnPointInD, _drTurnPointInE, _drTurnPointOutA, _drTurnPointOutB, _drTurnPointOutC, _drTurnPointOutD, _drTurnPointOutE, _drValueA, _drValueB, _drZipFactorB, _fadeSlope, _grayBright, _grayDark, _grayDarkNF, _grayLevel, _imageBrightnessDb, _imgBrightFactor, _imgBrightFactorNF, _imgDarkFactor, _imgDarkFactorNF, _numOfDepth, _scanDepthEnd, _scanDepthStart, _skipHeightRatio, _tissueUpperDb, _varianceThresh, _widthDownRatio;
+        public double _scanFreq, _sdr;
+        public bool _bypass, _isActive, _isAvailable, _isBlockHoleInterp, _isCalcBandCorr, _isChangeHist, _isDRcontrolA, _isDRcontrolB, _isEnabled, _isFreezen, _isPostDRvalue, _isPostTGC, _isStartAutoTGC, _isUseBlockMean, _loadParamsFromRes, _medfilt;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = MaxPoints)]
+        private float[] _tgcPoint = new float[MaxPoints];
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = MaxPoints)]
+        private int[] _splicePositionLink = new int[MaxPoints];
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = MaxPoints)]
+        private double[] _focusPositionLink = new double[MaxPoints];
+
+        public float[] Get_tgcPoint() { return _tgcPoint; }
+
+        public void Set_tgcPoint(float[] points) { Array.Copy(points, _tgcPoint, Math.Min(points.Length, MaxPoints)); }
+
+        public int[] Get_splicePosition_link() { return _splicePositionLink; }
+
+        public void Set_splicePosition_link(int[] links) { Array.Copy(links, _splicePositionLink, Math.Min(links.Length, MaxPoints)); }
+
+        public double[] Get_focusPosition_link() { return _focusPositionLink; }
+
+        public void Set_focusPosition_link(double[] links) { Array.Copy(links, _focusPositionLink, Math.Min(links.Length, MaxPoints)); }
     }
 }
 
@@ -224,5 +257,30 @@ namespace Alsaren.Render
     public interface IBitmapTransform
     {
         void Resize(IntPtr source, int width, int height, NativeBitmap.PixelFormat format, NativeBitmap target);
+    }
+}
+
+namespace Alsaren.ImageMapLib
+{
+    /// <summary>The log dynamic range map editor's curve settings.</summary>
+    public partial class LogDrMap
+    {
+        public int IsContrastDR { get; set; }
+        public double ContrastDycPivotPt { get; set; }
+        public double ContrastDycPivotPtOut { get; set; }
+        public double ContrastDycPivotPt2 { get; set; }
+        public double DycPivotOutValueD { get; set; }
+        public double DycDesiredPivotValueD { get; set; }
+        public double DycPivotOutValueE { get; set; }
+        public double DycDesiredPivotValueE { get; set; }
+        public double ContrastDycCoeff { get; set; }
+        public double ContrastDycThresh { get; set; }
+        public bool Bypass { get; set; }
+    }
+
+    /// <summary>The editor service of the log dynamic range map.</summary>
+    public interface ILogDrMapEditor
+    {
+        LogDrMap Dr { get; }
     }
 }
