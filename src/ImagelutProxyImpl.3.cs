@@ -6,9 +6,6 @@ using Alsaren.ImageMapLib;
 using ImageMapLib.Utilities;
 using System.Runtime.CompilerServices;
 using VideoStatusInspector;
-using Alsaren.ImagePP.BaseElements.ImageMap;
-using Alsaren.ImagePP.ProcessorElements;
-using Alsaren.ImagePP.ProcessorElements.Support;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
@@ -491,7 +488,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
         /// Writes one value to the display LUT. Exceptions are logged and swallowed, so callers
         /// continue with the previous LUT state.
         /// </summary>
-        private void SetDLutParam(RecordParams parameter, RecordParams mode, object value, int page)
+        private void SetDLutParam(RecordParams parameter, RecordParams mode, object value, int page = 0)
         {
             try
             {
@@ -506,7 +503,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
         /// <summary>
         /// Reads one value from the display LUT for the given page.
         /// </summary>
-        private T GetDLutParam<T>(RecordParams parameter, RecordParams mode, int page)
+        private T GetDLutParam<T>(RecordParams parameter, RecordParams mode, int page = 0)
         {
             object value;
             if (!_displayLut.GetParameter((int)parameter, (int)mode, out value, page))

@@ -247,7 +247,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
             object param;
             // The delete count is read back after execution, so it always belongs to the table
             // that was just built.
-            _displayLut.GetParameter((uint)RecordParams.PMVIDeleteNum, (uint)RecordParams.PMVIStoreTable, out param);
+            _displayLut.GetParameter((int)RecordParams.PMVIDeleteNum, (int)RecordParams.PMVIStoreTable, out param, 0);
             _pmviDeleteNum = (int)param;
             _doUpdatePMVI = false;
         }

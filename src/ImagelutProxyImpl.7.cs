@@ -5,9 +5,7 @@ using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
-using Alsaren.ProcessUnits.ImageMapLib;
 using Alsaren.Infrastructure;
-using Alsaren.ImagePP;
 using VideoStatusInspectorCSLib;
 using Alsaren.ImageMapLib;
 

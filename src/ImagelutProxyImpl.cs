@@ -13,7 +13,6 @@ using Alsaren.DataManager.GraphTransform;
 using Alsaren.ImageMapLib;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Modes;
-using ProcessMgr = Alsaren.DataManager.Process;
 
 namespace Alsaren.ProcessUnits.DisplayLib
 {

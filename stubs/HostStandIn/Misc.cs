@@ -20,28 +20,81 @@ namespace Alsaren.DataTypes
 
 namespace Alsaren.DataManager.GraphTransform
 {
-    /// <summary>A colour look-up table: Length entries of 4 bytes in unmanaged memory.</summary>
-    public partial class ColorTable : IDisposable
+    /// <summary>
+    /// A colour look-up table of Length bytes in unmanaged memory, read by byte or by 4-byte
+    /// entry.
+    /// </summary>
+    public unsafe partial class ColorTable : IDisposable, Alsaren.Infrastructure.IValueAccessor<byte>, Alsaren.Infrastructure.IValueAccessor<ushort>, Alsaren.Infrastructure.IValueAccessor<uint>
     {
-        private readonly NativeArray _data;
-
         public ColorTable(int length)
         {
-            Length = length;
-            _data = new NativeArray(length * sizeof(uint));
+            Resize(length);
         }
 
-        public int Length { get; }
+        public int Length { get; private set; }
 
-        public IntPtr Start => _data.Start;
+        public IntPtr Start { get; private set; }
 
-        public unsafe uint this[int index]
+        public IntPtr Address => Start;
+
+        /// <summary>The 4-byte entry at the index.</summary>
+        public uint this[int index]
         {
-            get => ((uint*)_data.Start)[index];
-            set => ((uint*)_data.Start)[index] = value;
+            get => ((uint*)Start)[index];
+            set => ((uint*)Start)[index] = value;
         }
 
-        public void Dispose() { _data.Dispose(); }
+        byte Alsaren.Infrastructure.IValueAccessor<byte>.this[int index]
+        {
+            get => ((byte*)Start)[index];
+            set => ((byte*)Start)[index] = value;
+        }
+
+        ushort Alsaren.Infrastructure.IValueAccessor<ushort>.this[int index]
+        {
+            get => ((ushort*)Start)[index];
+            set => ((ushort*)Start)[index] = value;
+        }
+
+        uint Alsaren.Infrastructure.IValueAccessor<uint>.this[int index]
+        {
+            get => this[index];
+            set => this[index] = value;
+        }
+
+        /// <summary>A new zeroed buffer of the length in bytes (the old content is dropped).</summary>
+        public void Resize(int length)
+        {
+            if (Start != IntPtr.Zero && length == Length) return;
+            if (Start != IntPtr.Zero) System.Runtime.InteropServices.Marshal.FreeHGlobal(Start);
+            Length = length;
+            Start = System.Runtime.InteropServices.Marshal.AllocHGlobal(Math.Max(length, 4));
+            new Span<byte>((void*)Start, Math.Max(length, 4)).Clear();
+        }
+
+        /// <summary>Copies the first bytes of another table.</summary>
+        public void CopyFrom(ColorTable source, int bytes)
+        {
+            Buffer.MemoryCopy((void*)source.Start, (void*)Start, Length, Math.Min(bytes, source.Length));
+        }
+
+        /// <summary>Copies the first bytes of an array.</summary>
+        public void CopyFrom(byte[] source, int bytes)
+        {
+            System.Runtime.InteropServices.Marshal.Copy(source, 0, Start, Math.Min(Math.Min(bytes, source.Length), Length));
+        }
+
+        /// <summary>Copies the first bytes into an array.</summary>
+        public void CopyTo(byte[] destination, int bytes)
+        {
+            System.Runtime.InteropServices.Marshal.Copy(Start, destination, 0, Math.Min(Math.Min(bytes, destination.Length), Length));
+        }
+
+        public void Dispose()
+        {
+            if (Start != IntPtr.Zero) System.Runtime.InteropServices.Marshal.FreeHGlobal(Start);
+            Start = IntPtr.Zero;
+        }
     }
 }
 

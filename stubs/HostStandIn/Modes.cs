@@ -26,7 +26,9 @@ namespace Alsaren.DataManager.Records
     {
         public Allocator Allocator { get; } = new Allocator();
 
-        public List<Modes.ModeRecord> ModeRecords { get; } = new List<Modes.ModeRecord>();
+        public ModeRecordList ModeRecords { get; }
+
+        public Record() { ModeRecords = new ModeRecordList(this); }
     }
 
     public partial class LiveRecord : Record
@@ -37,7 +39,7 @@ namespace Alsaren.DataManager.Records
 namespace Alsaren.DataManager.Modes
 {
     /// <summary>The kind of a mode record, compared by reference.</summary>
-    public sealed partial class ModeType
+    public sealed partial class ModeType : ModeTypeBase
     {
         public static readonly ModeType BMode = new ModeType("BMode", false, true, 2);
         public static readonly ModeType Tissue2D = new ModeType("Tissue2D", false, true, 2);
@@ -54,15 +56,12 @@ namespace Alsaren.DataManager.Modes
         private readonly bool _isTissue;
         private readonly int _dimensions;
 
-        private ModeType(string description, bool isFlow, bool isTissue, int dimensions)
+        private ModeType(string description, bool isFlow, bool isTissue, int dimensions) : base(description)
         {
-            Description = description;
             _isFlow = isFlow;
             _isTissue = isTissue;
             _dimensions = dimensions;
         }
-
-        public string Description { get; }
 
         public bool IsFlow() { return _isFlow; }
 

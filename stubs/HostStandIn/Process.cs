@@ -95,9 +95,15 @@ namespace Alsaren.DataManager.Process
     public static partial class ImagePPEx
     {
         /// <summary>The section suffix of a mode: its description.</summary>
-        public static string GetModeSuffix(string modeDescription, string defaultSuffix = null)
+        public static string GetModeSuffix(this string modeDescription, string defaultSuffix = null)
         {
             return modeDescription ?? defaultSuffix ?? string.Empty;
+        }
+
+        /// <summary>The section suffix of a mode given by number: the number's text.</summary>
+        public static string GetModeSuffix(int mode)
+        {
+            return mode.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>A value of section+suffix, else of the section alone, else the default.</summary>

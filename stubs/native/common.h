@@ -27,7 +27,7 @@ typedef struct {
 
 static callback_entry callbacks[MAX_CALLBACKS];
 
-static void callbacks_register(void *handle, callback_base *callback, int kind)
+static inline void callbacks_register(void *handle, callback_base *callback, int kind)
 {
     int free_slot = -1;
     for (int i = 0; i < MAX_CALLBACKS; i++) {
@@ -45,7 +45,7 @@ static void callbacks_register(void *handle, callback_base *callback, int kind)
     }
 }
 
-static void callbacks_unregister(void *handle)
+static inline void callbacks_unregister(void *handle)
 {
     for (int i = 0; i < MAX_CALLBACKS; i++)
         if (callbacks[i].handle == handle)
@@ -53,7 +53,7 @@ static void callbacks_unregister(void *handle)
 }
 
 /* Reads an int parameter through the handle's registered callback, or gives the default. */
-static int callbacks_get_int(void *handle, const char *section, const char *tag, int def)
+static inline int callbacks_get_int(void *handle, const char *section, const char *tag, int def)
 {
     for (int i = 0; i < MAX_CALLBACKS; i++) {
         if (callbacks[i].handle == handle && callbacks[i].kind == CALLBACK_GET_VALUE_INT && callbacks[i].callback) {

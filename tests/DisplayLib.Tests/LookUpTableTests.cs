@@ -1,0 +1,80 @@
+using Alsaren.DataManager.GraphTransform;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Records;
+using Alsaren.ImageMapLib;
+using Alsaren.Infrastructure;
+using Alsaren.ProcessUnits.DisplayLib;
+using Xunit;
+using Record = Alsaren.DataManager.Records.Record;
+
+namespace DisplayLib.Tests
+{
+    public class LookUpTableTests
+    {
+        /// <summary>The host's part: a record with a B mode record and a flow mode record.</summary>
+        private static ImagelutProxyImpl CreateTables(Record record, CDE_DataType kinds)
+        {
+            var lut = new ImagelutProxyImpl(new ImagePP());
+            var tissue = new ModeRecord(ModeType.BMode);
+            var flow = new ModeRecord(ModeType.Flow2D);
+            record.ModeRecords.Add(tissue);
+            record.ModeRecords.Add(flow);
+            lut.SetModeRecord(tissue);
+            lut.SetFlowModeRecord(flow);
+            lut.Enabled = kinds;
+            return lut;
+        }
+
+        [Fact]
+        public void LinearTissueMapIsAGrayRamp()
+        {
+            var lut = CreateTables(new Record(), CDE_DataType.All);
+            lut.Initialize();
+
+            var result = lut.SetParameterId(CodeCommandEnum.TISSUECOLORMAP_CODE, "LinearMap", CDE_DataType.Fundamental);
+            Assert.True(lut.GetTable(CodeTableEnum.TISSUE, out ColorTable table));
+
+            Assert.True(ProcessMgr.ResultCheck.SUCCEEDED(result), result.ToString());
+            for (int i = 0; i < 256; i++)
+                Assert.Equal((uint)(i | i << 8 | i << 16), table[i] & 0xFFFFFF);
+        }
+    
+        [Fact]
+        public void TfaTissueTableHoldsThePeakOnceACaptureTimeIsSet()
+        {
+            var record = new Record();
+            record.SetParameter(RecordParams.R32_CUR_TIME_AND_DATE, 12.5);
+            var lut = CreateTables(record, CDE_DataType.All);
+            lut.Initialize();
+
+            lut.SetParameterId(CodeCommandEnum.TFA_TISSUE_DR_TYPE, ImageLutDefines.cstrBpersistAlgorithm0, CDE_DataType.TissSonoCT);
+            Assert.True(lut.GetTable(CodeTableEnum.PROCESSED_TISSUE, out ColorTable table));
+
+            IValueAccessor<byte> bytes = table;
+            Assert.Equal(65536, table.Length);
+            Assert.Equal(90, bytes[40 + 90 * 256]);
+            Assert.Equal(200, bytes[200 + 3 * 256]);
+        }
+
+        [Fact]
+        public void NativeLogLinesReachTheLogger()
+        {
+            var lines = new System.Collections.Generic.List<string>();
+            System.Action<System.Diagnostics.TraceLevel, string> listener = (level, text) => { if (level == System.Diagnostics.TraceLevel.Warning) lines.Add(text); };
+            Logger.LineWritten += listener;
+            try
+            {
+                AndroidNativeLogManager.ConnectToNativeLogger();
+                AndroidNativeLogManager.DisconnectFromNativeLogger();
+            }
+            finally
+            {
+                Logger.LineWritten -= listener;
+            }
+
+            Assert.Equal(new[] { "NAT: logger: callback attached for level 1" }, lines);
+        }
+    }
+}
