@@ -11,20 +11,16 @@ using Alsaren.DataManager.Process;
 
 namespace Alsaren.Infrastructure
 {
-    /// <summary>The operating system the process runs on.</summary>
-    public partial class OsInfo
+    /// <summary>Services by type.</summary>
+    public static partial class ServiceManager
     {
-        public bool IsWin() { return OperatingSystem.IsWindows(); }
+        public static ServiceContainer Instance { get; } = new ServiceContainer();
     }
 
-    /// <summary>Services by type; the OS is the one the process runs on.</summary>
-    public partial class ServiceManager
+    /// <summary>Holds one service per type; a type not added gives null.</summary>
+    public partial class ServiceContainer
     {
         private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
-
-        public static ServiceManager Instance { get; } = new ServiceManager();
-
-        public static OsInfo Os { get; } = new OsInfo();
 
         public void AddService<T>(T service)
         {
@@ -32,7 +28,6 @@ namespace Alsaren.Infrastructure
                 _services[typeof(T)] = service;
         }
 
-        /// <summary>The registered service of type T, or null.</summary>
         public T GetService<T>() where T : class
         {
             lock (_services)
@@ -55,15 +50,6 @@ namespace Alsaren.DataManager.Process
         public T GetParamInArray<T>(string section, string suffix, string tag, int pos, T def)
         {
             return GetParamInArray(section + suffix, tag, pos, GetParamInArray(section, tag, pos, def));
-        }
-    }
-
-    public static partial class ImagePPEx
-    {
-        /// <summary>The section suffix of a flow display mode given by number: the mode's name.</summary>
-        public static string GetModeSuffix(int mode)
-        {
-            return ((FImModesEnum)mode).ToString();
         }
     }
 
@@ -282,5 +268,18 @@ namespace Alsaren.ImageMapLib
     public interface ILogDrMapEditor
     {
         LogDrMap Dr { get; }
+    }
+}
+
+namespace Alsaren.Collections
+{
+    using Alsaren.Infrastructure.Collections;
+
+    /// <summary>A list that can be handed out read-only.</summary>
+    public partial class VList<T> : List<T>, IReadableList<T>
+    {
+        public VList() { }
+
+        public VList(IEnumerable<T> items) : base(items) { }
     }
 }
