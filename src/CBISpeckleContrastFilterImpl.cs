@@ -52,7 +52,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
             base.Enable();
             _initialized = false;
 
-            if (ProcessUnitOptions.Contains(ProcessUnitOptions.FrameProcessing))
+            if (ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.FrameProcessing))
             {
                 if (!FrameProcessing())
                     return false;

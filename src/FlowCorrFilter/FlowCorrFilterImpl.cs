@@ -122,7 +122,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 
         public override void SetLinkOptions(IList<ProcessUnitOptions> options)
         {
-            if (OptionUtility.Has(options, ProcessUnitOptions.Flow3D))
+            if (OptionUtility.Has(options, Alsaren.DataManager.Infrastructure.ProcessUnitOptions.Flow3D))
             {
                 _isFlow3D = true;
                 _outputSampleType = SampleTypeEnum.k3DFrame;
@@ -217,7 +217,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 
         public override bool Enable()
         {
-            _realTimeProcess = ProcessUnitOptions.Contains(ProcessUnitOptions.Real_Time);
+            _realTimeProcess = ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.Real_Time);
             if (_realTimeProcess)
             {
                 if (!FrameProcessing())
@@ -226,7 +226,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
                 }
             }
 
-            _inFlow3D = ProcessUnitOptions.Contains(ProcessUnitOptions.Flow3D);
+            _inFlow3D = ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.Flow3D);
             base.Enable();
 
             var modeVal = _modeRecord.GetParameter<int>(RecordParams.FlowImagingMode);
@@ -378,7 +378,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 	        
 	        if (outputFrame != null)
             {
-                _outputCache.Add(outputFrame);
+                _outputCache.Add(outputFrame, true);
                 FinishFrameProcessing(outputFrame);
             }
 
@@ -604,7 +604,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
             var gridSize = _inputFrame.GridSize;
             _modeRecord.SetParameter(RecordParams.FlowGridSize, gridSize, inputTime);
 
-	        IVector4D edgeThreshold = GetEdgeThreshold();
+	        int edgeThreshold = GetEdgeThreshold();
             _CTdFlowFilterAlgorithm.FlowTimeFilter(gridSize, GetDisplayTypePrimary(),
                 _flowPreCodeFilterParams,
                 ct.Address, _resource.MDFA,

@@ -545,7 +545,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
         {
             // RMSOnlyRender switches on the AO-only path, and it is the only place that creates
             // the axial filter (unless AxialAOCreate is false).
-            if (OptionUtility.Has(options, ProcessUnitOptions.RMSOnlyRender))
+            if (OptionUtility.Has(options, Alsaren.DataManager.Infrastructure.ProcessUnitOptions.RMSOnlyRender))
             {
                 _aoOnly = true;
                 if (_axialFilter == null)
@@ -569,7 +569,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                 case RecordParams.ProcessControlRevert: //1
                     if (_axialFilter != null)
                     {
-                        _axialFilter.StartAuto(_modeRecord, (bool)param, updateParams: false);
+                        _axialFilter.StartAuto(_modeRecord, (bool)param, forceStart: false);
                         result = ProcessMgr.ParamResult.ParamSucceeded;
                     }
                     break;

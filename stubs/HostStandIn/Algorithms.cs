@@ -127,18 +127,24 @@ namespace Alsaren.DataManager.Modes
     [StructLayout(LayoutKind.Sequential)]
     public partial struct VmiParams
     {
-        public bool Enable;
-        public int Level;
+        public bool Enabled;
+        public int Coef1;
+        public int Coef2;
+        public float Coef3;
+        public bool DoLowPassFilter;
+        public float Scalingfactor;
+        public float Sigma;
     }
 
-    /// <summary>Affine motion correction settings.</summary>
+    /// <summary>Affine maps of flow onto tissue and of the motion between frames, 3x3 row-major.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public partial struct AffineCorrectParams
     {
-        public bool Enable;
-        public double Scale;
-        public double ShiftX;
-        public double ShiftY;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 9)]
+        public float[] FlowAffine;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 9)]
+        public float[] MotionAffine;
     }
 
     /// <summary>

@@ -645,6 +645,10 @@ namespace Alsaren.DataManager.Process
         public void Dispose() { System.Threading.Monitor.Exit(_lock); }
     }
 
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
     /// <summary>Mode names.</summary>
     public static partial class N
     {

@@ -44,13 +44,13 @@ namespace Alsaren.DataManager.ImageBuffer
 
         public TimeStamp Time1 { get; set; }
 
-        public IVector3D GridSize { get; }
+        public IVector3D GridSize { get; private set; }
 
         public int SampleSize { get; }
 
         public SampleTypeEnum SampleType { get; set; }
 
-        public int VectorIncrement { get; }
+        public int VectorIncrement { get; private set; }
 
         public byte ProcessLevel { get; set; }
 
@@ -184,9 +184,9 @@ namespace Alsaren.DataManager.ImageBuffer
 
         public TimeStamp FrameTime { get; }
 
-        public IVector3D GridSize { get; }
+        public IVector3D GridSize { get; private set; }
 
-        public int VectorIncrement { get; }
+        public int VectorIncrement { get; private set; }
 
         public IntPtr FrameData => _copy != null ? _copy.Start : _frame.FrameAddress();
 
