@@ -303,6 +303,7 @@ namespace Alsaren.DataManager.Processing
                 case SampleTypeEnum.RxRy_8_8:
                 case SampleTypeEnum.Interleaved_UInt16:
                 case SampleTypeEnum.PowerOnlyMapRGB:
+                case SampleTypeEnum.k3Qk:
                     return 2;
                 case SampleTypeEnum.Int8x3:
                 case SampleTypeEnum.Flow3DRGB:

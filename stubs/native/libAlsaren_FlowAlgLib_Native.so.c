@@ -8,7 +8,11 @@
  * - Time filter: the output is (w * newest + (256 - w) * mean of the older frames) / 256 per
  *   16-bit sample, w the fixed new weight (256 gives a copy of the newest input).
  * - Corr2 is the 2-D correlation coefficient of two 16-bit frames; NccMoco copies the second
- *   frame to the output (no motion found). */
+ *   frame to the output (no motion found).
+ * - Flow smoothing works in place on packed 16-bit samples: filter type "None" leaves the frame,
+ *   any other type replaces each sample by the mean of the same sample on the beams b-k..b+k
+ *   (clipped at the edges), the kernel width 2k+1 read through the registered parameter callback
+ *   ("Flow_Spatial_Smoothing", the filter type as tag, default 3). */
 #include <math.h>
 #include <stdint.h>
 #include "common.h"
@@ -195,4 +199,46 @@ EXPORT double FlowAlgLib_Corr2(void *handle, const uint16_t *a, const uint16_t *
 EXPORT void FlowAlgLib_NccMoco(void *handle, const uint16_t *frame1, const uint16_t *frame2, uint16_t *out, int x, int y)
 {
     memcpy(out, frame2, (size_t)x * y * sizeof(uint16_t));
+}
+
+typedef struct {
+    void *image_pp;
+} flow_smooth_filter;
+
+EXPORT void *FlowSmoothFilter_Create(void *image_pp)
+{
+    flow_smooth_filter *filter = calloc(1, sizeof(flow_smooth_filter));
+    filter->image_pp = image_pp;
+    return filter;
+}
+
+EXPORT void FlowSmoothFilter_Release(void *handle)
+{
+    callbacks_unregister(handle);
+    free(handle);
+}
+
+EXPORT int FlowSmoothFilter_FilterFrame(void *handle, uint16_t *flow, int samples, int beams, int display_mode,
+                                        int disp_type, int level_changed, const char *filter_type)
+{
+    if (handle == NULL || flow == NULL || samples <= 0 || beams <= 0)
+        return 0;
+    if (filter_type == NULL || strcmp(filter_type, "None") == 0)
+        return 1;
+    int k = callbacks_get_int(handle, "Flow_Spatial_Smoothing", filter_type, 3) / 2;
+    size_t n = (size_t)samples * beams;
+    uint16_t *copy = malloc(n * sizeof(uint16_t));
+    memcpy(copy, flow, n * sizeof(uint16_t));
+    for (int b = 0; b < beams; b++) {
+        int first = b - k < 0 ? 0 : b - k;
+        int last = b + k >= beams ? beams - 1 : b + k;
+        for (int s = 0; s < samples; s++) {
+            unsigned sum = 0;
+            for (int u = first; u <= last; u++)
+                sum += copy[(size_t)u * samples + s];
+            flow[(size_t)b * samples + s] = (uint16_t)(sum / (unsigned)(last - first + 1));
+        }
+    }
+    free(copy);
+    return 1;
 }

@@ -83,5 +83,21 @@ namespace DisplayLib.Tests
             // Default CBI parameters: max 250, min 0, mu 30: 250 * ln(1 + 30 x / 255) / ln 31.
             Assert.Equal(new byte[] { 0, 185, 233, 250 }, output.ToArray().Take(4).ToArray());
         }
+
+        [Fact]
+        public void LogCompressFilterCompressesAndPassesThroughWhenTurnedOff()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.LogCompressFilter.LogCompressFilterImpl(new ImagePP()), ModeType.BMode);
+            Assert.True(host.Unit.Initialize());
+            var data = new byte[] { 0, 100, 200, 255 };
+            host.PutFrame(1, new IVector3D(4, 1), SampleTypeEnum.GrayScale, data);
+
+            // Mu 30: 255 * ln(1 + 30 x / 255) / ln 31.
+            Assert.Equal(new byte[] { 0, 189, 238, 255 }, host.Unit.Update(1.0).ToArray().Take(4).ToArray());
+
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.EnablePostLogCompress, false));
+            host.PutFrame(2, new IVector3D(4, 1), SampleTypeEnum.GrayScale, data);
+            Assert.Equal(data, host.Unit.Update(2.0).ToArray().Take(4).ToArray());
+        }
     }
 }
