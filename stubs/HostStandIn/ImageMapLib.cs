@@ -706,7 +706,7 @@ namespace Alsaren.Infrastructure
     }
 
     /// <summary>Where the code runs.</summary>
-    public static partial class ServiceManager
+    public partial class ServiceManager
     {
         public static OsInfo Os { get; } = new OsInfo();
     }
