@@ -37,29 +37,29 @@ namespace Alsaren.DataManager.GraphTransform
 
         public IntPtr Address => Start;
 
-        /// <summary>The 4-byte entry at the index.</summary>
-        public uint this[int index]
+        /// <summary>The byte at the index.</summary>
+        public byte this[int index]
         {
-            get => ((uint*)Start)[index];
-            set => ((uint*)Start)[index] = value;
+            get { CheckIndex(index, 1); return ((byte*)Start)[index]; }
+            set { CheckIndex(index, 1); ((byte*)Start)[index] = value; }
         }
 
         byte Alsaren.Infrastructure.IValueAccessor<byte>.this[int index]
         {
-            get => ((byte*)Start)[index];
-            set => ((byte*)Start)[index] = value;
+            get { CheckIndex(index, 1); return ((byte*)Start)[index]; }
+            set { CheckIndex(index, 1); ((byte*)Start)[index] = value; }
         }
 
         ushort Alsaren.Infrastructure.IValueAccessor<ushort>.this[int index]
         {
-            get => ((ushort*)Start)[index];
-            set => ((ushort*)Start)[index] = value;
+            get { CheckIndex(index, 2); return ((ushort*)Start)[index]; }
+            set { CheckIndex(index, 2); ((ushort*)Start)[index] = value; }
         }
 
         uint Alsaren.Infrastructure.IValueAccessor<uint>.this[int index]
         {
-            get => this[index];
-            set => this[index] = value;
+            get { CheckIndex(index, 4); return ((uint*)Start)[index]; }
+            set { CheckIndex(index, 4); ((uint*)Start)[index] = value; }
         }
 
         /// <summary>A new zeroed buffer of the length in bytes (the old content is dropped).</summary>
@@ -88,6 +88,13 @@ namespace Alsaren.DataManager.GraphTransform
         public void CopyTo(byte[] destination, int bytes)
         {
             System.Runtime.InteropServices.Marshal.Copy(Start, destination, 0, Math.Min(Math.Min(bytes, destination.Length), Length));
+        }
+
+        /// <summary>An element outside the table throws instead of touching memory it does not own.</summary>
+        private void CheckIndex(int index, int size)
+        {
+            if (index < 0 || (long)(index + 1) * size > Length)
+                throw new IndexOutOfRangeException($"element {index} of size {size} is outside {Length} bytes");
         }
 
         public void Dispose()

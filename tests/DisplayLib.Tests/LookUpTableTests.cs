@@ -37,8 +37,9 @@ namespace DisplayLib.Tests
             Assert.True(lut.GetTable(CodeTableEnum.TISSUE, out ColorTable table));
 
             Assert.True(ProcessMgr.ResultCheck.SUCCEEDED(result), result.ToString());
+            IValueAccessor<uint> entries = table;
             for (int i = 0; i < 256; i++)
-                Assert.Equal((uint)(i | i << 8 | i << 16), table[i] & 0xFFFFFF);
+                Assert.Equal((uint)(i | i << 8 | i << 16), entries[i] & 0xFFFFFF);
         }
     
         [Fact]
