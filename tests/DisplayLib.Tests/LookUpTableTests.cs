@@ -60,6 +60,19 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void InterFrameTimeComesFromTheFrameRateOrFallsBackTo50PerSecond()
+        {
+            var record = new Record();
+            var lut = CreateTables(record, CDE_DataType.All);
+            record.ModeRecords[0].SetParameter(RecordParams.GetFrameRate, 25.0);
+            lut.Initialize();
+            IFlowValueAccessor accessor = lut;
+
+            Assert.Equal(0.04, accessor.GetInterFrameTime(true), 12);
+            Assert.Equal(0.02, accessor.GetInterFrameTime(false), 12);
+        }
+
+        [Fact]
         public void NativeLogLinesReachTheLogger()
         {
             var lines = new System.Collections.Generic.List<string>();
