@@ -50,7 +50,7 @@ namespace DisplayLib.Tests
         }
     }
 
-    public class BModeFilterTests
+    public class BModeFilterTests : NativeCallbackScope
     {
         [Fact]
         public void CBISpeckleContrastMapsSamplesThroughTheSCurve()

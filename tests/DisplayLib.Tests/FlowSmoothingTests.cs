@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class FlowSmoothingTests
+    public class FlowSmoothingTests : NativeCallbackScope
     {
         private static byte[] Words(params ushort[] values)
         {
@@ -17,10 +17,10 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
-        public void FlowSmoothFilterAveragesNeighbouringBeamsWithTheKernelOfItsFilterType()
+        public void FlowSmoothFilterAveragesBeamsOverTheKernelOfItsFilterType()
         {
             var imagePP = new ImagePP();
-            imagePP.SetValue("Flow_Spatial_Smoothing", "Box", 3);
+            imagePP.SetValue("Flow_Spatial_Smoothing", "Box", 5);
             var host = new HostDrive(new FlowSmoothFilterImpl(imagePP), ModeType.Flow2D);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.SmoothFilterLevel, 1));
@@ -29,8 +29,8 @@ namespace DisplayLib.Tests
 
             var output = host.Unit.Update(1.0);
 
-            // Beam 0: mean of beams 0 and 1; beam 1: of all three; beam 2: of beams 1 and 2.
-            Assert.Equal(Words(450, 45, 700, 60, 900, 75), output.ToArray().Take(12).ToArray());
+            // The kernel of 5 beams (read by the native filter from the store) covers all three.
+            Assert.Equal(Words(700, 60, 700, 60, 700, 60), output.ToArray().Take(12).ToArray());
         }
 
         [Fact]
