@@ -99,5 +99,20 @@ namespace DisplayLib.Tests
             host.PutFrame(2, new IVector3D(4, 1), SampleTypeEnum.GrayScale, data);
             Assert.Equal(data, host.Unit.Update(2.0).ToArray().Take(4).ToArray());
         }
+
+        [Fact]
+        public void SmoothFilterSmoothsLaterallyOnceASpatialLevelIsSet()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.SmoothFilter.SmoothFilterImpl(new ImagePP()), ModeType.BMode);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.SpatialFilterExLevel, 1);
+            // Two samples on each of three beams.
+            host.PutFrame(1, new IVector3D(2, 3), SampleTypeEnum.GrayScale, new byte[] { 10, 20, 40, 50, 100, 110 });
+
+            var output = host.Unit.Update(1.0);
+
+            // Level 1: each sample is the mean of the same sample on the beams beside it.
+            Assert.Equal(new byte[] { 25, 35, 50, 60, 70, 80 }, output.ToArray().Take(6).ToArray());
+        }
     }
 }
