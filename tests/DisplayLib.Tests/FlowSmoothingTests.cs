@@ -59,5 +59,19 @@ namespace DisplayLib.Tests
             Assert.Equal(new IVector3D(1, 4), output.GridSize);
             Assert.Equal(Words(300, 400, 500, 600), output.ToArray().Take(8).ToArray());
         }
+
+        [Fact]
+        public void FlowCorrFilterPassesAFrameWithoutHistoryThrough()
+        {
+            var host = new HostDrive(new FlowCorrFilterImpl(new ImagePP()), ModeType.Flow2D);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+            Assert.True(host.Unit.Initialize());
+            host.PutFrame(1, new IVector3D(2, 2), SampleTypeEnum.k3Qk, Words(100, 200, 300, 400));
+
+            var output = host.Unit.Update(1.0);
+
+            Assert.Equal(SampleTypeEnum.k3Qk, output.SampleType);
+            Assert.Equal(Words(100, 200, 300, 400), output.ToArray().Take(8).ToArray());
+        }
     }
 }
