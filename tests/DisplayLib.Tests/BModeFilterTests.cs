@@ -114,5 +114,31 @@ namespace DisplayLib.Tests
             // Level 1: each sample is the mean of the same sample on the beams beside it.
             Assert.Equal(new byte[] { 25, 35, 50, 60, 70, 80 }, output.ToArray().Take(6).ToArray());
         }
+
+        [Fact]
+        public void AtiFilterCutsTheRoiOutOfTheTissueFrame()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.AttenuationImage.AtiFilter(new ImagePP()), ModeType.ATI);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+            host.Record.ModeRecords.Add(tissue);
+            tissue.SetParameter(RecordParams.Grid_DopplerStart, (float)(System.Math.PI / 2));
+            tissue.SetParameter(RecordParams.Grid_DepthStart, 0f);
+            tissue.SetParameter(RecordParams.Grid_DepthEnd, 8f);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_LateralStart, 0f);
+            host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_LateralWidth, 50f);
+            host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_AxialStart, 4f);
+            host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_AxialWidth, 5f);
+            // Eight samples on each of four beams, sample s of beam b holding 10 b + s.
+            var frame = tissue.RawInput.CreateFrame(new TimeStamp(1), new IVector3D(8, 4), SampleTypeEnum.GrayScale);
+            frame.CopyFrom(Enumerable.Range(0, 32).Select(i => (byte)(i / 8 * 10 + i % 8)).ToArray());
+
+            Assert.Null(host.Unit.Update(1.0));
+
+            // Lateral -25..25 degrees of a 90 degree sector: beams 0 to 2; axial 1.5..6.5 of 8: samples 1 to 5.
+            var output = host.Mode.ProcessingOutput.GetFrame(new TimeStamp(1));
+            Assert.Equal(new IVector3D(5, 3), output.GridSize);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 11, 12, 13, 14, 15, 21, 22, 23, 24, 25 }, output.ToArray().Take(15).ToArray());
+        }
     }
 }
