@@ -17,7 +17,7 @@ using Alsaren.Infrastructure;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter
 {
-    public sealed class CPersistenceGrayScaleFilterImpl : Filter
+    public sealed partial class CPersistenceGrayScaleFilterImpl : Filter
     {
         private const int MaxCacheFrame = 20;
         private static bool _debugTissueCorrectionFilter = true;
@@ -757,7 +757,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter
 
         public override void SetLinkOptions(IList<ProcessUnitOptions> options)
         {
-            if (OptionUtility.Has(options, ProcessUnitOptions.CRI))
+            if (OptionUtility.Has(options, Alsaren.DataManager.Infrastructure.ProcessUnitOptions.CRI))
                 _compoundRad = true;
             base.SetLinkOptions(options);
         }

@@ -58,11 +58,13 @@ namespace Alsaren.DataManager.Process
             return list != null && pos >= 0 && pos < list.Count ? list[pos] : def;
         }
 
-        /// <summary>Fills values with the stored list, or with the defaults when none is stored.</summary>
-        public void GetParameter<T>(string section, string tag, List<T> values, List<T> defs)
+        /// <summary>Fills values with the stored list, or with the defaults when none is stored; true when one is stored.</summary>
+        public bool GetParameter<T>(string section, string tag, List<T> values, List<T> defs)
         {
+            var stored = ReadList<T>(section, tag);
             values.Clear();
-            values.AddRange(ReadList<T>(section, tag) ?? defs);
+            values.AddRange(stored ?? defs);
+            return stored != null;
         }
 
         private List<T> ReadList<T>(string section, string tag)

@@ -140,5 +140,22 @@ namespace DisplayLib.Tests
             Assert.Equal(new IVector3D(5, 3), output.GridSize);
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 11, 12, 13, 14, 15, 21, 22, 23, 24, 25 }, output.ToArray().Take(15).ToArray());
         }
+
+        [Fact]
+        public void TissueCorrFilterPassesFramesThroughWithoutAPersistenceTable()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl(new ImagePP()), ModeType.Tissue2D);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.CrossPersistenceEnable, true));
+            host.PutFrame(1, new IVector3D(3, 2), SampleTypeEnum.GrayScale, new byte[] { 1, 2, 3, 4, 5, 6 });
+            var first = host.Unit.Update(1.0);
+            host.PutFrame(2, new IVector3D(3, 2), SampleTypeEnum.GrayScale, new byte[] { 9, 8, 7, 6, 5, 4 });
+
+            var second = host.Unit.Update(2.0);
+
+            Assert.True(host.Mode.GetParameter<bool>(RecordParams.CrossPersistenceEnable));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, first.ToArray().Take(6).ToArray());
+            Assert.Equal(new byte[] { 9, 8, 7, 6, 5, 4 }, second.ToArray().Take(6).ToArray());
+        }
     }
 }
