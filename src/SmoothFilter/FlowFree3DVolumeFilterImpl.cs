@@ -12,6 +12,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using ParamResult = ProcessMgr.ParamResult;
 
     /// <summary>
     /// class that scan-converts input beams directly, without creating a new data set, suitable for real-time display
@@ -263,7 +264,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
 
         public override bool Enable()
         {
-            _realTimeProcess = ProcessUnitOptions.Contains(ProcessUnitOptions.RealTimeProcess);
+            _realTimeProcess = ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.RealTimeProcess);
             if (_realTimeProcess)
             {
                 if (!FrameProcessing())

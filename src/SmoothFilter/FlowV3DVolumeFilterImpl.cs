@@ -10,6 +10,7 @@ using Alsaren.DataManager.Process;
 using Alsaren.Exceptions;
 using Alsaren.Infrastructure;
 using ResourceManager = Alsaren.Infrastructure.ResourceManager;
+using ParamResult = ProcessMgr.ParamResult;
 
 namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
 {
@@ -237,7 +238,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
 
         public override bool Enable()
         {
-            _realTimeProcess = ProcessUnitOptions.Contains(ProcessUnitOptions.ExecutesInRealtime);
+            _realTimeProcess = ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.ExecutesInRealtime);
             if (_realTimeProcess)
             {
                 if (!FrameProcessing())
@@ -525,12 +526,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
         public override void SetLinkOptions(IList<ProcessUnitOptions> options)
         {
             _outputSampleType = SampleTypeEnum.Interleaved_UInt8;
-            if (OptionUtility.Has(options, ProcessUnitOptions.FlowV3DVolumeGeneration))
+            if (OptionUtility.Has(options, Alsaren.DataManager.Infrastructure.ProcessUnitOptions.FlowV3DVolumeGeneration))
             {
                 _filterMode = FilterMode.VolumeGeneration;
                 _inputConnectionType = ConnectionTypeEnum.Flow3DRamp;
             }
-            else if (OptionUtility.Has(options, ProcessUnitOptions.VolumeStitching))
+            else if (OptionUtility.Has(options, Alsaren.DataManager.Infrastructure.ProcessUnitOptions.VolumeStitching))
             {
                 _filterMode = FilterMode.VolumeStitching;
                 _inputConnectionType = ConnectionTypeEnum.Flow3DRamp;

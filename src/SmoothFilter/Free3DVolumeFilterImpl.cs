@@ -64,7 +64,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
         {
             // With this option, frame processing is started here on enable. If it fails, enable is
             // refused before the base enable runs.
-            _realTimeProcess = ProcessUnitOptions.Contains(ProcessUnitOptions.Free3DVolumeNotFlush);
+            _realTimeProcess = ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.Free3DVolumeNotFlush);
             if (_realTimeProcess)
             {
                 if (!this.FrameProcessing())

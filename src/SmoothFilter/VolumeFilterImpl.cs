@@ -20,6 +20,8 @@ using Alsaren.ProcessUnits.DisplayLib.Common;
 using Alsaren.ProcessUnits.DisplayLib.DopActivitor;
 using Alsaren.ProcessUnits.DisplayLib.ThreeDDisp;
 using Alsaren.ProcessUnits.DisplayLib;
+using ParamResult = ProcessMgr.ParamResult;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 
 namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
 {

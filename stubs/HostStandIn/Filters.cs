@@ -336,3 +336,15 @@ namespace Alsaren.DataManager.Processing
         }
     }
 }
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>What a volume filter's input connection carries.</summary>
+    public enum ConnectionTypeEnum
+    {
+        TissueAndFlow2DFrames,
+        StichedVolume,
+        Flow3DFrames,
+        Flow3DRamp,
+    }
+}

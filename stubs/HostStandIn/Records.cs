@@ -18,6 +18,7 @@ namespace Alsaren.DataManager.ImageBuffer
     {
         None = 0,
         Recycle = 1,
+        PersistentFrame = 2,
     }
 
     /// <summary>
