@@ -1,6 +1,5 @@
 using System;
 using Alsaren.Infrastructure.Utilities;
-using static Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV;
 
 namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 {

@@ -1,6 +1,7 @@
 namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 {
     using Alsaren.DataManager.Data;
+    using Alsaren.DataManager.Infrastructure;
     using Alsaren.DataManager.Modes;
     using Alsaren.Infrastructure;
     /// <summary>

@@ -67,7 +67,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 		 }
 		public override bool Enable()
 		{
-			if (ProcessUnitOptions.Contains(ProcessUnitOptions.Optional))
+			if (ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.Optional))
 			{
 				if (!FrameProcessing())
 					return false;

@@ -170,7 +170,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
 
         public override bool Enable()
         {
-            if (ProcessUnitOptions.Contains(ProcessUnitOptions.SurpressDataUpdate))
+            if (ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.SurpressDataUpdate))
             {
                 if (!FrameProcessing())
                     return false;
@@ -232,7 +232,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             _initProcessing = false;
             _bFrameRateCB = false;
 
-            _in3D = ProcessUnitOptions.Contains(ProcessUnitOptions.Is3D);
+            _in3D = ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.Is3D);
 
             return true;
         }
@@ -558,7 +558,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                     _vfusionParams.Focus = 0;
                     _vfusionParams.OtvfStrategy = OTVFStrategy.Vibrato;
 
-                    var focusVector = _modeRecord.GetParameter(RecordParams.FocusVector, _dataMgrTimeStamp);
+                    var focusVector = _modeRecord.GetParameter<double[]>(RecordParams.FocusVector, _dataMgrTimeStamp);
                     if (focusVector != null && focusVector.Length > 0)
                     {
                         _vfusionParams.Focus = focusVector[0];

@@ -50,6 +50,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
 			_handle = ptr;
 			if (_handle == IntPtr.Zero)
 				Logger.WriteLineError("Failed to create VFusion Algorithm");
+			else
+				ImagePPNetCallBack.RegisterCallback(_handle, imagePP, ImagePPNetCallBack.NativeAlgType.VFusion_Alg);
 			_accessor = new XreMeanArgAccessor(imagePP, output, render);
 		}
 
@@ -64,6 +66,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
 			{
 				var t = _handle;
 				_handle = IntPtr.Zero;
+				ImagePPNetCallBack.UnRegisterCallback(t, ImagePPNetCallBack.NativeAlgType.VFusion_Alg);
 				PIA_VFusionFilter_Release(t);
 			}
 		}

@@ -13,6 +13,8 @@ using Alsaren.Infrastructure.Interfaces;
 using Alsaren.Infrastructure.Times;
 using Alsaren.ProcessUnits.DisplayLib.VFusionFilter;
 using ImagePP = Alsaren.DataManager.Process.ImagePP;
+using ParamResult = ProcessMgr.ParamResult;
+using RunResult = ProcessMgr.RunResult;
 
 namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
 {
@@ -271,7 +273,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 _frameParm[i].ValidFrame = true;
                 var timeStamp            = (TimeStamp)inputFrames[i].FrameTime;
                 _frameParm[i].ChangedFrame = true;
-                _frameParm[i].FrameTime    = timeStamp;
+                _frameParm[i].FrameTime    = (double)timeStamp;
                 // The tilt table is indexed by DataId and sub-frame, so it must hold at least
                 // otvfCount entries per DataId; with 3 sub-frames and DataId 2, entries 6 to 8 are
                 // read.
@@ -459,7 +461,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 var service = ServiceManager.Instance.GetService<IRuntimePerformance>();
 
                 // Timing covers only the combine call and is reported in milliseconds.
-                _vfuAlg.combine(ptrIns, ptrOut, _vfusionParams, _frameParm, out var averageFrameRate);
+                _vfuAlg.combine(ptrIns, ptrOut, _vfusionParams, _frameParm, out var averageFrameRate, IntPtr.Zero);
 
                 service?.Report("VFusionFilter/OTVFcombine",
                     (CpuClock.Current - endTime) * 1000, saveToFile: true);

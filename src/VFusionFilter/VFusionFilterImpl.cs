@@ -175,9 +175,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
 
         public override bool Enable()
         {
-            _in3D = ProcessUnitOptions.Contains(ProcessUnitOptions.In3D);
+            _in3D = ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.In3D);
             
-            if (ProcessUnitOptions.Contains(ProcessUnitOptions.FrameProcessing))
+            if (ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.FrameProcessing))
             {
                 if (!FrameProcessing())
                     return false;
@@ -576,7 +576,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
         {
             // default return DMR value. For all VFusion output data should be fine
             param = null;
-            return _dmrResult;
+            return ProcessMgr.ParamResult.Success;
         }
 
         // Go through the input frame and it's neighbours, until we find the frame with specific angle.
@@ -824,7 +824,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                     double[] vMask = _modeRecord.GetDirectValue(RecordParams.TgcCurve, _dataMgrTimeStamp, new double[0]);
                     vmask.Add(vMask);
                     Logger.ForceWriteLineIf(_debugMe, "VFusion-2");
-                    ret = _vfuAlg.init(_vfusionParams, _frameParm, isInitBySmartFocus, _dataMgrTimeStamp, lengthasList, vmask);
+                    ret = _vfuAlg.init(_vfusionParams, _frameParm, isInitBySmartFocus, _dataMgrTimeStamp, lengthasList, vmask, false);
                     Logger.ForceWriteLineIf(_debugMe, "VFusion-3");
                 }
                 // State is saved only after a fresh init, so reviewed cine settings are not

@@ -11,6 +11,7 @@ using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Process;
 using Alsaren.Infrastructure;
+using Alsaren.Infrastructure.Collections;
 using Alsaren.Infrastructure.Interfaces;
 using Alsaren.Infrastructure.Times;
 using Alsaren.MathLib;
@@ -84,8 +85,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
 
             var interpProcessor = new VFusionInterpFProcessorImpl(ImagePPRes);
             interpProcessor.SetProcessorParam(ProcessorCmdEnum.InterpolateFMethod, (byte)1);
-            Subchain.Add(interpProcessor);
-            Subchain.Add(new VFusionSmoothFilterImpl(imagePp));
+            ((NotificationList<Filter>)Subchain).Add(interpProcessor);
+            ((NotificationList<Filter>)Subchain).Add(new VFusionSmoothFilterImpl(imagePp));
 
             for ( var i = 0; i < _otvfCompounds.Length; i++)
             {
@@ -203,9 +204,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
 
         public override bool Enable()
         {
-            _in3D = ProcessUnitOptions.Contains(ProcessUnitOptions.CorecLink_Cine);
+            _in3D = ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.CorecLink_Cine);
             // In save-frames mode Enable fails unless frame processing is active.
-            if (ProcessUnitOptions.Contains(ProcessUnitOptions.SaveFramesOption) &&
+            if (ProcessUnitOptions.Contains(Alsaren.DataManager.Infrastructure.ProcessUnitOptions.SaveFramesOption) &&
                     !FrameProcessing())
                 return false;
 
@@ -397,7 +398,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 Logger.ForceWriteLine("VFusion.GridSize({0})", _lastInputGridSize);
                 _geometryChanged = true;
                 _outputGridSize = inputGridSize;
-                ChangeGridSize(ref _outputGridSize, currentTime);
+                ChangeGridSize(ref _outputGridSize, (double)currentTime);
             }
             Logger.ForceWriteLineIf(Debug, "VFusion2-7");
 
@@ -860,7 +861,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                     (inputFrameList[0], inputFrameList[convexPos]) = (inputFrameList[convexPos], outputFrame);
                 }
 
-                _lastCopyFrameTime = inputFrameList[convexPos].FrameTime;
+                _lastCopyFrameTime = (double)inputFrameList[convexPos].FrameTime;
             }
             for (var zone = 0; zone < _vfusionParams.VFusionLevel; zone++)
             {
@@ -868,7 +869,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 var ts = inputFrameList[zone].FrameTime;
                 // A slot counts as changed only when its frame time moved.
                 _frameParm[zone].ChangedFrame = !Utilities.NumericTools.AlmostEquals(_frameParm[zone].FrameTime, ts);
-                _frameParm[zone].FrameTime = ts;
+                _frameParm[zone].FrameTime = (double)ts;
             }
 
             if (convexPos > 0)

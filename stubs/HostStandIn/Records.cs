@@ -85,9 +85,10 @@ namespace Alsaren.DataManager.ImageBuffer
         }
 
         /// <summary>Copies the samples of another frame, vector by vector.</summary>
-        public void CopyFrameData(Frame source)
+        public bool CopyFrameData(Frame source)
         {
             CopyData(FrameAddress(), VectorIncrement, source.FrameAddress(), source.VectorIncrement, Math.Min(GridSize.Y, source.GridSize.Y) * Math.Max(1, Math.Min(GridSize.Z, source.GridSize.Z)));
+            return true;
         }
 
         /// <summary>Copies vectors from one buffer to another, each with its own stride.</summary>

@@ -22,7 +22,7 @@ namespace Alsaren.DataManager.Utilities
 
         public IntPtr Start { get; private set; }
 
-        public int Length { get; }
+        public int Length { get; private set; }
 
         public void Dispose()
         {
@@ -91,7 +91,7 @@ namespace Alsaren.Utilities
 {
     public static partial class NumericTools
     {
-        public static bool AlmostEquals(double a, double b, double tolerance)
+        public static bool AlmostEquals(this double a, double b, double tolerance)
         {
             return Math.Abs(a - b) <= tolerance;
         }

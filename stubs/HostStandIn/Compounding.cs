@@ -1,0 +1,810 @@
+// Stand-in for the host: the types and members the spatial-compounding units (VFusion, OTVF,
+// VFU transformer, V2S) use from the host's assemblies.
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Alsaren.DataManager.Infrastructure;
+
+namespace Alsaren.ProcessUnits.DisplayLib.Exceptions { internal static class NamespaceMarker { } }
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>Compounding (OTVF) strategies; the default is none.</summary>
+    public enum OTVFStrategy
+    {
+        None = 0,
+        Off = None,
+        OTVF0,
+        OTVF1,
+        OTVF2,
+        OTVF,
+        intp,
+        PrepropFlux,
+        Custom,
+        Adv,
+        AdvC,
+        FreeHand,
+        CRI,
+        ClutterNone,
+        Vibrato,
+        RotationError,
+        FusionAcrossZonesIncreasingOrder,
+        SingleAcrossZonesIncreasingOrder,
+    }
+
+    /// <summary>Geometry kinds of the tilt-to-centre interpolators.</summary>
+    public enum OTVFCenterType
+    {
+        Linear,
+        Convex,
+        VirtualConvex,
+    }
+}
+
+namespace Alsaren.Infrastructure.Utilities
+{
+    /// <summary>Array geometries of a curved probe.</summary>
+    public enum ProbeType
+    {
+        Curve,
+        Phased,
+    }
+}
+
+namespace Alsaren.DataManager.Data
+{
+    /// <summary>
+    /// The compounding parameters handed to the native compounding library (by reference, in
+    /// this field order).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial class VFusionParameters
+    {
+        public int VFusionLevel;
+        public int ReferenceFrameIndex;
+        public int Width;
+        public int Height;
+        public int OutputWidth;
+        [MarshalAs(UnmanagedType.U1)] public bool Cine;
+        [MarshalAs(UnmanagedType.U1)] public bool isSmartFocus;
+        [MarshalAs(UnmanagedType.U1)] public bool NeedleEnhanceOn;
+        [MarshalAs(UnmanagedType.U1)] public bool NeedleEnhanceV2On;
+        [MarshalAs(UnmanagedType.U1)] public bool IsUseAfterConvexNeedle;
+        [MarshalAs(UnmanagedType.U1)] public bool ConvexProbe;
+        [MarshalAs(UnmanagedType.U1)] public bool LinearScan;
+        [MarshalAs(UnmanagedType.U1)] public bool TView;
+        [MarshalAs(UnmanagedType.U1)] public bool IsPlaneWave;
+        [MarshalAs(UnmanagedType.U1)] public bool IgnoreMotion;
+        public double NeedleEnhanceAngle;
+        public double NeedleAdjustGain;
+        public double _needleGain;
+        public double NeedleEnhanceV2Angle;
+        public int NeedleEnhanceV2AngleIndex;
+        public int NeedleEnhanceV2AngleCount;
+        public double NeedleEnhanceV2DefaultAngle;
+        public double DepthStart;
+        public double DepthEnd;
+        public double ScanMaxWidth;
+        public double OrigoY;
+        public double Focus;
+        public OTVFStrategy OtvfStrategy;
+        public int FilterTimes;
+        public double FilterMethod;
+        public int EdgeThreshold;
+
+        /// <summary>True when there is one valid-length list per level, each with one entry per beam.</summary>
+        public bool checkDataSize(IList<int[]> lengths)
+        {
+            if (lengths == null || lengths.Count == 0 || lengths.Count != Math.Max(1, VFusionLevel))
+                return false;
+            foreach (var item in lengths)
+            {
+                if (item == null || item.Length != Height)
+                    return false;
+            }
+            return true;
+        }
+    }
+
+    /// <summary>One steered frame of a compounding set, as the native library reads it.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public partial struct VFusionFrameParam
+    {
+        public double FrameTilt;
+        public double FrameTime;
+        public double PhaseOffSet;
+        public double VFusionAngle;
+        public double FrameOffSet;
+        private int _validFrame;
+        private int _changedFrame;
+
+        public bool ValidFrame { get => _validFrame != 0; set => _validFrame = value ? 1 : 0; }
+
+        public bool ChangedFrame { get => _changedFrame != 0; set => _changedFrame = value ? 1 : 0; }
+    }
+}
+
+namespace Alsaren.MathLib
+{
+    /// <summary>A float array in unmanaged memory, indexed from an address.</summary>
+    public partial struct FloatPtr
+    {
+        private readonly IntPtr _start;
+
+        public FloatPtr(IntPtr start) { _start = start; }
+
+        public unsafe float this[int index]
+        {
+            get => ((float*)_start)[index];
+            set => ((float*)_start)[index] = value;
+        }
+
+        public static explicit operator IntPtr(FloatPtr p) { return p._start; }
+    }
+
+    /// <summary>An int array in unmanaged memory, indexed from an address.</summary>
+    public partial struct VIntPtr
+    {
+        private readonly IntPtr _start;
+
+        public VIntPtr(IntPtr start) { _start = start; }
+
+        public unsafe int this[int index]
+        {
+            get => ((int*)_start)[index];
+            set => ((int*)_start)[index] = value;
+        }
+
+        public static explicit operator IntPtr(VIntPtr p) { return p._start; }
+    }
+}
+
+namespace Alsaren.DataManager.Data
+{
+    /// <summary>Where to look for a neighbour of a frame.</summary>
+    public enum SearchTypeEnum
+    {
+        Backward,
+        DataId,
+        FutureSearch,
+        GreaterOrEqual,
+        InputFrame,
+        Next,
+        Past,
+        PastSearch,
+        Previous,
+        PreviousSibling,
+    }
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>Extra sample-type bits the compounding units or into a SampleTypeEnum.</summary>
+    [Flags]
+    public enum SampleTypeEnumEx
+    {
+        VCell = 0x10000,
+        VRaw = 0x20000,
+    }
+
+    /// <summary>Processing levels of the evaluation pre-processing chain.</summary>
+    public enum EvaPreprocessLevel : byte
+    {
+        None = 0,
+        V2Filter = 2,
+    }
+
+    /// <summary>Result codes of a processing step.</summary>
+    public static partial class ProcessStatus
+    {
+        public const ProcessMgr.RunResult ProcessSucceed = ProcessMgr.RunResult.Success;
+    }
+
+    /// <summary>Names of the scan modes.</summary>
+    public static partial class N
+    {
+        public const string B = "B";
+        public const string CBISync = "CBISync";
+        public const string UltrafastCBISync = "UltrafastCBISync";
+    }
+}
+
+namespace Alsaren.Infrastructure
+{
+    /// <summary>Platform checks on the OS information.</summary>
+    public static partial class AlsarenOsPlatformExtensions
+    {
+        public static bool IsWin(OsInfo os) { return os.IsWin(); }
+    }
+
+    /// <summary>Directory operations.</summary>
+    public static partial class AlsarenDirectory
+    {
+        public static void CreateDirectory(string path) { System.IO.Directory.CreateDirectory(path); }
+    }
+}
+
+namespace Alsaren.Infrastructure.Interfaces
+{
+    /// <summary>Collects timing figures of the processing steps.</summary>
+    public interface IRuntimePerformance
+    {
+        void Report(string name, double milliseconds, bool saveToFile = false);
+    }
+}
+
+namespace Alsaren.Infrastructure.Utilities
+{
+    /// <summary>Pools of arrays: Rent gives an array of at least the length, Return gives it back.</summary>
+    public static partial class ArrayCache
+    {
+        public static ArrayPool<double> Double { get; } = new ArrayPool<double>();
+    }
+
+    /// <summary>Arrays kept by length for reuse; a rented array is zeroed.</summary>
+    public partial class ArrayPool<T>
+    {
+        private readonly Dictionary<int, Stack<T[]>> _free = new Dictionary<int, Stack<T[]>>();
+
+        public T[] Rent(int length)
+        {
+            lock (_free)
+            {
+                if (_free.TryGetValue(length, out var stack) && stack.Count > 0)
+                {
+                    var array = stack.Pop();
+                    Array.Clear(array, 0, array.Length);
+                    return array;
+                }
+            }
+            return new T[length];
+        }
+
+        public void Return(T[] array)
+        {
+            if (array == null)
+                return;
+            lock (_free)
+            {
+                if (!_free.TryGetValue(array.Length, out var stack))
+                    _free[array.Length] = stack = new Stack<T[]>();
+                stack.Push(array);
+            }
+        }
+    }
+}
+
+namespace Alsaren.Utilities
+{
+    using Alsaren.DataManager.Data;
+
+    /// <summary>Comparisons of real numbers within a small tolerance.</summary>
+    public static partial class NumericExtension
+    {
+        public static bool NearlyEqual(this double a, double b)
+        {
+            return Math.Abs(a - b) < 1e-6;
+        }
+    }
+
+    public static partial class NumericTools
+    {
+        public static bool AlmostEquals(this double a, double b)
+        {
+            return AlmostEquals(a, b, 1e-6);
+        }
+
+        public static bool AlmostEquals(double a, TimeStamp b)
+        {
+            return AlmostEquals(a, (double)b, 1e-6);
+        }
+    }
+}
+
+namespace Alsaren.MathLib
+{
+    /// <summary>A region size in pixels.</summary>
+    public partial struct IppiSize
+    {
+        public IppiSize(int width, int height) { width_ = width; height_ = height; }
+
+        private readonly int width_;
+        private readonly int height_;
+
+        public int Width => width_;
+
+        public int Height => height_;
+    }
+
+    /// <summary>Image primitives on unmanaged rows.</summary>
+    public static partial class vip
+    {
+        /// <summary>Copies a region of bytes row by row, each buffer with its own row step.</summary>
+        public static void Copy_8u_C1R(IntPtr src, int srcStep, IntPtr dst, int dstStep, IppiSize roi)
+        {
+            var row = new byte[roi.Width];
+            for (var y = 0; y < roi.Height; y++)
+            {
+                Marshal.Copy(src + y * srcStep, row, 0, roi.Width);
+                Marshal.Copy(row, 0, dst + y * dstStep, roi.Width);
+            }
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Data
+{
+    public partial struct TimeStamp
+    {
+        public double Time => _value;
+    }
+
+    public partial struct IVector3D
+    {
+        public static readonly IVector3D Zero = new IVector3D(0, 0, 0);
+    }
+
+    /// <summary>A point or size with up to three real coordinates.</summary>
+    public partial struct DVector3D
+    {
+        public static readonly DVector3D Zero = new DVector3D(0, 0, 0);
+
+        public DVector3D(double x, double y = 0, double z = 0)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+
+        public double X { get; set; }
+
+        public double Y { get; set; }
+
+        public double Z { get; set; }
+
+        public override string ToString() { return $"({X},{Y},{Z})"; }
+    }
+}
+
+namespace Alsaren.DataManager.ImageBuffer
+{
+    using System.Linq;
+    using Alsaren.DataManager.Data;
+    using Alsaren.DataManager.Infrastructure;
+
+    public partial class Frame
+    {
+        /// <summary>The acquisition (angle, zone) the frame belongs to.</summary>
+        public int DataId { get; set; }
+
+        /// <summary>The steering angle of the frame.</summary>
+        public double SAngle { get; set; }
+
+        private int _volumeLocation;
+
+        /// <summary>The start of the frame's samples.</summary>
+        public IntPtr FramePtr() { return FrameAddress(); }
+
+        public int GetVolumeLocation() { return _volumeLocation; }
+
+        public void SetVolumeLocation(int location) { _volumeLocation = location; }
+
+        /// <summary>Takes the identity of another frame: data id, angle and volume location.</summary>
+        public void CopyProfile(Frame other)
+        {
+            DataId = other.DataId;
+            SAngle = other.SAngle;
+            _volumeLocation = other._volumeLocation;
+        }
+
+        public void ForceSetProfile(int dataId, int volumeLocation)
+        {
+            DataId = dataId;
+            _volumeLocation = volumeLocation;
+        }
+
+        /// <summary>Writes the samples to a file in the folder, named by the frame time.</summary>
+        public void Dump(string folder)
+        {
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, FrameTime + ".raw"), ToArray());
+        }
+
+        /// <summary>Writes the first vectors (lines) of the frame to a file in the folder.</summary>
+        public void Dump(string folder, int lines)
+        {
+            System.IO.Directory.CreateDirectory(folder);
+            var bytes = ToArray();
+            Array.Resize(ref bytes, Math.Min(bytes.Length, Math.Max(0, lines) * VectorIncrement));
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, FrameTime + ".raw"), bytes);
+        }
+
+        /// <summary>
+        /// A frame holding a copy of the vectors at the address, samplesPerVector samples of
+        /// sampleSize bytes each.
+        /// </summary>
+        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int samplesPerVector, int sampleSize, TimeStamp time, FrameBuffer frameBuffer = null)
+        {
+            var frame = frameBuffer != null
+                ? frameBuffer.AllocateFrame(time, gridSize, sampleSize, SampleTypeEnum.Unset)
+                : new Frame(time, gridSize, sampleSize, SampleTypeEnum.Unset);
+            CopyData(frame.FrameAddress(), frame.VectorIncrement, data, samplesPerVector * sampleSize,
+                Math.Max(1, gridSize.Y) * Math.Max(1, gridSize.Z));
+            return frame;
+        }
+
+        /// <summary>
+        /// A frame of the same buffer next to this one: the latest earlier frame (Previous, Past,
+        /// PastSearch, Backward), the earliest later frame (Next, FutureSearch), the frame
+        /// allocated just before this one (PreviousSibling), the nearest earlier frame of the same
+        /// data id (DataId); of the same sample type unless ignoreSampleType; at most limit frames
+        /// away; null when there is none.
+        /// </summary>
+        public Frame FindNeighbour(SearchTypeEnum searchType, bool ignoreSampleType = false, int limit = int.MaxValue, int startIndex = 0)
+        {
+            var frames = FrameBuffer.Frames().Where(f => ignoreSampleType || f.SampleType == SampleType).ToList();
+            var earlier = frames.Where(f => f.FrameTime < FrameTime).OrderByDescending(f => f.FrameTime).Take(limit).ToList();
+            switch (searchType)
+            {
+                case SearchTypeEnum.Previous:
+                case SearchTypeEnum.Past:
+                case SearchTypeEnum.PastSearch:
+                case SearchTypeEnum.Backward:
+                    return earlier.FirstOrDefault();
+                case SearchTypeEnum.Next:
+                case SearchTypeEnum.FutureSearch:
+                case SearchTypeEnum.GreaterOrEqual:
+                    return frames.Where(f => f.FrameTime > FrameTime).OrderBy(f => f.FrameTime).Take(limit).FirstOrDefault();
+                case SearchTypeEnum.DataId:
+                    return earlier.FirstOrDefault(f => f.DataId == DataId);
+                case SearchTypeEnum.PreviousSibling:
+                    var all = FrameBuffer.Frames();
+                    var index = all.IndexOf(this);
+                    return all.Take(Math.Max(0, index)).LastOrDefault(f => frames.Contains(f));
+                default:
+                    return FindNeighbour(searchType, false, limit, 0d);
+            }
+        }
+
+        /// <summary>
+        /// The input frame search: among at most limit earlier frames of the buffer taken after
+        /// effectiveOtvfOffset, the earliest (min) or the latest one; null when there is none.
+        /// </summary>
+        public Frame FindNeighbour(SearchTypeEnum searchType, bool min, int limit, double effectiveOtvfOffset)
+        {
+            var earlier = FrameBuffer.Frames()
+                .Where(f => f.FrameTime < FrameTime && (double)f.FrameTime > effectiveOtvfOffset && f.SampleType == SampleType)
+                .OrderByDescending(f => f.FrameTime).Take(limit).ToList();
+            return min ? earlier.LastOrDefault() : earlier.FirstOrDefault();
+        }
+    }
+
+    public partial class FrameBuffer
+    {
+        /// <summary>Taken by writers that replace the samples of a frame of this buffer.</summary>
+        public object SyncRoot => _frames;
+
+        /// <summary>The frames allocated here and not yet disposed, in the order of allocation.</summary>
+        public List<Frame> Frames()
+        {
+            lock (_frames)
+            {
+                return _frames.Where(f => !f.IsDisposed).ToList();
+            }
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Memory
+{
+    public static partial class NativeMemory
+    {
+        public static void Copy(IntPtr destination, IntPtr source, long length)
+        {
+            Copy(destination, source, checked((int)length));
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Utilities
+{
+    public partial class NativeArray
+    {
+        public NativeArray(long length) : this(checked((int)length)) { }
+
+        /// <summary>A new zeroed buffer of the length in place of the old one.</summary>
+        public void Resize(int length)
+        {
+            Dispose();
+            Length = length;
+            Start = Marshal.AllocHGlobal(Math.Max(1, length));
+            unsafe
+            {
+                new Span<byte>((void*)Start, Math.Max(1, length)).Clear();
+            }
+            GC.ReRegisterForFinalize(this);
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Base
+{
+    using Alsaren.DataManager.Data;
+    using Alsaren.DataManager.Infrastructure;
+
+    /// <summary>
+    /// Parameters by category (the stand-in keeps one store for all categories) and parameters
+    /// of one acquisition (data id) of a mode, each data id with its own store.
+    /// </summary>
+    public partial class DataModelBase
+    {
+        private readonly Dictionary<int, DataModelBase> _byDataId = new Dictionary<int, DataModelBase>();
+
+        private DataModelBase OfDataId(int dataId)
+        {
+            lock (_byDataId)
+            {
+                if (!_byDataId.TryGetValue(dataId, out var store))
+                    _byDataId[dataId] = store = new DataModelBase();
+                return store;
+            }
+        }
+
+        public void SetParameter<T>(int dataId, RecordParams param, T value, TimeStamp time)
+        {
+            OfDataId(dataId).SetParameter(param, value, time);
+        }
+
+        public void SetParameter<T>(int dataId, RecordParams param, T value)
+        {
+            OfDataId(dataId).SetParameter(param, value, TimeStamp.FirstTime);
+        }
+
+        public bool TryGetParameter<T>(int dataId, RecordParams param, ref T value, TimeStamp time)
+        {
+            if (!OfDataId(dataId).TryGetParameter(param, out T found, time))
+                return false;
+            value = found;
+            return true;
+        }
+
+        public bool TryGetParameter<T>(int dataId, RecordParams param, ref T value)
+        {
+            return TryGetParameter(dataId, param, ref value, TimeStamp.LastTime);
+        }
+
+        public bool TryGetParameter<T>(int dataId, RecordParams param, out T value, TimeStamp time, ParamCategoryEnum category = default)
+        {
+            return OfDataId(dataId).TryGetParameter(param, out value, time);
+        }
+
+        public bool TryGetParameter(RecordParams param, out object value)
+        {
+            return TryGetParameter(param, out value, TimeStamp.LastTime);
+        }
+
+        public bool TryGetParameter<T>(ParamCategoryEnum category, RecordParams param, out T value)
+        {
+            return TryGetParameter(param, out value);
+        }
+
+        /// <summary>A recorded list: the values of valueParam (its times are kept in timeParam).</summary>
+        public bool TryGetParameter(RecordParams timeParam, RecordParams valueParam, out object value)
+        {
+            return TryGetParameter(valueParam, out value, TimeStamp.LastTime);
+        }
+
+        public T GetParameter<T>(ParamCategoryEnum category, RecordParams param, T defaultValue)
+        {
+            return GetParameter(param, defaultValue);
+        }
+
+        public T GetParameter<T>(ParamCategoryEnum category, RecordParams param)
+        {
+            return GetParameter(param, default(T));
+        }
+
+        public T GetParameter<T>(RecordParams param, TimeStamp time)
+        {
+            return GetParameter(param, default(T), time);
+        }
+
+        public T GetParameter<T>(RecordParams param, T defaultValue, TimeStamp time, ParamCategoryEnum category)
+        {
+            return GetParameter(param, defaultValue, time);
+        }
+
+        public T GetDirectValue<T>(RecordParams param, T defaultValue)
+        {
+            return GetParameter(param, defaultValue, TimeStamp.LastTime);
+        }
+
+        /// <summary>The value, else the default; the flag (look in the parent) is not needed here.</summary>
+        public T GetDirectValue<T>(RecordParams param, T defaultValue, bool searchParent)
+        {
+            return GetParameter(param, defaultValue, TimeStamp.LastTime);
+        }
+
+        public T GetDirectValue<T>(RecordParams param, TimeStamp time, T defaultValue)
+        {
+            return GetParameter(param, defaultValue, time);
+        }
+
+        public T GetDirectValue<T>(RecordParams param, TimeStamp time, T defaultValue, bool searchParent)
+        {
+            return GetParameter(param, defaultValue, time);
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Records
+{
+    public partial class Record
+    {
+        /// <summary>The mode records of the record.</summary>
+        public List<Modes.ModeRecord> Modes => ModeRecords;
+    }
+}
+
+namespace Alsaren.DataManager.Modes
+{
+    using Alsaren.DataManager.Records;
+
+    public partial class ModeRecord
+    {
+        private readonly Dictionary<double, IntPtr> _maskFrames = new Dictionary<double, IntPtr>();
+        private readonly HashSet<double> _convexNeedleFrames = new HashSet<double>();
+
+        /// <summary>The record the mode belongs to.</summary>
+        public Record Record { get; set; }
+
+        /// <summary>The mode's name (B, CBISync, ...): its kind's description unless set.</summary>
+        public string ModeName
+        {
+            get => _modeName ?? Kind().Description;
+            set => _modeName = value;
+        }
+
+        private string _modeName;
+
+        /// <summary>The needle mask of the frame at the time, allocated on first use (one byte per sample).</summary>
+        public IntPtr CalculateMaskFramePtr(double time)
+        {
+            lock (_maskFrames)
+            {
+                if (!_maskFrames.TryGetValue(time, out var mask))
+                {
+                    var frame = ProcessingOutput.GetFrame(new Data.TimeStamp(time));
+                    mask = Marshal.AllocHGlobal(Math.Max(1, frame?.AllocatedSize() ?? 1));
+                    _maskFrames[time] = mask;
+                }
+                return mask;
+            }
+        }
+
+        public void ResetMaskFrameDictionary()
+        {
+            lock (_maskFrames)
+            {
+                foreach (var mask in _maskFrames.Values)
+                    Marshal.FreeHGlobal(mask);
+                _maskFrames.Clear();
+            }
+        }
+
+        /// <summary>Marks the frame at the time as a convex-needle frame.</summary>
+        public void AllocateConvexNeedleFramePtr(double time)
+        {
+            lock (_convexNeedleFrames)
+                _convexNeedleFrames.Add(time);
+        }
+
+        public void ResetConvexNeedleFrameDictionary()
+        {
+            lock (_convexNeedleFrames)
+                _convexNeedleFrames.Clear();
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Render
+{
+    using Alsaren.DataManager.Records;
+
+    public partial class RenderRecord
+    {
+        /// <summary>The record drawn through this render record.</summary>
+        public Record Record { get; set; }
+
+        public Record GetRecord() { return Record; }
+    }
+}
+
+namespace Alsaren.DataManager.Processing
+{
+    using Alsaren.DataManager.Data;
+    using Alsaren.DataManager.ImageBuffer;
+
+    public partial class ProcessingCache
+    {
+        /// <summary>The grid size of the frame at the time, or zero when there is none.</summary>
+        public IVector3D GetGridSize(TimeStamp time)
+        {
+            return GetFrame(time)?.GridSize ?? IVector3D.Zero;
+        }
+
+        /// <summary>The last frame at or before the time; with copy, a copy the caller owns.</summary>
+        public Frame GetFrame(TimeStamp time, bool copy)
+        {
+            var frame = GetFrame(time);
+            if (frame == null || !copy)
+                return frame;
+            var copied = new Frame(frame.FrameTime, frame.GridSize, frame.SampleSize, frame.SampleType);
+            copied.CopyFrameData(frame);
+            copied.CopiedFromCache = true;
+            return copied;
+        }
+    }
+}
+
+namespace Alsaren.Infrastructure
+{
+    using System.Runtime.InteropServices;
+
+    /// <summary>The host's services by interface; the stand-in holds those registered with it.</summary>
+    public partial class ServiceManager
+    {
+        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
+
+        public static ServiceManager Instance { get; } = new ServiceManager();
+
+        public static OsInfo Os { get; } = new OsInfo();
+
+        public T GetService<T>() where T : class
+        {
+            lock (_services)
+            {
+                return _services.TryGetValue(typeof(T), out var service) ? (T)service : null;
+            }
+        }
+
+        public void AddService<T>(T service) where T : class
+        {
+            lock (_services)
+            {
+                _services[typeof(T)] = service;
+            }
+        }
+    }
+
+    /// <summary>The operating system this runs on.</summary>
+    public partial class OsInfo
+    {
+        public bool IsWin() { return RuntimeInformation.IsOSPlatform(OSPlatform.Windows); }
+    }
+}
+
+namespace Alsaren.Infrastructure.Times
+{
+    using System.Diagnostics;
+
+    public partial class CpuClock
+    {
+        private static readonly Stopwatch _clock = Stopwatch.StartNew();
+
+        /// <summary>Seconds since the process started.</summary>
+        public static double Current => _clock.Elapsed.TotalSeconds;
+    }
+}
+
+namespace Alsaren.DataManager.Process
+{
+    public partial class ImagePP
+    {
+        /// <summary>Fills values with the stored list, or with the defaults when none is stored.</summary>
+        public void GetParameter<T>(string section, string tag, List<T> values, T[] defs)
+        {
+            GetParameter(section, tag, values, new List<T>(defs));
+        }
+    }
+}
