@@ -200,13 +200,6 @@ namespace Alsaren.DataManager.Infrastructure
         public const ProcessMgr.RunResult ProcessSucceed = ProcessMgr.RunResult.Success;
     }
 
-    /// <summary>Names of the scan modes.</summary>
-    public static partial class N
-    {
-        public const string B = "B";
-        public const string CBISync = "CBISync";
-        public const string UltrafastCBISync = "UltrafastCBISync";
-    }
 }
 
 namespace Alsaren.Infrastructure
@@ -235,42 +228,9 @@ namespace Alsaren.Infrastructure.Interfaces
 
 namespace Alsaren.Infrastructure.Utilities
 {
-    /// <summary>Pools of arrays: Rent gives an array of at least the length, Return gives it back.</summary>
     public static partial class ArrayCache
     {
-        public static ArrayPool<double> Double { get; } = new ArrayPool<double>();
-    }
-
-    /// <summary>Arrays kept by length for reuse; a rented array is zeroed.</summary>
-    public partial class ArrayPool<T>
-    {
-        private readonly Dictionary<int, Stack<T[]>> _free = new Dictionary<int, Stack<T[]>>();
-
-        public T[] Rent(int length)
-        {
-            lock (_free)
-            {
-                if (_free.TryGetValue(length, out var stack) && stack.Count > 0)
-                {
-                    var array = stack.Pop();
-                    Array.Clear(array, 0, array.Length);
-                    return array;
-                }
-            }
-            return new T[length];
-        }
-
-        public void Return(T[] array)
-        {
-            if (array == null)
-                return;
-            lock (_free)
-            {
-                if (!_free.TryGetValue(array.Length, out var stack))
-                    _free[array.Length] = stack = new Stack<T[]>();
-                stack.Push(array);
-            }
-        }
+        public static System.Buffers.ArrayPool<double> Double => System.Buffers.ArrayPool<double>.Shared;
     }
 }
 
@@ -583,10 +543,6 @@ namespace Alsaren.DataManager.Base
             return TryGetParameter(param, out value, TimeStamp.LastTime);
         }
 
-        public bool TryGetParameter<T>(ParamCategoryEnum category, RecordParams param, out T value)
-        {
-            return TryGetParameter(param, out value);
-        }
 
         /// <summary>A recorded list: the values of valueParam (its times are kept in timeParam).</summary>
         public bool TryGetParameter(RecordParams timeParam, RecordParams valueParam, out object value)
@@ -599,10 +555,6 @@ namespace Alsaren.DataManager.Base
             return GetParameter(param, defaultValue);
         }
 
-        public T GetParameter<T>(ParamCategoryEnum category, RecordParams param)
-        {
-            return GetParameter(param, default(T));
-        }
 
         public T GetParameter<T>(RecordParams param, TimeStamp time)
         {
@@ -637,15 +589,6 @@ namespace Alsaren.DataManager.Base
     }
 }
 
-namespace Alsaren.DataManager.Records
-{
-    public partial class Record
-    {
-        /// <summary>The mode records of the record.</summary>
-        public List<Modes.ModeRecord> Modes => ModeRecords;
-    }
-}
-
 namespace Alsaren.DataManager.Modes
 {
     using Alsaren.DataManager.Records;
@@ -655,8 +598,6 @@ namespace Alsaren.DataManager.Modes
         private readonly Dictionary<double, IntPtr> _maskFrames = new Dictionary<double, IntPtr>();
         private readonly HashSet<double> _convexNeedleFrames = new HashSet<double>();
 
-        /// <summary>The record the mode belongs to.</summary>
-        public Record Record { get; set; }
 
         /// <summary>The mode's name (B, CBISync, ...): its kind's description unless set.</summary>
         public string ModeName
@@ -744,43 +685,6 @@ namespace Alsaren.DataManager.Processing
             copied.CopiedFromCache = true;
             return copied;
         }
-    }
-}
-
-namespace Alsaren.Infrastructure
-{
-    using System.Runtime.InteropServices;
-
-    /// <summary>The host's services by interface; the stand-in holds those registered with it.</summary>
-    public partial class ServiceManager
-    {
-        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
-
-        public static ServiceManager Instance { get; } = new ServiceManager();
-
-        public static OsInfo Os { get; } = new OsInfo();
-
-        public T GetService<T>() where T : class
-        {
-            lock (_services)
-            {
-                return _services.TryGetValue(typeof(T), out var service) ? (T)service : null;
-            }
-        }
-
-        public void AddService<T>(T service) where T : class
-        {
-            lock (_services)
-            {
-                _services[typeof(T)] = service;
-            }
-        }
-    }
-
-    /// <summary>The operating system this runs on.</summary>
-    public partial class OsInfo
-    {
-        public bool IsWin() { return RuntimeInformation.IsOSPlatform(OSPlatform.Windows); }
     }
 }
 

@@ -25,7 +25,8 @@ typedef struct {
     callback_base *callback;
 } callback_entry;
 
-static callback_entry callbacks[MAX_CALLBACKS];
+/* One table per library, shared by all its sources (weak: each source may define it). */
+__attribute__((weak, visibility("hidden"))) callback_entry callbacks[MAX_CALLBACKS];
 
 static inline void callbacks_register(void *handle, callback_base *callback, int kind)
 {
