@@ -149,7 +149,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
         {
             for (int beam = 0; beam < m_dstBeamNum; ++beam)
             {
-                outputPos.Find(0, beam, out double fixX, out _);
+                outputPos.Find(0, beam, out _, out double fixX);
                 int nullStart = -1;
                 // beamIdx is the starting guess for the search. It is carried over between samples
                 // of the same column, since neighbouring depths usually map to nearby beams.
@@ -238,7 +238,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
         {
             for (int beam = 0; beam < m_dstBeamNum; ++beam)
             {
-                outputPos.Find(0, beam, out double fixX, out _);
+                outputPos.Find(0, beam, out _, out double fixX);
 
                 var beamIdx = beam;
                 if (beamIdx >= m_srcBeamNum - 1)
@@ -319,7 +319,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
         {
             for (int beam = 0; beam < m_dstBeamNum; ++beam)
             {
-                outputPos.Find(0, beam, out double fixX, out _);
+                outputPos.Find(0, beam, out _, out double fixX);
 
                 var beamIdx = beam;
                 if (beamIdx >= m_srcBeamNum - 1)

@@ -4,8 +4,10 @@
  * samples long, output rows OutputWidth long; output samples past Width are 0) plus the offset
  * read through the registered parameter callback (section "VFusionFilter", tag "OutputOffset",
  * default 0), saturating at 0 and 255. The resampler reads each output sample from the input
- * through the address and factor tables it is given (bilinear, factors in 1/16); a negative
- * address means no source and gives 0. Edge enhancement copies its input. */
+ * through the address and factor tables it is given: bilinear from the point one beam and one
+ * sample past the address (factors in 1/16); a negative address means no source and gives 0,
+ * address 0 (the margin) takes the nearest sample of the position maps. Edge enhancement copies
+ * its input. */
 #include <stdbool.h>
 #include <stdint.h>
 #include "common.h"
@@ -106,15 +108,23 @@ EXPORT void PIA_VFUTiltToCenter_CalcOutImage_optm(void *handle, const uint8_t *i
             int i = s + b * dst_sample_num;
             if (address[i] < 0) {
                 output[i] = 0;
-                continue;
+            } else if (address[i] == 0) {
+                /* On the margin: the nearest source sample of the position maps. */
+                int beam = (int)(beam_pos[i] + 0.5f), sample = (int)(sample_pos[i] + 0.5f);
+                output[i] = beam >= 0 && beam < src_beam_num && sample >= 0 && sample < vector_increment
+                    ? input[beam * vector_increment + sample] : 0;
+            } else {
+                /* The address is the corner of the neighbourhood, one beam and one sample before
+                 * the point; the factors are the point's fractions. */
+                int beam = (address[i] >> 16) + 1, sample = (address[i] & 0xffff) + 1;
+                int fb = factor[i] >> 16, fs = factor[i] & 0xffff;
+                int beam1 = beam + 1 < src_beam_num ? beam + 1 : beam;
+                int sample1 = sample + 1 < vector_increment ? sample + 1 : sample;
+                const uint8_t *r0 = input + beam * vector_increment, *r1 = input + beam1 * vector_increment;
+                int top = r0[sample] * (16 - fs) + r0[sample1] * fs;
+                int bottom = r1[sample] * (16 - fs) + r1[sample1] * fs;
+                output[i] = (uint8_t)((top * (16 - fb) + bottom * fb + 128) / 256);
             }
-            int beam = address[i] >> 16, sample = address[i] & 0xffff;
-            int fb = factor[i] >> 16, fs = factor[i] & 0xffff;
-            int beam1 = beam + 1 < src_beam_num ? beam + 1 : beam;
-            const uint8_t *r0 = input + beam * vector_increment, *r1 = input + beam1 * vector_increment;
-            int top = r0[sample] * (16 - fs) + r0[sample + 1] * fs;
-            int bottom = r1[sample] * (16 - fs) + r1[sample + 1] * fs;
-            output[i] = (uint8_t)((top * (16 - fb) + bottom * fb + 128) / 256);
         }
     }
 }
