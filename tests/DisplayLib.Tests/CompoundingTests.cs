@@ -4,7 +4,9 @@ using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
+using Alsaren.DataManager.ImageBuffer;
 using Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter;
+using Alsaren.ProcessUnits.DisplayLib.VFusionFilter;
 using Xunit;
 
 namespace DisplayLib.Tests
@@ -47,6 +49,68 @@ namespace DisplayLib.Tests
             Assert.Equal(10 * 8 + 20, output[14 * Samples + 8]);
             // Below depth 12 the steered beam ends (16 samples of 15/16 mm): no source.
             Assert.Equal(0, output[10 * Samples + 14]);
+        }
+
+        [Fact]
+        public void VFusionFilterAveragesTheSteeredFramesOfOneSet()
+        {
+            var host = SteeredSet(new VFusionFilterImpl(new ImagePP()), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
+            host.Mode.SetParameter(RecordParams.LinearScan, true);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.NiddleEnhanceGain, 0.5));
+
+            var output = host.Unit.Update(3.0);
+
+            AssertMeanOfSet(frames, output);
+            Assert.Same(output, host.Mode.ProcessingOutput.GetFrame(new TimeStamp(3)));
+        }
+
+        [Fact]
+        public void OldVFusionFilterAveragesTheSteeredFramesOfOneSet()
+        {
+            var host = SteeredSet(new VFusionFilterImplOld(new ImagePP()), RecordParams.TVFBeamIndex, RecordParams.VFusionValidLines, out var frames);
+
+            Assert.True(host.Unit.Initialize());
+            var output = host.Unit.Update(3.0);
+
+            AssertMeanOfSet(frames, output);
+        }
+
+        /// <summary>
+        /// Three steered frames (data ids 0, 1, 2 at tilts 0, 0.2, -0.2) at times 1, 2 and 3,
+        /// every beam valid over its whole length.
+        /// </summary>
+        private static HostDrive SteeredSet(IProcessUnit unit, RecordParams angle, RecordParams validLength, out Frame[] frames)
+        {
+            var host = new HostDrive(unit, ModeType.BMode);
+            var tilts = new[] { 0.0, 0.2, -0.2 };
+            frames = new Frame[tilts.Length];
+            for (int id = 0; id < tilts.Length; id++)
+            {
+                host.Mode.GetTotalInputIds().Add(id);
+                host.Mode.SetParameter(id, angle, tilts[id]);
+                host.Mode.SetParameter(id, validLength, Enumerable.Repeat(1.0, Beams).ToArray());
+                var data = Enumerable.Range(0, Beams * Samples).Select(i => (byte)(i % 200 + 17 * id)).ToArray();
+                frames[id] = host.PutFrame(id + 1, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, data);
+                frames[id].DataId = id;
+            }
+            return host;
+        }
+
+        /// <summary>
+        /// The output is as wide as cos of the largest slot tilt allows (unused slots hold 6.2832)
+        /// and holds the rounded mean of the inputs.
+        /// </summary>
+        private static void AssertMeanOfSet(Frame[] frames, Frame output)
+        {
+            Assert.NotNull(output);
+            int width = (int)(Samples * Math.Cos(6.2832));
+            Assert.Equal(new IVector3D(width, Beams), output.GridSize);
+            var inputs = frames.Select(f => f.ToArray()).ToArray();
+            var bytes = output.ToArray();
+            for (int b = 0; b < Beams; b++)
+                for (int s = 0; s < width; s++)
+                    Assert.Equal((inputs.Sum(i => i[b * Samples + s]) + 1) / 3, bytes[b * width + s]);
         }
 
         /// <summary>
