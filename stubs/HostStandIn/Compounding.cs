@@ -380,15 +380,14 @@ namespace Alsaren.DataManager.ImageBuffer
         }
 
         /// <summary>
-        /// A frame holding a copy of the vectors at the address, samplesPerVector samples of
-        /// sampleSize bytes each.
+        /// A frame holding a copy of the vectors at the address, vectorIncrement bytes apart.
         /// </summary>
-        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int samplesPerVector, int sampleSize, TimeStamp time, FrameBuffer frameBuffer = null)
+        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int vectorIncrement, int sampleSize, TimeStamp time, FrameBuffer frameBuffer = null)
         {
             var frame = frameBuffer != null
                 ? frameBuffer.AllocateFrame(time, gridSize, sampleSize, SampleTypeEnum.Unset)
                 : new Frame(time, gridSize, sampleSize, SampleTypeEnum.Unset);
-            CopyData(frame.FrameAddress(), frame.VectorIncrement, data, samplesPerVector * sampleSize,
+            CopyData(frame.FrameAddress(), frame.VectorIncrement, data, vectorIncrement,
                 Math.Max(1, gridSize.Y) * Math.Max(1, gridSize.Z));
             return frame;
         }
