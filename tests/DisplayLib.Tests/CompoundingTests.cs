@@ -5,6 +5,8 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.ImageBuffer;
+using Alsaren.ProcessUnits.DisplayLib.IQSampleInterpolation;
+using Alsaren.ProcessUnits.DisplayLib.V2SFilter;
 using Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter;
 using Alsaren.ProcessUnits.DisplayLib.VFusionFilter;
 using Xunit;
@@ -14,6 +16,13 @@ namespace DisplayLib.Tests
     public class CompoundingTests
     {
         private const int Beams = 16, Samples = 16;
+
+        /// <summary>
+        /// The native callback bridge reads from the first ImagePP registered in the process, so
+        /// every unit here that registers a native handle shares one, with the speckle offset
+        /// FoundationTests uses.
+        /// </summary>
+        private static readonly ImagePP Shared = SharedImagePP();
 
         /// <summary>Beam b of the input holds 10 * b + 20 on every sample.</summary>
         private static readonly byte[] BeamRamp =
@@ -54,7 +63,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void VFusionFilterAveragesTheSteeredFramesOfOneSet()
         {
-            var host = SteeredSet(new VFusionFilterImpl(new ImagePP()), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
+            var host = SteeredSet(new VFusionFilterImpl(Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
             host.Mode.SetParameter(RecordParams.LinearScan, true);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.NiddleEnhanceGain, 0.5));
@@ -66,14 +75,199 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void VFusionFilterGivesNothingWhileAnAngleOfTheSetIsMissing()
+        {
+            var host = SteeredSet(new VFusionFilterImpl(Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
+            Assert.True(host.Unit.Initialize());
+            frames[1].Dispose();
+
+            Assert.Null(host.Unit.Update(3.0));
+        }
+
+        [Fact]
         public void OldVFusionFilterAveragesTheSteeredFramesOfOneSet()
         {
-            var host = SteeredSet(new VFusionFilterImplOld(new ImagePP()), RecordParams.TVFBeamIndex, RecordParams.VFusionValidLines, out var frames);
+            var host = SteeredSet(new VFusionFilterImplOld(Shared), RecordParams.TVFBeamIndex, RecordParams.VFusionValidLines, out var frames);
 
             Assert.True(host.Unit.Initialize());
             var output = host.Unit.Update(3.0);
 
             AssertMeanOfSet(frames, output);
+        }
+
+        [Fact]
+        public void V2SFilterReducesSpeckleOfTheFrameWithTheNativeFilter()
+        {
+            var host = SpeckleHost(new V2SFilterImpl(Shared));
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.VSpeckFilterLevel, "Medium");
+            var data = Enumerable.Range(0, Beams * Samples).Select(i => (byte)(i % 240)).ToArray();
+            host.PutFrame(4, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, data);
+
+            var output = host.Unit.Update(4.0);
+
+            // The speckle stand-in adds the offset read through the callback ("VSpeckle1", 7).
+            Assert.Equal(data.Select(d => (byte)(d + 7)).ToArray(), output.ToArray());
+            Assert.Same(output, host.Mode.ProcessingOutput.GetFrame(new TimeStamp(4)));
+        }
+
+        [Fact]
+        public void V2SFilterRepeatsItsLastResultForAFrameRestoredFromCache()
+        {
+            var host = SpeckleHost(new V2SFilterImpl(Shared));
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.VSpeckFilterLevel, "Medium");
+            host.PutFrame(4, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, BeamRamp);
+            var first = host.Unit.Update(4.0).ToArray();
+            var cached = host.PutFrame(5, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, new byte[Beams * Samples]);
+            cached.CopiedFromCache = true;
+
+            Assert.Equal(first, host.Unit.Update(5.0).ToArray());
+        }
+
+        [Fact]
+        public void VFusionV2SFilterCopiesTheFrameWhileSpeckleReductionIsOff()
+        {
+            var host = SpeckleHost(new VFusionV2SFilterImpl(Shared));
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.VSpeckFilterLevel, "None");
+            host.PutFrame(4, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, BeamRamp);
+
+            var output = host.Unit.Update(4.0);
+
+            Assert.Equal(BeamRamp, output.ToArray());
+            Assert.Same(output, host.Mode.ProcessingOutput.GetFrame(new TimeStamp(4)));
+        }
+
+        [Fact]
+        public void VFusionSmoothFilterSmoothsEachVectorInPlace()
+        {
+            var host = new HostDrive(new VFusionSmoothFilterImpl(new ImagePP()), ModeType.BMode);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.SmoothFilterLevel, 1));
+            var data = Enumerable.Range(0, Beams * Samples).Select(i => (byte)(i % Samples * i % 7 * 30)).ToArray();
+            var input = host.PutFrame(4, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, data);
+
+            var output = host.Unit.Update(4.0);
+
+            Assert.Same(input, output);
+            var expected = data.Select((d, i) =>
+            {
+                int s = i % Samples, v = i - s;
+                return (byte)((data[v + Math.Max(0, s - 1)] + 2 * d + data[v + Math.Min(Samples - 1, s + 1)] + 2) / 4);
+            });
+            Assert.Equal(expected, output.ToArray());
+            Assert.Equal(1, output.ProcessLevel);
+        }
+
+        [Fact]
+        public void OTVF1CompoundFilterAveragesTheSubFramesOfAVibratoFrame()
+        {
+            var host = PackedSet(new OTVF1CompoundFilterImpl(Shared), out var input);
+            host.Mode.SetParameter(RecordParams.OTVFContrastStrategy, OTVFStrategy.Vibrato);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.UseVFuSmartFocus, true));
+
+            AssertMeanOfPackedSet(input, host.Unit.Update(3.0));
+        }
+
+        [Fact]
+        public void OTVFCompoundFiltersStayOffForOtherStrategies()
+        {
+            Assert.False(PackedSet(new OTVF1CompoundFilterImpl(Shared), out _).Unit.Initialize());
+            Assert.False(PackedSet(new OTVF2CompoundFilter(Shared), out _).Unit.Initialize());
+        }
+
+        [Fact]
+        public void OTVF2CompoundFilterAveragesTheReprojectedSubFrames()
+        {
+            var host = PackedSet(new OTVF2CompoundFilter(Shared), out var input);
+            host.Mode.SetParameter(RecordParams.InPlane_TransSp_StrategyOTVF, OTVFStrategy.OTVF2);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.UseVFuSmartFocus, true));
+
+            AssertMeanOfPackedSet(input, host.Unit.Update(3.0));
+        }
+
+        [Fact]
+        public void IqSampleInterpolatorRaisesTheSampleCountBicubically()
+        {
+            var host = new HostDrive(new IQSampleInterpolationFilter(new ImagePP()), ModeType.Doppler);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.Dop_SpectrumDrawMode, new[] { 2 }));
+            // Two beams of four IQ samples; I rises by 100 per sample, Q is a constant -50.
+            var iq = new short[] { 0, -50, 100, -50, 200, -50, 300, -50, 0, -50, 400, -50, 0, -50, 400, -50 };
+            var data = iq.SelectMany(BitConverter.GetBytes).ToArray();
+            host.PutFrame(4, new IVector3D(4, 2), SampleTypeEnum.IQ, data);
+
+            var output = host.Unit.Update(4.0);
+
+            Assert.Equal(new IVector3D(8, 2), output.GridSize);
+            var result = Enumerable.Range(0, 32).Select(i => BitConverter.ToInt16(output.ToArray(), 2 * i)).ToArray();
+            // Target i sits at source 3i/7; inside the ramp it stays straight (129 at 9/7), next to
+            // the ends the repeated end sample bends it (36, not 43, at 3/7).
+            Assert.Equal(new short[] { 0, 36, 85, 129, 171, 215, 264, 300 }, result.Take(16).Where((_, i) => i % 2 == 0));
+            Assert.All(result.Take(16).Where((_, i) => i % 2 == 1), q => Assert.Equal(-50, q));
+            Assert.Equal(new short[] { 0, 400 }, new[] { result[16], result[30] });
+        }
+
+        /// <summary>
+        /// A mode with the geometry the speckle stage reads: parallel steering, 0.1 mm sample and
+        /// 0.3 mm beam increments.
+        /// </summary>
+        private static HostDrive SpeckleHost(IProcessUnit unit)
+        {
+            var host = new HostDrive(unit, ModeType.BMode);
+            host.Mode.RawInput.SetParameter(RecordParams.SteeringDirectionIsParallel, true);
+            host.Mode.RawInput.SetParameter(RecordParams.SpatialSampleIncrement, 0.0003);
+            host.Mode.RawInput.SetParameter(RecordParams.SpatialSampleIncrement2, 0.0001);
+            host.Mode.RawInput.SetParameter(RecordParams.BeamToSteeringAngle, 0.0);
+            host.Mode.RawInput.SetParameter(RecordParams.StartSampleOffset, 0.0);
+            return host;
+        }
+
+        /// <summary>
+        /// One input frame at time 3 holding three steered frames (ids 0, 1, 2 at tilts 0, 0.2,
+        /// -0.2) back to back, every beam valid over its whole length. The host allocates such a
+        /// frame for its grid times the number of sub-frames.
+        /// </summary>
+        private static HostDrive PackedSet(IProcessUnit unit, out byte[] input)
+        {
+            var host = new HostDrive(unit, ModeType.BMode);
+            var tilts = new[] { 0.0, 0.2, -0.2 };
+            for (int id = 0; id < tilts.Length; id++)
+            {
+                host.Mode.GetTotalInputIds().Add(id);
+                host.Mode.SetParameter(id, RecordParams.VFUTiltAngle, tilts[id]);
+                host.Mode.SetParameter(id, RecordParams.OTVF_ValidLengths, Enumerable.Repeat(1.0, Beams).ToArray());
+                host.Mode.SetParameter(id, RecordParams.SampleAngles, Enumerable.Repeat(tilts[id], Beams).ToArray());
+            }
+            input = Enumerable.Range(0, 3 * Beams * Samples).Select(i => (byte)(i * 7 % 251)).ToArray();
+            var frame = host.PutFrame(3, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, Array.Empty<byte>());
+            var buffer = new Alsaren.DataManager.Utilities.NativeArray(input.Length);
+            typeof(Frame).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(frame, buffer);
+            frame.CopyFrom(input);
+            return host;
+        }
+
+        /// <summary>
+        /// The compounded frame (cos 2π keeps the width) starts with the rounded mean of the
+        /// three sub-frames, one byte per sample as the compounding stand-in writes it.
+        /// </summary>
+        private static void AssertMeanOfPackedSet(byte[] input, Frame output)
+        {
+            Assert.NotNull(output);
+            Assert.Equal(new IVector3D(Samples, Beams), output.GridSize);
+            int size = Beams * Samples;
+            var expected = Enumerable.Range(0, size).Select(i => (byte)((input[i] + input[size + i] + input[2 * size + i] + 1) / 3));
+            Assert.Equal(expected, output.ToArray().Take(size));
+        }
+
+        private static ImagePP SharedImagePP()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("VSpeckle1", "OutputOffset", 7);
+            return imagePP;
         }
 
         /// <summary>
