@@ -165,7 +165,7 @@ namespace Alsaren.DataManager.Base
         }
     }
 
-    /// <summary>A parameter with a current and a pending value.</summary>
+    /// <summary>A parameter with a current and a pending value; a value type, usable unassigned.</summary>
     public partial struct ProcessUnitParam<T>
     {
         public ProcessUnitParam(T value)

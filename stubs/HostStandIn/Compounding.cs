@@ -514,11 +514,6 @@ namespace Alsaren.DataManager.Base
             OfDataId(dataId).SetParameter(param, value, time);
         }
 
-        public void SetParameter<T>(int dataId, RecordParams param, T value)
-        {
-            OfDataId(dataId).SetParameter(param, value, TimeStamp.FirstTime);
-        }
-
         public bool TryGetParameter<T>(int dataId, RecordParams param, ref T value, TimeStamp time)
         {
             if (!OfDataId(dataId).TryGetParameter(param, out T found, time))
@@ -598,14 +593,8 @@ namespace Alsaren.DataManager.Modes
         private readonly HashSet<double> _convexNeedleFrames = new HashSet<double>();
 
 
-        /// <summary>The mode's name (B, CBISync, ...): its kind's description unless set.</summary>
-        public string ModeName
-        {
-            get => _modeName ?? Kind().Description;
-            set => _modeName = value;
-        }
-
-        private string _modeName;
+        /// <summary>The mode's name (B, CBISync, ...): here its kind's description.</summary>
+        public string ModeName => Kind().Description;
 
         /// <summary>The needle mask of the frame at the time, allocated on first use (one byte per sample).</summary>
         public IntPtr CalculateMaskFramePtr(double time)

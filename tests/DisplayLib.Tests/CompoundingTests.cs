@@ -238,9 +238,9 @@ namespace DisplayLib.Tests
             for (int id = 0; id < tilts.Length; id++)
             {
                 host.Mode.GetTotalInputIds().Add(id);
-                host.Mode.SetParameter(id, RecordParams.VFUTiltAngle, tilts[id]);
-                host.Mode.SetParameter(id, RecordParams.OTVF_ValidLengths, Enumerable.Repeat(1.0, Beams).ToArray());
-                host.Mode.SetParameter(id, RecordParams.SampleAngles, Enumerable.Repeat(tilts[id], Beams).ToArray());
+                host.Mode.SetParameter(id, RecordParams.VFUTiltAngle, tilts[id], TimeStamp.FirstTime);
+                host.Mode.SetParameter(id, RecordParams.OTVF_ValidLengths, Enumerable.Repeat(1.0, Beams).ToArray(), TimeStamp.FirstTime);
+                host.Mode.SetParameter(id, RecordParams.SampleAngles, Enumerable.Repeat(tilts[id], Beams).ToArray(), TimeStamp.FirstTime);
             }
             input = Enumerable.Range(0, 3 * Beams * Samples).Select(i => (byte)(i * 7 % 251)).ToArray();
             var frame = host.PutFrame(3, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, Array.Empty<byte>());
@@ -282,8 +282,8 @@ namespace DisplayLib.Tests
             for (int id = 0; id < tilts.Length; id++)
             {
                 host.Mode.GetTotalInputIds().Add(id);
-                host.Mode.SetParameter(id, angle, tilts[id]);
-                host.Mode.SetParameter(id, validLength, Enumerable.Repeat(1.0, Beams).ToArray());
+                host.Mode.SetParameter(id, angle, tilts[id], TimeStamp.FirstTime);
+                host.Mode.SetParameter(id, validLength, Enumerable.Repeat(1.0, Beams).ToArray(), TimeStamp.FirstTime);
                 var data = Enumerable.Range(0, Beams * Samples).Select(i => (byte)(i % 200 + 17 * id)).ToArray();
                 frames[id] = host.PutFrame(id + 1, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, data);
                 frames[id].DataId = id;
@@ -318,8 +318,8 @@ namespace DisplayLib.Tests
             foreach (var (id, tilt) in frames)
             {
                 mode.GetTotalInputIds().Add(id);
-                mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, Beams).Select(b => (double)b).ToArray());
-                mode.SetParameter(id, RecordParams.ProbeOpeningDeg, tilt);
+                mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, Beams).Select(b => (double)b).ToArray(), TimeStamp.FirstTime);
+                mode.SetParameter(id, RecordParams.ProbeOpeningDeg, tilt, TimeStamp.FirstTime);
             }
             mode.SetParameter(RecordParams.SpcTr_acutualImageWidth, 15.0);
             mode.SetParameter(RecordParams.SpcTr_lowFreqOrigoDS, 0.0);
