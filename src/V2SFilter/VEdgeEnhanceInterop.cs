@@ -1,50 +1,86 @@
 using System;
 using System.Runtime.InteropServices;
 using Alsaren.DataManager.Process;
+using Alsaren.Infrastructure;
 using Alsaren.ProcessUnits.DisplayLib.Common;
 
 namespace Alsaren.ProcessUnits.DisplayLib.V2SFilter
 {
     /// <summary>
-    /// Edge-enhancement filter of the native image-processing library. The handle is also the one
-    /// CContrastEnhance works on; a zero handle means the native filter could not be created.
+    /// Edge-enhancement filter of the native image-processing library (the Windows library or the
+    /// shared object). The handle is also the one CContrastEnhance works on; a zero handle means
+    /// the native filter could not be created.
     /// </summary>
     public class VEdgeEnhanceInterop : IEdgeEhanceFilter
     {
-        private const string DLLName = "libAlsaren_ImageProcessAlgWrapLib_Native.so";
+        private static class Win
+        {
+            private const string DLLName = "ImageProcessAlgWrapLib.dll";
 
-        [DllImport(DLLName)]
-        private static extern IntPtr PIA_VEdgeEnhance_Create(IntPtr pImagePP, int maxWidth, int maxHeight);
+            [DllImport(DLLName)]
+            internal static extern IntPtr PIA_VEdgeEnhance_Create(IntPtr pImagePP, int maxWidth, int maxHeight);
 
-        [DllImport(DLLName)]
-        private static extern void PIA_VEdgeEnhance_Release(IntPtr handle);
+            [DllImport(DLLName)]
+            internal static extern void PIA_VEdgeEnhance_Release(IntPtr handle);
 
-        [DllImport(DLLName)]
-        private static extern void PIA_VEdgeEnhance_UpdateFilterLevel(IntPtr handle, int level);
+            [DllImport(DLLName)]
+            internal static extern void PIA_VEdgeEnhance_UpdateFilterLevel(IntPtr handle, int level);
 
-        [DllImport(DLLName)]
-        private static extern void PIA_VEdgeEnhance_FrameProcess(IntPtr handle, IntPtr inputImage, IntPtr outputImage, int beams, int inputVectorIncrement, int outputVectorIncrement);
+            [DllImport(DLLName)]
+            internal static extern void PIA_VEdgeEnhance_FrameProcess(IntPtr handle, IntPtr inputImage, IntPtr outputImage, int beams, int inputVectorIncrement, int outputVectorIncrement);
+        }
+
+        private static class Other
+        {
+            private const string DLLName = "libAlsaren_ImageProcessAlgWrapLib_Native.so";
+
+            [DllImport(DLLName)]
+            internal static extern IntPtr PIA_VEdgeEnhance_Create(IntPtr pImagePP, int maxWidth, int maxHeight);
+
+            [DllImport(DLLName)]
+            internal static extern void PIA_VEdgeEnhance_Release(IntPtr handle);
+
+            [DllImport(DLLName)]
+            internal static extern void PIA_VEdgeEnhance_UpdateFilterLevel(IntPtr handle, int level);
+
+            [DllImport(DLLName)]
+            internal static extern void PIA_VEdgeEnhance_FrameProcess(IntPtr handle, IntPtr inputImage, IntPtr outputImage, int beams, int inputVectorIncrement, int outputVectorIncrement);
+        }
+
+        private readonly bool _win;
 
         /// <summary>
         /// maxWidth and maxHeight size the native work buffers (samples by beams).
         /// </summary>
         public VEdgeEnhanceInterop(ImagePP imagePP, int maxWidth, int maxHeight)
         {
-            Handle = PIA_VEdgeEnhance_Create(imagePP.Handle, maxWidth, maxHeight);
+            // The platform is checked once; every native call goes to the Windows library or to
+            // the shared object, as CContrastEnhance does with the same handle.
+            _win = ServiceManager.Os.IsWin();
+            Handle = _win ? Win.PIA_VEdgeEnhance_Create(imagePP.Handle, maxWidth, maxHeight)
+                : Other.PIA_VEdgeEnhance_Create(imagePP.Handle, maxWidth, maxHeight);
         }
 
         public IntPtr Handle { get; private set; }
 
         public void UpdateFilterLevel(int mEdgeEhanceLevel)
         {
-            if (Handle != IntPtr.Zero)
-                PIA_VEdgeEnhance_UpdateFilterLevel(Handle, mEdgeEhanceLevel);
+            if (Handle == IntPtr.Zero)
+                return;
+            if (_win)
+                Win.PIA_VEdgeEnhance_UpdateFilterLevel(Handle, mEdgeEhanceLevel);
+            else
+                Other.PIA_VEdgeEnhance_UpdateFilterLevel(Handle, mEdgeEhanceLevel);
         }
 
         public void FrameProcess(IntPtr inputImage, IntPtr outputImage, int beams, int inputVectorIncrement, int outputVectorIncrement)
         {
-            if (Handle != IntPtr.Zero)
-                PIA_VEdgeEnhance_FrameProcess(Handle, inputImage, outputImage, beams, inputVectorIncrement, outputVectorIncrement);
+            if (Handle == IntPtr.Zero)
+                return;
+            if (_win)
+                Win.PIA_VEdgeEnhance_FrameProcess(Handle, inputImage, outputImage, beams, inputVectorIncrement, outputVectorIncrement);
+            else
+                Other.PIA_VEdgeEnhance_FrameProcess(Handle, inputImage, outputImage, beams, inputVectorIncrement, outputVectorIncrement);
         }
 
         public void Dispose()
@@ -54,7 +90,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.V2SFilter
             {
                 var handle = Handle;
                 Handle = IntPtr.Zero;
-                PIA_VEdgeEnhance_Release(handle);
+                if (_win)
+                    Win.PIA_VEdgeEnhance_Release(handle);
+                else
+                    Other.PIA_VEdgeEnhance_Release(handle);
             }
         }
     }
