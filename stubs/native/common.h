@@ -16,7 +16,7 @@ typedef struct {
 
 typedef int (*int_callback)(void *thisptr, const char *section, const char *tag, int def);
 
-#define MAX_CALLBACKS 64
+#define MAX_CALLBACKS 4096
 #define CALLBACK_GET_VALUE_INT 1
 
 typedef struct {
