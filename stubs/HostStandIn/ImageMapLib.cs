@@ -645,6 +645,10 @@ namespace Alsaren.DataManager.Process
         public void Dispose() { System.Threading.Monitor.Exit(_lock); }
     }
 
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
     /// <summary>Mode names.</summary>
     public static partial class N
     {
@@ -706,7 +710,7 @@ namespace Alsaren.Infrastructure
     }
 
     /// <summary>Where the code runs.</summary>
-    public partial class ServiceManager
+    public static partial class ServiceManager
     {
         public static OsInfo Os { get; } = new OsInfo();
     }

@@ -6,20 +6,10 @@ using System.IO;
 
 namespace Alsaren.Infrastructure
 {
-    public partial class ServiceManager
+    public static partial class ServiceManager
     {
-        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
-
-        public static ServiceManager Instance { get; } = new ServiceManager();
-
         /// <summary>The folder the program runs from.</summary>
         public static string RootPath => AppContext.BaseDirectory;
-
-        /// <summary>The service registered for the type; none is registered here, so null.</summary>
-        public T GetService<T>() where T : class
-        {
-            return _services.TryGetValue(typeof(T), out var service) ? (T)service : null;
-        }
     }
 
     public static partial class Logger
