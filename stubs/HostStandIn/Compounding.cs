@@ -159,24 +159,6 @@ namespace Alsaren.MathLib
     }
 }
 
-namespace Alsaren.DataManager.Data
-{
-    /// <summary>Where to look for a neighbour of a frame.</summary>
-    public enum SearchTypeEnum
-    {
-        Backward,
-        DataId,
-        FutureSearch,
-        GreaterOrEqual,
-        InputFrame,
-        Next,
-        Past,
-        PastSearch,
-        Previous,
-        PreviousSibling,
-    }
-}
-
 namespace Alsaren.DataManager.Infrastructure
 {
     /// <summary>Extra sample-type bits the compounding units or into a SampleTypeEnum.</summary>
@@ -304,25 +286,9 @@ namespace Alsaren.DataManager.Data
         public static readonly IVector3D Zero = new IVector3D(0, 0, 0);
     }
 
-    /// <summary>A point or size with up to three real coordinates.</summary>
     public partial struct DVector3D
     {
         public static readonly DVector3D Zero = new DVector3D(0, 0, 0);
-
-        public DVector3D(double x, double y = 0, double z = 0)
-        {
-            X = x;
-            Y = y;
-            Z = z;
-        }
-
-        public double X { get; set; }
-
-        public double Y { get; set; }
-
-        public double Z { get; set; }
-
-        public override string ToString() { return $"({X},{Y},{Z})"; }
     }
 }
 
@@ -334,29 +300,10 @@ namespace Alsaren.DataManager.ImageBuffer
 
     public partial class Frame
     {
-        /// <summary>The acquisition (angle, zone) the frame belongs to.</summary>
-        public int DataId { get; set; }
-
         /// <summary>The steering angle of the frame.</summary>
         public double SAngle { get; set; }
 
-        private int _volumeLocation;
-
-        /// <summary>The start of the frame's samples.</summary>
-        public IntPtr FramePtr() { return FrameAddress(); }
-
-        public int GetVolumeLocation() { return _volumeLocation; }
-
-        public void SetVolumeLocation(int location) { _volumeLocation = location; }
-
-        /// <summary>Takes the identity of another frame: data id, angle and volume location.</summary>
-        public void CopyProfile(Frame other)
-        {
-            DataId = other.DataId;
-            SAngle = other.SAngle;
-            _volumeLocation = other._volumeLocation;
-        }
-
+        /// <summary>Gives the frame a data id and a volume slice.</summary>
         public void ForceSetProfile(int dataId, int volumeLocation)
         {
             DataId = dataId;
@@ -379,50 +326,10 @@ namespace Alsaren.DataManager.ImageBuffer
             System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, FrameTime + ".raw"), bytes);
         }
 
-        /// <summary>
-        /// A frame holding a copy of the vectors at the address, vectorIncrement bytes apart.
-        /// </summary>
-        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int vectorIncrement, int sampleSize, TimeStamp time, FrameBuffer frameBuffer = null)
+        /// <summary>A frame over memory owned elsewhere; the buffer it came from is not kept.</summary>
+        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int vectorIncrement, int sampleSize, TimeStamp time, FrameBuffer frameBuffer)
         {
-            var frame = frameBuffer != null
-                ? frameBuffer.AllocateFrame(time, gridSize, sampleSize, SampleTypeEnum.Unset)
-                : new Frame(time, gridSize, sampleSize, SampleTypeEnum.Unset);
-            CopyData(frame.FrameAddress(), frame.VectorIncrement, data, vectorIncrement,
-                Math.Max(1, gridSize.Y) * Math.Max(1, gridSize.Z));
-            return frame;
-        }
-
-        /// <summary>
-        /// A frame of the same buffer next to this one: the latest earlier frame (Previous, Past,
-        /// PastSearch, Backward), the earliest later frame (Next, FutureSearch), the frame
-        /// allocated just before this one (PreviousSibling), the nearest earlier frame of the same
-        /// data id (DataId); of the same sample type unless ignoreSampleType; at most limit frames
-        /// away; null when there is none.
-        /// </summary>
-        public Frame FindNeighbour(SearchTypeEnum searchType, bool ignoreSampleType = false, int limit = int.MaxValue, int startIndex = 0)
-        {
-            var frames = FrameBuffer.Frames().Where(f => ignoreSampleType || f.SampleType == SampleType).ToList();
-            var earlier = frames.Where(f => f.FrameTime < FrameTime).OrderByDescending(f => f.FrameTime).Take(limit).ToList();
-            switch (searchType)
-            {
-                case SearchTypeEnum.Previous:
-                case SearchTypeEnum.Past:
-                case SearchTypeEnum.PastSearch:
-                case SearchTypeEnum.Backward:
-                    return earlier.FirstOrDefault();
-                case SearchTypeEnum.Next:
-                case SearchTypeEnum.FutureSearch:
-                case SearchTypeEnum.GreaterOrEqual:
-                    return frames.Where(f => f.FrameTime > FrameTime).OrderBy(f => f.FrameTime).Take(limit).FirstOrDefault();
-                case SearchTypeEnum.DataId:
-                    return earlier.FirstOrDefault(f => f.DataId == DataId);
-                case SearchTypeEnum.PreviousSibling:
-                    var all = FrameBuffer.Frames();
-                    var index = all.IndexOf(this);
-                    return all.Take(Math.Max(0, index)).LastOrDefault(f => frames.Contains(f));
-                default:
-                    return FindNeighbour(searchType, false, limit, 0d);
-            }
+            return CreateFrame(data, gridSize, vectorIncrement, sampleSize, time);
         }
 
         /// <summary>
@@ -431,7 +338,7 @@ namespace Alsaren.DataManager.ImageBuffer
         /// </summary>
         public Frame FindNeighbour(SearchTypeEnum searchType, bool min, int limit, double effectiveOtvfOffset)
         {
-            var earlier = FrameBuffer.Frames()
+            var earlier = FrameBuffer.LiveFrames()
                 .Where(f => f.FrameTime < FrameTime && (double)f.FrameTime > effectiveOtvfOffset && f.SampleType == SampleType)
                 .OrderByDescending(f => f.FrameTime).Take(limit).ToList();
             return min ? earlier.LastOrDefault() : earlier.FirstOrDefault();
@@ -442,15 +349,6 @@ namespace Alsaren.DataManager.ImageBuffer
     {
         /// <summary>Taken by writers that replace the samples of a frame of this buffer.</summary>
         public object SyncRoot => _frames;
-
-        /// <summary>The frames allocated here and not yet disposed, in the order of allocation.</summary>
-        public List<Frame> Frames()
-        {
-            lock (_frames)
-            {
-                return _frames.Where(f => !f.IsDisposed).ToList();
-            }
-        }
     }
 }
 
@@ -470,19 +368,6 @@ namespace Alsaren.DataManager.Utilities
     public partial class NativeArray
     {
         public NativeArray(long length) : this(checked((int)length)) { }
-
-        /// <summary>A new zeroed buffer of the length in place of the old one.</summary>
-        public void Resize(int length)
-        {
-            Dispose();
-            Length = length;
-            Start = Marshal.AllocHGlobal(Math.Max(1, length));
-            unsafe
-            {
-                new Span<byte>((void*)Start, Math.Max(1, length)).Clear();
-            }
-            GC.ReRegisterForFinalize(this);
-        }
     }
 }
 
@@ -537,36 +422,13 @@ namespace Alsaren.DataManager.Base
             return TryGetParameter(param, out value, TimeStamp.LastTime);
         }
 
-
         /// <summary>A recorded list: the values of valueParam (its times are kept in timeParam).</summary>
         public bool TryGetParameter(RecordParams timeParam, RecordParams valueParam, out object value)
         {
             return TryGetParameter(valueParam, out value, TimeStamp.LastTime);
         }
 
-        public T GetParameter<T>(ParamCategoryEnum category, RecordParams param, T defaultValue)
-        {
-            return GetParameter(param, defaultValue);
-        }
-
-
-        public T GetParameter<T>(RecordParams param, TimeStamp time)
-        {
-            return GetParameter(param, default(T), time);
-        }
-
-        public T GetParameter<T>(RecordParams param, T defaultValue, TimeStamp time, ParamCategoryEnum category)
-        {
-            return GetParameter(param, defaultValue, time);
-        }
-
         public T GetDirectValue<T>(RecordParams param, T defaultValue)
-        {
-            return GetParameter(param, defaultValue, TimeStamp.LastTime);
-        }
-
-        /// <summary>The value, else the default; the flag (look in the parent) is not needed here.</summary>
-        public T GetDirectValue<T>(RecordParams param, T defaultValue, bool searchParent)
         {
             return GetParameter(param, defaultValue, TimeStamp.LastTime);
         }
@@ -575,23 +437,15 @@ namespace Alsaren.DataManager.Base
         {
             return GetParameter(param, defaultValue, time);
         }
-
-        public T GetDirectValue<T>(RecordParams param, TimeStamp time, T defaultValue, bool searchParent)
-        {
-            return GetParameter(param, defaultValue, time);
-        }
     }
 }
 
 namespace Alsaren.DataManager.Modes
 {
-    using Alsaren.DataManager.Records;
-
     public partial class ModeRecord
     {
         private readonly Dictionary<double, IntPtr> _maskFrames = new Dictionary<double, IntPtr>();
         private readonly HashSet<double> _convexNeedleFrames = new HashSet<double>();
-
 
         /// <summary>The mode's name (B, CBISync, ...): here its kind's description.</summary>
         public string ModeName => Kind().Description;
@@ -660,43 +514,6 @@ namespace Alsaren.DataManager.Processing
         public IVector3D GetGridSize(TimeStamp time)
         {
             return GetFrame(time)?.GridSize ?? IVector3D.Zero;
-        }
-
-        /// <summary>The last frame at or before the time; with copy, a copy the caller owns.</summary>
-        public Frame GetFrame(TimeStamp time, bool copy)
-        {
-            var frame = GetFrame(time);
-            if (frame == null || !copy)
-                return frame;
-            var copied = new Frame(frame.FrameTime, frame.GridSize, frame.SampleSize, frame.SampleType);
-            copied.CopyFrameData(frame);
-            copied.CopiedFromCache = true;
-            return copied;
-        }
-    }
-}
-
-namespace Alsaren.Infrastructure.Times
-{
-    using System.Diagnostics;
-
-    public partial class CpuClock
-    {
-        private static readonly Stopwatch _clock = Stopwatch.StartNew();
-
-        /// <summary>Seconds since the process started.</summary>
-        public static double Current => _clock.Elapsed.TotalSeconds;
-    }
-}
-
-namespace Alsaren.DataManager.Process
-{
-    public partial class ImagePP
-    {
-        /// <summary>Fills values with the stored list, or with the defaults when none is stored.</summary>
-        public void GetParameter<T>(string section, string tag, List<T> values, T[] defs)
-        {
-            GetParameter(section, tag, values, new List<T>(defs));
         }
     }
 }

@@ -23,6 +23,18 @@ namespace Alsaren.DataManager.Infrastructure
         GreaterOrEqual,
         /// <summary>The nearest frame in the direction whose data id differs from this frame's.</summary>
         DataId,
+        /// <summary>The frame just before in time, one step of a walk back.</summary>
+        PastSearch,
+        /// <summary>The frame just after in time, one step of a walk forward.</summary>
+        FutureSearch,
+        /// <summary>The frame just after in time.</summary>
+        Next,
+        /// <summary>The frame just before in time.</summary>
+        Backward,
+        /// <summary>A neighbouring input frame (see the input frame search).</summary>
+        InputFrame,
+        /// <summary>The frame allocated just before this one.</summary>
+        PreviousSibling,
     }
 
     /// <summary>The parts of a mode record that changed, queued for its consumers.</summary>
@@ -123,13 +135,15 @@ namespace Alsaren.DataManager.ImageBuffer
 
         public void SetVolumeLocation(int location) { _volumeLocation = location; }
 
-        /// <summary>Takes the description of another frame: times, data id, processing level, volume slice.</summary>
+        /// <summary>
+        /// Takes the description of another frame: times, data id, volume slice. The processing
+        /// level stays the frame's own (the VFU transformer stamps its input with its output's).
+        /// </summary>
         public void CopyProfile(Frame source)
         {
             FrameTime = source.FrameTime;
             Time1 = source.Time1;
             DataId = source.DataId;
-            ProcessLevel = source.ProcessLevel;
             _volumeLocation = source._volumeLocation;
         }
 
@@ -159,7 +173,12 @@ namespace Alsaren.DataManager.ImageBuffer
                 case SearchTypeEnum.Past:
                     return ordered.Skip(Math.Max(1, count) - 1).FirstOrDefault();
                 case SearchTypeEnum.Previous:
+                case SearchTypeEnum.PastSearch:
+                case SearchTypeEnum.Backward:
                     return frames.Where(f => f.FrameTime < FrameTime).OrderByDescending(f => f.FrameTime).FirstOrDefault();
+                case SearchTypeEnum.Next:
+                case SearchTypeEnum.FutureSearch:
+                    return frames.Where(f => f.FrameTime > FrameTime).OrderBy(f => f.FrameTime).FirstOrDefault();
                 case SearchTypeEnum.GreaterOrEqual:
                     return ordered.FirstOrDefault(f => f.DataId >= dataId);
                 case SearchTypeEnum.DataId:
