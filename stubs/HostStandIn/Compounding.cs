@@ -377,8 +377,8 @@ namespace Alsaren.DataManager.Base
     using Alsaren.DataManager.Infrastructure;
 
     /// <summary>
-    /// Parameters by category (the stand-in keeps one store for all categories) and parameters
-    /// of one acquisition (data id) of a mode, each data id with its own store.
+    /// Parameters of one acquisition (data id) of a mode, each data id with its own store, and
+    /// reads of the latest value.
     /// </summary>
     public partial class DataModelBase
     {
