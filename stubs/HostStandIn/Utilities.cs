@@ -91,7 +91,7 @@ namespace Alsaren.Utilities
 {
     public static partial class NumericTools
     {
-        public static bool AlmostEquals(double a, double b, double tolerance)
+        public static bool AlmostEquals(this double a, double b, double tolerance)
         {
             return Math.Abs(a - b) <= tolerance;
         }
