@@ -9,6 +9,33 @@ using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Process;
 
+namespace Alsaren.Infrastructure
+{
+    /// <summary>Services by type.</summary>
+    public static partial class ServiceManager
+    {
+        public static ServiceContainer Instance { get; } = new ServiceContainer();
+    }
+
+    /// <summary>Holds one service per type; a type not added gives null.</summary>
+    public partial class ServiceContainer
+    {
+        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
+
+        public void AddService<T>(T service)
+        {
+            lock (_services)
+                _services[typeof(T)] = service;
+        }
+
+        public T GetService<T>() where T : class
+        {
+            lock (_services)
+                return _services.TryGetValue(typeof(T), out var service) ? (T)service : null;
+        }
+    }
+}
+
 namespace Alsaren.DataManager.Process
 {
     public partial class ImagePP

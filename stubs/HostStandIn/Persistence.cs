@@ -13,18 +13,7 @@ namespace Alsaren.DataManager.Data
 {
     public partial struct TimeStamp
     {
-        public double Time => _value;
-
         public bool IsError() { return _value <= ErrorTime._value; }
-    }
-}
-
-namespace Alsaren.DataManager.Modes
-{
-    public partial class ModeRecord
-    {
-        /// <summary>The mode's name: the description of its kind.</summary>
-        public string ModeName => Kind().Description;
     }
 }
 
