@@ -2163,7 +2163,7 @@ namespace Alsaren.DataManager.Infrastructure
         PreProcessing = 19,
         Process = 20,
         ReViewCine = 21,
-        Realtime = 22,
+        Realtime = Normal,
         Record = 23,
         Replay = 24,
         Rerun = 25,
