@@ -149,7 +149,17 @@ namespace Alsaren.Infrastructure.UtilityService
             Task[] tasks;
             lock (_tasks)
                 tasks = _tasks.ToArray();
-            return Task.WaitAll(tasks, TimeSpan.FromSeconds(seconds));
+            try
+            {
+                return Task.WaitAll(tasks, TimeSpan.FromSeconds(seconds));
+            }
+            catch (AggregateException e)
+            {
+                // A task that failed has finished too; its error goes to the log.
+                foreach (var inner in e.InnerExceptions)
+                    Logger.WriteLineError("{0}: task failed: {1}", Name, inner);
+                return true;
+            }
         }
     }
 }

@@ -9,12 +9,17 @@ using Alsaren.ProcessUnits.DisplayLib;
 namespace DisplayLib.Tests
 {
     /// <summary>
-    /// Base of test classes whose units register native parameter callbacks: after each test the
-    /// callback bridge forgets the parameter store it kept, so the next test's store is read.
+    /// Base of test classes whose units register native parameter callbacks: before and after
+    /// each test the callback bridge forgets the parameter store it kept, so the test's own store
+    /// is the one read.
     /// </summary>
     public abstract class NativeCallbackScope : IDisposable
     {
-        public void Dispose()
+        protected NativeCallbackScope() { Forget(); }
+
+        public void Dispose() { Forget(); }
+
+        private static void Forget()
         {
             typeof(ImagePPNetCallBack).GetField("_imagePtr", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
