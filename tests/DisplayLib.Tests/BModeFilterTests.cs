@@ -157,5 +157,29 @@ namespace DisplayLib.Tests
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, first.ToArray().Take(6).ToArray());
             Assert.Equal(new byte[] { 9, 8, 7, 6, 5, 4 }, second.ToArray().Take(6).ToArray());
         }
+
+        [Fact]
+        public void ContrastImagingFiltersStayOffOutsideContrastModes()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("SpeckleContrastBMode", "CBISmf_Enable", true);
+
+            Assert.False(new LiveHost(new CBIboostFilterImpl(imagePP), ModeType.BMode).Unit.Initialize());
+            Assert.False(new LiveHost(new CBISpeckleContrastFilterImpl(imagePP), ModeType.BMode).Unit.Initialize());
+            // In a contrast mode with no stage enabled the speckle filter stays off as well.
+            Assert.False(new LiveHost(new CBISpeckleContrastFilterImpl(new ImagePP()), ModeType.CBI).Unit.Initialize());
+        }
+
+        [Fact]
+        public void AtiFilterTakesOnlyItsRoiParameters()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.AttenuationImage.AtiFilter(new ImagePP()), ModeType.ATI);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+            Assert.True(host.Unit.Initialize());
+
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_AxialWidth, 5f));
+            Assert.Equal(ProcessMgr.ParamResult.NotImplemented, host.Unit.SetParam(host.Mode, RecordParams.LiveGain, 5f));
+            Assert.Equal(5f, host.Mode.GetParameter<float>(RecordParams.ATI_Ref_AxialWidth));
+        }
     }
 }

@@ -73,5 +73,20 @@ namespace DisplayLib.Tests
             Assert.Equal(SampleTypeEnum.k3Qk, output.SampleType);
             Assert.Equal(Words(100, 200, 300, 400), output.ToArray().Take(8).ToArray());
         }
+
+        [Fact]
+        public void FlowCorrFilterHandsTheVmiLowPassSettingsToItsLowPassFilter()
+        {
+            var host = new HostDrive(new FlowCorrFilterImpl(new ImagePP()), ModeType.Flow2D);
+            Assert.True(host.Unit.Initialize());
+
+            Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.VMIFilterType, "gaussian"));
+            Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.VMIFilterWidth, 5));
+
+            host.Unit.GetParam(host.Mode, RecordParams.VMIFilterType, out var type);
+            host.Unit.GetParam(host.Mode, RecordParams.VMIFilterMode, out var mode);
+            host.Unit.GetParam(host.Mode, RecordParams.VMIFilterWidth, out var width);
+            Assert.Equal(("Gaussian", 1, 5), ((string)type, (int)mode, (int)width));
+        }
     }
 }
