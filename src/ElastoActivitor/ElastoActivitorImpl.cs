@@ -177,7 +177,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ElastoActivitor
             var outputTime = _inputFrame.FrameTime;
             var gridSize = _inputFrame.GridSize;
 
-            ChangeGridSize(ref gridSize, outputTime);
+            ChangeGridSize(ref gridSize, (double)outputTime);
 
             var numberOfSamplesPerLine = _modeRecord.GetParameter<int>(RecordParams.SamplesPerLine, _inputFrame.FrameTime, ParamCategoryEnum.Measurement);
             gridSize.Samples = numberOfSamplesPerLine;

@@ -4,7 +4,7 @@ using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Process;
-using Alsaren.ProcessMgr;
+using ProcessMgr;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.API;
 using Alsaren.Infrastructure.Collections;

@@ -54,9 +54,10 @@ namespace Alsaren.DataManager.Base
             SetParameter(param, value, TimeStamp.FirstTime);
         }
 
-        public void SetParameter<T>(RecordParams param, T value)
+        public bool SetParameter<T>(RecordParams param, T value)
         {
             SetParameter(param, value, TimeStamp.FirstTime);
+            return true;
         }
 
         public bool TryGetParameter(RecordParams param, out object value, TimeStamp time)

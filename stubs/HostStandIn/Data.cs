@@ -78,10 +78,10 @@ namespace Alsaren.DataManager.Data
         public int Z { get; set; }
 
         /// <summary>Vectors (beams) of a frame.</summary>
-        public int Beams => Y;
+        public int Beams { get => Y; set => Y = value; }
 
         /// <summary>Samples on each vector.</summary>
-        public int Samples => X;
+        public int Samples { get => X; set => X = value; }
 
         public void Set(int x, int y)
         {

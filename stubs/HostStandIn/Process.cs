@@ -136,7 +136,7 @@ namespace Alsaren.DataManager.Infrastructure
     using TransactionResult = ProcessMgr.TransactionResult;
 
     /// <summary>A process unit as the data manager drives it.</summary>
-    public interface IProcessUnit : IDisposable
+    public interface IProcessUnit
     {
         void Clear();
         bool Initialize();
