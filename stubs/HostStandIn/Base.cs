@@ -166,8 +166,8 @@ namespace Alsaren.DataManager.Base
         }
     }
 
-    /// <summary>A parameter with a current and a pending value.</summary>
-    public partial class ProcessUnitParam<T>
+    /// <summary>A parameter with a current and a pending value; a value type, usable unassigned.</summary>
+    public partial struct ProcessUnitParam<T>
     {
         public ProcessUnitParam(T value)
         {

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Alsaren.DataManager.Base;
+using Alsaren.DataManager;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.Infrastructure.Collections;
+using Alsaren.ProcessUnits.DisplayLib.ElastoActivitor;
+using Alsaren.ProcessUnits.DisplayLib.SWEI;
+using Alsaren.ProcessUnits.DisplayLib.TherapyIActivitor;
+using ProcessMgr;
+using Xunit;
+
+namespace DisplayLib.Tests
+{
+    public class ActivitorTests
+    {
+        [Fact]
+        public void ElastoActivitorGivesTheStrainOfEachFramePair()
+        {
+            var host = new ActivitorHost(new ElastoActivitorImpl(new ImagePP()), ModeType.BMode);
+            host.Mode.SetParameter(RecordParams.SamplesPerLine, 4);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.CompoundLiveGainRange, 60));
+            var pre = new byte[] { 10, 20, 30, 40, 0, 0, 0, 0, 200, 0, 5, 9 };
+            var post = new byte[] { 12, 10, 30, 47, 0, 1, 2, 3, 0, 200, 5, 1 };
+
+            var output = host.Process(host.MakeFrame(1, new IVector3D(4, 3), 1, pre),
+                host.MakeFrame(2, new IVector3D(4, 3), 1, post)).Single();
+
+            var strain = pre.Zip(post, (a, b) => (byte)Math.Min(127, Math.Abs(b - a))).ToArray();
+            Assert.Equal(SampleTypeEnum.KomputerfestPostAdaptiveWeighted, output.SampleType);
+            Assert.Equal(new TimeStamp(2), output.FrameTime);
+            Assert.Equal(strain, output.ToArray().Take(12).ToArray());
+            Assert.Equal((float)strain.Average(b => b), host.Mode.GetParameter<float>(RecordParams.BasebandAngleBetweenFrames), 4);
+        }
+
+        [Fact]
+        public void ElastoActivitorSumsEarlierResultsWhenFramesInterleave()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("Elasto_Processing", "FrameInterleaveEI", 1);
+            var host = new ActivitorHost(new ElastoActivitorImpl(imagePP), ModeType.BMode);
+            host.Mode.SetParameter(RecordParams.SamplesPerLine, 2);
+            Assert.True(host.Unit.Initialize());
+            var grid = new IVector3D(2, 1);
+
+            var outputs = host.Process(host.MakeFrame(1, grid, 1, new byte[] { 0, 0 }),
+                host.MakeFrame(2, grid, 1, new byte[] { 100, 3 }), host.MakeFrame(3, grid, 1, new byte[] { 40, 3 }));
+
+            // The second pair gives 60 and 0, plus the first pair's 100 and 3, capped at 127.
+            Assert.Equal(new byte[] { 127, 3 }, outputs.Last().ToArray().Take(2).ToArray());
+            Assert.Equal(51.5f + 30f, host.Mode.GetParameter<float>(RecordParams.BasebandAngleBetweenFrames), 4);
+        }
+
+        [Fact]
+        public void ElastoActivitorNeedsLiveFramesAndMatchingPairs()
+        {
+            var recorded = new HostDrive(new ElastoActivitorImpl(new ImagePP()), ModeType.BMode);
+            Assert.False(recorded.Unit.Initialize());
+
+            var host = new ActivitorHost(new ElastoActivitorImpl(new ImagePP()), ModeType.BMode);
+            host.Mode.SetParameter(RecordParams.SamplesPerLine, 2);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.NotSupported, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 1));
+            Assert.Empty(host.Process(host.MakeFrame(1, new IVector3D(2, 1), 1, new byte[2]),
+                host.MakeFrame(2, new IVector3D(2, 2), 1, new byte[4])));
+        }
+
+        private static byte[] IQ(params float[] values)
+        {
+            return values.SelectMany(BitConverter.GetBytes).ToArray();
+        }
+
+        [Fact]
+        public void SWEIActivitorMapsACombinedPushPairAndTellsOfIt()
+        {
+            var host = new ActivitorHost(new SWEIActivitor(new ImagePP()), ModeType.BMode);
+            host.Mode.SetParameter(RecordParams.PushSetting, new PushSetting(PushStrategy.PWCD));
+            host.Mode.SetParameter(RecordParams.SWEIDispBeams, 2);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.Succeed, host.Unit.SetParam(host.Mode, RecordParams.SWE_PSWE_ENABLE, true));
+            var raised = new List<UpdateIdEnum>();
+            host.Mode.TriggerCallbackEvent += (s, m) => raised.Add(m.Description);
+            var grid = new IVector3D(3, 2);
+            var odd = host.MakeFrame(1, grid, 8, IQ(3, 4, 6, 8, 0, 1, 300, 0, 0, 0, 5, 12), DataIDs.IQOdd);
+            var even = host.MakeFrame(2, grid, 8, IQ(1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1), DataIDs.IQEven);
+
+            var output = host.Process(odd, even).Single();
+
+            Assert.Equal(SampleTypeEnum.SWEIKalmanTV, output.SampleType);
+            Assert.Equal(new IVector3D(3, 2), output.GridSize);
+            Assert.Equal(new byte[] { 5, 10, 1, 255, 0, 13 }, output.ToArray().Take(6).ToArray());
+            Assert.Contains(UpdateIdEnum.SWEFrameUpdated, raised);
+        }
+
+        [Fact]
+        public void SWEIActivitorDropsFramesThatDoNotCompleteTheirPush()
+        {
+            var host = new ActivitorHost(new SWEIActivitor(new ImagePP()), ModeType.BMode);
+            host.Mode.SetParameter(RecordParams.PushSetting, new PushSetting(PushStrategy.PWED));
+            host.Mode.SetParameter(RecordParams.SWEIDispBeams, 1);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.NotFound, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 1));
+            var grid = new IVector3D(1, 1);
+
+            // A single push needs odd, even, odd and combined parts; the even part is missing here.
+            Assert.Empty(host.Process(host.MakeFrame(1, grid, 8, IQ(3, 4), DataIDs.IQOdd),
+                host.MakeFrame(2, grid, 8, IQ(3, 4), DataIDs.IQOdd), host.MakeFrame(3, grid, 8, IQ(3, 4), DataIDs.IQCombined)));
+        }
+
+        [Fact]
+        public void TherapyIActivitorReleasesLiveFramesAndRaisesItsRender()
+        {
+            var mode = new LiveModeRecord(ModeType.BMode);
+            IProcessUnit unit = new TherapyIActivitorImpl();
+            unit.SetLinkOptions(new List<ProcessUnitOptions> { ProcessUnitOptions.RealTimeOnly });
+            unit.SetLinkParam(ProcessorCmdEnum.ModeRecord, mode);
+            Assert.True(unit.Initialize());
+            var raised = new List<DataManageMessage>();
+            mode.TriggerCallbackEvent += (s, m) => raised.Add(m);
+            var frames = new NotificationList<Frame>();
+            frames.Add(mode.RawInput.CreateFrame(new TimeStamp(5), new IVector3D(2, 2), SampleTypeEnum.Byte));
+
+            mode.RaiseRealtimeProcessing(new DataManageMessage(UpdateIdEnum.CineFrameReady, mode, frames));
+
+            Assert.Empty(frames);
+            Assert.True(mode.RawInput.GetFrame(new TimeStamp(5)) == null);
+            Assert.Equal(UpdateIdEnum.TherapyIActivationRender, raised.Single().Description);
+            Assert.Equal(true, raised.Single().Value);
+            Assert.Null(unit.Update(5.0));
+        }
+
+        [Fact]
+        public void TherapyIActivitorIsRealtimeOnlyAndUnlinksWithoutGeometry()
+        {
+            IProcessUnit unit = new TherapyIActivitorImpl();
+            Assert.Throws<NotSupportedException>(() => unit.SetLinkOptions(new List<ProcessUnitOptions>()));
+            unit.SetLinkParam(ProcessorCmdEnum.ModeRecord, new LiveModeRecord(ModeType.BMode));
+            unit.SetLinkParam(ProcessorCmdEnum.QueueerResultType, false);
+            Assert.False(unit.Initialize());
+            unit.SetLinkParam(ProcessorCmdEnum.ModeRecord, new ModeRecord(ModeType.BMode));
+            Assert.False(unit.Initialize());
+        }
+    }
+}
