@@ -10,6 +10,7 @@ using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.Infrastructure.Collections;
 using Alsaren.ProcessUnits.DisplayLib.ElastoActivitor;
+using Alsaren.ProcessUnits.DisplayLib.PWVActivitor;
 using Alsaren.ProcessUnits.DisplayLib.SWEI;
 using Alsaren.ProcessUnits.DisplayLib.TherapyIActivitor;
 using ProcessMgr;
@@ -111,6 +112,34 @@ namespace DisplayLib.Tests
             // A single push needs odd, even, odd and combined parts; the even part is missing here.
             Assert.Empty(host.Process(host.MakeFrame(1, grid, 8, IQ(3, 4), DataIDs.IQOdd),
                 host.MakeFrame(2, grid, 8, IQ(3, 4), DataIDs.IQOdd), host.MakeFrame(3, grid, 8, IQ(3, 4), DataIDs.IQCombined)));
+        }
+
+        [Fact]
+        public void PWVActivitorGivesTheWallDepthsOfEachBeam()
+        {
+            var host = new ActivitorHost(new PWVActivitorImpl(new ImagePP()), ModeType.BMode);
+            host.Mode.SetParameter(RecordParams.DepthStart, 10d);
+            host.Mode.SetParameter(RecordParams.DepthEnd, 30d);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.NotSupported, host.Unit.SetParam(host.Mode, RecordParams.PWV_GAIN, 2d));
+            // Magnitudes 1 5 2 9 on beam 0 and 7 0 3 1 on beam 1, 5 mm apart from 10 mm.
+            var iq = IQ(1, 0, 3, 4, 0, 2, 9, 0, 0, 7, 0, 0, 3, 0, 0, 1);
+
+            var output = host.Process(host.MakeFrame(4, new IVector3D(4, 2), 8, iq)).Single();
+
+            Assert.Equal(SampleTypeEnum.Float32bit, output.SampleType);
+            Assert.Equal(new IVector3D(2, 2), output.GridSize);
+            var walls = Enumerable.Range(0, 4).Select(i => BitConverter.ToSingle(output.ToArray(), 4 * i)).ToArray();
+            Assert.Equal(new[] { 15f, 25f, 10f, 20f }, walls);
+        }
+
+        [Fact]
+        public void PWVActivitorGivesNoFrameForABeamTooShortForTwoWalls()
+        {
+            var host = new ActivitorHost(new PWVActivitorImpl(new ImagePP()), ModeType.BMode);
+            Assert.True(host.Unit.Initialize());
+
+            Assert.Empty(host.Process(host.MakeFrame(4, new IVector3D(1, 2), 8, IQ(1, 0, 2, 0))));
         }
 
         [Fact]
