@@ -152,18 +152,9 @@ namespace Alsaren.DataManager.Data
         public static readonly IVector3D Zero = new IVector3D(0, 0, 0);
     }
 
-    /// <summary>A position or size in three dimensions, in real numbers.</summary>
     public partial struct DVector3D
     {
         public static readonly DVector3D Zero = new DVector3D(0, 0, 0);
-
-        public DVector3D(double x, double y, double z = 0) { X = x; Y = y; Z = z; }
-
-        public double X { get; set; }
-
-        public double Y { get; set; }
-
-        public double Z { get; set; }
     }
 }
 
