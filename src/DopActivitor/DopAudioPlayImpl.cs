@@ -12,6 +12,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Memory;
+using ParamResult = ProcessMgr.ParamResult;
 
 namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
 {

@@ -251,3 +251,64 @@ namespace Alsaren.Infrastructure.UtilityService
         }
     }
 }
+
+namespace Alsaren.DataManager.Data
+{
+    public partial struct TimeStamp
+    {
+        /// <summary>A span scaled, e.g. a duration times a rate.</summary>
+        public static TimeStamp operator *(TimeStamp a, double b) { return new TimeStamp(a._value * b); }
+    }
+
+    /// <summary>Comparisons of real numbers within a small tolerance.</summary>
+    public static partial class DoubleExtensions
+    {
+        public static bool NearlyEqual(this double a, double b)
+        {
+            return Math.Abs(a - b) < 1e-6;
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Processing
+{
+    using Alsaren.DataManager.ImageBuffer;
+
+    public partial class ProcessingCache
+    {
+        /// <summary>The frames from the interval's start to its end, both included, in time order.</summary>
+        public Frame[] GetFrames(TimeInterval interval)
+        {
+            lock (_frames)
+            {
+                return _frames.Where(f => f.FrameTime >= interval.Start && f.FrameTime <= interval.End && !f.IsDisposed).ToArray();
+            }
+        }
+    }
+}
+
+namespace Alsaren.Infrastructure.Collections
+{
+    public static partial class ReadableListExtensions
+    {
+        public static bool Contains<T>(this IReadableList<T> list, T item)
+        {
+            return list.Any(x => EqualityComparer<T>.Default.Equals(x, item));
+        }
+    }
+}
+
+namespace Alsaren.CustomEventArgs
+{
+    using Alsaren.DataManager.Data;
+
+    /// <summary>What to write into a Doppler audio file: the time range and the file.</summary>
+    public partial class StoreDopplerAudioArgs : EventArgs
+    {
+        public TimeStamp StartTime { get; set; }
+
+        public TimeStamp StopTime { get; set; }
+
+        public string FilePath { get; set; }
+    }
+}
