@@ -68,28 +68,12 @@ namespace Alsaren.DataManager.Infrastructure
 
 namespace Alsaren.DataManager.Data
 {
-    /// <summary>Which part of an acquisition a frame holds.</summary>
-    public enum DataIDs
+    /// <summary>The data ids (Frame.DataId) of the parts of a shear-wave acquisition.</summary>
+    public static partial class DataIDs
     {
-        None = 0,
-        IQOdd,
-        IQEven,
-        IQCombined,
-    }
-
-    /// <summary>Where to look for a neighbour of a frame.</summary>
-    public enum SearchTypeEnum
-    {
-        Backward,
-        DataId,
-        FutureSearch,
-        GreaterOrEqual,
-        InputFrame,
-        Next,
-        Past,
-        PastSearch,
-        Previous,
-        PreviousSibling,
+        public const int IQOdd = 1;
+        public const int IQEven = 2;
+        public const int IQCombined = 3;
     }
 }
 
@@ -97,51 +81,8 @@ namespace Alsaren.DataManager.ImageBuffer
 {
     public partial class Frame
     {
-        /// <summary>Which part of an acquisition the frame holds.</summary>
-        public DataIDs DataId { get; set; }
-
         /// <summary>The focus (for shear-wave frames the region) the frame was acquired with.</summary>
         public int Focus { get; set; }
-
-        /// <summary>
-        /// A frame of the same buffer next to this one: the latest earlier frame (Previous, Past,
-        /// PastSearch, Backward), the earliest later frame (Next, FutureSearch), or the frame
-        /// allocated just before this one (PreviousSibling); of the same sample type unless
-        /// ignoreSampleType; null when there is none.
-        /// </summary>
-        public Frame FindNeighbour(SearchTypeEnum searchType, bool ignoreSampleType = false)
-        {
-            var frames = FrameBuffer.Frames().Where(f => ignoreSampleType || f.SampleType == SampleType).ToList();
-            switch (searchType)
-            {
-                case SearchTypeEnum.Previous:
-                case SearchTypeEnum.Past:
-                case SearchTypeEnum.PastSearch:
-                case SearchTypeEnum.Backward:
-                    return frames.Where(f => f.FrameTime < FrameTime).OrderBy(f => f.FrameTime).LastOrDefault();
-                case SearchTypeEnum.Next:
-                case SearchTypeEnum.FutureSearch:
-                    return frames.Where(f => f.FrameTime > FrameTime).OrderBy(f => f.FrameTime).FirstOrDefault();
-                case SearchTypeEnum.PreviousSibling:
-                    var all = FrameBuffer.Frames();
-                    var index = all.IndexOf(this);
-                    return all.Take(Math.Max(0, index)).LastOrDefault(f => frames.Contains(f));
-                default:
-                    throw new NotSupportedException(searchType.ToString());
-            }
-        }
-    }
-
-    public partial class FrameBuffer
-    {
-        /// <summary>The frames allocated here and not yet disposed, in the order of allocation.</summary>
-        public List<Frame> Frames()
-        {
-            lock (_frames)
-            {
-                return _frames.Where(f => !f.IsDisposed).ToList();
-            }
-        }
     }
 }
 
@@ -164,12 +105,6 @@ namespace Alsaren.DataManager.Base
 
     public partial class DataModelBase
     {
-        /// <summary>The value set at or before the time, else the default of T.</summary>
-        public T GetParameter<T>(RecordParams param, TimeStamp time)
-        {
-            return GetParameter(param, default(T), time);
-        }
-
         public T GetParameter<T>(RecordParams param, TimeStamp time, ParamCategoryEnum category)
         {
             return GetParameter(param, default(T), time);
@@ -188,45 +123,6 @@ namespace Alsaren.DataManager.Base
         public T GetDirectValue<T>(RecordParams param, TimeStamp time, T defaultValue)
         {
             return GetParameter(param, defaultValue, time);
-        }
-    }
-}
-
-namespace Alsaren.DataManager.ImageBuffer
-{
-    public partial class Frame
-    {
-        /// <summary>The start of the frame's samples.</summary>
-        public IntPtr FramePtr() { return FrameAddress(); }
-    }
-}
-
-namespace Alsaren.DataManager.Modes
-{
-    using Alsaren.DataManager.ImageBuffer;
-
-    public partial class LiveModeRecord
-    {
-        /// <summary>Frames made after the processing of live frames.</summary>
-        public FrameBuffer PostProcess { get; } = new FrameBuffer();
-    }
-}
-
-namespace Alsaren.DataManager.Utilities
-{
-    public partial class NativeArray
-    {
-        /// <summary>A new zeroed buffer of the length in place of the old one.</summary>
-        public void Resize(int length)
-        {
-            Dispose();
-            Length = length;
-            Start = Marshal.AllocHGlobal(Math.Max(1, length));
-            unsafe
-            {
-                new Span<byte>((void*)Start, Math.Max(1, length)).Clear();
-            }
-            GC.ReRegisterForFinalize(this);
         }
     }
 }

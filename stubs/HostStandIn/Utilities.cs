@@ -26,7 +26,7 @@ namespace Alsaren.DataManager.Utilities
 
         public void Dispose()
         {
-            if (Start != IntPtr.Zero)
+            if (Start != IntPtr.Zero && !_borrowed)
             {
                 Marshal.FreeHGlobal(Start);
                 Start = IntPtr.Zero;

@@ -31,7 +31,7 @@ namespace DisplayLib.Tests
         public LiveModeRecord Mode { get; }
 
         /// <summary>A live frame of the raw input's buffer, filled with the bytes.</summary>
-        public Frame MakeFrame(double time, IVector3D grid, int sampleSize, byte[] data, DataIDs id = DataIDs.None)
+        public Frame MakeFrame(double time, IVector3D grid, int sampleSize, byte[] data, int id = 0)
         {
             var frame = Mode.RawInput.GetFrameBuffer().AllocateFrame(new TimeStamp(time), grid, sampleSize, SampleTypeEnum.IQ);
             frame.DataId = id;
