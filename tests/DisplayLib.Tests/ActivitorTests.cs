@@ -10,6 +10,7 @@ using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.Infrastructure.Collections;
 using Alsaren.ProcessUnits.DisplayLib.ElastoActivitor;
+using Alsaren.ProcessUnits.DisplayLib.FlowActivitor;
 using Alsaren.ProcessUnits.DisplayLib.PWVActivitor;
 using Alsaren.ProcessUnits.DisplayLib.SWEI;
 using Alsaren.ProcessUnits.DisplayLib.TherapyIActivitor;
@@ -112,6 +113,35 @@ namespace DisplayLib.Tests
             // A single push needs odd, even, odd and combined parts; the even part is missing here.
             Assert.Empty(host.Process(host.MakeFrame(1, grid, 8, IQ(3, 4), DataIDs.IQOdd),
                 host.MakeFrame(2, grid, 8, IQ(3, 4), DataIDs.IQOdd), host.MakeFrame(3, grid, 8, IQ(3, 4), DataIDs.IQCombined)));
+        }
+
+        [Fact]
+        public void FlowActivitorGivesTheEnsemblePowerOfEachSample()
+        {
+            var host = new ActivitorHost(new FlowActivitorImpl(new ImagePP()), ModeType.Flow2D);
+            host.Mode.SetParameter(RecordParams.Processing_SizeOfPacket, 2);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 3));
+            // Two vectors of an ensemble of two runs of three samples each.
+            var iq = IQ(1, 0, 2, 0, 0, 3, 3, 0, 0, 0, 4, 0).Concat(IQ(Enumerable.Repeat(2f, 12).ToArray())).ToArray();
+
+            var output = host.Process(host.MakeFrame(7, new IVector3D(6, 2), 8, iq)).Single();
+
+            // Mean of |I|^2+|Q|^2 over the ensemble.
+            Assert.Equal(SampleTypeEnum.Interleaved_UInt16, output.SampleType);
+            Assert.Equal(new IVector3D(3, 2), output.GridSize);
+            var power = Enumerable.Range(0, 6).Select(i => BitConverter.ToUInt16(output.ToArray(), 2 * i)).ToArray();
+            Assert.Equal(new ushort[] { 5, 2, 12, 8, 8, 8 }, power);
+        }
+
+        [Fact]
+        public void FlowActivitorGivesNoFrameWhenTheEnsembleExceedsTheVector()
+        {
+            var host = new ActivitorHost(new FlowActivitorImpl(new ImagePP()), ModeType.Flow2D);
+            host.Mode.SetParameter(RecordParams.Processing_SizeOfPacket, 4);
+            Assert.True(host.Unit.Initialize());
+
+            Assert.Empty(host.Process(host.MakeFrame(7, new IVector3D(3, 1), 8, new byte[24])));
         }
 
         [Fact]
