@@ -91,6 +91,9 @@ namespace Alsaren.DataManager.Data
     public partial struct IVector3D
     {
         public static readonly IVector3D Zero = new IVector3D(0, 0, 0);
+
+        /// <summary>One vector of x samples.</summary>
+        public IVector3D(int x) : this(x, 1, 1) { }
     }
 
     public partial struct DVector3D
@@ -124,6 +127,15 @@ namespace Alsaren.DataManager.Base
         {
             return GetParameter(param, defaultValue, time);
         }
+    }
+}
+
+namespace Alsaren.DataManager.Utilities
+{
+    public partial class NativeArray
+    {
+        /// <summary>The address offset bytes from the start.</summary>
+        public IntPtr Address(int offset) { return Start + offset; }
     }
 }
 
@@ -206,5 +218,59 @@ namespace Alsaren.CustomEventArgs
         public TimeStamp StopTime { get; set; }
 
         public string FilePath { get; set; }
+    }
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>The processing priority a mode asks for.</summary>
+    public enum ProcessPriority
+    {
+        Dop,
+    }
+}
+
+namespace Alsaren.DataManager.Base
+{
+    using Alsaren.DataManager.Infrastructure;
+
+    public partial class DataModelBase
+    {
+        /// <summary>The latest value of the parameter, whatever its type.</summary>
+        public bool TryGetParameter(RecordParams param, out object value)
+        {
+            return TryGetParameter(param, out value, TimeStamp.LastTime);
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Modes
+{
+    public partial class LiveModeRecord
+    {
+        /// <summary>The acquisition stream the mode's frames come in on.</summary>
+        public int StreamId { get; set; }
+    }
+}
+
+// The members below are also declared by the stand-in of issue6 (time-motion displays); keep one.
+namespace Alsaren.DataManager.Data
+{
+    public partial struct TimeStamp
+    {
+        public double Time => _value;
+    }
+}
+
+namespace Alsaren.DataManager.Render
+{
+    using Alsaren.DataManager.Modes;
+
+    public partial class RenderRecord
+    {
+        /// <summary>The mode records drawn through this render record.</summary>
+        public List<ModeRecord> ReferenceModes { get; } = new List<ModeRecord>();
+
+        public IList<ModeRecord> GetReferenceModes() { return ReferenceModes; }
     }
 }

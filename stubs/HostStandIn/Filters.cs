@@ -141,9 +141,9 @@ namespace Alsaren.DataManager.ImageBuffer
         }
 
         /// <summary>A frame over memory owned elsewhere, vectorIncrement bytes per vector.</summary>
-        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int vectorIncrement, int sampleSize, TimeStamp time)
+        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int vectorIncrement, int sampleSize, TimeStamp time, FrameBuffer frameBuffer = null)
         {
-            var frame = new Frame(time, new IVector3D(0, 0, 0), sampleSize, SampleTypeEnum.Unset);
+            var frame = new Frame(time, new IVector3D(0, 0, 0), sampleSize, SampleTypeEnum.Unset, frameBuffer);
             frame._data.Dispose();
             frame._data = NativeArray.Borrow(data, vectorIncrement * Math.Max(1, gridSize.Y) * Math.Max(1, gridSize.Z));
             frame.GridSize = gridSize;
