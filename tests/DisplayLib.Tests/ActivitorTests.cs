@@ -9,6 +9,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.Infrastructure.Collections;
+using Alsaren.ProcessUnits.DisplayLib.DopActivitor;
 using Alsaren.ProcessUnits.DisplayLib.ElastoActivitor;
 using Alsaren.ProcessUnits.DisplayLib.FlowActivitor;
 using Alsaren.ProcessUnits.DisplayLib.PWVActivitor;
@@ -142,6 +143,35 @@ namespace DisplayLib.Tests
             Assert.True(host.Unit.Initialize());
 
             Assert.Empty(host.Process(host.MakeFrame(7, new IVector3D(3, 1), 8, new byte[24])));
+        }
+
+        private static byte[] IQ16(params short[] values)
+        {
+            return values.SelectMany(BitConverter.GetBytes).ToArray();
+        }
+
+        [Fact]
+        public void DopActivitorGivesOneCentredSpectrumLinePerTimeLine()
+        {
+            var host = new ActivitorHost(new PluseSpectrumProImpl(new ImagePP()), ModeType.Doppler);
+            host.Mode.SetParameter(RecordParams.SampleMode, "1");
+            host.Mode.SetParameter(RecordParams.Dop_nVectors, 1);
+            host.Mode.RawInput.SetParameter(RecordParams.RawDataSampleType, (int)SampleTypeEnum.IQ);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.ShowSourceIndex, 0));
+            // Two time lines of three range samples, 16-bit I and Q.
+            var iq = IQ16(1, 2, -3, 4, 0, 0, 10, 20, 30, -40, 250, 250);
+
+            var lines = host.Process(host.MakeFrame(9, new IVector3D(3, 2), 4, iq));
+
+            // The library's line holds |I|+|Q| per range sample; the halves of the 96 output
+            // samples are swapped, so the line starts at sample 48.
+            Assert.Equal(2, lines.Count);
+            Assert.All(lines, l => Assert.Equal(SampleTypeEnum.FloatDataNCs, l.SampleType));
+            byte[] Centred(params byte[] line) => new byte[48].Concat(line).Concat(new byte[48 - line.Length]).ToArray();
+            Assert.Equal(Centred(3, 7, 0), lines[0].ToArray().Take(96).ToArray());
+            Assert.Equal(Centred(30, 70, 255), lines[1].ToArray().Take(96).ToArray());
         }
 
         [Fact]
