@@ -254,14 +254,6 @@ namespace Alsaren.DataManager.Modes
 }
 
 // The members below are also declared by the stand-in of issue6 (time-motion displays); keep one.
-namespace Alsaren.DataManager.Data
-{
-    public partial struct TimeStamp
-    {
-        public double Time => _value;
-    }
-}
-
 namespace Alsaren.DataManager.Render
 {
     using Alsaren.DataManager.Modes;

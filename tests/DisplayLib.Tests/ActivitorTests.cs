@@ -20,7 +20,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class ActivitorTests
+    public class ActivitorTests : NativeCallbackScope
     {
         [Fact]
         public void ElastoActivitorGivesTheStrainOfEachFramePair()

@@ -50,7 +50,7 @@ namespace DisplayLib.Tests
         }
     }
 
-    public class BModeFilterTests
+    public class BModeFilterTests : NativeCallbackScope
     {
         [Fact]
         public void CBISpeckleContrastMapsSamplesThroughTheSCurve()
@@ -82,6 +82,80 @@ namespace DisplayLib.Tests
 
             // Default CBI parameters: max 250, min 0, mu 30: 250 * ln(1 + 30 x / 255) / ln 31.
             Assert.Equal(new byte[] { 0, 185, 233, 250 }, output.ToArray().Take(4).ToArray());
+        }
+
+        [Fact]
+        public void LogCompressFilterCompressesAndPassesThroughWhenTurnedOff()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.LogCompressFilter.LogCompressFilterImpl(new ImagePP()), ModeType.BMode);
+            Assert.True(host.Unit.Initialize());
+            var data = new byte[] { 0, 100, 200, 255 };
+            host.PutFrame(1, new IVector3D(4, 1), SampleTypeEnum.GrayScale, data);
+
+            // Mu 30: 255 * ln(1 + 30 x / 255) / ln 31.
+            Assert.Equal(new byte[] { 0, 189, 238, 255 }, host.Unit.Update(1.0).ToArray().Take(4).ToArray());
+
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.EnablePostLogCompress, false));
+            host.PutFrame(2, new IVector3D(4, 1), SampleTypeEnum.GrayScale, data);
+            Assert.Equal(data, host.Unit.Update(2.0).ToArray().Take(4).ToArray());
+        }
+
+        [Fact]
+        public void SmoothFilterSmoothsLaterallyOnceASpatialLevelIsSet()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.SmoothFilter.SmoothFilterImpl(new ImagePP()), ModeType.BMode);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.SpatialFilterExLevel, 1);
+            // Two samples on each of three beams.
+            host.PutFrame(1, new IVector3D(2, 3), SampleTypeEnum.GrayScale, new byte[] { 10, 20, 40, 50, 100, 110 });
+
+            var output = host.Unit.Update(1.0);
+
+            // Level 1: each sample is the mean of the same sample on the beams beside it.
+            Assert.Equal(new byte[] { 25, 35, 50, 60, 70, 80 }, output.ToArray().Take(6).ToArray());
+        }
+
+        [Fact]
+        public void AtiFilterCutsTheRoiOutOfTheTissueFrame()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.AttenuationImage.AtiFilter(new ImagePP()), ModeType.ATI);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+            host.Record.ModeRecords.Add(tissue);
+            tissue.SetParameter(RecordParams.Grid_DopplerStart, (float)(System.Math.PI / 2));
+            tissue.SetParameter(RecordParams.Grid_DepthStart, 0f);
+            tissue.SetParameter(RecordParams.Grid_DepthEnd, 8f);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_LateralStart, 0f);
+            host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_LateralWidth, 50f);
+            host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_AxialStart, 4f);
+            host.Unit.SetParam(host.Mode, RecordParams.ATI_Ref_AxialWidth, 5f);
+            // Eight samples on each of four beams, sample s of beam b holding 10 b + s.
+            var frame = tissue.RawInput.CreateFrame(new TimeStamp(1), new IVector3D(8, 4), SampleTypeEnum.GrayScale);
+            frame.CopyFrom(Enumerable.Range(0, 32).Select(i => (byte)(i / 8 * 10 + i % 8)).ToArray());
+
+            Assert.Null(host.Unit.Update(1.0));
+
+            // Lateral -25..25 degrees of a 90 degree sector: beams 0 to 2; axial 1.5..6.5 of 8: samples 1 to 5.
+            var output = host.Mode.ProcessingOutput.GetFrame(new TimeStamp(1));
+            Assert.Equal(new IVector3D(5, 3), output.GridSize);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 11, 12, 13, 14, 15, 21, 22, 23, 24, 25 }, output.ToArray().Take(15).ToArray());
+        }
+
+        [Fact]
+        public void TissueCorrFilterPassesFramesThroughWithoutAPersistenceTable()
+        {
+            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl(new ImagePP()), ModeType.Tissue2D);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.CrossPersistenceEnable, true));
+            host.PutFrame(1, new IVector3D(3, 2), SampleTypeEnum.GrayScale, new byte[] { 1, 2, 3, 4, 5, 6 });
+            var first = host.Unit.Update(1.0);
+            host.PutFrame(2, new IVector3D(3, 2), SampleTypeEnum.GrayScale, new byte[] { 9, 8, 7, 6, 5, 4 });
+
+            var second = host.Unit.Update(2.0);
+
+            Assert.True(host.Mode.GetParameter<bool>(RecordParams.CrossPersistenceEnable));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, first.ToArray().Take(6).ToArray());
+            Assert.Equal(new byte[] { 9, 8, 7, 6, 5, 4 }, second.ToArray().Take(6).ToArray());
         }
     }
 }
