@@ -141,7 +141,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
                         param = (float)val;
                     }
                     else if (paramName == RecordParams.RecordParamSampleVolum || 
-                        paramName == RecordParams.RecordParamUltrasoundVelocityGain)
+                        paramName == RecordParams.RecordParamUltrasoundVelocityGain || paramName == RecordParams.Dop_OutputDataSize)
                     {
                         // The cast truncates toward zero, so a native value of 2.7 is returned as
                         // the int 2.
@@ -150,6 +150,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
                     else if(paramName == RecordParams.RecordParamDopCinTblMode)
                     {
                         param = (double)val; 
+                    }
+                    else
+                    {
+                        param = val;
                     }
                 }
             }

@@ -4,7 +4,8 @@
  * dataVector32, else complex 32-bit samples through dataVector64, vectorSampleIncrement samples
  * apart): its audio is one complex float sample, the sum over the range gate, and its spectrum
  * line holds |I|+|Q| of each range sample (up to 256, saturating at 255); every line is enough
- * for a spectrum line. Playing audio does nothing; no parameter names are reported. */
+ * for a spectrum line. Playing audio does nothing. The parameters it reports taking are the pulse
+ * repetition frequency under the two names the processors read it back by. */
 #include <stdint.h>
 #include "common.h"
 
@@ -126,9 +127,15 @@ EXPORT int PDA_GetSpectrum(void *handle, uint8_t *addr, double *time)
     return 1;
 }
 
+/* RecordParams.PRF and RecordParams.UdPriFrequency of the host stand-in. */
+static const int taken_params[] = { 920, 1686 };
+
 EXPORT int PDA_GetParamsEnum(void *handle, int has_other_params, int is_cw_mode, int *names, int size)
 {
-    return 0;
+    int n = 0;
+    for (; n < (int)(sizeof(taken_params) / sizeof(taken_params[0])) && n < size; n++)
+        names[n] = taken_params[n];
+    return n;
 }
 
 EXPORT void PDA_StopPlaying(void *handle)

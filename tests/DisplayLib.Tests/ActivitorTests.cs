@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Alsaren.CustomEventArgs;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
@@ -172,6 +173,45 @@ namespace DisplayLib.Tests
             byte[] Centred(params byte[] line) => new byte[48].Concat(line).Concat(new byte[48 - line.Length]).ToArray();
             Assert.Equal(Centred(3, 7, 0), lines[0].ToArray().Take(96).ToArray());
             Assert.Equal(Centred(30, 70, 255), lines[1].ToArray().Take(96).ToArray());
+        }
+
+        [Fact]
+        public void DopActivitorDropsAPartlyFilledSpectrumFrameAfterAJump()
+        {
+            var host = new ActivitorHost(new PluseSpectrumProImpl(new ImagePP()), ModeType.Doppler);
+            host.Mode.SetParameter(RecordParams.SampleMode, "1");
+            host.Mode.SetParameter(RecordParams.Dop_nVectors, 2);
+            host.Mode.SetParameter(RecordParams.PRF, 1000d);
+            host.Mode.RawInput.SetParameter(RecordParams.RawDataSampleType, (int)SampleTypeEnum.IQ);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            var grid = new IVector3D(1, 1);
+
+            // One line lasts 1 ms at 1000 Hz; the 999 ms gap before the second frame is a jump.
+            var lines = host.Process(host.MakeFrame(1, grid, 4, IQ16(1, 1)), host.MakeFrame(2, grid, 4, IQ16(2, 2)),
+                host.MakeFrame(2.001, grid, 4, IQ16(3, 3)));
+
+            Assert.Equal(4, lines.Single().ToArray()[48]);
+        }
+
+        [Fact]
+        public void DopAudioPlayPlaysWithoutMakingFrames()
+        {
+            var host = new HostDrive(new DopAudioPlayImpl(new ImagePP()), ModeType.DopplerAudio);
+            host.Record.SetParameter(RecordParams.InstanceId, 6000);
+            host.Mode.SetParameter(RecordParams.AudioDataFormat, "0");
+            host.Mode.SetParameter(RecordParams.UdPriFrequency, 4000d);
+            Assert.True(host.Unit.Initialize());
+            Assert.Equal(ParamResult.SetSuccess, host.Unit.SetParam(host.Mode, RecordParams.EnableTFAudio, true));
+            host.PutFrame(1, new IVector3D(4, 1), SampleTypeEnum.IQ, new byte[16]);
+            host.PutFrame(1.001, new IVector3D(4, 1), SampleTypeEnum.IQ, new byte[16]);
+
+            Assert.Null(host.Unit.Update(1.0));
+            Assert.Null(host.Unit.Update(1.001));
+            Assert.Equal(0, host.Mode.ProcessingOutput.Count);
+            Assert.Equal(20, host.Mode.GetParameter<int>(RecordParams.Dopamplifier));
+            var store = new StoreDopplerAudioArgs { StartTime = 0, StopTime = 2, FilePath = "audio.wav" };
+            Assert.Equal(ParamResult.SetSuccess, host.Unit.SetParam(host.Mode, RecordParams.StoreDopplerAudio1, store));
         }
 
         [Fact]
