@@ -30,6 +30,7 @@ namespace Alsaren.DataManager.Utilities
             {
                 Marshal.FreeHGlobal(Start);
                 Start = IntPtr.Zero;
+                Length = 0;
             }
             GC.SuppressFinalize(this);
         }

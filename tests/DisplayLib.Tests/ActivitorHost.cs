@@ -18,10 +18,16 @@ namespace DisplayLib.Tests
             Unit = unit;
             Mode = new LiveModeRecord(kind);
             Record.ModeRecords.Add(Mode);
-            unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
-            unit.SetLinkParam(ProcessorCmdEnum.InputItem, Mode);
-            unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
-            unit.SetLinkParam(ProcessorCmdEnum.FrameProcessing, true);
+            Link();
+        }
+
+        /// <summary>Links the unit to the record and its live mode, as after creating or clearing it.</summary>
+        public void Link()
+        {
+            Unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
+            Unit.SetLinkParam(ProcessorCmdEnum.InputItem, Mode);
+            Unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+            Unit.SetLinkParam(ProcessorCmdEnum.FrameProcessing, true);
         }
 
         public IProcessUnit Unit { get; }

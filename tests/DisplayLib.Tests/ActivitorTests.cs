@@ -53,6 +53,12 @@ namespace DisplayLib.Tests
             Assert.True(host.Unit.Initialize());
             var grid = new IVector3D(2, 1);
 
+            host.Process(host.MakeFrame(0, grid, 1, new byte[] { 9, 9 }), host.MakeFrame(0.5, grid, 1, new byte[] { 0, 0 }));
+            // Cleared and set up again, as when the host switches modes: the earlier results are dropped.
+            host.Unit.Clear();
+            host.Link();
+            Assert.True(host.Unit.Initialize());
+
             var outputs = host.Process(host.MakeFrame(1, grid, 1, new byte[] { 0, 0 }),
                 host.MakeFrame(2, grid, 1, new byte[] { 100, 3 }), host.MakeFrame(3, grid, 1, new byte[] { 40, 3 }));
 
