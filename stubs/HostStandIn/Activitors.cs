@@ -1,5 +1,6 @@
 // Stand-in for the host: what the activitor units (elasto, shear wave, TherapyI, flow, Doppler,
-// pulse wave velocity) use of it: push settings, frame identities and the neighbours of a frame.
+// pulse wave velocity) use of it: push settings, frame data ids and focus, parameter reads, the
+// frames of a time range, Doppler audio file arguments.
 using System;
 using System.Collections.Generic;
 using System.Linq;
