@@ -91,15 +91,8 @@ namespace Alsaren.DataManager.Data
 {
     public partial struct IVector3D
     {
-        public static readonly IVector3D Zero = new IVector3D(0, 0, 0);
-
         /// <summary>One vector of x samples.</summary>
         public IVector3D(int x) : this(x, 1, 1) { }
-    }
-
-    public partial struct DVector3D
-    {
-        public static readonly DVector3D Zero = new DVector3D(0, 0, 0);
     }
 }
 
@@ -109,24 +102,9 @@ namespace Alsaren.DataManager.Base
 
     public partial class DataModelBase
     {
-        public T GetParameter<T>(RecordParams param, TimeStamp time, ParamCategoryEnum category)
-        {
-            return GetParameter(param, default(T), time);
-        }
-
-        public T GetDirectValue<T>(RecordParams param, T defaultValue)
-        {
-            return GetParameter(param, defaultValue, TimeStamp.LastTime);
-        }
-
         public T GetDirectValue<T>(RecordParams param, TimeStamp time)
         {
             return GetParameter(param, default(T), time);
-        }
-
-        public T GetDirectValue<T>(RecordParams param, TimeStamp time, T defaultValue)
-        {
-            return GetParameter(param, defaultValue, time);
         }
     }
 }
@@ -137,45 +115,6 @@ namespace Alsaren.DataManager.Utilities
     {
         /// <summary>The address offset bytes from the start.</summary>
         public IntPtr Address(int offset) { return Start + offset; }
-    }
-}
-
-namespace Alsaren.Infrastructure.UtilityService
-{
-    public partial class AsyncTaskManager
-    {
-        public void QueueUserWorkItem(Action work)
-        {
-            QueueUserWorkItem(_ => work(), null);
-        }
-
-        /// <summary>Waits for all queued work, looking every pollMilliseconds.</summary>
-        public void CompletedAllTask(int pollMilliseconds)
-        {
-            while (Busy)
-            {
-                System.Threading.Thread.Sleep(pollMilliseconds);
-            }
-            CompletedAllTask();
-        }
-    }
-}
-
-namespace Alsaren.DataManager.Data
-{
-    public partial struct TimeStamp
-    {
-        /// <summary>A span scaled, e.g. a duration times a rate.</summary>
-        public static TimeStamp operator *(TimeStamp a, double b) { return new TimeStamp(a._value * b); }
-    }
-
-    /// <summary>Comparisons of real numbers within a small tolerance.</summary>
-    public static partial class DoubleExtensions
-    {
-        public static bool NearlyEqual(this double a, double b)
-        {
-            return Math.Abs(a - b) < 1e-6;
-        }
     }
 }
 
@@ -228,20 +167,6 @@ namespace Alsaren.DataManager.Infrastructure
     public enum ProcessPriority
     {
         Dop,
-    }
-}
-
-namespace Alsaren.DataManager.Base
-{
-    using Alsaren.DataManager.Infrastructure;
-
-    public partial class DataModelBase
-    {
-        /// <summary>The latest value of the parameter, whatever its type.</summary>
-        public bool TryGetParameter(RecordParams param, out object value)
-        {
-            return TryGetParameter(param, out value, TimeStamp.LastTime);
-        }
     }
 }
 

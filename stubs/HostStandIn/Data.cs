@@ -20,11 +20,11 @@ namespace Alsaren.DataManager.Data
 
         public double Value => _value;
 
-        public static explicit operator double(TimeStamp t) { return t._value; }
+        public static implicit operator double(TimeStamp t) { return t._value; }
 
         public static implicit operator TimeStamp(double value) { return new TimeStamp(value); }
 
-        public static TimeStamp operator -(TimeStamp a, TimeStamp b) { return new TimeStamp(a._value - b._value); }
+        public static double operator -(TimeStamp a, TimeStamp b) { return a._value - b._value; }
 
         public static TimeStamp operator +(TimeStamp a, TimeStamp b) { return new TimeStamp(a._value + b._value); }
 

@@ -23,13 +23,18 @@ namespace Alsaren.DataManager.Infrastructure
         GreaterOrEqual,
         /// <summary>The nearest frame in the direction whose data id differs from this frame's.</summary>
         DataId,
-        Backward,
+        /// <summary>The frame just before in time, one step of a walk back.</summary>
         PastSearch,
-        Next,
+        /// <summary>The frame just after in time, one step of a walk forward.</summary>
         FutureSearch,
-        /// <summary>The frame allocated just before in the same buffer.</summary>
-        PreviousSibling,
+        /// <summary>The frame just after in time.</summary>
+        Next,
+        /// <summary>The frame just before in time.</summary>
+        Backward,
+        /// <summary>A neighbouring input frame (see the input frame search).</summary>
         InputFrame,
+        /// <summary>The frame allocated just before this one.</summary>
+        PreviousSibling,
     }
 
     /// <summary>The parts of a mode record that changed, queued for its consumers.</summary>
@@ -130,20 +135,22 @@ namespace Alsaren.DataManager.ImageBuffer
 
         public void SetVolumeLocation(int location) { _volumeLocation = location; }
 
-        /// <summary>Takes the description of another frame: times, data id, processing level, volume slice.</summary>
+        /// <summary>
+        /// Takes the description of another frame: times, data id, volume slice. The processing
+        /// level stays the frame's own (the VFU transformer stamps its input with its output's).
+        /// </summary>
         public void CopyProfile(Frame source)
         {
             FrameTime = source.FrameTime;
             Time1 = source.Time1;
             DataId = source.DataId;
-            ProcessLevel = source.ProcessLevel;
             _volumeLocation = source._volumeLocation;
         }
 
         /// <summary>A frame over memory owned elsewhere, vectorIncrement bytes per vector.</summary>
-        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int vectorIncrement, int sampleSize, TimeStamp time, FrameBuffer frameBuffer = null)
+        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int vectorIncrement, int sampleSize, TimeStamp time)
         {
-            var frame = new Frame(time, new IVector3D(0, 0, 0), sampleSize, SampleTypeEnum.Unset, frameBuffer);
+            var frame = new Frame(time, new IVector3D(0, 0, 0), sampleSize, SampleTypeEnum.Unset);
             frame._data.Dispose();
             frame._data = NativeArray.Borrow(data, vectorIncrement * Math.Max(1, gridSize.Y) * Math.Max(1, gridSize.Z));
             frame.GridSize = gridSize;
@@ -350,5 +357,17 @@ namespace Alsaren.DataManager.Processing
         {
             SetSampleType(sampleType, (double)time);
         }
+    }
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>What a volume filter's input connection carries.</summary>
+    public enum ConnectionTypeEnum
+    {
+        TissueAndFlow2DFrames,
+        StichedVolume,
+        Flow3DFrames,
+        Flow3DRamp,
     }
 }
