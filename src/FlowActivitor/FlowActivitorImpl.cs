@@ -67,8 +67,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowActivitor
 
         protected override Frame Execute(TimeStamp dmTimeStamp, bool getInput)
         {
-            bool bNewConfig, bNewGeom;
-            if (!PreExecute(dmTimeStamp, out bNewConfig, out bNewGeom, getInput))
+            if (!PreExecute(dmTimeStamp, out _, out _, getInput))
                 return null;
 
             var time = _inputFrame.FrameTime;

@@ -62,8 +62,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.PWVActivitor
 
         protected override Frame Execute(TimeStamp dmTimeStamp, bool getInput)
         {
-            bool bNewConfig, bNewGeom;
-            if (!PreExecute(dmTimeStamp, out bNewConfig, out bNewGeom, getInput))
+            if (!PreExecute(dmTimeStamp, out _, out _, getInput))
                 return null;
 
             var inputGrid = _inputFrame.GridSize;
