@@ -216,11 +216,12 @@ namespace Alsaren.Infrastructure.Utilities
     }
 }
 
-namespace Alsaren.Utilities
+namespace Alsaren.DataManager.Data
 {
-    using Alsaren.DataManager.Data;
-
-    /// <summary>Comparisons of real numbers within a small tolerance.</summary>
+    /// <summary>
+    /// Comparisons of real numbers within a small tolerance; in the namespace every file that
+    /// calls them names (the compounding units, DopAudioPlay, the time-motion displays).
+    /// </summary>
     public static partial class NumericExtension
     {
         public static bool NearlyEqual(this double a, double b)
@@ -228,6 +229,11 @@ namespace Alsaren.Utilities
             return Math.Abs(a - b) < 1e-6;
         }
     }
+}
+
+namespace Alsaren.Utilities
+{
+    using Alsaren.DataManager.Data;
 
     public static partial class NumericTools
     {
