@@ -4,7 +4,7 @@ using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Process;
-using Alsaren.ProcessMgr;
+using ProcessMgr;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.API;
 using Alsaren.Infrastructure.Collections;
@@ -511,7 +511,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SWEI
             else
                 algorithmParam.roiCenter = (float)_inputProcessCache.GetDirectValue<DVector3D>(RecordParams.SWEIROIBeginPos3D, time).X;
 
-            algorithmParam.soundVel = (float)_record.GetDirectValue<double>(RecordParams.SoundVel, 1540);
+            algorithmParam.soundVel = (float)_record.GetDirectValue<double>(RecordParams.SoundVel, 1540d);
             algorithmParam.prf = (float)_modeRecord.GetDirectValue<double>(RecordParams.PRF, time);
             algorithmParam.freq = _modeRecord.GetParameter<float>(RecordParams.SWEIFreq, 0f, time);
             algorithmParam.pushParams = _modeRecord.GetParameter<PushSetting>(RecordParams.PushSetting, PushSetting.Invalid, time).Clone();
