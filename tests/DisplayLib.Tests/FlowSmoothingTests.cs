@@ -88,5 +88,30 @@ namespace DisplayLib.Tests
             host.Unit.GetParam(host.Mode, RecordParams.VMIFilterWidth, out var width);
             Assert.Equal(("Gaussian", 1, 5), ((string)type, (int)mode, (int)width));
         }
+
+        [Fact]
+        public void TwoDimensionalLowPassAveragesTheKernelInsideTheFrame()
+        {
+            var lowPass = new TwoDimensionalLowPassAlgorithm();
+            lowPass.SetParam(RecordParams.VMIFilterSum, 1);
+            lowPass.SetParam(RecordParams.VMIFilterMNG, 2.0);
+            // One vector of three samples; a 1 x 3 boxcar, doubled.
+            var input = System.Runtime.InteropServices.Marshal.AllocHGlobal(6);
+            var output = System.Runtime.InteropServices.Marshal.AllocHGlobal(24);
+            try
+            {
+                System.Runtime.InteropServices.Marshal.Copy(Words(30, 60, 90), 0, input, 6);
+                lowPass.Process(input, output, new IVector3D(3, 1), 6);
+                var result = new double[3];
+                System.Runtime.InteropServices.Marshal.Copy(output, result, 0, 3);
+                // The edges average only the two samples inside the frame.
+                Assert.Equal(new[] { 90.0, 120.0, 150.0 }, result);
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(input);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(output);
+            }
+        }
     }
 }
