@@ -42,7 +42,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
         /// </summary>
         private const int MaxRealtimeErrorLogCount = 200;
 
-        private ProcessUnitParam<IVector3D> _gridSize = new ProcessUnitParam<IVector3D>();
+        private ProcessUnitParam<IVector3D> _gridSize;
         protected Record _record;
         protected ProcessingCache _outputProcessCache;
         protected RenderRecord _renderRecord;
