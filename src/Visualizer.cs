@@ -798,6 +798,15 @@ namespace Alsaren.ProcessUnits.DisplayLib
         }
 
         /// <summary>
+        /// A visualizer draws what its inputs hold up to a time; a frame given directly is drawn
+        /// at its own time.
+        /// </summary>
+        public override Frame Execute(Frame inputFrame)
+        {
+            return Execute(inputFrame.FrameTime);
+        }
+
+        /// <summary>
         /// An uninitialized unit, or an invalid viewport when validation is on, reports
         /// ImageRedrawed so the caller skips the update without treating it as an error. A missing
         /// render manager is an error.

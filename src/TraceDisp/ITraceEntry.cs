@@ -40,7 +40,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TraceDisp
         /// </summary>
         /// <param name="dmObj">DataModelBase</param>
         /// <param name="category">category</param>
-        void ReadStateFromDataManager(DataModelBase dmObj, Alsaren.DataManager.ParamCategoryEnum category);
+        void ReadStateFromDataManager(DataModelBase dmObj, Alsaren.DataManager.Infrastructure.ParamCategoryEnum category);
 
         /// <summary>
         /// Reset TracePoints
@@ -53,7 +53,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TraceDisp
         /// </summary>
         /// <param name="dmObj">Base Object</param>
         /// <param name="category">category</param>
-        void SaveStateToDataManager(DataModelBase dmObj, Alsaren.DataManager.ParamCategoryEnum category);
+        void SaveStateToDataManager(DataModelBase dmObj, Alsaren.DataManager.Infrastructure.ParamCategoryEnum category);
 
         /// <summary>
         /// Set Dmr Param

@@ -6,6 +6,7 @@ using System.Threading;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes.Trace;
 using Alsaren.DataManager.Modes.TriggerR;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Alsaren.DataManager.Data;
+using Alsaren.DataManager.API;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Threads;
 

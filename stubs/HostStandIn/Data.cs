@@ -12,15 +12,15 @@ namespace Alsaren.DataManager.Data
         private readonly double _value;
 
         public static readonly TimeStamp ErrorTime = new TimeStamp(-1e22);
-        public static readonly TimeStamp FirstTime = new TimeStamp(-1e21);
-        public static readonly TimeStamp LastTime = new TimeStamp(1e21);
+        public const double FirstTime = -1e21;
+        public const double LastTime = 1e21;
         public static readonly TimeStamp Zero = new TimeStamp(0);
 
         public TimeStamp(double value) { _value = value; }
 
         public double Value => _value;
 
-        public static explicit operator double(TimeStamp t) { return t._value; }
+        public static implicit operator double(TimeStamp t) { return t._value; }
 
         public static implicit operator TimeStamp(double value) { return new TimeStamp(value); }
 
@@ -104,6 +104,12 @@ namespace Alsaren.DataManager.Data
 
         public override string ToString() { return $"({X},{Y},{Z})"; }
     }
+
+}
+
+namespace Alsaren.DataManager.API
+{
+    using Alsaren.DataManager.Data;
 
     /// <summary>A notification from a data model: what changed, who sent it and a value.</summary>
     public partial class DataManageMessage

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.API;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Render;
@@ -34,7 +35,7 @@ namespace Alsaren.DataManager.Records
     }
 }
 
-namespace Alsaren.DataManager.Modes
+namespace Alsaren.DataManager.Infrastructure
 {
     /// <summary>The kind of a mode record, compared by reference.</summary>
     public sealed partial class ModeType
@@ -73,6 +74,10 @@ namespace Alsaren.DataManager.Modes
         public override string ToString() { return Description; }
     }
 
+}
+
+namespace Alsaren.DataManager.Modes
+{
     /// <summary>One mode of a record: its raw input, its processing output and where it renders.</summary>
     public partial class ModeRecord : DataModelBase
     {

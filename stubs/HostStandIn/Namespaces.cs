@@ -221,7 +221,6 @@ namespace Data { internal static class NamespaceMarker { } }
 namespace DataEx.Calc { internal static class NamespaceMarker { } }
 namespace DataEx.Peak { internal static class NamespaceMarker { } }
 namespace DataManager.GraphTransform { internal static class NamespaceMarker { } }
-namespace Debug { internal static class NamespaceMarker { } }
 namespace DeviceIntf { internal static class NamespaceMarker { } }
 namespace DisplayLib.DisplayCommon { internal static class NamespaceMarker { } }
 namespace Drawing { internal static class NamespaceMarker { } }
