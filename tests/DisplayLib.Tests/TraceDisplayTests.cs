@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.Linq;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes.Trace;
+using Alsaren.DataManager.Process;
+using Alsaren.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib.TraceDisp;
+using Xunit;
+
+namespace DisplayLib.Tests
+{
+    public class TraceDisplayTests
+    {
+        private static (DisplayDrive host, TraceRecord ecg) LiveTrace()
+        {
+            var host = new DisplayDrive(new TraceDispImpl(new ImagePP()), ModeType.Trace, 100, 40);
+            var ecg = new TraceRecord();
+            host.Record.TraceRecords.Add(ecg);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Acquisition);
+            return (host, ecg);
+        }
+
+        [Fact]
+        public void TraceDispSweepsTheEcgSamplesAcrossTheViewport()
+        {
+            var (host, ecg) = LiveTrace();
+            // 4 s across 100 pixels: one sample in the middle of each pixel up to 2 s.
+            for (var i = 0; i < 50; i++)
+                ecg.AddSample(0.02 + i * 0.04, new TraceDataInfo(i * 40 - 1000, 0, 0));
+            host.Mode.SetParameter(RecordParams.LastTimeStamp, 2.0);
+
+            host.Unit.Update(2.0);
+
+            var points = (List<DPoint>)host.Get(RecordParams.EcgTracePoints);
+            Assert.Equal(51, points.Count);
+            // A pixel shows the last sample before its time; pixel 0 the first one.
+            var entry = new ECGTraceEntry(ecg);
+            for (var p = 0; p <= 50; p++)
+            {
+                Assert.Equal(p / 100.0, points[p].X, 9);
+                Assert.Equal(entry.ValueToDisplay(System.Math.Max(0, p - 1) * 40 - 1000), points[p].Y, 9);
+            }
+            Assert.Equal(50, host.Get(RecordParams.BoldPosition));
+        }
+
+        [Fact]
+        public void SamplesFoldedIntoOnePixelKeepTheLargerMagnitude()
+        {
+            var (host, ecg) = LiveTrace();
+            ecg.AddSample(0.02, new TraceDataInfo(10, 0, 0));
+            ecg.AddSample(0.05, new TraceDataInfo(40, 0, 0));
+            ecg.AddSample(0.07, new TraceDataInfo(-90, 0, 0));
+            host.Mode.SetParameter(RecordParams.LastTimeStamp, 0.12);
+
+            host.Unit.Update(0.12);
+
+            var entry = new ECGTraceEntry(ecg);
+            var y = ((List<DPoint>)host.Get(RecordParams.EcgTracePoints)).Select(p => p.Y).ToArray();
+            Assert.Equal(new[] { 10, 10, -90, -90 }.Select(v => entry.ValueToDisplay(v)), y);
+        }
+    }
+}
