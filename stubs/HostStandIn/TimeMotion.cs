@@ -96,9 +96,6 @@ namespace Alsaren.DataManager.Records
 
     public partial class Record
     {
-        /// <summary>The mode records of the record.</summary>
-        public IList<Modes.ModeRecord> Modes => ModeRecords;
-
         /// <summary>The physiological traces, index by TraceTypeEnum.</summary>
         public List<TraceRecord> TraceRecords { get; } = new List<TraceRecord>();
 
@@ -322,11 +319,6 @@ namespace Alsaren.DataManager.Base
             return GetParameter(param, defaultValue);
         }
 
-        public bool TryGetParameter<T>(ParamCategoryEnum category, RecordParams param, out T value)
-        {
-            return TryGetParameter(param, out value);
-        }
-
         /// <summary>A parameter kept for a time interval: the value set at the interval's end, else value stays.</summary>
         public bool TryGetParameter<T>(RecordParams param, TimeInterval interval, ref T value, TimeStamp time)
         {
@@ -437,16 +429,16 @@ namespace Alsaren.DataManager.Utilities
 
 namespace Alsaren.Infrastructure
 {
-    using System.Runtime.InteropServices;
+    public static partial class ServiceManager
+    {
+        /// <summary>The host's services by interface.</summary>
+        public static ServiceRegistry Instance { get; } = new ServiceRegistry();
+    }
 
     /// <summary>The host's services by interface; the stand-in holds those registered with it.</summary>
-    public partial class ServiceManager
+    public partial class ServiceRegistry
     {
         private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
-
-        public static ServiceManager Instance { get; } = new ServiceManager();
-
-        public static OsInfo Os { get; } = new OsInfo();
 
         public T GetService<T>() where T : class
         {
@@ -471,12 +463,6 @@ namespace Alsaren.Infrastructure
                 _services.Remove(typeof(T));
             }
         }
-    }
-
-    /// <summary>The operating system this runs on.</summary>
-    public partial class OsInfo
-    {
-        public bool IsWin() { return RuntimeInformation.IsOSPlatform(OSPlatform.Windows); }
     }
 }
 
