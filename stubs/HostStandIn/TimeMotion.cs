@@ -319,9 +319,22 @@ namespace Alsaren.DataManager.Base
             return GetParameter(param, defaultValue);
         }
 
-        /// <summary>A parameter kept for a time interval: the value set at the interval's end, else value stays.</summary>
+        /// <summary>
+        /// A value handed in holding a time interval comes back holding how often the parameter
+        /// changed within it (the change times); otherwise the value set at the interval's end.
+        /// </summary>
         public bool TryGetParameter<T>(RecordParams param, TimeInterval interval, ref T value, TimeStamp time)
         {
+            if (value is TimeInterval)
+            {
+                lock (_parameters)
+                {
+                    var changes = _parameters.TryGetValue(param, out var list)
+                        ? list.Count(p => p.Key > interval.Start && p.Key <= interval.End) : 0;
+                    value = (T)(object)changes;
+                }
+                return true;
+            }
             if (!TryGetParameter(param, out T found, interval.End))
                 return false;
             value = found;

@@ -1,0 +1,55 @@
+using System.Linq;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Render;
+using Alsaren.ProcessUnits.DisplayLib.DopTraceDisp;
+using Xunit;
+
+namespace DisplayLib.Tests
+{
+    public class DopplerTraceTests
+    {
+        /// <summary>A spectrum of 64 bins: bin 0 zero velocity, flow towards the probe in the last bins.</summary>
+        internal static byte[] Spectrum(int flowBins, byte level = 200)
+        {
+            var line = new byte[64];
+            for (var j = 1; j <= flowBins; j++)
+                line[64 - j] = level;
+            return line;
+        }
+
+        [Fact]
+        public void DopTraceDispTracesThePeakVelocityOfTheSpectra()
+        {
+            var host = new DisplayDrive(new DopTraceDispImpl(0, new ImagePP()), ModeType.Doppler, 100, 64);
+            var dopDisp = new RenderCache { Description = "DopDisp", Index = 0 };
+            dopDisp.SetParameter(RecordParams.Baseline, 0.5);
+            dopDisp.SetParameter(RecordParams.GeomIntervalEnum, new TimeInterval(-0.63, 0.63));
+            host.Mode.RenderRecord.RenderCaches.Add(dopDisp);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            host.Unit.SetParam(host.Mode, RecordParams.DopTraceEnable, true);
+            // One spectrum in the middle of each pixel (4 s over 100 pixels) up to 2 s.
+            for (var i = 0; i < 50; i++)
+            {
+                var frame = host.Mode.RawInput.CreateFrame(new TimeStamp(0.02 + i * 0.04), new IVector3D(64, 1), SampleTypeEnum.Byte);
+                frame.CopyFrom(Spectrum(20));
+            }
+            host.Mode.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+
+            host.Unit.Update(2.0);
+
+            // The velocity range 1.26 over 63 rows: 0.02 a row, baseline at row 31; values are velocity x 100.
+            var line = (DVector3D[])host.Get(RecordParams.DopTraceEvenLine0);
+            var rowsAbove = line.Select(p => 31 - (int)System.Math.Round((0.63 - p.Y / 100) / 0.02)).ToArray();
+            var width = (int)line[0].X;
+            Assert.Equal(100, width);
+            // Swept pixels 0..50 (2 s): the peak at the edge of the 20 flow bins, the mean near their middle.
+            Assert.All(rowsAbove.Skip(2).Take(51), r => Assert.InRange(r, 19, 20));
+            Assert.All(rowsAbove.Skip(2 + width).Take(51), r => Assert.InRange(r, 10, 11));
+            Assert.Equal(-4.0, line[2].X, 9);
+        }
+    }
+}
