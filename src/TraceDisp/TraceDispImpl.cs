@@ -8,6 +8,7 @@ using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Modes.Trace;
 using Alsaren.DataManager.Modes.TriggerR;
 using Alsaren.DataManager.Process;

@@ -37,10 +37,10 @@ namespace Alsaren.DataManager.Records
     }
 }
 
-namespace Alsaren.DataManager.Infrastructure
+namespace Alsaren.DataManager.Modes
 {
     /// <summary>The kind of a mode record, compared by reference.</summary>
-    public sealed partial class ModeType : Modes.ModeTypeBase
+    public sealed partial class ModeType : ModeTypeBase
     {
         public static readonly ModeType BMode = new ModeType("BMode", false, true, 2);
         public static readonly ModeType Tissue2D = new ModeType("Tissue2D", false, true, 2);
@@ -73,10 +73,6 @@ namespace Alsaren.DataManager.Infrastructure
         public override string ToString() { return Description; }
     }
 
-}
-
-namespace Alsaren.DataManager.Modes
-{
     /// <summary>One mode of a record: its raw input, its processing output and where it renders.</summary>
     public partial class ModeRecord : DataModelBase
     {

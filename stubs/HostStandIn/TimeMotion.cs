@@ -155,25 +155,11 @@ namespace Alsaren.Infrastructure.Interfaces
 
 namespace Alsaren.DataManager.Data
 {
-    /// <summary>A point or size with up to three real coordinates.</summary>
     public partial struct DVector3D
     {
         public static readonly DVector3D Zero = new DVector3D(0, 0, 0);
 
-        public DVector3D(double x, double y = 0, double z = 0)
-        {
-            X = x;
-            Y = y;
-            Z = z;
-        }
-
-        public double X { get; set; }
-
-        public double Y { get; set; }
-
-        public double Z { get; set; }
-
-        public override string ToString() { return $"({X},{Y},{Z})"; }
+        public DVector3D(double x) : this(x, 0, 0) { }
     }
 }
 
@@ -436,45 +422,6 @@ namespace Alsaren.DataManager.Utilities
         {
             get => ((int*)_start)[index];
             set => ((int*)_start)[index] = value;
-        }
-    }
-}
-
-namespace Alsaren.Infrastructure
-{
-    public static partial class ServiceManager
-    {
-        /// <summary>The host's services by interface.</summary>
-        public static ServiceRegistry Instance { get; } = new ServiceRegistry();
-    }
-
-    /// <summary>The host's services by interface; the stand-in holds those registered with it.</summary>
-    public partial class ServiceRegistry
-    {
-        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
-
-        public T GetService<T>() where T : class
-        {
-            lock (_services)
-            {
-                return _services.TryGetValue(typeof(T), out var service) ? (T)service : null;
-            }
-        }
-
-        public void AddService<T>(T service) where T : class
-        {
-            lock (_services)
-            {
-                _services[typeof(T)] = service;
-            }
-        }
-
-        public void RemoveService<T>() where T : class
-        {
-            lock (_services)
-            {
-                _services.Remove(typeof(T));
-            }
         }
     }
 }

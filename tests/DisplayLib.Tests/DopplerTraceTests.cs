@@ -2,6 +2,7 @@ using System.Linq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Render;
 using Alsaren.ProcessUnits.DisplayLib.DopTraceDisp;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Modes.Trace;
 using Alsaren.DataManager.Process;
 using Alsaren.DataTypes;
