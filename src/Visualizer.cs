@@ -497,7 +497,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
         /// is GTIndependent whenever an init is needed, otherwise RedrawAll, and that includes the
         /// case where both arguments are false.
         /// </summary>
-        protected virtual ProcessMgr.ParamResult ParamsChanged(bool swSconvInitNeeded, bool redrawAll)
+        protected virtual ProcessMgr.ParamResult ParamsChanged(bool swSconvInitNeeded = true, bool redrawAll = true)
         {
             //no change, just set the parameter for the case
             //that it is in a transaction

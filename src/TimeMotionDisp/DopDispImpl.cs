@@ -17,6 +17,8 @@ using Alsaren.DataManager.Render;
 using Alsaren.Infrastructure;
 using Alsaren.ProcessUnits.DisplayLib.DopActivitor;
 using Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp.TimeMotionSwSconv;
+using ProcessMgr;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 {
@@ -28,7 +30,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
         /// <summary>
         /// 多普勒Hole大小
         /// </summary>
-        private const long DopplerHoleSize = 3;
+        private const int DopplerHoleSize = 3;
 
         #region 成员
 

@@ -15,6 +15,7 @@ using Alsaren.DataManager.Utilities;
 using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
 using Alsaren.Utilities;
+using ProcessMgr;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 {

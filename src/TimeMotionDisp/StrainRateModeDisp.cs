@@ -4,6 +4,7 @@ using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Process;
+using ProcessMgr;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 {

@@ -5,6 +5,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Processing;
+using ProcessMgr;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 {

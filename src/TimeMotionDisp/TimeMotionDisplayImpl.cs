@@ -15,12 +15,12 @@ using Alsaren.DataManager.Process.ProcessUnits;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Utilities;
 using Alsaren.DataTypes;
-using Alsaren.GraphTransform;
 using Alsaren.Infrastructure;
 using Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp.TimeMotionSwSconv;
 using IVector3D = Alsaren.DataManager.Data.IVector3D;
 using DPoint = Alsaren.DataTypes.DPoint;
 using IntRect = Alsaren.Infrastructure.DataTypes.IntRect;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 {

@@ -17,7 +17,6 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 	using Alsaren.DataManager.Processing;
 	using Alsaren.DataManager.Render;
 	using Alsaren.DataManager.Utilities;
-	using Alsaren.GraphTransform.SoftwareScanConvert;
 	using Alsaren.Infrastructure;
 	using Alsaren.Infrastructure.Framework;
 	using Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp.TimeMotionSwSconv;

@@ -12,6 +12,7 @@ using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Processing;
 using Alsaren.ImageMapLib;
 using Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp.TimeMotionSwSconv;
+using ProcessMgr;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 {

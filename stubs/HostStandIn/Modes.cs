@@ -82,6 +82,8 @@ namespace Alsaren.DataManager.Modes
         {
             _kind = kind;
             RenderRecord = new RenderRecord();
+            RawInput.ModeRecord = this;
+            ProcessingOutput.ModeRecord = this;
         }
 
         private readonly ModeType _kind;

@@ -83,14 +83,16 @@ namespace Alsaren.DataManager.Render
 
         public int RenderCount { get; private set; }
 
-        public void Resize(int width, int height)
+        /// <summary>True when the size changed (the back buffer is then new and zeroed).</summary>
+        public bool Resize(int width, int height)
         {
             if (width == PixelWidth && height == PixelHeight)
-                return;
+                return false;
             BackBuffer.Dispose();
             PixelWidth = width;
             PixelHeight = height;
             BackBuffer = new NativeBuffer(Stride * height);
+            return true;
         }
 
         public void ClearBitmap()
@@ -133,6 +135,7 @@ namespace Alsaren.DataManager.Render
         void ClearRenderRegion(object owner);
         void ClearBitmapData(BitmapInfo bitmapInfo);
         void BitmapOwnerUnregister(object owner);
+        void SetBitmapData(BitmapInfo bitmapInfo);
     }
 
     /// <summary>Gives each owner's bitmap the size of its region.</summary>

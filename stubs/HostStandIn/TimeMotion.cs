@@ -455,3 +455,555 @@ namespace Alsaren.UtilityService
         bool IsReplaying { get; }
     }
 }
+
+namespace Alsaren.DataManager.Memory
+{
+    using System.Runtime.InteropServices;
+
+    /// <summary>A heap of unmanaged blocks, freed one by one or all on dispose.</summary>
+    public interface IAlsarenHeap : IDisposable
+    {
+        IntPtr Allocate(int size);
+
+        void Deallocate(IntPtr block);
+    }
+
+    public static partial class SharedMemoryFactory
+    {
+        public static IAlsarenHeap CreateHeap(string name, int initialSize, int maximumSize)
+        {
+            return new Heap();
+        }
+
+        private sealed class Heap : IAlsarenHeap
+        {
+            private readonly HashSet<IntPtr> _blocks = new HashSet<IntPtr>();
+
+            public IntPtr Allocate(int size)
+            {
+                var block = Marshal.AllocHGlobal(Math.Max(1, size));
+                lock (_blocks)
+                    _blocks.Add(block);
+                return block;
+            }
+
+            public void Deallocate(IntPtr block)
+            {
+                lock (_blocks)
+                {
+                    if (_blocks.Remove(block))
+                        Marshal.FreeHGlobal(block);
+                }
+            }
+
+            public void Dispose()
+            {
+                lock (_blocks)
+                {
+                    foreach (var block in _blocks)
+                        Marshal.FreeHGlobal(block);
+                    _blocks.Clear();
+                }
+            }
+        }
+    }
+}
+
+namespace Alsaren.DataManager.GraphTransform
+{
+    using System.Runtime.InteropServices;
+    using Alsaren.DataManager.Infrastructure;
+
+    /// <summary>
+    /// One stream of time-motion lines for the scan converter: the line addresses, the bytes of a
+    /// line, for each output column the line it starts from and how far (0..255) towards the next
+    /// line it lies, and the colour table of the samples.
+    /// </summary>
+    public partial class TransformParamTM
+    {
+        public TransformParamTM(string mode, IntPtr[] vectors, int vectorSize, int[] vectorIndexTable, byte[] vectorOffsetTable, ColorTable colorTable)
+        {
+            Mode = mode;
+            Vectors = vectors;
+            VectorSize = vectorSize;
+            VectorIndexTable = vectorIndexTable;
+            VectorOffsetTable = vectorOffsetTable;
+            ColorTable = colorTable;
+        }
+
+        public string Mode { get; }
+
+        public IntPtr[] Vectors { get; }
+
+        public int VectorSize { get; }
+
+        public int[] VectorIndexTable { get; }
+
+        public byte[] VectorOffsetTable { get; }
+
+        public ColorTable ColorTable { get; }
+    }
+
+    /// <summary>
+    /// The plain time-motion scan conversion shared by the scan converters: each output column is
+    /// its line interpolated towards the next by the column's offset, each row the sample at the
+    /// same fraction of the line (upDown flips the rows), each sample coloured through the stream's
+    /// table (gray when there is none). In a mix a non-zero flow sample covers the tissue.
+    /// </summary>
+    public sealed partial class TimeMotionScanConverter
+    {
+        private readonly Dictionary<(string, RecordParams), object> _parameters = new Dictionary<(string, RecordParams), object>();
+
+        public bool Initialized { get; private set; }
+
+        public bool SetParameter(RecordParams param, string mode, object value)
+        {
+            lock (_parameters)
+                _parameters[(mode, param)] = value;
+            Initialized = false;
+            return true;
+        }
+
+        public object GetParameter(string mode, RecordParams param)
+        {
+            lock (_parameters)
+                return _parameters.TryGetValue((mode, param), out var value) ? value : null;
+        }
+
+        public void Initialize()
+        {
+            Initialized = true;
+        }
+
+        private int Rows => GetParameter("Tissue", RecordParams.FRAME_DIMENSIONS) is IVector3D size ? size.Y : 0;
+
+        public void Transform(TransformParamTM tissue, TransformParamTM flow, int pitch, IntPtr destination, int width, bool upDown)
+        {
+            var rows = Rows;
+            for (var x = 0; x < width; x++)
+            {
+                for (var y = 0; y < rows; y++)
+                {
+                    var row = upDown ? rows - 1 - y : y;
+                    var color = Color(tissue, x, row, rows, 1);
+                    if (flow != null)
+                    {
+                        var flowSample = Sample(flow, x, row, rows, 2);
+                        if (flowSample != 0)
+                            color = Color(flow, x, row, rows, 2);
+                    }
+                    Marshal.WriteInt32(destination + y * pitch + x * 4, (int)color);
+                }
+            }
+        }
+
+        private static int Sample(TransformParamTM stream, int x, int row, int rows, int sampleSize)
+        {
+            if (stream.Vectors == null || stream.Vectors.Length == 0 || x >= stream.VectorIndexTable.Length)
+                return 0;
+            var samples = stream.VectorSize / sampleSize;
+            var sample = Math.Min(samples - 1, row * samples / Math.Max(1, rows));
+            var index = Math.Min(stream.VectorIndexTable[x], stream.Vectors.Length - 1);
+            var next = Math.Min(index + 1, stream.Vectors.Length - 1);
+            var a = Read(stream.Vectors[index], sample, sampleSize);
+            var b = Read(stream.Vectors[next], sample, sampleSize);
+            return a + (b - a) * stream.VectorOffsetTable[x] / 255;
+        }
+
+        private static int Read(IntPtr line, int sample, int sampleSize)
+        {
+            return sampleSize == 2 ? (ushort)Marshal.ReadInt16(line + sample * 2) : Marshal.ReadByte(line + sample);
+        }
+
+        private static uint Color(TransformParamTM stream, int x, int row, int rows, int sampleSize)
+        {
+            var value = Sample(stream, x, row, rows, sampleSize);
+            var table = stream.ColorTable;
+            if (table != null && table.Length >= 4)
+                return table[Math.Min(value, table.Length / 4 - 1)];
+            var gray = (uint)Math.Min(255, value);
+            return 0xFF000000u | gray << 16 | gray << 8 | gray;
+        }
+    }
+
+    public partial class GraphTransformerProxyNative
+    {
+        public TimeMotionScanConverter ScanConverter { get; } = new TimeMotionScanConverter();
+
+        public bool SetParameter(RecordParams param, string mode, object value) { return ScanConverter.SetParameter(param, mode, value); }
+
+        public void Initialize() { ScanConverter.Initialize(); }
+
+        public void TransformTimeMotionLines(TransformParamTM stream, int pitch, IntPtr destination, int destinationWidth, IntPtr preLine, bool upDown)
+        {
+            ScanConverter.Transform(stream, null, pitch, destination, destinationWidth, upDown);
+        }
+
+        public void TransformTimeMotionLinesMix(TransformParamTM stream1, TransformParamTM stream2, int pitch, IntPtr destination, int destinationWidth, bool upDown)
+        {
+            ScanConverter.Transform(stream1, stream2, pitch, destination, destinationWidth, upDown);
+        }
+    }
+
+    public partial class GraphTransformerProxy
+    {
+        public TimeMotionScanConverter ScanConverter { get; } = new TimeMotionScanConverter();
+
+        public bool SetParameter(RecordParams param, string mode, object value) { return ScanConverter.SetParameter(param, mode, value); }
+
+        public void Initialize() { ScanConverter.Initialize(); }
+
+        public void TransformTimeMotionLines(TransformParamTM stream, int pitch, IntPtr destination, int destinationWidth, IntPtr preLine, bool upDown)
+        {
+            ScanConverter.Transform(stream, null, pitch, destination, destinationWidth, upDown);
+        }
+
+        public void TransformTimeMotionLinesMix(TransformParamTM stream1, TransformParamTM stream2, int pitch, IntPtr destination, int destinationWidth, bool upDown)
+        {
+            ScanConverter.Transform(stream1, stream2, pitch, destination, destinationWidth, upDown);
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Process
+{
+    using Alsaren.DataManager.GraphTransform;
+    using Alsaren.DataManager.Infrastructure;
+
+    public partial interface IGraphTransform
+    {
+        bool SetParameter(RecordParams param, string mode, object value);
+
+        void Initialize();
+
+        void TransformTimeMotionLines(TransformParamTM stream, int pitch, IntPtr destination, int destinationWidth, IntPtr preLine, bool upDown);
+
+        void TransformTimeMotionLinesMix(TransformParamTM stream1, TransformParamTM stream2, int pitch, IntPtr destination, int destinationWidth, bool upDown);
+    }
+
+    public partial class VGraphTransform
+    {
+        public TimeMotionScanConverter ScanConverter { get; } = new TimeMotionScanConverter();
+
+        public bool SetParameter(RecordParams param, string mode, object value) { return ScanConverter.SetParameter(param, mode, value); }
+
+        public void Initialize() { ScanConverter.Initialize(); }
+
+        public void TransformTimeMotionLines(TransformParamTM stream, int pitch, IntPtr destination, int destinationWidth, IntPtr preLine, bool upDown)
+        {
+            ScanConverter.Transform(stream, null, pitch, destination, destinationWidth, upDown);
+        }
+
+        public void TransformTimeMotionLinesMix(TransformParamTM stream1, TransformParamTM stream2, int pitch, IntPtr destination, int destinationWidth, bool upDown)
+        {
+            ScanConverter.Transform(stream1, stream2, pitch, destination, destinationWidth, upDown);
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Base
+{
+    public partial struct ProcessUnitParam<T>
+    {
+        /// <summary>A parameter reads as its current value.</summary>
+        public static implicit operator T(ProcessUnitParam<T> param) { return param.Current; }
+    }
+}
+
+namespace Alsaren.DataManager.Render
+{
+    public partial class RenderManager
+    {
+        /// <summary>The bitmaps handed over for showing, by owner.</summary>
+        public Dictionary<object, BitmapInfo> Bitmaps { get; } = new Dictionary<object, BitmapInfo>();
+
+        public void SetBitmapData(BitmapInfo bitmapInfo)
+        {
+            if (bitmapInfo != null)
+                Bitmaps[bitmapInfo.Owner] = bitmapInfo;
+        }
+    }
+
+    public partial class RenderRecord
+    {
+        /// <summary>The record whose modes this render record draws.</summary>
+        public Records.Record Record { get; set; }
+
+        public Records.Record GetRecord()
+        {
+            return Record ?? ReferenceModes.Select(m => m.Record).FirstOrDefault(r => r != null);
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Modes
+{
+    using Alsaren.DataManager.ImageBuffer;
+
+    public partial class ModeType
+    {
+        public string Name => Description;
+    }
+
+    public partial class LiveModeRecord
+    {
+        /// <summary>Frames made by post-processing during live scanning.</summary>
+        public FrameBuffer PostProcess { get; } = new FrameBuffer();
+    }
+}
+
+namespace Alsaren.DataManager.Data
+{
+    public partial struct TimeInterval
+    {
+        public double Length() { return End.Time - Start.Time; }
+    }
+}
+
+namespace Alsaren.DataManager.ImageBuffer
+{
+    /// <summary>Which parts of a frame a copy takes.</summary>
+    [Flags]
+    public enum FrameFields : long
+    {
+        None = 0,
+        GridSize = 1,
+        Data = 2,
+        All = GridSize | Data,
+    }
+
+    public enum SearchTypeEnum
+    {
+        Backward,
+        Forward,
+    }
+
+    [Flags]
+    public enum GetTimeFlag
+    {
+        None = 0,
+        AnyUnlocked = 1,
+        TimeRegularOrder = 2,
+    }
+
+    public partial class Frame
+    {
+        public IntPtr FramePtr() { return FrameAddress(); }
+
+        /// <summary>The frame before (Backward) or after (Forward) this one in its frame buffer, or null.</summary>
+        public Frame FindNeighbour(SearchTypeEnum direction)
+        {
+            return FrameBuffer.Neighbour(this, direction);
+        }
+    }
+
+    public partial class FrameBuffer
+    {
+        private List<Frame> Live()
+        {
+            lock (_frames)
+            {
+                _frames.RemoveAll(f => f.IsDisposed);
+                return _frames.OrderBy(f => f.FrameTime).ToList();
+            }
+        }
+
+        internal Frame Neighbour(Frame frame, SearchTypeEnum direction)
+        {
+            var frames = Live();
+            return direction == SearchTypeEnum.Backward
+                ? frames.LastOrDefault(f => f.FrameTime < frame.FrameTime)
+                : frames.FirstOrDefault(f => f.FrameTime > frame.FrameTime);
+        }
+
+        /// <summary>The times of the first and last frame held; LastTime as start when there is none.</summary>
+        public void GetTime(ref TimeStamp startTime, ref TimeStamp endTime, GetTimeFlag flags, bool locked)
+        {
+            var frames = Live();
+            startTime = frames.Count > 0 ? frames[0].FrameTime : new TimeStamp(TimeStamp.LastTime);
+            endTime = frames.Count > 0 ? frames[frames.Count - 1].FrameTime : new TimeStamp(TimeStamp.LastTime);
+        }
+
+        /// <summary>The times of the first and last frame held; both stay as given when there is none.</summary>
+        public void GetStartTime(ref TimeStamp startTime, ref TimeStamp endTime)
+        {
+            var frames = Live();
+            if (frames.Count == 0)
+                return;
+            startTime = frames[0].FrameTime;
+            endTime = frames[frames.Count - 1].FrameTime;
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Processing
+{
+    using Alsaren.DataManager.ImageBuffer;
+    using Alsaren.DataManager.Infrastructure;
+    using Alsaren.DataManager.Modes;
+
+    public partial class ProcessingCache
+    {
+        /// <summary>The mode record this cache belongs to.</summary>
+        public ModeRecord ModeRecord { get; set; }
+
+        /// <summary>The frames with a time inside the interval, in time order.</summary>
+        public Frame[] GetFrames(TimeInterval interval)
+        {
+            return Frames.Where(f => !f.IsDisposed && f.FrameTime >= interval.Start && f.FrameTime <= interval.End).ToArray();
+        }
+
+        /// <summary>The last frame at or before the time; with copy, a copy the caller owns of the fields asked for.</summary>
+        public Frame GetFrame(TimeStamp time, bool copy, long fields)
+        {
+            var frame = GetFrame(time, copy);
+            if (frame != null && copy && (fields & (long)FrameFields.Data) == 0)
+                Memory.NativeMemory.MemZero(frame.FrameAddress(), frame.AllocatedSize());
+            return frame;
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Base
+{
+    using Alsaren.DataManager.Infrastructure;
+
+    public partial class DataModelBase
+    {
+        public bool TryGetParameter(RecordParams param, out object value)
+        {
+            return TryGetParameter(param, out value, TimeStamp.LastTime);
+        }
+
+        /// <summary>The value at a sample point; the stand-in keeps one value for all points.</summary>
+        public bool TryGetParameter(RecordParams param, DVector3D point, out object value)
+        {
+            return TryGetParameter(param, out value);
+        }
+
+        public T GetParameter<T>(RecordParams param, TimeStamp time, ParamCategoryEnum category)
+        {
+            return GetParameter(param, default(T), time);
+        }
+
+        public T GetParameter<T>(RecordParams param, T defaultValue, TimeStamp time, ParamCategoryEnum category)
+        {
+            return GetParameter(param, defaultValue, time);
+        }
+
+        /// <summary>Whether a notification of the kind was raised with a time after first and up to last.</summary>
+        public bool HasCallbacksInInterval(UpdateIdEnum id, TimeStamp firstTime, TimeStamp lastTime)
+        {
+            return CallbacksFromInterval(firstTime, lastTime)?.Any(m => m.Description == id) == true;
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Utilities
+{
+    public static partial class AlgUtility
+    {
+        /// <summary>Speed of sound in tissue, m/s.</summary>
+        public const double C = 1540.0;
+    }
+
+    public partial class NativeArray
+    {
+        /// <summary>A new zeroed block of the length; the old content is dropped.</summary>
+        public void Resize(int length)
+        {
+            if (Start != IntPtr.Zero)
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(Start);
+            Length = length;
+            Start = System.Runtime.InteropServices.Marshal.AllocHGlobal(Math.Max(1, length));
+            unsafe
+            {
+                new Span<byte>((void*)Start, Math.Max(1, length)).Clear();
+            }
+        }
+    }
+}
+
+namespace Alsaren.Utilities
+{
+    public static partial class DoubleExtensions
+    {
+        public static bool AlmostEquals(this double a, double b, double tolerance = 1e-9)
+        {
+            return Math.Abs(a - b) <= tolerance;
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Extensions
+{
+    public static partial class DoubleExtensions
+    {
+        public static bool NearlyEqual(this double a, double b, double tolerance = 1e-9)
+        {
+            return Math.Abs(a - b) <= tolerance;
+        }
+    }
+}
+
+namespace Alsaren.Infrastructure
+{
+    public enum AlsarenOsPlatform
+    {
+        Windows,
+        Linux,
+        MacOs,
+    }
+
+    public partial class OsInfo
+    {
+        public AlsarenOsPlatform Platform => OperatingSystem.IsWindows() ? AlsarenOsPlatform.Windows
+            : OperatingSystem.IsMacOS() ? AlsarenOsPlatform.MacOs : AlsarenOsPlatform.Linux;
+
+        public static bool operator ==(OsInfo os, AlsarenOsPlatform platform) { return os?.Platform == platform; }
+
+        public static bool operator !=(OsInfo os, AlsarenOsPlatform platform) { return !(os == platform); }
+
+        public override bool Equals(object obj) { return ReferenceEquals(this, obj); }
+
+        public override int GetHashCode() { return 0; }
+    }
+
+    public static partial class ResourceManager
+    {
+        /// <summary>An application setting; the stand-in gives the default.</summary>
+        public static string AppSettings(string section, string key, string defaultValue)
+        {
+            return defaultValue;
+        }
+    }
+}
+
+namespace Alsaren.Infrastructure.Times
+{
+    public partial class CpuClock
+    {
+        /// <summary>A clock started now.</summary>
+        public static CpuClock Now => new CpuClock();
+    }
+}
+
+namespace Alsaren.DataManager.GraphTransform
+{
+    using Alsaren.DataManager.Infrastructure;
+
+    public abstract partial class ImagelutProxy
+    {
+        /// <summary>The look-up table command of a record parameter of the same name, or -1.</summary>
+        public static CodeCommandEnum RecordToEwCommand(RecordParams param)
+        {
+            return System.Enum.TryParse(param.ToString(), out CodeCommandEnum command) ? command : (CodeCommandEnum)(-1);
+        }
+
+        public virtual void SetProcessCacheOut(object processCacheOut) { _processCacheOut = processCacheOut; }
+
+        public virtual void SetDataTypes(CDE_DataType dataTypes) { _dataTypeMask = dataTypes; }
+
+        public virtual void SetDMTime(double dataMgrTimeStamp) { _dataMgrTimeStamp = dataMgrTimeStamp; }
+    }
+}

@@ -4,7 +4,6 @@ using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
-using Alsaren.GraphTransform;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.DataTypes;
 using System;
