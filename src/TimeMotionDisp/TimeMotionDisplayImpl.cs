@@ -76,12 +76,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
         private double _flowBaseline;
 
         // Tissue interleaf index and offset
-        private int[] _tissueVectorIndexTable;
-        private byte[] _tissueVectorOffsetTable;
+        private int[] _tissueVectorIndexTable = new int[0];
+        private byte[] _tissueVectorOffsetTable = new byte[0];
 
         // Flow interleaf index and offset
-        private int[] _flowVectorIndexTable;
-        private byte[] _flowVectorOffsetTable;
+        private int[] _flowVectorIndexTable = new int[0];
+        private byte[] _flowVectorOffsetTable = new byte[0];
 
         private ColorTable _colorTableTissue;
         private ColorTable _colorTableFlow;

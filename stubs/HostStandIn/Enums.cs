@@ -2395,7 +2395,7 @@ namespace Alsaren.DataManager.GraphTransform
         CDE_Type_Flow = (1L << 62) + 10,
         CDE_Type_M_Mode_D = (1L << 62) + 11,
         CDE_Type_PW_D = (1L << 62) + 12,
-        CDE_Type_Tissue_D = (1L << 62) + 13,
+        CDE_Type_Tissue_D = GRAYSCALE,
         DopplerMap = (1L << 62) + 14,
         FloatingSrcDataTypes = (1L << 62) + 15,
         FlowPdiTissue = (1L << 62) + 16,
@@ -2404,7 +2404,7 @@ namespace Alsaren.DataManager.GraphTransform
         Internal = (1L << 62) + 19,
         M = (1L << 62) + 20,
         MM_U8 = (1L << 62) + 21,
-        Mode = (1L << 62) + 22,
+        Mode = BMode | MMode | Fundamental,
         PdiTissue = (1L << 62) + 23,
         RGB48U = (1L << 62) + 24,
         RSVFLOW = (1L << 62) + 25,
@@ -2472,7 +2472,7 @@ namespace ProcessMgr
         NotSupport = 29,
         NotSupported = 30,
         NotSupportedMode = 31,
-        NotSupportedParam = 32,
+        NotSupportedParam = ParamNotFound,
         OK = 33,
         Ok = 34,
         OnlyAfterInit = 35,
@@ -2502,7 +2502,7 @@ namespace ProcessMgr
         UnknownParameter = 57,
         Unsupported = 58,
         UpdateImage = 59,
-        WrongParam = -18,
+        WrongParam = ParamNotFound,
     }
 
     public enum RunResult

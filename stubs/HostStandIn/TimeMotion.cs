@@ -994,10 +994,27 @@ namespace Alsaren.DataManager.GraphTransform
 
     public abstract partial class ImagelutProxy
     {
-        /// <summary>The look-up table command of a record parameter of the same name, or -1.</summary>
+        /// <summary>
+        /// The look-up table command of a record parameter: the command of the same name once case,
+        /// underscores and the CODE prefix or suffix are left aside (TissueColorMap gives
+        /// TISSUECOLORMAP_CODE), or -1.
+        /// </summary>
         public static CodeCommandEnum RecordToEwCommand(RecordParams param)
         {
-            return System.Enum.TryParse(param.ToString(), out CodeCommandEnum command) ? command : (CodeCommandEnum)(-1);
+            var name = Normalize(param.ToString());
+            var matches = ((CodeCommandEnum[])System.Enum.GetValues(typeof(CodeCommandEnum))).Where(c => Normalize(c.ToString()) == name);
+            // A NAME_CODE command is taken before a CODE_NAME one.
+            return matches.OrderBy(c => c.ToString().EndsWith("_CODE", StringComparison.Ordinal) ? 0 : 1).DefaultIfEmpty((CodeCommandEnum)(-1)).First();
+        }
+
+        private static string Normalize(string name)
+        {
+            var n = name.Replace("_", string.Empty).ToUpperInvariant();
+            if (n.StartsWith("CODE", StringComparison.Ordinal))
+                n = n.Substring(4);
+            if (n.EndsWith("CODE", StringComparison.Ordinal))
+                n = n.Substring(0, n.Length - 4);
+            return n;
         }
 
         public virtual void SetProcessCacheOut(object processCacheOut) { _processCacheOut = processCacheOut; }
