@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Alsaren.DataManager.Data;
-using Alsaren.DataManager.API;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Threads;
 
@@ -166,7 +165,7 @@ namespace Alsaren.DataManager.Base
         }
     }
 
-    /// <summary>A parameter with a current and a pending value.</summary>
+    /// <summary>A parameter with a current and a pending value; a value type, usable unassigned.</summary>
     public partial struct ProcessUnitParam<T>
     {
         public ProcessUnitParam(T value)

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
-using Alsaren.DataManager.API;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Render;

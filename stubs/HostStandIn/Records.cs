@@ -44,13 +44,13 @@ namespace Alsaren.DataManager.ImageBuffer
 
         public TimeStamp Time1 { get; set; }
 
-        public IVector3D GridSize { get; }
+        public IVector3D GridSize { get; private set; }
 
         public int SampleSize { get; }
 
         public SampleTypeEnum SampleType { get; set; }
 
-        public int VectorIncrement { get; }
+        public int VectorIncrement { get; private set; }
 
         public byte ProcessLevel { get; set; }
 
@@ -85,9 +85,10 @@ namespace Alsaren.DataManager.ImageBuffer
         }
 
         /// <summary>Copies the samples of another frame, vector by vector.</summary>
-        public void CopyFrameData(Frame source)
+        public bool CopyFrameData(Frame source)
         {
             CopyData(FrameAddress(), VectorIncrement, source.FrameAddress(), source.VectorIncrement, Math.Min(GridSize.Y, source.GridSize.Y) * Math.Max(1, Math.Min(GridSize.Z, source.GridSize.Z)));
+            return true;
         }
 
         /// <summary>Copies vectors from one buffer to another, each with its own stride.</summary>
@@ -184,9 +185,9 @@ namespace Alsaren.DataManager.ImageBuffer
 
         public TimeStamp FrameTime { get; }
 
-        public IVector3D GridSize { get; }
+        public IVector3D GridSize { get; private set; }
 
-        public int VectorIncrement { get; }
+        public int VectorIncrement { get; private set; }
 
         public IntPtr FrameData => _copy != null ? _copy.Start : _frame.FrameAddress();
 

@@ -110,14 +110,6 @@ namespace Alsaren.Infrastructure.Times
 {
     using System.Diagnostics;
 
-    public partial class CpuClock
-    {
-        private static readonly Stopwatch _clock = Stopwatch.StartNew();
-
-        /// <summary>Seconds since the process started.</summary>
-        public static double Current => _clock.Elapsed.TotalSeconds;
-    }
-
     /// <summary>Counts events; Rate is the events per second since the first.</summary>
     public partial class FrameRateCalculator
     {
@@ -153,15 +145,7 @@ namespace Alsaren.Infrastructure.Interfaces
     }
 }
 
-namespace Alsaren.DataManager.Data
-{
-    public partial struct DVector3D
-    {
-        public static readonly DVector3D Zero = new DVector3D(0, 0, 0);
 
-        public DVector3D(double x) : this(x, 0, 0) { }
-    }
-}
 
 namespace Alsaren.DataManager.GraphTransform
 {
@@ -275,11 +259,6 @@ namespace Alsaren.DataManager.Processing
 
 namespace Alsaren.DataManager.Data
 {
-    public partial struct TimeStamp
-    {
-        public double Time => _value;
-    }
-
     public partial struct TimeInterval
     {
         /// <summary>An interval is empty when it ends before it starts or is not set.</summary>
@@ -295,16 +274,6 @@ namespace Alsaren.DataManager.Base
 
     public partial class DataModelBase
     {
-        public T GetParameter<T>(RecordParams param, TimeStamp time)
-        {
-            return GetParameter(param, default(T), time);
-        }
-
-        public T GetParameter<T>(ParamCategoryEnum category, RecordParams param, T defaultValue)
-        {
-            return GetParameter(param, defaultValue);
-        }
-
         /// <summary>
         /// A value handed in holding a time interval comes back holding how often the parameter
         /// changed within it (the change times); otherwise the value set at the interval's end.
@@ -389,17 +358,6 @@ namespace Alsaren.DataManager.Processing
 
     public partial class ProcessingCache
     {
-        /// <summary>The last frame at or before the time; with copy, a copy the caller owns.</summary>
-        public Frame GetFrame(TimeStamp time, bool copy)
-        {
-            var frame = GetFrame(time);
-            if (frame == null || !copy)
-                return frame;
-            var copied = new Frame(frame.FrameTime, frame.GridSize, frame.SampleSize, frame.SampleType);
-            copied.CopyFrameData(frame);
-            copied.CopiedFromCache = true;
-            return copied;
-        }
     }
 }
 
@@ -620,7 +578,7 @@ namespace Alsaren.DataManager.GraphTransform
             var value = Sample(stream, x, row, rows, sampleSize);
             var table = stream.ColorTable;
             if (table != null && table.Length >= 4)
-                return table[Math.Min(value, table.Length / 4 - 1)];
+                return ((Alsaren.Infrastructure.IValueAccessor<uint>)table)[Math.Min(value, table.Length / 4 - 1)];
             var gray = (uint)Math.Min(255, value);
             return 0xFF000000u | gray << 16 | gray << 8 | gray;
         }
@@ -726,13 +684,6 @@ namespace Alsaren.DataManager.Render
 
     public partial class RenderRecord
     {
-        /// <summary>The record whose modes this render record draws.</summary>
-        public Records.Record Record { get; set; }
-
-        public Records.Record GetRecord()
-        {
-            return Record ?? ReferenceModes.Select(m => m.Record).FirstOrDefault(r => r != null);
-        }
     }
 }
 
@@ -745,11 +696,6 @@ namespace Alsaren.DataManager.Modes
         public string Name => Description;
     }
 
-    public partial class LiveModeRecord
-    {
-        /// <summary>Frames made by post-processing during live scanning.</summary>
-        public FrameBuffer PostProcess { get; } = new FrameBuffer();
-    }
 }
 
 namespace Alsaren.DataManager.Data
@@ -772,12 +718,6 @@ namespace Alsaren.DataManager.ImageBuffer
         All = GridSize | Data,
     }
 
-    public enum SearchTypeEnum
-    {
-        Backward,
-        Forward,
-    }
-
     [Flags]
     public enum GetTimeFlag
     {
@@ -788,13 +728,6 @@ namespace Alsaren.DataManager.ImageBuffer
 
     public partial class Frame
     {
-        public IntPtr FramePtr() { return FrameAddress(); }
-
-        /// <summary>The frame before (Backward) or after (Forward) this one in its frame buffer, or null.</summary>
-        public Frame FindNeighbour(SearchTypeEnum direction)
-        {
-            return FrameBuffer.Neighbour(this, direction);
-        }
     }
 
     public partial class FrameBuffer
@@ -806,14 +739,6 @@ namespace Alsaren.DataManager.ImageBuffer
                 _frames.RemoveAll(f => f.IsDisposed);
                 return _frames.OrderBy(f => f.FrameTime).ToList();
             }
-        }
-
-        internal Frame Neighbour(Frame frame, SearchTypeEnum direction)
-        {
-            var frames = Live();
-            return direction == SearchTypeEnum.Backward
-                ? frames.LastOrDefault(f => f.FrameTime < frame.FrameTime)
-                : frames.FirstOrDefault(f => f.FrameTime > frame.FrameTime);
         }
 
         /// <summary>The times of the first and last frame held; LastTime as start when there is none.</summary>
@@ -870,11 +795,6 @@ namespace Alsaren.DataManager.Base
 
     public partial class DataModelBase
     {
-        public bool TryGetParameter(RecordParams param, out object value)
-        {
-            return TryGetParameter(param, out value, TimeStamp.LastTime);
-        }
-
         /// <summary>The value at a sample point; the stand-in keeps one value for all points.</summary>
         public bool TryGetParameter(RecordParams param, DVector3D point, out object value)
         {
@@ -884,11 +804,6 @@ namespace Alsaren.DataManager.Base
         public T GetParameter<T>(RecordParams param, TimeStamp time, ParamCategoryEnum category)
         {
             return GetParameter(param, default(T), time);
-        }
-
-        public T GetParameter<T>(RecordParams param, T defaultValue, TimeStamp time, ParamCategoryEnum category)
-        {
-            return GetParameter(param, defaultValue, time);
         }
 
         /// <summary>Whether a notification of the kind was raised with a time after first and up to last.</summary>
@@ -907,31 +822,13 @@ namespace Alsaren.DataManager.Utilities
         public const double C = 1540.0;
     }
 
-    public partial class NativeArray
-    {
-        /// <summary>A new zeroed block of the length; the old content is dropped.</summary>
-        public void Resize(int length)
-        {
-            if (Start != IntPtr.Zero)
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(Start);
-            Length = length;
-            Start = System.Runtime.InteropServices.Marshal.AllocHGlobal(Math.Max(1, length));
-            unsafe
-            {
-                new Span<byte>((void*)Start, Math.Max(1, length)).Clear();
-            }
-        }
-    }
 }
 
-namespace Alsaren.Utilities
+namespace Alsaren.DataManager.Data
 {
-    public static partial class DoubleExtensions
+    public partial struct DVector3D
     {
-        public static bool AlmostEquals(this double a, double b, double tolerance = 1e-9)
-        {
-            return Math.Abs(a - b) <= tolerance;
-        }
+        public DVector3D(double x) : this(x, 0, 0) { }
     }
 }
 
@@ -979,35 +876,14 @@ namespace Alsaren.Infrastructure
     }
 }
 
-namespace Alsaren.Infrastructure.Times
-{
-    public partial class CpuClock
-    {
-        /// <summary>A clock started now.</summary>
-        public static CpuClock Now => new CpuClock();
-    }
-}
-
 namespace Alsaren.DataManager.GraphTransform
 {
     using Alsaren.DataManager.Infrastructure;
 
     public abstract partial class ImagelutProxy
     {
-        /// <summary>
-        /// The look-up table command of a record parameter: the command of the same name once case,
-        /// underscores and the CODE prefix or suffix are left aside (TissueColorMap gives
-        /// TISSUECOLORMAP_CODE), or -1.
-        /// </summary>
-        public static CodeCommandEnum RecordToEwCommand(RecordParams param)
-        {
-            var name = Normalize(param.ToString());
-            var matches = ((CodeCommandEnum[])System.Enum.GetValues(typeof(CodeCommandEnum))).Where(c => Normalize(c.ToString()) == name);
-            // A NAME_CODE command is taken before a CODE_NAME one.
-            return matches.OrderBy(c => c.ToString().EndsWith("_CODE", StringComparison.Ordinal) ? 0 : 1).DefaultIfEmpty((CodeCommandEnum)(-1)).First();
-        }
-
-        private static string Normalize(string name)
+        /// <summary>A command name without case, underscores and the CODE prefix or suffix.</summary>
+        internal static string NormalizeCommand(string name)
         {
             var n = name.Replace("_", string.Empty).ToUpperInvariant();
             if (n.StartsWith("CODE", StringComparison.Ordinal))
@@ -1019,8 +895,5 @@ namespace Alsaren.DataManager.GraphTransform
 
         public virtual void SetProcessCacheOut(object processCacheOut) { _processCacheOut = processCacheOut; }
 
-        public virtual void SetDataTypes(CDE_DataType dataTypes) { _dataTypeMask = dataTypes; }
-
-        public virtual void SetDMTime(double dataMgrTimeStamp) { _dataMgrTimeStamp = dataMgrTimeStamp; }
     }
 }

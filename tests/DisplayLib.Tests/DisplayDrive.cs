@@ -16,6 +16,7 @@ namespace DisplayLib.Tests
             Mode = new ModeRecord(kind);
             Record.ModeRecords.Add(Mode);
             Mode.RenderRecord.ReferenceModes.Add(Mode);
+            Mode.RenderRecord.Record = Record;
             Cache = new RenderCache();
             Mode.RenderRecord.RenderCaches.Add(Cache);
             unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);

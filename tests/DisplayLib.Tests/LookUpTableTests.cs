@@ -37,8 +37,9 @@ namespace DisplayLib.Tests
             Assert.True(lut.GetTable(CodeTableEnum.TISSUE, out ColorTable table));
 
             Assert.True(ProcessMgr.ResultCheck.SUCCEEDED(result), result.ToString());
+            IValueAccessor<uint> entries = table;
             for (int i = 0; i < 256; i++)
-                Assert.Equal((uint)(i | i << 8 | i << 16), table[i] & 0xFFFFFF);
+                Assert.Equal((uint)(i | i << 8 | i << 16), entries[i] & 0xFFFFFF);
         }
     
         [Fact]
@@ -56,6 +57,19 @@ namespace DisplayLib.Tests
             Assert.Equal(65536, table.Length);
             Assert.Equal(90, bytes[40 + 90 * 256]);
             Assert.Equal(200, bytes[200 + 3 * 256]);
+        }
+
+        [Fact]
+        public void InterFrameTimeComesFromTheFrameRateOrFallsBackTo50PerSecond()
+        {
+            var record = new Record();
+            var lut = CreateTables(record, CDE_DataType.All);
+            record.ModeRecords[0].SetParameter(RecordParams.GetFrameRate, 25.0);
+            lut.Initialize();
+            IFlowValueAccessor accessor = lut;
+
+            Assert.Equal(0.04, accessor.GetInterFrameTime(true), 12);
+            Assert.Equal(0.02, accessor.GetInterFrameTime(false), 12);
         }
 
         [Fact]
