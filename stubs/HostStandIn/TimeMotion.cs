@@ -772,10 +772,11 @@ namespace Alsaren.DataManager.Processing
         /// <summary>The mode record this cache belongs to.</summary>
         public ModeRecord ModeRecord { get; set; }
 
-        /// <summary>The frames with a time inside the interval, in time order.</summary>
+        /// <summary>The frames (also those allocated from its frame buffer) with a time inside the interval, in time order.</summary>
         public Frame[] GetFrames(TimeInterval interval)
         {
-            return Frames.Where(f => !f.IsDisposed && f.FrameTime >= interval.Start && f.FrameTime <= interval.End).ToArray();
+            return Frames.Union(_frameBuffer.LiveFrames()).Where(f => !f.IsDisposed && f.FrameTime >= interval.Start && f.FrameTime <= interval.End)
+                .OrderBy(f => f.FrameTime).ToArray();
         }
 
         /// <summary>The last frame at or before the time; with copy, a copy the caller owns of the fields asked for.</summary>

@@ -51,5 +51,39 @@ namespace DisplayLib.Tests
                 Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(Gray(2 * x + 8), p & 0xFFFFFF));
             Assert.All(Column(host.Unit, 60, 64), p => Assert.Equal(0u, p));
         }
+
+        [Fact]
+        public void MamModeDispSamplesTheTwoDimensionalFramesAlongItsLine()
+        {
+            var host = new DisplayDrive(new MAMDisplayImpl(0, new ImagePP()), ModeType.BMode, 100, 64);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+            host.Record.ModeRecords.Add(tissue);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
+            // The line runs down beam 3 of the 16-beam frames: one point a row.
+            var line = Enumerable.Range(0, 64).Select(r => new DVector3D(r, 3)).ToArray();
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints, line);
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints2, line);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+            for (var i = 0; i < 50; i++)
+            {
+                // Frame i holds 2i+10 everywhere: the interpolation weights sum to one.
+                var frame = tissue.ProcessingOutput.CreateFrame(new TimeStamp(0.02 + i * 0.04), new IVector3D(64, 16), SampleTypeEnum.Byte);
+                frame.CopyFrom(Enumerable.Repeat((byte)(2 * i + 10), 64 * 16).ToArray());
+                host.Unit.Update(0.02 + i * 0.04);
+            }
+
+            // Each column, swept as its frame came in, is one line down the beam: that of frame x-1
+            // or x (2x+8 to 2x+10), the same on every row.
+            for (var x = 1; x < 49; x++)
+            {
+                var column = Column(host.Unit, x, 64);
+                Assert.All(column, p => Assert.Equal(column[0], p));
+                Assert.Equal(Gray((int)(column[0] & 0xFF)), column[0] & 0xFFFFFF);
+                Assert.InRange((int)(column[0] & 0xFF), 2 * x + 8, 2 * x + 10);
+            }
+        }
     }
 }
