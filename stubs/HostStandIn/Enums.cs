@@ -2372,7 +2372,7 @@ namespace Alsaren.DataManager.GraphTransform
         M7 = 1L << 54,
         CDE_Type_VTX_D = 1L << 55,
         CDE_Type_Power_D = 1L << 56,
-        CDE_Type_Flow_D = 1L << 57,
+        CDE_Type_Flow_D = Flow,
         CDE_TISSUE = 1L << 58,
         CDE_TISSUE1 = 1L << 59,
         CDE_ELASTICITY = 1L << 60,

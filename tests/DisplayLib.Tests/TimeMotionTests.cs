@@ -85,5 +85,40 @@ namespace DisplayLib.Tests
                 Assert.InRange((int)(column[0] & 0xFF), 2 * x + 8, 2 * x + 10);
             }
         }
+
+        [Fact]
+        public void FlowMamModeDispLaysTheFlowAlongTheLineOverTheTissue()
+        {
+            var host = new DisplayDrive(new FlowMAMDisplayImpl(new ImagePP()), ModeType.BMode, 100, 64);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+            var flow = new ModeRecord(ModeType.Flow2D);
+            host.Record.ModeRecords.Add(tissue);
+            host.Record.ModeRecords.Add(flow);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.FlowMAM));
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
+            var line = Enumerable.Range(0, 64).Select(r => new DVector3D(r, 3)).ToArray();
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints, line);
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints2, line);
+            host.Unit.SetParam(host.Mode, RecordParams.FlowMAMPoints, line);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+            for (var i = 0; i < 50; i++)
+            {
+                var time = new TimeStamp(0.02 + i * 0.04);
+                tissue.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte).CopyFrom(Enumerable.Repeat((byte)(2 * i + 10), 64 * 16).ToArray());
+                // Flow from frame 25 on.
+                flow.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte2422).CopyFrom(Enumerable.Repeat((byte)(i < 25 ? 0 : 40), 64 * 16 * 2).ToArray());
+                host.Unit.Update(time.Time);
+            }
+
+            // Before the flow the tissue line shows in gray; from it on the flow covers it in the
+            // flow table's colour (the plain table stand-in leaves its entries at zero).
+            for (var x = 1; x < 24; x++)
+                Assert.InRange((int)(Column(host.Unit, x, 64)[5] & 0xFF), 2 * x + 8, 2 * x + 10);
+            for (var x = 27; x < 49; x++)
+                Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(0u, p));
+        }
     }
 }
