@@ -2393,9 +2393,9 @@ namespace Alsaren.DataManager.GraphTransform
         CDE_TISSUE2 = (1L << 62) + 8,
         CDE_Tissue_Gray = (1L << 62) + 9,
         CDE_Type_Flow = (1L << 62) + 10,
-        CDE_Type_M_Mode_D = (1L << 62) + 11,
-        CDE_Type_PW_D = (1L << 62) + 12,
-        CDE_Type_Tissue_D = GRAYSCALE,
+        CDE_Type_M_Mode_D = Mode,
+        CDE_Type_PW_D = e_DOPPLER,
+        CDE_Type_Tissue_D = (1L << 62) + 13,
         DopplerMap = (1L << 62) + 14,
         FloatingSrcDataTypes = (1L << 62) + 15,
         FlowPdiTissue = (1L << 62) + 16,
@@ -2416,7 +2416,7 @@ namespace Alsaren.DataManager.GraphTransform
         YuvOut = (1L << 62) + 31,
         _3DMODE4dFlowMap = (1L << 62) + 32,
         _3DModeRenderMap = (1L << 62) + 33,
-        e_DOPPLER = (1L << 62) + 34,
+        e_DOPPLER = BMode | Doppler | Fundamental,
         unknownDT = (1L << 62) + 35,
     }
 }

@@ -195,7 +195,7 @@ namespace Alsaren.DataManager.GraphTransform
         Depth8 = 2,
         Format8bppIndexed = 3,
         Gray8 = 4,
-        ModeMapColorFormat = BPP32,
+        ModeMapColorFormat = 5,
         PixRGBA64 = 6,
         Rgba32 = 7,
     }

@@ -9,13 +9,19 @@ namespace DisplayLib.Tests
     /// <summary>Does the host's part for a display unit: record, mode, render cache, render manager, viewport.</summary>
     internal sealed class DisplayDrive
     {
-        public DisplayDrive(IProcessUnit unit, ModeType kind, int width, int height)
+        /// <summary>The unit draws the mode of the kind, and the further modes shown beside it.</summary>
+        public DisplayDrive(IProcessUnit unit, ModeType kind, int width, int height, params ModeRecord[] others)
         {
             Unit = unit;
             Record = new Record();
             Mode = new ModeRecord(kind);
             Record.ModeRecords.Add(Mode);
             Mode.RenderRecord.ReferenceModes.Add(Mode);
+            foreach (var other in others)
+            {
+                Record.ModeRecords.Add(other);
+                Mode.RenderRecord.ReferenceModes.Add(other);
+            }
             Mode.RenderRecord.Record = Record;
             Cache = new RenderCache();
             Mode.RenderRecord.RenderCaches.Add(Cache);

@@ -120,5 +120,23 @@ namespace DisplayLib.Tests
             for (var x = 27; x < 49; x++)
                 Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(0u, p));
         }
+
+        [Fact]
+        public void DopDispOfChannelOneSweepsTheSecondDopplerModesSpectra()
+        {
+            var unit = new DopDispImpl(1, new ImagePP());
+            var second = new ModeRecord(ModeType.Doppler);
+            var host = new DisplayDrive(unit, ModeType.Doppler, 100, 64, second);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            host.Unit.SetParam(second, RecordParams.TissueColorMap, "LinearMap");
+            PutLines(second, 50);
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+
+            host.Unit.Update(2.0);
+
+            for (var x = 1; x < 50; x++)
+                Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(Gray(2 * x + 8), p & 0xFFFFFF));
+        }
     }
 }
