@@ -159,13 +159,15 @@ namespace Alsaren.DataManager.ImageBuffer
         }
 
         /// <summary>
-        /// A frame of the same buffer found by searchType, looking back in time when backward is
-        /// set (forward otherwise), count places away for Past; null when there is none.
+        /// A frame of the same buffer found by searchType: earlier in time (count places away for
+        /// Past), later for Next and FutureSearch, the frame allocated just before this one for
+        /// PreviousSibling; of the same sample type unless ignoreSampleType; null when there is none.
         /// </summary>
-        public Frame FindNeighbour(SearchTypeEnum searchType, bool backward = true, int count = 1, int dataId = 0)
+        public Frame FindNeighbour(SearchTypeEnum searchType, bool ignoreSampleType = false, int count = 1, int dataId = 0)
         {
-            var frames = FrameBuffer.LiveFrames();
-            var ordered = backward
+            var frames = FrameBuffer.LiveFrames().Where(f => ignoreSampleType || f.SampleType == SampleType).ToList();
+            var forward = searchType == SearchTypeEnum.Next || searchType == SearchTypeEnum.FutureSearch;
+            var ordered = !forward
                 ? frames.Where(f => f.FrameTime < FrameTime).OrderByDescending(f => f.FrameTime)
                 : frames.Where(f => f.FrameTime > FrameTime).OrderBy(f => f.FrameTime);
             switch (searchType)
@@ -175,14 +177,16 @@ namespace Alsaren.DataManager.ImageBuffer
                 case SearchTypeEnum.Previous:
                 case SearchTypeEnum.PastSearch:
                 case SearchTypeEnum.Backward:
-                    return frames.Where(f => f.FrameTime < FrameTime).OrderByDescending(f => f.FrameTime).FirstOrDefault();
                 case SearchTypeEnum.Next:
                 case SearchTypeEnum.FutureSearch:
-                    return frames.Where(f => f.FrameTime > FrameTime).OrderBy(f => f.FrameTime).FirstOrDefault();
+                    return ordered.FirstOrDefault();
                 case SearchTypeEnum.GreaterOrEqual:
                     return ordered.FirstOrDefault(f => f.DataId >= dataId);
                 case SearchTypeEnum.DataId:
                     return ordered.FirstOrDefault(f => f.DataId != DataId);
+                case SearchTypeEnum.PreviousSibling:
+                    var all = FrameBuffer.LiveFrames();
+                    return all.Take(Math.Max(0, all.IndexOf(this))).LastOrDefault(frames.Contains);
                 default:
                     return null;
             }
@@ -365,5 +369,17 @@ namespace Alsaren.DataManager.Processing
         {
             SetSampleType(sampleType, (double)time);
         }
+    }
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>What a volume filter's input connection carries.</summary>
+    public enum ConnectionTypeEnum
+    {
+        TissueAndFlow2DFrames,
+        StichedVolume,
+        Flow3DFrames,
+        Flow3DRamp,
     }
 }

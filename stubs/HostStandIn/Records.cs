@@ -18,6 +18,7 @@ namespace Alsaren.DataManager.ImageBuffer
     {
         None = 0,
         Recycle = 1,
+        PersistentFrame = 2,
     }
 
     /// <summary>
@@ -304,6 +305,7 @@ namespace Alsaren.DataManager.Processing
                 case SampleTypeEnum.RxRy_8_8:
                 case SampleTypeEnum.Interleaved_UInt16:
                 case SampleTypeEnum.PowerOnlyMapRGB:
+                case SampleTypeEnum.k3Qk:
                     return 2;
                 case SampleTypeEnum.Int8x3:
                 case SampleTypeEnum.Flow3DRGB:

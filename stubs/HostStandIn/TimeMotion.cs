@@ -330,13 +330,8 @@ namespace Alsaren.DataManager.Render
 
     public partial class RenderRecord
     {
-        /// <summary>The mode records drawn through this render record.</summary>
-        public List<ModeRecord> ReferenceModes { get; } = new List<ModeRecord>();
-
         /// <summary>The output caches of the display units drawing into this render record.</summary>
         public List<RenderCache> RenderCaches { get; } = new List<RenderCache>();
-
-        public IList<ModeRecord> GetReferenceModes() { return ReferenceModes; }
 
         public int TotalRenderCaches() { return RenderCaches.Count; }
 
@@ -772,13 +767,6 @@ namespace Alsaren.DataManager.Processing
         /// <summary>The mode record this cache belongs to.</summary>
         public ModeRecord ModeRecord { get; set; }
 
-        /// <summary>The frames (also those allocated from its frame buffer) with a time inside the interval, in time order.</summary>
-        public Frame[] GetFrames(TimeInterval interval)
-        {
-            return Frames.Union(_frameBuffer.LiveFrames()).Where(f => !f.IsDisposed && f.FrameTime >= interval.Start && f.FrameTime <= interval.End)
-                .OrderBy(f => f.FrameTime).ToArray();
-        }
-
         /// <summary>The last frame at or before the time; with copy, a copy the caller owns of the fields asked for.</summary>
         public Frame GetFrame(TimeStamp time, bool copy, long fields)
         {
@@ -800,11 +788,6 @@ namespace Alsaren.DataManager.Base
         public bool TryGetParameter(RecordParams param, DVector3D point, out object value)
         {
             return TryGetParameter(param, out value);
-        }
-
-        public T GetParameter<T>(RecordParams param, TimeStamp time, ParamCategoryEnum category)
-        {
-            return GetParameter(param, default(T), time);
         }
 
         /// <summary>Whether a notification of the kind was raised with a time after first and up to last.</summary>
