@@ -35,10 +35,15 @@ namespace Alsaren.DataManager.Utilities
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>
+        /// A finalized array is left empty: an owner finalized with it (finalization order is not
+        /// defined) may still dispose it, and that must not free the memory again.
+        /// </summary>
         ~NativeArray()
         {
-            if (Start != IntPtr.Zero)
+            if (Start != IntPtr.Zero && !_borrowed)
                 Marshal.FreeHGlobal(Start);
+            Start = IntPtr.Zero;
         }
     }
 }

@@ -21,8 +21,7 @@ namespace DisplayLib.Tests
             return line;
         }
 
-        [Fact]
-        public void DopTraceDispTracesThePeakVelocityOfTheSpectra()
+        private static DisplayDrive LiveTrace(System.Func<int, int> flowBins, int lines)
         {
             var host = new DisplayDrive(new DopTraceDispImpl(0, new ImagePP()), ModeType.Doppler, 100, 64);
             var dopDisp = new RenderCache { Description = "DopDisp", Index = 0 };
@@ -32,15 +31,35 @@ namespace DisplayLib.Tests
             Assert.True(host.Unit.Initialize());
             host.Unit.SetRunMode(RunModeEnum.Live);
             host.Unit.SetParam(host.Mode, RecordParams.DopTraceEnable, true);
-            // One spectrum in the middle of each pixel (4 s over 100 pixels) up to 2 s.
-            for (var i = 0; i < 50; i++)
+            // One spectrum in the middle of each pixel (4 s over 100 pixels).
+            for (var i = 0; i < lines; i++)
             {
                 var frame = host.Mode.RawInput.CreateFrame(new TimeStamp(0.02 + i * 0.04), new IVector3D(64, 1), SampleTypeEnum.Byte);
-                frame.CopyFrom(Spectrum(20));
+                frame.CopyFrom(Spectrum(flowBins(i)));
             }
-            host.Mode.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+            host.Mode.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, lines * 0.04));
+            host.Unit.Update(lines * 0.04);
+            return host;
+        }
 
-            host.Unit.Update(2.0);
+        [Fact]
+        public void DopTraceDispFindsTheStartOfEachSystole()
+        {
+            // Beats every 0.8 s (20 pixels): 6 pixels of systole rising to 24 bins, then 4 bins.
+            var host = LiveTrace(i => i % 20 < 6 ? 24 - 3 * System.Math.Abs(i % 20 - 3) : 4, 95);
+
+            // After the max and mean lines: the systole starts, then the peaks, then the region traced.
+            var line = (DVector3D[])host.Get(RecordParams.DopTraceEvenLine0);
+            var events = line.Skip(2 + (int)line[0].X + (int)line[0].Y).ToArray();
+            Assert.Equal((4, 4, 1), ((int)line[1].X, (int)line[1].Y, (int)line[1].Z));
+            Assert.Equal(new[] { 20, 40, 60, 80, 23, 43, 63, 83 }, events.Take(8).Select(p => (int)p.X));
+            Assert.Equal((0, 99), ((int)events[8].X, (int)events[8].Y));
+        }
+
+        [Fact]
+        public void DopTraceDispTracesThePeakVelocityOfTheSpectra()
+        {
+            var host = LiveTrace(i => 20, 50);
 
             // The velocity range 1.26 over 63 rows: 0.02 a row, baseline at row 31; values are velocity x 100.
             var line = (DVector3D[])host.Get(RecordParams.DopTraceEvenLine0);
