@@ -347,15 +347,6 @@ namespace Alsaren.DataManager.Render
     }
 }
 
-namespace Alsaren.DataManager.Processing
-{
-    using Alsaren.DataManager.ImageBuffer;
-
-    public partial class ProcessingCache
-    {
-    }
-}
-
 namespace Alsaren.DataManager.Utilities
 {
     /// <summary>Ints at an address, by index.</summary>
@@ -676,10 +667,6 @@ namespace Alsaren.DataManager.Render
                 Bitmaps[bitmapInfo.Owner] = bitmapInfo;
         }
     }
-
-    public partial class RenderRecord
-    {
-    }
 }
 
 namespace Alsaren.DataManager.Modes
@@ -721,19 +708,11 @@ namespace Alsaren.DataManager.ImageBuffer
         TimeRegularOrder = 2,
     }
 
-    public partial class Frame
-    {
-    }
-
     public partial class FrameBuffer
     {
         private List<Frame> Live()
         {
-            lock (_frames)
-            {
-                _frames.RemoveAll(f => f.IsDisposed);
-                return _frames.OrderBy(f => f.FrameTime).ToList();
-            }
+            return LiveFrames().OrderBy(f => f.FrameTime).ToList();
         }
 
         /// <summary>The times of the first and last frame held; LastTime as start when there is none.</summary>
