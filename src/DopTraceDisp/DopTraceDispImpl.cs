@@ -189,7 +189,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             }
         }
 
-        protected override void DMC_Other(Alsaren.DataManager.API.DataManageMessage message)
+        protected override void DMC_Other(DataManageMessage message)
         {
             base.DMC_Other(message);
 
