@@ -124,12 +124,17 @@ namespace Alsaren.DataManager.Processing
 
     public partial class ProcessingCache
     {
-        /// <summary>The frames from the interval's start to its end, both included, in time order.</summary>
+        /// <summary>
+        /// The frames from the interval's start to its end, both included, in time order: those added
+        /// to the cache and those allocated from its frame buffer.
+        /// </summary>
         public Frame[] GetFrames(TimeInterval interval)
         {
             lock (_frames)
             {
-                return _frames.Where(f => f.FrameTime >= interval.Start && f.FrameTime <= interval.End && !f.IsDisposed).ToArray();
+                return _frames.Union(_frameBuffer.LiveFrames())
+                    .Where(f => f.FrameTime >= interval.Start && f.FrameTime <= interval.End && !f.IsDisposed)
+                    .OrderBy(f => f.FrameTime).ToArray();
             }
         }
     }

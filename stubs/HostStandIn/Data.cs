@@ -12,8 +12,8 @@ namespace Alsaren.DataManager.Data
         private readonly double _value;
 
         public static readonly TimeStamp ErrorTime = new TimeStamp(-1e22);
-        public static readonly TimeStamp FirstTime = new TimeStamp(-1e21);
-        public static readonly TimeStamp LastTime = new TimeStamp(1e21);
+        public const double FirstTime = -1e21;
+        public const double LastTime = 1e21;
         public static readonly TimeStamp Zero = new TimeStamp(0);
 
         public TimeStamp(double value) { _value = value; }
