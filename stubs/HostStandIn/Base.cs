@@ -166,7 +166,7 @@ namespace Alsaren.DataManager.Base
     }
 
     /// <summary>A parameter with a current and a pending value.</summary>
-    public partial class ProcessUnitParam<T>
+    public partial struct ProcessUnitParam<T>
     {
         public ProcessUnitParam(T value)
         {

@@ -22,7 +22,7 @@ namespace Alsaren.DataManager.Utilities
 
         public IntPtr Start { get; private set; }
 
-        public int Length { get; }
+        public int Length { get; private set; }
 
         public void Dispose()
         {
