@@ -153,5 +153,15 @@ namespace Alsaren.ProcessUnits.DisplayLib
         }
 
         protected abstract void CallbacksFromInterval(DataManageMessage msg);
+
+        /// <summary>
+        /// Reads a parameter saved on the data model into value; when it was not saved, or was
+        /// saved as another type, value is left as it is.
+        /// </summary>
+        protected void ParamDeserialize<T>(ParamCategoryEnum category, DataModelBase dmObj, RecordParams param, ref T value)
+        {
+            if (dmObj != null && dmObj.TryGetParameter(param, out T saved, TimeStamp.LastTime, category))
+                value = saved;
+        }
     }
 }

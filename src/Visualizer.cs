@@ -497,7 +497,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
         /// is GTIndependent whenever an init is needed, otherwise RedrawAll, and that includes the
         /// case where both arguments are false.
         /// </summary>
-        protected virtual ProcessMgr.ParamResult ParamsChanged(bool swSconvInitNeeded, bool redrawAll)
+        protected virtual ProcessMgr.ParamResult ParamsChanged(bool swSconvInitNeeded = true, bool redrawAll = true)
         {
             //no change, just set the parameter for the case
             //that it is in a transaction
@@ -795,6 +795,15 @@ namespace Alsaren.ProcessUnits.DisplayLib
         public override void PropagateOutputSetting(ModeRecord modeRecord, OutputSetting setting)
         {
             //nothing to do in this implementation.
+        }
+
+        /// <summary>
+        /// A visualizer draws what its inputs hold up to a time; a frame given directly is drawn
+        /// at its own time.
+        /// </summary>
+        public override Frame Execute(Frame inputFrame)
+        {
+            return Execute(inputFrame.FrameTime);
         }
 
         /// <summary>

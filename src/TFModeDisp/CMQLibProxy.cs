@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Utilities;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataTypes;

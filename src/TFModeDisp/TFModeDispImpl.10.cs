@@ -7,6 +7,7 @@ using Alsaren.Collections;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Process.Layout;
 using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Processing;

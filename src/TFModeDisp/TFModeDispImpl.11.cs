@@ -11,6 +11,7 @@ using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.PackageLog.WriteLog;
 using Alsaren.DataManager.Processing;

@@ -4,8 +4,6 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
-    using System.Windows;
-    using System.Windows.Threading;
 
     using Enums;
     using Enums.Product;
@@ -43,7 +41,6 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 
     using global::VideoStatusInspectorCSLib;
 
-    using GraphTransform;
 
     using Core.ImageMap;
     using Core.ImageMap.Base;
@@ -63,7 +60,6 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 
     using Capability;
     using Collections;
-    using Debug;
     using Drawing;
     using Graphics;
     using IMGCanvas;
@@ -254,7 +250,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             _secondaryVisualGraphicsHandler = new SecondaryVisualGraphicsHandle(this);
 
             _imgLutMsg = new ImagelutProxyImpl(ImagePPres);
-            _graphTransformer = new GraphTransformer(ImagePPres, BfColorFormat.Bgra32);
+            _graphTransformer = new Alsaren.DataManager.GraphTransform.GraphTransformer(ImagePPres, BfColorFormat.Bgra32);
             // Geometry size errors from the transformer are routed to this unit's handler.
             _graphTransformer.GeometrySizeErrored += SwSconverterOnGeometrySizeErrored;
             _maxRefRatio = ResourceManager.GetValue<double>(ResourceGroups.EI, "MaxRefRatio", 0.0);

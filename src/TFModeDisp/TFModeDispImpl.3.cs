@@ -16,16 +16,10 @@ using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.AI;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.Render;
-using Alsaren.ProcessUnits.DisplayLib.AI;
 using Alsaren.ProcessUnits.DisplayLib.Common;
-using Alsaren.ProcessUnits.DisplayLib.Common.Render;
-using Alsaren.ProcessUnits.DisplayLib.Infrastructure;
-using Alsaren.ProcessUnits.DisplayLib.PlaneResult.WallDetector;
-using Alsaren.ProcessUnits.DisplayLib.PMapDisp.Utilitys;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.CarotidAutoTGC;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.FlowVelocity;
-using Alsaren.ProcessUnits.DisplayLib.TissueRegMarker;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 {
@@ -241,8 +235,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         /// </summary>
         private bool DoAutoTgc(GraphTransformParam graphTransformParam, IntRect dirtyRect)
         {
-            double near = _renderRecord.GetParameter<double>(RecordParams.TFD_NEAR_TGC, 0);
-            double far = _renderRecord.GetParameter<double>(RecordParams.TFD_FAR_TGC, 0);
+            double near = _renderRecord.GetParameter<double>(RecordParams.TFD_NEAR_TGC, 0d);
+            double far = _renderRecord.GetParameter<double>(RecordParams.TFD_FAR_TGC, 0d);
             var tmpBitmapInfo = new BitmapInfo(this, 1) { LastFrameTime = graphTransformParam.Frames[0].FrameTime };
             tmpBitmapInfo.Resize(BitmapInfo.PixelWidth, BitmapInfo.PixelHeight);
             graphTransformParam.ColorEnable = false;

@@ -9,7 +9,6 @@ using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Utilities;
 using Alsaren.DataTypes;
 using Alsaren.DataTypes.ImageMapping;
-using Alsaren.ImagePP.MessageObj;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Interfaces;
 using Alsaren.Infrastructure.Times;
@@ -21,7 +20,6 @@ using Alsaren.Graphics.CSLib.Render;
 using Alsaren.ImageMapLib;
 using Alsaren.Infrastructure.AI;
 using Alsaren.Infrastructure.Helpers;
-using Alsaren.ProcessUnits.DisplayLib.DisplayCommon;
 using StdX;
 using Alsaren.CoreIn.Diagnostics;
 using Runtime;
@@ -35,7 +33,6 @@ using DisplayLib.DisplayCommon;
 using Alsaren.Core.VideoStatusRecognize;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.ParamResult;
-using Alsaren.ProcessUnits.DisplayLib.Damping;
 using Alsaren.CoreIn;
 using Alsaren.Utilities;
 
@@ -83,7 +80,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 }
                 lock (_mutex)
                 {
-                    Frame[] frames = new Frame[NumChannelsInput];
+                    Frame[] frames = new Frame[MaxItems];
                     TimeStamp stamp = dmTimeStamp;
                     // Without frame handlers there is nothing to draw. The finally block still
                     // restores flow and reports timing.
@@ -158,7 +155,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                             compareFlowDisplay = false;
                         }
                     }
-                    for (int c = 0; c < NumChannelsInput; ++c)
+                    for (int c = 0; c < MaxItems; ++c)
                     {
                         // Until a pass has invalidated once, cached frames are dropped so every
                         // incoming frame is treated as new.
@@ -516,7 +513,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     UpdateFrameInspectorResult(_frames[0]);
                 }
 
-                RecoverBackupFrame(urmBackTmp);
+                RecoverBackupFrame(urmBackTmp, 0);
 
                 if (_urmdisplayMode != URMDisplayMode.Other && _showURMVideo)
                 {

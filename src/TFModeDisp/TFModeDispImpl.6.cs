@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ParamResult = ProcessMgr.ParamResult;
 using AIBiometriasLib.DataType;
 using Alsaren.BasicTypes;
 using Alsaren.Collections;
@@ -32,7 +33,6 @@ using Alsaren.Infrastructure.Platform.MCU9.Smv;
 using Alsaren.Infrastructure.Platform.MCU9.Smv.Wrappper;
 using Alsaren.Interfaces;
 using Alsaren.Mathmatics;
-using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.Helper;
 using Alsaren.ProcessUnits.VetHelper;
 using Alsaren.Render;
 using Alsaren.Render.Enums;

@@ -50,7 +50,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     DVector3D[] eiDisplayPoints;
                     // The EI point list is also rewritten by ProcessEI and RetrieveEITracePoints,
                     // so it is copied under its SyncRoot before being handed to the record.
-                    lock (_eIDisplayPoints.SyncRoot)
+                    lock (((System.Collections.ICollection)_eIDisplayPoints).SyncRoot)
                     {
                         eiDisplayPoints = _eIDisplayPoints.ToArray();
                     }
@@ -336,7 +336,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 // Starts empty so a missing saved key leaves no points, not stale ones.
                 var eiDisplayPoints = new DVector3D[0];
                 base.ParamDeserialize(default(ParamCategoryEnum), _renderRecord, RecordParams.ECG_DISPLAY_POINTS, ref eiDisplayPoints);
-                lock (_eIDisplayPoints.SyncRoot)
+                lock (((System.Collections.ICollection)_eIDisplayPoints).SyncRoot)
                 {
                     _eIDisplayPoints.Clear();
                     _eIDisplayPoints.AddRange(eiDisplayPoints);
@@ -352,7 +352,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         private void ProcessEI(ModeRecord flowMode, Frame flowFrame)
         {
             double viewStartTime, viewEndTime;
-            var rawInputStartTimeStamp = flowMode.RawInput.GetFrame(TimeStamp.FirstTime, withAddress: false).FrameTime;
+            var rawInputStartTimeStamp = flowMode.RawInput.GetFrame(TimeStamp.FirstTime, false).FrameTime;
             //Start the trace start time.Snapshot need an entire cycle after freeze time vice versa
             TimeStamp triggerOccurrenceTime = flowFrame.FrameTime;
             // The window spans one _sweepSpeed. If the frame is less than a sweep after the first
@@ -386,7 +386,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 if (newPoints.Count > 0)
                 {
                     start = newPoints[0].X;
-                    lock (_eIDisplayPoints.SyncRoot)
+                    lock (((System.Collections.ICollection)_eIDisplayPoints).SyncRoot)
                     {
                         _eIDisplayPoints.Clear();
                         foreach (var item in newPoints)

@@ -8,6 +8,7 @@ using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Processing;
@@ -71,7 +72,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             param.Frames[1] = null;
             NativeArray nativeArray = SwSconvPneumothoraxGrayTransform(param, dirtyRect);
             _lungAiCache.Addframe(nativeArray, size, timeStamp, _imageBoundary.Current, _lungFrameGridSize.Current,
-                _convertParamter.UpDown.Current, _convertParamter.LeftRight.Current);
+                _convertParamter.UpDown.Current, _convertParamter.LeftRight.Current, false);
             Logger.ForceWriteLineIf(_lungAiDebug,
                 string.Format("[lung] Cached Frame starting...Time:[{0}]...DirtyRect:[{1}]", timeStamp, dirtyRect));
         }

@@ -15,6 +15,7 @@ using Alsaren.DataManager.Database;
 using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Utilities;
@@ -33,22 +34,17 @@ using Alsaren.Infrastructure.Interfaces.PUAdapter;
 using Alsaren.Infrastructure.Utilities;
 using Alsaren.Infrastructure.AI;
 using Alsaren.Infrastructure.Platform;
-using Alsaren.ImagePP.Filters;
 using Alsaren.MathLib;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.AutoNT;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.FlowVelocity;
 using Alsaren.ProcessUnits.DisplayLib.URM;
-using Alsaren.ProcessUnits.Image.Render;
 using Alsaren.Utilities;
 using vs;
 using static Alsaren.Infrastructure.NativeWin32APIs.Shlwapi;
 using Alsaren.Infrastructure.Extensions;
-using Alsaren.ProcessUnits.DisplayLib.PALimit;
 using static Alsaren.Infrastructure.NativeWin32APIs.Kernel32;
-using Alsaren.ProcessUnits.DisplayLib.StrainRate;
 using Alsaren.ImageMapLib;
-using Alsaren.ProcessUnits.DisplayLib.AndaPAMode;
 
 namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 {

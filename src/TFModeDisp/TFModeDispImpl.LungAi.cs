@@ -8,6 +8,7 @@ using Alsaren.DataManager.AD;
 using Alsaren.DataManager.Base.AbstractParams;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Processing.Graph;
 using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Scanning;

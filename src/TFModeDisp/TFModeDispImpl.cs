@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using System.Windows.Threading;
 using Alsaren.Core.Geom;
 using Alsaren.Core.Params;
 using Alsaren.Core.Services;
@@ -34,8 +33,6 @@ using Alsaren.Infrastructure.Serialization;
 using Alsaren.Infrastructure.Times;
 using Alsaren.Infrastructure.Utilities;
 using Alsaren.Models;
-using Alsaren.ProcessUnits.DisplayLib.Data.Helper;
-using Alsaren.ProcessUnits.DisplayLib.Render;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.CarotidAutoTGC;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.FlowVelocity;
@@ -49,7 +46,6 @@ using HIFU.Managers;
 using Alsaren.Render;
 using Alsaren.Infrastructure.Params.ModeParameter;
 using Alsaren.Infrastructure.Logging;
-using Alsaren.ProcessUnits.DisplayLib.LVC;
 using Alsaren.Timing;
 using System.Xml.Serialization;
 using HIFU.Managers.BLine;
@@ -113,7 +109,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 
         private IRenderManager _graphicsHandleForClear;
 
-        private readonly GraphTransformer _graphTransformer;
+        private readonly Alsaren.DataManager.GraphTransform.GraphTransformer _graphTransformer;
         private readonly SecondaryVisualGraphicsHandle _secondaryVisualGraphicsHandler;
         private readonly GraphTransformParamter _convertParamter;
         private SampleTypeEnum _inputFlowSampleType;
@@ -458,7 +454,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 
             // The success flag is discarded, so a missing frame rate shows up only as a value
             // below 1. That value is then rejected with an exception.
-            _ = ModeRecords[ModeType.BMode].TryGetParameter(RecordParams.MP_FrameRate, out var fpsObj);
+            _ = ModeRecords[0].TryGetParameter(RecordParams.MP_FrameRate, out var fpsObj);
             var fps = Convert.ToSingle(fpsObj);
             if (fps < 1)
             {

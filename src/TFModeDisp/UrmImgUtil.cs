@@ -127,8 +127,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             double urmEndDepth = urmModeRecord.GetParameter<double>(RecordParams.au32URMLinearEndLine, 0d);
             double viewWhdith = urmModeRecord.GetParameter<double>(RecordParams.TFOfUrmViewWidth, 0d);
             double roiTilt= urmModeRecord.GetParameter<double>(RecordParams.URMLinearRoiTilt, 0d);
-            renderCache.TryGetParameter(RecordParams.au32HiggingInPrarms, out DVector3D higingInParams, TimeStamp.LastTime, cat: ParamCategoryEnum.PostDraw);
-            renderCache.TryGetParameter(RecordParams.au32HiggingOutPrarms, out DVector3D higingOutParams, TimeStamp.LastTime, cat: ParamCategoryEnum.PostDraw);
+            renderCache.TryGetParameter(RecordParams.au32HiggingInPrarms, out DVector3D higingInParams, TimeStamp.LastTime, category: ParamCategoryEnum.PostDraw);
+            renderCache.TryGetParameter(RecordParams.au32HiggingOutPrarms, out DVector3D higingOutParams, TimeStamp.LastTime, category: ParamCategoryEnum.PostDraw);
             // The left edge in physical units: ROI centre shifted by half the view width, with the
             // shift's sign reversed when mirrored left-right.
             double tempcenter = roiTilt - viewWhdith / 2.0 * (lr ? -1 : 1);

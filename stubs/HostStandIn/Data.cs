@@ -20,7 +20,7 @@ namespace Alsaren.DataManager.Data
 
         public double Value => _value;
 
-        public static explicit operator double(TimeStamp t) { return t._value; }
+        public static implicit operator double(TimeStamp t) { return t._value; }
 
         public static implicit operator TimeStamp(double value) { return new TimeStamp(value); }
 

@@ -133,6 +133,10 @@ namespace Alsaren.DataManager.Render
         void ClearRenderRegion(object owner);
         void ClearBitmapData(BitmapInfo bitmapInfo);
         void BitmapOwnerUnregister(object owner);
+        object ProcessManager { get; }
+        void Initialize(IntRect area);
+        void SetBitmapData(BitmapInfo bitmapInfo);
+        void SetSecondaryRenderManager(IRenderManager renderManager);
     }
 
     /// <summary>Gives each owner's bitmap the size of its region.</summary>

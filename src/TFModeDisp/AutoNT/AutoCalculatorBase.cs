@@ -10,6 +10,7 @@ using Alsaren.Infrastructure;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using VSP.VideoStatus.Inspector;
 using System.IO;
 using Alsaren.Infrastructure.Utilities;

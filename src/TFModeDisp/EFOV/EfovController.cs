@@ -6,6 +6,7 @@ using Alsaren.DataManager.Data;
 using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Utilities;
@@ -353,7 +354,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
                     var processFrame = _pViewLib.ProcessFrame(bitmapData.BackBuffer.Start, _roiColor.New);
                     Logger.ForceWriteLineIf(DebugAlgorithmPerformance, "PViewLib, Process one frame spents: {0}ms.", timer.TotalMilliSeconds);
 
-                    if (processFrame == PViewStatus.Normal || processFrame == PViewStatus.Finish)
+                    if (processFrame == PViewStatus.Success || processFrame == PViewStatus.Finish)
                     {
                         PanoramicImage image = _pViewLib.GetImage();
 
@@ -1067,7 +1068,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
                     // Any probe type name starting with "Sector" is sector. Every other non-linear
                     // probe, including an empty name, is treated as convex.
                     var currentProbeType = parameter.Record.GetDirectValue(RecordParams.IMAGING_PROBE_TYPE, string.Empty);
-                    geometryinfo.probeType = currentProbeType.StartsWith("Sector") ? ProbeType.Sector : ProbeType.Convex;
+                    geometryinfo.probeType = currentProbeType.StartsWith("Sector") ? ProbeType.Sector : ProbeType.Curve;
                 }
 
                 if (_pViewLib != null)

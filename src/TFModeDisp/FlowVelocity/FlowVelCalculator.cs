@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using AutoMeasureDLLProxy;
+using static Alsaren.ProcessUnits.DisplayLib.AutoMeasureDLLProxy;
 using Alsaren.DataManager;
 using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Infrastructure;
@@ -10,7 +10,7 @@ using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.ProcessUnits.DisplayLib.DopActivitor;
-using Alsaren.ProcessUnits.DisplayLib.DopActivitor.Alg;
+using static Alsaren.ProcessUnits.DisplayLib.DopActivitor.Alg;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.AutoNT;
 using Alsaren.Utilities;
 using IntPoint = Alsaren.DataTypes.IntPoint;

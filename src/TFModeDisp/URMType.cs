@@ -1,4 +1,4 @@
-namespace Alsaren.ProcessUnits.DisplayLib.URM
+namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 {
     /// <summary>
     /// The URM image shown: the bubble density image, the velocity image or the flow angle image.

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Utilities;
+using Alsaren.DataTypes;
+using Alsaren.Infrastructure.Collections;
+using Alsaren.Infrastructure.DataTypes;
+
+namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
+{
+    /// <summary>
+    /// The strain-rate profile of a loop: the ROI segments are tracked from frame to frame over
+    /// all frames, drift is compensated, velocities, volumes and VVI points are computed for the
+    /// heart cycle the trigger times mark (the whole loop without two triggers), and the result is
+    /// parsed per frame time.
+    /// </summary>
+    public sealed partial class TFModeDispImpl
+    {
+        private SrTrackingResult ComputeStrainRateProfile(IReadableList<Tuple<NativeArray, TimeStamp>> srFrames, List<double> trigTimes)
+        {
+            return ComputeStrainRateProfile(srFrames, trigTimes, false);
+        }
+
+        private SrTrackingResult ComputeStrainRateProfileForVet(IReadableList<Tuple<NativeArray, TimeStamp>> srFrames, List<double> trigTimes)
+        {
+            return ComputeStrainRateProfile(srFrames, trigTimes, true);
+        }
+
+        /// <summary>Null without an ROI, the strain library or at least two frames.</summary>
+        private unsafe SrTrackingResult ComputeStrainRateProfile(IReadableList<Tuple<NativeArray, TimeStamp>> srFrames, List<double> trigTimes, bool vet)
+        {
+            var frames = srFrames?.ToList();
+            if (frames == null || frames.Count < 2 || _srRoiSegmentInfos == null || _srCmqLibProxy == null || _srSegCount <= 0)
+                return null;
+
+            var cycles = ParseHeartCycles(srFrames, trigTimes);
+            int start = cycles.Count >= 2 ? cycles.First() : 0;
+            int stop = cycles.Count >= 2 ? cycles.Last() : frames.Count - 1;
+            if (stop <= start)
+                return null;
+            InitCalcParam(stop, start);
+
+            var graphTransform = CreateGraphTransformParam();
+            var viewPort = _graphTransformer.ViewPort;
+            var imageSize = new IntSize(viewPort.Width, viewPort.Height);
+            var roi = _srRoiSegmentInfos.InnerArray;
+            var segments = new SegmentInfo[frames.Count * _srSegCount];
+            Array.Copy(roi, 0, segments, 0, _srSegCount);
+            var weights = new float[Math.Max(1, _srParam.pointsNumberPerLayer * 3 * frames.Count)];
+            var region = GetCroppedRegion((SrViewType)_srView);
+
+            _srPrevSegmentInfos = _srRoiSegmentInfos;
+            fixed (float* weights0 = weights)
+            {
+                for (int i = 1; i < frames.Count; i++)
+                {
+                    if (!DealTwoFrame(frames[i], frames[i - 1], imageSize, viewPort, graphTransform, out var tracked, weights0, region))
+                        return null;
+                    Array.Copy(tracked.InnerArray, 0, segments, i * _srSegCount, _srSegCount);
+                }
+            }
+
+            var volumeInfos = new CMQLibProxy.SimpsonVolumeInfo[frames.Count];
+            var vviPoints = CreateVviPoints(stop - start);
+            float fps = _srParam.frameTime > 0 ? 1 / _srParam.frameTime : 0;
+            fixed (SegmentInfo* all = segments)
+            fixed (CMQLibProxy.SimpsonVolumeInfo* volumes = volumeInfos)
+            fixed (VecPoint* vvi = vviPoints)
+            {
+                var cycle = all + start * _srSegCount;
+                _srCmqLibProxy.DriftsCompensation(cycle, stop - start + 1, _srSegCount, roi);
+                if (!_srCmqLibProxy.ValidateStrainData(cycle, ref _srParam))
+                    return null;
+                _srCmqLibProxy.CalcVolumeInfos(cycle, roi, ref _srParam, volumes + start);
+                if (vet)
+                {
+                    var edFrames = cycles.Count >= 2 ? cycles.Select(c => c - start).ToArray() : new[] { 0 };
+                    _srCmqLibProxy.CalcVelocityVet(cycle, _srParam, edFrames, edFrames.Length, fps);
+                }
+                else
+                {
+                    var displacement = new float[stop - start + 1];
+                    var velocity = new float[stop - start + 1];
+                    fixed (float* dispGlobal = displacement)
+                    fixed (float* velGlobal = velocity)
+                    {
+                        _srCmqLibProxy.CalcVelocityHuman(cycle, _srParam, fps, dispGlobal, velGlobal);
+                    }
+                }
+                if (_srParam.supportVvi && vviPoints.Length > 0)
+                    _srCmqLibProxy.CalcVvi(cycle, vvi, _srParam);
+            }
+
+            var times = frames.Select(tuple => tuple.Item2.Time).ToList();
+            return ParseToSrTrackingResult(times, segments, _srSegCount, viewPort, start, stop, volumeInfos, vviPoints, fps);
+        }
+    }
+}
