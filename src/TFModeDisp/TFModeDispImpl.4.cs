@@ -345,7 +345,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     }
                     // The flow-visibility transition is read here and committed later, so a
                     // hide/show toggle re-inits exactly once.
-                    if ((!_graphTransformInitNeeded.Current && !_graphTransformInitNoGeomChange || _transientHideFlow.Changed()) ||
+                    if ((_graphTransformInitNeeded.Current || _graphTransformInitNoGeomChange || _transientHideFlow.Changed()) ||
                         backTissueUpdated ||
                         pmviInitNeeded)
                     {

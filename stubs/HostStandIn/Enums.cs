@@ -2558,7 +2558,7 @@ namespace ProcessMgr
     public enum UpdateResultEnum
     {
         AllocationFailed = -1,
-        CanContinue = 0,
+        CanContinue = Normal,
         ImageRedrawed = 1,
         NeedSetup = 2,
         Normal = 3,

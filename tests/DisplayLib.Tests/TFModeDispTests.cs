@@ -1,0 +1,74 @@
+using System.Runtime.InteropServices;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Records;
+using Alsaren.DataManager.Render;
+using Alsaren.Infrastructure.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
+using Xunit;
+using Record = Alsaren.DataManager.Records.Record;
+
+namespace DisplayLib.Tests
+{
+    public class TFModeDispTests
+    {
+        /// <summary>The host's part for the 2D display: record, tissue mode, render record and cache, manager, view port.</summary>
+        internal sealed class TwoDHost
+        {
+            public TwoDHost(int width, int height)
+            {
+                Unit = new TFModeDispImpl(new ImagePP());
+                Mode = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
+                Record.ModeRecords.Add(Mode);
+                IProcessUnit unit = Unit;
+                unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
+                unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, Mode);
+                unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, new RenderCache());
+                unit.SetLinkParam(ProcessorCmdEnum.RenderManager, Manager);
+                unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+                unit.SetViewPort(new IntRect(0, 0, width, height));
+            }
+
+            public TFModeDispImpl Unit { get; }
+            public Record Record { get; } = new Record();
+            public ModeRecord Mode { get; }
+            public RenderManager Manager { get; } = new RenderManager();
+
+            public void PutFrame(double time, IVector3D grid, byte[] data)
+            {
+                var frame = Mode.ProcessingOutput.CreateFrame(new TimeStamp(time), grid, SampleTypeEnum.GrayScale);
+                Marshal.Copy(data, 0, frame.FrameAddress(), data.Length);
+            }
+        }
+
+        [Fact]
+        public void TFModeDispDrawsTheTissueFrameIntoItsBitmap()
+        {
+            var host = new TwoDHost(8, 6);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            Assert.True(ProcessMgr.ResultCheck.SUCCEEDED(unit.SetParam(host.Mode, GraphParams.LeftRight, true)));
+            // 3 samples down each of 4 vectors; sample s of vector v is 10 * v + s.
+            var data = new byte[3 * 4];
+            for (int v = 0; v < 4; v++)
+                for (int s = 0; s < 3; s++)
+                    data[v * 3 + s] = (byte)(10 * v + s);
+            host.PutFrame(10, new IVector3D(3, 4), data);
+
+            unit.Update(10.0);
+
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal(8, bitmap.PixelWidth);
+            // Pixel (x, y) shows vector x / 2 mirrored (left-right) and sample y / 2, gray in B, G and R.
+            for (int y = 0; y < 6; y++)
+                for (int x = 0; x < 8; x++)
+                {
+                    byte expected = (byte)(10 * (3 - x / 2) + y / 2);
+                    Assert.Equal(expected, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
+                }
+        }
+    }
+}
