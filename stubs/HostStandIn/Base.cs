@@ -66,7 +66,8 @@ namespace Alsaren.DataManager.Base
                 value = null;
                 if (!_parameters.TryGetValue(param, out var list))
                     return false;
-                var t = (double)time;
+                // ErrorTime stands for no time: the last value is read.
+                var t = time == TimeStamp.ErrorTime ? double.MaxValue : (double)time;
                 for (var i = list.Count - 1; i >= 0; i--)
                 {
                     if (list[i].Key <= t)

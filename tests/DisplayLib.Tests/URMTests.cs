@@ -5,7 +5,12 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Utilities;
+using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
 using Alsaren.ProcessUnits.DisplayLib.URM;
+using Alsaren.DataManager.Render;
+using Alsaren.Infrastructure.DataTypes;
+using System.Linq;
+using System.Collections.Generic;
 using Xunit;
 
 namespace DisplayLib.Tests
@@ -47,6 +52,54 @@ namespace DisplayLib.Tests
             var mask = new byte[18];
             Marshal.Copy(record.GetParameter<RecordNativeArray>(URMParams.URMMask).Start, mask, 0, 18);
             Assert.Equal(expected, mask);
+        }
+    
+        [Fact]
+        public void TFModeDispDrawsTheURMFilterVelocityOverTheDensityImage()
+        {
+            var urm = new HostDrive(new URMFilter(new ImagePP()), ModeType.URM);
+            Assert.True(urm.Unit.Initialize());
+            urm.Mode.SetParameter(RecordParams.HorzLatPixelSize, 0.1);
+            urm.Mode.SetParameter(RecordParams.VertAxialPixelSize, 0.1);
+            urm.PutFrame(10, new IVector3D(6, 3), SampleTypeEnum.Byte, Bubble(2));
+            urm.Unit.Update(10.0);
+            urm.PutFrame(20, new IVector3D(6, 3), SampleTypeEnum.Byte, Bubble(4));
+            urm.Unit.Update(20.0);
+
+            // The display shows the URM record full size: linear trace geometry 6 wide, 3 deep.
+            var display = new TFModeDispImpl(urm.Record.ImagePP);
+            var cache = new RenderCache();
+            urm.Mode.RenderRecord = new RenderRecord();
+            urm.Mode.SetParameter(RenderTimeLineParams.IsTraceMode, true);
+            urm.Mode.SetParameter(RecordParams.TFOfUrmViewWidth, 6.0);
+            urm.Mode.SetParameter(RecordParams.URMLinearRoiTilt, 3.0);
+            urm.Mode.SetParameter(RecordParams.au32URMLinearEndLine, 3.0);
+            cache.SetParameter(RecordParams.au32HiggingInPrarms, new DVector3D(6, 3));
+            cache.SetParameter(RecordParams.au32HiggingOutPrarms, new DVector3D(0, 0));
+            ((DataModelBase)urm.Mode).SetParameter(URMParams.ColorMapName, "SRColorMap:Test");
+            var ramp = Enumerable.Range(0, 256).ToList();
+            foreach (var tag in new[] { "SR_Map_R", "SR_Map_G", "SR_Map_B" })
+                urm.Record.ImagePP.SetValue("SRColorMap:Test", tag, ramp);
+            urm.Record.ImagePP.SetValue("SRColorMap:Test", "SR_Map_Length", new List<int> { 256 });
+            IProcessUnit unit = display;
+            unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, urm.Record);
+            unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, urm.Mode);
+            unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, cache);
+            unit.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
+            unit.SetViewPort(new IntRect(0, 0, 6, 3));
+            Assert.True(unit.Initialize());
+
+            unit.Update(20.0);
+
+            // The velocity range (0 to 20 mm/s) is left on the record; the bubble at (4, 1) has the
+            // top of the ramp (255), the one at (2, 1) was not linked (0), other pixels show the
+            // density image (0 or 1) in gray.
+            DataModelBase record = urm.Mode;
+            Assert.Equal(20.0, record.GetParameter<double>(URMParams.Max), 3);
+            var bitmap = display.BitmapInfo;
+            Assert.Equal(255, bitmap.BackBuffer[bitmap.Stride + 4 * 4 + 2]);
+            Assert.Equal(0, bitmap.BackBuffer[bitmap.Stride + 2 * 4 + 2]);
+            Assert.Equal(0, bitmap.BackBuffer[0 * bitmap.Stride + 4 * 4 + 2]);
         }
     }
 }
