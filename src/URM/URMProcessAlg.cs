@@ -55,8 +55,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
         }
 
         /// <summary>
-        /// Writes the image of the type at screen size into dst, one byte a pixel scaled between
-        /// the min and max it gives back.
+        /// Writes the image of the type at screen size into dst, one byte a pixel: 0 outside the
+        /// vessels, 1 to 255 from the min to the max it gives back.
         /// </summary>
         public void CalURMMeasurImg(IntPtr dst, int type, ref double max, ref double min)
         {

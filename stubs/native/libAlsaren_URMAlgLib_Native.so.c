@@ -4,7 +4,8 @@
  * the masked pixels, and draws it into the screen ROI through the colour table (256 entries, 1440
  * for the angle image), nearest neighbour, flipped as asked, only inside the trace polygon when
  * one is set. The velocity video moves the start points along the angle image by velocity x
- * VideoScaler per step; no smoothing or vessel enhancement is done. */
+ * VideoScaler per step; no smoothing or vessel enhancement is done. The measurement image is one
+ * byte a screen pixel: 0 outside the vessels (mask), 1..255 from the image's min to its max. */
 #include <math.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -145,7 +146,7 @@ EXPORT int URM_CalMeasureImg(urm *u, uint8_t *dst, int type, double *max, double
         for (int px = 0; px < u->draw.screen_width; px++) {
             int i = source_at(u, px, py);
             int masked = i < 0 || (u->base.mask && !u->base.mask[i]);
-            dst[py * u->draw.screen_width + px] = masked ? 0 : (uint8_t)table_index(u->image[i], *min, *max, 256);
+            dst[py * u->draw.screen_width + px] = masked ? 0 : (uint8_t)(1 + table_index(u->image[i], *min, *max, 255));
         }
     return 0;
 }

@@ -5,6 +5,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Utilities;
+using Alsaren.DataTypes;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
 using Alsaren.ProcessUnits.DisplayLib.URM;
 using Alsaren.DataManager.Render;
@@ -100,6 +101,17 @@ namespace DisplayLib.Tests
             Assert.Equal(255, bitmap.BackBuffer[bitmap.Stride + 4 * 4 + 2]);
             Assert.Equal(0, bitmap.BackBuffer[bitmap.Stride + 2 * 4 + 2]);
             Assert.Equal(0, bitmap.BackBuffer[0 * bitmap.Stride + 4 * 4 + 2]);
+
+            // Measured over the whole screen: 2 of 18 pixels are vessels, velocities 20 and 0.
+            object result = null;
+            var region = new URMMeasureDataInput { Points = new List<DPoint> { new DPoint(0, 0), new DPoint(1, 0), new DPoint(1, 1), new DPoint(0, 1) } };
+            Assert.Equal(ProcessMgr.RunResult.Success, unit.CalcParameter(urm.Mode, RecordParams.AutoMitralvalvetrace1, region, ref result));
+            var measure = (URMMeasureDataOutput)result;
+            Assert.Equal(18, measure.PixelCount);
+            Assert.Equal(0.18, measure.Area, 6);
+            Assert.Equal(2.0 / 18, measure.VesselDensity, 6);
+            Assert.Equal(20.0, measure.VelocityMax, 3);
+            Assert.Equal(10.0, measure.VelocityMean, 3);
         }
     }
 }
