@@ -54,9 +54,10 @@ namespace Alsaren.DataManager.Base
             SetParameter(param, value, TimeStamp.FirstTime);
         }
 
-        public void SetParameter<T>(RecordParams param, T value)
+        public bool SetParameter<T>(RecordParams param, T value)
         {
             SetParameter(param, value, TimeStamp.FirstTime);
+            return true;
         }
 
         public bool TryGetParameter(RecordParams param, out object value, TimeStamp time)
@@ -166,7 +167,7 @@ namespace Alsaren.DataManager.Base
         }
     }
 
-    /// <summary>A parameter with a current and a pending value.</summary>
+    /// <summary>A parameter with a current and a pending value; a value type, usable unassigned.</summary>
     public partial struct ProcessUnitParam<T>
     {
         public ProcessUnitParam(T value)

@@ -23,6 +23,18 @@ namespace Alsaren.DataManager.Infrastructure
         GreaterOrEqual,
         /// <summary>The nearest frame in the direction whose data id differs from this frame's.</summary>
         DataId,
+        /// <summary>The frame just before in time, one step of a walk back.</summary>
+        PastSearch,
+        /// <summary>The frame just after in time, one step of a walk forward.</summary>
+        FutureSearch,
+        /// <summary>The frame just after in time.</summary>
+        Next,
+        /// <summary>The frame just before in time.</summary>
+        Backward,
+        /// <summary>A neighbouring input frame (see the input frame search).</summary>
+        InputFrame,
+        /// <summary>The frame allocated just before this one.</summary>
+        PreviousSibling,
     }
 
     /// <summary>The parts of a mode record that changed, queued for its consumers.</summary>
@@ -123,13 +135,15 @@ namespace Alsaren.DataManager.ImageBuffer
 
         public void SetVolumeLocation(int location) { _volumeLocation = location; }
 
-        /// <summary>Takes the description of another frame: times, data id, processing level, volume slice.</summary>
+        /// <summary>
+        /// Takes the description of another frame: times, data id, volume slice. The processing
+        /// level stays the frame's own (the VFU transformer stamps its input with its output's).
+        /// </summary>
         public void CopyProfile(Frame source)
         {
             FrameTime = source.FrameTime;
             Time1 = source.Time1;
             DataId = source.DataId;
-            ProcessLevel = source.ProcessLevel;
             _volumeLocation = source._volumeLocation;
         }
 
@@ -145,13 +159,15 @@ namespace Alsaren.DataManager.ImageBuffer
         }
 
         /// <summary>
-        /// A frame of the same buffer found by searchType, looking back in time when backward is
-        /// set (forward otherwise), count places away for Past; null when there is none.
+        /// A frame of the same buffer found by searchType: earlier in time (count places away for
+        /// Past), later for Next and FutureSearch, the frame allocated just before this one for
+        /// PreviousSibling; of the same sample type unless ignoreSampleType; null when there is none.
         /// </summary>
-        public Frame FindNeighbour(SearchTypeEnum searchType, bool backward = true, int count = 1, int dataId = 0)
+        public Frame FindNeighbour(SearchTypeEnum searchType, bool ignoreSampleType = false, int count = 1, int dataId = 0)
         {
-            var frames = FrameBuffer.LiveFrames();
-            var ordered = backward
+            var frames = FrameBuffer.LiveFrames().Where(f => ignoreSampleType || f.SampleType == SampleType).ToList();
+            var forward = searchType == SearchTypeEnum.Next || searchType == SearchTypeEnum.FutureSearch;
+            var ordered = !forward
                 ? frames.Where(f => f.FrameTime < FrameTime).OrderByDescending(f => f.FrameTime)
                 : frames.Where(f => f.FrameTime > FrameTime).OrderBy(f => f.FrameTime);
             switch (searchType)
@@ -159,11 +175,18 @@ namespace Alsaren.DataManager.ImageBuffer
                 case SearchTypeEnum.Past:
                     return ordered.Skip(Math.Max(1, count) - 1).FirstOrDefault();
                 case SearchTypeEnum.Previous:
-                    return frames.Where(f => f.FrameTime < FrameTime).OrderByDescending(f => f.FrameTime).FirstOrDefault();
+                case SearchTypeEnum.PastSearch:
+                case SearchTypeEnum.Backward:
+                case SearchTypeEnum.Next:
+                case SearchTypeEnum.FutureSearch:
+                    return ordered.FirstOrDefault();
                 case SearchTypeEnum.GreaterOrEqual:
                     return ordered.FirstOrDefault(f => f.DataId >= dataId);
                 case SearchTypeEnum.DataId:
                     return ordered.FirstOrDefault(f => f.DataId != DataId);
+                case SearchTypeEnum.PreviousSibling:
+                    var all = FrameBuffer.LiveFrames();
+                    return all.Take(Math.Max(0, all.IndexOf(this))).LastOrDefault(frames.Contains);
                 default:
                     return null;
             }
@@ -334,5 +357,17 @@ namespace Alsaren.DataManager.Processing
         {
             SetSampleType(sampleType, (double)time);
         }
+    }
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>What a volume filter's input connection carries.</summary>
+    public enum ConnectionTypeEnum
+    {
+        TissueAndFlow2DFrames,
+        StichedVolume,
+        Flow3DFrames,
+        Flow3DRamp,
     }
 }

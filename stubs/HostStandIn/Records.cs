@@ -18,6 +18,7 @@ namespace Alsaren.DataManager.ImageBuffer
     {
         None = 0,
         Recycle = 1,
+        PersistentFrame = 2,
     }
 
     /// <summary>
@@ -85,9 +86,10 @@ namespace Alsaren.DataManager.ImageBuffer
         }
 
         /// <summary>Copies the samples of another frame, vector by vector.</summary>
-        public void CopyFrameData(Frame source)
+        public bool CopyFrameData(Frame source)
         {
             CopyData(FrameAddress(), VectorIncrement, source.FrameAddress(), source.VectorIncrement, Math.Min(GridSize.Y, source.GridSize.Y) * Math.Max(1, Math.Min(GridSize.Z, source.GridSize.Z)));
+            return true;
         }
 
         /// <summary>Copies vectors from one buffer to another, each with its own stride.</summary>
@@ -303,6 +305,7 @@ namespace Alsaren.DataManager.Processing
                 case SampleTypeEnum.RxRy_8_8:
                 case SampleTypeEnum.Interleaved_UInt16:
                 case SampleTypeEnum.PowerOnlyMapRGB:
+                case SampleTypeEnum.k3Qk:
                     return 2;
                 case SampleTypeEnum.Int8x3:
                 case SampleTypeEnum.Flow3DRGB:

@@ -733,10 +733,6 @@ namespace Alsaren.Infrastructure.AI
     public partial class AiLvVolumeResult { }
 }
 
-namespace Alsaren.DataManager.Process
-{
-    public partial class CarotidDetectInfo { }
-}
 
 namespace Alsaren.DataManager.Memory
 {
@@ -1031,16 +1027,6 @@ namespace Alsaren.Infrastructure.DataTypes
         public static bool operator !=(IntSize a, IntSize b) { return !a.Equals(b); }
     }
 
-    /// <summary>Float values at an address.</summary>
-    public unsafe partial class FloatPtr
-    {
-        private readonly float* _start;
-
-        public FloatPtr(IntPtr start) { _start = (float*)start; }
-
-        public float this[int index] { get => _start[index]; set => _start[index] = value; }
-    }
-
     /// <summary>A gray or colour image at an address: width x height x channels bytes.</summary>
     public partial class IntptrRawImage
     {
@@ -1090,12 +1076,6 @@ namespace Alsaren.DataManager.Memory
 
 namespace Alsaren.DataManager.Data
 {
-    public partial struct TimeStamp
-    {
-        /// <summary>The time in seconds.</summary>
-        public double Time => Value;
-    }
-
     /// <summary>A 2D vector of doubles.</summary>
     public partial struct DVector
     {
@@ -1113,16 +1093,6 @@ namespace Alsaren.DataManager.Process
 {
     using Alsaren.DataManager.Render;
 
-    /// <summary>The carotid found in the last image given to the detection service.</summary>
-    public partial class CarotidDetectInfo
-    {
-        public bool Changed { get; set; }
-        public bool IsDetect { get; set; }
-        public TimeStamp FrameTime { get; set; }
-        public int SectionType { get; set; }
-        public DPoint[] Contour { get; set; } = new DPoint[0];
-    }
-
     /// <summary>Detects the carotid in images pushed to it (an AI service of the host).</summary>
     public partial interface ICarotidDetectService
     {
@@ -1138,12 +1108,6 @@ namespace Alsaren.DataManager.Process
         public int PixelHeight { get; set; }
     }
 
-
-    /// <summary>Reports timings of the processing.</summary>
-    public partial interface IRuntimePerformance
-    {
-        void Report(string name, double value, bool force);
-    }
 
 
 }
@@ -1251,8 +1215,6 @@ namespace Alsaren.Infrastructure
 
     public static partial class AlsarenDirectory
     {
-        public static void CreateDirectory(string path) { System.IO.Directory.CreateDirectory(path); }
-
         public static bool Exists(string path) { return System.IO.Directory.Exists(path); }
 
         public static void Delete(string path, bool recursive) { System.IO.Directory.Delete(path, recursive); }
@@ -1417,9 +1379,6 @@ namespace Alsaren.DataManager.Modes
 
     public partial class ModeRecord
     {
-        /// <summary>The name of the mode (its kind).</summary>
-        public string ModeName => Kind().Description;
-
         /// <summary>Raises the update on the record with the value.</summary>
         public void DoTriggerCallback(UpdateIdEnum id, object sender, object value)
         {
@@ -1458,15 +1417,6 @@ namespace Alsaren.DataManager.Processing
 
     public partial class ProcessingCache
     {
-        /// <summary>The kind of the frames kept (set by the mode record that owns the cache).</summary>
-        public ModeType ModeType { get; set; } = ModeType.Tissue2D;
-
-        /// <summary>The frames within the interval, oldest first.</summary>
-        public Frame[] GetFrames(TimeInterval interval)
-        {
-            return Frames.Where(f => f.FrameTime >= interval.Start && f.FrameTime <= interval.End).ToArray();
-        }
-
         /// <summary>The time of the frame at the index, oldest first.</summary>
         public TimeStamp GetFrameTime(int index)
         {
@@ -1498,11 +1448,6 @@ namespace Alsaren.DataManager.Base
             Raise(id, null);
         }
 
-        public T GetDirectValue<T>(RecordParams param, T defaultValue)
-        {
-            return GetParameter(param, defaultValue, TimeStamp.LastTime);
-        }
-
         /// <summary>The values set within the interval, oldest first; false when none.</summary>
         public bool TryGetParameter<T>(RecordParams param, out List<ParamItem<T>> values, TimeInterval interval)
         {
@@ -1531,18 +1476,6 @@ namespace Alsaren.DataManager.Data
     }
 }
 
-namespace Alsaren.Extension
-{
-    public static partial class DoubleCompareExtensions
-    {
-        /// <summary>Equal within 1e-9 of the larger magnitude (or absolutely near zero).</summary>
-        public static bool NearlyEqual(this double a, double b)
-        {
-            return Math.Abs(a - b) <= 1e-9 * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
-        }
-    }
-}
-
 namespace Alsaren.DataManager.Utilities
 {
     public static partial class ListSearchExtensions
@@ -1560,11 +1493,6 @@ namespace Alsaren.DataManager.Utilities
         }
     }
 
-    public partial class NativeArray
-    {
-        /// <summary>The address at the byte offset.</summary>
-        public IntPtr Address(int offset) { return Start + offset; }
-    }
 }
 
 namespace Alsaren.DataManager.ImageBuffer
@@ -1573,16 +1501,6 @@ namespace Alsaren.DataManager.ImageBuffer
 
     public partial class Frame
     {
-        public bool Disposed => IsDisposed;
-
-        /// <summary>A new frame holding a copy of the samples at the address.</summary>
-        public static Frame CreateFrame(IntPtr data, IVector3D gridSize, int vectorIncrement, int sampleSize, TimeStamp time, FrameBuffer frameBuffer)
-        {
-            var frame = frameBuffer != null ? frameBuffer.AllocateFrame(time, gridSize, sampleSize, SampleTypeEnum.Byte) : new Frame(time, gridSize, sampleSize, SampleTypeEnum.Byte);
-            CopyData(frame.FrameAddress(), frame.VectorIncrement, data, vectorIncrement, Math.Max(1, gridSize.Y) * Math.Max(1, gridSize.Z));
-            return frame;
-        }
-
         /// <summary>Writes the first length bytes to the file.</summary>
         public void Dump1(string path, int length)
         {
@@ -1672,8 +1590,6 @@ namespace Alsaren.DataManager.Memory
 
     public static partial class NativeMemory
     {
-        public static void Copy(IntPtr destination, IntPtr source, long length) { Copy(destination, source, checked((int)length)); }
-
         public static void MemZero(IntPtr address, long length) { MemZero(address, checked((int)length)); }
     }
 
@@ -1688,8 +1604,6 @@ namespace Alsaren.DataManager.Utilities
 {
     public partial class NativeArray
     {
-        public NativeArray(long length) : this(checked((int)length)) { }
-
         /// <summary>Copies the bytes into the target, which is resized to this length first.</summary>
         public void CopyTo(NativeArray target)
         {
@@ -1728,14 +1642,6 @@ namespace Alsaren.DataManager.Process
 
 namespace Alsaren.DataManager.Base
 {
-    public partial class DataModelBase
-    {
-        /// <summary>The last value of the parameter, as stored.</summary>
-        public bool TryGetParameter(RecordParams param, out object value)
-        {
-            return TryGetParameter(param, out value, TimeStamp.LastTime);
-        }
-    }
 }
 
 namespace Alsaren.DataManager.GraphTransform
@@ -1746,5 +1652,18 @@ namespace Alsaren.DataManager.GraphTransform
         public object ProcessCacheOut { get; private set; }
 
         public void SetProcessCacheOut(object cache) { ProcessCacheOut = cache; }
+    }
+}
+
+namespace Alsaren.Interfaces
+{
+    using Alsaren.DataTypes;
+
+    /// <summary>The carotid found in the last image given to the detection service.</summary>
+    public partial class CarotidDetectInfo
+    {
+        public bool IsDetect { get; set; }
+        public int SectionType { get; set; }
+        public DPoint[] Contour { get; set; } = new DPoint[0];
     }
 }

@@ -30,6 +30,7 @@ namespace Alsaren.DataManager.Utilities
             {
                 Marshal.FreeHGlobal(Start);
                 Start = IntPtr.Zero;
+                Length = 0;
             }
             GC.SuppressFinalize(this);
         }
@@ -91,7 +92,7 @@ namespace Alsaren.Utilities
 {
     public static partial class NumericTools
     {
-        public static bool AlmostEquals(double a, double b, double tolerance)
+        public static bool AlmostEquals(this double a, double b, double tolerance)
         {
             return Math.Abs(a - b) <= tolerance;
         }

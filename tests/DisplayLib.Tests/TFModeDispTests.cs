@@ -23,6 +23,7 @@ namespace DisplayLib.Tests
                 Unit = new TFModeDispImpl(new ImagePP());
                 Mode = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
                 Record.ModeRecords.Add(Mode);
+                Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Tissue2D);
                 IProcessUnit unit = Unit;
                 unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
                 unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, Mode);

@@ -71,6 +71,7 @@ namespace DisplayLib.Tests
             var display = new TFModeDispImpl(urm.Record.ImagePP);
             var cache = new RenderCache();
             urm.Mode.RenderRecord = new RenderRecord();
+            urm.Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.URM);
             urm.Mode.SetParameter(RenderTimeLineParams.IsTraceMode, true);
             urm.Mode.SetParameter(RecordParams.TFOfUrmViewWidth, 6.0);
             urm.Mode.SetParameter(RecordParams.URMLinearRoiTilt, 3.0);
