@@ -826,7 +826,7 @@ namespace Alsaren.Infrastructure.Collections
 
 namespace Alsaren.DataManager.Infrastructure
 {
-    /// <summary>Parameter ids of the GraphParams group.</summary>
+    /// <summary>Parameter ids of the GraphParams group (the strain flags name the EFOV review parameters the 2D display hands to its EFOV controller).</summary>
     public static partial class GraphParams
     {
         public const RecordParams CqaeSettingUsage = (RecordParams)(0x41000000);
@@ -835,13 +835,13 @@ namespace Alsaren.DataManager.Infrastructure
         public const RecordParams FlowMapTransparency = (RecordParams)(0x41000003);
         public const RecordParams GraphDepthMax = (RecordParams)(0x41000004);
         public const RecordParams IsMouseStrain = (RecordParams)(0x41000005);
-        public const RecordParams IsSrFastDraw = (RecordParams)(0x41000006);
-        public const RecordParams IsSrOffLine = (RecordParams)(0x41000007);
-        public const RecordParams IsSrOn = (RecordParams)(0x41000008);
-        public const RecordParams IsSrProcessPause = (RecordParams)(0x41000009);
-        public const RecordParams IsSrResize = (RecordParams)(0x4100000a);
-        public const RecordParams IsSrTest = (RecordParams)(0x4100000b);
-        public const RecordParams IsStrain = (RecordParams)(0x4100000c);
+        public const RecordParams IsSrFastDraw = RecordParams.CURRENT_ZOOM_WIDTH;
+        public const RecordParams IsSrOffLine = RecordParams.CURRENT_EFOV_ROTATE_ANGLE;
+        public const RecordParams IsSrOn = RecordParams.EFOV_REVIEW_TSMAXVALUES_SETTINGS;
+        public const RecordParams IsSrProcessPause = RecordParams.CURRENT_ZOOM_HEIGHT;
+        public const RecordParams IsSrResize = RecordParams.CURRENT_ZOOM_ON;
+        public const RecordParams IsSrTest = RecordParams.CURRENT_ZOOM_ORIGO_Y;
+        public const RecordParams IsStrain = RecordParams.CURRENT_ZOOM_ORIGO_X;
         public const RecordParams LeftRight = (RecordParams)(0x4100000d);
         public const RecordParams MisosAngle = (RecordParams)(0x4100000e);
         public const RecordParams ReferenceStrain = (RecordParams)(0x4100000f);
@@ -895,7 +895,7 @@ namespace Alsaren.DataManager.Infrastructure
         public const RecordParams CineEnd = (RecordParams)(0x41020001);
         public const RecordParams CineStart = (RecordParams)(0x41020002);
         public const RecordParams InputStrainRoiEpiPoints = (RecordParams)(0x41020003);
-        public const RecordParams IsCenterLineOn = (RecordParams)(0x41020004);
+        public const RecordParams IsCenterLineOn = RecordParams.CURRENT_EFOV_TRANSLATE_MOVE;
         public const RecordParams IsSmoothBound = (RecordParams)(0x41020005);
         public const RecordParams MicroVesselSize = (RecordParams)(0x41020006);
         public const RecordParams RedrawStrainRoi = (RecordParams)(0x41020007);
@@ -941,7 +941,7 @@ namespace Alsaren.DataManager.Infrastructure
     {
         public static partial class Beamform
         {
-            public const RecordParams IvcAutoMeasureRequest = (RecordParams)(0x41080000);
+            public const RecordParams IvcAutoMeasureRequest = RecordParams.CURRENT_EFOV_SCREEN_ZOOM_FACTOR;
             public const RecordParams VTableSize = (RecordParams)(0x41080001);
         }
         public static partial class Color

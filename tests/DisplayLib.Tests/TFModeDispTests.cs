@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
@@ -8,6 +10,7 @@ using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
+using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.AutoNT;
 using Xunit;
 using Record = Alsaren.DataManager.Records.Record;
 
@@ -27,7 +30,7 @@ namespace DisplayLib.Tests
                 IProcessUnit unit = Unit;
                 unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
                 unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, Mode);
-                unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, new RenderCache());
+                unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, Cache);
                 unit.SetLinkParam(ProcessorCmdEnum.RenderManager, Manager);
                 unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
                 unit.SetViewPort(new IntRect(0, 0, width, height));
@@ -37,6 +40,7 @@ namespace DisplayLib.Tests
             public Record Record { get; } = new Record();
             public ModeRecord Mode { get; }
             public RenderManager Manager { get; } = new RenderManager();
+            public RenderCache Cache { get; } = new RenderCache();
 
             public void PutFrame(double time, IVector3D grid, byte[] data)
             {
@@ -70,6 +74,45 @@ namespace DisplayLib.Tests
                     byte expected = (byte)(10 * (3 - x / 2) + y / 2);
                     Assert.Equal(expected, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
                 }
+        }
+
+        [Fact]
+        public void FlowVelocityQueriesSucceedWithoutAValueWhereNoCalculatorRuns()
+        {
+            var host = new TwoDHost(8, 6);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            object value = null;
+
+            // The flow-velocity calculator exists on Windows only; here the query succeeds empty.
+            Assert.Equal(ProcessMgr.RunResult.Success, unit.CalcParameter(host.Mode, RecordParams.ULTSpeed, new[] { 0.5, 0.5 }, ref value));
+            Assert.Null(value);
+            // A query nobody handles gives the tilt mask as result; a foreign model is refused.
+            Assert.Equal((ProcessMgr.RunResult)16, unit.CalcParameter(host.Mode, RecordParams.HeartIndex, null, ref value));
+            Assert.Equal(ProcessMgr.RunResult.WrongModelCategory, unit.CalcParameter(new ModeRecord(ModeType.Flow2D), RecordParams.ULTSpeed, null, ref value));
+        }
+
+        [Fact]
+        public void AutoNTEllipseKeyPointsAreFractionsOfTheViewPort()
+        {
+            // Centre (50, 40), major axis 20 upright (angle 0), minor axis 10, view port 100 x 80:
+            // major-axis ends first, then minor-axis ends.
+            var points = GeometryUtility.GetEllipseKeyPoints(50, 40, 0, 20, 10, new IntRect(0, 0, 100, 80));
+
+            Assert.Equal(new[] { 0.5, 0.625, 0.5, 0.375, 0.45, 0.5, 0.55, 0.5 }, points.Select(p => Math.Round(p, 9)));
+            Assert.Equal(new[] { 0.5, 0.25, 1.0, 1.0 }, GeometryUtility.GetLineKeyPoints(50, 20, 100, 80, new IntRect(0, 0, 100, 80)));
+        }
+
+        [Fact]
+        public void URMDisplayModeFollowsWhichRecordIsURM()
+        {
+            var urm = new ModeRecord(ModeType.URM);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+
+            Assert.Equal(URMDisplayMode.Single, UrmImgUtil.GetUrmDisplayMode(urm, null));
+            Assert.Equal(URMDisplayMode.Synchronized, UrmImgUtil.GetUrmDisplayMode(tissue, urm));
+            Assert.Equal(URMDisplayMode.Other, UrmImgUtil.GetUrmDisplayMode(tissue, new ModeRecord(ModeType.Flow2D)));
+            Assert.Equal(URMDisplayMode.Other, UrmImgUtil.GetUrmDisplayMode(urm, tissue));
         }
     }
 }
