@@ -13,13 +13,14 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
 {
     /// <summary>
     /// Ultrasound localisation microscopy (URM) filter. Each input frame (one byte a sample, X
-    /// samples on Y vectors) is searched for bubbles: samples at or above the localisation
-    /// threshold that are the largest of their 3x3 neighbourhood. Every bubble adds one to the
-    /// density image at its place; a bubble within the link distance of a bubble of the previous
-    /// frame gives a velocity (distance in mm over the frame interval in s), a direction (+1 moving
-    /// deeper, -1 moving up) and an angle (degrees 0..360, 0 along the vectors' lateral axis) that
-    /// are averaged per pixel. The images are left on the URM record (URMParams), where the 2D
-    /// display reads them, and the output frame shows the density, clipped at 255.
+    /// samples down each of Y vectors) is searched for bubbles: samples at or above the
+    /// localisation threshold that are the largest of their 3x3 neighbourhood. Every bubble adds
+    /// one to the density image at its place; a bubble within the link distance of a bubble of the
+    /// previous frame gives a velocity (distance in mm over the frame interval in s), a direction
+    /// (+1 moving deeper, -1 moving up) and an angle (degrees 0..360, 0 across, 90 deeper) that are
+    /// averaged per pixel. The images (Y pixels across, X rows down) are left on the URM record
+    /// (URMParams), where the 2D display reads them, and the output frame shows the density,
+    /// clipped at 255, laid out as the input.
     /// </summary>
     internal sealed class URMFilter : Filter
     {
@@ -73,7 +74,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
                 return null;
 
             var size = _inputFrame.GridSize;
-            if (_size == null || _size.X != size.X || _size.Y != size.Y)
+            if (_linked == null || _size.X != size.X || _size.Y != size.Y)
                 Reset(size);
 
             var bubbles = Localize(_inputFrame);
@@ -103,19 +104,20 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
             _hasLast = false;
         }
 
+        /// <summary>The bubbles of the frame: X the vector (across), Y the sample (down).</summary>
         private List<(int X, int Y)> Localize(Frame frame)
         {
-            int w = frame.GridSize.X, h = frame.GridSize.Y, stride = frame.VectorIncrement;
-            var data = new byte[stride * h];
+            int samples = frame.GridSize.X, vectors = frame.GridSize.Y, stride = frame.VectorIncrement;
+            var data = new byte[stride * vectors];
             Marshal.Copy(frame.FrameAddress(), data, 0, data.Length);
             var bubbles = new List<(int X, int Y)>();
             int threshold = Threshold;
-            for (int y = 0; y < h; y++)
+            for (int x = 0; x < vectors; x++)
             {
-                for (int x = 0; x < w; x++)
+                for (int y = 0; y < samples; y++)
                 {
-                    int v = data[y * stride + x];
-                    if (v < threshold || !IsPeak(data, stride, w, h, x, y, v))
+                    int v = data[x * stride + y];
+                    if (v < threshold || !IsPeak(data, stride, vectors, samples, x, y, v))
                         continue;
                     bubbles.Add((x, y));
                 }
@@ -124,17 +126,17 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
         }
 
         /// <summary>No neighbour is larger, and equal neighbours before it (in scan order) win.</summary>
-        private static bool IsPeak(byte[] data, int stride, int w, int h, int x, int y, int v)
+        private static bool IsPeak(byte[] data, int stride, int vectors, int samples, int x, int y, int v)
         {
-            for (int dy = -1; dy <= 1; dy++)
+            for (int dx = -1; dx <= 1; dx++)
             {
-                for (int dx = -1; dx <= 1; dx++)
+                for (int dy = -1; dy <= 1; dy++)
                 {
                     int nx = x + dx, ny = y + dy;
-                    if ((dx == 0 && dy == 0) || nx < 0 || ny < 0 || nx >= w || ny >= h)
+                    if ((dx == 0 && dy == 0) || nx < 0 || ny < 0 || nx >= vectors || ny >= samples)
                         continue;
-                    int n = data[ny * stride + nx];
-                    if (n > v || (n == v && (dy < 0 || (dy == 0 && dx < 0))))
+                    int n = data[nx * stride + ny];
+                    if (n > v || (n == v && (dx < 0 || (dx == 0 && dy < 0))))
                         return false;
                 }
             }
@@ -150,7 +152,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
             double link = LinkDistance;
             foreach (var (x, y) in bubbles)
             {
-                int i = y * _size.X + x;
+                int i = y * _size.Y + x;
                 density[i] += 1;
                 if (dt <= 0)
                     continue;
@@ -201,8 +203,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
             record.SetParameter(URMParams.VelData, _velocity);
             record.SetParameter(URMParams.AngleData, _angle);
             record.SetParameter(URMParams.URMMask, _mask);
-            record.SetParameter(URMParams.Width, _size.X);
-            record.SetParameter(URMParams.Height, _size.Y);
+            record.SetParameter(URMParams.Width, _size.Y);
+            record.SetParameter(URMParams.Height, _size.X);
             record.SetParameter(URMParams.ResolutionData, 1.0);
             record.SetParameter(URMParams.ScaleOfPixel_x, _modeRecord.GetParameter(RecordParams.HorzLatPixelSize, 1.0));
             record.SetParameter(URMParams.ScaleOfPixel_y, _modeRecord.GetParameter(RecordParams.VertAxialPixelSize, 1.0));
@@ -212,10 +214,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
         {
             var density = (float*)_density.Start;
             var target = (byte*)output.FrameAddress();
-            for (int y = 0; y < _size.Y; y++)
+            for (int x = 0; x < _size.Y; x++)
             {
-                for (int x = 0; x < _size.X; x++)
-                    target[y * output.VectorIncrement + x] = (byte)Math.Min(255f, density[y * _size.X + x]);
+                for (int y = 0; y < _size.X; y++)
+                    target[x * output.VectorIncrement + y] = (byte)Math.Min(255f, density[y * _size.Y + x]);
             }
         }
     }

@@ -246,7 +246,6 @@ namespace StorageService { internal static class NamespaceMarker { } }
 namespace TomTeckCommon { internal static class NamespaceMarker { } }
 namespace Trapz_APISDKDotNet { internal static class NamespaceMarker { } }
 namespace TypeAliases { internal static class NamespaceMarker { } }
-namespace URM { internal static class NamespaceMarker { } }
 namespace UniversalLicenseLib { internal static class NamespaceMarker { } }
 namespace UtilityService { internal static class NamespaceMarker { } }
 namespace VSP.VideoStatus.Inspector { internal static class NamespaceMarker { } }

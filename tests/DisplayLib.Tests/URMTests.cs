@@ -1,73 +1,51 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Utilities;
 using Alsaren.DataTypes;
+using Alsaren.Infrastructure.DataTypes;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
 using Alsaren.ProcessUnits.DisplayLib.URM;
-using Alsaren.DataManager.Render;
-using Alsaren.Infrastructure.DataTypes;
-using System.Linq;
-using System.Collections.Generic;
 using Xunit;
 
 namespace DisplayLib.Tests
 {
     public class URMTests
     {
-        /// <summary>A 6x3 frame, zero but for one bubble of 200 at (x, 1).</summary>
+        /// <summary>6 vectors of 3 samples, zero but for one bubble of 200 on vector x, sample 1.</summary>
         private static byte[] Bubble(int x)
         {
             var data = new byte[6 * 3];
-            data[6 + x] = 200;
+            data[x * 3 + 1] = 200;
             return data;
         }
 
-        [Fact]
-        public void URMFilterCountsBubblesAndTracksTheirVelocity()
+        /// <summary>The URM filter on 0.1 mm pixels given a bubble at (2, 1), then 10 ms later at (4, 1) (vector, sample).</summary>
+        private static (HostDrive Host, Frame Output) FilterTwoFrames()
         {
             var host = new HostDrive(new URMFilter(new ImagePP()), ModeType.URM);
             Assert.True(host.Unit.Initialize());
             host.Mode.SetParameter(RecordParams.HorzLatPixelSize, 0.1);
             host.Mode.SetParameter(RecordParams.VertAxialPixelSize, 0.1);
-            host.PutFrame(10, new IVector3D(6, 3), SampleTypeEnum.Byte, Bubble(2));
+            host.PutFrame(10, new IVector3D(3, 6), SampleTypeEnum.Byte, Bubble(2));
             host.Unit.Update(10.0);
-            host.PutFrame(20, new IVector3D(6, 3), SampleTypeEnum.Byte, Bubble(4));
-
-            var output = host.Unit.Update(20.0);
-
-            // Density: one bubble at (2, 1) and one at (4, 1).
-            var expected = new byte[6 * 3];
-            expected[6 + 2] = expected[6 + 4] = 1;
-            Assert.Equal(expected, output.ToArray()[..expected.Length]);
-            DataModelBase record = host.Mode;
-            Assert.Equal(6, record.GetParameter<int>(URMParams.Width));
-            // Two pixels of 0.1 mm in 10 ms: 20 mm/s, moving sideways (angle 0, no depth direction).
-            var velocity = new float[18];
-            Marshal.Copy(record.GetParameter<RecordNativeArray>(URMParams.VelData).Start, velocity, 0, 18);
-            Assert.Equal(20f, velocity[6 + 4], 3);
-            Assert.Equal(0f, velocity[6 + 2]);
-            var mask = new byte[18];
-            Marshal.Copy(record.GetParameter<RecordNativeArray>(URMParams.URMMask).Start, mask, 0, 18);
-            Assert.Equal(expected, mask);
+            host.PutFrame(20, new IVector3D(3, 6), SampleTypeEnum.Byte, Bubble(4));
+            return (host, host.Unit.Update(20.0));
         }
-    
-        [Fact]
-        public void TFModeDispDrawsTheURMFilterVelocityOverTheDensityImage()
-        {
-            var urm = new HostDrive(new URMFilter(new ImagePP()), ModeType.URM);
-            Assert.True(urm.Unit.Initialize());
-            urm.Mode.SetParameter(RecordParams.HorzLatPixelSize, 0.1);
-            urm.Mode.SetParameter(RecordParams.VertAxialPixelSize, 0.1);
-            urm.PutFrame(10, new IVector3D(6, 3), SampleTypeEnum.Byte, Bubble(2));
-            urm.Unit.Update(10.0);
-            urm.PutFrame(20, new IVector3D(6, 3), SampleTypeEnum.Byte, Bubble(4));
-            urm.Unit.Update(20.0);
 
-            // The display shows the URM record full size: linear trace geometry 6 wide, 3 deep.
+        /// <summary>
+        /// A 2D display of the URM record (the host's part): linear trace geometry covering the 6 x 3
+        /// screen, a gray ramp colour map of 256 entries, the URM image of the type shown.
+        /// </summary>
+        private static TFModeDispImpl ShowURM(HostDrive urm, string showType)
+        {
             var display = new TFModeDispImpl(urm.Record.ImagePP);
             var cache = new RenderCache();
             urm.Mode.RenderRecord = new RenderRecord();
@@ -90,29 +68,79 @@ namespace DisplayLib.Tests
             unit.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
             unit.SetViewPort(new IntRect(0, 0, 6, 3));
             Assert.True(unit.Initialize());
-
+            unit.SetParam(urm.Mode, RecordParams.UrmShowType, showType);
             unit.Update(20.0);
+            return display;
+        }
+
+        /// <summary>The red byte of the display's pixel.</summary>
+        private static byte Red(TFModeDispImpl display, int x, int y)
+        {
+            return display.BitmapInfo.BackBuffer[y * display.BitmapInfo.Stride + x * 4 + 2];
+        }
+
+        [Fact]
+        public void URMFilterCountsBubblesAndTracksTheirVelocity()
+        {
+            var (host, output) = FilterTwoFrames();
+
+            // Density in the frame: one bubble on vector 2 and one on vector 4, sample 1.
+            var expected = new byte[6 * 3];
+            expected[2 * 3 + 1] = expected[4 * 3 + 1] = 1;
+            Assert.Equal(expected, output.ToArray()[..expected.Length]);
+            // The record's images are 6 across and 3 down: the bubbles at (2, 1) and (4, 1).
+            DataModelBase record = host.Mode;
+            Assert.Equal(6, record.GetParameter<int>(URMParams.Width));
+            expected = new byte[6 * 3];
+            expected[6 + 2] = expected[6 + 4] = 1;
+            // Two pixels of 0.1 mm in 10 ms: 20 mm/s, moving sideways (angle 0, no depth direction).
+            var velocity = new float[18];
+            Marshal.Copy(record.GetParameter<RecordNativeArray>(URMParams.VelData).Start, velocity, 0, 18);
+            Assert.Equal(20f, velocity[6 + 4], 3);
+            Assert.Equal(0f, velocity[6 + 2]);
+            var mask = new byte[18];
+            Marshal.Copy(record.GetParameter<RecordNativeArray>(URMParams.URMMask).Start, mask, 0, 18);
+            Assert.Equal(expected, mask);
+        }
+
+        [Fact]
+        public void TFModeDispDrawsAndMeasuresTheURMFilterVelocity()
+        {
+            var (urm, _) = FilterTwoFrames();
+
+            var display = ShowURM(urm, "Velocity");
 
             // The velocity range (0 to 20 mm/s) is left on the record; the bubble at (4, 1) has the
             // top of the ramp (255), the one at (2, 1) was not linked (0), other pixels show the
             // density image (0 or 1) in gray.
             DataModelBase record = urm.Mode;
             Assert.Equal(20.0, record.GetParameter<double>(URMParams.Max), 3);
-            var bitmap = display.BitmapInfo;
-            Assert.Equal(255, bitmap.BackBuffer[bitmap.Stride + 4 * 4 + 2]);
-            Assert.Equal(0, bitmap.BackBuffer[bitmap.Stride + 2 * 4 + 2]);
-            Assert.Equal(0, bitmap.BackBuffer[0 * bitmap.Stride + 4 * 4 + 2]);
+            Assert.Equal(255, Red(display, 4, 1));
+            Assert.Equal(0, Red(display, 2, 1));
+            Assert.Equal(0, Red(display, 4, 0));
 
             // Measured over the whole screen: 2 of 18 pixels are vessels, velocities 20 and 0.
             object result = null;
             var region = new URMMeasureDataInput { Points = new List<DPoint> { new DPoint(0, 0), new DPoint(1, 0), new DPoint(1, 1), new DPoint(0, 1) } };
-            Assert.Equal(ProcessMgr.RunResult.Success, unit.CalcParameter(urm.Mode, RecordParams.AutoMitralvalvetrace1, region, ref result));
+            Assert.Equal(ProcessMgr.RunResult.Success, ((IProcessUnit)display).CalcParameter(urm.Mode, RecordParams.AutoMitralvalvetrace1, region, ref result));
             var measure = (URMMeasureDataOutput)result;
             Assert.Equal(18, measure.PixelCount);
             Assert.Equal(0.18, measure.Area, 6);
             Assert.Equal(2.0 / 18, measure.VesselDensity, 6);
             Assert.Equal(20.0, measure.VelocityMax, 3);
             Assert.Equal(10.0, measure.VelocityMean, 3);
+        }
+
+        [Fact]
+        public void TheURMAngleImageNeedsAColourTableOf1440Entries()
+        {
+            var (urm, _) = FilterTwoFrames();
+
+            var display = ShowURM(urm, "Angle");
+
+            // With the 256-entry map the angle image is skipped: the bubbles show their density (1).
+            Assert.Equal(1, Red(display, 4, 1));
+            Assert.Equal(1, Red(display, 2, 1));
         }
     }
 }
