@@ -108,6 +108,7 @@ namespace Alsaren.Infrastructure.DataTypes
 
         public int Height { get; set; }
 
+        /// <summary>Setting an edge moves it alone; the opposite edge stays.</summary>
         public int Left { get => X; set { Width += X - value; X = value; } }
 
         public int Top { get => Y; set { Height += Y - value; Y = value; } }

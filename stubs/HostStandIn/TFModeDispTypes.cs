@@ -1299,9 +1299,18 @@ namespace Alsaren.DataManager
     public enum VDispatcherPriority { Render }
 }
 
-namespace Alsaren.DataManager.Utilities
+namespace Alsaren.DataManager.Infrastructure
 {
-    public enum FollicleEditTypeEnum { Reset, Edit }
+    /// <summary>How the follicles of a follicle measurement are edited.</summary>
+    public enum FollicleEditTypeEnum
+    {
+        None = 0,
+        Reset = 1,
+        Add = 2,
+        Delete = 3,
+        Merge = 4,
+        Split = 5,
+    }
 }
 
 namespace Alsaren.DataManager.GraphTransform
