@@ -743,7 +743,8 @@ namespace Alsaren.DataManager.Memory
 
 namespace Alsaren.DataManager.Modes
 {
-    public enum FlowRefreshMode { BM_B_Flow, FlowState, GrayScaleRefresh, OnlyColor }
+    /// <summary>How a 2D display pairs tissue and flow frames; 0, the plain one, takes both at the time asked.</summary>
+    public enum FlowRefreshMode { GrayScaleRefresh = 0, BM_B_Flow = 1, FlowState = 2, OnlyColor = 3 }
 }
 
 namespace Alsaren.Infrastructure.Collections

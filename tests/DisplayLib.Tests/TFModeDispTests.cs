@@ -6,6 +6,7 @@ using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.Infrastructure.DataTypes;
@@ -21,12 +22,19 @@ namespace DisplayLib.Tests
         /// <summary>The host's part for the 2D display: record, tissue mode, render record and cache, manager, view port.</summary>
         internal sealed class TwoDHost
         {
-            public TwoDHost(int width, int height)
+            public TwoDHost(int width, int height, bool flow = false)
             {
                 Unit = new TFModeDispImpl(new ImagePP());
                 Mode = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
                 Record.ModeRecords.Add(Mode);
                 Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Tissue2D);
+                if (flow)
+                {
+                    Flow = new ModeRecord(ModeType.Flow2D);
+                    Record.ModeRecords.Add(Flow);
+                    Flow.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Flow2D);
+                }
+                Manager.ProcessManager = new ProcessManager();
                 IProcessUnit unit = Unit;
                 unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
                 unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, Mode);
@@ -39,14 +47,35 @@ namespace DisplayLib.Tests
             public TFModeDispImpl Unit { get; }
             public Record Record { get; } = new Record();
             public ModeRecord Mode { get; }
+            public ModeRecord Flow { get; }
             public RenderManager Manager { get; } = new RenderManager();
             public RenderCache Cache { get; } = new RenderCache();
 
-            public void PutFrame(double time, IVector3D grid, byte[] data)
+            public void PutFrame(double time, IVector3D grid, byte[] data, ModeRecord mode = null)
             {
-                var frame = Mode.ProcessingOutput.CreateFrame(new TimeStamp(time), grid, SampleTypeEnum.GrayScale);
+                var frame = (mode ?? Mode).ProcessingOutput.CreateFrame(new TimeStamp(time), grid, SampleTypeEnum.GrayScale);
                 Marshal.Copy(data, 0, frame.FrameAddress(), data.Length);
             }
+
+            /// <summary>The data manager's process manager: flow is never suppressed.</summary>
+            private sealed class ProcessManager : IDMProcessManager
+            {
+                public bool IsFlowSuppressed => false;
+
+                public void BacktoNormalFlowRender()
+                {
+                }
+            }
+        }
+
+        /// <summary>3 samples down each of 4 vectors; sample s of vector v is 10 * v + s.</summary>
+        private static byte[] Ramp()
+        {
+            var data = new byte[3 * 4];
+            for (int v = 0; v < 4; v++)
+                for (int s = 0; s < 3; s++)
+                    data[v * 3 + s] = (byte)(10 * v + s);
+            return data;
         }
 
         [Fact]
@@ -56,12 +85,7 @@ namespace DisplayLib.Tests
             IProcessUnit unit = host.Unit;
             Assert.True(unit.Initialize());
             Assert.True(ProcessMgr.ResultCheck.SUCCEEDED(unit.SetParam(host.Mode, GraphParams.LeftRight, true)));
-            // 3 samples down each of 4 vectors; sample s of vector v is 10 * v + s.
-            var data = new byte[3 * 4];
-            for (int v = 0; v < 4; v++)
-                for (int s = 0; s < 3; s++)
-                    data[v * 3 + s] = (byte)(10 * v + s);
-            host.PutFrame(10, new IVector3D(3, 4), data);
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
 
             unit.Update(10.0);
 
@@ -73,6 +97,31 @@ namespace DisplayLib.Tests
                 {
                     byte expected = (byte)(10 * (3 - x / 2) + y / 2);
                     Assert.Equal(expected, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
+                }
+        }
+
+        [Fact]
+        public void TFModeDispDrawsTheFlowFrameOverTheTissueFrame()
+        {
+            var host = new TwoDHost(8, 6, flow: true);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
+            var flow = new byte[3 * 4];
+            flow[1 * 3 + 2] = 200;
+            host.PutFrame(10, new IVector3D(3, 4), flow, host.Flow);
+
+            unit.Update(10.0);
+
+            // Vector 1, sample 2 (pixels x 2..3, y 4..5) shows the flow in red; the rest the tissue in gray.
+            var bitmap = host.Unit.BitmapInfo;
+            for (int y = 0; y < 6; y++)
+                for (int x = 0; x < 8; x++)
+                {
+                    bool isFlow = x / 2 == 1 && y / 2 == 2;
+                    byte gray = (byte)(10 * (x / 2) + y / 2);
+                    Assert.Equal(isFlow ? 200 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 2]);
+                    Assert.Equal(isFlow ? 0 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
                 }
         }
 
