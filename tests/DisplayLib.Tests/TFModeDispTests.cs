@@ -34,7 +34,7 @@ namespace DisplayLib.Tests
                     Record.ModeRecords.Add(Flow);
                     Flow.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Flow2D);
                 }
-                Manager.ProcessManager = new ProcessManager();
+                Manager.ProcessManager = Process;
                 IProcessUnit unit = Unit;
                 unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
                 unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, Mode);
@@ -48,6 +48,7 @@ namespace DisplayLib.Tests
             public Record Record { get; } = new Record();
             public ModeRecord Mode { get; }
             public ModeRecord Flow { get; }
+            public ProcessManager Process { get; } = new ProcessManager();
             public RenderManager Manager { get; } = new RenderManager();
             public RenderCache Cache { get; } = new RenderCache();
 
@@ -57,10 +58,10 @@ namespace DisplayLib.Tests
                 Marshal.Copy(data, 0, frame.FrameAddress(), data.Length);
             }
 
-            /// <summary>The data manager's process manager: flow is never suppressed.</summary>
-            private sealed class ProcessManager : IDMProcessManager
+            /// <summary>The data manager's process manager; it says whether flow is suppressed.</summary>
+            internal sealed class ProcessManager : IDMProcessManager
             {
-                public bool IsFlowSuppressed => false;
+                public bool IsFlowSuppressed { get; set; }
 
                 public void BacktoNormalFlowRender()
                 {
@@ -123,6 +124,25 @@ namespace DisplayLib.Tests
                     Assert.Equal(isFlow ? 200 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 2]);
                     Assert.Equal(isFlow ? 0 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
                 }
+        }
+
+        [Fact]
+        public void SuppressedFlowIsLeftOutWithRealTimeImagingOff()
+        {
+            var host = new TwoDHost(8, 6, flow: true);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            host.Process.IsFlowSuppressed = true;
+            unit.SetRunMode(RunModeEnum.RtiOff);
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
+            host.PutFrame(10, new IVector3D(3, 4), Enumerable.Repeat((byte)200, 12).ToArray(), host.Flow);
+
+            unit.Update(10.0);
+
+            // Only the tissue is drawn: the pixel of vector 1, sample 2 stays gray (12).
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal(12, bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 2]);
+            Assert.Equal(12, bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 1]);
         }
 
         [Fact]
