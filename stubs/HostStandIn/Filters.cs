@@ -221,11 +221,13 @@ namespace Alsaren.DataManager.Processing
 
     public partial class ProcessingCache
     {
-        /// <summary>The frame at the time; with exact unset, the last frame at or before it.</summary>
-        public Frame GetFrame(TimeStamp time, bool exact)
+        /// <summary>
+        /// The last frame at or before the time (the flag asks the cache to hold the frame for the
+        /// caller, which needs nothing here: GetFrame(TimeStamp.LastTime, true) is the newest frame).
+        /// </summary>
+        public Frame GetFrame(TimeStamp time, bool hold)
         {
-            var frame = GetFrame(time);
-            return !exact || (frame != null && frame.FrameTime == time) ? frame : null;
+            return GetFrame(time);
         }
     }
 }
@@ -341,10 +343,20 @@ namespace Alsaren.DataManager.GraphTransform
         /// <summary>The data kinds the tables are built for.</summary>
         public void SetDataTypes(CDE_DataType dataTypes) { _dataTypeMask = dataTypes; }
 
-        /// <summary>The look-up table command of the same name as the record parameter, else CODE_INVALID.</summary>
+        /// <summary>
+        /// The look-up table command of the same name as the record parameter once case, underscores
+        /// and the CODE prefix or suffix are left aside (TissueColorMap gives TISSUECOLORMAP_CODE,
+        /// taken before CODE_TISSUE_COLORMAP), else CODE_INVALID.
+        /// </summary>
         public static CodeCommandEnum RecordToEwCommand(RecordParams param)
         {
-            return System.Enum.TryParse(param.ToString(), out CodeCommandEnum command) ? command : CodeCommandEnum.CODE_INVALID;
+            if (System.Enum.TryParse(param.ToString(), out CodeCommandEnum command))
+                return command;
+            var name = NormalizeCommand(param.ToString());
+            return ((CodeCommandEnum[])System.Enum.GetValues(typeof(CodeCommandEnum)))
+                .Where(c => NormalizeCommand(c.ToString()) == name)
+                .OrderBy(c => c.ToString().EndsWith("_CODE", StringComparison.Ordinal) ? 0 : 1)
+                .DefaultIfEmpty(CodeCommandEnum.CODE_INVALID).First();
         }
     }
 }

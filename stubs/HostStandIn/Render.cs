@@ -83,14 +83,16 @@ namespace Alsaren.DataManager.Render
 
         public int RenderCount { get; private set; }
 
-        public void Resize(int width, int height)
+        /// <summary>True when the size changed (the back buffer is then new and zeroed).</summary>
+        public bool Resize(int width, int height)
         {
             if (width == PixelWidth && height == PixelHeight)
-                return;
+                return false;
             BackBuffer.Dispose();
             PixelWidth = width;
             PixelHeight = height;
             BackBuffer = new NativeBuffer(Stride * height);
+            return true;
         }
 
         public void ClearBitmap()

@@ -6,15 +6,6 @@ using System.Runtime.InteropServices;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataTypes;
 
-namespace Alsaren.DataManager.Base
-{
-    public partial struct ProcessUnitParam<T>
-    {
-        /// <summary>The current value.</summary>
-        public static implicit operator T(ProcessUnitParam<T> param) { return param.Current; }
-    }
-}
-
 namespace Alsaren.DataManager.Utilities
 {
     public partial class NativeArray

@@ -1452,12 +1452,6 @@ namespace Alsaren.DataManager.Base
 
     public partial class DataModelBase
     {
-        /// <summary>Raises a notification without a value.</summary>
-        public void Raise(UpdateIdEnum id)
-        {
-            Raise(id, null);
-        }
-
         /// <summary>The values set within the interval, oldest first; false when none.</summary>
         public bool TryGetParameter<T>(RecordParams param, out List<ParamItem<T>> values, TimeInterval interval)
         {
@@ -1570,8 +1564,6 @@ namespace Alsaren.DataManager.Render
 
     public partial class RenderManager
     {
-        private readonly List<BitmapInfo> _bitmaps = new List<BitmapInfo>();
-
         /// <summary>The process manager that drives the displays.</summary>
         public object ProcessManager { get; set; }
 
@@ -1580,15 +1572,7 @@ namespace Alsaren.DataManager.Render
 
         public IRenderManager SecondaryRenderManager { get; private set; }
 
-        public IReadOnlyList<BitmapInfo> Bitmaps => _bitmaps;
-
         public void Initialize(IntRect area) { Area = area; }
-
-        public void SetBitmapData(BitmapInfo bitmapInfo)
-        {
-            if (bitmapInfo != null && !_bitmaps.Contains(bitmapInfo))
-                _bitmaps.Add(bitmapInfo);
-        }
 
         public void SetSecondaryRenderManager(IRenderManager renderManager) { SecondaryRenderManager = renderManager; }
     }
@@ -1654,16 +1638,6 @@ namespace Alsaren.DataManager.Base
 {
 }
 
-namespace Alsaren.DataManager.GraphTransform
-{
-    public abstract partial class ImagelutProxy
-    {
-        /// <summary>The cache the tables are written to.</summary>
-        public object ProcessCacheOut { get; private set; }
-
-        public void SetProcessCacheOut(object cache) { ProcessCacheOut = cache; }
-    }
-}
 
 namespace Alsaren.Interfaces
 {
