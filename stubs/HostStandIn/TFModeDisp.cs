@@ -10,17 +10,10 @@ namespace Alsaren.DataManager.Utilities
 {
     public partial class NativeArray
     {
-        /// <summary>Gives the array a new length; the contents are zero afterwards.</summary>
+        /// <summary>A new zeroed block of the length, given as a long.</summary>
         public void Resize(long length)
         {
-            if (Start != IntPtr.Zero)
-                Marshal.FreeHGlobal(Start);
-            Length = (int)length;
-            Start = Marshal.AllocHGlobal(Math.Max(1, Length));
-            unsafe
-            {
-                new Span<byte>((void*)Start, Math.Max(1, Length)).Clear();
-            }
+            Resize(checked((int)length));
         }
     }
 
