@@ -85,6 +85,7 @@ namespace DisplayLib.Tests
             var host = new TwoDHost(8, 6);
             IProcessUnit unit = host.Unit;
             Assert.True(unit.Initialize());
+            unit.SetRunMode(RunModeEnum.Live);
             Assert.True(ProcessMgr.ResultCheck.SUCCEEDED(unit.SetParam(host.Mode, GraphParams.LeftRight, true)));
             host.PutFrame(10, new IVector3D(3, 4), Ramp());
 
@@ -99,6 +100,11 @@ namespace DisplayLib.Tests
                     byte expected = (byte)(10 * (3 - x / 2) + y / 2);
                     Assert.Equal(expected, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
                 }
+
+            // The next frame replaces the image.
+            host.PutFrame(20, new IVector3D(3, 4), Enumerable.Repeat((byte)99, 12).ToArray());
+            unit.Update(20.0);
+            Assert.Equal(99, bitmap.BackBuffer[0]);
         }
 
         [Fact]
