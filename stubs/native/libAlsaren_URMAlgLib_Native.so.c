@@ -4,7 +4,8 @@
  * the masked pixels, and draws it into the screen ROI through the colour table (256 entries, 1440
  * for the angle image), nearest neighbour, flipped as asked, only inside the trace polygon when
  * one is set. The velocity video moves the start points along the angle image by velocity x
- * VideoScaler per step; no smoothing or vessel enhancement is done. The measurement image is one
+ * VideoScaler per step, each point in the colour of its start velocity; no smoothing or vessel
+ * enhancement is done. The measurement image is one
  * byte a screen pixel: 0 outside the vessels (mask), 1..255 from the image's min to its max. */
 #include <math.h>
 #include <stdint.h>
@@ -199,27 +200,29 @@ EXPORT int URM_PreVideo(urm *u, const video_param *p, const urm_point *points, i
     return 0;
 }
 
-/* Draws the start points moved by steps along the angle image into screen (screen size). */
+/* Draws the start points moved by steps along the angle image into screen (screen size); each
+ * point keeps the colour of the velocity at its start. */
 static void draw_particles(const urm *u, uint32_t *screen, const urm_point *points, int count, int steps, const uint32_t *table, double vel_min, double vel_max)
 {
     for (int j = 0; j < count; j++) {
         double x = points[j].x, y = points[j].y, v = 0;
-        for (int s = 0; s <= steps; s++) {
+        for (int s = 0; s < steps; s++) {
             int sx = (int)x, sy = (int)y;
             if (sx < 0 || sy < 0 || sx >= u->base.width || sy >= u->base.height)
                 break;
             int i = sy * u->base.width + sx;
-            v = u->base.vel ? u->base.vel[i] : 0;
-            if (s == steps)
-                break;
-            double a = (u->base.angle ? u->base.angle[i] : 0) * M_PI / 180.0, step = v * u->video.scaler;
+            double a = (u->base.angle ? u->base.angle[i] : 0) * M_PI / 180.0;
+            double step = (u->base.vel ? u->base.vel[i] : 0) * u->video.scaler;
             x += step * cos(a);
             y += step * sin(a);
         }
+        int x0 = points[j].x, y0 = points[j].y;
+        if (u->base.vel && x0 >= 0 && y0 >= 0 && x0 < u->base.width && y0 < u->base.height)
+            v = u->base.vel[y0 * u->base.width + x0];
         if (u->base.width <= 0 || u->base.height <= 0 || u->draw.roi_width <= 0 || u->draw.roi_height <= 0)
             continue;
-        int px = u->draw.roi_x + (int)(x / u->base.width * u->draw.roi_width);
-        int py = u->draw.roi_y + (int)(y / u->base.height * u->draw.roi_height);
+        int px = u->draw.roi_x + (int)floor(x * u->draw.roi_width / u->base.width + 1e-9);
+        int py = u->draw.roi_y + (int)floor(y * u->draw.roi_height / u->base.height + 1e-9);
         if (px < 0 || py < 0 || px >= u->draw.screen_width || py >= u->draw.screen_height)
             continue;
         screen[py * u->draw.screen_width + px] = table[table_index(v, vel_min, vel_max, 256)];

@@ -58,9 +58,12 @@ namespace DisplayLib.Tests
             cache.SetParameter(RecordParams.au32HiggingOutPrarms, new DVector3D(0, 0));
             ((DataModelBase)urm.Mode).SetParameter(URMParams.ColorMapName, "SRColorMap:Test");
             var ramp = Enumerable.Range(0, 256).ToList();
-            foreach (var tag in new[] { "SR_Map_R", "SR_Map_G", "SR_Map_B" })
-                urm.Record.ImagePP.SetValue("SRColorMap:Test", tag, ramp);
-            urm.Record.ImagePP.SetValue("SRColorMap:Test", "SR_Map_Length", new List<int> { 256 });
+            foreach (var map in new[] { "SRColorMap:Test", "SRColorMap:ColorMap4" })
+            {
+                foreach (var tag in new[] { "SR_Map_R", "SR_Map_G", "SR_Map_B" })
+                    urm.Record.ImagePP.SetValue(map, tag, ramp);
+                urm.Record.ImagePP.SetValue(map, "SR_Map_Length", new List<int> { 256 });
+            }
             IProcessUnit unit = display;
             unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, urm.Record);
             unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, urm.Mode);
@@ -129,6 +132,32 @@ namespace DisplayLib.Tests
             Assert.Equal(2.0 / 18, measure.VesselDensity, 6);
             Assert.Equal(20.0, measure.VelocityMax, 3);
             Assert.Equal(10.0, measure.VelocityMean, 3);
+        }
+
+        [Fact]
+        public void TheURMVelocityVideoMovesItsStartPointsAlongTheFlow()
+        {
+            var (urm, _) = FilterTwoFrames();
+            var display = ShowURM(urm, "Velocity");
+            IProcessUnit unit = display;
+            // Two start points, video frames 0 and 1 step along; one step is 20 mm/s x 0.05 = 1 pixel.
+            urm.Mode.SetParameter(RecordParams.URMVelVideoStartPoint, new[] { new URMPoint { X = 4, Y = 1 }, new URMPoint { X = 2, Y = 1 } });
+            urm.Mode.SetParameter(RecordParams.URMVelVideoFrames, new[] { 0, 1 });
+            urm.Mode.SetParameter(RecordParams.URMVelVideoRunning, "On");
+            unit.SetParam(urm.Mode, RecordParams.UrmVideoScaler, 0.05f);
+            object result = null;
+
+            Assert.Equal(ProcessMgr.RunResult.Success, unit.CalcParameter(urm.Mode, RecordParams.URMVideo, null, ref result));
+
+            var video = (URMVideoTemp)result;
+            Assert.Equal((2, 6, 3), (video.Frames, video.Width, video.Height));
+            var pixels = new byte[video.DstArray.Length];
+            Marshal.Copy(video.DstArray.Start, pixels, 0, pixels.Length);
+            // Red of (x, y) in frame k; the fast point has the top colour, the still one the bottom.
+            byte Red(int k, int x, int y) => pixels[k * 6 * 3 * 4 + (y * 6 + x) * 4 + 2];
+            Assert.Equal(255, Red(0, 4, 1));
+            Assert.Equal(0, Red(1, 4, 1));
+            Assert.Equal(255, Red(1, 5, 1));
         }
 
         [Fact]
