@@ -16,6 +16,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
             // The native handle is created from the ImagePP handle, so the ImagePP must be valid
             // here; every later call uses this handle.
             this._handle = OKOptimize_AutoGrayScaleOptimizorCreateHandle(imagePP.Handle);
+            ImagePPNetCallBack.RegisterCallback(this._handle, imagePP, ImagePPNetCallBack.NativeAlgType.OKOptimize_AutoGrayScale);
         }
         #endregion
 
@@ -70,6 +71,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
                 // IntPtr.Zero and does not release the same handle twice.
                 IntPtr handle = _handle;
                 _handle = IntPtr.Zero;
+                ImagePPNetCallBack.UnRegisterCallback(handle, ImagePPNetCallBack.NativeAlgType.OKOptimize_AutoGrayScale);
                 OKOptimize_AutoGrayScaleOptimizorRelease(handle);
             }
         }
@@ -84,6 +86,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
         public AutoGrayScaleOptimizorNative(ImagePP imagePP)
         {
             this._handle = OKOptimize_AutoGrayScaleOptimizorCreateHandle(imagePP.Handle);
+            ImagePPNetCallBack.RegisterCallback(this._handle, imagePP, ImagePPNetCallBack.NativeAlgType.OKOptimize_AutoGrayScale);
         }
         #endregion
 
@@ -138,6 +141,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
             {
                 IntPtr handle = _handle;
                 _handle = IntPtr.Zero;
+                ImagePPNetCallBack.UnRegisterCallback(handle, ImagePPNetCallBack.NativeAlgType.OKOptimize_AutoGrayScale);
                 OKOptimize_AutoGrayScaleOptimizorRelease(handle);
             }
         }

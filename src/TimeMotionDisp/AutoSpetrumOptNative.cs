@@ -52,6 +52,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
         public AutoSpetrumOptNative(ImagePP pRes)
         {
             _handle = OKOptimize_AutoSpetrumOptimizorCreateHandle(pRes.Handle);
+            ImagePPNetCallBack.RegisterCallback(_handle, pRes, ImagePPNetCallBack.NativeAlgType.OKOptimize_AutoSpetrumIF);
         }
 
         /// <summary>
@@ -76,6 +77,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
             {
                 // The handle is released first and only cleared afterwards. The null check still
                 // prevents a second release.
+                ImagePPNetCallBack.UnRegisterCallback(_handle, ImagePPNetCallBack.NativeAlgType.OKOptimize_AutoSpetrumIF);
                 OKOptimize_AutoSpetrumOptimizorReleaseHandle(_handle);
                 _handle = IntPtr.Zero;
             }

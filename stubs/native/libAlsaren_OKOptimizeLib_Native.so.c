@@ -1,10 +1,8 @@
 /* Stands in for the native automatic gray-scale optimiser: a handle keeps the algorithm type and
- * the level it is given; a pass copies the input map to the output map unchanged (no
- * optimisation is computed). */
-#include <stdlib.h>
-#include <string.h>
-
-#define EXPORT __attribute__((visibility("default")))
+ * the level it is given, and reads its level through the parameter callback managed code
+ * registers (section: the algorithm type, tag "Level"); a pass copies the input map to the
+ * output map unchanged (no optimisation is computed). */
+#include "common.h"
 
 typedef struct {
     void *image_pp;
@@ -28,7 +26,22 @@ EXPORT void OKOptimize_AutoGrayScaleOptimizorInitial(optimizer *o, const char *a
 
 EXPORT void OKOptimize_AutoGrayScaleOptimizorReadImagePP(optimizer *o)
 {
-    (void)o;
+    if (o == NULL)
+        return;
+    o->level = callbacks_get_int(o, o->alg_type, "Level", o->level);
+}
+
+/* The parameter callbacks of the optimisers' handles (gray scale and spectrum). */
+EXPORT void OKOptimize_RegisterCallback(void *handle, callback_base *callback, int kind, int alg_type)
+{
+    (void)alg_type;
+    callbacks_register(handle, callback, kind);
+}
+
+EXPORT void OKOptimize_UnRegisterCallback(void *handle, int alg_type)
+{
+    (void)alg_type;
+    callbacks_unregister(handle);
 }
 
 EXPORT int OKOptimize_AutoGrayScaleOptimizorUpdateLevel(optimizer *o, int level)

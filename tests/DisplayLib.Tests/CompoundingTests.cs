@@ -13,7 +13,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class CompoundingTests
+    public class CompoundingTests : NativeCallbackScope
     {
         private const int Beams = 16, Samples = 16;
 

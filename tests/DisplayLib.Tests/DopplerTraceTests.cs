@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class DopplerTraceTests
+    public class DopplerTraceTests : NativeCallbackScope
     {
         /// <summary>A spectrum of 64 bins: bin 0 zero velocity, flow towards the probe in the last bins.</summary>
         internal static byte[] Spectrum(int flowBins, byte level = 200)

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class FlowFilterTests
+    public class FlowFilterTests : NativeCallbackScope
     {
         [Fact]
         public void Flow3DCorrFilterCopiesTheInputAsFlow3DRGB()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class FoundationTests
+    public class FoundationTests : NativeCallbackScope
     {
         [Fact]
         public void NativeFilterReadsParameterThroughImagePPCallback()

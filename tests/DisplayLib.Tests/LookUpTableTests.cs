@@ -11,7 +11,7 @@ using Record = Alsaren.DataManager.Records.Record;
 
 namespace DisplayLib.Tests
 {
-    public class LookUpTableTests
+    public class LookUpTableTests : NativeCallbackScope
     {
         /// <summary>The host's part: a record with a B mode record and a flow mode record.</summary>
         private static ImagelutProxyImpl CreateTables(Record record, CDE_DataType kinds)

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class PwvDisplayTests
+    public class PwvDisplayTests : NativeCallbackScope
     {
         [Fact]
         public void PwvModeDispRaisesEachBeamsWallDistanceAroundItsBase()

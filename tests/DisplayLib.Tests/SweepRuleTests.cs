@@ -13,7 +13,7 @@ using Xunit;
 namespace DisplayLib.Tests
 {
     /// <summary>The rules the sweeping displays rest on: pixel ranges, envelope, noise ring.</summary>
-    public class SweepRuleTests
+    public class SweepRuleTests : NativeCallbackScope
     {
         /// <summary>A calculator over a 100 x 4 bitmap with the default 4 s sweep: 0.04 s a pixel.</summary>
         private static (ITimeMotionPixelCalculater calc, BitmapInfo bitmap) Calculator()

@@ -17,7 +17,7 @@ using Record = Alsaren.DataManager.Records.Record;
 
 namespace DisplayLib.Tests
 {
-    public class TFModeDispTests
+    public class TFModeDispTests : NativeCallbackScope
     {
         /// <summary>The host's part for the 2D display: record, tissue mode, render record and cache, manager, view port.</summary>
         internal sealed class TwoDHost

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class TimeMotionTests
+    public class TimeMotionTests : NativeCallbackScope
     {
         /// <summary>One 64-sample line a pixel (4 s over 100 pixels) up to 2 s, line i all of value 2i+10.</summary>
         internal static void PutLines(ModeRecord mode, int lines, int samples = 64)

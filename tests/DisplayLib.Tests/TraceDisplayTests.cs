@@ -11,7 +11,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class TraceDisplayTests
+    public class TraceDisplayTests : NativeCallbackScope
     {
         private static (DisplayDrive host, TraceRecord ecg) LiveTrace()
         {

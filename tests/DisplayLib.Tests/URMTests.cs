@@ -17,7 +17,7 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
-    public class URMTests
+    public class URMTests : NativeCallbackScope
     {
         /// <summary>6 vectors of 3 samples, zero but for one bubble of 200 on vector x, sample 1.</summary>
         private static byte[] Bubble(int x)
