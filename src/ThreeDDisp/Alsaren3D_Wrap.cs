@@ -252,7 +252,17 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
         /// <summary>
         /// Velocity
         /// </summary>
-        eVelocity
+        eVelocity,
+
+        /// <summary>
+        /// Power without direction: the power stream
+        /// </summary>
+        eUnsignedPower = ePower,
+
+        /// <summary>
+        /// Power with its direction: the signed power stream
+        /// </summary>
+        eDirectivePower = eSingedPower
     }
 
     /// <summary>
@@ -612,9 +622,14 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
         eEndoscopeParam,
         /// <summary>
         /// This entry follows the 14 real properties, so its value is 14, the number of properties.
-        /// It keeps that meaning only while it stays last and entries are added above it.
+        /// It keeps that meaning only while entries are added above it.
         /// </summary>
-        eNumOfProperties
+        eNumOfProperties,
+
+        /// <summary>
+        /// No property of the engine: names the preset cache of the volume render settings.
+        /// </summary>
+        eVolumeRender
     }
 
     /// <summary>

@@ -19,10 +19,8 @@ using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.Infrastructure.Interfaces;
 using Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter;
-using Alsaren.ProcessUnits.DisplayLib.Scal;
 using Alsaren.Models.Base.Probe;
 using RecordParams = Alsaren.DataManager.Infrastructure.RecordParams;
-using StreamType = Alsaren.DataManager.Infrastructure.StreamType;
 
 namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
 {
@@ -75,7 +73,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                     _geometryCallback = false;
                     _hasValidDataItems = false;
                     using var p3 = SmallProfile.Exec("parameter check");
-                    ParamsChanged();
+                    ParamsChanged(false, false);
                     _graphTransformInitNeeded.SetCurrent(true);
                 }
 
@@ -178,7 +176,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                         {
                             _bitmapReady = true;
                             _bitMapChanged = true;
-                            if (_AcquisitionState != ThreeDViewerState.ThreeD_State_Null && _bDisplayImageOnViewport)
+                            if (_AcquisitionState != ThreeDViewerState.ThreeD_State_Undefined && _bDisplayImageOnViewport)
                                 vImageToDisplay();
                         }
 
@@ -559,7 +557,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                     if (_3DInit.Current)
                     {
                         var ppm = .0f;
-                        var _result4 = PIA_Alsaren3D_GetModulePPM(_activeModule, ref ppm);
+                        PIA_Alsaren3D_GetModulePPM(_activeModule, ref ppm);
                     }
                     break;
                 case RecordParams.P3UndoStatus:

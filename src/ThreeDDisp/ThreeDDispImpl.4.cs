@@ -25,16 +25,16 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
     /// 核心类
     /// 具体实现类，用于将三维渲染SDK所需数据通过带参数的接口从主控软件传输到三维渲染中。
     /// </summary>
-    internal partial class ThreeDDispImpl : Alsaren.Core.Mgr.Visualizer
+    internal partial class ThreeDDispImpl : Visualizer
     {
 		#region 参数设置
 		/// <summary>
 		/// Applies one scanner parameter to the 3D display. Returns NOT_CHANGED unless the overview
 		/// state changed the result, and NOT_CONTAINS when this unit does not own the parameter.
 		/// </summary>
-		protected override ParamResult SetDmrParamImpl(DataModelBase dmObj, RecordParams paramName, object param)
+		protected override ProcessMgr.ParamResult SetDmrParamImpl(DataModelBase dmObj, RecordParams paramName, object param)
         {
-            ParamResult result = ParamResult.NOT_CHANGED;
+            ProcessMgr.ParamResult result = ProcessMgr.ParamResult.NOT_CHANGED;
             // In the vocal assistant overview, listed parameters are dropped before the lock is
             // taken, so they reach neither the preset caches nor the renderer.
             if (_vocalNeedIgnore && _3DOverview.New == (int)OverviewState.VocalAssistant)
@@ -53,7 +53,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                 // return NOT_CONTAINS without touching any state.
                 if (!this.CommandContains(paramName))
                 {
-                    return ParamResult.NOT_CONTAINS;
+                    return ProcessMgr.ParamResult.NOT_CONTAINS;
                 }
 
                 // Stays true only for the parameters handled in the switch below. The default case

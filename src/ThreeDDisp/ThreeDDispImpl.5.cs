@@ -7,7 +7,6 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.Core;
 using Alsaren.Core.Infrastructure;
 using Alsaren.Core.Models;
-using Alsaren.ImagePP;
 using Alsaren.DataTypes;
 using Alsaren.DataManager.Utilities;
 

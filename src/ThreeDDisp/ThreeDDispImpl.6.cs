@@ -2,7 +2,6 @@ using System.Linq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.GraphTransform;
-using Alsaren.ProcessUnits.DisplayLib.ProcessorUnit;
 using Alsaren.ProcessUnits.DisplayLib.ThreeDDisp;
 using Alsaren.Infrastructure.Utility.Log;
 using System;
@@ -301,25 +300,25 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             ParamCategoryEnum paramType = default(ParamCategoryEnum);
             object param = null;
             bool result = true;
-            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DMovePoint, out param))
+            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DMovePoint, ref param))
                 result = ModeRecords[0].SetParameter(paramType, RecordParams.Endoscope3DMovePoint, param);
 
-            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DDefineIndex, out param))
+            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DDefineIndex, ref param))
                 result = ModeRecords[0].SetParameter(paramType, RecordParams.Endoscope3DDefineIndex, param);
 
-            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DAddTrans, out param))
+            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DAddTrans, ref param))
                 result = ModeRecords[0].SetParameter(paramType, RecordParams.Endoscope3DAddTrans, param);
 
-            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DTrackPoint, out param))
+            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DTrackPoint, ref param))
                 result = ModeRecords[0].SetParameter(paramType, RecordParams.Endoscope3DTrackPoint, param);
 
-            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DPreDoneRefImage, out param))
+            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eEndoscope3DPreDoneRefImage, ref param))
                 result = ModeRecords[0].SetParameter(paramType, RecordParams.Endoscope3DPreDoneRefImage, param);
 
-            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eCamera, UI_CTRL.eCameraStatus, out param))
+            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eCamera, UI_CTRL.eCameraStatus, ref param))
                 ModeRecords[0].SetParameter(paramType, RecordParams.CameraStatus, param);
 
-            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eObject, UI_CTRL.eVolumeStatus, out param))
+            if (PIA_Alsaren3D_GetParameter(UI_MODULE.eEndoscope, UI_PROPERTY.eObject, UI_CTRL.eVolumeStatus, ref param))
                 ModeRecords[0].SetParameter(paramType, RecordParams.VolumeStatus, param);
         }
 
@@ -330,13 +329,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
         private void UpdateMagicCutStatus()
         {
             object param = null;
-            PIA_Alsaren3D_GetParameter(UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Undo, out param);
+            PIA_Alsaren3D_GetParameter(UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Undo, ref param);
             _UndoStatus.Init(Convert.ToBoolean(param));
 
-            PIA_Alsaren3D_GetParameter(UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Redo, out param);
+            PIA_Alsaren3D_GetParameter(UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Redo, ref param);
             _RedoStatus.Init(Convert.ToBoolean(param));
 
-            PIA_Alsaren3D_GetParameter(UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Reset, out param);
+            PIA_Alsaren3D_GetParameter(UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Reset, ref param);
             _UndoAllStatus.Init(Convert.ToBoolean(param));
         }
 
@@ -385,7 +384,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                 case RecordParams.CameraStatus:
                     // Reads from the currently active module, so the value depends on the last
                     // HandleWorkingModule call.
-                    PIA_Alsaren3D_GetParameter(_activeModule, UI_PROPERTY.eCamera, UI_CTRL.eCameraStatus, out param);
+                    PIA_Alsaren3D_GetParameter(_activeModule, UI_PROPERTY.eCamera, UI_CTRL.eCameraStatus, ref param);
                     break;
                 default:
                     return false;
@@ -398,7 +397,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             switch (paramName)
             {
                 case RecordParams.VolumeStatus:
-                    PIA_Alsaren3D_GetParameter(_activeModule, UI_PROPERTY.eObject, UI_CTRL.eVolumeStatus, out param);
+                    PIA_Alsaren3D_GetParameter(_activeModule, UI_PROPERTY.eObject, UI_CTRL.eVolumeStatus, ref param);
                     break;
                 default:
                     return false;
@@ -435,7 +434,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             switch (paramName)
             {
                 case RecordParams.RenderROIX:
-                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROIX, out value))
+                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROIX, ref value))
                     {
                         // On a failed read the method still returns true and param keeps the
                         // caller's value.
@@ -446,35 +445,35 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                     }
                     break;
                 case RecordParams.RenderROIY:
-                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROIY, out value))
+                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROIY, ref value))
                     {
                         param = value;
                         _3DUIpresetCaches[5][RecordParams.RenderROIY] = value;
                     }
                     break;
                 case RecordParams.RenderROIZ:
-                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROIZ, out value))
+                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROIZ, ref value))
                     {
                         param = value;
                         _3DUIpresetCaches[5][RecordParams.RenderROIZ] = value;
                     }
                     break;
                 case RecordParams.RenderCurveROIX:
-                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eCurveROIX, out value))
+                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eCurveROIX, ref value))
                     {
                         param = value;
                         _3DUIpresetCaches[5][RecordParams.RenderCurveROIX] = value;
                     }
                     break;
                 case RecordParams.RenderCurveROIY:
-                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eCurveROIY, out value))
+                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eCurveROIY, ref value))
                     {
                         param = value;
                         _3DUIpresetCaches[5][RecordParams.RenderCurveROIY] = value;
                     }
                     break;
                 case RecordParams.RenderCurveROIZ:
-                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eCurveROIZ, out value))
+                    if (PIA_Alsaren3D_GetParameter(UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eCurveROIZ, ref value))
                     {
                         param = value;
                         _3DUIpresetCaches[5][RecordParams.RenderCurveROIZ] = value;

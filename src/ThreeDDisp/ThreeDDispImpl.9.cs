@@ -4,7 +4,6 @@ using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Infrastructure.Environment;
 using Alsaren.DataManager.Utilities;
-using Alsaren.GraphTransform;
 using Alsaren.Infrastructure;
 
 using System;
@@ -414,7 +413,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
         /// no NewHQ support, any mode at or above RenderMode3D.NewHQ is replaced with 0 before it
         /// reaches the native engine. The log calls 0 SurfSmooth.
         /// </summary>
-        public static bool PIA_Alsaren3D_SetParameter(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl, object var, bool showImage)
+        public static bool PIA_Alsaren3D_SetParameter(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl, object var, bool showImage = true)
         {
             Logger.ForceWriteLineIf(_debugSetParam, "3D_SetParameter({0}, {1},{2}) val:{3}, show:{4}", module, eProperty, eCtrl, var, showImage);
 

@@ -575,7 +575,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                                 //Populate the Static Volume from that already present in the imputCache
                                 IntPtr framePtr = _frames[tissueI].FramePtr();
                                 IVector3D size = _frames[tissueI].GridSize;
-                                PIA_Alsaren3D_UpdateVolumeData(framePtr, (uint)size.Samples, (uint)size.Beams, (uint)size.Planes,
+                                PIA_Alsaren3D_UpdateVolumeData(framePtr, size.Samples, size.Beams, size.Planes,
                                     _smoothLevel, StreamType.eTissue, 0);
 
                                 if (_isFlow3D)
@@ -583,7 +583,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                                     IntPtr framePtr2 = _frames[flowI].FramePtr();
                                     IVector3D size2 = _frames[flowI].GridSize;
                                     PIA_Alsaren3D_UpdateVolumeData(
-                                        framePtr2, (uint)size2.Samples, (uint)size2.Beams, (uint)size2.Planes,
+                                        framePtr2, size2.Samples, size2.Beams, size2.Planes,
                                         _smoothLevel, _flowType.Current, 0);
                                 }
 

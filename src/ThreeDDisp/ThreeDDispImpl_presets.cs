@@ -417,7 +417,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                 // The internal 61006 flag is reset to false before processing is forced, so the
                 // forced run sees it cleared.
                 _record.SetParameter(ParamCategoryEnum.Internal, (RecordParams)61006, false);
-                ParamsChanged(checkProcess: true, forceProcess: true);
+                ParamsChanged(true, true);
             }
         }
 
@@ -432,7 +432,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                 // Reacts only to changes of the V2 record, and only while that record is visible.
                 if (dmObject == ModeRecords[(int)DataManageMessageParams.V2ModeRecord] && Visible[(int)DataManageMessageParams.V2ModeRecord] == true)
                 {
-                    ParamsChanged(checkProcess: false, forceProcess: true);
+                    ParamsChanged(false, true);
                 }
             }
         }
@@ -946,10 +946,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                 _4DColorMap.Init("NotInit");
                 _4DFlowColorMap.Init("NotInit");
                 // ParamsChanged is forced both before and after CopyParams.
-                ParamsChanged(checkProcess: true, forceProcess: true);
+                ParamsChanged(true, true);
                 bool changed;
                 CopyParams(false, out changed);
-                ParamsChanged(checkProcess: true, forceProcess: true);
+                ParamsChanged(true, true);
                 return true;
             }
         }

@@ -49,9 +49,10 @@ namespace Alsaren.DataManager.Base
             SetParameter(param, value, time);
         }
 
-        public void SetParameter<T>(ParamCategoryEnum category, RecordParams param, T value)
+        public bool SetParameter<T>(ParamCategoryEnum category, RecordParams param, T value)
         {
             SetParameter(param, value, TimeStamp.FirstTime);
+            return true;
         }
 
         public void SetParameter<T>(RecordParams param, T value)
@@ -139,7 +140,7 @@ namespace Alsaren.DataManager.Base
             Notify(new DataManageMessage(id, this, value, TimeStamp.LastTime));
         }
 
-        public static void Release<T>(ref T dataModel) where T : DataModelBase
+        public static void Release<T>(ref T dataModel) where T : class
         {
             dataModel = null;
         }
@@ -166,7 +167,7 @@ namespace Alsaren.DataManager.Base
     }
 
     /// <summary>A parameter with a current and a pending value.</summary>
-    public partial class ProcessUnitParam<T>
+    public partial struct ProcessUnitParam<T>
     {
         public ProcessUnitParam(T value)
         {
@@ -197,9 +198,12 @@ namespace Alsaren.DataManager.Base
             return !EqualityComparer<T>.Default.Equals(Current, New);
         }
 
-        public void DoTransaction()
+        /// <summary>Makes the pending value current; true when it differed.</summary>
+        public bool DoTransaction()
         {
+            var changed = Changed();
             Current = New;
+            return changed;
         }
     }
 

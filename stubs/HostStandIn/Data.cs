@@ -20,7 +20,7 @@ namespace Alsaren.DataManager.Data
 
         public double Value => _value;
 
-        public static explicit operator double(TimeStamp t) { return t._value; }
+        public static implicit operator double(TimeStamp t) { return t._value; }
 
         public static implicit operator TimeStamp(double value) { return new TimeStamp(value); }
 
@@ -56,8 +56,6 @@ namespace Alsaren.DataManager.Data
         public static readonly TimeInterval EmptyTimeInterval = new TimeInterval(TimeStamp.ErrorTime, TimeStamp.ErrorTime);
 
         public TimeInterval(TimeStamp start, TimeStamp end) { Start = start; End = end; }
-
-        public TimeInterval(double start, double end) : this(new TimeStamp(start), new TimeStamp(end)) { }
 
         public TimeStamp Start { get; set; }
 

@@ -2034,6 +2034,16 @@ namespace Alsaren.DataManager.Infrastructure
         windowType = 1969,
         xaxis_max = 1970,
         xaxis_min = 1971,
+        // Beam geometry of a scan (BeamLevelGeometry), issue 8; numbers kept apart from the rest.
+        BeamWidth = 8801,
+        BeamTilt = 8802,
+        ElevationWidth = 8803,
+        ElevationTilt = 8804,
+        VectorAngles = 8805,
+        ElevationAngles = 8806,
+        Origo = 8807,
+        TiltOrigo = 8808,
+        VolumeShift = 8809,
     }
 
     public enum ProcessorCmdEnum
@@ -2137,6 +2147,7 @@ namespace Alsaren.DataManager.Infrastructure
         ZrhoIQ_16 = 37,
         k3DFrame = 38,
         k3Qk = 39,
+        eFlow = 40,
     }
 
     public enum RunModeEnum
@@ -2558,12 +2569,12 @@ namespace ProcessMgr
     public enum UpdateResultEnum
     {
         AllocationFailed = -1,
-        CanContinue = 0,
         ImageRedrawed = 1,
         NeedSetup = 2,
         Normal = 3,
         NotInited = 4,
         ReturnError = -2,
+        CanContinue = Normal,
         NoError = Normal,
         OK = Normal,
         Succeed = Normal,

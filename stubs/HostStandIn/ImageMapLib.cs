@@ -634,7 +634,7 @@ namespace Alsaren.DataManager.Process
     /// <summary>Holds a monitor for the time of a using block.</summary>
     public sealed partial class MonitorWait : IDisposable
     {
-        private readonly object _lock;
+        private object _lock;
 
         public MonitorWait(object lockObject)
         {
@@ -642,7 +642,17 @@ namespace Alsaren.DataManager.Process
             System.Threading.Monitor.Enter(_lock);
         }
 
-        public void Dispose() { System.Threading.Monitor.Exit(_lock); }
+        /// <summary>Leaves the monitor before the end of the scope; Dispose then does nothing.</summary>
+        public void Release()
+        {
+            if (_lock != null)
+            {
+                System.Threading.Monitor.Exit(_lock);
+                _lock = null;
+            }
+        }
+
+        public void Dispose() { Release(); }
     }
 
     /// <summary>Mode names.</summary>

@@ -108,13 +108,14 @@ namespace Alsaren.Infrastructure.DataTypes
 
         public int Height { get; set; }
 
-        public int Left => X;
+        /// <summary>Setting an edge moves it alone; the opposite edge stays.</summary>
+        public int Left { get => X; set { Width += X - value; X = value; } }
 
-        public int Top => Y;
+        public int Top { get => Y; set { Height += Y - value; Y = value; } }
 
-        public int Right => X + Width;
+        public int Right { get => X + Width; set => Width = value - X; }
 
-        public int Bottom => Y + Height;
+        public int Bottom { get => Y + Height; set => Height = value - Y; }
 
         public bool IsValid() { return Width > 0 && Height > 0; }
 

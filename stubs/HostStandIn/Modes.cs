@@ -81,6 +81,8 @@ namespace Alsaren.DataManager.Modes
         {
             _kind = kind;
             RenderRecord = new RenderRecord();
+            RawInput.Owner = this;
+            ProcessingOutput.Owner = this;
         }
 
         private readonly ModeType _kind;

@@ -22,11 +22,11 @@ namespace Alsaren.DataManager.Utilities
 
         public IntPtr Start { get; private set; }
 
-        public int Length { get; }
+        public int Length { get; private set; }
 
         public void Dispose()
         {
-            if (Start != IntPtr.Zero)
+            if (Start != IntPtr.Zero && !_borrowed)
             {
                 Marshal.FreeHGlobal(Start);
                 Start = IntPtr.Zero;
@@ -36,7 +36,7 @@ namespace Alsaren.DataManager.Utilities
 
         ~NativeArray()
         {
-            if (Start != IntPtr.Zero)
+            if (Start != IntPtr.Zero && !_borrowed)
                 Marshal.FreeHGlobal(Start);
         }
     }

@@ -1,0 +1,597 @@
+// Stand-in for the host: the types and members the 3D display unit (ThreeDDisp) uses from the
+// host's assemblies. Plain data types and services; nothing is drawn on a screen.
+using System;
+using System.Collections.Generic;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Processing;
+using Alsaren.Infrastructure.DataTypes;
+
+namespace Alsaren.DataManager.Data
+{
+    /// <summary>A point or vector with double coordinates.</summary>
+    public partial struct DVector3D
+    {
+        public static readonly DVector3D Zero = new DVector3D(0, 0, 0);
+
+        public DVector3D(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public DVector3D(double x, double y) : this(x, y, 0) { }
+
+        public double X { get; set; }
+
+        public double Y { get; set; }
+
+        public double Z { get; set; }
+    }
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>The kind of 2D image a view port shows.</summary>
+    public enum ViewPortType
+    {
+        B,
+        M,
+        CF,
+        Panoramic,
+    }
+
+    /// <summary>A view port of a 3D display: its kind, screen rectangle and scale.</summary>
+    public partial class D3ViewPort
+    {
+        public D3ViewPort(ViewPortType type, IntRect rect, double cmPerPixel, int index)
+        {
+            Type = type;
+            Rect = rect;
+            CmPerPixel = cmPerPixel;
+            Index = index;
+        }
+
+        public ViewPortType Type { get; }
+
+        public IntRect Rect { get; }
+
+        public double CmPerPixel { get; }
+
+        public int Index { get; }
+    }
+}
+
+namespace Alsaren.Infrastructure
+{
+    /// <summary>A list the host hands between units.</summary>
+    public partial class VList<T> : List<T>
+    {
+    }
+}
+
+namespace Alsaren.Infrastructure.Annotations
+{
+    /// <summary>Marks a parameter that is never null.</summary>
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class NotNullAttribute : Attribute
+    {
+    }
+}
+
+namespace Alsaren.DataManager.Processing
+{
+    using Alsaren.DataManager.Base;
+    using Alsaren.DataManager.Modes;
+
+    public partial class ProcessingCache
+    {
+        /// <summary>The mode record this cache belongs to.</summary>
+        public ModeRecord Owner { get; internal set; }
+
+        /// <summary>The kind of the mode whose frames this cache holds.</summary>
+        public ModeType ModeType => Owner?.Kind();
+
+        /// <summary>The record that owns this cache.</summary>
+        public DataModelBase GetRecord() { return Owner; }
+    }
+}
+
+namespace Alsaren.DataManager.Geometry
+{
+    using Alsaren.DataManager.Modes;
+
+    /// <summary>
+    /// The beam geometry of a scan at a time, read from the parameters of its processing cache:
+    /// grid (from the frame at that time, else GridSize), depth range, sector width and tilt of the
+    /// beams and of the elevation planes (radians), and, where given, one angle per beam and per
+    /// plane.
+    /// </summary>
+    public partial class BeamLevelGeometry
+    {
+        protected IVector3D _gridSize;
+        protected double _depthStart;
+        protected double _depthEnd;
+        protected double[] _vectorAngles;
+        protected double[] _imageAngles;
+        protected bool _variableImageSpacing;
+        protected DVector3D _origo;
+        protected double _tiltOrigo;
+        protected int _startSweepPos;
+        protected double _volumeShift;
+        protected double _width;
+        protected double _tilt;
+        protected double _elevationWidth;
+        protected double _elevationTilt;
+
+        public BeamLevelGeometry(ProcessingCache input, TimeStamp time, ModeTypeBase modeType)
+        {
+            ModeType = modeType;
+            var frame = input.GetFrame(time);
+            _gridSize = frame != null ? frame.GridSize : input.GetParameter(RecordParams.GridSize, default(IVector3D), time);
+            _depthStart = input.GetParameter(RecordParams.DepthStart, 0.0, time);
+            _depthEnd = input.GetParameter(RecordParams.DepthEnd, 0.0, time);
+            _width = input.GetParameter(RecordParams.BeamWidth, 0.0, time);
+            _tilt = input.GetParameter(RecordParams.BeamTilt, 0.0, time);
+            _elevationWidth = input.GetParameter(RecordParams.ElevationWidth, 0.0, time);
+            _elevationTilt = input.GetParameter(RecordParams.ElevationTilt, 0.0, time);
+            _vectorAngles = input.GetParameter<double[]>(RecordParams.VectorAngles, null, time);
+            _imageAngles = input.GetParameter<double[]>(RecordParams.ElevationAngles, null, time);
+            _variableImageSpacing = _vectorAngles != null && _imageAngles != null;
+            _origo = input.GetParameter(RecordParams.Origo, DVector3D.Zero, time);
+            _tiltOrigo = input.GetParameter(RecordParams.TiltOrigo, 0.0, time);
+            _startSweepPos = input.GetParameter(RecordParams.StartSweepPosition, 0, time);
+            _volumeShift = input.GetParameter(RecordParams.VolumeShift, 0.0, time);
+        }
+
+        public ModeTypeBase ModeType { get; }
+
+        public IVector3D GridSize => _gridSize;
+
+        public double DepthStart => _depthStart;
+
+        public double DepthEnd => _depthEnd;
+
+        public double[] VectorAngles => _vectorAngles;
+
+        public DVector3D Origo => _origo;
+    }
+}
+
+namespace Alsaren.DataManager.Data
+{
+    /// <summary>Parameters of the flow filters' motion handling (VMI).</summary>
+    public partial struct VmiParams
+    {
+    }
+
+    /// <summary>Parameters of the flow filters' affine motion correction.</summary>
+    public partial struct AffineCorrectParams
+    {
+    }
+}
+
+namespace Alsaren.DataManager.Base
+{
+    using System.Threading;
+
+    public partial class DataModelBase
+    {
+        /// <summary>A parameter's last value, or the default; the flag asks for the record-wide value.</summary>
+        public T GetDirectValue<T>(RecordParams param, T defaultValue, bool recordWide)
+        {
+            return GetParameter(param, defaultValue);
+        }
+
+        /// <summary>Raises a notification without a value.</summary>
+        public void Raise(UpdateIdEnum id)
+        {
+            Raise(id, null);
+        }
+    }
+
+    public partial struct ProcessUnitParam<T>
+    {
+        public static implicit operator T(ProcessUnitParam<T> param) { return param.Current; }
+    }
+}
+
+namespace Alsaren.DataManager.Data
+{
+    public partial struct IVector3D
+    {
+        /// <summary>Planes of a volume.</summary>
+        public int Planes => Z;
+
+        public void Deconstruct(out int x, out int y, out int z)
+        {
+            x = X;
+            y = Y;
+            z = Z;
+        }
+    }
+
+    /// <summary>Names of sample kinds as the frames report them.</summary>
+    public static partial class SampleType
+    {
+        public const SampleTypeEnum eFlow = SampleTypeEnum.eFlow;
+    }
+
+    /// <summary>A key and a value.</summary>
+    public partial struct Pair<TKey, TValue>
+    {
+        public TKey Key { get; set; }
+
+        public TValue Value { get; set; }
+    }
+
+    /// <summary>Sizes in bytes of the basic types.</summary>
+    public static partial class SizeOfConstants
+    {
+        public const int Int32 = sizeof(int);
+    }
+
+}
+
+namespace Alsaren.Infrastructure.DataTypes
+{
+    public partial struct IntRect
+    {
+        /// <summary>A rectangle from coordinates in any unit, rounded to whole pixels.</summary>
+        public IntRect(double x, double y, double width, double height)
+            : this((int)Math.Round(x), (int)Math.Round(y), (int)Math.Round(width), (int)Math.Round(height))
+        {
+        }
+
+        public static readonly IntRect Empty = new IntRect(0, 0, 0, 0);
+    }
+}
+
+namespace Alsaren.DataManager.ImageBuffer
+{
+    public partial class Frame
+    {
+        /// <summary>Address of the first sample.</summary>
+        public IntPtr FramePtr() { return FrameAddress(); }
+    }
+
+    public partial class FrameBuffer
+    {
+        /// <summary>Takes a frame out of the buffer and frees it.</summary>
+        public void RemoveFrame(Frame frame)
+        {
+            lock (_frames)
+            {
+                _frames.Remove(frame);
+            }
+            frame.Dispose();
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Processing
+{
+    using System.Linq;
+    using Alsaren.DataManager.ImageBuffer;
+
+    public partial class ProcessingCache
+    {
+        /// <summary>The frame at or before the time; the flag (pause at the next frame) changes nothing here.</summary>
+        public Frame GetFrame(TimeStamp time, bool pause)
+        {
+            return GetFrame(time);
+        }
+
+        /// <summary>The frames whose times fall in the interval, oldest first.</summary>
+        public Frame[] GetFrames(TimeInterval interval)
+        {
+            lock (_frames)
+            {
+                return _frames.Where(f => !f.IsDisposed && f.FrameTime >= interval.Start && f.FrameTime <= interval.End).ToArray();
+            }
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Render
+{
+    using Alsaren.DataManager.Utilities;
+
+    /// <summary>
+    /// The render buffer is where a unit's renderer writes; InvalidateRenderBuffer hands it to
+    /// the back buffer that is shown.
+    /// </summary>
+    public partial class BitmapInfo
+    {
+        private readonly object _renderLock = new object();
+        private NativeArray _renderBuffer;
+
+        public NativeArray RenderBuffer
+        {
+            get
+            {
+                var length = Stride * PixelHeight;
+                if (_renderBuffer == null || _renderBuffer.Length != length)
+                {
+                    _renderBuffer?.Dispose();
+                    _renderBuffer = new NativeArray(length);
+                }
+                return _renderBuffer;
+            }
+        }
+
+        public IDisposable LockRenderBuffer()
+        {
+            return new Alsaren.DataManager.Process.MonitorWait(_renderLock);
+        }
+
+        /// <summary>Copies the render buffer into the back buffer and marks it all for drawing.</summary>
+        public void InvalidateRenderBuffer(IRenderManager renderManager)
+        {
+            using (LockRenderBuffer())
+            {
+                var buffer = RenderBuffer;
+                Memory.NativeMemory.Copy(BackBuffer.Start, buffer.Start, Math.Min(buffer.Length, BackBuffer.Length));
+            }
+            UpdateToRender(true, renderManager);
+        }
+    }
+
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    using Alsaren.DataManager.Render;
+
+    public static partial class RenderManagerEx
+    {
+        /// <summary>Hands a bitmap to the render manager; all of it is to be drawn.</summary>
+        public static void SetBitmapData(this IRenderManager renderManager, BitmapInfo bitmapInfo)
+        {
+            bitmapInfo?.ClearDirtyRect(true);
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Memory
+{
+    public static partial class NativeMemory
+    {
+        public static void CopyMemory(IntPtr destination, IntPtr source, uint length)
+        {
+            Copy(destination, source, (int)length);
+        }
+
+        /// <summary>True when the two ranges hold the same bytes.</summary>
+        public static unsafe bool CompareMemory(IntPtr a, IntPtr b, int length)
+        {
+            return new ReadOnlySpan<byte>((void*)a, length).SequenceEqual(new ReadOnlySpan<byte>((void*)b, length));
+        }
+    }
+}
+
+namespace Alsaren.DataManager.GraphTransform
+{
+    public abstract partial class ImagelutProxy
+    {
+        /// <summary>The command of the tables named as the record parameter, or None.</summary>
+        public static CodeCommandEnum RecordToEwCommand(RecordParams param)
+        {
+            return System.Enum.TryParse(param.ToString(), out CodeCommandEnum command) ? command : CodeCommandEnum.None;
+        }
+
+        /// <summary>The data kinds the tables are built for.</summary>
+        public void SetDataTypes(CDE_DataType dataTypes)
+        {
+            Enabled = dataTypes;
+        }
+
+        /// <summary>The cache the tables are written to.</summary>
+        public void SetProcessCacheOut(object processCacheOut)
+        {
+            _processCacheOut = processCacheOut;
+        }
+    }
+
+    public enum DisplayTypeEnum
+    {
+        Velocity,
+        Power,
+        DualDirectionalPower,
+        PowerBrightnessDirectedPower,
+        FImDisplayCorrMap1,
+    }
+}
+
+namespace Alsaren.Infrastructure
+{
+    /// <summary>Named time measurements; the stand-in measures nothing.</summary>
+    public static partial class SmallProfile
+    {
+        public static IDisposable Exec(string name)
+        {
+            return new Scope();
+        }
+
+        private sealed class Scope : IDisposable
+        {
+            public void Dispose() { }
+        }
+    }
+
+    /// <summary>What the host machine supports.</summary>
+    public interface IHostManager
+    {
+        bool MachineSupportNewHQ { get; }
+    }
+
+    public interface IExceptionReporter
+    {
+        void ReportCriticalException(Exception exception);
+    }
+
+    /// <summary>
+    /// The host's services. The host manager reports a machine without the NewHQ renderer;
+    /// no exception reporter is registered.
+    /// </summary>
+    public static partial class ServiceManager
+    {
+        public static ServiceContainer Instance { get; } = new ServiceContainer();
+    }
+
+    public sealed partial class ServiceContainer
+    {
+        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
+
+        public ServiceContainer()
+        {
+            _services[typeof(IHostManager)] = new HostManager();
+        }
+
+        public T GetService<T>() where T : class
+        {
+            return _services.TryGetValue(typeof(T), out var service) ? (T)service : null;
+        }
+
+        private sealed class HostManager : IHostManager
+        {
+            public bool MachineSupportNewHQ => false;
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    using System.Runtime.InteropServices;
+
+    /// <summary>3D render modes; NewHQ and above need the machine's support.</summary>
+    public enum RenderMode3D
+    {
+        SurfSmooth = 0,
+        SurfTexture = 1,
+        MaxIP = 2,
+        MinIP = 3,
+        XRay = 4,
+        NewHQ = 5,
+    }
+
+    /// <summary>The 3D overview (work module) the user chose.</summary>
+    public enum OverviewState
+    {
+        None = 0,
+        Render = 1,
+        VocalAssistant = 8,
+    }
+
+    public enum UI_RENDER_IMAGING_TYPE
+    {
+        eRISurface = 0,
+        eRIMaxIP = 1,
+        eRIMinIP = 2,
+        eRIXRay = 3,
+    }
+
+    /// <summary>Slots of a unit's mode records.</summary>
+    public enum DataManageMessageParams
+    {
+        V1ModeRecord = 0,
+        V2ModeRecord = 1,
+    }
+
+    public enum VidRecordMode
+    {
+        Video_Only = 0,
+        Video_With_PIC = 1,
+    }
+
+    /// <summary>One light of the 3D renderer.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Light3D
+    {
+        [MarshalAs(UnmanagedType.U1)]
+        public bool moveEnable;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public float[] dir;
+    }
+
+    /// <summary>The lights of the 3D renderer.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MultiLights
+    {
+        public Light3D MainLight;
+        public Light3D SubLight1;
+        public Light3D SubLight2;
+    }
+}
+
+namespace Alsaren.DataManager.Utilities
+{
+    using System.Runtime.InteropServices;
+
+    public partial class NativeArray
+    {
+        /// <summary>True for an array over memory it does not own (not freed on dispose).</summary>
+        private readonly bool _borrowed;
+
+        public NativeArray(long length) : this((int)length)
+        {
+        }
+
+        private NativeArray(IntPtr start, int length)
+        {
+            Start = start;
+            Length = length;
+            _borrowed = true;
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>An array over memory owned elsewhere.</summary>
+        public static NativeArray Borrow(IntPtr start, int length)
+        {
+            return new NativeArray(start, length);
+        }
+
+        /// <summary>New length; the bytes that fit are kept, new bytes are zero.</summary>
+        public void Resize(long length)
+        {
+            var start = Marshal.AllocHGlobal(Math.Max(1, (int)length));
+            unsafe
+            {
+                new Span<byte>((void*)start, Math.Max(1, (int)length)).Clear();
+            }
+            Memory.NativeMemory.Copy(start, Start, Math.Min(Length, (int)length));
+            if (!_borrowed)
+                Marshal.FreeHGlobal(Start);
+            Start = start;
+            Length = (int)length;
+        }
+    }
+}
+
+namespace Alsaren.DataManager.ImageBuffer
+{
+    using Alsaren.DataManager.Utilities;
+
+    public partial class Frame
+    {
+        private Frame(NativeArray data, TimeStamp frameTime, IVector3D gridSize, int sampleSize, int vectorIncrement, SampleTypeEnum sampleType)
+        {
+            _data = data;
+            FrameTime = frameTime;
+            Time1 = frameTime;
+            GridSize = gridSize;
+            SampleSize = sampleSize;
+            SampleType = sampleType;
+            VectorIncrement = vectorIncrement;
+            FrameBuffer = new FrameBuffer();
+        }
+
+        /// <summary>
+        /// A frame over memory owned elsewhere: 32-bit samples, vectors vectorIncrement samples
+        /// apart; samples is the count of samples used on each vector.
+        /// </summary>
+        public static Frame CreateFrame(IntPtr start, IVector3D gridSize, int vectorIncrement, int samples, TimeStamp frameTime, FrameBuffer frameBuffer)
+        {
+            var increment = vectorIncrement * sizeof(int);
+            var length = increment * Math.Max(1, gridSize.Y) * Math.Max(1, gridSize.Z);
+            return new Frame(NativeArray.Borrow(start, length), frameTime, gridSize, sizeof(int), increment, SampleTypeEnum.Alsaren_PwdJK_3D_32);
+        }
+    }
+}
