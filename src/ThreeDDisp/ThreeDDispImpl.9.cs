@@ -231,10 +231,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             public static extern void PIA_Alsaren3D_Export(string[] filenames, int size);
 
             [DllImport(DllName, EntryPoint = "PIA_Alsaren3D_SetParameter")]
-            public static extern bool PIA_Alsaren3D_SetParameterWrapper(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl, object var, bool showImage);
+            public static extern bool PIA_Alsaren3D_SetParameterWrapper(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl,
+                [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(VariantMarshaler))] object var, bool showImage);
 
             [DllImport(DllName)]
-            public static extern bool PIA_Alsaren3D_GetParameter(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl, ref object var);
+            public static extern bool PIA_Alsaren3D_GetParameter(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl,
+                [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(VariantMarshaler))] ref object var);
 
             [DllImport(DllName)]
             public static extern void PIA_Alsaren3D_GetFollicleInfoResult([In, Out] Follicle3DInfo[] InfoData, ref int count);

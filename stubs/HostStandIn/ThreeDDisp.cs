@@ -88,8 +88,8 @@ namespace Alsaren.DataManager.Processing
         /// <summary>The kind of the mode whose frames this cache holds.</summary>
         public ModeType ModeType => Owner?.Kind();
 
-        /// <summary>The record that owns this cache.</summary>
-        public DataModelBase GetRecord() { return Owner; }
+        /// <summary>The record of the mode record that owns this cache.</summary>
+        public DataModelBase GetRecord() { return Owner?.Record; }
     }
 }
 

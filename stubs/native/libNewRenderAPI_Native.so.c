@@ -1,9 +1,10 @@
 /* Stand-in for the 3D rendering library (NewRenderAPI) of the 3D display unit. It keeps one
  * engine: the render size, the module chosen, the scan geometry per stream, the last volume of
- * each stream (copied), the parameters set per module, property and control, and the callbacks
- * handed in. A render result is the plainest view of the tissue volume: its middle plane, samples
- * down and beams across, scaled nearest-neighbour to the render size as gray BGRA pixels. Each
- * new volume and each parameter set with showImage calls the image callback. Follicle and vocal
+ * each stream (copied), the parameters set per module, property and control (numbers, booleans
+ * or arrays of numbers; a value read back is a copy the caller frees), and the callbacks handed
+ * in. A render result is the plainest view of the tissue volume: its middle plane, samples down
+ * and beams across, scaled nearest-neighbour to the render size as gray BGRA pixels. Each new
+ * volume and each parameter set with showImage calls the image callback. Follicle and vocal
  * results report nothing found; smoothing averages each sample with its two neighbours along the
  * vector, level times. */
 #include <stdint.h>
@@ -32,7 +33,7 @@ typedef struct {
     int index;
 } raw_view_port;
 
-/* A VARIANT as .NET passes an object: type tag, reserved words, 16 bytes of value. */
+/* A VARIANT as the unit passes an object (by address): type tag, reserved words, 16 bytes of value. */
 typedef struct {
     uint16_t vt;
     uint16_t reserved[3];
@@ -40,6 +41,33 @@ typedef struct {
 } variant;
 
 #define VT_SCALAR_LAST 25 /* VT_EMPTY .. VT_UI8 and friends hold their value inline */
+#define VT_ARRAY 0x2000
+
+/* A one-dimensional SAFEARRAY as the unit builds it. */
+typedef struct {
+    uint16_t dims;
+    uint16_t features;
+    uint32_t element_size;
+    uint32_t locks;
+    void *data;
+    uint32_t count;
+    int32_t lower_bound;
+} safe_array;
+
+static int is_number(uint16_t vt)
+{
+    return vt == 2 || vt == 3 || vt == 4 || vt == 5 || vt == 11 || (vt >= 16 && vt <= 21);
+}
+
+/* A copy of an array value: a new SAFEARRAY and data, which the receiver frees. */
+static safe_array *copy_array(const safe_array *a)
+{
+    safe_array *c = malloc(sizeof(safe_array));
+    *c = *a;
+    c->data = malloc(a->count * a->element_size + 1);
+    memcpy(c->data, a->data, a->count * a->element_size);
+    return c;
+}
 #define STREAMS 4
 #define MAX_PARAMS 512
 
@@ -223,10 +251,10 @@ static stored_param *find_param(int module, int property, int control)
     return NULL;
 }
 
-/* Keeps values held inline in the VARIANT (numbers, booleans); others are refused. */
-EXPORT int PIA_Alsaren3D_SetParameter(int module, int property, int control, variant value, int show_image)
+/* Keeps numbers, booleans and arrays of numbers (copied); other values are refused. */
+EXPORT int PIA_Alsaren3D_SetParameter(int module, int property, int control, const variant *value, int show_image)
 {
-    if (value.vt > VT_SCALAR_LAST || value.vt == 8 /* VT_BSTR */ || value.vt == 9 || value.vt == 13)
+    if (!value || !(value->vt == 0 || is_number(value->vt) || ((value->vt & VT_ARRAY) && is_number(value->vt & ~VT_ARRAY))))
         return 0;
     stored_param *p = find_param(module, property, control);
     if (!p) {
@@ -237,18 +265,40 @@ EXPORT int PIA_Alsaren3D_SetParameter(int module, int property, int control, var
         p->property = property;
         p->control = control;
     }
-    p->value = value;
+    else if (p->value.vt & VT_ARRAY) {
+        safe_array *old;
+        memcpy(&old, p->value.value, sizeof(old));
+        free(old->data);
+        free(old);
+    }
+    p->value = *value;
+    if (value->vt & VT_ARRAY) {
+        safe_array *a;
+        memcpy(&a, value->value, sizeof(a));
+        a = copy_array(a);
+        memcpy(p->value.value, &a, sizeof(a));
+    }
     if (show_image && engine.image_callback)
         engine.image_callback();
     return 1;
 }
 
-EXPORT int PIA_Alsaren3D_GetParameter(int module, int property, int control, variant *value)
+/* The value comes back by reference: the caller's VARIANT block, or a new one where it had none. */
+EXPORT int PIA_Alsaren3D_GetParameter(int module, int property, int control, variant **slot)
 {
     stored_param *p = find_param(module, property, control);
-    if (!p || !value)
+    if (!p || !slot)
         return 0;
+    if (!*slot)
+        *slot = calloc(1, sizeof(variant));
+    variant *value = *slot;
     *value = p->value;
+    if (p->value.vt & VT_ARRAY) {
+        safe_array *a;
+        memcpy(&a, p->value.value, sizeof(a));
+        a = copy_array(a);
+        memcpy(value->value, &a, sizeof(a));
+    }
     return 1;
 }
 
