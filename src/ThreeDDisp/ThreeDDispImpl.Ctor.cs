@@ -86,6 +86,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             _bDisplayImageOnViewport = true;
             _postGain = 1.0;
             _flowType.Init(StreamType.eTissue);
+            _CTdFlowFilterAlgorithm = DopActivitor.Alg.CreateFlowCorrFilterAlgorithm(ImagePPres);
 
             // The engine keeps these callbacks; the fields hold them for the unit's lifetime.
             _imageToScreenCallback = vImageToDisplayCallback;

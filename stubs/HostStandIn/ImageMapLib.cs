@@ -655,6 +655,10 @@ namespace Alsaren.DataManager.Process
         public void Dispose() { Release(); }
     }
 
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
     /// <summary>Mode names.</summary>
     public static partial class N
     {
@@ -716,7 +720,7 @@ namespace Alsaren.Infrastructure
     }
 
     /// <summary>Where the code runs.</summary>
-    public partial class ServiceManager
+    public static partial class ServiceManager
     {
         public static OsInfo Os { get; } = new OsInfo();
     }

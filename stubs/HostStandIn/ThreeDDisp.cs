@@ -7,25 +7,6 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Processing;
 using Alsaren.Infrastructure.DataTypes;
 
-namespace Alsaren.DataManager.Data
-{
-    /// <summary>A point or vector with double coordinates.</summary>
-    public partial struct DVector3D
-    {
-        public static readonly DVector3D Zero = new DVector3D(0, 0, 0);
-
-        public DVector3D(double x, double y, double z) { X = x; Y = y; Z = z; }
-
-        public DVector3D(double x, double y) : this(x, y, 0) { }
-
-        public double X { get; set; }
-
-        public double Y { get; set; }
-
-        public double Z { get; set; }
-    }
-}
-
 namespace Alsaren.DataManager.Infrastructure
 {
     /// <summary>The kind of 2D image a view port shows.</summary>
@@ -55,14 +36,6 @@ namespace Alsaren.DataManager.Infrastructure
         public double CmPerPixel { get; }
 
         public int Index { get; }
-    }
-}
-
-namespace Alsaren.Infrastructure
-{
-    /// <summary>A list the host hands between units.</summary>
-    public partial class VList<T> : List<T>
-    {
     }
 }
 
@@ -134,7 +107,7 @@ namespace Alsaren.DataManager.Geometry
             _vectorAngles = input.GetParameter<double[]>(RecordParams.VectorAngles, null, time);
             _imageAngles = input.GetParameter<double[]>(RecordParams.ElevationAngles, null, time);
             _variableImageSpacing = _vectorAngles != null && _imageAngles != null;
-            _origo = input.GetParameter(RecordParams.Origo, DVector3D.Zero, time);
+            _origo = input.GetParameter(RecordParams.Origo, default(DVector3D), time);
             _tiltOrigo = input.GetParameter(RecordParams.TiltOrigo, 0.0, time);
             _startSweepPos = input.GetParameter(RecordParams.StartSweepPosition, 0, time);
             _volumeShift = input.GetParameter(RecordParams.VolumeShift, 0.0, time);
@@ -154,18 +127,6 @@ namespace Alsaren.DataManager.Geometry
     }
 }
 
-namespace Alsaren.DataManager.Data
-{
-    /// <summary>Parameters of the flow filters' motion handling (VMI).</summary>
-    public partial struct VmiParams
-    {
-    }
-
-    /// <summary>Parameters of the flow filters' affine motion correction.</summary>
-    public partial struct AffineCorrectParams
-    {
-    }
-}
 
 namespace Alsaren.DataManager.Base
 {
@@ -173,12 +134,6 @@ namespace Alsaren.DataManager.Base
 
     public partial class DataModelBase
     {
-        /// <summary>A parameter's last value, or the default; the flag asks for the record-wide value.</summary>
-        public T GetDirectValue<T>(RecordParams param, T defaultValue, bool recordWide)
-        {
-            return GetParameter(param, defaultValue);
-        }
-
         /// <summary>Raises a notification without a value.</summary>
         public void Raise(UpdateIdEnum id)
         {
@@ -240,17 +195,21 @@ namespace Alsaren.Infrastructure.DataTypes
         }
 
         public static readonly IntRect Empty = new IntRect(0, 0, 0, 0);
+
+        /// <summary>True for a rectangle without area.</summary>
+        public bool IsEmpty => Width <= 0 || Height <= 0;
+
+        /// <summary>Moves the rectangle by dx across and dy down.</summary>
+        public void Offset(int dx, int dy)
+        {
+            X += dx;
+            Y += dy;
+        }
     }
 }
 
 namespace Alsaren.DataManager.ImageBuffer
 {
-    public partial class Frame
-    {
-        /// <summary>Address of the first sample.</summary>
-        public IntPtr FramePtr() { return FrameAddress(); }
-    }
-
     public partial class FrameBuffer
     {
         /// <summary>Takes a frame out of the buffer and frees it.</summary>
@@ -272,12 +231,6 @@ namespace Alsaren.DataManager.Processing
 
     public partial class ProcessingCache
     {
-        /// <summary>The frame at or before the time; the flag (pause at the next frame) changes nothing here.</summary>
-        public Frame GetFrame(TimeStamp time, bool pause)
-        {
-            return GetFrame(time);
-        }
-
         /// <summary>The frames whose times fall in the interval, oldest first.</summary>
         public Frame[] GetFrames(TimeInterval interval)
         {
@@ -370,18 +323,6 @@ namespace Alsaren.DataManager.GraphTransform
 {
     public abstract partial class ImagelutProxy
     {
-        /// <summary>The command of the tables named as the record parameter, or None.</summary>
-        public static CodeCommandEnum RecordToEwCommand(RecordParams param)
-        {
-            return System.Enum.TryParse(param.ToString(), out CodeCommandEnum command) ? command : CodeCommandEnum.None;
-        }
-
-        /// <summary>The data kinds the tables are built for.</summary>
-        public void SetDataTypes(CDE_DataType dataTypes)
-        {
-            Enabled = dataTypes;
-        }
-
         /// <summary>The cache the tables are written to.</summary>
         public void SetProcessCacheOut(object processCacheOut)
         {
@@ -415,44 +356,9 @@ namespace Alsaren.Infrastructure
         }
     }
 
-    /// <summary>What the host machine supports.</summary>
-    public interface IHostManager
-    {
-        bool MachineSupportNewHQ { get; }
-    }
-
     public interface IExceptionReporter
     {
         void ReportCriticalException(Exception exception);
-    }
-
-    /// <summary>
-    /// The host's services. The host manager reports a machine without the NewHQ renderer;
-    /// no exception reporter is registered.
-    /// </summary>
-    public static partial class ServiceManager
-    {
-        public static ServiceContainer Instance { get; } = new ServiceContainer();
-    }
-
-    public sealed partial class ServiceContainer
-    {
-        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
-
-        public ServiceContainer()
-        {
-            _services[typeof(IHostManager)] = new HostManager();
-        }
-
-        public T GetService<T>() where T : class
-        {
-            return _services.TryGetValue(typeof(T), out var service) ? (T)service : null;
-        }
-
-        private sealed class HostManager : IHostManager
-        {
-            public bool MachineSupportNewHQ => false;
-        }
     }
 }
 
@@ -521,77 +427,166 @@ namespace Alsaren.DataManager.Infrastructure
     }
 }
 
-namespace Alsaren.DataManager.Utilities
-{
-    using System.Runtime.InteropServices;
-
-    public partial class NativeArray
-    {
-        /// <summary>True for an array over memory it does not own (not freed on dispose).</summary>
-        private readonly bool _borrowed;
-
-        public NativeArray(long length) : this((int)length)
-        {
-        }
-
-        private NativeArray(IntPtr start, int length)
-        {
-            Start = start;
-            Length = length;
-            _borrowed = true;
-            GC.SuppressFinalize(this);
-        }
-
-        /// <summary>An array over memory owned elsewhere.</summary>
-        public static NativeArray Borrow(IntPtr start, int length)
-        {
-            return new NativeArray(start, length);
-        }
-
-        /// <summary>New length; the bytes that fit are kept, new bytes are zero.</summary>
-        public void Resize(long length)
-        {
-            var start = Marshal.AllocHGlobal(Math.Max(1, (int)length));
-            unsafe
-            {
-                new Span<byte>((void*)start, Math.Max(1, (int)length)).Clear();
-            }
-            Memory.NativeMemory.Copy(start, Start, Math.Min(Length, (int)length));
-            if (!_borrowed)
-                Marshal.FreeHGlobal(Start);
-            Start = start;
-            Length = (int)length;
-        }
-    }
-}
-
 namespace Alsaren.DataManager.ImageBuffer
 {
     using Alsaren.DataManager.Utilities;
 
     public partial class Frame
     {
-        private Frame(NativeArray data, TimeStamp frameTime, IVector3D gridSize, int sampleSize, int vectorIncrement, SampleTypeEnum sampleType)
-        {
-            _data = data;
-            FrameTime = frameTime;
-            Time1 = frameTime;
-            GridSize = gridSize;
-            SampleSize = sampleSize;
-            SampleType = sampleType;
-            VectorIncrement = vectorIncrement;
-            FrameBuffer = new FrameBuffer();
-        }
-
         /// <summary>
         /// A frame over memory owned elsewhere: 32-bit samples, vectors vectorIncrement samples
         /// apart; samples is the count of samples used on each vector.
         /// </summary>
         public static Frame CreateFrame(IntPtr start, IVector3D gridSize, int vectorIncrement, int samples, TimeStamp frameTime, FrameBuffer frameBuffer)
         {
-            var increment = vectorIncrement * sizeof(int);
-            var length = increment * Math.Max(1, gridSize.Y) * Math.Max(1, gridSize.Z);
-            return new Frame(NativeArray.Borrow(start, length), frameTime, gridSize, sizeof(int), increment, SampleTypeEnum.Alsaren_PwdJK_3D_32);
+            var frame = CreateFrame(start, gridSize, vectorIncrement * sizeof(int), sizeof(int), frameTime);
+            frame.SampleType = SampleTypeEnum.Alsaren_PwdJK_3D_32;
+            return frame;
+        }
+    }
+}
+
+namespace Alsaren.Infrastructure.Collections
+{
+    using System.Linq;
+
+    /// <summary>An object known by a name.</summary>
+    public interface INamedObject<out TName>
+    {
+        TName Name { get; }
+    }
+
+    /// <summary>Objects looked up by their names.</summary>
+    public interface INamedList<in TName, T> : IEnumerable<T>
+    {
+        /// <summary>The object of the name, or null when none has it.</summary>
+        T TryGetItem(TName name);
+    }
+
+    /// <summary>A list of named objects; the owner is not used here.</summary>
+    public partial class NamedList<TName, T> : List<T>, INamedList<TName, T> where T : class, INamedObject<TName>
+    {
+        public NamedList(object owner, int capacity) : base(capacity)
+        {
+        }
+
+        public T TryGetItem(TName name)
+        {
+            return this.FirstOrDefault(item => EqualityComparer<TName>.Default.Equals(item.Name, name));
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Memory
+{
+    /// <summary>Reads and writes floats of unmanaged memory by index.</summary>
+    public sealed partial class FloatAccessor
+    {
+        private readonly IntPtr _start;
+
+        public FloatAccessor(IntPtr start, long count)
+        {
+            _start = start;
+            Count = count;
+        }
+
+        public long Count { get; }
+
+        public unsafe float this[int index]
+        {
+            get => ((float*)_start)[index];
+            set => ((float*)_start)[index] = value;
+        }
+    }
+
+    /// <summary>Reads and writes 16-bit integers of unmanaged memory by index.</summary>
+    public sealed partial class ShortAccessor
+    {
+        private readonly IntPtr _start;
+
+        public ShortAccessor(IntPtr start, long count)
+        {
+            _start = start;
+            Count = count;
+        }
+
+        public long Count { get; }
+
+        public unsafe short this[int index]
+        {
+            get => ((short*)_start)[index];
+            set => ((short*)_start)[index] = value;
+        }
+    }
+}
+
+namespace Alsaren.Infrastructure
+{
+    /// <summary>A file stream of the host.</summary>
+    public partial class AlsarenFileStream : System.IO.FileStream
+    {
+        public AlsarenFileStream(string path, System.IO.FileMode mode) : base(path, mode)
+        {
+        }
+    }
+}
+
+namespace Alsaren.DataManager.GraphTransform
+{
+    /// <summary>The parameters of one scan conversion.</summary>
+    public partial class GraphTransformParam
+    {
+    }
+
+    /// <summary>
+    /// A software scan converter drawing into a view port. The stand-in converts nothing: a
+    /// conversion reports failure and leaves the bitmap as it is.
+    /// </summary>
+    public partial class GraphTransformer
+    {
+        public IntRect ViewPort { get; set; }
+
+        public ProcessMgr.RunResult SwSconv2DPureGraphTransform(GraphTransformParam param, Utilities.NativeArray bitmap, IntRect dirtyRect)
+        {
+            return ProcessMgr.RunResult.Fail;
+        }
+    }
+}
+
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>How the follicles of a 3D follicle measurement are edited.</summary>
+    public enum FollicleEditTypeEnum
+    {
+        None = 0,
+        Reset = 1,
+        Add = 2,
+        Delete = 3,
+        Merge = 4,
+        Split = 5,
+    }
+}
+
+namespace Alsaren.DataManager.Utilities
+{
+    public partial class NativeArray
+    {
+        public NativeArray(long length) : this(checked((int)length))
+        {
+        }
+    }
+}
+
+namespace Alsaren.DataManager.GraphTransform
+{
+    public static partial class DisplaySetting
+    {
+        /// <summary>Bytes per row of a bitmap of the format, rows aligned to 4 bytes.</summary>
+        public static int GetDisplaySpace(BfColorFormat format, int width)
+        {
+            var bitsPerPixel = format == BfColorFormat.Gray8 || format == BfColorFormat.Depth8 || format == BfColorFormat.Format8bppIndexed ? 8
+                : format == BfColorFormat.PixRGBA64 ? 64 : 32;
+            return GetDisplaySpace(bitsPerPixel, width);
         }
     }
 }
