@@ -10,6 +10,16 @@ using Xunit;
 
 namespace DisplayLib.Tests
 {
+    /// <summary>
+    /// The unit registers its ImagePP for native parameter reads, which ImagePPNetCallBack keeps
+    /// process-wide; these tests run alone so other tests' native reads keep their own ImagePP.
+    /// </summary>
+    [CollectionDefinition(nameof(ThreeDDispTests), DisableParallelization = true)]
+    public class ThreeDDispCollection
+    {
+    }
+
+    [Collection(nameof(ThreeDDispTests))]
     public class ThreeDDispTests
     {
         private const int Samples = 6, Beams = 4, Planes = 3, Width = 8, Height = 12;
