@@ -427,25 +427,6 @@ namespace Alsaren.DataManager.Infrastructure
     }
 }
 
-namespace Alsaren.DataManager.ImageBuffer
-{
-    using Alsaren.DataManager.Utilities;
-
-    public partial class Frame
-    {
-        /// <summary>
-        /// A frame over memory owned elsewhere: 32-bit samples, vectors vectorIncrement samples
-        /// apart; samples is the count of samples used on each vector.
-        /// </summary>
-        public static Frame CreateFrame(IntPtr start, IVector3D gridSize, int vectorIncrement, int samples, TimeStamp frameTime, FrameBuffer frameBuffer)
-        {
-            var frame = CreateFrame(start, gridSize, vectorIncrement * sizeof(int), sizeof(int), frameTime);
-            frame.SampleType = SampleTypeEnum.Alsaren_PwdJK_3D_32;
-            return frame;
-        }
-    }
-}
-
 namespace Alsaren.Infrastructure.Collections
 {
     using System.Linq;
@@ -564,16 +545,6 @@ namespace Alsaren.DataManager.Infrastructure
         Delete = 3,
         Merge = 4,
         Split = 5,
-    }
-}
-
-namespace Alsaren.DataManager.Utilities
-{
-    public partial class NativeArray
-    {
-        public NativeArray(long length) : this(checked((int)length))
-        {
-        }
     }
 }
 
