@@ -50,7 +50,9 @@ namespace Alsaren.Infrastructure.Annotations
 
 namespace Alsaren.DataManager.Processing
 {
+    using System.Linq;
     using Alsaren.DataManager.Base;
+    using Alsaren.DataManager.ImageBuffer;
     using Alsaren.DataManager.Modes;
 
     public partial class ProcessingCache
@@ -63,6 +65,15 @@ namespace Alsaren.DataManager.Processing
 
         /// <summary>The record of the mode record that owns this cache.</summary>
         public DataModelBase GetRecord() { return Owner?.Record; }
+
+        /// <summary>The frames whose times fall in the interval, oldest first.</summary>
+        public Frame[] GetFrames(TimeInterval interval)
+        {
+            lock (_frames)
+            {
+                return _frames.Where(f => !f.IsDisposed && f.FrameTime >= interval.Start && f.FrameTime <= interval.End).ToArray();
+            }
+        }
     }
 }
 
@@ -127,11 +138,8 @@ namespace Alsaren.DataManager.Geometry
     }
 }
 
-
 namespace Alsaren.DataManager.Base
 {
-    using System.Threading;
-
     public partial class DataModelBase
     {
         /// <summary>Raises a notification without a value.</summary>
@@ -181,7 +189,6 @@ namespace Alsaren.DataManager.Data
     {
         public const int Int32 = sizeof(int);
     }
-
 }
 
 namespace Alsaren.Infrastructure.DataTypes
@@ -220,24 +227,6 @@ namespace Alsaren.DataManager.ImageBuffer
                 _frames.Remove(frame);
             }
             frame.Dispose();
-        }
-    }
-}
-
-namespace Alsaren.DataManager.Processing
-{
-    using System.Linq;
-    using Alsaren.DataManager.ImageBuffer;
-
-    public partial class ProcessingCache
-    {
-        /// <summary>The frames whose times fall in the interval, oldest first.</summary>
-        public Frame[] GetFrames(TimeInterval interval)
-        {
-            lock (_frames)
-            {
-                return _frames.Where(f => !f.IsDisposed && f.FrameTime >= interval.Start && f.FrameTime <= interval.End).ToArray();
-            }
         }
     }
 }
