@@ -55,9 +55,10 @@ namespace Alsaren.DataManager.Base
             return true;
         }
 
-        public void SetParameter<T>(RecordParams param, T value)
+        public bool SetParameter<T>(RecordParams param, T value)
         {
             SetParameter(param, value, TimeStamp.FirstTime);
+            return true;
         }
 
         public bool TryGetParameter(RecordParams param, out object value, TimeStamp time)

@@ -50,9 +50,7 @@ namespace Alsaren.Infrastructure.Annotations
 
 namespace Alsaren.DataManager.Processing
 {
-    using System.Linq;
     using Alsaren.DataManager.Base;
-    using Alsaren.DataManager.ImageBuffer;
     using Alsaren.DataManager.Modes;
 
     public partial class ProcessingCache
@@ -60,20 +58,8 @@ namespace Alsaren.DataManager.Processing
         /// <summary>The mode record this cache belongs to.</summary>
         public ModeRecord Owner { get; internal set; }
 
-        /// <summary>The kind of the mode whose frames this cache holds.</summary>
-        public ModeType ModeType => Owner?.Kind();
-
         /// <summary>The record of the mode record that owns this cache.</summary>
         public DataModelBase GetRecord() { return Owner?.Record; }
-
-        /// <summary>The frames whose times fall in the interval, oldest first.</summary>
-        public Frame[] GetFrames(TimeInterval interval)
-        {
-            lock (_frames)
-            {
-                return _frames.Where(f => !f.IsDisposed && f.FrameTime >= interval.Start && f.FrameTime <= interval.End).ToArray();
-            }
-        }
     }
 }
 
@@ -295,11 +281,6 @@ namespace Alsaren.DataManager.Memory
 {
     public static partial class NativeMemory
     {
-        public static void CopyMemory(IntPtr destination, IntPtr source, uint length)
-        {
-            Copy(destination, source, (int)length);
-        }
-
         /// <summary>True when the two ranges hold the same bytes.</summary>
         public static unsafe bool CompareMemory(IntPtr a, IntPtr b, int length)
         {
