@@ -58,7 +58,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             }
 
             _BoxCarSettingXYZ = new uint[3];
-            _renderBitmapInfo = new BitmapInfo(null, Bf_DIB32 / 8);
+            // The render-image bitmap has an owner of its own, so the unit's bitmap stays its main one.
+            _renderBitmapInfo = new BitmapInfo(new object(), Bf_DIB32 / 8);
             _frames = new Frame[MaxItems];
             _flowInputFrameCache = new Dictionary<TimeStamp, FlowFrameCache>();
             _3DUIpresetCaches = new PresetCache[(int)UI_PROPERTY.eVolumeRender + 1];

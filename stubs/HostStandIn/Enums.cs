@@ -2383,7 +2383,7 @@ namespace Alsaren.DataManager.GraphTransform
         M7 = 1L << 54,
         CDE_Type_VTX_D = 1L << 55,
         CDE_Type_Power_D = 1L << 56,
-        CDE_Type_Flow_D = 1L << 57,
+        CDE_Type_Flow_D = Flow,
         CDE_TISSUE = 1L << 58,
         CDE_TISSUE1 = 1L << 59,
         CDE_ELASTICITY = 1L << 60,
@@ -2404,8 +2404,8 @@ namespace Alsaren.DataManager.GraphTransform
         CDE_TISSUE2 = (1L << 62) + 8,
         CDE_Tissue_Gray = (1L << 62) + 9,
         CDE_Type_Flow = (1L << 62) + 10,
-        CDE_Type_M_Mode_D = (1L << 62) + 11,
-        CDE_Type_PW_D = (1L << 62) + 12,
+        CDE_Type_M_Mode_D = Mode,
+        CDE_Type_PW_D = e_DOPPLER,
         CDE_Type_Tissue_D = (1L << 62) + 13,
         DopplerMap = (1L << 62) + 14,
         FloatingSrcDataTypes = (1L << 62) + 15,
@@ -2415,7 +2415,7 @@ namespace Alsaren.DataManager.GraphTransform
         Internal = (1L << 62) + 19,
         M = (1L << 62) + 20,
         MM_U8 = (1L << 62) + 21,
-        Mode = (1L << 62) + 22,
+        Mode = BMode | MMode | Fundamental,
         PdiTissue = (1L << 62) + 23,
         RGB48U = (1L << 62) + 24,
         RSVFLOW = (1L << 62) + 25,
@@ -2427,7 +2427,7 @@ namespace Alsaren.DataManager.GraphTransform
         YuvOut = (1L << 62) + 31,
         _3DMODE4dFlowMap = (1L << 62) + 32,
         _3DModeRenderMap = (1L << 62) + 33,
-        e_DOPPLER = (1L << 62) + 34,
+        e_DOPPLER = BMode | Doppler | Fundamental,
         unknownDT = (1L << 62) + 35,
     }
 }
@@ -2483,7 +2483,7 @@ namespace ProcessMgr
         NotSupport = 29,
         NotSupported = 30,
         NotSupportedMode = 31,
-        NotSupportedParam = 32,
+        NotSupportedParam = ParamNotFound,
         OK = 33,
         Ok = 34,
         OnlyAfterInit = 35,
@@ -2513,7 +2513,7 @@ namespace ProcessMgr
         UnknownParameter = 57,
         Unsupported = 58,
         UpdateImage = 59,
-        WrongParam = -18,
+        WrongParam = ParamNotFound,
     }
 
     public enum RunResult
@@ -2569,12 +2569,12 @@ namespace ProcessMgr
     public enum UpdateResultEnum
     {
         AllocationFailed = -1,
+        CanContinue = Normal,
         ImageRedrawed = 1,
         NeedSetup = 2,
         Normal = 3,
         NotInited = 4,
         ReturnError = -2,
-        CanContinue = Normal,
         NoError = Normal,
         OK = Normal,
         Succeed = Normal,

@@ -55,11 +55,8 @@ namespace Alsaren.DataManager.Processing
 
     public partial class ProcessingCache
     {
-        /// <summary>The mode record this cache belongs to.</summary>
-        public ModeRecord Owner { get; internal set; }
-
         /// <summary>The record of the mode record that owns this cache.</summary>
-        public DataModelBase GetRecord() { return Owner?.Record; }
+        public DataModelBase GetRecord() { return ModeRecord?.Record; }
     }
 }
 
@@ -124,23 +121,6 @@ namespace Alsaren.DataManager.Geometry
     }
 }
 
-namespace Alsaren.DataManager.Base
-{
-    public partial class DataModelBase
-    {
-        /// <summary>Raises a notification without a value.</summary>
-        public void Raise(UpdateIdEnum id)
-        {
-            Raise(id, null);
-        }
-    }
-
-    public partial struct ProcessUnitParam<T>
-    {
-        public static implicit operator T(ProcessUnitParam<T> param) { return param.Current; }
-    }
-}
-
 namespace Alsaren.DataManager.Data
 {
     public partial struct IVector3D
@@ -186,18 +166,6 @@ namespace Alsaren.Infrastructure.DataTypes
             : this((int)Math.Round(x), (int)Math.Round(y), (int)Math.Round(width), (int)Math.Round(height))
         {
         }
-
-        public static readonly IntRect Empty = new IntRect(0, 0, 0, 0);
-
-        /// <summary>True for a rectangle without area.</summary>
-        public bool IsEmpty => Width <= 0 || Height <= 0;
-
-        /// <summary>Moves the rectangle by dx across and dy down.</summary>
-        public void Offset(int dx, int dy)
-        {
-            X += dx;
-            Y += dy;
-        }
     }
 }
 
@@ -219,60 +187,12 @@ namespace Alsaren.DataManager.ImageBuffer
 
 namespace Alsaren.DataManager.Render
 {
-    using Alsaren.DataManager.Utilities;
-
-    /// <summary>
-    /// The render buffer is where a unit's renderer writes; InvalidateRenderBuffer hands it to
-    /// the back buffer that is shown.
-    /// </summary>
     public partial class BitmapInfo
     {
-        private readonly object _renderLock = new object();
-        private NativeArray _renderBuffer;
-
-        public NativeArray RenderBuffer
-        {
-            get
-            {
-                var length = Stride * PixelHeight;
-                if (_renderBuffer == null || _renderBuffer.Length != length)
-                {
-                    _renderBuffer?.Dispose();
-                    _renderBuffer = new NativeArray(length);
-                }
-                return _renderBuffer;
-            }
-        }
-
-        public IDisposable LockRenderBuffer()
-        {
-            return new Alsaren.DataManager.Process.MonitorWait(_renderLock);
-        }
-
-        /// <summary>Copies the render buffer into the back buffer and marks it all for drawing.</summary>
+        /// <summary>The renderer has written the render buffer: all of it is to be drawn.</summary>
         public void InvalidateRenderBuffer(IRenderManager renderManager)
         {
-            using (LockRenderBuffer())
-            {
-                var buffer = RenderBuffer;
-                Memory.NativeMemory.Copy(BackBuffer.Start, buffer.Start, Math.Min(buffer.Length, BackBuffer.Length));
-            }
             UpdateToRender(true, renderManager);
-        }
-    }
-
-}
-
-namespace Alsaren.DataManager.Infrastructure
-{
-    using Alsaren.DataManager.Render;
-
-    public static partial class RenderManagerEx
-    {
-        /// <summary>Hands a bitmap to the render manager; all of it is to be drawn.</summary>
-        public static void SetBitmapData(this IRenderManager renderManager, BitmapInfo bitmapInfo)
-        {
-            bitmapInfo?.ClearDirtyRect(true);
         }
     }
 }
@@ -293,11 +213,6 @@ namespace Alsaren.DataManager.GraphTransform
 {
     public abstract partial class ImagelutProxy
     {
-        /// <summary>The cache the tables are written to.</summary>
-        public void SetProcessCacheOut(object processCacheOut)
-        {
-            _processCacheOut = processCacheOut;
-        }
     }
 
     public enum DisplayTypeEnum
@@ -397,137 +312,3 @@ namespace Alsaren.DataManager.Infrastructure
     }
 }
 
-namespace Alsaren.Infrastructure.Collections
-{
-    using System.Linq;
-
-    /// <summary>An object known by a name.</summary>
-    public interface INamedObject<out TName>
-    {
-        TName Name { get; }
-    }
-
-    /// <summary>Objects looked up by their names.</summary>
-    public interface INamedList<in TName, T> : IEnumerable<T>
-    {
-        /// <summary>The object of the name, or null when none has it.</summary>
-        T TryGetItem(TName name);
-    }
-
-    /// <summary>A list of named objects; the owner is not used here.</summary>
-    public partial class NamedList<TName, T> : List<T>, INamedList<TName, T> where T : class, INamedObject<TName>
-    {
-        public NamedList(object owner, int capacity) : base(capacity)
-        {
-        }
-
-        public T TryGetItem(TName name)
-        {
-            return this.FirstOrDefault(item => EqualityComparer<TName>.Default.Equals(item.Name, name));
-        }
-    }
-}
-
-namespace Alsaren.DataManager.Memory
-{
-    /// <summary>Reads and writes floats of unmanaged memory by index.</summary>
-    public sealed partial class FloatAccessor
-    {
-        private readonly IntPtr _start;
-
-        public FloatAccessor(IntPtr start, long count)
-        {
-            _start = start;
-            Count = count;
-        }
-
-        public long Count { get; }
-
-        public unsafe float this[int index]
-        {
-            get => ((float*)_start)[index];
-            set => ((float*)_start)[index] = value;
-        }
-    }
-
-    /// <summary>Reads and writes 16-bit integers of unmanaged memory by index.</summary>
-    public sealed partial class ShortAccessor
-    {
-        private readonly IntPtr _start;
-
-        public ShortAccessor(IntPtr start, long count)
-        {
-            _start = start;
-            Count = count;
-        }
-
-        public long Count { get; }
-
-        public unsafe short this[int index]
-        {
-            get => ((short*)_start)[index];
-            set => ((short*)_start)[index] = value;
-        }
-    }
-}
-
-namespace Alsaren.Infrastructure
-{
-    /// <summary>A file stream of the host.</summary>
-    public partial class AlsarenFileStream : System.IO.FileStream
-    {
-        public AlsarenFileStream(string path, System.IO.FileMode mode) : base(path, mode)
-        {
-        }
-    }
-}
-
-namespace Alsaren.DataManager.GraphTransform
-{
-    /// <summary>The parameters of one scan conversion.</summary>
-    public partial class GraphTransformParam
-    {
-    }
-
-    /// <summary>
-    /// A software scan converter drawing into a view port. The stand-in converts nothing: a
-    /// conversion reports failure and leaves the bitmap as it is.
-    /// </summary>
-    public partial class GraphTransformer
-    {
-        public IntRect ViewPort { get; set; }
-
-        public ProcessMgr.RunResult SwSconv2DPureGraphTransform(GraphTransformParam param, Utilities.NativeArray bitmap, IntRect dirtyRect)
-        {
-            return ProcessMgr.RunResult.Fail;
-        }
-    }
-}
-
-namespace Alsaren.DataManager.Infrastructure
-{
-    /// <summary>How the follicles of a 3D follicle measurement are edited.</summary>
-    public enum FollicleEditTypeEnum
-    {
-        None = 0,
-        Reset = 1,
-        Add = 2,
-        Delete = 3,
-        Merge = 4,
-        Split = 5,
-    }
-}
-
-namespace Alsaren.DataManager.GraphTransform
-{
-    public static partial class DisplaySetting
-    {
-        /// <summary>Bytes per row of a bitmap of the format, rows aligned to 4 bytes.</summary>
-        public static int GetDisplaySpace(BfColorFormat format, int width)
-        {
-            var bitsPerPixel = format == BfColorFormat.Gray8 || format == BfColorFormat.Depth8 || format == BfColorFormat.Format8bppIndexed ? 8
-                : format == BfColorFormat.PixRGBA64 ? 64 : 32;
-            return GetDisplaySpace(bitsPerPixel, width);
-        }
-    }
-}

@@ -1,0 +1,193 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Process.ProcessManagers;
+using Alsaren.DataManager.Records;
+using Alsaren.DataManager.Render;
+using Alsaren.Infrastructure.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
+using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.AutoNT;
+using Xunit;
+using Record = Alsaren.DataManager.Records.Record;
+
+namespace DisplayLib.Tests
+{
+    public class TFModeDispTests : NativeCallbackScope
+    {
+        /// <summary>The host's part for the 2D display: record, tissue mode, render record and cache, manager, view port.</summary>
+        internal sealed class TwoDHost
+        {
+            public TwoDHost(int width, int height, bool flow = false)
+            {
+                Unit = new TFModeDispImpl(new ImagePP());
+                Mode = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
+                Record.ModeRecords.Add(Mode);
+                Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Tissue2D);
+                if (flow)
+                {
+                    Flow = new ModeRecord(ModeType.Flow2D);
+                    Record.ModeRecords.Add(Flow);
+                    Flow.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Flow2D);
+                }
+                Manager.ProcessManager = Process;
+                IProcessUnit unit = Unit;
+                unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
+                unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, Mode);
+                unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, Cache);
+                unit.SetLinkParam(ProcessorCmdEnum.RenderManager, Manager);
+                unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+                unit.SetViewPort(new IntRect(0, 0, width, height));
+            }
+
+            public TFModeDispImpl Unit { get; }
+            public Record Record { get; } = new Record();
+            public ModeRecord Mode { get; }
+            public ModeRecord Flow { get; }
+            public ProcessManager Process { get; } = new ProcessManager();
+            public RenderManager Manager { get; } = new RenderManager();
+            public RenderCache Cache { get; } = new RenderCache();
+
+            public void PutFrame(double time, IVector3D grid, byte[] data, ModeRecord mode = null)
+            {
+                var frame = (mode ?? Mode).ProcessingOutput.CreateFrame(new TimeStamp(time), grid, SampleTypeEnum.GrayScale);
+                Marshal.Copy(data, 0, frame.FrameAddress(), data.Length);
+            }
+
+            /// <summary>The data manager's process manager; it says whether flow is suppressed.</summary>
+            internal sealed class ProcessManager : IDMProcessManager
+            {
+                public bool IsFlowSuppressed { get; set; }
+
+                public void BacktoNormalFlowRender()
+                {
+                }
+            }
+        }
+
+        /// <summary>3 samples down each of 4 vectors; sample s of vector v is 10 * v + s.</summary>
+        private static byte[] Ramp()
+        {
+            var data = new byte[3 * 4];
+            for (int v = 0; v < 4; v++)
+                for (int s = 0; s < 3; s++)
+                    data[v * 3 + s] = (byte)(10 * v + s);
+            return data;
+        }
+
+        [Fact]
+        public void TFModeDispDrawsTheTissueFrameIntoItsBitmap()
+        {
+            var host = new TwoDHost(8, 6);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            unit.SetRunMode(RunModeEnum.Live);
+            Assert.True(ProcessMgr.ResultCheck.SUCCEEDED(unit.SetParam(host.Mode, GraphParams.LeftRight, true)));
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
+
+            unit.Update(10.0);
+
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal(8, bitmap.PixelWidth);
+            // Pixel (x, y) shows vector x / 2 mirrored (left-right) and sample y / 2, gray in B, G and R.
+            for (int y = 0; y < 6; y++)
+                for (int x = 0; x < 8; x++)
+                {
+                    byte expected = (byte)(10 * (3 - x / 2) + y / 2);
+                    Assert.Equal(expected, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
+                }
+
+            // The next frame replaces the image.
+            host.PutFrame(20, new IVector3D(3, 4), Enumerable.Repeat((byte)99, 12).ToArray());
+            unit.Update(20.0);
+            Assert.Equal(99, bitmap.BackBuffer[0]);
+        }
+
+        [Fact]
+        public void TFModeDispDrawsTheFlowFrameOverTheTissueFrame()
+        {
+            var host = new TwoDHost(8, 6, flow: true);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
+            var flow = new byte[3 * 4];
+            flow[1 * 3 + 2] = 200;
+            host.PutFrame(10, new IVector3D(3, 4), flow, host.Flow);
+
+            unit.Update(10.0);
+
+            // Vector 1, sample 2 (pixels x 2..3, y 4..5) shows the flow in red; the rest the tissue in gray.
+            var bitmap = host.Unit.BitmapInfo;
+            for (int y = 0; y < 6; y++)
+                for (int x = 0; x < 8; x++)
+                {
+                    bool isFlow = x / 2 == 1 && y / 2 == 2;
+                    byte gray = (byte)(10 * (x / 2) + y / 2);
+                    Assert.Equal(isFlow ? 200 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 2]);
+                    Assert.Equal(isFlow ? 0 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
+                }
+        }
+
+        [Fact]
+        public void SuppressedFlowIsLeftOutWithRealTimeImagingOff()
+        {
+            var host = new TwoDHost(8, 6, flow: true);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            host.Process.IsFlowSuppressed = true;
+            unit.SetRunMode(RunModeEnum.RtiOff);
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
+            host.PutFrame(10, new IVector3D(3, 4), Enumerable.Repeat((byte)200, 12).ToArray(), host.Flow);
+
+            unit.Update(10.0);
+
+            // Only the tissue is drawn: the pixel of vector 1, sample 2 stays gray (12).
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal(12, bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 2]);
+            Assert.Equal(12, bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 1]);
+        }
+
+        [Fact]
+        public void FlowVelocityQueriesSucceedWithoutAValueWhereNoCalculatorRuns()
+        {
+            var host = new TwoDHost(8, 6);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            object value = null;
+
+            // The flow-velocity calculator exists on Windows only; here the query succeeds empty.
+            Assert.Equal(ProcessMgr.RunResult.Success, unit.CalcParameter(host.Mode, RecordParams.ULTSpeed, new[] { 0.5, 0.5 }, ref value));
+            Assert.Null(value);
+            // A query nobody handles gives the tilt mask as result; a foreign model is refused.
+            Assert.Equal((ProcessMgr.RunResult)16, unit.CalcParameter(host.Mode, RecordParams.HeartIndex, null, ref value));
+            Assert.Equal(ProcessMgr.RunResult.WrongModelCategory, unit.CalcParameter(new ModeRecord(ModeType.Flow2D), RecordParams.ULTSpeed, null, ref value));
+        }
+
+        [Fact]
+        public void AutoNTEllipseKeyPointsAreFractionsOfTheViewPort()
+        {
+            // Centre (50, 40), major axis 20 upright (angle 0), minor axis 10, view port 100 x 80:
+            // major-axis ends first, then minor-axis ends.
+            var points = GeometryUtility.GetEllipseKeyPoints(50, 40, 0, 20, 10, new IntRect(0, 0, 100, 80));
+
+            Assert.Equal(new[] { 0.5, 0.625, 0.5, 0.375, 0.45, 0.5, 0.55, 0.5 }, points.Select(p => Math.Round(p, 9)));
+            Assert.Equal(new[] { 0.5, 0.25, 1.0, 1.0 }, GeometryUtility.GetLineKeyPoints(50, 20, 100, 80, new IntRect(0, 0, 100, 80)));
+        }
+
+        [Fact]
+        public void URMDisplayModeFollowsWhichRecordIsURM()
+        {
+            var urm = new ModeRecord(ModeType.URM);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+
+            Assert.Equal(URMDisplayMode.Single, UrmImgUtil.GetUrmDisplayMode(urm, null));
+            Assert.Equal(URMDisplayMode.Synchronized, UrmImgUtil.GetUrmDisplayMode(tissue, urm));
+            Assert.Equal(URMDisplayMode.Other, UrmImgUtil.GetUrmDisplayMode(tissue, new ModeRecord(ModeType.Flow2D)));
+            Assert.Equal(URMDisplayMode.Other, UrmImgUtil.GetUrmDisplayMode(urm, tissue));
+        }
+    }
+}

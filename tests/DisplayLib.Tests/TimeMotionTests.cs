@@ -1,0 +1,142 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Render;
+using ProcessMgr;
+using Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp;
+using Xunit;
+
+namespace DisplayLib.Tests
+{
+    public class TimeMotionTests : NativeCallbackScope
+    {
+        /// <summary>One 64-sample line a pixel (4 s over 100 pixels) up to 2 s, line i all of value 2i+10.</summary>
+        internal static void PutLines(ModeRecord mode, int lines, int samples = 64)
+        {
+            for (var i = 0; i < lines; i++)
+            {
+                var frame = mode.RawInput.CreateFrame(new TimeStamp(0.02 + i * 0.04), new IVector3D(samples, 1), SampleTypeEnum.Byte);
+                frame.CopyFrom(Enumerable.Repeat((byte)(2 * i + 10), samples).ToArray());
+            }
+            mode.RenderRecord.SetTimeInterval(RecordParams.Render_GeomChange_EndScan.ToString(), new TimeInterval(0.02, 0.02 + (lines - 1) * 0.04));
+        }
+
+        internal static uint[] Column(IProcessUnit unit, int x, int rows)
+        {
+            var bitmap = BitmapInfo.Of(unit);
+            return Enumerable.Range(0, rows).Select(y => (uint)Marshal.ReadInt32(bitmap.BackBuffer.Start + y * bitmap.Stride + x * 4)).ToArray();
+        }
+
+        internal static uint Gray(int v) { return (uint)(v | v << 8 | v << 16); }
+
+        [Fact]
+        public void MModeDispSweepsTheLinesIntoTheBitmap()
+        {
+            var host = new DisplayDrive(new TMDispImpl(new ImagePP()), ModeType.BMode, 100, 64);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            Assert.Equal(ParamResult.SUCCEEDED, host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap"));
+            PutLines(host.Mode, 50);
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+
+            host.Unit.Update(2.0);
+
+            // Pixel x (time 0.04 x) lies half way from line x-1 to line x: line x-1's value 2x+8, in gray.
+            for (var x = 1; x < 50; x++)
+                Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(Gray(2 * x + 8), p & 0xFFFFFF));
+            Assert.All(Column(host.Unit, 60, 64), p => Assert.Equal(0u, p));
+        }
+
+        [Fact]
+        public void MamModeDispSamplesTheTwoDimensionalFramesAlongItsLine()
+        {
+            var host = new DisplayDrive(new MAMDisplayImpl(0, new ImagePP()), ModeType.BMode, 100, 64);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+            host.Record.ModeRecords.Add(tissue);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
+            // The line runs down beam 3 of the 16-beam frames: one point a row.
+            var line = Enumerable.Range(0, 64).Select(r => new DVector3D(r, 3)).ToArray();
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints, line);
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints2, line);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+            for (var i = 0; i < 50; i++)
+            {
+                // Frame i holds 2i+10 everywhere: the interpolation weights sum to one.
+                var frame = tissue.ProcessingOutput.CreateFrame(new TimeStamp(0.02 + i * 0.04), new IVector3D(64, 16), SampleTypeEnum.Byte);
+                frame.CopyFrom(Enumerable.Repeat((byte)(2 * i + 10), 64 * 16).ToArray());
+                host.Unit.Update(0.02 + i * 0.04);
+            }
+
+            // Each column, swept as its frame came in, is one line down the beam: that of frame x-1
+            // or x (2x+8 to 2x+10), the same on every row.
+            for (var x = 1; x < 49; x++)
+            {
+                var column = Column(host.Unit, x, 64);
+                Assert.All(column, p => Assert.Equal(column[0], p));
+                Assert.Equal(Gray((int)(column[0] & 0xFF)), column[0] & 0xFFFFFF);
+                Assert.InRange((int)(column[0] & 0xFF), 2 * x + 8, 2 * x + 10);
+            }
+        }
+
+        [Fact]
+        public void FlowMamModeDispLaysTheFlowAlongTheLineOverTheTissue()
+        {
+            var host = new DisplayDrive(new FlowMAMDisplayImpl(new ImagePP()), ModeType.BMode, 100, 64);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+            var flow = new ModeRecord(ModeType.Flow2D);
+            host.Record.ModeRecords.Add(tissue);
+            host.Record.ModeRecords.Add(flow);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.FlowMAM));
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
+            var line = Enumerable.Range(0, 64).Select(r => new DVector3D(r, 3)).ToArray();
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints, line);
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints2, line);
+            host.Unit.SetParam(host.Mode, RecordParams.FlowMAMPoints, line);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+            for (var i = 0; i < 50; i++)
+            {
+                var time = new TimeStamp(0.02 + i * 0.04);
+                tissue.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte).CopyFrom(Enumerable.Repeat((byte)(2 * i + 10), 64 * 16).ToArray());
+                // Flow from frame 25 on.
+                flow.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte2422).CopyFrom(Enumerable.Repeat((byte)(i < 25 ? 0 : 40), 64 * 16 * 2).ToArray());
+                host.Unit.Update(time.Time);
+            }
+
+            // Before the flow the tissue line shows in gray; from it on the flow covers it in the
+            // flow table's colour (the plain table stand-in leaves its entries at zero).
+            for (var x = 1; x < 24; x++)
+                Assert.InRange((int)(Column(host.Unit, x, 64)[5] & 0xFF), 2 * x + 8, 2 * x + 10);
+            for (var x = 27; x < 49; x++)
+                Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(0u, p));
+        }
+
+        [Fact]
+        public void DopDispOfChannelOneSweepsTheSecondDopplerModesSpectra()
+        {
+            var unit = new DopDispImpl(1, new ImagePP());
+            var second = new ModeRecord(ModeType.Doppler);
+            var host = new DisplayDrive(unit, ModeType.Doppler, 100, 64, second);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            host.Unit.SetParam(second, RecordParams.TissueColorMap, "LinearMap");
+            PutLines(second, 50);
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+
+            host.Unit.Update(2.0);
+
+            for (var x = 1; x < 50; x++)
+                Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(Gray(2 * x + 8), p & 0xFFFFFF));
+        }
+    }
+}
