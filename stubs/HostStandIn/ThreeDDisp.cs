@@ -211,10 +211,6 @@ namespace Alsaren.DataManager.Memory
 
 namespace Alsaren.DataManager.GraphTransform
 {
-    public abstract partial class ImagelutProxy
-    {
-    }
-
     public enum DisplayTypeEnum
     {
         Velocity,
