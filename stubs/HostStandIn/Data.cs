@@ -57,8 +57,6 @@ namespace Alsaren.DataManager.Data
 
         public TimeInterval(TimeStamp start, TimeStamp end) { Start = start; End = end; }
 
-        public TimeInterval(double start, double end) : this(new TimeStamp(start), new TimeStamp(end)) { }
-
         public TimeStamp Start { get; set; }
 
         public TimeStamp End { get; set; }

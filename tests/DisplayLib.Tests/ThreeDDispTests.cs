@@ -1,0 +1,100 @@
+using System;
+using System.Linq;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Render;
+using Alsaren.Infrastructure.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib.ThreeDDisp;
+using Xunit;
+
+namespace DisplayLib.Tests
+{
+    public class ThreeDDispTests : NativeCallbackScope
+    {
+        private const int Samples = 6, Beams = 4, Planes = 3, Width = 8, Height = 12;
+
+        /// <summary>The host's part for the 3D display: records, render manager, view port, settings, a volume.</summary>
+        private static (ThreeDDispImpl Unit, IProcessUnit Host, ModeRecord Mode, byte[] Volume) Drive(Action<ModeRecord> prepare, params (RecordParams, object)[] settings)
+        {
+            var unit = new ThreeDDispImpl(new Alsaren.DataManager.Process.ImagePP());
+            IProcessUnit host = unit;
+            var record = new Alsaren.DataManager.Records.Record();
+            var mode = new ModeRecord(ModeType.Tissue3D);
+            record.ModeRecords.Add(mode);
+            prepare?.Invoke(mode);
+            host.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
+            host.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
+            host.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, new RenderCache());
+            host.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
+            Assert.True(host.Initialize());
+            unit.SetDisplayViewPort(new IntRect(0, 0, Width, Height));
+            mode.RawInput.SetParameter(RecordParams.OrigoZ, 0.0);
+            mode.RawInput.SetParameter(RecordParams.DepthStart, 0.01);
+            mode.RawInput.SetParameter(RecordParams.DepthEnd, 0.07);
+            host.SetParam(mode, RecordParams.SP_3DVISUAL_ACTIVIATE, true);
+            foreach (var (name, value) in settings)
+                host.SetParam(mode, name, value);
+            var volume = Enumerable.Range(0, Samples * Beams * Planes).Select(i => (byte)(i * 7)).ToArray();
+            mode.RawInput.CreateFrame(new TimeStamp(10), new IVector3D(Samples, Beams, Planes), SampleTypeEnum.Byte).CopyFrom(volume);
+            return (unit, host, mode, volume);
+        }
+
+        [Fact]
+        public void ThreeDDispShowsTheMiddlePlaneOfAStaticVolume()
+        {
+            var (unit, host, _, volume) = Drive(null, (RecordParams.SP_3D_SCAN_MODE, "V3D"));
+
+            host.Update(10.0);
+
+            var bitmap = BitmapInfo.Of(unit);
+            Assert.Equal((Width, Height), (bitmap.PixelWidth, bitmap.PixelHeight));
+            for (int y = 0; y < Height; y++)
+            {
+                for (int x = 0; x < Width; x++)
+                {
+                    var expected = volume[(Planes / 2) * Samples * Beams + (x * Beams / Width) * Samples + y * Samples / Height];
+                    var offset = (y * Width + x) * 4;
+                    Assert.Equal(new byte[] { expected, expected, expected, 255 },
+                        new[] { bitmap.BackBuffer[offset], bitmap.BackBuffer[offset + 1], bitmap.BackBuffer[offset + 2], bitmap.BackBuffer[offset + 3] });
+                }
+            }
+        }
+
+        [Fact]
+        public void PresetsReachTheEngineOnlyWhenItStartsAndItsStateIsSavedToTheRecord()
+        {
+            var volumeState = Enumerable.Range(0, 16).Select(i => i * 0.5f).ToArray();
+            var (_, host, mode, _) = Drive(null,
+                (RecordParams.SP_START_PRESET_TRANSACTION, true),
+                (RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS, volumeState),
+                (RecordParams.SP_OVERVIEW_STATE, 1),
+                (RecordParams.SP_END_PRESET_TRANSACTION, true),
+                (RecordParams.SP_3D_SCAN_MODE, "V3D"));
+            host.SetLinkParam(ProcessorCmdEnum.FileStart, null);
+            Assert.False(mode.TryGetParameter(ParamCategoryEnum.Current, RecordParams.p3dVolume, out object _));
+
+            host.Update(10.0);
+            host.SetLinkParam(ProcessorCmdEnum.FileStart, null);
+
+            Assert.True(mode.TryGetParameter(ParamCategoryEnum.Current, RecordParams.p3dVolume, out float[] saved));
+            Assert.Equal(volumeState, saved);
+        }
+
+        [Fact]
+        public void StateKeptInTheRecordIsRestoredWhenTheUnitStarts()
+        {
+            var (_, host, mode, _) = Drive(m =>
+            {
+                m.SetParameter(ParamCategoryEnum.SysCfg, RecordParams.MC_CAN_UNDO, true);
+                m.SetParameter(ParamCategoryEnum.Direct, RecordParams.VmVmmSmartFace, true);
+            });
+
+            host.GetParam(mode, RecordParams.P3UndoStatus, out var undo);
+            host.GetParam(mode, RecordParams.P3RedoStatus, out var redo);
+            host.GetParam(mode, RecordParams.VmVmmSmartFace, out var smartFace);
+
+            Assert.Equal((true, false, true), ((bool)undo, (bool)redo, (bool)smartFace));
+        }
+    }
+}
