@@ -4,7 +4,6 @@ using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Infrastructure.Environment;
 using Alsaren.DataManager.Utilities;
-using Alsaren.GraphTransform;
 using Alsaren.Infrastructure;
 
 using System;
@@ -232,10 +231,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             public static extern void PIA_Alsaren3D_Export(string[] filenames, int size);
 
             [DllImport(DllName, EntryPoint = "PIA_Alsaren3D_SetParameter")]
-            public static extern bool PIA_Alsaren3D_SetParameterWrapper(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl, object var, bool showImage);
+            public static extern bool PIA_Alsaren3D_SetParameterWrapper(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl,
+                [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(VariantMarshaler))] object var, bool showImage);
 
             [DllImport(DllName)]
-            public static extern bool PIA_Alsaren3D_GetParameter(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl, ref object var);
+            public static extern bool PIA_Alsaren3D_GetParameter(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl,
+                [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(VariantMarshaler))] ref object var);
 
             [DllImport(DllName)]
             public static extern void PIA_Alsaren3D_GetFollicleInfoResult([In, Out] Follicle3DInfo[] InfoData, ref int count);
@@ -414,7 +415,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
         /// no NewHQ support, any mode at or above RenderMode3D.NewHQ is replaced with 0 before it
         /// reaches the native engine. The log calls 0 SurfSmooth.
         /// </summary>
-        public static bool PIA_Alsaren3D_SetParameter(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl, object var, bool showImage)
+        public static bool PIA_Alsaren3D_SetParameter(UI_MODULE module, UI_PROPERTY eProperty, UI_CTRL eCtrl, object var, bool showImage = true)
         {
             Logger.ForceWriteLineIf(_debugSetParam, "3D_SetParameter({0}, {1},{2}) val:{3}, show:{4}", module, eProperty, eCtrl, var, showImage);
 

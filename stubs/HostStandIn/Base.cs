@@ -49,9 +49,10 @@ namespace Alsaren.DataManager.Base
             SetParameter(param, value, time);
         }
 
-        public void SetParameter<T>(ParamCategoryEnum category, RecordParams param, T value)
+        public bool SetParameter<T>(ParamCategoryEnum category, RecordParams param, T value)
         {
             SetParameter(param, value, TimeStamp.FirstTime);
+            return true;
         }
 
         public bool SetParameter<T>(RecordParams param, T value)
@@ -141,7 +142,7 @@ namespace Alsaren.DataManager.Base
             Notify(new DataManageMessage(id, this, value, TimeStamp.LastTime));
         }
 
-        public static void Release<T>(ref T dataModel) where T : DataModelBase
+        public static void Release<T>(ref T dataModel) where T : class
         {
             dataModel = null;
         }
@@ -199,9 +200,12 @@ namespace Alsaren.DataManager.Base
             return !EqualityComparer<T>.Default.Equals(Current, New);
         }
 
-        public void DoTransaction()
+        /// <summary>Makes the pending value current; true when it differed.</summary>
+        public bool DoTransaction()
         {
+            var changed = Changed();
             Current = New;
+            return changed;
         }
     }
 

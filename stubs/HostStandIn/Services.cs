@@ -37,6 +37,9 @@ namespace UtilityService
     /// <summary>What the host machine reports about itself.</summary>
     public interface IHostManager
     {
+        /// <summary>Whether the machine runs the 3D engine's NewHQ render modes.</summary>
+        bool MachineSupportNewHQ { get; }
+
         IList<string> DiskSerialNumbers { get; }
         bool IsWindows10 { get; }
     }
