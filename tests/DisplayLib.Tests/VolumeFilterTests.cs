@@ -1,0 +1,97 @@
+using System.Linq;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.ProcessUnits.DisplayLib.SmoothFilter;
+using Xunit;
+
+namespace DisplayLib.Tests
+{
+    public class VolumeFilterTests : NativeCallbackScope
+    {
+        [Fact]
+        public void Free3DVolumeFilterStacksTheFramesOfASweepIntoPlanes()
+        {
+            var host = new HostDrive(new Free3DVolumeFilterImpl(new ImagePP()), ModeType.Tissue2D);
+            host.Unit.SetRunMode(RunModeEnum.Realtime);
+            Assert.True(host.Unit.Initialize());
+            host.Mode.SetParameter(RecordParams.FRAME_RATE, 2.0);
+            host.Unit.SetParam(host.Mode, RecordParams.FREE3D_PROBEMOVETYPE, "Free3D.Sector");
+            host.Unit.SetParam(host.Mode, RecordParams.FREE3D_3DTIMEINSECONDS, 1.0);
+            host.PutFrame(0, new IVector3D(2, 2), SampleTypeEnum.GrayScale, new byte[] { 1, 2, 3, 4 });
+            host.Unit.Update(0.0);
+            host.PutFrame(1, new IVector3D(2, 2), SampleTypeEnum.GrayScale, new byte[] { 5, 6, 7, 8 });
+            host.Unit.Update(1.0);
+
+            var volume = host.Mode.ProcessingOutput.Frames.Last();
+            Assert.Equal(new IVector3D(2, 2, 2), volume.GridSize);
+            // Without a positive sweep start position the planes run from the last frame back.
+            Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, volume.ToArray().Take(8).ToArray());
+        }
+
+        [Fact]
+        public void VolumeFilterBuildsAFourDVolumeFromTheSweepLocations()
+        {
+            var host = new LiveHost(new VolumeFilterImpl(ProcessUnitNames.VolumeFilter, new ImagePP()), ModeType.Tissue2D);
+            host.Unit.SetRunMode(RunModeEnum.Normal);
+            Assert.True(host.Unit.Initialize());
+            var input = host.Mode.RawInput;
+            input.SetParameter(RecordParams.VIS_TotalFrameCount, 2);
+            // The probe geometry the speckle filters are set up with.
+            input.SetParameter(RecordParams.CurvedLinearGeometry, false);
+            foreach (var name in new[] { RecordParams.PitchLateralDirection, RecordParams.PitchAxialDirection,
+                         RecordParams.RadiusCurvatureLateralDirection, RecordParams.RadiusCurvatureElevationalDirection })
+                input.SetParameter(name, 0.001);
+            var first = host.PutFrame(1, new IVector3D(2, 2), SampleTypeEnum.GrayScale, new byte[] { 1, 2, 3, 4 });
+            first.SetVolumeLocation(1);
+            var second = host.PutFrame(2, new IVector3D(2, 2), SampleTypeEnum.GrayScale, new byte[] { 5, 6, 7, 8 });
+            second.SetVolumeLocation(2);
+
+            Assert.Empty(host.Process(first));
+            var volume = Assert.Single(host.Process(second));
+
+            Assert.Equal(new IVector3D(2, 2, 2), volume.GridSize);
+            // Without a positive sweep start position the planes run from the last frame back.
+            Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, volume.ToArray().Take(8).ToArray());
+        }
+
+        [Fact]
+        public void FlowFree3DVolumeFilterStacksTheFlowFramesOfASweep()
+        {
+            var host = new HostDrive(new FlowFree3DVolumeFilterImpl(new ImagePP()), ModeType.Flow2D);
+            host.Mode.SetParameter(RecordParams.FlowImagingMode, (int)FImModesEnum.ColorFlow);
+            host.Mode.SetParameter(RecordParams.InputFrameRate, 2.0);
+            host.Unit.SetRunMode(RunModeEnum.FreeRun);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.Flow3DEsctimate, 1.0);
+            host.PutFrame(0, new IVector3D(1, 2), SampleTypeEnum.Rgb32, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            host.Unit.Update(0.0);
+            host.PutFrame(1, new IVector3D(1, 2), SampleTypeEnum.Rgb32, new byte[] { 9, 10, 11, 12, 13, 14, 15, 16 });
+            host.Unit.Update(1.0);
+
+            // One second at two frames a second: two planes, in the order of the sweep.
+            var volume = host.Mode.ProcessingOutput.Frames.Last();
+            Assert.Equal(new IVector3D(1, 2, 2), volume.GridSize);
+            Assert.Equal(Enumerable.Range(1, 16).Select(i => (byte)i).ToArray(), volume.ToArray().Take(16).ToArray());
+        }
+
+        [Fact]
+        public void FlowV3DVolumeFilterPlacesFramesByTheirSweepLocation()
+        {
+            var host = new HostDrive(new FlowV3DVolumeFilterImpl(new ImagePP()), ModeType.Flow2D);
+            host.Mode.SetParameter(RecordParams.FImMode, (int)FImModesEnum.ColorFlow);
+            host.Mode.RawInput.SetParameter(RecordParams.OutputVolumeFrames, 2);
+            host.Unit.SetRunMode(RunModeEnum.Realtime);
+            Assert.True(host.Unit.Initialize());
+            host.PutFrame(1, new IVector3D(2, 1), SampleTypeEnum.Interleaved_UInt16, new byte[] { 1, 2, 3, 4 }).SetVolumeLocation(1);
+            host.Unit.Update(1.0);
+            host.PutFrame(2, new IVector3D(2, 1), SampleTypeEnum.Interleaved_UInt16, new byte[] { 5, 6, 7, 8 }).SetVolumeLocation(2);
+            host.Unit.Update(2.0);
+
+            var volume = host.Mode.ProcessingOutput.Frames.Single(f => f.GridSize.Z == 2);
+            // Without a positive sweep step the planes run from the last frame back.
+            Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, volume.ToArray().Take(8).ToArray());
+        }
+    }
+}
