@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +27,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void ElastoActivitorGivesTheStrainOfEachFramePair()
         {
-            var host = new ActivitorHost(new ElastoActivitorImpl(new ImagePP()), ModeType.BMode);
+            var host = new ActivitorHost(Made.Unit<ElastoActivitorImpl>(ProcessUnitNames.ElastoActivitor.Name, new ImagePP()), ModeType.BMode);
             host.Mode.SetParameter(RecordParams.SamplesPerLine, 4);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.CompoundLiveGainRange, 60));
@@ -48,7 +49,7 @@ namespace DisplayLib.Tests
         {
             var imagePP = new ImagePP();
             imagePP.SetValue("Elasto_Processing", "FrameInterleaveEI", 1);
-            var host = new ActivitorHost(new ElastoActivitorImpl(imagePP), ModeType.BMode);
+            var host = new ActivitorHost(Made.Unit<ElastoActivitorImpl>(ProcessUnitNames.ElastoActivitor.Name, imagePP), ModeType.BMode);
             host.Mode.SetParameter(RecordParams.SamplesPerLine, 2);
             Assert.True(host.Unit.Initialize());
             var grid = new IVector3D(2, 1);
@@ -70,10 +71,10 @@ namespace DisplayLib.Tests
         [Fact]
         public void ElastoActivitorNeedsLiveFramesAndMatchingPairs()
         {
-            var recorded = new HostDrive(new ElastoActivitorImpl(new ImagePP()), ModeType.BMode);
+            var recorded = new HostDrive(Made.Unit<ElastoActivitorImpl>(ProcessUnitNames.ElastoActivitor.Name, new ImagePP()), ModeType.BMode);
             Assert.False(recorded.Unit.Initialize());
 
-            var host = new ActivitorHost(new ElastoActivitorImpl(new ImagePP()), ModeType.BMode);
+            var host = new ActivitorHost(Made.Unit<ElastoActivitorImpl>(ProcessUnitNames.ElastoActivitor.Name, new ImagePP()), ModeType.BMode);
             host.Mode.SetParameter(RecordParams.SamplesPerLine, 2);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ParamResult.NotSupported, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 1));
@@ -89,7 +90,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void SWEIActivitorMapsACombinedPushPairAndTellsOfIt()
         {
-            var host = new ActivitorHost(new SWEIActivitor(new ImagePP()), ModeType.BMode);
+            var host = new ActivitorHost(Made.Unit<SWEIActivitor>(ProcessUnitNames.SWEIActivitor.Name, new ImagePP()), ModeType.BMode);
             host.Mode.SetParameter(RecordParams.PushSetting, new PushSetting(PushStrategy.PWCD));
             host.Mode.SetParameter(RecordParams.SWEIDispBeams, 2);
             Assert.True(host.Unit.Initialize());
@@ -111,7 +112,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void SWEIActivitorDropsFramesThatDoNotCompleteTheirPush()
         {
-            var host = new ActivitorHost(new SWEIActivitor(new ImagePP()), ModeType.BMode);
+            var host = new ActivitorHost(Made.Unit<SWEIActivitor>(ProcessUnitNames.SWEIActivitor.Name, new ImagePP()), ModeType.BMode);
             host.Mode.SetParameter(RecordParams.PushSetting, new PushSetting(PushStrategy.PWED));
             host.Mode.SetParameter(RecordParams.SWEIDispBeams, 1);
             Assert.True(host.Unit.Initialize());
@@ -126,7 +127,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowActivitorGivesTheEnsemblePowerOfEachSample()
         {
-            var host = new ActivitorHost(new FlowActivitorImpl(new ImagePP()), ModeType.Flow2D);
+            var host = new ActivitorHost(Made.Unit<FlowActivitorImpl>(ProcessUnitNames.FlowActivitor.Name, new ImagePP()), ModeType.Flow2D);
             host.Mode.SetParameter(RecordParams.Processing_SizeOfPacket, 2);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 3));
@@ -145,7 +146,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowActivitorGivesNoFrameWhenTheEnsembleExceedsTheVector()
         {
-            var host = new ActivitorHost(new FlowActivitorImpl(new ImagePP()), ModeType.Flow2D);
+            var host = new ActivitorHost(Made.Unit<FlowActivitorImpl>(ProcessUnitNames.FlowActivitor.Name, new ImagePP()), ModeType.Flow2D);
             host.Mode.SetParameter(RecordParams.Processing_SizeOfPacket, 4);
             Assert.True(host.Unit.Initialize());
 
@@ -160,7 +161,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void DopActivitorGivesOneCentredSpectrumLinePerTimeLine()
         {
-            var host = new ActivitorHost(new PluseSpectrumProImpl(new ImagePP()), ModeType.Doppler);
+            var host = new ActivitorHost(Made.Unit<PluseSpectrumProImpl>(ProcessUnitNames.DopActivitor.Name, new ImagePP()), ModeType.Doppler);
             host.Mode.SetParameter(RecordParams.SampleMode, "1");
             host.Mode.SetParameter(RecordParams.Dop_nVectors, 1);
             host.Mode.RawInput.SetParameter(RecordParams.RawDataSampleType, (int)SampleTypeEnum.IQ);
@@ -184,7 +185,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void DopActivitorDropsAPartlyFilledSpectrumFrameAfterAJump()
         {
-            var host = new ActivitorHost(new PluseSpectrumProImpl(new ImagePP()), ModeType.Doppler);
+            var host = new ActivitorHost(Made.Unit<PluseSpectrumProImpl>(ProcessUnitNames.DopActivitor.Name, new ImagePP()), ModeType.Doppler);
             host.Mode.SetParameter(RecordParams.SampleMode, "1");
             host.Mode.SetParameter(RecordParams.Dop_nVectors, 2);
             host.Mode.SetParameter(RecordParams.PRF, 1000d);
@@ -203,7 +204,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void DopAudioPlayPlaysWithoutMakingFrames()
         {
-            var host = new HostDrive(new DopAudioPlayImpl(new ImagePP()), ModeType.DopplerAudio);
+            var host = new HostDrive(Made.Unit<DopAudioPlayImpl>(ProcessUnitNames.DopAudioPlay.Name, new ImagePP()), ModeType.DopplerAudio);
             host.Record.SetParameter(RecordParams.InstanceId, 6000);
             host.Mode.SetParameter(RecordParams.AudioDataFormat, "0");
             host.Mode.SetParameter(RecordParams.UdPriFrequency, 4000d);
@@ -223,7 +224,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void PWVActivitorGivesTheWallDepthsOfEachBeam()
         {
-            var host = new ActivitorHost(new PWVActivitorImpl(new ImagePP()), ModeType.BMode);
+            var host = new ActivitorHost(Made.Unit<PWVActivitorImpl>(ProcessUnitNames.PWVActivitor.Name, new ImagePP()), ModeType.BMode);
             host.Mode.SetParameter(RecordParams.DepthStart, 10d);
             host.Mode.SetParameter(RecordParams.DepthEnd, 30d);
             Assert.True(host.Unit.Initialize());
@@ -242,7 +243,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void PWVActivitorGivesNoFrameForABeamTooShortForTwoWalls()
         {
-            var host = new ActivitorHost(new PWVActivitorImpl(new ImagePP()), ModeType.BMode);
+            var host = new ActivitorHost(Made.Unit<PWVActivitorImpl>(ProcessUnitNames.PWVActivitor.Name, new ImagePP()), ModeType.BMode);
             Assert.True(host.Unit.Initialize());
 
             Assert.Empty(host.Process(host.MakeFrame(4, new IVector3D(1, 2), 8, IQ(1, 0, 2, 0))));
@@ -252,7 +253,7 @@ namespace DisplayLib.Tests
         public void TherapyIActivitorReleasesLiveFramesAndRaisesItsRender()
         {
             var mode = new LiveModeRecord(ModeType.BMode);
-            IProcessUnit unit = new TherapyIActivitorImpl();
+            IProcessUnit unit = Made.Unit<TherapyIActivitorImpl>(ProcessUnitNames.TherapyIActivitor.Name);
             unit.SetLinkOptions(new List<ProcessUnitOptions> { ProcessUnitOptions.RealTimeOnly });
             unit.SetLinkParam(ProcessorCmdEnum.ModeRecord, mode);
             Assert.True(unit.Initialize());
@@ -273,7 +274,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void TherapyIActivitorIsRealtimeOnlyAndUnlinksWithoutGeometry()
         {
-            IProcessUnit unit = new TherapyIActivitorImpl();
+            IProcessUnit unit = Made.Unit<TherapyIActivitorImpl>(ProcessUnitNames.TherapyIActivitor.Name);
             Assert.Throws<NotSupportedException>(() => unit.SetLinkOptions(new List<ProcessUnitOptions>()));
             unit.SetLinkParam(ProcessorCmdEnum.ModeRecord, new LiveModeRecord(ModeType.BMode));
             unit.SetLinkParam(ProcessorCmdEnum.QueueerResultType, false);

@@ -59,7 +59,7 @@ namespace DisplayLib.Tests
             imagePP.SetValue("SpeckleContrastCBI", "CBISmf_Enable", true);
             imagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf1", 50.0);
             imagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf2", 150.0);
-            var host = new LiveHost(new CBISpeckleContrastFilterImpl(imagePP), ModeType.CBI);
+            var host = new LiveHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, imagePP), ModeType.CBI);
             Assert.True(host.Unit.Initialize());
             var frame = host.PutFrame(1, new IVector3D(4, 1), SampleTypeEnum.GrayScale, new byte[] { 40, 75, 100, 200 });
 
@@ -72,7 +72,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void CBIboostLogCompressesFramesWithData()
         {
-            var host = new LiveHost(new CBIboostFilterImpl(new ImagePP()), ModeType.CBI);
+            var host = new LiveHost(Made.Unit<CBIboostFilterImpl>(ProcessUnitNames.CBIboost.Name, new ImagePP()), ModeType.CBI);
             Assert.True(host.Unit.Initialize());
             host.Mode.SetParameter((RecordParams)62031, true);
             host.Unit.SetParam(host.Mode, RecordParams.LiveGain, 30f);
@@ -164,10 +164,10 @@ namespace DisplayLib.Tests
             var imagePP = new ImagePP();
             imagePP.SetValue("SpeckleContrastBMode", "CBISmf_Enable", true);
 
-            Assert.False(new LiveHost(new CBIboostFilterImpl(imagePP), ModeType.BMode).Unit.Initialize());
-            Assert.False(new LiveHost(new CBISpeckleContrastFilterImpl(imagePP), ModeType.BMode).Unit.Initialize());
+            Assert.False(new LiveHost(Made.Unit<CBIboostFilterImpl>(ProcessUnitNames.CBIboost.Name, imagePP), ModeType.BMode).Unit.Initialize());
+            Assert.False(new LiveHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, imagePP), ModeType.BMode).Unit.Initialize());
             // In a contrast mode with no stage enabled the speckle filter stays off as well.
-            Assert.False(new LiveHost(new CBISpeckleContrastFilterImpl(new ImagePP()), ModeType.CBI).Unit.Initialize());
+            Assert.False(new LiveHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, new ImagePP()), ModeType.CBI).Unit.Initialize());
         }
 
         [Fact]

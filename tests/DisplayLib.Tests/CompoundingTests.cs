@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System;
 using System.Linq;
 using Alsaren.DataManager.Data;
@@ -31,7 +32,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void VfuTransformerCopiesTheCentreFrameOntoItself()
         {
-            var host = LinearScan(new VFusionInterpFProcessorImpl(new ImagePP()), (0, 0.0), (1, 0.3));
+            var host = LinearScan(Made.Unit<VFusionInterpFProcessorImpl>(ProcessUnitNames.VFUTransformerFilter.Name, new ImagePP()), (0, 0.0), (1, 0.3));
             Assert.True(host.Unit.Initialize());
             var data = Enumerable.Range(0, Beams * Samples).Select(i => (byte)(i * 3)).ToArray();
             var input = host.PutFrame(5, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, data);
@@ -47,7 +48,7 @@ namespace DisplayLib.Tests
         public void VfuTransformerResamplesASteeredFrameAlongItsTilt()
         {
             // tan 0.6435 = 0.75, cos = 0.8: at depth 8 the steered beam starting at x - 6 passes x.
-            var host = LinearScan(new VFusionInterpFProcessorImpl(new ImagePP()), (0, 0.0), (1, Math.Atan(0.75)));
+            var host = LinearScan(Made.Unit<VFusionInterpFProcessorImpl>(ProcessUnitNames.VFUTransformerFilter.Name, new ImagePP()), (0, 0.0), (1, Math.Atan(0.75)));
             Assert.True(host.Unit.Initialize());
             var input = host.PutFrame(5, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, BeamRamp);
             input.DataId = 1;
@@ -63,7 +64,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void VFusionFilterAveragesTheSteeredFramesOfOneSet()
         {
-            var host = SteeredSet(new VFusionFilterImpl(Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
+            var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
             host.Mode.SetParameter(RecordParams.LinearScan, true);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.NiddleEnhanceGain, 0.5));
@@ -77,7 +78,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void VFusionFilterGivesNothingWhileAnAngleOfTheSetIsMissing()
         {
-            var host = SteeredSet(new VFusionFilterImpl(Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
+            var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
             Assert.True(host.Unit.Initialize());
             frames[1].Dispose();
 
@@ -87,7 +88,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void OldVFusionFilterAveragesTheSteeredFramesOfOneSet()
         {
-            var host = SteeredSet(new VFusionFilterImplOld(Shared), RecordParams.TVFBeamIndex, RecordParams.VFusionValidLines, out var frames);
+            var host = SteeredSet(Made.Unit<VFusionFilterImplOld>(ProcessUnitNames.VFusionFilter.Name, Shared, Made.OfDepthVersion(20010)), RecordParams.TVFBeamIndex, RecordParams.VFusionValidLines, out var frames);
 
             Assert.True(host.Unit.Initialize());
             var output = host.Unit.Update(3.0);
@@ -98,7 +99,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void V2SFilterReducesSpeckleOfTheFrameWithTheNativeFilter()
         {
-            var host = SpeckleHost(new V2SFilterImpl(Shared));
+            var host = SpeckleHost(Made.Unit<V2SFilterImpl>(ProcessUnitNames.V2SFilter.Name, Shared));
             Assert.True(host.Unit.Initialize());
             host.Unit.SetParam(host.Mode, RecordParams.VSpeckFilterLevel, "Medium");
             var data = Enumerable.Range(0, Beams * Samples).Select(i => (byte)(i % 240)).ToArray();
@@ -114,7 +115,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void V2SFilterRepeatsItsLastResultForAFrameRestoredFromCache()
         {
-            var host = SpeckleHost(new V2SFilterImpl(Shared));
+            var host = SpeckleHost(Made.Unit<V2SFilterImpl>(ProcessUnitNames.V2SFilter.Name, Shared));
             Assert.True(host.Unit.Initialize());
             host.Unit.SetParam(host.Mode, RecordParams.VSpeckFilterLevel, "Medium");
             host.PutFrame(4, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, BeamRamp);
@@ -128,7 +129,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void VFusionV2SFilterCopiesTheFrameWhileSpeckleReductionIsOff()
         {
-            var host = SpeckleHost(new VFusionV2SFilterImpl(Shared));
+            var host = SpeckleHost(Made.Unit<VFusionV2SFilterImpl>(ProcessUnitNames.VFusionV2SFilter.Name, Shared));
             Assert.True(host.Unit.Initialize());
             host.Unit.SetParam(host.Mode, RecordParams.VSpeckFilterLevel, "None");
             host.PutFrame(4, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, BeamRamp);
@@ -142,7 +143,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void VFusionSmoothFilterSmoothsEachVectorInPlace()
         {
-            var host = new HostDrive(new VFusionSmoothFilterImpl(new ImagePP()), ModeType.BMode);
+            var host = new HostDrive(Made.Unit<VFusionSmoothFilterImpl>(ProcessUnitNames.VFusionSmoothFilter.Name, new ImagePP()), ModeType.BMode);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.SmoothFilterLevel, 1));
             var data = Enumerable.Range(0, Beams * Samples).Select(i => (byte)(i % Samples * i % 7 * 30)).ToArray();
@@ -163,7 +164,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void OTVF1CompoundFilterAveragesTheSubFramesOfAVibratoFrame()
         {
-            var host = PackedSet(new OTVF1CompoundFilterImpl(Shared), out var input);
+            var host = PackedSet(Made.Unit<OTVF1CompoundFilterImpl>(ProcessUnitNames.OTVF1CompoundFilter.Name, Shared), out var input);
             host.Mode.SetParameter(RecordParams.OTVFContrastStrategy, OTVFStrategy.Vibrato);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.UseVFuSmartFocus, true));
@@ -174,14 +175,14 @@ namespace DisplayLib.Tests
         [Fact]
         public void OTVFCompoundFiltersStayOffForOtherStrategies()
         {
-            Assert.False(PackedSet(new OTVF1CompoundFilterImpl(Shared), out _).Unit.Initialize());
-            Assert.False(PackedSet(new OTVF2CompoundFilter(Shared), out _).Unit.Initialize());
+            Assert.False(PackedSet(Made.Unit<OTVF1CompoundFilterImpl>(ProcessUnitNames.OTVF1CompoundFilter.Name, Shared), out _).Unit.Initialize());
+            Assert.False(PackedSet(Made.Unit<OTVF2CompoundFilter>(ProcessUnitNames.OTVF2CompoundFilter.Name, Shared), out _).Unit.Initialize());
         }
 
         [Fact]
         public void OTVF2CompoundFilterAveragesTheReprojectedSubFrames()
         {
-            var host = PackedSet(new OTVF2CompoundFilter(Shared), out var input);
+            var host = PackedSet(Made.Unit<OTVF2CompoundFilter>(ProcessUnitNames.OTVF2CompoundFilter.Name, Shared), out var input);
             host.Mode.SetParameter(RecordParams.InPlane_TransSp_StrategyOTVF, OTVFStrategy.OTVF2);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.UseVFuSmartFocus, true));
@@ -192,7 +193,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void IqSampleInterpolatorRaisesTheSampleCountBicubically()
         {
-            var host = new HostDrive(new IQSampleInterpolationFilter(new ImagePP()), ModeType.Doppler);
+            var host = new HostDrive(Made.Unit<IQSampleInterpolationFilter>(ProcessUnitNames.IqSampleInterpolator.Name, new ImagePP()), ModeType.Doppler);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.Dop_SpectrumDrawMode, new[] { 2 }));
             // Two beams of four IQ samples; I rises by 100 per sample, Q is a constant -50.

@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System.Linq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
@@ -23,7 +24,7 @@ namespace DisplayLib.Tests
 
         private static DisplayDrive LiveTrace(System.Func<int, int> flowBins, int lines)
         {
-            var host = new DisplayDrive(new DopTraceDispImpl(0, new ImagePP()), ModeType.Doppler, 100, 64);
+            var host = new DisplayDrive(Made.Unit<DopTraceDispImpl>(ProcessUnitNames.DopTraceDisp.Name + "0", new ImagePP()), ModeType.Doppler, 100, 64);
             var dopDisp = new RenderCache { Description = "DopDisp", Index = 0 };
             dopDisp.SetParameter(RecordParams.Baseline, 0.5);
             dopDisp.SetParameter(RecordParams.GeomIntervalEnum, new TimeInterval(-0.63, 0.63));

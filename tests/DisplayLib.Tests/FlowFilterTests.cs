@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System.Linq;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
@@ -15,7 +16,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void Flow3DCorrFilterCopiesTheInputAsFlow3DRGB()
         {
-            var host = new HostDrive(new Flow3DCorrFilterImpl(new ImagePP()), ModeType.Flow3D);
+            var host = new HostDrive(Made.Unit<Flow3DCorrFilterImpl>(ProcessUnitNames.Flow3DCorrFilter.Name, new ImagePP()), ModeType.Flow3D);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ParamResult.NotSupported, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 3));
             var data = Enumerable.Range(0, 4 * 2 * 3).Select(i => (byte)(i * 5)).ToArray();
@@ -32,7 +33,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FilterAnswersOnlyForItsOwnRecordsAndOnlyOnceInitialized()
         {
-            var host = new HostDrive(new Flow3DCorrFilterImpl(new ImagePP()), ModeType.Flow3D);
+            var host = new HostDrive(Made.Unit<Flow3DCorrFilterImpl>(ProcessUnitNames.Flow3DCorrFilter.Name, new ImagePP()), ModeType.Flow3D);
             Assert.Equal(ParamResult.NotInited, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 3));
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ParamResult.NotMine, host.Unit.SetParam(new DataModelBase(), RecordParams.FlowBaseline, 3));

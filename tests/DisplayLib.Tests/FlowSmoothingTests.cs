@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System.Linq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
@@ -21,7 +22,7 @@ namespace DisplayLib.Tests
         {
             var imagePP = new ImagePP();
             imagePP.SetValue("Flow_Spatial_Smoothing", "Box", 5);
-            var host = new HostDrive(new FlowSmoothFilterImpl(imagePP), ModeType.Flow2D);
+            var host = new HostDrive(Made.Unit<FlowSmoothFilterImpl>(ProcessUnitNames.FlowSmoothFilter.Name, imagePP), ModeType.Flow2D);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.SmoothFilterLevel, 1));
             // Two samples on each of three beams.
@@ -36,7 +37,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowSmoothFilterRefusesANegativeLevelAndLeavesFramesAtLevelZero()
         {
-            var host = new HostDrive(new FlowSmoothFilterImpl(new ImagePP()), ModeType.Flow2D);
+            var host = new HostDrive(Made.Unit<FlowSmoothFilterImpl>(ProcessUnitNames.FlowSmoothFilter.Name, new ImagePP()), ModeType.Flow2D);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ParamResult.FailBadParam, host.Unit.SetParam(host.Mode, RecordParams.SmoothFilterLevel, -1));
             var data = Words(300, 30, 600, 60);
@@ -50,7 +51,7 @@ namespace DisplayLib.Tests
         {
             var imagePP = new ImagePP();
             imagePP.SetValue("FlowInterpolationFlow2D", "BeamFactor", 3);
-            var host = new HostDrive(new FlowInterpolatingFilterImpl(imagePP), ModeType.Flow2D);
+            var host = new HostDrive(Made.Unit<FlowInterpolatingFilterImpl>(ProcessUnitNames.FlowInterpolatingFilter.Name, imagePP), ModeType.Flow2D);
             Assert.True(host.Unit.Initialize());
             host.PutFrame(1, new IVector3D(1, 2), SampleTypeEnum.k3Qk, Words(300, 600));
 
@@ -63,7 +64,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowCorrFilterPassesAFrameWithoutHistoryThrough()
         {
-            var host = new HostDrive(new FlowCorrFilterImpl(new ImagePP()), ModeType.Flow2D);
+            var host = new HostDrive(Made.Unit<FlowCorrFilterImpl>(ProcessUnitNames.FlowCorrFilter.Name, new ImagePP()), ModeType.Flow2D);
             host.Record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
             Assert.True(host.Unit.Initialize());
             host.PutFrame(1, new IVector3D(2, 2), SampleTypeEnum.k3Qk, Words(100, 200, 300, 400));
@@ -77,7 +78,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowCorrFilterHandsTheVmiLowPassSettingsToItsLowPassFilter()
         {
-            var host = new HostDrive(new FlowCorrFilterImpl(new ImagePP()), ModeType.Flow2D);
+            var host = new HostDrive(Made.Unit<FlowCorrFilterImpl>(ProcessUnitNames.FlowCorrFilter.Name, new ImagePP()), ModeType.Flow2D);
             Assert.True(host.Unit.Initialize());
 
             Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.VMIFilterType, "gaussian"));

@@ -16,7 +16,7 @@ namespace DisplayLib.Tests
         /// <summary>The host's part: a record with a B mode record and a flow mode record.</summary>
         private static ImagelutProxyImpl CreateTables(Record record, CDE_DataType kinds)
         {
-            var lut = new ImagelutProxyImpl(new ImagePP());
+            var lut = (ImagelutProxyImpl)ProcessModuleFactory.Instance.CreateImagelutProxy(new ImagePP());
             var tissue = new ModeRecord(ModeType.BMode);
             var flow = new ModeRecord(ModeType.Flow2D);
             record.ModeRecords.Add(tissue);

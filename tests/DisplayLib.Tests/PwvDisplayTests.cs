@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System.Linq;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
@@ -17,7 +18,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void PwvModeDispRaisesEachBeamsWallDistanceAroundItsBase()
         {
-            var host = new DisplayDrive(new PWVModeDisp(new ImagePP()), ModeType.BMode, 100, 64);
+            var host = new DisplayDrive(Made.Unit<PWVModeDisp>(ProcessUnitNames.PWVModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
             Assert.True(host.Unit.Initialize());
             host.Unit.SetRunMode(RunModeEnum.Online);
             host.Unit.SetParam(host.Mode, RecordParams.PWV_SWEEPSPEED, 4.0);
@@ -47,7 +48,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void StrainRateModeDispTakesNoParametersAndDrawsNothing()
         {
-            var host = new DisplayDrive(new StrainRateModeDisp(new ImagePP()), ModeType.BMode, 100, 64);
+            var host = new DisplayDrive(Made.Unit<StrainRateModeDisp>(ProcessUnitNames.StrainRateModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
             Assert.True(host.Unit.Initialize());
             host.Unit.SetRunMode(RunModeEnum.Live);
             host.Mode.RawInput.CreateFrame(new TimeStamp(0.1), new IVector3D(64, 1), SampleTypeEnum.Byte).CopyFrom(Enumerable.Repeat((byte)200, 64).ToArray());

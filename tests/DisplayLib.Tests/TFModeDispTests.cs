@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -24,7 +25,7 @@ namespace DisplayLib.Tests
         {
             public TwoDHost(int width, int height, bool flow = false)
             {
-                Unit = new TFModeDispImpl(new ImagePP());
+                Unit = Made.Unit<TFModeDispImpl>(ProcessUnitNames.TFModeDisp.Name, new ImagePP());
                 Mode = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
                 Record.ModeRecords.Add(Mode);
                 Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Tissue2D);

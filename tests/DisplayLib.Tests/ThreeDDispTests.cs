@@ -1,3 +1,5 @@
+using Alsaren.ProcessUnits.DisplayLib;
+using Alsaren.DataManager.Process;
 using System;
 using System.Linq;
 using Alsaren.DataManager.Data;
@@ -17,7 +19,7 @@ namespace DisplayLib.Tests
         /// <summary>The host's part for the 3D display: records, render manager, view port, settings, a volume.</summary>
         private static (ThreeDDispImpl Unit, IProcessUnit Host, ModeRecord Mode, byte[] Volume) Drive(Action<ModeRecord> prepare, params (RecordParams, object)[] settings)
         {
-            var unit = new ThreeDDispImpl(new Alsaren.DataManager.Process.ImagePP());
+            var unit = Made.Unit<ThreeDDispImpl>(ProcessUnitNames.ThreeDDisp.Name, new Alsaren.DataManager.Process.ImagePP());
             IProcessUnit host = unit;
             var record = new Alsaren.DataManager.Records.Record();
             var mode = new ModeRecord(ModeType.Tissue3D);

@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -37,7 +38,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void MModeDispSweepsTheLinesIntoTheBitmap()
         {
-            var host = new DisplayDrive(new TMDispImpl(new ImagePP()), ModeType.BMode, 100, 64);
+            var host = new DisplayDrive(Made.Unit<TMDispImpl>(ProcessUnitNames.MModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
             Assert.True(host.Unit.Initialize());
             host.Unit.SetRunMode(RunModeEnum.Live);
             Assert.Equal(ParamResult.SUCCEEDED, host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap"));
@@ -55,7 +56,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void MamModeDispSamplesTheTwoDimensionalFramesAlongItsLine()
         {
-            var host = new DisplayDrive(new MAMDisplayImpl(0, new ImagePP()), ModeType.BMode, 100, 64);
+            var host = new DisplayDrive(Made.Unit<MAMDisplayImpl>(ProcessUnitNames.MAMModeDisp.Name + "0", new ImagePP()), ModeType.BMode, 100, 64);
             var tissue = new ModeRecord(ModeType.Tissue2D);
             host.Record.ModeRecords.Add(tissue);
             Assert.True(host.Unit.Initialize());
@@ -89,7 +90,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowMamModeDispLaysTheFlowAlongTheLineOverTheTissue()
         {
-            var host = new DisplayDrive(new FlowMAMDisplayImpl(new ImagePP()), ModeType.BMode, 100, 64);
+            var host = new DisplayDrive(Made.Unit<FlowMAMDisplayImpl>(ProcessUnitNames.FlowMAMModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
             var tissue = new ModeRecord(ModeType.Tissue2D);
             var flow = new ModeRecord(ModeType.Flow2D);
             host.Record.ModeRecords.Add(tissue);
@@ -124,7 +125,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void DopDispOfChannelOneSweepsTheSecondDopplerModesSpectra()
         {
-            var unit = new DopDispImpl(1, new ImagePP());
+            var unit = Made.Unit<DopDispImpl>(ProcessUnitNames.DopDisp.Name + "1", new ImagePP());
             var second = new ModeRecord(ModeType.Doppler);
             var host = new DisplayDrive(unit, ModeType.Doppler, 100, 64, second);
             Assert.True(host.Unit.Initialize());

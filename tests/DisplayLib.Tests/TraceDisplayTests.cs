@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System.Collections.Generic;
 using System.Linq;
 using Alsaren.DataManager.Data;
@@ -15,7 +16,7 @@ namespace DisplayLib.Tests
     {
         private static (DisplayDrive host, TraceRecord ecg) LiveTrace()
         {
-            var host = new DisplayDrive(new TraceDispImpl(new ImagePP()), ModeType.Trace, 100, 40);
+            var host = new DisplayDrive(Made.Unit<TraceDispImpl>(ProcessUnitNames.TraceDisp.Name, new ImagePP()), ModeType.Trace, 100, 40);
             var ecg = new TraceRecord();
             host.Record.TraceRecords.Add(ecg);
             Assert.True(host.Unit.Initialize());

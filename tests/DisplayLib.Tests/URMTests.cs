@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -30,7 +31,7 @@ namespace DisplayLib.Tests
         /// <summary>The URM filter on 0.1 mm pixels given a bubble at (2, 1), then 10 ms later at (4, 1) (vector, sample).</summary>
         private static (HostDrive Host, Frame Output) FilterTwoFrames()
         {
-            var host = new HostDrive(new URMFilter(new ImagePP()), ModeType.URM);
+            var host = new HostDrive(Made.Unit<URMFilter>(ProcessUnitNames.URMFilter.Name, new ImagePP()), ModeType.URM);
             Assert.True(host.Unit.Initialize());
             host.Mode.SetParameter(RecordParams.HorzLatPixelSize, 0.1);
             host.Mode.SetParameter(RecordParams.VertAxialPixelSize, 0.1);
@@ -46,7 +47,7 @@ namespace DisplayLib.Tests
         /// </summary>
         private static TFModeDispImpl ShowURM(HostDrive urm, string showType)
         {
-            var display = new TFModeDispImpl(urm.Record.ImagePP);
+            var display = Made.Unit<TFModeDispImpl>(ProcessUnitNames.TFModeDisp.Name, urm.Record.ImagePP);
             var cache = new RenderCache();
             urm.Mode.RenderRecord = new RenderRecord();
             urm.Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.URM);

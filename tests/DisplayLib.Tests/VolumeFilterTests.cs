@@ -1,3 +1,4 @@
+using Alsaren.ProcessUnits.DisplayLib;
 using System.Linq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
@@ -13,7 +14,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void Free3DVolumeFilterStacksTheFramesOfASweepIntoPlanes()
         {
-            var host = new HostDrive(new Free3DVolumeFilterImpl(new ImagePP()), ModeType.Tissue2D);
+            var host = new HostDrive(Made.Unit<Free3DVolumeFilterImpl>(ProcessUnitNames.Free3DVolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
             host.Unit.SetRunMode(RunModeEnum.Realtime);
             Assert.True(host.Unit.Initialize());
             host.Mode.SetParameter(RecordParams.FRAME_RATE, 2.0);
@@ -33,7 +34,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void VolumeFilterBuildsAFourDVolumeFromTheSweepLocations()
         {
-            var host = new LiveHost(new VolumeFilterImpl(ProcessUnitNames.VolumeFilter, new ImagePP()), ModeType.Tissue2D);
+            var host = new LiveHost(Made.Unit<VolumeFilterImpl>(ProcessUnitNames.VolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
             host.Unit.SetRunMode(RunModeEnum.Normal);
             Assert.True(host.Unit.Initialize());
             var input = host.Mode.RawInput;
@@ -59,7 +60,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowFree3DVolumeFilterStacksTheFlowFramesOfASweep()
         {
-            var host = new HostDrive(new FlowFree3DVolumeFilterImpl(new ImagePP()), ModeType.Flow2D);
+            var host = new HostDrive(Made.Unit<FlowFree3DVolumeFilterImpl>(ProcessUnitNames.FlowFree3DVolumeFilter.Name, new ImagePP()), ModeType.Flow2D);
             host.Mode.SetParameter(RecordParams.FlowImagingMode, (int)FImModesEnum.ColorFlow);
             host.Mode.SetParameter(RecordParams.InputFrameRate, 2.0);
             host.Unit.SetRunMode(RunModeEnum.FreeRun);
@@ -79,7 +80,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowV3DVolumeFilterPlacesFramesByTheirSweepLocation()
         {
-            var host = new HostDrive(new FlowV3DVolumeFilterImpl(new ImagePP()), ModeType.Flow2D);
+            var host = new HostDrive(Made.Unit<FlowV3DVolumeFilterImpl>(ProcessUnitNames.FlowV3DVolumeFilter.Name, new ImagePP()), ModeType.Flow2D);
             host.Mode.SetParameter(RecordParams.FImMode, (int)FImModesEnum.ColorFlow);
             host.Mode.RawInput.SetParameter(RecordParams.OutputVolumeFrames, 2);
             host.Unit.SetRunMode(RunModeEnum.Realtime);
