@@ -1,4 +1,3 @@
-using Alsaren.ProcessUnits.DisplayLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +10,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.Infrastructure.Collections;
+using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.DopActivitor;
 using Alsaren.ProcessUnits.DisplayLib.ElastoActivitor;
 using Alsaren.ProcessUnits.DisplayLib.FlowActivitor;

@@ -1,4 +1,3 @@
-using Alsaren.ProcessUnits.DisplayLib;
 using System;
 using System.Linq;
 using Alsaren.DataManager.Data;
@@ -6,6 +5,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.ImageBuffer;
+using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.IQSampleInterpolation;
 using Alsaren.ProcessUnits.DisplayLib.V2SFilter;
 using Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter;

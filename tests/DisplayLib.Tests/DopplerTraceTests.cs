@@ -1,4 +1,3 @@
-using Alsaren.ProcessUnits.DisplayLib;
 using System.Linq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
@@ -6,6 +5,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Render;
+using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.DopTraceDisp;
 using Xunit;
 

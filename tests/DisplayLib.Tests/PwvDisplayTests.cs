@@ -1,4 +1,3 @@
-using Alsaren.ProcessUnits.DisplayLib;
 using System.Linq;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
@@ -7,6 +6,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp;
 using ProcessMgr;
 using Xunit;

@@ -1,4 +1,3 @@
-using Alsaren.ProcessUnits.DisplayLib;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -11,6 +10,7 @@ using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.Infrastructure.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp.AutoNT;
 using Xunit;

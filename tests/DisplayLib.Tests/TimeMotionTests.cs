@@ -1,4 +1,3 @@
-using Alsaren.ProcessUnits.DisplayLib;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -9,6 +8,7 @@ using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Render;
 using ProcessMgr;
+using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp;
 using Xunit;
 

@@ -1,4 +1,3 @@
-using Alsaren.ProcessUnits.DisplayLib;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -12,6 +11,7 @@ using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Utilities;
 using Alsaren.DataTypes;
 using Alsaren.Infrastructure.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
 using Alsaren.ProcessUnits.DisplayLib.URM;
 using Xunit;
