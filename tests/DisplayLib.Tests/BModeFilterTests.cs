@@ -87,7 +87,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void LogCompressFilterCompressesAndPassesThroughWhenTurnedOff()
         {
-            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.LogCompressFilter.LogCompressFilterImpl(new ImagePP()), ModeType.BMode);
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.LogCompressFilter.LogCompressFilterImpl>(ProcessUnitNames.LogCompressFilter.Name, new ImagePP()), ModeType.BMode);
             Assert.True(host.Unit.Initialize());
             var data = new byte[] { 0, 100, 200, 255 };
             host.PutFrame(1, new IVector3D(4, 1), SampleTypeEnum.GrayScale, data);
@@ -103,7 +103,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void SmoothFilterSmoothsLaterallyOnceASpatialLevelIsSet()
         {
-            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.SmoothFilter.SmoothFilterImpl(new ImagePP()), ModeType.BMode);
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.SmoothFilter.SmoothFilterImpl>(ProcessUnitNames.SmoothFilter.Name, new ImagePP()), ModeType.BMode);
             Assert.True(host.Unit.Initialize());
             host.Unit.SetParam(host.Mode, RecordParams.SpatialFilterExLevel, 1);
             // Two samples on each of three beams.
@@ -118,7 +118,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void AtiFilterCutsTheRoiOutOfTheTissueFrame()
         {
-            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.AttenuationImage.AtiFilter(new ImagePP()), ModeType.ATI);
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.AttenuationImage.AtiFilter>(ProcessUnitNames.AtiFilter.Name, new ImagePP()), ModeType.ATI);
             var tissue = new ModeRecord(ModeType.Tissue2D);
             host.Record.ModeRecords.Add(tissue);
             tissue.SetParameter(RecordParams.Grid_DopplerStart, (float)(System.Math.PI / 2));
@@ -144,7 +144,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void TissueCorrFilterPassesFramesThroughWithoutAPersistenceTable()
         {
-            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl(new ImagePP()), ModeType.Tissue2D);
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl>(ProcessUnitNames.TissueCorrFilter.Name, new ImagePP()), ModeType.Tissue2D);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.CrossPersistenceEnable, true));
             host.PutFrame(1, new IVector3D(3, 2), SampleTypeEnum.GrayScale, new byte[] { 1, 2, 3, 4, 5, 6 });
@@ -173,7 +173,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void AtiFilterTakesOnlyItsRoiParameters()
         {
-            var host = new HostDrive(new Alsaren.ProcessUnits.DisplayLib.AttenuationImage.AtiFilter(new ImagePP()), ModeType.ATI);
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.AttenuationImage.AtiFilter>(ProcessUnitNames.AtiFilter.Name, new ImagePP()), ModeType.ATI);
             host.Record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
             Assert.True(host.Unit.Initialize());
 
