@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Records;
+
+/// <summary>
+/// What the host does for a unit beyond linking it: the kind of its mode record, the sample type
+/// of the frames it is given, whether it takes them live (through the realtime processing event)
+/// and what else it reads from the records before its first frame.
+/// </summary>
+internal sealed record Profile(ModeType Kind, SampleTypeEnum SampleType = SampleTypeEnum.GrayScale, bool Live = false,
+    Action<Record, ModeRecord> Prepare = null);
+
+/// <summary>The profiles by unit name (the longest name a unit's name starts with); one part per area.</summary>
+internal static partial class Profiles
+{
+    public static Profile Of(string name)
+    {
+        return Filters.Concat(Compounding).Concat(Activitors).Concat(Displays)
+            .Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
+            .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault() ?? new Profile(ModeType.BMode);
+    }
+}

@@ -1,0 +1,213 @@
+// The start: does the host's part for one process unit, or for the look-up tables, and no more.
+// HostRun <unit name | lut> <parameters file> <input file> <output file>
+//   parameters file: "RecordParams name = value", one a line ('#' starts a comment)
+//   input file: one or more binary PGM (P5) images, each a frame of 8-bit samples
+//   output: the output frame raw (<output file>) and as PGM (<output file>.pgm), and one summary line
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using Alsaren.DataManager;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.GraphTransform;
+using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Records;
+using Alsaren.DataManager.Render;
+using Alsaren.Infrastructure.Collections;
+using Alsaren.Infrastructure.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib;
+
+internal static class Program
+{
+    private const double FrameInterval = 0.04;
+
+    private static int Main(string[] args)
+    {
+        if (args.Length != 4)
+        {
+            Console.Error.WriteLine("usage: HostRun <unit name | lut> <parameters file> <input file> <output file>");
+            return 2;
+        }
+        var parameters = ReadParameters(args[1]);
+        var record = new LiveRecord { ImagePP = new ImagePP() };
+        foreach (var (name, value) in parameters)
+            record.SetParameter(name, value);
+
+        if (args[0] == "lut")
+            return WriteTables(record, args[3]);
+
+        var unit = ProcessModuleFactory.Instance.CreateModule(args[0], record);
+        var profile = Profiles.Of(args[0]);
+        bool live = profile.Live;
+        ModeRecord mode = live ? new LiveModeRecord(profile.Kind) : new ModeRecord(profile.Kind);
+        record.ModeRecords.Add(mode);
+        mode.RenderRecord.ReferenceModes.Add(mode);
+        mode.RenderRecord.Record = record;
+        foreach (var (name, value) in parameters)
+            mode.SetParameter(name, value);
+        profile.Prepare?.Invoke(record, mode);
+        var images = ReadFrames(args[2]);
+        unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
+        if (unit is Visualizer)
+        {
+            var cache = new RenderCache();
+            mode.RenderRecord.RenderCaches.Add(cache);
+            unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
+            unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, cache);
+            unit.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
+            unit.SetViewPort(new IntRect(0, 0, images[0].Width, images[0].Height));
+        }
+        else
+        {
+            unit.SetLinkParam(ProcessorCmdEnum.InputItem, mode);
+            unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+            unit.SetLinkParam(ProcessorCmdEnum.FrameProcessing, live);
+        }
+        if (!unit.Initialize())
+            Console.Error.WriteLine("{0}: Initialize reported failure", args[0]);
+        foreach (var (name, value) in parameters)
+            unit.SetParam(mode, name, value);
+
+        Frame output = null;
+        for (int i = 0; i < images.Count; i++)
+        {
+            double time = (i + 1) * FrameInterval;
+            var grid = new IVector3D(images[i].Width, images[i].Height);
+            if (live)
+            {
+                var frame = mode.RawInput.GetFrameBuffer().AllocateFrame(new TimeStamp(time), grid,
+                    mode.RawInput.SampleSizeFromType(profile.SampleType), profile.SampleType);
+                Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
+                var list = new NotificationList<Frame> { frame };
+                var message = new DataManageMessage(UpdateIdEnum.CineFrameReady, mode, list);
+                ((LiveModeRecord)mode).RaiseRealtimeProcessing(message);
+                output = ((IList<Frame>)message.Value).LastOrDefault() ?? output;
+            }
+            else
+            {
+                var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, profile.SampleType);
+                Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
+                output = unit.Update(time) ?? output;
+            }
+        }
+
+        var bitmap = BitmapInfo.Of(unit);
+        if (output != null)
+        {
+            var bytes = output.ToArray();
+            File.WriteAllBytes(args[3], bytes);
+            if (output.SampleSize == 1)
+                WritePgm(args[3] + ".pgm", output.GridSize.X, output.GridSize.Y, bytes);
+            Console.WriteLine("{0}: {1} frames in, output frame {2} x {3} {4} at {5}, mean {6:F2}", args[0], images.Count,
+                output.GridSize.X, output.GridSize.Y, output.SampleType, (double)output.FrameTime, bytes.Average(b => b));
+        }
+        else if (bitmap != null && bitmap.PixelWidth > 0)
+        {
+            var pixels = new byte[bitmap.Stride * bitmap.PixelHeight];
+            Marshal.Copy(bitmap.BackBuffer.Start, pixels, 0, pixels.Length);
+            File.WriteAllBytes(args[3], pixels);
+            // The gray of each BGRA pixel, as an image.
+            var gray = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
+                .Select(p => (byte)((pixels[p * 4] + pixels[p * 4 + 1] + pixels[p * 4 + 2]) / 3)).ToArray();
+            WritePgm(args[3] + ".pgm", bitmap.PixelWidth, bitmap.PixelHeight, gray);
+            Console.WriteLine("{0}: {1} frames in, rendered {2} x {3}, mean gray {4:F2}", args[0], images.Count,
+                bitmap.PixelWidth, bitmap.PixelHeight, gray.Average(b => b));
+        }
+        else
+        {
+            File.WriteAllBytes(args[3], Array.Empty<byte>());
+            Console.WriteLine("{0}: {1} frames in, no output frame", args[0], images.Count);
+        }
+        return 0;
+    }
+
+    /// <summary>The look-up tables for the record's parameters, each written as its bytes.</summary>
+    private static int WriteTables(Record record, string outputFile)
+    {
+        var tissue = new ModeRecord(ModeType.BMode);
+        var flow = new ModeRecord(ModeType.Flow2D);
+        record.ModeRecords.Add(tissue);
+        record.ModeRecords.Add(flow);
+        var lut = ProcessModuleFactory.Instance.CreateImagelutProxy(record.ImagePP);
+        lut.SetModeRecord(tissue);
+        lut.SetFlowModeRecord(flow);
+        lut.Enabled = CDE_DataType.All;
+        lut.Initialize();
+        using var output = File.Create(outputFile);
+        var summary = new StringBuilder();
+        foreach (var table in new[] { CodeTableEnum.TISSUE, CodeTableEnum.PROCESSED_TISSUE, CodeTableEnum.FLOW })
+        {
+            if (!lut.GetTable(table, out ColorTable colorTable) || colorTable == null)
+                continue;
+            var bytes = new byte[colorTable.Length];
+            colorTable.CopyTo(bytes, bytes.Length);
+            output.Write(bytes);
+            summary.AppendFormat(" {0} {1} bytes;", table, bytes.Length);
+        }
+        Console.WriteLine("lut:{0}", summary.ToString().TrimEnd(';'));
+        return 0;
+    }
+
+    private static List<(RecordParams, object)> ReadParameters(string path)
+    {
+        var result = new List<(RecordParams, object)>();
+        foreach (var raw in File.ReadAllLines(path))
+        {
+            var line = raw.Split('#')[0].Trim();
+            if (line.Length == 0) continue;
+            var parts = line.Split('=', 2);
+            var name = Enum.Parse<RecordParams>(parts[0].Trim());
+            var text = parts[1].Trim();
+            object value = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i
+                : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d
+                : bool.TryParse(text, out bool b) ? b : text;
+            result.Add((name, value));
+        }
+        return result;
+    }
+
+    private sealed record Image(int Width, int Height, byte[] Samples);
+
+    /// <summary>The binary PGM images of the file, one after another.</summary>
+    private static List<Image> ReadFrames(string path)
+    {
+        var data = File.ReadAllBytes(path);
+        var images = new List<Image>();
+        int pos = 0;
+        string Token()
+        {
+            while (pos < data.Length && (char.IsWhiteSpace((char)data[pos]) || data[pos] == '#'))
+            {
+                if (data[pos] == '#') while (pos < data.Length && data[pos] != '\n') pos++;
+                else pos++;
+            }
+            int start = pos;
+            while (pos < data.Length && !char.IsWhiteSpace((char)data[pos])) pos++;
+            return Encoding.ASCII.GetString(data, start, pos - start);
+        }
+        while (Token() == "P5")
+        {
+            int width = int.Parse(Token()), height = int.Parse(Token());
+            Token();
+            pos++;
+            images.Add(new Image(width, height, data.AsSpan(pos, width * height).ToArray()));
+            pos += width * height;
+        }
+        if (images.Count == 0)
+            throw new InvalidDataException(path + " holds no binary PGM image");
+        return images;
+    }
+
+    private static void WritePgm(string path, int width, int height, byte[] samples)
+    {
+        using var file = File.Create(path);
+        file.Write(Encoding.ASCII.GetBytes($"P5\n{width} {height}\n255\n"));
+        file.Write(samples, 0, Math.Min(samples.Length, width * height));
+    }
+}
