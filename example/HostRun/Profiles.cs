@@ -18,7 +18,7 @@ internal static partial class Profiles
 {
     public static Profile Of(string name)
     {
-        return Filters.Concat(Compounding).Concat(Activitors).Concat(Displays)
+        return Filters.Concat(Compounding).Concat(Activitors).Concat(Displays).Concat(TimeMotion)
             .Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
             .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault() ?? new Profile(ModeType.BMode);
     }
