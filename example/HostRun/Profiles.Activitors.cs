@@ -29,6 +29,15 @@ internal static partial class Profiles
             AsIQ(mode, 8, DataIDs.IQOdd, DataIDs.IQEven);
         }),
         ["PWVActivitor"] = new Profile(ModeType.BMode, Live: true, Prepare: (record, mode) => AsIQ(mode, 8)),
+        // Realtime only, linked to its live mode record: it releases the frames and raises its render.
+        ["TherapyIActivitor"] = new Profile(ModeType.BMode, Live: true,
+            Prepare: (record, mode) => mode.TriggerCallbackEvent += (sender, message) =>
+                Console.Error.WriteLine("{0}: {1}", message.Description, message.Value),
+            Link: (unit, mode) =>
+            {
+                unit.SetLinkOptions(new List<ProcessUnitOptions> { ProcessUnitOptions.RealTimeOnly });
+                unit.SetLinkParam(ProcessorCmdEnum.ModeRecord, mode);
+            }),
         // Audio of pulsed-wave Doppler, time lines along the samples (format 0).
         ["DopAudioPlay"] = new Profile(ModeType.DopplerAudio, Prepare: (record, mode) =>
         {

@@ -40,7 +40,7 @@ internal static class Program
             record.SetParameter(name, value);
 
         if (args[0] == "lut")
-            return WriteTables(record, args[3]);
+            return WriteTables(record, parameters, args[3]);
 
         var unit = ProcessModuleFactory.Instance.CreateModule(args[0], record);
         var profile = Profiles.Of(args[0]);
@@ -69,6 +69,7 @@ internal static class Program
             unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
             unit.SetLinkParam(ProcessorCmdEnum.FrameProcessing, live);
         }
+        profile.Link?.Invoke(unit, mode);
         if (!unit.Initialize())
             Console.Error.WriteLine("{0}: Initialize reported failure", args[0]);
         foreach (var (name, value) in parameters)
@@ -128,17 +129,29 @@ internal static class Program
     }
 
     /// <summary>The look-up tables for the record's parameters, each written as its bytes.</summary>
-    private static int WriteTables(Record record, string outputFile)
+    private static int WriteTables(Record record, List<(RecordParams, object)> parameters, string outputFile)
     {
         var tissue = new ModeRecord(ModeType.BMode);
         var flow = new ModeRecord(ModeType.Flow2D);
         record.ModeRecords.Add(tissue);
         record.ModeRecords.Add(flow);
+        foreach (var (name, value) in parameters)
+        {
+            tissue.SetParameter(name, value);
+            flow.SetParameter(name, value);
+        }
         var lut = ProcessModuleFactory.Instance.CreateImagelutProxy(record.ImagePP);
         lut.SetModeRecord(tissue);
         lut.SetFlowModeRecord(flow);
         lut.Enabled = CDE_DataType.All;
         lut.Initialize();
+        // The host hands the record's parameters to the tables as the commands of the same names.
+        foreach (var (name, value) in parameters)
+        {
+            var command = ImagelutProxy.RecordToEwCommand(name);
+            if (command != CodeCommandEnum.CODE_INVALID)
+                lut.SetParameterId(command, value, CDE_DataType.All);
+        }
         using var output = File.Create(outputFile);
         var summary = new StringBuilder();
         foreach (var table in new[] { CodeTableEnum.TISSUE, CodeTableEnum.PROCESSED_TISSUE, CodeTableEnum.FLOW })
