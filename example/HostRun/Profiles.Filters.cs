@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.Infrastructure.Collections;
 
 internal static partial class Profiles
 {
@@ -8,10 +11,73 @@ internal static partial class Profiles
     private static readonly Dictionary<string, Profile> Filters = new Dictionary<string, Profile>
     {
         ["SmoothFilter"] = new Profile(ModeType.BMode),
-        ["FlowCorrFilter"] = new Profile(ModeType.Flow2D),
+        ["TissueCorrFilter"] = new Profile(ModeType.Tissue2D),
+        ["FlowCorrFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk),
         ["Flow3DCorrFilter"] = new Profile(ModeType.Flow3D, SampleTypeEnum.Flow3DRGB),
-        ["FlowInterpolatingFilter"] = new Profile(ModeType.Flow2D),
-        ["FlowSmoothFilter"] = new Profile(ModeType.Flow2D),
-        ["CBIboost"] = new Profile(ModeType.BMode, Live: true),
+        ["FlowInterpolatingFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk),
+        // The flow smoothing kernel of the box filter type, in beams, from the image resources.
+        ["FlowSmoothFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk,
+            Prepare: (record, mode) => record.ImagePP.SetValue("Flow_Spatial_Smoothing", "Box", 5)),
+        // Contrast imaging: a CBI mode record; the boost runs only where the record turns its log stage on.
+        ["CBIboost"] = new Profile(ModeType.CBI, Live: true,
+            Prepare: (record, mode) => mode.SetParameter((RecordParams)62031, true)),
+        // The speckle filter's S-curve stage, from the image resources of the CBI section.
+        ["CBISpeckleContrast"] = new Profile(ModeType.CBI, Live: true, Prepare: (record, mode) =>
+        {
+            record.ImagePP.SetValue("SpeckleContrastCBI", "CBISmf_Enable", true);
+            record.ImagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf1", 50.0);
+            record.ImagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf2", 150.0);
+        }),
+        // A 4D sweep of two frames: the host's frame grabber gives each live frame its place in the sweep.
+        ["VolumeFilter"] = new Profile(ModeType.Tissue2D, Live: true, Prepare: (record, mode) =>
+        {
+            SweepOfTwo(mode);
+            mode.RawInput.SetParameter(RecordParams.VIS_TotalFrameCount, 2);
+            mode.RawInput.SetParameter(RecordParams.CurvedLinearGeometry, false);
+            foreach (var name in new[] { RecordParams.PitchLateralDirection, RecordParams.PitchAxialDirection,
+                         RecordParams.RadiusCurvatureLateralDirection, RecordParams.RadiusCurvatureElevationalDirection })
+                mode.RawInput.SetParameter(name, 0.001);
+        }),
+        // Attenuation imaging cuts its ROI (degrees, depth) out of the tissue mode's frames: the live
+        // frames are the tissue mode's, a 90 degree sector 8 deep.
+        ["AtiFilter"] = new Profile(ModeType.ATI, Live: true, Prepare: (record, mode) =>
+        {
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+            record.ModeRecords.Add(tissue);
+            tissue.SetParameter(RecordParams.Grid_DopplerStart, (float)(System.Math.PI / 2));
+            tissue.SetParameter(RecordParams.Grid_DepthStart, 0f);
+            tissue.SetParameter(RecordParams.Grid_DepthEnd, 8f);
+            mode.SetParameter(RecordParams.ATI_Ref_LateralStart, 0f);
+            mode.SetParameter(RecordParams.ATI_Ref_LateralWidth, 50f);
+            mode.SetParameter(RecordParams.ATI_Ref_AxialStart, 4f);
+            mode.SetParameter(RecordParams.ATI_Ref_AxialWidth, 5f);
+            ((LiveModeRecord)mode).RealtimeProcessing += (sender, message) =>
+            {
+                foreach (var frame in (IReadableList<Frame>)message.Value)
+                    tissue.RawInput.Add(frame);
+            };
+        }),
+        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D),
+        ["FlowFree3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Rgb32),
+        ["FlowV3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Interleaved_UInt16, Live: true,
+            Prepare: (record, mode) =>
+            {
+                SweepOfTwo(mode);
+                mode.RawInput.SetParameter(RecordParams.OutputVolumeFrames, 2);
+            }),
     };
+
+    /// <summary>
+    /// The host's frame grabber numbers the frames of a sweep of two: each live frame gets its place
+    /// (1, 2, 1, ...) before the units take it.
+    /// </summary>
+    private static void SweepOfTwo(ModeRecord mode)
+    {
+        int count = 0;
+        ((LiveModeRecord)mode).RealtimeProcessing += (sender, message) =>
+        {
+            foreach (var frame in (IReadableList<Frame>)message.Value)
+                frame.SetVolumeLocation(count++ % 2 + 1);
+        };
+    }
 }
