@@ -32,6 +32,7 @@ internal static partial class Profiles
         ["VolumeFilter"] = new Profile(ModeType.Tissue2D, Live: true, Prepare: (record, mode) =>
         {
             SweepOfTwo(mode);
+            mode.RawInput.SetSampleType(SampleTypeEnum.GrayScale, 0.0);
             mode.RawInput.SetParameter(RecordParams.VIS_TotalFrameCount, 2);
             mode.RawInput.SetParameter(RecordParams.CurvedLinearGeometry, false);
             foreach (var name in new[] { RecordParams.PitchLateralDirection, RecordParams.PitchAxialDirection,
@@ -57,7 +58,9 @@ internal static partial class Profiles
                     tissue.RawInput.Add(frame);
             };
         }),
-        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D),
+        // The volume takes the sample type of the frames the host declares on the input.
+        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D,
+            Prepare: (record, mode) => mode.RawInput.SetSampleType(SampleTypeEnum.GrayScale, 0.0)),
         ["FlowFree3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Rgb32),
         ["FlowV3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Interleaved_UInt16, Live: true,
             Prepare: (record, mode) =>
