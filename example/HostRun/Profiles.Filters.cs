@@ -29,7 +29,7 @@ internal static partial class Profiles
             record.ImagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf2", 150.0);
         }),
         // A 4D sweep of two frames: the host's frame grabber gives each live frame its place in the sweep.
-        ["VolumeFilter"] = new Profile(ModeType.Tissue2D, Live: true, Prepare: (record, mode) =>
+        ["VolumeFilter"] = new Profile(ModeType.Tissue2D, Live: true, RunMode: RunModeEnum.Normal, Prepare: (record, mode) =>
         {
             SweepOfTwo(mode);
             mode.RawInput.SetSampleType(SampleTypeEnum.GrayScale, 0.0);
@@ -59,10 +59,10 @@ internal static partial class Profiles
             };
         }),
         // The volume takes the sample type of the frames the host declares on the input.
-        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D,
+        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D, RunMode: RunModeEnum.Realtime,
             Prepare: (record, mode) => mode.RawInput.SetSampleType(SampleTypeEnum.GrayScale, 0.0)),
-        ["FlowFree3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Rgb32),
-        ["FlowV3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Interleaved_UInt16, Live: true,
+        ["FlowFree3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Rgb32, RunMode: RunModeEnum.FreeRun),
+        ["FlowV3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Interleaved_UInt16, Live: true, RunMode: RunModeEnum.Realtime,
             Prepare: (record, mode) =>
             {
                 SweepOfTwo(mode);

@@ -11,7 +11,7 @@ using Alsaren.DataManager.Records;
 /// and what else it reads from the records before its first frame.
 /// </summary>
 internal sealed record Profile(ModeType Kind, SampleTypeEnum SampleType = SampleTypeEnum.GrayScale, bool Live = false,
-    Action<Record, ModeRecord> Prepare = null, Action<IProcessUnit, ModeRecord> Link = null);
+    Action<Record, ModeRecord> Prepare = null, Action<IProcessUnit, ModeRecord> Link = null, RunModeEnum? RunMode = null);
 
 /// <summary>The profiles by unit name (the longest name a unit's name starts with); one part per area.</summary>
 internal static partial class Profiles

@@ -70,6 +70,8 @@ internal static class Program
             unit.SetLinkParam(ProcessorCmdEnum.FrameProcessing, live);
         }
         profile.Link?.Invoke(unit, mode);
+        if (profile.RunMode.HasValue)
+            unit.SetRunMode(profile.RunMode.Value);
         if (!unit.Initialize())
             Console.Error.WriteLine("{0}: Initialize reported failure", args[0]);
         foreach (var (name, value) in parameters)
@@ -85,6 +87,7 @@ internal static class Program
                 var frame = mode.RawInput.GetFrameBuffer().AllocateFrame(new TimeStamp(time), grid,
                     mode.RawInput.SampleSizeFromType(profile.SampleType), profile.SampleType);
                 Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
+                TagDataId(frame, mode, i);
                 var list = new NotificationList<Frame> { frame };
                 var message = new DataManageMessage(UpdateIdEnum.CineFrameReady, mode, list);
                 ((LiveModeRecord)mode).RaiseRealtimeProcessing(message);
@@ -94,7 +97,8 @@ internal static class Program
             {
                 var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, profile.SampleType);
                 Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
-                output = unit.Update(time) ?? output;
+                TagDataId(frame, mode, i);
+                output = unit.Update(time) ?? mode.ProcessingOutput.Frames.LastOrDefault() ?? output;
             }
         }
 
@@ -126,6 +130,17 @@ internal static class Program
             Console.WriteLine("{0}: {1} frames in, no output frame", args[0], images.Count);
         }
         return 0;
+    }
+
+    /// <summary>
+    /// The data id of the acquisition the frame comes from: a mode of several acquisitions (the
+    /// steered frames of compounding) takes them in turn, in the order of its input ids.
+    /// </summary>
+    private static void TagDataId(Frame frame, ModeRecord mode, int index)
+    {
+        var ids = mode.GetTotalInputIds();
+        if (ids.Count > 0)
+            frame.DataId = ids[index % ids.Count];
     }
 
     /// <summary>The look-up tables for the record's parameters, each written as its bytes.</summary>
