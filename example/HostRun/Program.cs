@@ -76,6 +76,7 @@ internal static class Program
             Console.Error.WriteLine("{0}: Initialize reported failure", args[0]);
         foreach (var (name, value) in parameters)
             unit.SetParam(mode, name, value);
+        Profiles.StartOf(args[0])?.Invoke(unit, mode);
 
         Frame output = null;
         for (int i = 0; i < images.Count; i++)
