@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 
 internal static partial class Profiles
@@ -6,6 +7,15 @@ internal static partial class Profiles
     /// <summary>The 2D and 3D display units.</summary>
     private static readonly Dictionary<string, Profile> Displays = new Dictionary<string, Profile>
     {
-        ["TFModeDisp"] = new Profile(ModeType.BMode),
+        // The 2D display tells tissue from flow by the mode kind its input cache carries.
+        ["TFModeDisp"] = new Profile(ModeType.Tissue2D,
+            Prepare: (record, mode) => mode.ProcessingOutput.SetParameter(RecordParams.ModeType, mode.Kind())),
+        // The 3D display takes a volume from the raw input; its scan depth comes from the cache.
+        ["ThreeDDisp"] = new Profile(ModeType.Tissue3D, SampleTypeEnum.Byte, Prepare: (record, mode) =>
+        {
+            mode.RawInput.SetParameter(RecordParams.OrigoZ, 0.0);
+            mode.RawInput.SetParameter(RecordParams.DepthStart, 0.01);
+            mode.RawInput.SetParameter(RecordParams.DepthEnd, 0.07);
+        }),
     };
 }

@@ -57,9 +57,10 @@ namespace Alsaren.DataManager.Render
             BytesPerPixel = bytesPerPixel;
             BackBuffer = new NativeBuffer(0);
             if (owner != null)
-                _byOwner.AddOrUpdate(owner, this);
+                _byOwner.TryAdd(owner, this);
         }
 
+        /// <summary>The first bitmap made for the owner (a display unit's own; its helpers' come later).</summary>
         public static BitmapInfo Of(object owner)
         {
             return owner != null && _byOwner.TryGetValue(owner, out var info) ? info : null;

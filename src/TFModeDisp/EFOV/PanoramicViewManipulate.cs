@@ -112,35 +112,90 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
     }
 
     /// <summary>
-    /// Every member throws NotImplementedException, so this implementation must not be chosen
-    /// wherever any of these operations runs.
+    /// Thin managed layer over libAlsaren_PanoramicViewLib_Native.so, the twin of
+    /// PanoramicViewManipulate on Linux and Android.
     /// </summary>
     internal class PanoramicViewManipulateNative : IPanoramicViewManipulate
     {
+        #region DllImport
+        [DllImport("libAlsaren_PanoramicViewLib_Native.so", EntryPoint = "RotateScreenImage")]
+        private static extern bool RotateScreenImage(ref ManipulateImage mImage, ScreenAffineInfo affineInfo);
+
+        [DllImport("libAlsaren_PanoramicViewLib_Native.so", EntryPoint = "TranslateScreenImage")]
+        private static extern bool TranslateScreenImage(ref ManipulateImage mImage, ScreenAffineInfo affineInfo);
+
+        [DllImport("libAlsaren_PanoramicViewLib_Native.so", EntryPoint = "ZoomScreenImage")]
+        private static extern bool ZoomScreenImage(ref ManipulateImage mImage, ScreenAffineInfo affineInfo);
+
+        [DllImport("libAlsaren_PanoramicViewLib_Native.so", EntryPoint = "ZoomRoiScreenImage")]
+        private static extern bool ZoomRoiScreenImage(ref ManipulateImage mImage, RoiScreenZoomInfo roiZoomInfo);
+
+        [DllImport("libAlsaren_PanoramicViewLib_Native.so", EntryPoint = "PanoramicImageBufferRelease")]
+        private static extern void PanoramicImageBufferRelease(ref ManipulateImage mImage);
+        #endregion
         #region IPanoramicViewManipulate
         public bool RotateImage(ref ManipulateImage mImage, ScreenAffineInfo affineInfo)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return RotateScreenImage(ref mImage, affineInfo);
+            }
+            catch (Exception e)
+            {
+                Logger.WriteLineError(string.Format("PanoramicView RotateImage Failed.Ex:{0}", e));
+                return false;
+            }
         }
 
         public bool TranslateImage(ref ManipulateImage mImage, ScreenAffineInfo affineInfo)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return TranslateScreenImage(ref mImage, affineInfo);
+            }
+            catch (Exception e)
+            {
+                Logger.WriteLineError(string.Format("PanoramicView TranslateImage Failed.Ex:{0}", e));
+                return false;
+            }
         }
 
         public bool ZoomImage(ref ManipulateImage mImage, ScreenAffineInfo affineInfo)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return ZoomScreenImage(ref mImage, affineInfo);
+            }
+            catch (Exception e)
+            {
+                Logger.WriteLineError(string.Format("PanoramicView ZoomImage Failed.Ex:{0}", e));
+                return false;
+            }
         }
 
         public bool DoZoom(ref ManipulateImage mImage, RoiScreenZoomInfo roiZoomInfo)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return ZoomRoiScreenImage(ref mImage, roiZoomInfo);
+            }
+            catch (Exception e)
+            {
+                Logger.WriteLineError(string.Format("PanoramicView DoZoom Failed.Ex:{0}", e));
+                return false;
+            }
         }
 
         public void ReleaseImageBuffer(ref ManipulateImage mImage)
         {
-            throw new NotImplementedException();
+            try
+            {
+                PanoramicImageBufferRelease(ref mImage);
+            }
+            catch (Exception e)
+            {
+                Logger.WriteLineError(string.Format("PanoramicView ReleaseImageBuffer Failed.Ex:{0}", e));
+            }
         }
 
         #endregion
