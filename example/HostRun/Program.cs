@@ -40,7 +40,7 @@ internal static class Program
             record.SetParameter(name, value);
 
         if (args[0] == "lut")
-            return WriteTables(record, args[3]);
+            return WriteTables(record, parameters, args[3]);
 
         var unit = ProcessModuleFactory.Instance.CreateModule(args[0], record);
         var profile = Profiles.Of(args[0]);
@@ -69,6 +69,9 @@ internal static class Program
             unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
             unit.SetLinkParam(ProcessorCmdEnum.FrameProcessing, live);
         }
+        profile.Link?.Invoke(unit, mode);
+        if (profile.RunMode.HasValue)
+            unit.SetRunMode(profile.RunMode.Value);
         if (!unit.Initialize())
             Console.Error.WriteLine("{0}: Initialize reported failure", args[0]);
         foreach (var (name, value) in parameters)
@@ -84,6 +87,7 @@ internal static class Program
                 var frame = mode.RawInput.GetFrameBuffer().AllocateFrame(new TimeStamp(time), grid,
                     mode.RawInput.SampleSizeFromType(profile.SampleType), profile.SampleType);
                 Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
+                TagDataId(frame, mode, i);
                 var list = new NotificationList<Frame> { frame };
                 var message = new DataManageMessage(UpdateIdEnum.CineFrameReady, mode, list);
                 ((LiveModeRecord)mode).RaiseRealtimeProcessing(message);
@@ -93,7 +97,8 @@ internal static class Program
             {
                 var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, profile.SampleType);
                 Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
-                output = unit.Update(time) ?? output;
+                TagDataId(frame, mode, i);
+                output = unit.Update(time) ?? mode.ProcessingOutput.Frames.LastOrDefault() ?? output;
             }
         }
 
@@ -127,18 +132,41 @@ internal static class Program
         return 0;
     }
 
+    /// <summary>
+    /// The data id of the acquisition the frame comes from: a mode of several acquisitions (the
+    /// steered frames of compounding) takes them in turn, in the order of its input ids.
+    /// </summary>
+    private static void TagDataId(Frame frame, ModeRecord mode, int index)
+    {
+        var ids = mode.GetTotalInputIds();
+        if (ids.Count > 0)
+            frame.DataId = ids[index % ids.Count];
+    }
+
     /// <summary>The look-up tables for the record's parameters, each written as its bytes.</summary>
-    private static int WriteTables(Record record, string outputFile)
+    private static int WriteTables(Record record, List<(RecordParams, object)> parameters, string outputFile)
     {
         var tissue = new ModeRecord(ModeType.BMode);
         var flow = new ModeRecord(ModeType.Flow2D);
         record.ModeRecords.Add(tissue);
         record.ModeRecords.Add(flow);
+        foreach (var (name, value) in parameters)
+        {
+            tissue.SetParameter(name, value);
+            flow.SetParameter(name, value);
+        }
         var lut = ProcessModuleFactory.Instance.CreateImagelutProxy(record.ImagePP);
         lut.SetModeRecord(tissue);
         lut.SetFlowModeRecord(flow);
         lut.Enabled = CDE_DataType.All;
         lut.Initialize();
+        // The host hands the record's parameters to the tables as the commands of the same names.
+        foreach (var (name, value) in parameters)
+        {
+            var command = ImagelutProxy.RecordToEwCommand(name);
+            if (command != CodeCommandEnum.CODE_INVALID)
+                lut.SetParameterId(command, value, CDE_DataType.All);
+        }
         using var output = File.Create(outputFile);
         var summary = new StringBuilder();
         foreach (var table in new[] { CodeTableEnum.TISSUE, CodeTableEnum.PROCESSED_TISSUE, CodeTableEnum.FLOW })
