@@ -82,7 +82,9 @@ internal static class Program
         for (int i = 0; i < images.Count; i++)
         {
             double time = (i + 1) * FrameInterval;
-            var grid = new IVector3D(images[i].Width, images[i].Height);
+            // A 3D acquisition's images hold its planes one below the other.
+            int planes = Math.Max(1, mode.GetParameter(RecordParams.ThreeDImageCount, 1));
+            var grid = new IVector3D(images[i].Width, images[i].Height / planes, planes);
             if (live)
             {
                 var frame = mode.RawInput.GetFrameBuffer().AllocateFrame(new TimeStamp(time), grid,
@@ -99,7 +101,11 @@ internal static class Program
                 var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, profile.SampleType);
                 Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
                 TagDataId(frame, mode, i);
-                output = unit.Update(time) ?? mode.ProcessingOutput.Frames.LastOrDefault() ?? output;
+                // No filter runs between the raw input and the processing output here: a display
+                // that draws the processing output is given the raw frame there.
+                if (unit is Visualizer)
+                    mode.ProcessingOutput.Add(frame);
+                output = unit.Update(time) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()) ?? output;
             }
         }
 
