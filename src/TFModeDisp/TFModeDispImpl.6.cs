@@ -221,7 +221,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     ret = _efovController.SetDmrParam(paramName, CreateEfovParameter(), ref param);
                     break;
                 case GraphParams.EfovFlow:
-                    _flowVelCalculator.SetDmrParam((bool)param, CreateFlowVelFetchParameter());
+                    _flowVelCalculator?.SetDmrParam((bool)param, CreateFlowVelFetchParameter());
                     break;
                 case GraphParams.ReferenceStrain:
                     _referenceStrain = (double)param;

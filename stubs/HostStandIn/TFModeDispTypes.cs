@@ -533,10 +533,10 @@ namespace Alsaren.DataManager.GraphTransform
             return DrawInto(param, target.Start, target.Length, rect, 1, false, 0) ? ProcessMgr.RunResult.Success : ProcessMgr.RunResult.NOT_OK;
         }
 
-        /// <summary>The flow frame alone, four bytes a pixel.</summary>
+        /// <summary>The flow frame alone, four bytes a pixel, uncoloured: each sample in the pixel's low byte.</summary>
         public bool SwSconvColorPureGraphTransform(GraphTransformParam param, NativeArray target, IntRect rect)
         {
-            return DrawInto(param, target.Start, target.Length, rect, 4, true, 1);
+            return DrawInto(param, target.Start, target.Length, rect, 4, true, 1, true);
         }
 
         public bool TransformTissue(GraphTransformParam param, NativeBuffer target, IntRect rect)
@@ -640,15 +640,15 @@ namespace Alsaren.DataManager.GraphTransform
 
         private T Get<T>(string name, T def) { lock (_settings) return _settings.TryGetValue(name, out var v) && v is T t ? t : def; }
 
-        private bool DrawInto(GraphTransformParam param, IntPtr target, int length, IntRect rect, int bytesPerPixel, bool color, int firstFrame)
+        private bool DrawInto(GraphTransformParam param, IntPtr target, int length, IntRect rect, int bytesPerPixel, bool color, int firstFrame, bool pure = false)
         {
             int width = rect.Width, height = rect.Height;
             if (target == IntPtr.Zero || width <= 0 || height <= 0 || length < width * height * bytesPerPixel)
                 return false;
-            return Draw(param, target, width * bytesPerPixel, bytesPerPixel, width, height, new IntRect(0, 0, width, height), color, firstFrame);
+            return Draw(param, target, width * bytesPerPixel, bytesPerPixel, width, height, new IntRect(0, 0, width, height), color, firstFrame, pure);
         }
 
-        private unsafe bool Draw(GraphTransformParam param, IntPtr target, int stride, int bytesPerPixel, int width, int height, IntRect rect, bool color, int firstFrame)
+        private unsafe bool Draw(GraphTransformParam param, IntPtr target, int stride, int bytesPerPixel, int width, int height, IntRect rect, bool color, int firstFrame, bool pure = false)
         {
             var frames = param?.Frames;
             if (target == IntPtr.Zero || frames == null || !rect.IsValid())
@@ -678,6 +678,8 @@ namespace Alsaren.DataManager.GraphTransform
                         var pixel = (byte*)target + y * stride + x * bytesPerPixel;
                         if (k == 0)
                             Put(pixel, bytesPerPixel, v, v, v);
+                        else if (pure)
+                            *(int*)pixel = v;
                         else if (v != 0)
                             Put(pixel, bytesPerPixel, v, 0, 0);
                     }
