@@ -58,14 +58,20 @@ namespace Alsaren.DataManager.Process
     {
     }
 
-    /// <summary>The managed scan converter.</summary>
-    public partial class VGraphTransform : IGraphTransform
+    /// <summary>What the three scan converters share: the ImagePP they are made with.</summary>
+    public abstract partial class GraphTransformBase : IGraphTransform
     {
-        public VGraphTransform(ImagePP imagePP) { ImagePP = imagePP; }
+        protected GraphTransformBase(ImagePP imagePP) { ImagePP = imagePP; }
 
         public ImagePP ImagePP { get; private set; }
 
         public void Dispose() { ImagePP = null; }
+    }
+
+    /// <summary>The managed scan converter.</summary>
+    public partial class VGraphTransform : GraphTransformBase
+    {
+        public VGraphTransform(ImagePP imagePP) : base(imagePP) { }
     }
 }
 
@@ -74,23 +80,15 @@ namespace Alsaren.DataManager.GraphTransform
     using Alsaren.DataManager.Process;
 
     /// <summary>The scan converter of the Windows graphics library.</summary>
-    public partial class GraphTransformerProxy : IGraphTransform
+    public partial class GraphTransformerProxy : GraphTransformBase
     {
-        public GraphTransformerProxy(ImagePP imagePP) { ImagePP = imagePP; }
-
-        public ImagePP ImagePP { get; private set; }
-
-        public void Dispose() { ImagePP = null; }
+        public GraphTransformerProxy(ImagePP imagePP) : base(imagePP) { }
     }
 
     /// <summary>The scan converter of the native graphics library.</summary>
-    public partial class GraphTransformerProxyNative : IGraphTransform
+    public partial class GraphTransformerProxyNative : GraphTransformBase
     {
-        public GraphTransformerProxyNative(ImagePP imagePP) { ImagePP = imagePP; }
-
-        public ImagePP ImagePP { get; private set; }
-
-        public void Dispose() { ImagePP = null; }
+        public GraphTransformerProxyNative(ImagePP imagePP) : base(imagePP) { }
     }
 }
 

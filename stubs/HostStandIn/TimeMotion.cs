@@ -569,44 +569,6 @@ namespace Alsaren.DataManager.GraphTransform
             return 0xFF000000u | gray << 16 | gray << 8 | gray;
         }
     }
-
-    public partial class GraphTransformerProxyNative
-    {
-        public TimeMotionScanConverter ScanConverter { get; } = new TimeMotionScanConverter();
-
-        public bool SetParameter(RecordParams param, string mode, object value) { return ScanConverter.SetParameter(param, mode, value); }
-
-        public void Initialize() { ScanConverter.Initialize(); }
-
-        public void TransformTimeMotionLines(TransformParamTM stream, int pitch, IntPtr destination, int destinationWidth, IntPtr preLine, bool upDown)
-        {
-            ScanConverter.Transform(stream, null, pitch, destination, destinationWidth, upDown);
-        }
-
-        public void TransformTimeMotionLinesMix(TransformParamTM stream1, TransformParamTM stream2, int pitch, IntPtr destination, int destinationWidth, bool upDown)
-        {
-            ScanConverter.Transform(stream1, stream2, pitch, destination, destinationWidth, upDown);
-        }
-    }
-
-    public partial class GraphTransformerProxy
-    {
-        public TimeMotionScanConverter ScanConverter { get; } = new TimeMotionScanConverter();
-
-        public bool SetParameter(RecordParams param, string mode, object value) { return ScanConverter.SetParameter(param, mode, value); }
-
-        public void Initialize() { ScanConverter.Initialize(); }
-
-        public void TransformTimeMotionLines(TransformParamTM stream, int pitch, IntPtr destination, int destinationWidth, IntPtr preLine, bool upDown)
-        {
-            ScanConverter.Transform(stream, null, pitch, destination, destinationWidth, upDown);
-        }
-
-        public void TransformTimeMotionLinesMix(TransformParamTM stream1, TransformParamTM stream2, int pitch, IntPtr destination, int destinationWidth, bool upDown)
-        {
-            ScanConverter.Transform(stream1, stream2, pitch, destination, destinationWidth, upDown);
-        }
-    }
 }
 
 namespace Alsaren.DataManager.Process
@@ -625,7 +587,8 @@ namespace Alsaren.DataManager.Process
         void TransformTimeMotionLinesMix(TransformParamTM stream1, TransformParamTM stream2, int pitch, IntPtr destination, int destinationWidth, bool upDown);
     }
 
-    public partial class VGraphTransform
+    /// <summary>The time-motion scan conversion, the same in the three scan converters.</summary>
+    public abstract partial class GraphTransformBase
     {
         public TimeMotionScanConverter ScanConverter { get; } = new TimeMotionScanConverter();
 

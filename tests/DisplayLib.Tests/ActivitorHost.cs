@@ -45,6 +45,14 @@ namespace DisplayLib.Tests
             return frame;
         }
 
+        /// <summary>A raw input frame at the time, of the sample type, filled with the bytes.</summary>
+        public Frame PutFrame(double time, IVector3D grid, SampleTypeEnum sampleType, byte[] data)
+        {
+            var frame = Mode.RawInput.CreateFrame(new TimeStamp(time), grid, sampleType);
+            Marshal.Copy(data, 0, frame.FrameAddress(), data.Length);
+            return frame;
+        }
+
         /// <summary>Hands the frames to the realtime processing and gives what came back.</summary>
         public IList<Frame> Process(params Frame[] frames)
         {

@@ -1,55 +1,14 @@
 using System.Linq;
-using System.Runtime.InteropServices;
-using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
-using Alsaren.DataManager.Records;
-using Alsaren.Infrastructure.Collections;
 using Alsaren.ProcessUnits.DisplayLib;
 using Xunit;
 
 namespace DisplayLib.Tests
 {
-    /// <summary>The host's part for a unit on a live mode record that processes frames as they come.</summary>
-    internal sealed class LiveHost
-    {
-        public LiveHost(IProcessUnit unit, ModeType kind)
-        {
-            Unit = unit;
-            Record = new LiveRecord();
-            Mode = new LiveModeRecord(kind);
-            Record.ModeRecords.Add(Mode);
-            unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, Record);
-            unit.SetLinkParam(ProcessorCmdEnum.InputItem, Mode);
-            unit.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
-            unit.SetLinkParam(ProcessorCmdEnum.FrameProcessing, true);
-        }
-
-        public IProcessUnit Unit { get; }
-
-        public LiveRecord Record { get; }
-
-        public LiveModeRecord Mode { get; }
-
-        public Frame PutFrame(double time, IVector3D grid, SampleTypeEnum sampleType, byte[] data)
-        {
-            var frame = Mode.RawInput.CreateFrame(new TimeStamp(time), grid, sampleType);
-            Marshal.Copy(data, 0, frame.FrameAddress(), data.Length);
-            return frame;
-        }
-
-        /// <summary>Raises the realtime processing event with the frame; gives what the units put in its place.</summary>
-        public IReadableList<Frame> Process(Frame frame)
-        {
-            var message = new DataManageMessage(UpdateIdEnum.ProcessingId, Mode, new NotificationList<Frame> { frame }, frame.FrameTime);
-            Mode.RaiseRealtimeProcessing(message);
-            return (IReadableList<Frame>)message.Value;
-        }
-    }
-
     public class BModeFilterTests : NativeCallbackScope
     {
         [Fact]
@@ -59,7 +18,7 @@ namespace DisplayLib.Tests
             imagePP.SetValue("SpeckleContrastCBI", "CBISmf_Enable", true);
             imagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf1", 50.0);
             imagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf2", 150.0);
-            var host = new LiveHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, imagePP), ModeType.CBI);
+            var host = new ActivitorHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, imagePP), ModeType.CBI);
             Assert.True(host.Unit.Initialize());
             var frame = host.PutFrame(1, new IVector3D(4, 1), SampleTypeEnum.GrayScale, new byte[] { 40, 75, 100, 200 });
 
@@ -72,7 +31,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void CBIboostLogCompressesFramesWithData()
         {
-            var host = new LiveHost(Made.Unit<CBIboostFilterImpl>(ProcessUnitNames.CBIboost.Name, new ImagePP()), ModeType.CBI);
+            var host = new ActivitorHost(Made.Unit<CBIboostFilterImpl>(ProcessUnitNames.CBIboost.Name, new ImagePP()), ModeType.CBI);
             Assert.True(host.Unit.Initialize());
             host.Mode.SetParameter((RecordParams)62031, true);
             host.Unit.SetParam(host.Mode, RecordParams.LiveGain, 30f);
@@ -164,10 +123,10 @@ namespace DisplayLib.Tests
             var imagePP = new ImagePP();
             imagePP.SetValue("SpeckleContrastBMode", "CBISmf_Enable", true);
 
-            Assert.False(new LiveHost(Made.Unit<CBIboostFilterImpl>(ProcessUnitNames.CBIboost.Name, imagePP), ModeType.BMode).Unit.Initialize());
-            Assert.False(new LiveHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, imagePP), ModeType.BMode).Unit.Initialize());
+            Assert.False(new ActivitorHost(Made.Unit<CBIboostFilterImpl>(ProcessUnitNames.CBIboost.Name, imagePP), ModeType.BMode).Unit.Initialize());
+            Assert.False(new ActivitorHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, imagePP), ModeType.BMode).Unit.Initialize());
             // In a contrast mode with no stage enabled the speckle filter stays off as well.
-            Assert.False(new LiveHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, new ImagePP()), ModeType.CBI).Unit.Initialize());
+            Assert.False(new ActivitorHost(Made.Unit<CBISpeckleContrastFilterImpl>(ProcessUnitNames.CBISpeckleContrast.Name, new ImagePP()), ModeType.CBI).Unit.Initialize());
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace DisplayLib.Tests
         [Fact]
         public void VolumeFilterBuildsAFourDVolumeFromTheSweepLocations()
         {
-            var host = new LiveHost(Made.Unit<VolumeFilterImpl>(ProcessUnitNames.VolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
+            var host = new ActivitorHost(Made.Unit<VolumeFilterImpl>(ProcessUnitNames.VolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
             host.Unit.SetRunMode(RunModeEnum.Normal);
             Assert.True(host.Unit.Initialize());
             var input = host.Mode.RawInput;
