@@ -1,6 +1,7 @@
 // The start: does the host's part for one process unit, or for the look-up tables, and no more.
 // HostRun <unit name | lut> <parameters file> <input file> <output file>
-//   parameters file: "RecordParams name = value", one a line ('#' starts a comment)
+//   parameters file: "RecordParams name = value" or a resource "Group/Name = value", one a line
+//   ('#' starts a comment; "1, 2, 3" is a list of numbers)
 //   input file: one or more binary PGM (P5) images, each a frame of 8-bit samples
 //   output: the output frame raw (<output file>) and as PGM (<output file>.pgm), and one summary line
 using System;
@@ -19,6 +20,7 @@ using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
+using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.ProcessUnits.DisplayLib;
@@ -42,7 +44,16 @@ internal static class Program
         if (args[0] == "lut")
             return WriteTables(record, parameters, args[3]);
 
-        var unit = ProcessModuleFactory.Instance.CreateModule(args[0], record);
+        IProcessUnit unit;
+        try
+        {
+            unit = ProcessModuleFactory.Instance.CreateModule(args[0], record);
+        }
+        catch (Exception e) when (e is NotSupportedException || e is InvalidOperationException)
+        {
+            Console.Error.WriteLine("HostRun: {0}", e.Message);
+            return 2;
+        }
         var profile = Profiles.Of(args[0]);
         bool live = profile.Live;
         ModeRecord mode = live ? new LiveModeRecord(profile.Kind) : new ModeRecord(profile.Kind);
@@ -197,12 +208,19 @@ internal static class Program
             var line = raw.Split('#')[0].Trim();
             if (line.Length == 0) continue;
             var parts = line.Split('=', 2);
-            var name = Enum.Parse<RecordParams>(parts[0].Trim());
             var text = parts[1].Trim();
+            var items = text.Split(',').Select(t => t.Trim()).ToArray();
             object value = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i
                 : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d
-                : bool.TryParse(text, out bool b) ? b : text;
-            result.Add((name, value));
+                : bool.TryParse(text, out bool b) ? b
+                : items.Length > 1 && items.All(t => int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out _))
+                    ? items.Select(t => int.Parse(t, CultureInfo.InvariantCulture)).ToArray() : text;
+            // "Group/Name = value" is a value of the host's configuration (its resources).
+            var group = parts[0].Split('/', 2);
+            if (group.Length == 2)
+                ResourceManager.SetValue(group[0].Trim(), group[1].Trim(), value);
+            else
+                result.Add((Enum.Parse<RecordParams>(parts[0].Trim()), value));
         }
         return result;
     }

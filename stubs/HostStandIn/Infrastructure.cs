@@ -64,12 +64,31 @@ namespace Alsaren.Infrastructure
         }
     }
 
-    /// <summary>Resource look-ups: every value is the default the caller gives.</summary>
+    /// <summary>Resource look-ups: the values the host's configuration set, else the default the caller gives.</summary>
     public static partial class ResourceManager
     {
+        private static readonly Dictionary<(string, string), object> _values = new Dictionary<(string, string), object>();
+
+        /// <summary>Sets a value of a section, as the host's configuration would.</summary>
+        public static void SetValue(string section, string key, object value)
+        {
+            lock (_values)
+                _values[(section, key)] = value;
+        }
+
         public static T GetValue<T>(string section, string key, T defaultValue)
         {
-            return defaultValue;
+            object value;
+            lock (_values)
+            {
+                if (!_values.TryGetValue((section, key), out value))
+                    return defaultValue;
+            }
+            if (value is T typed)
+                return typed;
+            if (typeof(T).IsEnum)
+                return (T)Enum.Parse(typeof(T), value.ToString());
+            return (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }
