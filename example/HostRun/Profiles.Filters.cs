@@ -11,8 +11,17 @@ internal static partial class Profiles
     private static readonly Dictionary<string, Profile> Filters = new Dictionary<string, Profile>
     {
         ["SmoothFilter"] = new Profile(ModeType.BMode),
-        ["TissueCorrFilter"] = new Profile(ModeType.Tissue2D),
-        ["FlowCorrFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk),
+        // The image resources name the gray persistence algorithm that the look-up tables build
+        // the blend table for.
+        ["TissueCorrFilter"] = new Profile(ModeType.Tissue2D, Prepare: (record, mode) =>
+            record.ImagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0")),
+        // The flow persistence algorithm from the image resources; the time filter maps the flow
+        // grid onto the record's tissue mode.
+        ["FlowCorrFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk, Prepare: (record, mode) =>
+        {
+            record.ImagePP.SetValue("ImageMapLib", "TfaFlowAlgorithmName", "Radiology");
+            record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+        }),
         ["Flow3DCorrFilter"] = new Profile(ModeType.Flow3D, SampleTypeEnum.Flow3DRGB),
         ["FlowInterpolatingFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk),
         // The flow smoothing kernel of the box filter type, in beams, from the image resources.

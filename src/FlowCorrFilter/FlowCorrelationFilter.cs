@@ -116,13 +116,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
                 _imgLutProxy = new ImagelutProxyImpl(ImagePPRes);
 
             _imgLutProxy.SetRecord(_record);
-            _imgLutProxy.SetDataTypes(_codeDataType);
+            _imgLutProxy.SetDataTypes(_codeDataType | CDE_DataType.TfaFlow | CDE_DataType.CDE_TFABFLOW2);
 
             // Handy objects
             _imgLutProxy.SetModeRecord(_modeRecord);
             _imgLutProxy.SetFlowModeRecord(_modeRecord);
 
-            _imgLutProxy.Initialize(CDE_DataType.unknownDT);
+            _imgLutProxy.Initialize(CDE_DataType.unknownDT | CDE_DataType.TfaFlow);
             return true;
         }
 

@@ -184,9 +184,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter
                 _imgLutProxy = new ImagelutProxyImpl(ImagePPRes);
             }
             _imgLutProxy.SetRecord(_record);
-            _imgLutProxy.SetDataTypes(CDE_DataType.Unit16Scale);
+            _imgLutProxy.SetDataTypes(CDE_DataType.Unit16Scale | CDE_DataType.TfaTissue | CDE_DataType.CDE_MAPT | CDE_DataType.TFA_TISSUE);
             _imgLutProxy.SetModeRecord(_modeRecord);
-            _imgLutProxy.Initialize(CDE_DataType.FloatingSrcDataTypes);
+            _imgLutProxy.Initialize(CDE_DataType.FloatingSrcDataTypes | CDE_DataType.TfaTissue);
             _initialized = true;
             return true;
         }

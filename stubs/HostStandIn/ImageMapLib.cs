@@ -1,5 +1,6 @@
 // Stands in for the host's image-map library (the display LUT engine) and the look-up table
-// base class: plain, it stores what is set and returns it; it computes no tables of its own.
+// base class: plain, it stores what is set and returns it; it computes no tables of its own and
+// answers an instruction to compute one with failure.
 using System;
 using System.Collections.Generic;
 using Alsaren.DataManager.Data;
@@ -172,7 +173,7 @@ namespace Alsaren.DataManager.GraphTransform
         Grayscale = 14,
         ITF = 15,
         Level = 16,
-        MDFA = 17,
+        MDFA = PROCESSED_FLOW,
         PROCESSED_FLOW = 18,
         PROCESSED_TISSUE = 19,
         PreFilterCt = 20,
@@ -183,7 +184,7 @@ namespace Alsaren.DataManager.GraphTransform
         TISSUE = 25,
         TISSUE_32 = 26,
         ThreeDRender = 27,
-        Unit16GrayTfa = 28,
+        Unit16GrayTfa = PROCESSED_TISSUE,
         XAXIS = 29,
         XAXIS_32 = 30,
     }
@@ -299,7 +300,10 @@ namespace Alsaren.ImageMapLib
 
     /// <summary>
     /// The display LUT engine, plain: parameters are stored by (parameter, mode, page) and read
-    /// back; instructions and table updates are recorded, no table is computed.
+    /// back; instructions and table updates are recorded, no table is computed, so an instruction
+    /// to compute one (a TFA table, a map page) fails. The time filter algorithms of its resource
+    /// are the image resources' values of section ImageMapLib (TfaTissueAlgorithmName,
+    /// TfaFlowAlgorithmName).
     /// </summary>
     public partial class ImageMapLibCalc : IDisposable
     {
@@ -328,6 +332,8 @@ namespace Alsaren.ImageMapLib
             _resource = resource;
             TissueSuffix = tissueSuffix;
             FlowSuffix = flowSuffix;
+            resource.TfaTissueAlgorithmName = _imagePP.GetValue("ImageMapLib", tissueSuffix, nameof(resource.TfaTissueAlgorithmName), resource.TfaTissueAlgorithmName);
+            resource.TfaFlowAlgorithmName = _imagePP.GetValue("ImageMapLib", flowSuffix, nameof(resource.TfaFlowAlgorithmName), resource.TfaFlowAlgorithmName);
         }
 
         public void SetParameter(int parameter, int mode, object value, int page)
@@ -343,7 +349,8 @@ namespace Alsaren.ImageMapLib
         public ProcessMgr.RunResult SetInstruction(int parameter, int mode, int page)
         {
             Instructions.Add((parameter, mode, page));
-            return ProcessMgr.RunResult.OK;
+            bool computesTable = parameter == (int)RecordParams.FLD_B_TFA_CalcTable_Capture || parameter == (int)RecordParams.DlutParIndex;
+            return computesTable ? ProcessMgr.RunResult.Fail : ProcessMgr.RunResult.OK;
         }
 
         public void UpdateFBTfaFlow(FBTfaFlowArg arg, IFlowValueAccessor flowValueAccessor) { Updates[nameof(UpdateFBTfaFlow)] = arg; }

@@ -99,9 +99,9 @@ namespace Alsaren.Interfaces
 
     /// <summary>
     /// Gray-scale persistence. Frames are 8-bit, grid X samples on each of grid Y vectors, each
-    /// with its own stride (strides: previous, current, output). With a table, a sample becomes
-    /// the low byte of the 16-bit entry at previous * 256 + current; without one, the mean of
-    /// both. No motion is found, so the motion factor is 0.
+    /// with its own stride (strides: previous, current, output). With a table (256 x 256 bytes,
+    /// as the look-up tables build it), a sample becomes the entry at previous * 256 + current;
+    /// without one, the mean of both. No motion is found, so the motion factor is 0.
     /// </summary>
     public static partial class TissueCorrFilterAlgorithm
     {
@@ -126,14 +126,14 @@ namespace Alsaren.Interfaces
             AffineEstimateParams affineEstimateParams, CbiMviParams cbiMviParams, CbiAffineParam cbiAffineParam, uint noise)
         {
             motionFactor = 0.0;
-            var lut = (ushort*)table;
+            var lut = (byte*)table;
             for (int v = 0; v < gridSize.Y; v++)
             {
                 var p = (byte*)(previous + v * strides[0]);
                 var c = (byte*)(current + v * strides[1]);
                 var o = (byte*)(output + v * strides[2]);
                 for (int s = 0; s < gridSize.X; s++)
-                    o[s] = lut != null ? (byte)lut[p[s] * 256 + c[s]] : (byte)((p[s] + c[s] + 1) / 2);
+                    o[s] = lut != null ? lut[p[s] * 256 + c[s]] : (byte)((p[s] + c[s] + 1) / 2);
             }
         }
     }

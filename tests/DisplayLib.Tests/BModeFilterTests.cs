@@ -118,6 +118,25 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void TissueCorrFilterBlendsThroughTheTableTheLookUpTablesBuild()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0");
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl>(ProcessUnitNames.TissueCorrFilter.Name, imagePP), ModeType.Tissue2D);
+            Assert.True(host.Unit.Initialize());
+            host.PutFrame(1, new IVector3D(3, 2), SampleTypeEnum.GrayScale, new byte[] { 160, 0, 32, 255, 16, 100 });
+            var first = host.Unit.Update(1.0);
+            host.PutFrame(2, new IVector3D(3, 2), SampleTypeEnum.GrayScale, new byte[] { 0, 160, 32, 255, 32, 50 });
+
+            var second = host.Unit.Update(2.0);
+
+            // The engine builds no table, so the library's own blend: (current x 15 + previous) / 16;
+            // the first frame is blended with itself, the second with the first output.
+            Assert.Equal(new byte[] { 160, 0, 32, 255, 16, 100 }, first.ToArray().Take(6).ToArray());
+            Assert.Equal(new byte[] { 10, 150, 32, 255, 31, 53 }, second.ToArray().Take(6).ToArray());
+        }
+
+        [Fact]
         public void ContrastImagingFiltersStayOffOutsideContrastModes()
         {
             var imagePP = new ImagePP();

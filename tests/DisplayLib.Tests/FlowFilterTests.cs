@@ -31,6 +31,27 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void FlowCorrFilterTimeFiltersEachFrameAfterTheFirst()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("ImageMapLib", "TfaFlowAlgorithmName", "Radiology");
+            var host = new HostDrive(Made.Unit<FlowCorrFilterImpl>(ProcessUnitNames.FlowCorrFilter.Name, imagePP), ModeType.Flow2D);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+            Assert.True(host.Unit.Initialize());
+            var frames = new[] { new byte[] { 1, 0, 2, 0, 3, 0, 4, 0 }, new byte[] { 9, 0, 8, 1, 7, 0, 6, 2 }, new byte[] { 5, 5, 5, 5, 0, 0, 1, 1 } };
+
+            var outputs = frames.Select((data, i) =>
+            {
+                host.PutFrame(i + 1, new IVector3D(2, 2), SampleTypeEnum.k3Qk, data);
+                return host.Unit.Update(i + 1.0).ToArray();
+            }).ToList();
+
+            // The first frame is copied; the later ones go through the time filter with the flow
+            // persistence table, whose fixed new weight 256 of 256 keeps the new frame.
+            Assert.Equal(frames, outputs);
+        }
+
+        [Fact]
         public void FilterAnswersOnlyForItsOwnRecordsAndOnlyOnceInitialized()
         {
             var host = new HostDrive(Made.Unit<Flow3DCorrFilterImpl>(ProcessUnitNames.Flow3DCorrFilter.Name, new ImagePP()), ModeType.Flow3D);
