@@ -35,14 +35,20 @@ internal static partial class Profiles
                 mode.SetParameter(id, RecordParams.ProbeOpeningDeg, tilts[id], TimeStamp.FirstTime);
             }
         }),
-        // Three steered acquisitions (ids 0, 1, 2); every beam valid over its whole length.
+        // Three steered acquisitions (ids 0, 1, 2) of a linear probe, beams 1 mm apart, 16 samples
+        // over depths 0 to 15 mm; every beam valid over its whole length. The old implementation
+        // reads the tilt as TVFBeamIndex and the valid lengths as VFusionValidLines.
         ["VFusionFilter"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Prepare: (record, mode) =>
         {
             for (int id = 0; id < Tilts.Length; id++)
             {
                 mode.GetTotalInputIds().Add(id);
                 mode.SetParameter(id, RecordParams.Angle, Tilts[id], TimeStamp.FirstTime);
+                mode.SetParameter(id, RecordParams.TVFBeamIndex, Tilts[id], TimeStamp.FirstTime);
+                mode.SetParameter(id, RecordParams.ProbeOpeningDeg, Tilts[id], TimeStamp.FirstTime);
+                mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, SteeredBeams).Select(b => (double)b).ToArray(), TimeStamp.FirstTime);
                 mode.SetParameter(id, RecordParams.ScanLineRatio, Enumerable.Repeat(1.0, SteeredBeams).ToArray(), TimeStamp.FirstTime);
+                mode.SetParameter(id, RecordParams.VFusionValidLines, Enumerable.Repeat(1.0, SteeredBeams).ToArray(), TimeStamp.FirstTime);
             }
         }),
         ["V2SFilter"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Prepare: SpeckleGeometry),
@@ -94,8 +100,8 @@ internal static partial class Profiles
     }
 
     /// <summary>
-    /// OTVF acquires the steered frames (ids 0, 1, 2) together into one frame of the grid of one
-    /// of them, the sub-frames back to back. Each input image holds the sub-frames one below the
+    /// OTVF acquires the steered frames (ids 0, 1, 2; the linear probe of the VFusionFilter
+    /// profile) together into one frame of the grid of one of them, the sub-frames back to back. Each input image holds the sub-frames one below the
     /// other; the host hands them on as such a packed frame.
     /// </summary>
     private static void PackedSet(Record record, ModeRecord mode)
@@ -106,6 +112,8 @@ internal static partial class Profiles
             mode.SetParameter(id, RecordParams.VFUTiltAngle, Tilts[id], TimeStamp.FirstTime);
             mode.SetParameter(id, RecordParams.OTVF_ValidLengths, Enumerable.Repeat(1.0, SteeredBeams).ToArray(), TimeStamp.FirstTime);
             mode.SetParameter(id, RecordParams.SampleAngles, Enumerable.Repeat(Tilts[id], SteeredBeams).ToArray(), TimeStamp.FirstTime);
+            mode.SetParameter(id, RecordParams.ProbeOpeningDeg, Tilts[id], TimeStamp.FirstTime);
+            mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, SteeredBeams).Select(b => (double)b).ToArray(), TimeStamp.FirstTime);
         }
         ((LiveModeRecord)mode).RealtimeProcessing += (sender, message) =>
         {

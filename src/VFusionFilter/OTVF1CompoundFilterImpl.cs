@@ -74,7 +74,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             NotificationList<Filter> subchian = (NotificationList<Filter>) Subchain;
             VFusionInterpFProcessorImpl vfuInterpFProcessorImpl =
                 new VFusionInterpFProcessorImpl(ImagePPRes);
-            vfuInterpFProcessorImpl.SetProcessorParam(ProcessorCmdEnum.SetVfuTiming, (byte)1);
+            vfuInterpFProcessorImpl.SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
             subchian.Add(vfuInterpFProcessorImpl);
         }
 
@@ -184,7 +184,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 return false;
 
             InitSubFilters(Subchain);
-            SetProcessorParam(ProcessorCmdEnum.SetVfuTiming, (byte)1);
+            SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
 
             base.Enable();
 

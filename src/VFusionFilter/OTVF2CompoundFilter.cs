@@ -45,8 +45,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             _vfusionParams = new VFusionParameters { NeedleAdjustGain = -10.0, OtvfStrategy = OTVFStrategy.OTVF2 };
             _lastInputGridSize = IVector3D.Zero;
             // The transformer is the only sub-filter; InitializeInputFrames runs it on every
-            // sub-frame.
-            ((NotificationList<Filter>)Subchain).Add(new VFusionInterpFProcessorImpl(ImagePPRes));
+            // sub-frame, which comes at level 0.
+            var transformer = new VFusionInterpFProcessorImpl(ImagePPRes);
+            transformer.SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+            ((NotificationList<Filter>)Subchain).Add(transformer);
             CommandEntries.Add(DataMgrHelper.Make<bool>(RecordParams.UseVFuSmartFocus));
         }
 
@@ -102,6 +104,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 return false;
 
             InitSubFilters(Subchain);
+            SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
             base.Enable();
 
             _initialized = false;

@@ -84,7 +84,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             // Initialize sub filters of this processing unit.
             var useFilters = (NotificationList<Filter>)Subchain;
             var filter = new VFusionInterpFProcessorImpl(ImagePPRes);
-            filter.SetProcessorParam(ProcessorCmdEnum.Debug, (byte)1);
+            filter.SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
             useFilters.Add(filter);
             useFilters.Add(new VFusionSmoothFilterImpl(imagePp));
         }
@@ -187,7 +187,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             
             // Initialize sub filters of this processing unit.
             InitSubFilters(Subchain);
-            SetProcessorParam(ProcessorCmdEnum.Debug, (byte)2);
+            SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)2);
 
             if (_in3D)
             {

@@ -84,7 +84,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             DataIds = new int[MaxFramesVFU];
 
             var interpProcessor = new VFusionInterpFProcessorImpl(ImagePPRes);
-            interpProcessor.SetProcessorParam(ProcessorCmdEnum.InterpolateFMethod, (byte)1);
+            interpProcessor.SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
             ((NotificationList<Filter>)Subchain).Add(interpProcessor);
             ((NotificationList<Filter>)Subchain).Add(new VFusionSmoothFilterImpl(imagePp));
 
@@ -213,7 +213,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             InitSubFilters(Subchain);
             InitSubFilters(_otvfCompounds);
             // Set after the sub-filters are initialised and before base.Enable.
-            SetProcessorParam(ProcessorCmdEnum.InterpolateFMethod, (byte)2);
+            SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)2);
 
             base.Enable();
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
@@ -12,7 +13,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
     /// Smooths each steered frame along its vectors before the frames are compounded. Like the
     /// VFU transformer it works on the input frame in place: the smoothed samples replace the
     /// input's, the frame is stamped with this unit's level and returned, so the compounding
-    /// filter keeps its frame (time, DataId) and a frame at this level passes untouched.
+    /// filter keeps its frame (time, DataId) and a frame at this level passes untouched. Inside a
+    /// compounding filter it has no level of its own and keeps the transformer's: there a frame
+    /// no later than the last one smoothed of its acquisition (DataId) has been smoothed already,
+    /// however often the filter gathers it again.
     /// </summary>
     public sealed class VFusionSmoothFilterImpl : Filter
     {
@@ -20,6 +24,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
         /// Number of [1 2 1]/4 passes along each vector; 0 leaves the samples as they are.
         /// </summary>
         private int _smoothLevel;
+
+        /// <summary>Time of the newest frame smoothed, by DataId.</summary>
+        private readonly Dictionary<int, TimeStamp> _smoothedUntil = new Dictionary<int, TimeStamp>();
 
         public VFusionSmoothFilterImpl(ImagePP imagePp) : base(imagePp)
         {
@@ -33,6 +40,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
         public override bool Enable()
         {
             base.Enable();
+            _smoothedUntil.Clear();
             // A level stored with the mode wins over the configured one.
             _smoothLevel = _modeRecord.GetParameter(RecordParams.SmoothFilterLevel,
                 ImagePPRes.GetValue("VFusionSmoothFilter", "SmoothLevel", 0));
@@ -44,7 +52,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             if (!PreExecute(dmTimeStamp, out _, out _, getInput))
                 return null;
             // Already smoothed at this level: nothing more to do.
-            if (_inputFrame.ProcessLevel == ProcessLevel)
+            if (_inputFrame.ProcessLevel == ProcessLevel ||
+                _smoothedUntil.TryGetValue(_inputFrame.DataId, out var last) && _inputFrame.FrameTime <= last)
                 return _inputFrame;
 
             var grid = _inputFrame.GridSize;
@@ -67,7 +76,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                     }
                     Marshal.Copy(row, 0, line, rowBytes);
                 }
-                _inputFrame.ProcessLevel = ProcessLevel;
+                _inputFrame.ProcessLevel = Math.Max(ProcessLevel, _inputFrame.ProcessLevel);
+                _smoothedUntil[_inputFrame.DataId] = _inputFrame.FrameTime;
             }
             return _inputFrame;
         }

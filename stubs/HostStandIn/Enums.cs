@@ -2054,7 +2054,6 @@ namespace Alsaren.DataManager.Infrastructure
         ConnOutputItem = 3,
         ConnScrollTimeMotion = 4,
         ConnectedRecord = 5,
-        Debug = 6,
         DebugAlsarenFlags = 7,
         DebugFlag = 8,
         FileStart = 9,
@@ -2065,7 +2064,6 @@ namespace Alsaren.DataManager.Infrastructure
         GeometryChanged = 14,
         GraphicReset = 15,
         InputItem = 16,
-        InterpolateFMethod = 17,
         ModeRecord = 18,
         NoSaveFile = 19,
         ParallelGroup = 20,
@@ -2074,7 +2072,6 @@ namespace Alsaren.DataManager.Infrastructure
         QueueerResultType = 23,
         RenderManager = 24,
         SaveFile = 25,
-        SetVfuTiming = 26,
         SubFilterList = 27,
         ViewPortOrigin = 28,
     }

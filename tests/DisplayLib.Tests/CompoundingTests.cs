@@ -62,16 +62,16 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
-        public void VFusionFilterAveragesTheSteeredFramesOfOneSet()
+        public void VFusionFilterCompoundsTheResampledSmoothedFramesOfOneSet()
         {
-            var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);
+            var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out _);
             host.Mode.SetParameter(RecordParams.LinearScan, true);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.NiddleEnhanceGain, 0.5));
 
             var output = host.Unit.Update(3.0);
 
-            AssertMeanOfSet(frames, output);
+            AssertResampledMean(output, 15, 23);
             Assert.Same(output, host.Mode.ProcessingOutput.GetFrame(new TimeStamp(3)));
         }
 
@@ -86,14 +86,13 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
-        public void OldVFusionFilterAveragesTheSteeredFramesOfOneSet()
+        public void OldVFusionFilterCompoundsTheResampledSmoothedFramesOfOneSet()
         {
-            var host = SteeredSet(Made.Unit<VFusionFilterImplOld>(ProcessUnitNames.VFusionFilter.Name, Shared, Made.OfDepthVersion(20010)), RecordParams.TVFBeamIndex, RecordParams.VFusionValidLines, out var frames);
+            var host = SteeredSet(Made.Unit<VFusionFilterImplOld>(ProcessUnitNames.VFusionFilter.Name, Shared, Made.OfDepthVersion(20010)), RecordParams.TVFBeamIndex, RecordParams.VFusionValidLines, out _);
 
             Assert.True(host.Unit.Initialize());
-            var output = host.Unit.Update(3.0);
 
-            AssertMeanOfSet(frames, output);
+            AssertResampledMean(host.Unit.Update(3.0), 15, 23);
         }
 
         [Fact]
@@ -162,32 +161,37 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
-        public void OTVF1CompoundFilterAveragesTheSubFramesOfAVibratoFrame()
+        public void OTVF1CompoundFilterCompoundsTheResampledSubFramesOfAVibratoFrame()
         {
-            var host = PackedSet(Made.Unit<OTVF1CompoundFilterImpl>(ProcessUnitNames.OTVF1CompoundFilter.Name, Shared), out var input);
+            var host = PackedSet(Made.Unit<OTVF1CompoundFilterImpl>(ProcessUnitNames.OTVF1CompoundFilter.Name, Shared));
             host.Mode.SetParameter(RecordParams.OTVFContrastStrategy, OTVFStrategy.Vibrato);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.UseVFuSmartFocus, true));
 
-            AssertMeanOfPackedSet(input, host.Unit.Update(3.0));
+            // Not smoothed: sample 0 of beam 5 is (0 + 20 + 20 + 1) / 3.
+            AssertResampledMean(host.Unit.Update(3.0), Samples, 13);
         }
 
         [Fact]
         public void OTVFCompoundFiltersStayOffForOtherStrategies()
         {
-            Assert.False(PackedSet(Made.Unit<OTVF1CompoundFilterImpl>(ProcessUnitNames.OTVF1CompoundFilter.Name, Shared), out _).Unit.Initialize());
-            Assert.False(PackedSet(Made.Unit<OTVF2CompoundFilter>(ProcessUnitNames.OTVF2CompoundFilter.Name, Shared), out _).Unit.Initialize());
+            Assert.False(PackedSet(Made.Unit<OTVF1CompoundFilterImpl>(ProcessUnitNames.OTVF1CompoundFilter.Name, Shared)).Unit.Initialize());
+            Assert.False(PackedSet(Made.Unit<OTVF2CompoundFilter>(ProcessUnitNames.OTVF2CompoundFilter.Name, Shared)).Unit.Initialize());
         }
 
         [Fact]
-        public void OTVF2CompoundFilterAveragesTheReprojectedSubFrames()
+        public void OTVF2CompoundFilterCompoundsTheSubFramesReprojectedAlongTheirOtvfTilt()
         {
-            var host = PackedSet(Made.Unit<OTVF2CompoundFilter>(ProcessUnitNames.OTVF2CompoundFilter.Name, Shared), out var input);
+            var host = PackedSet(Made.Unit<OTVF2CompoundFilter>(ProcessUnitNames.OTVF2CompoundFilter.Name, Shared));
             host.Mode.SetParameter(RecordParams.InPlane_TransSp_StrategyOTVF, OTVFStrategy.OTVF2);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.UseVFuSmartFocus, true));
 
-            AssertMeanOfPackedSet(input, host.Unit.Update(3.0));
+            // The transformer's OTVF2 path re-projects along the OTVF tilt, 0 while none is given:
+            // no lateral shift, so beam 8 at depth 4 keeps 200 in both steered frames (OTVF1: 125).
+            var bytes = host.Unit.Update(3.0).ToArray();
+            Assert.Equal((120 + 200 + 200 + 1) / 3, bytes[8 * Samples + 4]);
+            Assert.Equal((120 + 20 + 20 + 1) / 3, bytes[0 * Samples + 4]);
         }
 
         [Fact]
@@ -228,40 +232,27 @@ namespace DisplayLib.Tests
         }
 
         /// <summary>
-        /// One input frame at time 3 holding three steered frames (ids 0, 1, 2 at tilts 0, 0.2,
-        /// -0.2) back to back, every beam valid over its whole length. The host allocates such a
+        /// One input frame at time 3 holding the three steered frames of SteeredData (ids 0, 1, 2
+        /// at tilts 0, 0.2, -0.2 of the linear scan) back to back, every beam valid over its whole
+        /// length. The host allocates such a
         /// frame for its grid times the number of sub-frames.
         /// </summary>
-        private static HostDrive PackedSet(IProcessUnit unit, out byte[] input)
+        private static HostDrive PackedSet(IProcessUnit unit)
         {
-            var host = new HostDrive(unit, ModeType.BMode);
             var tilts = new[] { 0.0, 0.2, -0.2 };
+            var host = LinearScan(unit, tilts.Select((t, id) => (id, t)).ToArray());
             for (int id = 0; id < tilts.Length; id++)
             {
-                host.Mode.GetTotalInputIds().Add(id);
                 host.Mode.SetParameter(id, RecordParams.VFUTiltAngle, tilts[id], TimeStamp.FirstTime);
                 host.Mode.SetParameter(id, RecordParams.OTVF_ValidLengths, Enumerable.Repeat(1.0, Beams).ToArray(), TimeStamp.FirstTime);
                 host.Mode.SetParameter(id, RecordParams.SampleAngles, Enumerable.Repeat(tilts[id], Beams).ToArray(), TimeStamp.FirstTime);
             }
-            input = Enumerable.Range(0, 3 * Beams * Samples).Select(i => (byte)(i * 7 % 251)).ToArray();
+            var input = Enumerable.Range(0, tilts.Length).SelectMany(SteeredData).ToArray();
             var frame = host.PutFrame(3, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, Array.Empty<byte>());
             var buffer = new Alsaren.DataManager.Utilities.NativeArray(input.Length);
             typeof(Frame).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(frame, buffer);
             frame.CopyFrom(input);
             return host;
-        }
-
-        /// <summary>
-        /// The compounded frame (cos 2π keeps the width) starts with the rounded mean of the
-        /// three sub-frames, one byte per sample as the compounding stand-in writes it.
-        /// </summary>
-        private static void AssertMeanOfPackedSet(byte[] input, Frame output)
-        {
-            Assert.NotNull(output);
-            Assert.Equal(new IVector3D(Samples, Beams), output.GridSize);
-            int size = Beams * Samples;
-            var expected = Enumerable.Range(0, size).Select(i => (byte)((input[i] + input[size + i] + input[2 * size + i] + 1) / 3));
-            Assert.Equal(expected, output.ToArray().Take(size));
         }
 
         private static ImagePP SharedImagePP()
@@ -272,40 +263,50 @@ namespace DisplayLib.Tests
         }
 
         /// <summary>
-        /// Three steered frames (data ids 0, 1, 2 at tilts 0, 0.2, -0.2) at times 1, 2 and 3,
-        /// every beam valid over its whole length.
+        /// Three steered frames of SteeredData on the linear scan (data ids 0, 1, 2 at tilts 0,
+        /// 0.2, -0.2) at times 1, 2 and 3, every beam valid over its whole length, smoothed once
+        /// along each vector.
         /// </summary>
         private static HostDrive SteeredSet(IProcessUnit unit, RecordParams angle, RecordParams validLength, out Frame[] frames)
         {
-            var host = new HostDrive(unit, ModeType.BMode);
             var tilts = new[] { 0.0, 0.2, -0.2 };
+            var host = LinearScan(unit, tilts.Select((t, id) => (id, t)).ToArray());
+            host.Mode.SetParameter(RecordParams.SmoothFilterLevel, 1);
             frames = new Frame[tilts.Length];
             for (int id = 0; id < tilts.Length; id++)
             {
-                host.Mode.GetTotalInputIds().Add(id);
                 host.Mode.SetParameter(id, angle, tilts[id], TimeStamp.FirstTime);
                 host.Mode.SetParameter(id, validLength, Enumerable.Repeat(1.0, Beams).ToArray(), TimeStamp.FirstTime);
-                var data = Enumerable.Range(0, Beams * Samples).Select(i => (byte)(i % 200 + 17 * id)).ToArray();
-                frames[id] = host.PutFrame(id + 1, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, data);
+                frames[id] = host.PutFrame(id + 1, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, SteeredData(id));
                 frames[id].DataId = id;
             }
             return host;
         }
 
+        /// <summary>The centre frame (id 0) holds 0 on sample 0 and 120 below; the steered frames 20 on beams 0 to 7 and 200 on beams 8 to 15.</summary>
+        private static byte[] SteeredData(int id)
+        {
+            return Enumerable.Range(0, Beams * Samples)
+                .Select(i => (byte)(id == 0 ? (i % Samples == 0 ? 0 : 120) : (i / Samples < 8 ? 20 : 200))).ToArray();
+        }
+
         /// <summary>
-        /// The output is as wide as cos of the largest slot tilt allows (unused slots hold 6.2832)
-        /// and holds the rounded mean of the inputs.
+        /// The output is width samples wide and holds the rounded mean of the resampled frames of
+        /// SteeredData, one byte per sample as the compounding stand-in writes it. At depth 4 (tan 0.2 = 0.2027) the beams steered by
+        /// +0.2 and -0.2 that pass beam 8 start at 7.19 and 8.81: bilinear in 1/16 steps
+        /// (13 * 20 + 3 * 200) / 16 = 54 and 200, so (120 + 54 + 200 + 1) / 3 = 125 where the
+        /// plain mean is 173. At beam 0 the +0.2 frame has no source (0), the -0.2 one gives
+        /// beam 1 on the margin (20): 47. Sample 0 of the centre smoothed is (0 + 0 + 120 + 2) / 4
+        /// = 30, so beam 5 there holds (30 + 20 + 20 + 1) / 3 = 23 when smoothed.
         /// </summary>
-        private static void AssertMeanOfSet(Frame[] frames, Frame output)
+        private static void AssertResampledMean(Frame output, int width, int beam5Sample0)
         {
             Assert.NotNull(output);
-            int width = (int)(Samples * Math.Cos(6.2832));
             Assert.Equal(new IVector3D(width, Beams), output.GridSize);
-            var inputs = frames.Select(f => f.ToArray()).ToArray();
             var bytes = output.ToArray();
-            for (int b = 0; b < Beams; b++)
-                for (int s = 0; s < width; s++)
-                    Assert.Equal((inputs.Sum(i => i[b * Samples + s]) + 1) / 3, bytes[b * width + s]);
+            Assert.Equal(125, bytes[8 * width + 4]);
+            Assert.Equal(47, bytes[0 * width + 4]);
+            Assert.Equal(beam5Sample0, bytes[5 * width + 0]);
         }
 
         /// <summary>
