@@ -238,7 +238,7 @@ namespace Alsaren.DataManager.Processing
 
         public int Count { get { lock (_frames) return _frames.Count; } }
 
-        public IReadOnlyList<Frame> Frames { get { lock (_frames) return _frames.ToList(); } }
+        public IReadOnlyList<Frame> Frames { get { lock (_frames) return _frames.Where(f => !f.IsDisposed).ToList(); } }
 
         public void Add(Frame frame)
         {
