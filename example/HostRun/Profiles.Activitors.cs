@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices;
+using Alsaren.CustomEventArgs;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
@@ -38,13 +40,40 @@ internal static partial class Profiles
                 unit.SetLinkOptions(new List<ProcessUnitOptions> { ProcessUnitOptions.RealTimeOnly });
                 unit.SetLinkParam(ProcessorCmdEnum.ModeRecord, mode);
             }),
-        // Audio of pulsed-wave Doppler, time lines along the samples (format 0).
-        ["DopAudioPlay"] = new Profile(ModeType.DopplerAudio, Prepare: (record, mode) =>
+        // Audio of pulsed-wave Doppler, time lines along the samples (format 0), as the spectrum
+        // processor writes it: each image a frame of complex floats (the image the real part).
+        ["DopAudioPlay"] = new Profile(ModeType.DopplerAudio, Live: true, Prepare: (record, mode) =>
         {
             mode.SetParameter(RecordParams.AudioDataFormat, "0");
             mode.SetParameter(ParamCategoryEnum.ReceiveCategory, RecordParams.CwDopmode, false);
+            mode.RawInput.SetParameter(RecordParams.RawDataSampleType, (int)SampleTypeEnum.IPP_32f);
+            AsIQ(mode, 8);
+            ((LiveModeRecord)mode).RealtimeProcessing += (sender, message) =>
+            {
+                foreach (var frame in (IList<Frame>)message.Value)
+                    frame.SampleType = SampleTypeEnum.IPP_32f;
+            };
         }),
     };
+
+    /// <summary>What the host does after the last frame, by unit name; given the output file.</summary>
+    private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> Finishes =
+        new Dictionary<string, Action<IProcessUnit, ModeRecord, string>>
+    {
+        // The audio of the frames' time range is stored to <output file>.audio.
+        ["DopAudioPlay"] = (unit, mode, output) =>
+        {
+            var frames = mode.RawInput.GetFrames(new TimeInterval(TimeStamp.FirstTime, TimeStamp.LastTime));
+            var args = new StoreDopplerAudioArgs { StartTime = frames[0].FrameTime, StopTime = frames[^1].FrameTime, FilePath = output + ".audio" };
+            unit.SetParam(mode, RecordParams.StoreDopplerAudio1, args);
+            Console.Error.WriteLine("stored audio {0} s to {1} s in {2}: {3} bytes", args.StartTime, args.StopTime, args.FilePath, File.Exists(args.FilePath) ? new FileInfo(args.FilePath).Length : 0);
+        },
+    };
+
+    public static Action<IProcessUnit, ModeRecord, string> FinishOf(string name)
+    {
+        return Finishes.GetValueOrDefault(name);
+    }
 
     /// <summary>
     /// The front end's part: each 8-bit image handed to the live mode becomes, before the units

@@ -1,7 +1,8 @@
 // The start: does the host's part for one process unit, or for the look-up tables, and no more.
 // HostRun <unit name | lut> <parameters file> <input file> <output file>
 //   parameters file: "RecordParams name = value" or a resource "Group/Name = value", one a line
-//   ('#' starts a comment; "1, 2, 3" is a list of numbers)
+//   ('#' starts a comment; "1, 2, 3" is a list of numbers; "after N: name = value" is set on the
+//   unit after frame N)
 //   input file: one or more binary PGM (P5) images, each a frame of 8-bit samples
 //   output: the output frame raw (<output file>) and as PGM (<output file>.pgm), and one summary line
 using System;
@@ -65,13 +66,14 @@ internal static class Program
         profile.Prepare?.Invoke(record, mode);
         var images = ReadFrames(args[2]);
         unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
+        var renderManager = new RenderManager();
         if (unit is Visualizer)
         {
             var cache = new RenderCache();
             mode.RenderRecord.RenderCaches.Add(cache);
             unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
             unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, cache);
-            unit.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
+            unit.SetLinkParam(ProcessorCmdEnum.RenderManager, renderManager);
             unit.SetViewPort(new IntRect(0, 0, images[0].Width, images[0].Height));
         }
         else
@@ -118,9 +120,13 @@ internal static class Program
                     mode.ProcessingOutput.Add(frame);
                 output = unit.Update(time) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()) ?? output;
             }
+            foreach (var (_, name, value) in AfterFrame.Where(p => p.Frame == i + 1))
+                unit.SetParam(mode, name, value);
         }
+        Profiles.FinishOf(args[0])?.Invoke(unit, mode, args[3]);
 
-        var bitmap = BitmapInfo.Of(unit);
+        // The bitmap the render manager was last given for the unit (EFOV's panorama), else its own.
+        var bitmap = renderManager.Bitmaps.GetValueOrDefault(unit) ?? BitmapInfo.Of(unit);
         if (output != null)
         {
             var bytes = output.ToArray();
@@ -200,6 +206,9 @@ internal static class Program
         return 0;
     }
 
+    /// <summary>The parameters set on the unit after a frame (numbered from 1), in the file's order.</summary>
+    private static readonly List<(int Frame, RecordParams Name, object Value)> AfterFrame = new List<(int, RecordParams, object)>();
+
     private static List<(RecordParams, object)> ReadParameters(string path)
     {
         var result = new List<(RecordParams, object)>();
@@ -207,6 +216,13 @@ internal static class Program
         {
             var line = raw.Split('#')[0].Trim();
             if (line.Length == 0) continue;
+            int after = 0;
+            if (line.StartsWith("after ", StringComparison.Ordinal))
+            {
+                var at = line.Substring(6).Split(':', 2);
+                after = int.Parse(at[0], CultureInfo.InvariantCulture);
+                line = at[1].Trim();
+            }
             var parts = line.Split('=', 2);
             var text = parts[1].Trim();
             var items = text.Split(',').Select(t => t.Trim()).ToArray();
@@ -219,6 +235,8 @@ internal static class Program
             var group = parts[0].Split('/', 2);
             if (group.Length == 2)
                 ResourceManager.SetValue(group[0].Trim(), group[1].Trim(), value);
+            else if (after > 0)
+                AfterFrame.Add((after, Enum.Parse<RecordParams>(parts[0].Trim()), value));
             else
                 result.Add((Enum.Parse<RecordParams>(parts[0].Trim()), value));
         }

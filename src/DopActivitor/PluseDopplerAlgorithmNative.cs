@@ -47,6 +47,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
         private static extern bool PDA_PlayAudio(IntPtr ppHandle, IntPtr audioData, int audioDataLengthAsIpp32fc, bool passThrougAntiAlias); 
 
         [DllImport("libAlsaren_PluseDopplerAlgWrapLib_Native.so")]
+        private static extern bool PDA_StoreAudio(IntPtr ppHandle, IntPtr[] audioData, int[] audioDataLengthAsIpp32Fc, float[] prfs, int arrayLength, string filePath);
+
+        [DllImport("libAlsaren_PluseDopplerAlgWrapLib_Native.so")]
         private static extern bool PDA_GetSpectrum(IntPtr ppHandle, IntPtr addr, out double time);
 
         /// <summary>
@@ -123,8 +126,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
         }
 
         /// <summary>
-        /// Only the listed names are converted. Any other name returns null even when the native
-        /// call succeeds, and so does a failed call or a missing handle.
+        /// Only the listed names are converted; any other name returns the double as read. A failed
+        /// call or a missing handle returns null.
         /// </summary>
         public object GetParameter(RecordParams paramName)
         {
@@ -183,6 +186,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
 
         public void StoreAudio(IntPtr[] audioData, int[] sampleLength, float[] prfs, int frames, string filePath)
         {
+            if (_handle != IntPtr.Zero)
+                PDA_StoreAudio(_handle, audioData, sampleLength, prfs, frames, filePath);
         }
 
         public bool GetSpectrum(IntPtr addr, out double time)

@@ -4,9 +4,13 @@
  * dataVector32, else complex 32-bit samples through dataVector64, vectorSampleIncrement samples
  * apart): its audio is one complex float sample, the sum over the range gate, and its spectrum
  * line holds |I|+|Q| of each range sample (up to 256, saturating at 255); every line is enough
- * for a spectrum line. Playing audio does nothing. The parameters it reports taking are the pulse
- * repetition frequency under the two names the processors read it back by. */
+ * for a spectrum line. Playing audio does nothing. Storing audio writes the complex float samples
+ * it is given to the file, one array after another (sampleLength samples of 8 bytes each: I then Q,
+ * 32-bit floats of the machine's byte order), with no header; the PRFs are not written. The
+ * parameters it reports taking are the pulse repetition frequency under the two names the
+ * processors read it back by. */
 #include <stdint.h>
+#include <stdio.h>
 #include "common.h"
 
 #define MAX_PARAMS 64
@@ -113,6 +117,20 @@ EXPORT void PDA_UpdateDopplerDatas(void *handle, int range_samples, int time_sam
 EXPORT int PDA_PlayAudio(void *handle, const float *audio, int length, int pass_through_anti_alias)
 {
     return 1;
+}
+
+EXPORT int PDA_StoreAudio(void *handle, const float **audio, const int *lengths, const float *prfs, int count,
+                          const char *path)
+{
+    (void)prfs;
+    FILE *f = path ? fopen(path, "wb") : NULL;
+    if (f == NULL)
+        return 0;
+    int ok = 1;
+    for (int k = 0; k < count; k++)
+        if (lengths[k] > 0 && fwrite(audio[k], 8, (size_t)lengths[k], f) != (size_t)lengths[k])
+            ok = 0;
+    return fclose(f) == 0 && ok;
 }
 
 EXPORT int PDA_GetSpectrum(void *handle, uint8_t *addr, double *time)

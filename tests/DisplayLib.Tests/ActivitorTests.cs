@@ -217,8 +217,38 @@ namespace DisplayLib.Tests
             Assert.Null(host.Unit.Update(1.001));
             Assert.Equal(0, host.Mode.ProcessingOutput.Count);
             Assert.Equal(20, host.Mode.GetParameter<int>(RecordParams.Dopamplifier));
-            var store = new StoreDopplerAudioArgs { StartTime = 0, StopTime = 2, FilePath = "audio.wav" };
+        }
+
+        [Fact]
+        public void DopAudioPlayStoresTheAudioOfTheRangeWithSilenceForAGap()
+        {
+            var host = new HostDrive(Made.Unit<DopAudioPlayImpl>(ProcessUnitNames.DopAudioPlay.Name, new ImagePP()), ModeType.DopplerAudio);
+            host.Record.SetParameter(RecordParams.InstanceId, 6000);
+            host.Mode.SetParameter(RecordParams.AudioDataFormat, "0");
+            // 4 samples a frame at 16 Hz: a frame lasts 0.25 s, a gap over 0.625 s is a break.
+            host.Mode.SetParameter(RecordParams.UdPriFrequency, 16d);
+            Assert.True(host.Unit.Initialize());
+            // Audio frames as the spectrum processor writes them: 4 complex floats, sample s of frame k is (10k + s, -s).
+            var times = new[] { 0.25, 0.5, 0.75, 1.5 };
+            for (int k = 0; k < times.Length; k++)
+            {
+                var frame = host.Mode.RawInput.GetFrameBuffer().AllocateFrame(new TimeStamp(times[k]), new IVector3D(4), 8, SampleTypeEnum.IPP_32f);
+                frame.CopyFrom(Enumerable.Range(0, 4).SelectMany(s => new[] { 10f * k + s, -s }).SelectMany(BitConverter.GetBytes).ToArray());
+                host.Mode.RawInput.Add(frame);
+                host.Unit.Update(times[k]);
+            }
+            var file = System.IO.Path.GetTempFileName();
+
+            var store = new StoreDopplerAudioArgs { StartTime = 0.25, StopTime = 1.5, FilePath = file };
             Assert.Equal(ParamResult.SetSuccess, host.Unit.SetParam(host.Mode, RecordParams.StoreDopplerAudio1, store));
+
+            // The first frame only marks the start; frames 1 and 2 follow, then silence up to
+            // (1.5 - 0.25) s x 16 Hz = 20 samples, then frame 3.
+            var bytes = System.IO.File.ReadAllBytes(file);
+            System.IO.File.Delete(file);
+            var samples = Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToSingle(bytes, 4 * i)).ToArray();
+            float[] Frame(int k) => Enumerable.Range(0, 4).SelectMany(s => new[] { 10f * k + s, -s }).ToArray();
+            Assert.Equal(Frame(1).Concat(Frame(2)).Concat(new float[2 * 12]).Concat(Frame(3)), samples);
         }
 
         [Fact]

@@ -109,6 +109,43 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void TFModeDispInEfovReviewsThePanoramaOfTheAcquiredFrames()
+        {
+            var host = new TwoDHost(8, 6);
+            IProcessUnit unit = host.Unit;
+            host.Cache.SetParameter(RecordParams.AQD_MAX_DISTANCE_AND_TIME, new DVector3D(0.04, 1));
+            host.Mode.ProcessingOutput.SetParameter(RecordParams.IMAGE_RAW_DEPTH_OFFSET_START, 0.0);
+            host.Mode.ProcessingOutput.SetParameter(RecordParams.IMAGE_RAW_DEPTH_OFFSET_END, 0.02);
+            Assert.True(unit.Initialize());
+            // Status, review mode, render area 8 x 6, EFOV view port (0, 0, 8, 6): Exit, PreRunning, Acquisition.
+            void Efov(int status, int mode = 0) => unit.SetParam(host.Mode, RecordParams.EFOV_REVIEW_TSMAXVALUES_SETTINGS, new[] { status, mode, 8, 6, 0, 0, 8, 6 });
+            Efov(3);
+            Efov(0);
+            Efov(1);
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
+            unit.Update(10.0);
+            host.PutFrame(20, new IVector3D(3, 4), Ramp().Select(b => (byte)(b + 100)).ToArray());
+            unit.Update(20.0);
+
+            // Review fitted to the view port, drawn with a frame that is not acquired.
+            Efov(2, 1);
+            host.PutFrame(30, new IVector3D(3, 4), Enumerable.Repeat((byte)250, 12).ToArray());
+            unit.Update(30.0);
+
+            // The panorama is the two 8 x 6 images side by side (16 x 6), shown at half size from
+            // row 1: pixel (x, 1 + s) is vector x % 4, sample s of frame x / 4; the rest is black.
+            var bitmap = host.Manager.Bitmaps[host.Unit];
+            Assert.Equal((8, 6), (bitmap.PixelWidth, bitmap.PixelHeight));
+            for (int y = 0; y < 6; y++)
+                for (int x = 0; x < 8; x++)
+                {
+                    int s = y - 1;
+                    byte expected = (byte)(s >= 0 && s < 3 ? 100 * (x / 4) + 10 * (x % 4) + s : 0);
+                    Assert.Equal(expected, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
+                }
+        }
+
+        [Fact]
         public void TFModeDispDrawsTheFlowFrameOverTheTissueFrame()
         {
             var host = new TwoDHost(8, 6, flow: true);

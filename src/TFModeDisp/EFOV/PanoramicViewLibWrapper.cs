@@ -202,8 +202,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
     }
 
     /// <summary>
-    /// GetImage and Initialize throw. On this implementation, geometry goes through the native
-    /// UpdateGeometryInfo import, not Initialize.
+    /// On this implementation, Initialize hands the geometry to the native UpdateGeometryInfo
+    /// import.
     /// </summary>
     internal class PanoramicViewLibNative : IPanoramicViewLib
     {
@@ -245,7 +245,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
 
         public PanoramicImage GetImage()
         {
-            throw new NotImplementedException("TODO, check android PanoramicImage");
+            return GetImage(_libPtr);
         }
 
         public void Stop()
@@ -268,9 +268,23 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
             return ProcessFrame(_libPtr, rgbquad, roiColor);
         }
 
+        /// <summary>
+        /// The frame's size, its depth (from 0, in millimetres) and the screen size as the largest
+        /// image shown.
+        /// </summary>
         public bool Initialize(ImageGeometryInfo geometryDescription)
         {
-            throw new NotImplementedException("LeoReview");
+            var geometryInfo = new GeometryDescription
+            {
+                probeType = geometryDescription.probeType,
+                scaleUnit = ScaleUnit.milliMeter,
+                BitmapWidth = geometryDescription.imageWidth,
+                BitmapHeight = geometryDescription.imageHeigth,
+                DepthEnd = geometryDescription.depth * 10,
+                MaxImageWidth = geometryDescription.screenWidth,
+                MaxImageHeight = geometryDescription.screenHeight
+            };
+            return UpdateGeometryInfo(_libPtr, geometryInfo);
         }
 
         public void GetRoi(out DVector3D topLeft, out DVector3D topRight, out DVector3D bottomLeft, out DVector3D bottomRight)
