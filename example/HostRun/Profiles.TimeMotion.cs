@@ -62,7 +62,7 @@ internal static partial class Profiles
     /// <summary>The start of the unit named (the longest name it starts with), or null.</summary>
     public static Action<IProcessUnit, ModeRecord> StartOf(string name)
     {
-        return TimeMotionStart.Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
+        return TimeMotionStart.Concat(DisplaysStart).Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
             .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
     }
 

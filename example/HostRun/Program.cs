@@ -44,6 +44,7 @@ internal static class Program
         if (args[0] == "lut")
             return WriteTables(record, parameters, args[3]);
 
+        HostServices.Register();
         IProcessUnit unit;
         try
         {
@@ -120,6 +121,7 @@ internal static class Program
             }
         }
 
+        Profiles.FinishOf(args[0])?.Invoke(unit, mode);
         var bitmap = BitmapInfo.Of(unit);
         if (output != null)
         {

@@ -12,8 +12,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
     /// <summary>
     /// The strain-rate profile of a loop: the ROI segments are tracked from frame to frame over
     /// all frames, drift is compensated, velocities, volumes and VVI points are computed for the
-    /// heart cycle the trigger times mark (the whole loop without two triggers), and the result is
-    /// parsed per frame time.
+    /// heart cycle the trigger times mark (the whole loop without two triggers), the radial
+    /// displacement of each segment is freed of drift between the end-diastole frames (the
+    /// triggers), the volumes are corrected by the AI end-systolic volume where the strain AI
+    /// service gives one, and the result is parsed per frame time.
     /// </summary>
     public sealed partial class TFModeDispImpl
     {
@@ -50,6 +52,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             var weights = new float[Math.Max(1, _srParam.pointsNumberPerLayer * 3 * frames.Count)];
             var region = GetCroppedRegion((SrViewType)_srView);
 
+            // The tracked segments own the key nodes that segments points at until the result is parsed.
+            var tracks = new List<CMQLibProxy.SegmentInfos>();
             _srPrevSegmentInfos = _srRoiSegmentInfos;
             fixed (float* weights0 = weights)
             {
@@ -57,16 +61,23 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 {
                     if (!DealTwoFrame(frames[i], frames[i - 1], imageSize, viewPort, graphTransform, out var tracked, weights0, region))
                         return null;
+                    tracks.Add(tracked);
                     Array.Copy(tracked.InnerArray, 0, segments, i * _srSegCount, _srSegCount);
                 }
             }
 
-            var volumeInfos = new CMQLibProxy.SimpsonVolumeInfo[frames.Count];
+            using var volumeInfos = new CMQLibProxy.SimpsonVolumeInfos(frames.Count);
             var vviPoints = CreateVviPoints(stop - start);
             float fps = _srParam.frameTime > 0 ? 1 / _srParam.frameTime : 0;
+            // End diastole at each trigger frame, else at the first frame.
+            var edFrames = cycles.Count >= 2 ? cycles.ToArray() : new[] { start };
+            var displacement = new float[frames.Count];
+            var velocity = new float[frames.Count];
             fixed (SegmentInfo* all = segments)
-            fixed (CMQLibProxy.SimpsonVolumeInfo* volumes = volumeInfos)
+            fixed (CMQLibProxy.SimpsonVolumeInfo* volumes = volumeInfos.InnerArray)
             fixed (VecPoint* vvi = vviPoints)
+            fixed (float* dispGlobal = displacement)
+            fixed (float* velGlobal = velocity)
             {
                 var cycle = all + start * _srSegCount;
                 _srCmqLibProxy.DriftsCompensation(cycle, stop - start + 1, _srSegCount, roi);
@@ -74,26 +85,27 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     return null;
                 _srCmqLibProxy.CalcVolumeInfos(cycle, roi, ref _srParam, volumes + start);
                 if (vet)
-                {
-                    var edFrames = cycles.Count >= 2 ? cycles.Select(c => c - start).ToArray() : new[] { 0 };
-                    _srCmqLibProxy.CalcVelocityVet(cycle, _srParam, edFrames, edFrames.Length, fps);
-                }
+                    _srCmqLibProxy.CalcVelocityVet(cycle, _srParam, edFrames.Select(c => c - start).ToArray(), edFrames.Length, fps);
                 else
-                {
-                    var displacement = new float[stop - start + 1];
-                    var velocity = new float[stop - start + 1];
-                    fixed (float* dispGlobal = displacement)
-                    fixed (float* velGlobal = velocity)
-                    {
-                        _srCmqLibProxy.CalcVelocityHuman(cycle, _srParam, fps, dispGlobal, velGlobal);
-                    }
-                }
+                    _srCmqLibProxy.CalcVelocityHuman(cycle, _srParam, fps, dispGlobal + start, velGlobal + start);
                 if (_srParam.supportVvi && vviPoints.Length > 0)
                     _srCmqLibProxy.CalcVvi(cycle, vvi, _srParam);
             }
+            CalcRvDispAndVel(segments, edFrames, frames.Count, fps, _srSegCount);
+
+            if (_strainAiService != null && CanProcessEsv)
+            {
+                // End systole: the frame of least volume in the cycle.
+                int esvIndex = Enumerable.Range(start, stop - start + 1).MinBy(i => volumeInfos[i].Volume);
+                var esv = CalculateEdvOrEsvByAi(frames[esvIndex].Item1, imageSize, viewPort, graphTransform, _srParam.cmPerPixel, SrVolumeType.Esv);
+                CorrectVolumesByEsv(volumeInfos.InnerArray, esv, esvIndex, start, stop, _srParam.cmPerPixel, frames.Count);
+            }
 
             var times = frames.Select(tuple => tuple.Item2.Time).ToList();
-            return ParseToSrTrackingResult(times, segments, _srSegCount, viewPort, start, stop, volumeInfos, vviPoints, fps);
+            var result = ParseToSrTrackingResult(times, segments, _srSegCount, viewPort, start, stop, volumeInfos.InnerArray, vviPoints, fps);
+            _srPrevSegmentInfos = _srRoiSegmentInfos;
+            tracks.ForEach(track => track.Dispose());
+            return result;
         }
     }
 }

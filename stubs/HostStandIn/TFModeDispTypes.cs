@@ -18,7 +18,7 @@ namespace Alsaren.DataTypes
     public enum SrSpeciesType { Unspecified }
 
 
-    public enum SrVolumeType { }
+    public enum SrVolumeType { Esv }
 
     /// <summary>A point of the cardiac tracking, in pixels or normalised to the view port.</summary>
     [StructLayout(LayoutKind.Sequential)]
@@ -165,11 +165,13 @@ namespace Alsaren.DataTypes
 
     public partial class PlaneResult { }
 
-    /// <summary>A Simpson volume: its layers' diameters, length, area, volume and its change.</summary>
+    /// <summary>A Simpson volume: its layers' diameters, length, area, volume and its change (a block of fixed size).</summary>
+    [StructLayout(LayoutKind.Sequential)]
     public partial class SrSimpsonVolumeInfo
     {
         public const int MaxLayers = 20;
 
+        [field: MarshalAs(UnmanagedType.ByValArray, SizeConst = MaxLayers)]
         public float[] LayerDiameters { get; private set; }
 
         public float Length { get; set; }
