@@ -72,7 +72,7 @@ internal static partial class Profiles
 
     public static Action<IProcessUnit, ModeRecord, string> FinishOf(string name)
     {
-        return Finishes.GetValueOrDefault(name);
+        return Finishes.GetValueOrDefault(name) ?? FeatureFinishOf(name);
     }
 
     /// <summary>

@@ -45,6 +45,7 @@ internal static class Program
         if (args[0] == "lut")
             return WriteTables(record, parameters, args[3]);
 
+        HostServices.Register();
         IProcessUnit unit;
         try
         {
