@@ -43,6 +43,27 @@ namespace DisplayLib.Tests
         }
     
         [Fact]
+        public void SavedGrayMapOfAReviewedRecordIsTheTissueTable()
+        {
+            // 256 RGB triples, an inverted gray map: entry i is 255 - i.
+            var saved = new byte[3 * 256];
+            for (int i = 0; i < saved.Length; i++)
+                saved[i] = (byte)(255 - i / 3);
+            var record = new Record();
+            record.SetParameter(RecordParams.RsvTissueColorTable, saved);
+            var lut = CreateTables(record, CDE_DataType.All);
+            lut.Initialize();
+
+            Assert.True(lut.GetTable(CodeTableEnum.TISSUE, out ColorTable table));
+            IValueAccessor<uint> entries = table;
+            for (int i = 0; i < 256; i++)
+            {
+                uint v = (uint)(255 - i);
+                Assert.Equal(v | v << 8 | v << 16, entries[i] & 0xFFFFFF);
+            }
+        }
+
+        [Fact]
         public void TfaTissueTableHoldsThePeakOnceACaptureTimeIsSet()
         {
             var record = new Record();
