@@ -64,6 +64,28 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void EngineParametersOfEveryKindAreReadUnderAKnownMode()
+        {
+            var errors = new System.Collections.Generic.List<string>();
+            System.Action<System.Diagnostics.TraceLevel, string> listener = (level, text) => { if (level == System.Diagnostics.TraceLevel.Error) errors.Add(text); };
+            Logger.LineWritten += listener;
+            try
+            {
+                var lut = CreateTables(new Record(), CDE_DataType.All);
+                lut.Initialize();
+                lut.SetParameterId(CodeCommandEnum.HARMONICCOLORMAP_CODE, "Map1", CDE_DataType.All);
+                lut.SetParameterId(CodeCommandEnum.DOPPLERCOLORMAP_CODE, "Map2", CDE_DataType.All);
+                lut.GetTable(CodeTableEnum.TEXT, out ColorTable _);
+            }
+            finally
+            {
+                Logger.LineWritten -= listener;
+            }
+
+            Assert.DoesNotContain(errors, line => line.Contains("unknown or illegal mode"));
+        }
+
+        [Fact]
         public void TfaTissueTableHoldsThePeakOnceACaptureTimeIsSet()
         {
             var record = new Record();
