@@ -129,8 +129,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowActivitor
 
         protected override ProcessMgr.ParamResult SetDmrParamImpl(DataModelBase dmObj, RecordParams name, object param)
         {
-            // Every parameter goes to the engine, which keeps those it knows.
-            return _flowAlgorithm.SetParameter(name, param) ? ProcessMgr.ParamResult.OK : ProcessMgr.ParamResult.NotSupported;
+            // Every parameter goes to the engine, which keeps those it knows; as for the Doppler
+            // activitors, that does not make it the unit's own, and the unit takes none itself.
+            _flowAlgorithm.SetParameter(name, param);
+            return ProcessMgr.ParamResult.NotSupported;
         }
     }
 }

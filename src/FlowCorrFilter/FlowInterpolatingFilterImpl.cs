@@ -10,10 +10,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 	/// <summary>
 	/// Beam interpolation of colour flow frames: between each two neighbouring beams it inserts
 	/// factor - 1 beams blended linearly from them (rounded), so a frame of n beams becomes one of
-	/// (n - 1) * factor + 1. Samples are read as unsigned numbers of the frame's sample size (1 or
-	/// 2 bytes). The factor comes from the image resource ("FlowInterpolation" with the mode
-	/// suffix, tag "BeamFactor", default 2, at least 1); with ImageInterpolation off (it is on by
-	/// default) frames pass through with their grid.
+	/// (n - 1) * factor + 1. Samples (1 or 2 bytes) are read as k3Qk: the power (high byte) and the
+	/// signed velocity (low byte) are blended apart; the output is k3Qk. The factor comes from the
+	/// image resource ("FlowInterpolation" with the mode suffix, tag "BeamFactor", default 2, at
+	/// least 1); with ImageInterpolation off (it is on by default) frames pass through with their
+	/// grid.
 	/// </summary>
 	internal sealed class FlowInterpolatingFilterImpl : Filter
 	{
@@ -66,7 +67,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 			var grid = input.GridSize;
 			int factor = _enable && grid.Y > 1 ? _factor : 1;
 			var outputGrid = new IVector3D(grid.X, (grid.Y - 1) * factor + 1, grid.Z);
-			var outputFrame = SetupOutputFrame(input.FrameTime, outputGrid, input.SampleType);
+			var outputFrame = SetupOutputFrame(input.FrameTime, outputGrid, _outputSampleType);
 			if (outputFrame == null)
 				return null;
 
@@ -82,11 +83,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 				{
 					int va = wide ? ((ushort*)a)[s] : a[s];
 					int vc = wide ? ((ushort*)c)[s] : c[s];
-					int v = (int)Math.Round(va + (vc - va) * (double)step / factor, MidpointRounding.AwayFromZero);
-					if (wide)
-						((ushort*)o)[s] = (ushort)v;
-					else
-						o[s] = (byte)v;
+					int power = (int)Math.Round((va >> 8) + ((vc >> 8) - (va >> 8)) * (double)step / factor, MidpointRounding.AwayFromZero);
+					int velocity = (int)Math.Round((sbyte)va + ((sbyte)vc - (sbyte)va) * (double)step / factor, MidpointRounding.AwayFromZero);
+					((ushort*)o)[s] = (ushort)(power << 8 | (byte)velocity);
 				}
 			}
 

@@ -146,7 +146,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.URM
         private unsafe void Accumulate(List<(int X, int Y)> bubbles, TimeStamp time)
         {
             var density = (float*)_density.Start;
-            double dt = _hasLast ? (double)(time - _lastTime) / 1000.0 : 0;
+            double dt = _hasLast ? time - _lastTime : 0;
             double pixelX = _modeRecord.GetParameter(RecordParams.HorzLatPixelSize, 1.0);
             double pixelY = _modeRecord.GetParameter(RecordParams.VertAxialPixelSize, 1.0);
             double link = LinkDistance;

@@ -130,7 +130,8 @@ namespace DisplayLib.Tests
             var host = new ActivitorHost(Made.Unit<FlowActivitorImpl>(ProcessUnitNames.FlowActivitor.Name, new ImagePP()), ModeType.Flow2D);
             host.Mode.SetParameter(RecordParams.Processing_SizeOfPacket, 2);
             Assert.True(host.Unit.Initialize());
-            Assert.Equal(ParamResult.OK, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 3));
+            // The engine is handed the parameter, but it is not the unit's own.
+            Assert.Equal(ParamResult.NotSupported, host.Unit.SetParam(host.Mode, RecordParams.FlowBaseline, 3));
             // Two vectors of an ensemble of two runs of three samples each.
             var iq = IQ(1, 0, 2, 0, 0, 3, 3, 0, 0, 0, 4, 0).Concat(IQ(Enumerable.Repeat(2f, 12).ToArray())).ToArray();
 

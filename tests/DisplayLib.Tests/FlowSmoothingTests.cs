@@ -53,12 +53,14 @@ namespace DisplayLib.Tests
             imagePP.SetValue("FlowInterpolationFlow2D", "BeamFactor", 3);
             var host = new HostDrive(Made.Unit<FlowInterpolatingFilterImpl>(ProcessUnitNames.FlowInterpolatingFilter.Name, imagePP), ModeType.Flow2D);
             Assert.True(host.Unit.Initialize());
-            host.PutFrame(1, new IVector3D(1, 2), SampleTypeEnum.k3Qk, Words(300, 600));
+            // Power in the high byte, signed velocity in the low byte: 0x40 at -1 to 0x70 at +5.
+            host.PutFrame(1, new IVector3D(1, 2), SampleTypeEnum.k3Qk, Words(0x40FF, 0x7005));
 
             var output = host.Unit.Update(1.0);
 
-            Assert.Equal(new IVector3D(1, 4), output.GridSize);
-            Assert.Equal(Words(300, 400, 500, 600), output.ToArray().Take(8).ToArray());
+            // Thirds of the way: power 0x50, 0x60; velocity +1, +3.
+            Assert.Equal((new IVector3D(1, 4), SampleTypeEnum.k3Qk), (output.GridSize, output.SampleType));
+            Assert.Equal(Words(0x40FF, 0x5001, 0x6003, 0x7005), output.ToArray().Take(8).ToArray());
         }
 
         [Fact]

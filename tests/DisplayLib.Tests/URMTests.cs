@@ -28,17 +28,17 @@ namespace DisplayLib.Tests
             return data;
         }
 
-        /// <summary>The URM filter on 0.1 mm pixels given a bubble at (2, 1), then 10 ms later at (4, 1) (vector, sample).</summary>
+        /// <summary>The URM filter on 0.1 mm pixels given a bubble at (2, 1), then 0.01 s later at (4, 1) (vector, sample).</summary>
         private static (HostDrive Host, Frame Output) FilterTwoFrames()
         {
             var host = new HostDrive(Made.Unit<URMFilter>(ProcessUnitNames.URMFilter.Name, new ImagePP()), ModeType.URM);
             Assert.True(host.Unit.Initialize());
             host.Mode.SetParameter(RecordParams.HorzLatPixelSize, 0.1);
             host.Mode.SetParameter(RecordParams.VertAxialPixelSize, 0.1);
-            host.PutFrame(10, new IVector3D(3, 6), SampleTypeEnum.Byte, Bubble(2));
-            host.Unit.Update(10.0);
-            host.PutFrame(20, new IVector3D(3, 6), SampleTypeEnum.Byte, Bubble(4));
-            return (host, host.Unit.Update(20.0));
+            host.PutFrame(0.01, new IVector3D(3, 6), SampleTypeEnum.Byte, Bubble(2));
+            host.Unit.Update(0.01);
+            host.PutFrame(0.02, new IVector3D(3, 6), SampleTypeEnum.Byte, Bubble(4));
+            return (host, host.Unit.Update(0.02));
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace DisplayLib.Tests
             unit.SetViewPort(new IntRect(0, 0, 6, 3));
             Assert.True(unit.Initialize());
             unit.SetParam(urm.Mode, RecordParams.UrmShowType, showType);
-            unit.Update(20.0);
+            unit.Update(0.02);
             return display;
         }
 
@@ -97,7 +97,7 @@ namespace DisplayLib.Tests
             Assert.Equal(6, record.GetParameter<int>(URMParams.Width));
             expected = new byte[6 * 3];
             expected[6 + 2] = expected[6 + 4] = 1;
-            // Two pixels of 0.1 mm in 10 ms: 20 mm/s, moving sideways (angle 0, no depth direction).
+            // Two pixels of 0.1 mm in 0.01 s: 20 mm/s, moving sideways (angle 0, no depth direction).
             var velocity = new float[18];
             Marshal.Copy(record.GetParameter<RecordNativeArray>(URMParams.VelData).Start, velocity, 0, 18);
             Assert.Equal(20f, velocity[6 + 4], 3);
