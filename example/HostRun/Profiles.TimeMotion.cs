@@ -50,6 +50,20 @@ internal static partial class Profiles
         },
     };
 
+    /// <summary>What the host does for a sweeping display before each Update, at the frame's time.</summary>
+    private static readonly Dictionary<string, Action<ModeRecord, double>> TimeMotionFrame = new Dictionary<string, Action<ModeRecord, double>>
+    {
+        // The screen interval moves on with the frames: it ends at the frame's time.
+        ["DopTraceDisp"] = (m, time) => m.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, time)),
+    };
+
+    /// <summary>What the host does before each Update of the unit named (the longest name it starts with), or null.</summary>
+    public static Action<ModeRecord, double> BeforeUpdateOf(string name)
+    {
+        return TimeMotionFrame.Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
+            .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
+    }
+
     /// <summary>Writes the points of a trace the unit gives, as the host would draw them.</summary>
     private static void Show(IProcessUnit unit, ModeRecord mode, string what, RecordParams name)
     {

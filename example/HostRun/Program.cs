@@ -82,6 +82,7 @@ internal static class Program
         for (int i = 0; i < images.Count; i++)
         {
             double time = (i + 1) * FrameInterval;
+            Profiles.BeforeUpdateOf(args[0])?.Invoke(mode, time);
             // A 3D acquisition's images hold its planes one below the other.
             int planes = Math.Max(1, mode.GetParameter(RecordParams.ThreeDImageCount, 1));
             var grid = new IVector3D(images[i].Width, images[i].Height / planes, planes);

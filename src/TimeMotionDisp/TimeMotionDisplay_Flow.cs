@@ -229,6 +229,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 				// least the same time span as the tissue lines.
 				double endTime = Math.Max(tissueData.Times[tissueData.Times.Length - 1], dataMgrEndTime);
 				var frames = InputProcessCaches[1].GetFrames(new TimeInterval(dataMgrStartTime, endTime));
+				if (frames.Length == 0)
+				{
+					return false;
+				}
 
 				var timePoints = frames
 					.Select(x => x.FrameTime.Time)

@@ -429,7 +429,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TraceDisp
             // drawn from pixel 0 after the calculator moves to the next sweep.
             if (reinit)
             {
-                Debug.Assert(timeIncrement == ViewPortWidth());
+                Debug.Assert(timeIncrement < ViewPortWidth());
                 intervalEnd = PixelToTime(ViewPortWidth() - 1);
             }
 
@@ -445,7 +445,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TraceDisp
 
             if (reinit)
             {
-                Debug.Assert(timeIncrement == ViewPortWidth());
+                Debug.Assert(timeIncrement < ViewPortWidth());
                 TimeMotionPixelCalculater.MoveToRightEdge();
             }
 

@@ -2485,7 +2485,7 @@ namespace ProcessMgr
         NotSupportedMode = 31,
         NotSupportedParam = ParamNotFound,
         OK = 33,
-        Ok = 34,
+        Ok = Success,
         OnlyAfterInit = 35,
         PARAM_NOT_SUPPORT = 36,
         ParamInvalid = -16,

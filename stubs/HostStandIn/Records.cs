@@ -258,12 +258,13 @@ namespace Alsaren.DataManager.Processing
             }
         }
 
-        /// <summary>The last frame at or before the time, or null.</summary>
+        /// <summary>The last frame at or before the time, added or allocated from its frame buffer, or null.</summary>
         public Frame GetFrame(TimeStamp time)
         {
             lock (_frames)
             {
-                return _frames.LastOrDefault(f => f.FrameTime <= time && !f.IsDisposed);
+                return _frames.Union(_frameBuffer.LiveFrames()).OrderBy(f => f.FrameTime)
+                    .LastOrDefault(f => f.FrameTime <= time && !f.IsDisposed);
             }
         }
 

@@ -22,16 +22,10 @@ namespace DisplayLib.Tests
             return line;
         }
 
-        private static DisplayDrive LiveTrace(System.Func<int, int> flowBins, int lines)
+        private static DisplayDrive LiveTrace(System.Func<int, int> flowBins, int lines, bool movingAverage = true)
         {
-            var host = new DisplayDrive(Made.Unit<DopTraceDispImpl>(ProcessUnitNames.DopTraceDisp.Name + "0", new ImagePP()), ModeType.Doppler, 100, 64);
-            var dopDisp = new RenderCache { Description = "DopDisp", Index = 0 };
-            dopDisp.SetParameter(RecordParams.Baseline, 0.5);
-            dopDisp.SetParameter(RecordParams.GeomIntervalEnum, new TimeInterval(-0.63, 0.63));
-            host.Mode.RenderRecord.RenderCaches.Add(dopDisp);
-            Assert.True(host.Unit.Initialize());
-            host.Unit.SetRunMode(RunModeEnum.Live);
-            host.Unit.SetParam(host.Mode, RecordParams.DopTraceEnable, true);
+            var host = TraceHost();
+            host.Unit.SetParam(host.Mode, RecordParams.DopTraceEnableMAFilter, movingAverage);
             // One spectrum in the middle of each pixel (4 s over 100 pixels).
             for (var i = 0; i < lines; i++)
             {
@@ -43,11 +37,25 @@ namespace DisplayLib.Tests
             return host;
         }
 
+        private static DisplayDrive TraceHost()
+        {
+            var host = new DisplayDrive(Made.Unit<DopTraceDispImpl>(ProcessUnitNames.DopTraceDisp.Name + "0", new ImagePP()), ModeType.Doppler, 100, 64);
+            var dopDisp = new RenderCache { Description = "DopDisp", Index = 0 };
+            dopDisp.SetParameter(RecordParams.Baseline, 0.5);
+            dopDisp.SetParameter(RecordParams.GeomIntervalEnum, new TimeInterval(-0.63, 0.63));
+            host.Mode.RenderRecord.RenderCaches.Add(dopDisp);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            host.Unit.SetParam(host.Mode, RecordParams.DopTraceEnable, true);
+            return host;
+        }
+
         [Fact]
         public void DopTraceDispFindsTheStartOfEachSystole()
         {
-            // Beats every 0.8 s (20 pixels): 6 pixels of systole rising to 24 bins, then 4 bins.
-            var host = LiveTrace(i => i % 20 < 6 ? 24 - 3 * System.Math.Abs(i % 20 - 3) : 4, 95);
+            // Beats every 0.8 s (20 pixels): 6 pixels of systole rising to 24 bins, then 4 bins;
+            // the trace as traced, without the moving average.
+            var host = LiveTrace(i => i % 20 < 6 ? 24 - 3 * System.Math.Abs(i % 20 - 3) : 4, 95, false);
 
             // After the max and mean lines: the systole starts, then the peaks, then the region traced.
             var line = (DVector3D[])host.Get(RecordParams.DopTraceEvenLine0);
@@ -55,6 +63,40 @@ namespace DisplayLib.Tests
             Assert.Equal((4, 4, 1), ((int)line[1].X, (int)line[1].Y, (int)line[1].Z));
             Assert.Equal(new[] { 20, 40, 60, 80, 23, 43, 63, 83 }, events.Take(8).Select(p => (int)p.X));
             Assert.Equal((0, 99), ((int)events[8].X, (int)events[8].Y));
+        }
+
+        [Fact]
+        public void DopTraceDispTracesEachFrameAsTheScreenIntervalMovesOn()
+        {
+            var host = TraceHost();
+            // Rows above the baseline (row 31 of 63, 0.02 a row from 0.63 down; values are velocity x 100).
+            int RowsAbove(DVector3D p) => 31 - (int)System.Math.Round((0.63 - p.Y / 100) / 0.02);
+            for (var i = 0; i < 12; i++)
+            {
+                // The host moves the screen interval on to end at each frame's time before its update.
+                var time = 0.02 + i * 0.04;
+                host.Mode.RawInput.CreateFrame(new TimeStamp(time), new IVector3D(64, 1), SampleTypeEnum.Byte).CopyFrom(Spectrum(20));
+                host.Mode.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, time));
+                host.Unit.Update(time);
+
+                // The frame's pixel shows the peak at the edge of its 20 flow bins; two pixels on, nothing yet.
+                var line = (DVector3D[])host.Get(RecordParams.DopTraceEvenLine0);
+                var pixel = (int)(time / 0.04);
+                Assert.Equal(19, RowsAbove(line[2 + pixel]));
+                Assert.Equal(0, RowsAbove(line[4 + pixel]));
+            }
+        }
+
+        [Fact]
+        public void TheMovingAverageSmoothsAStepOfTheTrace()
+        {
+            // The peak steps from 4 bins (row 28 from the top, 0.07) to 24 bins (row 8, 0.47) at
+            // pixel 26. At a 4 s sweep the average runs over 3 rows, the sum giving up rows already
+            // averaged: pixel 25 (28+28+8)/3 = 21, then 44/3 = 14, 31/3 = 10, 25/3 = 8, 23/3 = 7, 7, 8.
+            var host = LiveTrace(i => i < 25 ? 4 : 24, 50);
+
+            var line = (DVector3D[])host.Get(RecordParams.DopTraceEvenLine0);
+            Assert.Equal(new[] { 7, 21, 35, 43, 47, 49, 49, 47 }, line.Skip(2 + 24).Take(8).Select(p => (int)System.Math.Round(p.Y)));
         }
 
         [Fact]

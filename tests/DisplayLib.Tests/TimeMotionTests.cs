@@ -123,6 +123,42 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void FlowMamModeDispSkipsTheSegmentsThatHoldNoFlowFrame()
+        {
+            var host = new DisplayDrive(Made.Unit<FlowMAMDisplayImpl>(ProcessUnitNames.FlowMAMModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
+            var tissue = new ModeRecord(ModeType.Tissue2D);
+            var flow = new ModeRecord(ModeType.Flow2D);
+            host.Record.ModeRecords.Add(tissue);
+            host.Record.ModeRecords.Add(flow);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.FlowMAM));
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
+            var line = Enumerable.Range(0, 64).Select(r => new DVector3D(r, 3)).ToArray();
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints, line);
+            host.Unit.SetParam(host.Mode, RecordParams.MamPoints2, line);
+            host.Unit.SetParam(host.Mode, RecordParams.FlowMAMPoints, line);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+            for (var i = 0; i < 50; i++)
+            {
+                var time = new TimeStamp(0.02 + i * 0.04);
+                tissue.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte).CopyFrom(Enumerable.Repeat((byte)(2 * i + 10), 64 * 16).ToArray());
+                // Flow frames (no flow in them) with frames 0-24 and 40-49, none between.
+                if (i < 25 || i >= 40)
+                    flow.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte2422);
+                host.Unit.Update(time.Time);
+            }
+
+            // The tissue line shows in gray (no flow covers it) where flow frames are; the segments
+            // between, with no flow frame, are skipped and stay black; drawing goes on after them.
+            foreach (var x in Enumerable.Range(1, 24).Concat(Enumerable.Range(41, 9)))
+                Assert.InRange((int)(Column(host.Unit, x, 64)[5] & 0xFF), 2 * x + 8, 2 * x + 10);
+            for (var x = 26; x < 40; x++)
+                Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(0u, p & 0xFFFFFF));
+        }
+
+        [Fact]
         public void DopDispOfChannelOneSweepsTheSecondDopplerModesSpectra()
         {
             var unit = Made.Unit<DopDispImpl>(ProcessUnitNames.DopDisp.Name + "1", new ImagePP());

@@ -48,6 +48,30 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void TraceDispSweepsOnPastTheRightEdge()
+        {
+            var (host, ecg) = LiveTrace();
+            // Sample i at 0.02 + 0.04 i up to 5 s; the first update sweeps to 2 s, the second past 4 s.
+            for (var i = 0; i < 125; i++)
+                ecg.AddSample(0.02 + i * 0.04, new TraceDataInfo(i * 8 - 500, 0, 0));
+            host.Mode.SetParameter(RecordParams.LastTimeStamp, 2.0);
+            host.Unit.Update(2.0);
+            host.Mode.SetParameter(RecordParams.LastTimeStamp, 5.0);
+
+            host.Unit.Update(5.0);
+
+            // Pixel p shows the last sample before its time, the first pixel of a pass its first
+            // sample: 4 s to 5 s on pixels 0..25 of the next sweep, 2 s to 4 s still on 50..99.
+            var entry = new ECGTraceEntry(ecg);
+            var points = (List<DPoint>)host.Get(RecordParams.EcgTracePoints);
+            for (var p = 0; p <= 25; p++)
+                Assert.Equal(entry.ValueToDisplay(System.Math.Max(100, 99 + p) * 8 - 500), points[p].Y, 9);
+            for (var p = 51; p < 100; p++)
+                Assert.Equal(entry.ValueToDisplay((p - 1) * 8 - 500), points[p].Y, 9);
+            Assert.Equal(25, host.Get(RecordParams.BoldPosition));
+        }
+
+        [Fact]
         public void SamplesFoldedIntoOnePixelKeepTheLargerMagnitude()
         {
             var (host, ecg) = LiveTrace();
