@@ -156,6 +156,8 @@ namespace DisplayLib.Tests
                 Assert.InRange((int)(Column(host.Unit, x, 64)[5] & 0xFF), 2 * x + 8, 2 * x + 10);
             for (var x = 26; x < 40; x++)
                 Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(0u, p & 0xFFFFFF));
+            // Each of the 35 flow frames is copied once into the FlowMAM mode's raw input.
+            Assert.Equal(35, host.Record.ModeRecords[3].RawInput.GetFrameBuffer().TotalFrames());
         }
 
         [Fact]
