@@ -16,6 +16,9 @@ internal static partial class Profiles
     /// <summary>The tilts (radians) of the steered acquisitions, by data id.</summary>
     private static readonly double[] Tilts = { 0.0, 0.2, -0.2 };
 
+    /// <summary>The OTVF tilts (radians) along which OTVF2 re-projects its sub-frames, by data id.</summary>
+    private static readonly double[] OtvfTilts = { 0.0, Math.Atan(0.5), -Math.Atan(0.5) };
+
     /// <summary>
     /// The compounding units, the IQ interpolator and the URM filter. The VFU transformer and
     /// VFusion work on the raw input cache and tell the steered frames apart by their data ids,
@@ -62,7 +65,7 @@ internal static partial class Profiles
         // Bubble images of a URM acquisition.
         ["URMFilter"] = new Profile(ModeType.URM, SampleTypeEnum.Byte),
         ["OTVF1CompoundFilter"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Live: true, Prepare: PackedSet),
-        ["OTVF2CompoundFilter"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Live: true, Prepare: PackedSet),
+        ["OTVF2CompoundFilter"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Live: true, Prepare: OtvfSet),
     };
 
     /// <summary>
@@ -115,6 +118,33 @@ internal static partial class Profiles
             mode.SetParameter(id, RecordParams.ProbeOpeningDeg, Tilts[id], TimeStamp.FirstTime);
             mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, SteeredBeams).Select(b => (double)b).ToArray(), TimeStamp.FirstTime);
         }
+        PackFrames(mode);
+    }
+
+    /// <summary>
+    /// The packed set of PackedSet for OTVF2 (AdvC, one OTVF slot per data id, as the parameters
+    /// file sets): the transformer re-projects sub-frame i along OTVF tilt i, the steered ones
+    /// shifted 0.5 mm. Its shift values (0.5 for the steered ids, 0 for the centre) each name a
+    /// block of the beam positions, both blocks the beams 1 mm apart.
+    /// </summary>
+    private static void OtvfSet(Record record, ModeRecord mode)
+    {
+        for (int id = 0; id < OtvfTilts.Length; id++)
+        {
+            mode.GetTotalInputIds().Add(id);
+            mode.SetParameter(id, RecordParams.OTVF_ValidLengths, Enumerable.Repeat(1.0, SteeredBeams).ToArray(), TimeStamp.FirstTime);
+            mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, 2 * SteeredBeams).Select(b => (double)(b % SteeredBeams)).ToArray(), TimeStamp.FirstTime);
+        }
+        mode.SetParameter(RecordParams.otvfTiltValues, OtvfTilts);
+        mode.SetParameter(RecordParams.otvfPhaseOffSet, new[] { 0.5 });
+        mode.SetParameter(RecordParams.adaptiveVFusionOccurRecordFrequency, OtvfTilts);
+        mode.SetParameter(RecordParams.adaptiveVFusionOtvfRecordFrequency, new[] { 0.5, 0.0 });
+        PackFrames(mode);
+    }
+
+    /// <summary>The host hands on each input image, the sub-frames one below the other, as one packed frame.</summary>
+    private static void PackFrames(ModeRecord mode)
+    {
         ((LiveModeRecord)mode).RealtimeProcessing += (sender, message) =>
         {
             var packed = new NotificationList<Frame>();

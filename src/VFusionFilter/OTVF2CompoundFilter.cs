@@ -17,7 +17,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
     /// Second-generation voxel (OTVF) compounding. Like OTVF1CompoundFilterImpl it splits the input
     /// frame into its steered sub-frames, runs each through the VFU transformer and compounds them
     /// into one output frame; it runs for the OTVF2 re-projection strategy, where the transformer
-    /// re-projects every sub-frame along its OTVF tilt and offset.
+    /// re-projects every sub-frame along its OTVF tilt and offset (otvfTiltValues, otvfPhaseOffSet).
     /// </summary>
     internal sealed class OTVF2CompoundFilter : Filter
     {
@@ -34,6 +34,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
         string _vfuType;
         bool _initProcessing;
         IVFusionAlgorithm _vfuAlg;
+        readonly VFusionInterpFProcessorImpl _transformer;
 
         public OTVF2CompoundFilter(ImagePP imagePp)
             : base(imagePp)
@@ -46,9 +47,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             _lastInputGridSize = IVector3D.Zero;
             // The transformer is the only sub-filter; InitializeInputFrames runs it on every
             // sub-frame, which comes at level 0.
-            var transformer = new VFusionInterpFProcessorImpl(ImagePPRes);
-            transformer.SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
-            ((NotificationList<Filter>)Subchain).Add(transformer);
+            _transformer = new VFusionInterpFProcessorImpl(ImagePPRes);
+            _transformer.SetProcessorParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+            ((NotificationList<Filter>)Subchain).Add(_transformer);
             CommandEntries.Add(DataMgrHelper.Make<bool>(RecordParams.UseVFuSmartFocus));
         }
 
@@ -168,16 +169,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
         }
 
         /// <summary>
-        /// Orders the steered frames by input id; the one with zero tilt is the reference frame.
+        /// Sub-frame i is the i-th input id with the i-th OTVF tilt; the one with zero tilt is the
+        /// reference frame.
         /// </summary>
         void InitializeVFusionFrameAngles(bool updateLevel)
         {
-            var tilts = new List<Tuple<int, double>>();
-            foreach (int dataId in _modeRecord.GetTotalInputIds())
-            {
-                if (_modeRecord.TryGetParameter(dataId, RecordParams.VFUTiltAngle, out double value, TimeStamp.LastTime))
-                    tilts.Add(Tuple.Create(dataId, value));
-            }
+            var otvfTilts = _modeRecord.GetParameter(RecordParams.otvfTiltValues, Array.Empty<double>(), TimeStamp.LastTime);
+            var tilts = _modeRecord.GetTotalInputIds().Zip(otvfTilts, Tuple.Create).ToList();
 
             if (updateLevel)
                 _vfusionParams.VFusionLevel = tilts.Count;
@@ -205,17 +203,22 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
 
         /// <summary>
         /// The input frame holds the steered frames back to back, an equal share of its
-        /// allocation each; every sub-frame goes through the transformer under its data id.
+        /// allocation each; every sub-frame goes through the transformer under its data id, with
+        /// its OTVF tilt and offset at the frame's time (the offsets repeat when fewer).
         /// </summary>
         List<Frame> InitializeInputFrames()
         {
             var frames = new List<Frame>();
+            var otvfTilts = _modeRecord.GetParameter(RecordParams.otvfTiltValues, Array.Empty<double>(), _inputFrame.FrameTime);
+            var otvfOffsets = _modeRecord.GetParameter(RecordParams.otvfPhaseOffSet, Array.Empty<double>(), _inputFrame.FrameTime);
             int frameSize = _inputFrame.AllocatedSize() / _vfusionParams.VFusionLevel;
             for (int i = 0; i < _vfusionParams.VFusionLevel; i++)
             {
                 var frame = Frame.CreateFrame(_inputFrame.FramePtr() + i * frameSize, _inputFrame.GridSize,
                     _inputFrame.VectorIncrement, _inputFrame.SampleSize, _inputFrame.FrameTime + i * 0.00001, null);
                 frame.ForceSetProfile(_dataIds[i], _inputFrame.GetVolumeLocation());
+                _transformer.OtvfTilt = otvfTilts[i];
+                _transformer.OtvfOffset = otvfOffsets[i % otvfOffsets.Length];
                 Subchain[0].Execute(frame);
                 frames.Add(frame);
 

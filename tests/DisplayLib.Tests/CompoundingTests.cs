@@ -183,15 +183,31 @@ namespace DisplayLib.Tests
         public void OTVF2CompoundFilterCompoundsTheSubFramesReprojectedAlongTheirOtvfTilt()
         {
             var host = PackedSet(Made.Unit<OTVF2CompoundFilter>(ProcessUnitNames.OTVF2CompoundFilter.Name, Shared));
-            host.Mode.SetParameter(RecordParams.InPlane_TransSp_StrategyOTVF, OTVFStrategy.OTVF2);
+            var mode = host.Mode;
+            // AdvC, one OTVF slot per data id: the transformer keeps sub-frame i at OTVF tilt i, the
+            // steered ones shifted by the first shift value; each shift value names a block of beam positions.
+            var otvfTilts = new[] { 0.0, Math.Atan(0.5), -Math.Atan(0.5) };
+            mode.SetParameter(RecordParams.InPlane_TransSp_StrategyOTVF, OTVFStrategy.OTVF2);
+            mode.SetParameter(RecordParams.OTVFStrategy, OTVFStrategy.AdvC);
+            mode.SetParameter(RecordParams.adaptiveVFusionOccurs, 1);
+            mode.SetParameter(RecordParams.adaptiveVFusionOccurRecordFrequency, otvfTilts);
+            mode.SetParameter(RecordParams.adaptiveVFusionOtvfRecordFrequency, new[] { 0.5, 0.0 });
+            mode.SetParameter(RecordParams.InPlane_OTVF_ShiftOrTilt_Parameters, 2);
+            mode.SetParameter(RecordParams.otvfTiltValues, otvfTilts);
+            mode.SetParameter(RecordParams.otvfPhaseOffSet, new[] { 0.5 });
+            for (int id = 0; id < otvfTilts.Length; id++)
+                mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, 2 * Beams).Select(b => (double)(b % Beams)).ToArray(), TimeStamp.FirstTime);
             Assert.True(host.Unit.Initialize());
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.UseVFuSmartFocus, true));
 
-            // The transformer's OTVF2 path re-projects along the OTVF tilt, 0 while none is given:
-            // no lateral shift, so beam 8 at depth 4 keeps 200 in both steered frames (OTVF1: 125).
+            // tan 0.5: at depth 4 the beams of sub-frames 1 and 2 that reach beam 9 start at
+            // 9 - 2 + 0.5 = 7.5 and 9 + 2 + 0.5 = 11.5, giving (8 * 20 + 8 * 200) / 16 = 110 and 200:
+            // (120 + 110 + 200 + 1) / 3 = 143 (OTVF1: 173). Beam 0 has no source in sub-frame 1 (-1.5).
+            // Depth 14 lies past both steered frames (14 / cos / (15 / 16) = 16.7 samples of 16).
             var bytes = host.Unit.Update(3.0).ToArray();
-            Assert.Equal((120 + 200 + 200 + 1) / 3, bytes[8 * Samples + 4]);
-            Assert.Equal((120 + 20 + 20 + 1) / 3, bytes[0 * Samples + 4]);
+            Assert.Equal(143, bytes[9 * Samples + 4]);
+            Assert.Equal((120 + 0 + 20 + 1) / 3, bytes[0 * Samples + 4]);
+            Assert.Equal((120 + 1) / 3, bytes[9 * Samples + 14]);
         }
 
         [Fact]
