@@ -12,10 +12,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
     /// <summary>
     /// The strain-rate profile of a loop: the ROI segments are tracked from frame to frame over
     /// all frames, drift is compensated, velocities, volumes and VVI points are computed for the
-    /// heart cycle the trigger times mark (the whole loop without two triggers), the radial
-    /// displacement of each segment is freed of drift between the end-diastole frames (the
-    /// triggers), the volumes are corrected by the AI end-systolic volume where the strain AI
-    /// service gives one, and the result is parsed per frame time.
+    /// heart cycle the trigger times mark (the whole loop without two triggers). Between the
+    /// end-diastole frames (the triggers) drift is then removed: for a vet product from each
+    /// segment's radial displacement, which with its velocity replaces the segment's; otherwise
+    /// from the global displacement of the human velocity calculation, whose velocity becomes
+    /// every segment's radial velocity (the segments keep their displacement). The volumes are
+    /// corrected by the AI end-systolic volume where the strain AI service gives one, and the
+    /// result is parsed per frame time.
     /// </summary>
     public sealed partial class TFModeDispImpl
     {
@@ -91,7 +94,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 if (_srParam.supportVvi && vviPoints.Length > 0)
                     _srCmqLibProxy.CalcVvi(cycle, vvi, _srParam);
             }
-            CalcRvDispAndVel(segments, edFrames, frames.Count, fps, _srSegCount);
+            if (vet)
+                CalcRvDispAndVel(segments, edFrames, frames.Count, fps, _srSegCount);
+            else
+                CalcLaGlobalDispAndVel(displacement, edFrames, fps, segments, _srSegCount, out _, out _);
 
             if (_strainAiService != null && CanProcessEsv)
             {

@@ -49,13 +49,22 @@ namespace DisplayLib.Tests
             return data;
         }
 
-        [Fact]
-        public void StrainRateProfileFollowsTheBlockWithoutDriftBetweenTheTriggers()
+        // The block moves down 0, 2, 1, 3 pixels: every segment's radial displacement (and so the
+        // global one, their mean) 0, 0.2, 0.1, 0.3 cm; without the straight drift from the first
+        // to the last trigger frame 0, 0.1, -0.1, 0, velocity the next frame's change times 25:
+        // 2.5, -5, 2.5. Human: the velocity of the global displacement for every segment, which
+        // keeps its displacement and on the last frame its velocity (0.2 * 25). Vet: each
+        // segment's displacement and velocity without drift (the last frame repeats it).
+        [Theory]
+        [InlineData(false, new[] { 0, 0.2, 0.1, 0.3 }, new[] { 2.5, -5, 2.5, 5 })]
+        [InlineData(true, new[] { 0, 0.1, -0.1, 0 }, new[] { 2.5, -5, 2.5, 2.5 })]
+        public void StrainRateProfileFollowsTheBlockWithoutDriftBetweenTheTriggers(bool vet, double[] displacement, double[] velocity)
         {
             SwitchOn(Root.StrainRate);
             var host = new TFModeDispTests.TwoDHost(16, 16);
             IProcessUnit unit = host.Unit;
             Assert.True(unit.Initialize());
+            unit.SetParam(host.Mode, TFMode.IsVetProduct, vet);
             host.Mode.SetParameter(RecordParams.FrameRate, 25);
             host.PutFrame(0.04, new IVector3D(16, 16), Block(0));
             unit.Update(0.04);
@@ -75,9 +84,6 @@ namespace DisplayLib.Tests
 
             unit.CalcParameter(host.Mode, RecordParams.StrainRateProfile, loop, ref value);
 
-            // The block moves down 0, 2, 1, 3 pixels: 0, 0.2, 0.1, 0.3 cm; without the straight
-            // drift from the first to the last trigger frame 0, 0.1, -0.1, 0; velocity the next
-            // frame's change times 25 (the last frame repeats it).
             var profile = Assert.IsType<SrTrackingResult>(value);
             var segments = profile.TimeSegmentInfos.Values.ToArray();
             Assert.Equal(4, segments.Length);
@@ -85,8 +91,11 @@ namespace DisplayLib.Tests
             {
                 Assert.Equal(new[] { 1, 2 }, segments[f].Select(s => s.Id));
                 Assert.Equal((2 + shifts[f]) / 16.0, segments[f][0].KeyNodes[0].MyoPoint.Y, 4);
-                Assert.Equal(new[] { 0, 0.1, -0.1, 0 }[f], segments[f][1].DisplacementR, 4);
-                Assert.Equal(new[] { 2.5, -5, 2.5, 2.5 }[f], segments[f][1].VelocityR, 3);
+                foreach (var segment in segments[f])
+                {
+                    Assert.Equal(displacement[f], segment.DisplacementR, 4);
+                    Assert.Equal(velocity[f], segment.VelocityR, 3);
+                }
             }
         }
 
