@@ -1,6 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
+using Alsaren.DataManager.Render;
+using Alsaren.DataTypes;
+using Alsaren.Infrastructure;
 
 internal static partial class Profiles
 {
@@ -9,7 +16,22 @@ internal static partial class Profiles
     {
         // The 2D display tells tissue from flow by the mode kind its input cache carries.
         ["TFModeDisp"] = new Profile(ModeType.Tissue2D,
-            Prepare: (record, mode) => mode.ProcessingOutput.SetParameter(RecordParams.ModeType, mode.Kind())),
+            Prepare: (record, mode) =>
+            {
+                mode.ProcessingOutput.SetParameter(RecordParams.ModeType, mode.Kind());
+                // The scan depth the lung analysis is told: 4 cm.
+                mode.ProcessingOutput.SetParameter(RecordParams.Depth, 0.04);
+                // The host's image transformer crops the frames for the lung analysis.
+                ServiceManager.Instance.AddService<IImageTransformer>(new ImageTransformer());
+            },
+            Link: (unit, mode) =>
+            {
+                // The measure scale of the screen: the image is 4 cm wide and deep.
+                mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.CoordTransformScaleForMeasure, new DVector3D(0.04, 0.04));
+                // The lung analysis works on the frames the display keeps while scanning.
+                if (mode.GetParameter(PostExplore.Color.LungPneumothorax, false) || mode.GetParameter(PostExplore.Color.LungBLine, false))
+                    unit.SetRunMode(RunModeEnum.Live);
+            }),
         // The 3D display takes a volume from the raw input; its scan depth comes from the cache.
         ["ThreeDDisp"] = new Profile(ModeType.Tissue3D, SampleTypeEnum.Byte, Prepare: (record, mode) =>
         {
@@ -18,4 +40,37 @@ internal static partial class Profiles
             mode.RawInput.SetParameter(RecordParams.DepthEnd, 0.07);
         }),
     };
+
+    /// <summary>What the host asks of a unit after its frames: the results of the measurements switched on.</summary>
+    private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord>> DisplaysEnd = new Dictionary<string, Action<IProcessUnit, ModeRecord>>
+    {
+        ["TFModeDisp"] = (unit, mode) =>
+        {
+            if (mode.GetParameter(PostExplore.Color.LungPneumothorax, false) || mode.GetParameter(PostExplore.Color.LungBLine, false))
+            {
+                unit.GetParam(mode, RecordParams.AI_LungPleuralLine, out var line);
+                unit.GetParam(mode, RecordParams.AI_LungBLine, out var bLines);
+                unit.GetParam(mode, RecordParams.AI_LungAutoPneumothoraxLevel, out var level);
+                var points = ((PleuralLineDataInfo)line)?.Points ?? new List<PleuralLinePoint>();
+                Console.Error.WriteLine("pleural line: {0}; B lines: {1}; pneumothorax levels: {2}",
+                    string.Join(" ", points.Select(p => $"({p.X},{p.TopBorderY}-{p.Y}-{p.BottomBorderY})")),
+                    ((BLineDataInfo)bLines)?.Lines.Count, string.Join(" ", (IEnumerable<int>)level ?? Array.Empty<int>()));
+            }
+            // The nuchal translucency in the box the user drew: the middle half of a 4 cm high view.
+            if (ResourceManager.GetValue("Product-GeneralSpecification", "SupportAutoAlgorithms", 0) == 1)
+            {
+                object result = null;
+                var run = unit.CalcParameter(mode, RecordParams.AM_MEASURE_NT, new[] { 0.04, 0, 0.25, 0.25, 0.75, 0.75 }, ref result);
+                Console.Error.WriteLine("NT ({0}): {1}", run, result is DVector3D[] v
+                    ? string.Join(" ", v.Select(p => $"({p.X:0.###},{p.Y:0.###},{p.Z:0.###})")) : "none");
+            }
+        },
+    };
+
+    /// <summary>What the host asks of the unit named (the longest name it starts with) after its frames, or null.</summary>
+    public static Action<IProcessUnit, ModeRecord> EndOf(string name)
+    {
+        return DisplaysEnd.Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
+            .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
+    }
 }

@@ -10,6 +10,8 @@ using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.DataTypes;
+using Alsaren.Infrastructure;
+using Alsaren.UtilityService;
 
 internal static partial class Profiles
 {
@@ -33,12 +35,22 @@ internal static partial class Profiles
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord>> TimeMotionStart = new Dictionary<string, Action<IProcessUnit, ModeRecord>>
     {
         ["MModeDisp"] = (u, m) => u.SetRunMode(RunModeEnum.Live),
-        ["MAMModeDisp"] = (u, m) => { u.SetRunMode(RunModeEnum.Replay); MamLine(u, m); },
+        ["MAMModeDisp"] = (u, m) =>
+        {
+            u.SetRunMode(RunModeEnum.Replay);
+            MamLine(u, m);
+            // Under auto IVC the host draws the vessel walls and the widths of each cycle when the unit calls back.
+            if (m.GetParameter(RecordParams.AutoIvc, false))
+                u.SetParam(m, RecordParams.AutoMeasureCallback, (Action)(() => Show(u, m, "IVC trace", RecordParams.AutoMeasureResultLines)));
+        },
         ["FlowMAMModeDisp"] = (u, m) => { u.SetRunMode(RunModeEnum.Replay); MamLine(u, m, RecordParams.FlowMAMPoints); },
         ["DopDisp"] = (u, m) => u.SetRunMode(RunModeEnum.Live),
         ["DopTraceDisp"] = (u, m) =>
         {
             u.SetRunMode(RunModeEnum.Live);
+            // The host's auto VTI runs (the start's setting HostRun/AutoVti): the trace then ends in the cycles it separates.
+            if (ResourceManager.GetValue("HostRun", "AutoVti", false))
+                ServiceManager.Instance.AddService<IAutoVtiAiService>(new AutoVti());
             // The host draws the trace when the unit calls back: the peak and mean velocity lines.
             u.SetParam(m, RecordParams.TraceDrawCallback, (Action<int>)(i => Show(u, m, "Doppler trace", RecordParams.DopTraceEvenLine0)));
         },
@@ -49,6 +61,14 @@ internal static partial class Profiles
             m.RenderRecord.TriggerCallbackEvent += (s, e) => { if (e.Description == UpdateIdEnum.DisplayLib_Trace) Show(u, m, "ECG trace", RecordParams.EcgTracePoints); };
         },
     };
+
+    /// <summary>The host's auto VTI, running.</summary>
+    private sealed class AutoVti : IAutoVtiAiService
+    {
+        public bool IsRunning => true;
+
+        public bool IsReplaying => false;
+    }
 
     /// <summary>Writes the points of a trace the unit gives, as the host would draw them.</summary>
     private static void Show(IProcessUnit unit, ModeRecord mode, string what, RecordParams name)
@@ -96,6 +116,8 @@ internal static partial class Profiles
         var line = Enumerable.Range(0, 16).Select(r => new DVector3D(r, 3)).ToArray();
         foreach (var name in new[] { RecordParams.MamPoints, RecordParams.MamPoints2 }.Concat(more))
             unit.SetParam(mode, name, line);
+        // The mode record keeps it too: under auto IVC the unit reads the line of each frame there.
+        mode.SetParameter(RecordParams.MamPoints, line);
     }
 
     /// <summary>An ECG trace of a beat every 0.4 s, sampled every 0.01 s for 2 s.</summary>

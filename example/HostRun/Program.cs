@@ -120,6 +120,8 @@ internal static class Program
             }
         }
 
+        Profiles.EndOf(args[0])?.Invoke(unit, mode);
+
         var bitmap = BitmapInfo.Of(unit);
         if (output != null)
         {

@@ -88,7 +88,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             TimeStamp timeStamp = _dataMgrTimeStamp;
             int numOfFrames = _lungPneumothoraxFramesNum.Current;
             bool result;
-            if (_runMode == RunModeEnum.Realtime)
+            if (_runMode == RunModeEnum.Live)
             {
                 result = ProcessAutoPneumothoraxLive(size, numOfFrames, timeStamp);
             }

@@ -72,5 +72,29 @@ namespace DisplayLib.Tests
             Assert.All(rowsAbove.Skip(2 + width).Take(51), r => Assert.InRange(r, 10, 11));
             Assert.Equal(-4.0, line[2].X, 9);
         }
+
+        [Fact]
+        public void DopTraceDispUnderAutoVtiEndsInTheCyclesSeparated()
+        {
+            Alsaren.Infrastructure.ServiceManager.Instance.AddService<Alsaren.UtilityService.IAutoVtiAiService>(new AutoVti());
+            try
+            {
+                var line = (DVector3D[])LiveTrace(i => 20, 50).Get(RecordParams.DopTraceEvenLine0);
+
+                // A steady spectrum has no cycle to separate: the ten slots say none.
+                Assert.All(line.Skip(line.Length - 10), p => Assert.Equal((-1.0, -1.0), (p.X, p.Y)));
+            }
+            finally
+            {
+                Alsaren.Infrastructure.ServiceManager.Instance.AddService<Alsaren.UtilityService.IAutoVtiAiService>(null);
+            }
+        }
+
+        private sealed class AutoVti : Alsaren.UtilityService.IAutoVtiAiService
+        {
+            public bool IsRunning => true;
+
+            public bool IsReplaying => false;
+        }
     }
 }
