@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Runtime.InteropServices;
 using Alsaren.CustomEventArgs;
@@ -72,7 +73,8 @@ internal static partial class Profiles
 
     public static Action<IProcessUnit, ModeRecord, string> FinishOf(string name)
     {
-        return Finishes.GetValueOrDefault(name) ?? FeatureFinishOf(name);
+        return Finishes.Concat(DisplaysEnd).Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
+            .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
     }
 
     /// <summary>

@@ -43,13 +43,6 @@ internal static partial class Profiles
         },
     };
 
-    /// <summary>What the host asks of a unit after the frames, or null.</summary>
-    private static Action<IProcessUnit, ModeRecord, string> FeatureFinishOf(string name)
-    {
-        return name == "TFModeDisp" && ResourceManager.GetValue(ResourceGroups.OptionalFeatures, Root.StrainRate, 0) == 1
-            ? (unit, mode, _) => StrainRate(unit, mode) : null;
-    }
-
     /// <summary>
     /// The strain-rate profile of the loop: the scale of the view port (16 pixels = 1.6 cm), an ROI
     /// by three points (two segments), the triggers at the first and the last frame; each frame's
