@@ -87,8 +87,11 @@ namespace DisplayLib.Tests
             }
         }
 
-        [Fact]
-        public void FlowMamModeDispLaysTheFlowAlongTheLineOverTheTissue()
+        /// <summary>
+        /// A FlowMAM display along column 3 of 50 tissue frames (gray 2i + 10), 0.04 s apart; the
+        /// flow frame of frame i, where there is one, is put by the caller.
+        /// </summary>
+        private static DisplayDrive FlowMam(Action<ModeRecord, TimeStamp, int> putFlow)
         {
             var host = new DisplayDrive(Made.Unit<FlowMAMDisplayImpl>(ProcessUnitNames.FlowMAMModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
             var tissue = new ModeRecord(ModeType.Tissue2D);
@@ -109,10 +112,18 @@ namespace DisplayLib.Tests
             {
                 var time = new TimeStamp(0.02 + i * 0.04);
                 tissue.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte).CopyFrom(Enumerable.Repeat((byte)(2 * i + 10), 64 * 16).ToArray());
-                // Flow from frame 25 on.
-                flow.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte2422).CopyFrom(Enumerable.Repeat((byte)(i < 25 ? 0 : 40), 64 * 16 * 2).ToArray());
+                putFlow(flow, time, i);
                 host.Unit.Update(time.Time);
             }
+            return host;
+        }
+
+        [Fact]
+        public void FlowMamModeDispLaysTheFlowAlongTheLineOverTheTissue()
+        {
+            // Flow from frame 25 on.
+            var host = FlowMam((flow, time, i) => flow.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte2422)
+                .CopyFrom(Enumerable.Repeat((byte)(i < 25 ? 0 : 40), 64 * 16 * 2).ToArray()));
 
             // Before the flow the tissue line shows in gray; from it on the flow covers it in the
             // flow table's colour (the plain table stand-in leaves its entries at zero).
@@ -125,30 +136,12 @@ namespace DisplayLib.Tests
         [Fact]
         public void FlowMamModeDispSkipsTheSegmentsThatHoldNoFlowFrame()
         {
-            var host = new DisplayDrive(Made.Unit<FlowMAMDisplayImpl>(ProcessUnitNames.FlowMAMModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
-            var tissue = new ModeRecord(ModeType.Tissue2D);
-            var flow = new ModeRecord(ModeType.Flow2D);
-            host.Record.ModeRecords.Add(tissue);
-            host.Record.ModeRecords.Add(flow);
-            host.Record.ModeRecords.Add(new ModeRecord(ModeType.FlowMAM));
-            Assert.True(host.Unit.Initialize());
-            host.Unit.SetRunMode(RunModeEnum.Replay);
-            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
-            var line = Enumerable.Range(0, 64).Select(r => new DVector3D(r, 3)).ToArray();
-            host.Unit.SetParam(host.Mode, RecordParams.MamPoints, line);
-            host.Unit.SetParam(host.Mode, RecordParams.MamPoints2, line);
-            host.Unit.SetParam(host.Mode, RecordParams.FlowMAMPoints, line);
-            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
-            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
-            for (var i = 0; i < 50; i++)
+            // Flow frames (no flow in them) with frames 0-24 and 40-49, none between.
+            var host = FlowMam((flow, time, i) =>
             {
-                var time = new TimeStamp(0.02 + i * 0.04);
-                tissue.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte).CopyFrom(Enumerable.Repeat((byte)(2 * i + 10), 64 * 16).ToArray());
-                // Flow frames (no flow in them) with frames 0-24 and 40-49, none between.
                 if (i < 25 || i >= 40)
                     flow.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte2422);
-                host.Unit.Update(time.Time);
-            }
+            });
 
             // The tissue line shows in gray (no flow covers it) where flow frames are; the segments
             // between, with no flow frame, are skipped and stay black; drawing goes on after them.
