@@ -1,8 +1,12 @@
 // The start: does the host's part for one process unit, or for the look-up tables, and no more.
 // HostRun <unit name | lut> <parameters file> <input file> <output file>
 //   parameters file: "RecordParams name = value" or a resource "Group/Name = value", one a line
-//   ('#' starts a comment; "1, 2, 3" is a list of numbers; "after N: name = value" is set on the
-//   unit after frame N)
+//   ('#' starts a comment; "1, 2, 3" is a list of integers, "0.5, 1.0" of decimals, "\"a\", \"b\""
+//   of strings, a mixed list an object[]; "1.5f" is a float; a quoted value a string)
+//   host steps: "<when>: name = value" sets it on the unit, "<when>: Step [name] [= value]" does a
+//   step, Step one of RunMode, ScannerCtrl, Link, LinkOptions, GetParam, CalcParameter, Update
+//   (answers go to standard error); <when> is "link" (before Initialize), "start" (after it),
+//   "after N" (after frame N) or "end" (after the last frame)
 //   input file: one or more binary PGM (P5) images, each a frame of 8-bit samples
 //   output: the output frame raw (<output file>) and as PGM (<output file>.pgm), and one summary line
 using System;
@@ -86,13 +90,28 @@ internal static class Program
         profile.Link?.Invoke(unit, mode);
         if (profile.RunMode.HasValue)
             unit.SetRunMode(profile.RunMode.Value);
+        Frame output = null;
+        byte[] outputBytes = null;
+        // The output is copied when it comes: a later step may release the frame.
+        void Keep(Frame frame)
+        {
+            if (frame == null) return;
+            output = frame;
+            outputBytes = frame.ToArray();
+        }
+        void RunSteps(int when)
+        {
+            foreach (var (_, step, name, value) in Steps.Where(p => p.When == when))
+                Keep(DoStep(unit, mode, step, name, value));
+        }
+        RunSteps(LinkStep);
         if (!unit.Initialize())
             Console.Error.WriteLine("{0}: Initialize reported failure", args[0]);
         foreach (var (name, value) in parameters)
             unit.SetParam(mode, name, value);
         Profiles.StartOf(args[0])?.Invoke(unit, mode);
+        RunSteps(StartStep);
 
-        Frame output = null;
         for (int i = 0; i < images.Count; i++)
         {
             double time = (i + 1) * FrameInterval;
@@ -109,7 +128,7 @@ internal static class Program
                 var list = new NotificationList<Frame> { frame };
                 var message = new DataManageMessage(UpdateIdEnum.CineFrameReady, mode, list);
                 ((LiveModeRecord)mode).RaiseRealtimeProcessing(message);
-                output = ((IList<Frame>)message.Value).LastOrDefault() ?? output;
+                Keep(((IList<Frame>)message.Value).LastOrDefault());
             }
             else
             {
@@ -120,18 +139,18 @@ internal static class Program
                 // that draws the processing output is given the raw frame there.
                 if (unit is Visualizer)
                     mode.ProcessingOutput.Add(frame);
-                output = unit.Update(time) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()) ?? output;
+                Keep(unit.Update(time) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()));
             }
-            foreach (var (_, name, value) in AfterFrame.Where(p => p.Frame == i + 1))
-                unit.SetParam(mode, name, value);
+            RunSteps(i + 1);
         }
+        RunSteps(EndStep);
         Profiles.FinishOf(args[0])?.Invoke(unit, mode, args[3]);
 
         // The bitmap the render manager was last given for the unit (EFOV's panorama), else its own.
         var bitmap = renderManager.Bitmaps.GetValueOrDefault(unit) ?? BitmapInfo.Of(unit);
         if (output != null)
         {
-            var bytes = output.ToArray();
+            var bytes = outputBytes;
             File.WriteAllBytes(args[3], bytes);
             if (output.SampleSize == 1)
                 WritePgm(args[3] + ".pgm", output.GridSize.X, output.GridSize.Y, bytes);
@@ -208,8 +227,76 @@ internal static class Program
         return 0;
     }
 
-    /// <summary>The parameters set on the unit after a frame (numbered from 1), in the file's order.</summary>
-    private static readonly List<(int Frame, RecordParams Name, object Value)> AfterFrame = new List<(int, RecordParams, object)>();
+    private const int LinkStep = -1, StartStep = 0, EndStep = int.MaxValue;
+
+    /// <summary>The host's steps, by when they are done (after a frame: its number from 1), in the file's order.</summary>
+    private static readonly List<(int When, string Step, string Name, object Value)> Steps = new List<(int, string, string, object)>();
+
+    private static readonly string[] StepNames = { "RunMode", "ScannerCtrl", "Link", "LinkOptions", "GetParam", "CalcParameter", "Update" };
+
+    /// <summary>One host step on the unit; the frame it gives back, if any.</summary>
+    private static Frame DoStep(IProcessUnit unit, ModeRecord mode, string step, string name, object value)
+    {
+        switch (step)
+        {
+            case "RunMode":
+                unit.SetRunMode(Enum.Parse<RunModeEnum>(name));
+                return null;
+            case "ScannerCtrl":
+                unit.SetScannerCtrl(Enum.Parse<UpdateIdEnum>(name));
+                return null;
+            case "Link":
+                unit.SetLinkParam(Enum.Parse<ProcessorCmdEnum>(name), value);
+                return null;
+            case "LinkOptions":
+                unit.SetLinkOptions(((value as Array) ?? new[] { value }).Cast<object>()
+                    .Select(o => Enum.Parse<ProcessUnitOptions>(o.ToString())).ToList());
+                return null;
+            case "GetParam":
+                var result = unit.GetParam(mode, Enum.Parse<RecordParams>(name), out var answer);
+                Console.Error.WriteLine("GetParam {0} ({1}): {2}", name, result, Show(answer));
+                return null;
+            case "CalcParameter":
+                object returned = null;
+                var run = unit.CalcParameter(mode, Enum.Parse<RecordParams>(name), value, ref returned);
+                Console.Error.WriteLine("CalcParameter {0} ({1}): {2}", name, run, Show(returned));
+                return null;
+            case "Update":
+                return unit.Update(double.Parse(name, CultureInfo.InvariantCulture));
+            default:
+                unit.SetParam(mode, Enum.Parse<RecordParams>(name), value);
+                return null;
+        }
+    }
+
+    /// <summary>A value as text: the items of a list, one after another.</summary>
+    private static string Show(object value) => value switch
+    {
+        null => "none",
+        string text => text,
+        System.Collections.IEnumerable items => "[" + string.Join(" ", items.Cast<object>().Select(Show)) + "]",
+        IFormattable number => number.ToString(null, CultureInfo.InvariantCulture),
+        _ => value.ToString(),
+    };
+
+    /// <summary>A value of the parameters file: a number, a float ("1.5f"), a flag, a string, or a list of them.</summary>
+    private static object ParseValue(string text)
+    {
+        var items = text.Split(',').Select(t => t.Trim()).ToArray();
+        if (items.Length > 1)
+        {
+            var values = items.Select(ParseValue).ToArray();
+            if (values.All(v => v is int)) return values.Cast<int>().ToArray();
+            if (values.All(v => v is int || v is double)) return values.Select(Convert.ToDouble).ToArray();
+            if (values.All(v => v is string)) return values.Cast<string>().ToArray();
+            return values;
+        }
+        if (text.Length > 1 && text[0] == '"' && text[^1] == '"') return text[1..^1];
+        if (text.EndsWith('f') && float.TryParse(text[..^1], NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) return f;
+        return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i
+            : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d
+            : bool.TryParse(text, out bool b) ? b : text;
+    }
 
     private static List<(RecordParams, object)> ReadParameters(string path)
     {
@@ -218,27 +305,26 @@ internal static class Program
         {
             var line = raw.Split('#')[0].Trim();
             if (line.Length == 0) continue;
-            int after = 0;
-            if (line.StartsWith("after ", StringComparison.Ordinal))
+            int? when = null;
+            var at = line.Split(':', 2);
+            if (at.Length == 2 && !at[0].Contains('='))
             {
-                var at = line.Substring(6).Split(':', 2);
-                after = int.Parse(at[0], CultureInfo.InvariantCulture);
+                var key = at[0].Trim();
+                when = key == "link" ? LinkStep : key == "start" ? StartStep : key == "end" ? EndStep
+                    : int.Parse(key.Substring("after ".Length), CultureInfo.InvariantCulture);
                 line = at[1].Trim();
             }
             var parts = line.Split('=', 2);
-            var text = parts[1].Trim();
-            var items = text.Split(',').Select(t => t.Trim()).ToArray();
-            object value = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i
-                : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d
-                : bool.TryParse(text, out bool b) ? b
-                : items.Length > 1 && items.All(t => int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out _))
-                    ? items.Select(t => int.Parse(t, CultureInfo.InvariantCulture)).ToArray() : text;
+            object value = parts.Length == 2 ? ParseValue(parts[1].Trim()) : null;
+            var words = parts[0].Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             // "Group/Name = value" is a value of the host's configuration (its resources).
             var group = parts[0].Split('/', 2);
             if (group.Length == 2)
                 ResourceManager.SetValue(group[0].Trim(), group[1].Trim(), value);
-            else if (after > 0)
-                AfterFrame.Add((after, Enum.Parse<RecordParams>(parts[0].Trim()), value));
+            else if (when.HasValue && StepNames.Contains(words[0]))
+                Steps.Add((when.Value, words[0], words.Length > 1 ? words[1].Trim() : null, value));
+            else if (when.HasValue)
+                Steps.Add((when.Value, "SetParam", parts[0].Trim(), value));
             else
                 result.Add((Enum.Parse<RecordParams>(parts[0].Trim()), value));
         }
