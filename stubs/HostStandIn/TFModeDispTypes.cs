@@ -530,9 +530,14 @@ namespace Alsaren.DataManager.GraphTransform
             return done;
         }
 
+        /// <summary>The tissue frame, one byte a pixel, in rows of the display space (the width rounded up to 4 bytes).</summary>
         public ProcessMgr.RunResult SwSconv2DPureGraphTransform(GraphTransformParam param, NativeArray target, IntRect rect)
         {
-            return DrawInto(param, target.Start, target.Length, rect, 1, false, 0) ? ProcessMgr.RunResult.Success : ProcessMgr.RunResult.NOT_OK;
+            int stride = DisplaySetting.GetDisplaySpace(BfColorFormat.Gray8, rect.Width);
+            if (target == null || rect.Width <= 0 || rect.Height <= 0 || target.Length < stride * rect.Height)
+                return ProcessMgr.RunResult.NOT_OK;
+            return Draw(param, target.Start, stride, 1, rect.Width, rect.Height, new IntRect(0, 0, rect.Width, rect.Height), false, 0)
+                ? ProcessMgr.RunResult.Success : ProcessMgr.RunResult.NOT_OK;
         }
 
         /// <summary>The flow frame alone, four bytes a pixel, uncoloured: each sample in the pixel's low byte.</summary>
@@ -581,10 +586,10 @@ namespace Alsaren.DataManager.GraphTransform
             return done;
         }
 
-        /// <summary>Left, top, right and bottom of the image drawn, in view port pixels.</summary>
+        /// <summary>The left and right edges of the image drawn, in view port pixels, twice: left, right, left, right.</summary>
         public int[] GetImageBoundary()
         {
-            return new[] { 0, 0, ViewPort.Width, ViewPort.Height };
+            return new[] { 0, ViewPort.Width, 0, ViewPort.Width };
         }
 
         /// <summary>Adds a frame to the PMVI accumulation: each sample above the threshold takes the colour index.</summary>

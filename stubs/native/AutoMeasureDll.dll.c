@@ -1,6 +1,7 @@
-/* Stands in for the auto-measure library AutoMeasureDll; only its lung routines are called (the
- * other routines go through the Linux library, libAlsaren_AutoMeasureDll_Native.so). Frames are
- * gray images of one byte a pixel, rows of the image's width.
+/* Stands in for the auto-measure library AutoMeasureDll under its Windows file name, which some
+ * routines are bound to directly (the others go through the Linux library,
+ * libAlsaren_AutoMeasureDll_Native.so). Frames are gray images of one byte a pixel, rows of the
+ * image's width; the measures shared with the Linux file are those of automeasure.h.
  * - Pleural line: one line over all columns: on each column the brightest row of the mean of the
  *   frames; its upper and lower borders are the last rows next to it, above and below, whose mean
  *   is at least half of that brightest mean.
@@ -10,16 +11,18 @@
  * - Pneumothorax mapping: each pixel of the boundary whose mask is set and whose pneumothorax value
  *   is at least the sensitivity gets the colour of that value from the colour map (4 bytes an
  *   entry), blended into the BGRA bitmap by the transparency in percent; the two levels are not
- *   graded (0). */
-#include <stdint.h>
-#include <stdlib.h>
-
-#define EXPORT __attribute__((visibility("default")))
+ *   graded (0).
+ * - IMT (real time) and IT: as IMT and NT of the Linux file; HC: the circumference of the ellipse
+ *   of the box of the bright region.
+ * - Levator hiatus: the outline through the points handed, closed back to the first (a trace); the
+ *   image is not read.
+ * - Follicle import: the shapes handed replace those of the detection handle, and are given back
+ *   with their values (follicle_report).
+ * - Vessel diameter (VIT): from the sample volume point up and down its column to the first bright
+ *   pixel (at least half the brightest of the image): the two wall points. */
+#include "automeasure.h"
 
 #define PLEURAL_POINTS 3000
-
-typedef struct { int width, height; } int_size;
-typedef struct { int x, y, width, height; } int_rect;
 
 typedef struct {
     int col_index[PLEURAL_POINTS];
@@ -130,5 +133,93 @@ EXPORT int PIA_AutoPneumothoraxMapping(const uint8_t *data, int_rect boundary, u
     }
     level[0] = 0;
     level[1] = 0;
+    return 1;
+}
+
+EXPORT int PIA_AutoMeasureIMTRealTime(const uint8_t *img, int_size size, int_rect roi, int search_height,
+                                      float pixel_per_meter, int16_t *intima, int16_t *wall, float *thickness,
+                                      int length, float *reliability)
+{
+    (void)search_height;
+    return measure_wall(img, size, roi, pixel_per_meter, length, intima, wall, thickness, reliability);
+}
+
+EXPORT int PIA_AutoMeasureIMTBilateralRealTime(const uint8_t *img, int_size size, int_rect roi, int search_height,
+                                               float pixel_per_meter, int length,
+                                               int16_t *intima_a, int16_t *wall_a, float *thickness_a,
+                                               float *reliability_a, int16_t *intima_p, int16_t *wall_p,
+                                               float *thickness_p, float *reliability_p)
+{
+    (void)search_height;
+    return measure_walls(img, size, roi, pixel_per_meter, length, intima_a, wall_a, thickness_a, reliability_a,
+                         intima_p, wall_p, thickness_p, reliability_p);
+}
+
+EXPORT int PIA_AutoMeasureIT(const uint8_t *img, int_size size, int_rect roi, float pixel_per_meter,
+                             int16_t *upper, int16_t *lower, float *thickness, int length,
+                             float *reliability, float *max_thickness, fpoint *point1, fpoint *point2)
+{
+    return measure_translucency(img, size, roi, pixel_per_meter, upper, lower, thickness, length, reliability,
+                                max_thickness, point1, point2);
+}
+
+EXPORT int PIA_AutoMeasureHC(const uint8_t *img, int_size size, float pixel_per_meter, scan_info scan,
+                             geometry *geometries, int *geometry_count, float *values, int *value_count,
+                             float *reliability)
+{
+    (void)scan;
+    return measure_biometry(BIOMETRY_CIRCUMFERENCE, img, size, pixel_per_meter, geometries, geometry_count, values,
+                            value_count, reliability);
+}
+
+EXPORT int PIA_AutoMeasureLevatorHiatus(const uint8_t *img, int_size size, int_rect roi, int channels,
+                                        float pixel_per_meter, const fpoint *points, int point_count,
+                                        geometry *geometries, int *geometry_count)
+{
+    (void)img; (void)size; (void)roi; (void)channels; (void)pixel_per_meter;
+    *geometry_count = 0;
+    if (points == 0 || point_count < 3)
+        return 0;
+    put_shape(&geometries[0], GEOMETRY_TRACE, points, point_count);
+    geometries[0].points[point_count] = points[0];
+    geometries[0].point_count = point_count + 1;
+    *geometry_count = 1;
+    return 1;
+}
+
+EXPORT int PIA_AutoMeasureImportFollicles(follicle_handle *h, float pixel_per_meter, int capability,
+                                          geometry *geometries, int *geometry_count, float *values, int *value_count)
+{
+    float area;
+    if (h == 0 || pixel_per_meter <= 0)
+        return 0;
+    h->shape_count = 0;
+    for (int i = 0; i < *geometry_count && i < FOLLICLE_SHAPES; i++) {
+        follicle_shape *s = &h->shapes[h->shape_count++];
+        s->type = geometries[i].type;
+        s->point_count = geometries[i].point_count < FOLLICLE_POINTS ? geometries[i].point_count : FOLLICLE_POINTS;
+        memcpy(s->points, geometries[i].points, sizeof(fpoint) * s->point_count);
+    }
+    follicle_report(h, pixel_per_meter, geometries, capability, geometry_count, values, value_count, &area);
+    return 1;
+}
+
+EXPORT int PIA_AutoMeasureVIT(const uint8_t *img, int_size size, fpoint common, int direction, fpoint sample_volume,
+                              fpoint *up, fpoint *down, float pixel_per_meter)
+{
+    (void)common; (void)direction; (void)pixel_per_meter;
+    int_rect all = { 0, 0, size.width, size.height };
+    int x = (int)sample_volume.x, y = (int)sample_volume.y;
+    if (img == 0 || x < 0 || y < 0 || x >= size.width || y >= size.height)
+        return 0;
+    int half = (brightest(img, size.width, all) + 1) / 2, top = y, bottom = y;
+    while (top >= 0 && img[(long)top * size.width + x] < half)
+        top--;
+    while (bottom < size.height && img[(long)bottom * size.width + x] < half)
+        bottom++;
+    if (top < 0 || bottom >= size.height || half == 0)
+        return 0;
+    *up = (fpoint){ (float)x, (float)top };
+    *down = (fpoint){ (float)x, (float)bottom };
     return 1;
 }
