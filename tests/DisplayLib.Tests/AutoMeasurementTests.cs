@@ -22,24 +22,27 @@ namespace DisplayLib.Tests
     {
         /// <summary>
         /// The auto measurements are made once a process, from the product's configuration at
-        /// first use: this test process is that of a product supporting them. The configuration
-        /// value is set back at once, so that nothing else reads it.
+        /// first use: this test process is that of a product supporting them (with the OB AI
+        /// measure). The configuration values are set back at once, so that nothing else reads them.
         /// </summary>
         [ModuleInitializer]
         internal static void SupportAutoAlgorithms()
         {
             ResourceManager.SetValue("Product-GeneralSpecification", "SupportAutoAlgorithms", 1);
+            ResourceManager.SetValue("Product-OptionalFeatures", "OB AIMeasure", 1);
             RuntimeHelpers.RunClassConstructor(typeof(AutoCalculatorBase).TypeHandle);
             ResourceManager.SetValue("Product-GeneralSpecification", "SupportAutoAlgorithms", 0);
+            ResourceManager.SetValue("Product-OptionalFeatures", "OB AIMeasure", 0);
         }
 
         /// <summary>
-        /// A 2D display of a 16 x 16 view (4 cm wide and deep) fed 16 x 16 frames: vector v (a row
-        /// of the frame) drawn in column v, sample s in row s.
+        /// A 2D display of a view of width x 16 pixels (4 cm deep) fed frames of 16 vectors of
+        /// width samples: vector v (a row of the frame) drawn in column v * 16 / width, sample s in
+        /// row s * 16 / width.
         /// </summary>
-        private static TFModeDispTests.TwoDHost TwoD()
+        private static TFModeDispTests.TwoDHost TwoD(int width = 16)
         {
-            var host = new TFModeDispTests.TwoDHost(16, 16);
+            var host = new TFModeDispTests.TwoDHost(width, 16);
             host.Cache.SetParameter(RecordParams.CoordTransformScaleForMeasure, new DVector3D(0.04, 0.04));
             IProcessUnit unit = host.Unit;
             Assert.True(unit.Initialize());
@@ -47,10 +50,10 @@ namespace DisplayLib.Tests
             return host;
         }
 
-        /// <summary>16 vectors of 16 samples: value(vector, sample).</summary>
-        private static byte[] Frame(Func<int, int, int> value)
+        /// <summary>16 vectors of samples samples: value(vector, sample).</summary>
+        private static byte[] Frame(Func<int, int, int> value, int samples = 16)
         {
-            return Enumerable.Range(0, 256).Select(i => (byte)value(i / 16, i % 16)).ToArray();
+            return Enumerable.Range(0, 16 * samples).Select(i => (byte)value(i / samples, i % samples)).ToArray();
         }
 
         [Fact]
@@ -96,33 +99,35 @@ namespace DisplayLib.Tests
             ServiceManager.Instance.AddService<IImageTransformer>(new ImageTransformer());
             try
             {
-                var host = TwoD();
+                // A view wider than tall: 20 x 16.
+                var host = TwoD(20);
                 IProcessUnit unit = host.Unit;
                 unit.SetParam(host.Mode, PostExplore.Color.LungPneumothorax, true);
                 unit.SetParam(host.Mode, PostExplore.Color.LungBLine, true);
                 unit.SetParam(host.Mode, PostExplore.Color.LungPneumothoraxFramesNum, 4);
                 unit.SetParam(host.Mode, PostExplore.Color.LungPneumothoraxSensitivity, 0.1);
-                // The pleural line at sample 5; below it (from sample 8) vectors 0-7 change by 40 a frame.
+                // The pleural line at sample 5 (row 4); below it (from sample 8, row 7) vectors 8-15
+                // (columns 10-19) change by 40 a frame.
                 for (var i = 0; i < 4; i++)
                 {
-                    host.PutFrame(0.04 * (i + 1), new IVector3D(16, 16), Frame((v, s) => s == 5 ? 220 : s >= 8 && v < 8 && i % 2 == 1 ? 100 : 60));
+                    host.PutFrame(0.04 * (i + 1), new IVector3D(20, 16), Frame((v, s) => s == 5 ? 220 : s >= 8 && v >= 8 && i % 2 == 1 ? 100 : 60, 20));
                     unit.Update(0.04 * (i + 1));
                 }
 
                 unit.GetParam(host.Mode, RecordParams.AI_LungPleuralLine, out var line);
-                Assert.Equal(Enumerable.Range(0, 16), ((PleuralLineDataInfo)line).Points.Select(p => p.X));
-                Assert.All(((PleuralLineDataInfo)line).Points, p => Assert.Equal((5, 5, 5), (p.TopBorderY, p.Y, p.BottomBorderY)));
+                Assert.Equal(Enumerable.Range(0, 20), ((PleuralLineDataInfo)line).Points.Select(p => p.X));
+                Assert.All(((PleuralLineDataInfo)line).Points, p => Assert.Equal((4, 4, 4), (p.TopBorderY, p.Y, p.BottomBorderY)));
                 unit.GetParam(host.Mode, RecordParams.AI_LungBLine, out var bLines);
                 Assert.Empty(((BLineDataInfo)bLines).Lines);
                 // The change (40, at least the sensitivity's 25) is coloured; the rest stays gray.
                 var bitmap = host.Unit.BitmapInfo;
                 uint Pixel(int x, int y) => (uint)Marshal.ReadInt32(bitmap.BackBuffer.Start + y * bitmap.Stride + x * 4) & 0xFFFFFF;
-                var slide = Pixel(0, 8);
+                var slide = Pixel(19, 7);
                 Assert.NotEqual(0x646464u, slide);
                 Assert.NotEqual(0x3C3C3Cu, slide);
                 for (var y = 0; y < 16; y++)
-                    for (var x = 0; x < 16; x++)
-                        Assert.Equal(y >= 8 && x < 8 ? slide : y == 5 ? 0xDCDCDCu : 0x3C3C3Cu, Pixel(x, y));
+                    for (var x = 0; x < 20; x++)
+                        Assert.Equal(y >= 7 && x >= 10 ? slide : y == 4 ? 0xDCDCDCu : 0x3C3C3Cu, Pixel(x, y));
             }
             finally
             {
@@ -133,20 +138,52 @@ namespace DisplayLib.Tests
         [Fact]
         public void AutoNtMeasuresTheTranslucencyBetweenTheBrightestEchoesOfTheBox()
         {
-            var host = TwoD();
+            // A view 18 wide, its gray image in rows padded to 20: the echoes drawn in rows 5 and 9.
+            var host = TwoD(18);
             IProcessUnit unit = host.Unit;
-            host.PutFrame(0.04, new IVector3D(16, 16), Frame((v, s) => s == 5 ? 200 : s == 10 ? 210 : 50));
+            host.PutFrame(0.04, new IVector3D(18, 16), Frame((v, s) => s == 5 ? 200 : s == 10 ? 210 : 50, 18));
             unit.Update(0.04);
 
-            // The box x, y from 0.25 to 0.75 of the 4 cm high view: columns 4-11, rows 4-11 (400 pixels a metre).
+            // The box x, y from 0.25 to 0.75 of the 4 cm high view: columns 4-12, rows 4-11 (400 pixels a metre).
             object result = null;
             Assert.Equal(ProcessMgr.RunResult.Success, unit.CalcParameter(host.Mode, RecordParams.AM_MEASURE_NT, new[] { 0.04, 0, 0.25, 0.25, 0.75, 0.75 }, ref result));
             var nt = (DVector3D[])result;
-            Assert.Equal(10, nt.Length);
-            Assert.Equal((8.0, 1.0), (nt[0].X, nt[0].Z));
-            // The largest thickness, 5 rows = 12.5 mm, first in column 4.
-            Assert.Equal((4.0, 12.5), (nt[1].X, nt[1].Z));
-            Assert.All(nt.Skip(2), p => Assert.Equal((5 / 16.0, 10 / 16.0, 12.5), (p.X, p.Y, p.Z)));
+            Assert.Equal(11, nt.Length);
+            Assert.Equal((9.0, 1.0), (nt[0].X, nt[0].Z));
+            // The largest thickness, 4 rows = 10 mm, first in column 4.
+            Assert.Equal((4.0, 10.0), (nt[1].X, nt[1].Z));
+            Assert.All(nt.Skip(2), p => Assert.Equal((5 / 16.0, 9 / 16.0, 10.0), (p.X, p.Y, p.Z)));
+        }
+
+        /// <summary>
+        /// Each kind of auto measurement on the outline (200 on 40) of the box of columns 3-12 and
+        /// rows 4-8 of a 16 x 16 view 4 cm deep (2.5 mm a pixel): the result the library forms from
+        /// the stand-in's answer (lengths in cm, points over the view's size).
+        /// </summary>
+        [Theory]
+        // The box's sides (22.5 and 10 mm) as two lines.
+        [InlineData(RecordParams.AM_MEASURE_BLADDER, new[] { 0.04, 0, 0, 0, 0.5, 0, 0, 0, 4 }, new[] { 2, 2.25, 1, 2, 2, 2, 0.1875, 0.375, 0.75, 0.375, 2, 2, 0.46875, 0.25, 0.46875, 0.5 })]
+        // From the seed (8, 6) the cavity of rows 5-7, columns 4-11; the apex (8, 5).
+        [InlineData(RecordParams.AM_MEASURE_EF, new[] { 0.04, 0, 0, 0.5, 0, 0, 0, 4, 1, 0.5, 0.375 }, new[] { 0, 2, 1, 0, 0.5, 0.3125, 6, 0, 0.25, 0.3125, 0.25, 0.375, 0.25, 0.4375, 0.6875, 0.4375, 0.6875, 0.375, 0.6875, 0.3125 })]
+        // In the ROI (4, 4)-(12, 8) (20 x 10 mm) the dark rows 5-7, columns 4-11 (17.5 x 5 mm).
+        [InlineData(RecordParams.AM_MEASURE_FOLLICLE, new[] { 0.04, 0, 0, 0, 0.5, 0, 0, 0, 4, 1, 0, 0.25, 0.25, 0.75, 0.5 }, new[] { 5, 400, 20, 10, 17.5, 5, 1, 4, 1, 0.25, 0.375, 0.6875, 0.375, 0.46875, 0.3125, 0.46875, 0.4375 })]
+        [InlineData(RecordParams.AM_MEASURE_LEVATOR_HIATUS, new[] { 0.04, 0, 0, 0, 0, 3, 0.25, 0.25, 0.75, 0.25, 0.5, 0.75 }, new[] { 0, 1, 4, 0, 0.25, 0.25, 0.75, 0.25, 0.5, 0.75, 0.25, 0.25 })]
+        // From the sample volume (8, 6) up to row 4 and down to row 8.
+        [InlineData(RecordParams.AM_MEASURE_VESSEL_DIAM, new[] { 0.04, 0, 0, 0, 0, 0, 0.5, 0.375, 0, 0.5, 0.375 }, new[] { 0, 1, 2, 2, 0.5, 0.25, 0.5, 0.5 })]
+        // Real time, in the ROI of columns 4-5, rows 2-9: the wall rows 4 and 8, 10 mm apart.
+        [InlineData(RecordParams.AM_MEASURE_IMT, new[] { 0.04, 0, 0.001, 0.25, 0.125, 0.375, 0.625, 0, 1 }, new[] { 1, 0, 0, 2, 0, 1, 0.25, 0.5, 10, 0.25, 0.5, 10 })]
+        // Licensed: refused, the error code.
+        [InlineData(RecordParams.AI_MEASURE_OB, new[] { 0.04, 0 }, new[] { 1.0 })]
+        public void AutoMeasurementsGiveTheStandInsAnswerInTheLibrarysForm(RecordParams kind, double[] placement, double[] expected)
+        {
+            var host = TwoD();
+            IProcessUnit unit = host.Unit;
+            host.PutFrame(0.04, new IVector3D(16, 16), Frame((v, s) => (v == 3 || v == 12) && s >= 4 && s <= 8 || (s == 4 || s == 8) && v >= 3 && v <= 12 ? 200 : 40));
+            unit.Update(0.04);
+
+            object result = null;
+            Assert.Equal(ProcessMgr.RunResult.Success, unit.CalcParameter(host.Mode, kind, placement, ref result));
+            Assert.Equal(expected, result as double[] ?? ((DVector3D[])result).SelectMany(p => new[] { p.X, p.Y, p.Z }));
         }
     }
 }
