@@ -73,7 +73,7 @@ internal static partial class Profiles
 
     public static Action<IProcessUnit, ModeRecord, string> FinishOf(string name)
     {
-        return Finishes.Concat(DisplaysEnd).Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
+        return Finishes.Concat(DisplaysEnd).Concat(FiltersEnd).Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
             .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
     }
 

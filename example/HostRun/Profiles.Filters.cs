@@ -3,6 +3,7 @@ using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
+using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
 
 internal static partial class Profiles
@@ -37,12 +38,16 @@ internal static partial class Profiles
             record.ImagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf1", 50.0);
             record.ImagePP.SetValue("SpeckleContrastCBI", "CBIcontrast_Smf2", 150.0);
         }),
-        // A 4D sweep of two frames: the host's frame grabber gives each live frame its place in the sweep.
+        // A sweep of two frames (HostRun/SweepFrames: of that many): the host's frame grabber gives
+        // each live frame its place in the sweep. STIC stitching reads the acquisition frame rate
+        // (25 a second) from the input's FramesPerVolume.
         ["VolumeFilter"] = new Profile(ModeType.Tissue2D, Live: true, RunMode: RunModeEnum.Normal, Prepare: (record, mode) =>
         {
-            SweepOfTwo(mode);
+            int sweep = ResourceManager.GetValue("HostRun", "SweepFrames", 2);
+            SweepOfTwo(mode, sweep);
+            mode.RawInput.SetParameter(RecordParams.FramesPerVolume, 25.0);
             mode.RawInput.SetSampleType(SampleTypeEnum.GrayScale, 0.0);
-            mode.RawInput.SetParameter(RecordParams.VIS_TotalFrameCount, 2);
+            mode.RawInput.SetParameter(RecordParams.VIS_TotalFrameCount, sweep);
             mode.RawInput.SetParameter(RecordParams.CurvedLinearGeometry, false);
             foreach (var name in new[] { RecordParams.PitchLateralDirection, RecordParams.PitchAxialDirection,
                          RecordParams.RadiusCurvatureLateralDirection, RecordParams.RadiusCurvatureElevationalDirection })
@@ -79,17 +84,31 @@ internal static partial class Profiles
             }),
     };
 
+    /// <summary>What the host reads back from a filter after its frames: the STIC split of a stitched volume.</summary>
+    private static readonly Dictionary<string, System.Action<IProcessUnit, ModeRecord, string>> FiltersEnd =
+        new Dictionary<string, System.Action<IProcessUnit, ModeRecord, string>>
+    {
+        ["VolumeFilter"] = (unit, mode, _) =>
+        {
+            if (mode.TryGetParameter(RecordParams.STIC_Resorted_Index, out int[] index))
+                System.Console.Error.WriteLine("STIC split: {0} volumes of {1} slices, heart rate {2}, captured time {3}, slices by volume {4}",
+                    mode.GetParameter<int>(RecordParams.STIC_Num_Vols_Post), mode.GetParameter<int>(RecordParams.STIC_Num_Slices_Post),
+                    mode.GetParameter<int>(RecordParams.STIC_Current_Heart_Rate), mode.GetParameter<double>(RecordParams.STIC_Captured_Time),
+                    string.Join(" ", index));
+        },
+    };
+
     /// <summary>
-    /// The host's frame grabber numbers the frames of a sweep of two: each live frame gets its place
-    /// (1, 2, 1, ...) before the units take it.
+    /// The host's frame grabber numbers the frames of a sweep of two (or of the length given): each
+    /// live frame gets its place (1, 2, 1, ...) before the units take it.
     /// </summary>
-    private static void SweepOfTwo(ModeRecord mode)
+    private static void SweepOfTwo(ModeRecord mode, int length = 2)
     {
         int count = 0;
         ((LiveModeRecord)mode).RealtimeProcessing += (sender, message) =>
         {
             foreach (var frame in (IReadableList<Frame>)message.Value)
-                frame.SetVolumeLocation(count++ % 2 + 1);
+                frame.SetVolumeLocation(count++ % length + 1);
         };
     }
 }

@@ -58,6 +58,34 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void VolumeFilterStitchingSortsTheSlicesIntoVolumesByTheHeartPeriod()
+        {
+            var host = new ActivitorHost(Made.Unit<VolumeFilterImpl>(ProcessUnitNames.VolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
+            host.Unit.SetRunMode(RunModeEnum.Normal);
+            host.Unit.SetLinkOptions(new[] { ProcessUnitOptions.Is3DStiched });
+            Assert.True(host.Unit.Initialize());
+            var input = host.Mode.RawInput;
+            input.SetParameter(RecordParams.VIS_TotalFrameCount, 8);
+            // The split reads the acquisition frame rate from FramesPerVolume.
+            input.SetParameter(RecordParams.FramesPerVolume, 50.0);
+            input.SetParameter(RecordParams.CurvedLinearGeometry, false);
+            foreach (var name in new[] { RecordParams.PitchLateralDirection, RecordParams.PitchAxialDirection,
+                         RecordParams.RadiusCurvatureLateralDirection, RecordParams.RadiusCurvatureElevationalDirection })
+                input.SetParameter(name, 0.001);
+            // The brightness beats every second frame.
+            for (int n = 0; n < 8; n++)
+            {
+                var frame = host.PutFrame(n, new IVector3D(2, 1), SampleTypeEnum.GrayScale, new byte[] { (byte)(10 + 40 * (n % 2)), 9 });
+                frame.SetVolumeLocation(n + 1);
+                host.Process(frame);
+            }
+
+            Assert.Equal(new[] { 0, 2, 4, 6, 1, 3, 5, 7 }, host.Mode.GetParameter<int[]>(RecordParams.STIC_Resorted_Index));
+            Assert.Equal(1500, host.Mode.GetParameter<int>(RecordParams.STIC_Current_Heart_Rate));
+            Assert.Equal(0.04, host.Mode.GetParameter<double>(RecordParams.STIC_Captured_Time), 9);
+        }
+
+        [Fact]
         public void FlowFree3DVolumeFilterStacksTheFlowFramesOfASweep()
         {
             var host = new HostDrive(Made.Unit<FlowFree3DVolumeFilterImpl>(ProcessUnitNames.FlowFree3DVolumeFilter.Name, new ImagePP()), ModeType.Flow2D);
