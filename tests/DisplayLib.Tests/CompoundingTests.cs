@@ -112,6 +112,22 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void V2SFilterTtaPresetSmoothsAcrossTheBeams()
+        {
+            var host = SpeckleHost(Made.Unit<V2SFilterImpl>(ProcessUnitNames.V2SFilter.Name, Shared));
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.VSpeckFilterLevel, "TTA1");
+            host.PutFrame(4, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, BeamRamp);
+
+            var output = host.Unit.Update(4.0).ToArray();
+
+            // Preset 1: the mean of the 3 x 3 square, cut at the edges; only the edge beams change.
+            var expected = BeamRamp.ToArray();
+            for (int s = 0; s < Samples; s++) { expected[s] = 25; expected[(Beams - 1) * Samples + s] = 165; }
+            Assert.Equal(expected, output);
+        }
+
+        [Fact]
         public void V2SFilterRepeatsItsLastResultForAFrameRestoredFromCache()
         {
             var host = SpeckleHost(Made.Unit<V2SFilterImpl>(ProcessUnitNames.V2SFilter.Name, Shared));
