@@ -29,7 +29,7 @@ namespace Alsaren.DataManager.Infrastructure
         FutureSearch,
         /// <summary>The frame just after in time.</summary>
         Next,
-        /// <summary>The frame just before in time.</summary>
+        /// <summary>The frame just after in time: a step of a walk through a span from its start (the PWV display's).</summary>
         Backward,
         /// <summary>A neighbouring input frame (see the input frame search).</summary>
         InputFrame,
@@ -160,13 +160,13 @@ namespace Alsaren.DataManager.ImageBuffer
 
         /// <summary>
         /// A frame of the same buffer found by searchType: earlier in time (count places away for
-        /// Past), later for Next and FutureSearch, the frame allocated just before this one for
+        /// Past), later for Next, FutureSearch and Backward, the frame allocated just before this one for
         /// PreviousSibling; of the same sample type unless ignoreSampleType; null when there is none.
         /// </summary>
         public Frame FindNeighbour(SearchTypeEnum searchType, bool ignoreSampleType = false, int count = 1, int dataId = 0)
         {
             var frames = FrameBuffer.LiveFrames().Where(f => ignoreSampleType || f.SampleType == SampleType).ToList();
-            var forward = searchType == SearchTypeEnum.Next || searchType == SearchTypeEnum.FutureSearch;
+            var forward = searchType == SearchTypeEnum.Next || searchType == SearchTypeEnum.FutureSearch || searchType == SearchTypeEnum.Backward;
             var ordered = !forward
                 ? frames.Where(f => f.FrameTime < FrameTime).OrderByDescending(f => f.FrameTime)
                 : frames.Where(f => f.FrameTime > FrameTime).OrderBy(f => f.FrameTime);

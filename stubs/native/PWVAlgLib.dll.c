@@ -2,7 +2,15 @@
  * an allocated struct keeping the parameters of the last Initialize. A frame pass takes, on each
  * beam of complex float IQ samples, the brightest echo (largest magnitude) of the upper half of
  * the samples as the upper wall and that of the lower half as the lower wall, and writes their
- * depths (StartDepth + index * SampleSpacing) as a float pair per beam. */
+ * depths (StartDepth + index * SampleSpacing) as a float pair per beam.
+ * Vascular parameters, from the diameters of each frame's beams (mm), the scan width (mm) and the
+ * PRF (frames a second): the pulse wave reaches each beam when its diameter peaks (first largest);
+ * PWV (m/s) is the slope of the beams' positions (evenly across the scan width) over those times
+ * (least squares, its size); with blood density 1050 kg/m3 the Bramwell-Hill distensibility
+ * DC = 1 / (density PWV^2) (1/kPa), the compliance CC = DC pi Dd^2 / 4 (mm2/kPa, Dd the smallest
+ * of the frames' mean diameters) and Peterson's modulus E = 2 / DC (kPa). Fewer than two beams or
+ * no delay between them: all four 0. */
+#include <math.h>
 #include <stdint.h>
 #include <stdlib.h>
 
@@ -71,4 +79,45 @@ EXPORT int PWVAlgLib_ProcessFrame(void *handle, const uint8_t *iq, float *walls)
         walls[2 * b + 1] = p->start_depth + brightest(line, half, p->samples_per_line) * p->sample_spacing;
     }
     return 1;
+}
+
+EXPORT void PWVAlgLib_CalcVascularMechanicalParams(const float *diameter, float scan_width, float prf, int beams,
+                                                   int frames, float *result)
+{
+    const double density = 1050;
+    for (int i = 0; i < 4; i++)
+        result[i] = 0;
+    if (diameter == NULL || beams < 2 || frames < 1 || prf <= 0)
+        return;
+    double st = 0, sx = 0, stt = 0, stx = 0, dd = INFINITY;
+    for (int b = 0; b < beams; b++) {
+        int peak = 0;
+        for (int n = 1; n < frames; n++)
+            if (diameter[n * beams + b] > diameter[peak * beams + b])
+                peak = n;
+        double t = peak / prf, x = b * (double)scan_width / (beams - 1) / 1000;
+        st += t;
+        sx += x;
+        stt += t * t;
+        stx += t * x;
+    }
+    for (int n = 0; n < frames; n++) {
+        double mean = 0;
+        for (int b = 0; b < beams; b++)
+            mean += diameter[n * beams + b];
+        mean /= beams;
+        if (mean < dd)
+            dd = mean;
+    }
+    double var = stt - st * st / beams;
+    if (var <= 0)
+        return;
+    double pwv = fabs((stx - st * sx / beams) / var);
+    if (pwv <= 0)
+        return;
+    double dc = 1000 / (density * pwv * pwv);
+    result[0] = (float)pwv;
+    result[1] = (float)dc;
+    result[2] = (float)(dc * M_PI * dd * dd / 4);
+    result[3] = (float)(2 / dc);
 }

@@ -46,6 +46,35 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void PwvModeDispComputesTheVascularParametersOfTheSpan()
+        {
+            var host = new DisplayDrive(Made.Unit<PWVModeDisp>(ProcessUnitNames.PWVModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
+            Assert.True(host.Unit.Initialize());
+            host.Mode.SetParameter(RecordParams.PRF, 100f);
+            host.Mode.SetParameter(RecordParams.WIDTH, 10f);
+            host.Unit.SetParam(host.Mode, RecordParams.PWV_SWEEPSPEED, 2.0);
+            // Two beams 10 mm apart, 6 mm wide; the pulse widens beam i at frame 10 + 2i.
+            for (var k = 0; k < 102; k++)
+            {
+                var frame = host.Mode.RawInput.CreateFrame(new TimeStamp(0.01 + 0.01 * k), new IVector3D(2, 2), SampleTypeEnum.Float32bit);
+                var walls = Enumerable.Range(0, 2).SelectMany(i => new[] { 10f, k == 10 + 2 * i ? 16.5f : 16f }).ToArray();
+                System.Runtime.InteropServices.Marshal.Copy(walls, 0, frame.FrameAddress(), walls.Length);
+            }
+            host.Unit.Update(1.02);
+
+            object result = null;
+            Assert.Equal(RunResult.SUCCEED, host.Unit.CalcParameter(host.Mode, RecordParams.PWV_CC, new[] { -2.0, 0.0 }, ref result));
+
+            // 10 mm in 0.02 s; DC = 1 / (1050 kg/m3 PWV^2), CC = DC pi 6^2 / 4, E = 2 / DC.
+            var values = (System.Collections.Generic.Dictionary<string, float>)result;
+            var dc = 1000 / (1050 * 0.25);
+            var expected = new[] { 0.5, dc, dc * System.Math.PI * 9, 2 / dc };
+            var names = new[] { "PWV", "DC", "CC", "E" };
+            for (var i = 0; i < 4; i++)
+                Assert.Equal(expected[i], values[names[i]], expected[i] * 1e-5);
+        }
+
+        [Fact]
         public void StrainRateModeDispTakesNoParametersAndDrawsNothing()
         {
             var host = new DisplayDrive(Made.Unit<StrainRateModeDisp>(ProcessUnitNames.StrainRateModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
