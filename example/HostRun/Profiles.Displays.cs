@@ -69,5 +69,14 @@ internal static partial class Profiles
                     ? string.Join(" ", v.Select(p => $"({p.X:0.###},{p.Y:0.###},{p.Z:0.###})")) : "none");
             }
         },
+        // STIC: the volumes the display resorted from the acquired one, each image as composed.
+        ["ThreeDDisp"] = (unit, mode, _) =>
+        {
+            if (!mode.GetParameter(RecordParams.SP_3D_SCAN_MODE, string.Empty).EndsWith("STIC"))
+                return;
+            foreach (var cache in new[] { mode.RawInput, mode.ProcessingOutput })
+                foreach (var frame in cache.GetFrames(new TimeInterval(TimeStamp.FirstTime, TimeStamp.LastTime)).Where(f => f.GridSize.Z > 1))
+                    Console.Error.WriteLine("volume at {0:0.###}: {1}", (double)frame.FrameTime, string.Join(" | ", frame.ToArray().Chunk(frame.GridSize.X * frame.GridSize.Y).Select(i => string.Join(" ", i))));
+        },
     };
 }

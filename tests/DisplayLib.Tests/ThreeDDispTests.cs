@@ -64,6 +64,31 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void SticResortsTheLiveVolumeAndComposesEachImage()
+        {
+            // The STIC split's result: one volume of planes 2 and 0, turned 180 and 0 degrees, no offsets.
+            var (_, host, mode, volume) = Drive(m =>
+            {
+                m.SetParameter(RecordParams.STICImageCount, 2);
+                foreach (var (id, value) in new (int, object)[] { (61104, 1), (61105, 2), (61107, 1.0), (61109, new[] { 2, 0 }),
+                             (61150, new uint[] { 180, 0 }), (61151, new uint[4]) })
+                    m.SetParameter((RecordParams)id, value);
+            }, (RecordParams.SP_3D_SCAN_MODE, "STIC"));
+
+            host.Update(10.0);
+
+            // Each image is mirrored left-right after its turn: plane 2 upside down, plane 0 mirrored.
+            var resorted = mode.RawInput.GetFrame(new TimeStamp(0)).ToArray();
+            const int size = Samples * Beams;
+            for (int y = 0; y < Beams; y++)
+                for (int x = 0; x < Samples; x++)
+                {
+                    Assert.Equal(volume[2 * size + (Beams - 1 - y) * Samples + x], resorted[y * Samples + x]);
+                    Assert.Equal(volume[y * Samples + Samples - 1 - x], resorted[size + y * Samples + x]);
+                }
+        }
+
+        [Fact]
         public void PresetsReachTheEngineOnlyWhenItStartsAndItsStateIsSavedToTheRecord()
         {
             var volumeState = Enumerable.Range(0, 16).Select(i => i * 0.5f).ToArray();
