@@ -46,8 +46,9 @@ internal static partial class Profiles
     /// <summary>What the host asks of a display after its frames: the results of the measurements switched on.</summary>
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> DisplaysEnd = new Dictionary<string, Action<IProcessUnit, ModeRecord, string>>
     {
-        ["TFModeDisp"] = (unit, mode, _) =>
+        ["TFModeDisp"] = (unit, mode, output) =>
         {
+            ReviewStored(mode, output);
             if (ResourceManager.GetValue(ResourceGroups.OptionalFeatures, Root.StrainRate, 0) == 1)
                 StrainRate(unit, mode);
             if (mode.GetParameter(PostExplore.Color.LungPneumothorax, false) || mode.GetParameter(PostExplore.Color.LungBLine, false))

@@ -178,6 +178,24 @@ internal static class Program
     }
 
     /// <summary>
+    /// A second display made by the factory on a record (the stored one, say), linked as the first:
+    /// its mode record, a render cache, the render manager and the view port.
+    /// </summary>
+    internal static IProcessUnit OpenDisplay(string name, Record record, ModeRecord mode, RenderManager renderManager, IntRect viewPort)
+    {
+        var unit = ProcessModuleFactory.Instance.CreateModule(name, record);
+        var cache = new RenderCache();
+        mode.RenderRecord.RenderCaches.Add(cache);
+        unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
+        unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
+        unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, cache);
+        unit.SetLinkParam(ProcessorCmdEnum.RenderManager, renderManager);
+        unit.SetViewPort(viewPort);
+        Profiles.Of(name).Link?.Invoke(unit, mode);
+        return unit;
+    }
+
+    /// <summary>
     /// The data id of the acquisition the frame comes from: a mode of several acquisitions (the
     /// steered frames of compounding) takes them in turn, in the order of its input ids.
     /// </summary>

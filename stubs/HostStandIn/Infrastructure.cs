@@ -169,17 +169,19 @@ namespace Alsaren.Infrastructure.UtilityService
     using System.Threading;
     using System.Threading.Tasks;
 
-    /// <summary>Runs work items on the thread pool and waits for them.</summary>
+    /// <summary>Runs work items on the thread pool, at most maxThreads at once, and waits for them.</summary>
     public partial class AsyncTaskManager
     {
         private readonly List<Task> _tasks = new List<Task>();
         private CancellationTokenSource _cancel = new CancellationTokenSource();
+        private readonly SemaphoreSlim _slots;
 
         public static AsyncTaskManager Instance { get; } = new AsyncTaskManager("Shared", Environment.ProcessorCount);
 
         public AsyncTaskManager(string name, int maxThreads)
         {
             Name = name;
+            _slots = new SemaphoreSlim(Math.Max(1, maxThreads));
         }
 
         public string Name { get; }
@@ -189,7 +191,18 @@ namespace Alsaren.Infrastructure.UtilityService
         public void QueueUserWorkItem(WaitCallback callback, object state)
         {
             var token = _cancel.Token;
-            var task = Task.Run(() => { if (!token.IsCancellationRequested) callback(state); });
+            var task = Task.Run(() =>
+            {
+                _slots.Wait();
+                try
+                {
+                    if (!token.IsCancellationRequested) callback(state);
+                }
+                finally
+                {
+                    _slots.Release();
+                }
+            });
             lock (_tasks)
             {
                 _tasks.Add(task);

@@ -142,7 +142,7 @@ namespace Alsaren.DataManager.Render
         void SetSecondaryRenderManager(IRenderManager renderManager);
     }
 
-    /// <summary>Gives each owner's bitmap the size of its region.</summary>
+    /// <summary>Keeps each owner's screen region; the owner sizes its bitmaps itself.</summary>
     public partial class RenderManager : IRenderManager
     {
         private readonly Dictionary<object, IntRect> _regions = new Dictionary<object, IntRect>();
@@ -152,7 +152,6 @@ namespace Alsaren.DataManager.Render
         public void SetRenderRegion(object owner, IntRect region)
         {
             _regions[owner] = region;
-            BitmapInfo.Of(owner)?.Resize(region.Width, region.Height);
         }
 
         public void ClearRenderRegion(object owner)

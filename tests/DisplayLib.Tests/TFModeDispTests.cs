@@ -146,6 +146,46 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void TFModeDispOnAStoredRecordReviewsThePanoramaSavedWithIt()
+        {
+            // EFOV on a view port twice the 2D port's width: status, review mode, render area, port.
+            void Efov(TwoDHost h, int status, int mode = 0) =>
+                ((IProcessUnit)h.Unit).SetParam(h.Mode, RecordParams.EFOV_REVIEW_TSMAXVALUES_SETTINGS, new[] { status, mode, 16, 6, 0, 0, 16, 6 });
+            TwoDHost Open(Record stored = null)
+            {
+                var h = new TwoDHost(8, 6);
+                if (stored != null) h.Record.SetParameter(RecordParams.CURRENT_EFOV_IMAGE_RAW_DATA, stored.GetParameter<byte[]>(RecordParams.CURRENT_EFOV_IMAGE_RAW_DATA));
+                h.Cache.SetParameter(RecordParams.AQD_MAX_DISTANCE_AND_TIME, new DVector3D(0.04, 1));
+                h.Mode.ProcessingOutput.SetParameter(RecordParams.IMAGE_RAW_DEPTH_OFFSET_START, 0.0);
+                h.Mode.ProcessingOutput.SetParameter(RecordParams.IMAGE_RAW_DEPTH_OFFSET_END, 0.02);
+                Assert.True(((IProcessUnit)h.Unit).Initialize());
+                return h;
+            }
+            var live = Open();
+            Efov(live, 3);
+            Efov(live, 0);
+            Efov(live, 1);
+            live.PutFrame(10, new IVector3D(3, 4), Ramp());
+            ((IProcessUnit)live.Unit).Update(10.0);
+            live.PutFrame(20, new IVector3D(3, 4), Ramp().Select(b => (byte)(b + 100)).ToArray());
+            ((IProcessUnit)live.Unit).Update(20.0);
+            ((IProcessUnit)live.Unit).SetLinkParam(ProcessorCmdEnum.FileStart, null);
+
+            // A second display on the stored record reviews the panorama fitted to the same port.
+            var stored = Open(live.Record);
+            Efov(stored, 2, 1);
+            stored.PutFrame(30, new IVector3D(3, 4), Enumerable.Repeat((byte)250, 12).ToArray());
+            ((IProcessUnit)stored.Unit).Update(30.0);
+
+            // Both frames side by side at full size: pixel (x, y) is vector x % 8 / 2, sample y / 2 of frame x / 8.
+            var bitmap = stored.Manager.Bitmaps[stored.Unit];
+            Assert.Equal((16, 6), (bitmap.PixelWidth, bitmap.PixelHeight));
+            for (int y = 0; y < 6; y++)
+                for (int x = 0; x < 16; x++)
+                    Assert.Equal((byte)(100 * (x / 8) + 10 * (x % 8 / 2) + y / 2), bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
+        }
+
+        [Fact]
         public void TFModeDispDrawsTheFlowFrameOverTheTissueFrame()
         {
             var host = new TwoDHost(8, 6, flow: true);
