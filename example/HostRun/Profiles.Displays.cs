@@ -46,8 +46,9 @@ internal static partial class Profiles
     /// <summary>What the host asks of a display after its frames: the results of the measurements switched on.</summary>
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> DisplaysEnd = new Dictionary<string, Action<IProcessUnit, ModeRecord, string>>
     {
-        ["TFModeDisp"] = (unit, mode, _) =>
+        ["TFModeDisp"] = (unit, mode, output) =>
         {
+            ReviewStored(mode, output);
             if (ResourceManager.GetValue(ResourceGroups.OptionalFeatures, Root.StrainRate, 0) == 1)
                 StrainRate(unit, mode);
             if (mode.GetParameter(PostExplore.Color.LungPneumothorax, false) || mode.GetParameter(PostExplore.Color.LungBLine, false))
@@ -68,6 +69,15 @@ internal static partial class Profiles
                 Console.Error.WriteLine("NT ({0}): {1}", run, result is DVector3D[] v
                     ? string.Join(" ", v.Select(p => $"({p.X:0.###},{p.Y:0.###},{p.Z:0.###})")) : "none");
             }
+        },
+        // STIC: the volumes the display resorted from the acquired one, each image as composed.
+        ["ThreeDDisp"] = (unit, mode, _) =>
+        {
+            if (!mode.GetParameter(RecordParams.SP_3D_SCAN_MODE, string.Empty).EndsWith("STIC"))
+                return;
+            foreach (var cache in new[] { mode.RawInput, mode.ProcessingOutput })
+                foreach (var frame in cache.GetFrames(new TimeInterval(TimeStamp.FirstTime, TimeStamp.LastTime)).Where(f => f.GridSize.Z > 1))
+                    Console.Error.WriteLine("volume at {0:0.###}: {1}", (double)frame.FrameTime, string.Join(" | ", frame.ToArray().Chunk(frame.GridSize.X * frame.GridSize.Y).Select(i => string.Join(" ", i))));
         },
     };
 }
