@@ -492,7 +492,9 @@ namespace Alsaren.DataManager.GraphTransform
     /// The plain time-motion scan conversion shared by the scan converters: each output column is
     /// its line interpolated towards the next by the column's offset, each row the sample at the
     /// same fraction of the line (upDown flips the rows), each sample coloured through the stream's
-    /// table (gray when there is none). In a mix a non-zero flow sample covers the tissue.
+    /// table (gray when there is none). In a mix a non-zero flow sample covers the tissue. An origin
+    /// offset (OriginOffsetY, the Doppler baseline's row) puts sample 0 on that row, the line
+    /// running on below it and wrapping round from the top.
     /// </summary>
     public sealed partial class TimeMotionScanConverter
     {
@@ -524,11 +526,12 @@ namespace Alsaren.DataManager.GraphTransform
         public void Transform(TransformParamTM tissue, TransformParamTM flow, int pitch, IntPtr destination, int width, bool upDown)
         {
             var rows = Rows;
+            var origin = GetParameter("Tissue", RecordParams.OriginOffsetY) is int offset ? offset : 0;
             for (var x = 0; x < width; x++)
             {
                 for (var y = 0; y < rows; y++)
                 {
-                    var row = upDown ? rows - 1 - y : y;
+                    var row = ((upDown ? rows - 1 - y : y) - origin % rows + rows) % rows;
                     var color = Color(tissue, x, row, rows, 1);
                     if (flow != null)
                     {
