@@ -134,14 +134,27 @@ internal static partial class Profiles
         mode.SetParameter(RecordParams.MamPoints, line);
     }
 
-    /// <summary>An ECG trace of a beat every 0.4 s, sampled every 0.01 s for 2 s.</summary>
+    /// <summary>
+    /// An ECG trace of a beat every 0.4 s, sampled every 0.01 s for 2 s; the render record holds
+    /// the beats as the calibrated triggers. The start's setting HostRun/TraceRecords (1 to 3)
+    /// adds, in the record's order, a heart-sound trace (-600 from 0.1 s to 0.12 s after each beat)
+    /// and a pulse trace (rising 40 a sample from -800 at each beat); a review shows the 2 s.
+    /// </summary>
     private static void Ecg(Record record, ModeRecord mode)
     {
-        var ecg = new TraceRecord();
+        var traces = Enumerable.Range(0, ResourceManager.GetValue("HostRun", "TraceRecords", 1)).Select(_ => new TraceRecord()).ToList();
         for (var i = 0; i < 200; i++)
-            ecg.AddSample(0.01 * i, new TraceDataInfo(i % 40 < 4 ? 800 : 0, 0, 0));
-        record.TraceRecords.Add(ecg);
+        {
+            // Each record's samples carry its kind's field.
+            var sample = new TraceDataInfo(i % 40 < 4 ? 800 : 0, i % 40 >= 10 && i % 40 < 13 ? -600 : 0, i % 40 * 40 - 800);
+            foreach (var trace in traces)
+                trace.AddSample(0.01 * i, sample);
+        }
+        record.TraceRecords.AddRange(traces);
         mode.SetParameter(RecordParams.LastTimeStamp, 2.0);
+        mode.RenderRecord.SetParameter(RecordParams.FrameTrigCalibList, new[] { 0.0, 0.4, 0.8, 1.2, 1.6 });
+        // The span a review shows.
+        mode.RenderRecord.SetTimeInterval(string.Empty, new TimeInterval(0, 2.0));
     }
 
     /// <summary>The Doppler display's cache beside the trace: the baseline in the middle, velocities up to 0.63.</summary>
