@@ -165,6 +165,8 @@ internal static partial class Profiles
         dopDisp.SetParameter(RecordParams.Baseline, 0.5);
         dopDisp.SetParameter(RecordParams.GeomIntervalEnum, new TimeInterval(-0.63, 0.63));
         mode.RenderRecord.RenderCaches.Add(dopDisp);
+        // The host keeps the trace's invert on the render record, where the unit reads it.
+        mode.RenderRecord.SetParameter(RecordParams.DopTraceInvert, mode.GetParameter(RecordParams.DopTraceInvert, false));
     }
 
     /// <summary>
