@@ -132,6 +132,31 @@ namespace DisplayLib.Tests
             }
         }
 
+        [Theory]
+        [InlineData("Above", false, 12)]
+        [InlineData("Below", false, -20)]
+        [InlineData("Both", false, -20)]
+        [InlineData("Below", true, 12)]
+        public void DopTraceDispTracesTheSideItsKindNames(string kind, bool invert, int rows)
+        {
+            var host = TraceHost();
+            host.Mode.RenderRecord.SetParameter(RecordParams.DopTraceInvert, invert);
+            host.Unit.SetParam(host.Mode, RecordParams.DopTraceType, kind);
+            // Flow in the last 12 bins (towards the probe) and in bins 1-20 (away).
+            var line = Spectrum(12);
+            for (var j = 1; j <= 20; j++)
+                line[j] = 200;
+            for (var i = 0; i < 25; i++)
+                host.Mode.RawInput.CreateFrame(new TimeStamp(0.02 + i * 0.04), new IVector3D(64, 1), SampleTypeEnum.Byte).CopyFrom(line);
+            host.Mode.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 1.0));
+            host.Unit.Update(1.0);
+
+            // Rows from the baseline (row 31, 0.02 a row, read 1, inverted -1; values velocity x 100),
+            // within one of the flow's edge.
+            var peak = ((DVector3D[])host.Get(RecordParams.DopTraceEvenLine0))[2 + 10].Y;
+            Assert.InRange((peak - (invert ? -1 : 1)) / 2, rows - 1.5, rows + 0.5);
+        }
+
         private sealed class AutoVti : Alsaren.UtilityService.IAutoVtiAiService
         {
             public bool IsRunning => true;

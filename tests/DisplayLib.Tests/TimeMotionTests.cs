@@ -170,5 +170,75 @@ namespace DisplayLib.Tests
             for (var x = 1; x < 50; x++)
                 Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(Gray(2 * x + 8), p & 0xFFFFFF));
         }
+
+        /// <summary>A Doppler display of 16 x 16 pixels over 0.16 s; frame i of 16 spectra at 0.04 (i + 1).</summary>
+        private static DisplayDrive DopplerSpectra(int frames, byte[] line, params (RecordParams, object)[] settings)
+        {
+            var host = new DisplayDrive(Made.Unit<DopDispImpl>(ProcessUnitNames.DopDisp.Name + "0", new ImagePP()), ModeType.Doppler, 16, 16);
+            foreach (var (name, value) in settings)
+                host.Mode.SetParameter(name, value);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
+            host.Unit.SetParam(host.Mode, RecordParams.HorizontalSweep, 0.16 * frames);
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+            for (var i = 0; i < frames; i++)
+                host.Mode.RawInput.CreateFrame(new TimeStamp(0.04 * (i + 1)), new IVector3D(16, 16), SampleTypeEnum.Byte)
+                    .CopyFrom(Enumerable.Range(0, 256).Select(j => line[j % 16]).ToArray());
+            host.Mode.RenderRecord.SetTimeInterval(RecordParams.Render_GeomChange_EndScan.ToString(), new TimeInterval(0.04, 0.04 * frames));
+            return host;
+        }
+
+        /// <summary>Flow 200 in bins 1-3 (below the baseline), 100 in bins 13-15 (above it).</summary>
+        private static readonly byte[] TwoSided = { 0, 200, 200, 200, 0, 0, 0, 0, 0, 0, 0, 0, 0, 100, 100, 100 };
+
+        [Fact]
+        public void DopDispDrawsBinZeroOnTheBaselineRow()
+        {
+            var host = DopplerSpectra(2, TwoSided);
+            host.Unit.SetParam(host.Mode, RecordParams.DSCTgtBaseline, 0.25);
+
+            host.Unit.Update(0.08);
+
+            // Baseline 0.25 of 16 rows: bin 0 on row 4, bins 13-15 above it, bins 1-3 below.
+            Assert.Equal(new[] { 0, 100, 100, 100, 0, 200, 200, 200, 0 }, Column(host.Unit, 3, 9).Select(p => (int)(p & 0xFF)));
+        }
+
+        [Fact]
+        public void DopDispOptimisesBaselineAndScaleFromTheSpectrum()
+        {
+            // 25 frames (0.96 s of lines); at WF 385 the scales are the velocities.
+            var host = DopplerSpectra(25, TwoSided, (RecordParams.WF, 385.0), (RecordParams.SampleVolumeDepth, 1.0));
+            host.Unit.SetParam(host.Mode, RecordParams.CWOptions, "50 100 200 400");
+            host.Unit.SetParam(host.Mode, RecordParams.AutoSpectralOptimizeEnable, true);
+            host.Unit.Update(1.0);
+
+            Assert.Equal(true, host.Get(RecordParams.AutoSpectralOptimize));
+            // Flow 3 bins above, 3 below: baseline 0.5; 385 x 6 / 16 = 144 needs scale 200; PRF changed.
+            Assert.Equal(new[] { 0.5, 0, 200, 1, 0 }, (double[])host.Get(RecordParams.SpectralOptimizeMetaData));
+        }
+
+        [Fact]
+        public void MModeDispReviewRedrawsFromTheScrolledLeftEdge()
+        {
+            var host = new DisplayDrive(Made.Unit<TMDispImpl>(ProcessUnitNames.MModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
+            PutLines(host.Mode, 50);
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.0));
+            host.Unit.Update(2.0);
+
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 1.0, true });
+            host.Unit.Update(1.5);
+
+            // Pixel x now shows about 1.0 + 0.04 x: a line a pixel from line 23 or 24 (0.94, 0.98 s) on.
+            var first = (int)(Column(host.Unit, 0, 64)[0] & 0xFF);
+            Assert.InRange(first, 56, 58);
+            for (var x = 0; x < 24; x++)
+                Assert.Equal(Gray(first + 2 * x), Column(host.Unit, x, 64)[0] & 0xFFFFFF);
+            Assert.Equal(5.0, host.Get(RecordParams.PixelAtTimePosition));
+        }
     }
 }

@@ -14,11 +14,12 @@ namespace DisplayLib.Tests
 {
     public class TraceDisplayTests : NativeCallbackScope
     {
-        private static (DisplayDrive host, TraceRecord ecg) LiveTrace()
+        /// <summary>A live trace display of the ECG record, and of heart-sound and pulse records as asked.</summary>
+        private static (DisplayDrive host, TraceRecord ecg) LiveTrace(int records = 1)
         {
             var host = new DisplayDrive(Made.Unit<TraceDispImpl>(ProcessUnitNames.TraceDisp.Name, new ImagePP()), ModeType.Trace, 100, 40);
-            var ecg = new TraceRecord();
-            host.Record.TraceRecords.Add(ecg);
+            host.Record.TraceRecords.AddRange(Enumerable.Range(0, records).Select(_ => new TraceRecord()));
+            var ecg = host.Record.TraceRecords[0];
             Assert.True(host.Unit.Initialize());
             host.Unit.SetRunMode(RunModeEnum.Acquisition);
             return (host, ecg);
@@ -85,6 +86,28 @@ namespace DisplayLib.Tests
             var entry = new ECGTraceEntry(ecg);
             var y = ((List<DPoint>)host.Get(RecordParams.EcgTracePoints)).Select(p => p.Y).ToArray();
             Assert.Equal(new[] { 10, 10, -90, -90 }.Select(v => entry.ValueToDisplay(v)), y);
+        }
+
+        [Fact]
+        public void TraceDispDrawsTheHeartSoundAndPulseRecordsBesideTheEcg()
+        {
+            var (host, ecg) = LiveTrace(3);
+            // Each record's samples carry its kind's field; one sample a pixel (0.04 s).
+            foreach (var trace in host.Record.TraceRecords)
+                for (var i = 0; i < 10; i++)
+                    trace.AddSample(0.02 + i * 0.04, new TraceDataInfo(0, -100 * i, 50 * i));
+            host.Mode.SetParameter(RecordParams.LastTimeStamp, 0.4);
+
+            host.Unit.Update(0.4);
+
+            var entry = new ECGTraceEntry(ecg);
+            var soundY = ((List<DPoint>)host.Get(RecordParams.CardicSoundTracePoints)).Select(p => p.Y).ToArray();
+            var pulseY = ((List<DPoint>)host.Get(RecordParams.PulseTracePoints)).Select(p => p.Y).ToArray();
+            for (var p = 1; p < 10; p++)
+            {
+                Assert.Equal(entry.ValueToDisplay(-100 * (p - 1)), soundY[p], 9);
+                Assert.Equal(entry.ValueToDisplay(50 * (p - 1)), pulseY[p], 9);
+            }
         }
     }
 }
