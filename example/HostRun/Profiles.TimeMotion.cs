@@ -62,11 +62,19 @@ internal static partial class Profiles
         },
     };
 
-    /// <summary>What the host does for a sweeping display before each Update, at the frame's time.</summary>
+    /// <summary>
+    /// What the host does for a sweeping display before each Update, at the frame's time (the
+    /// Doppler trace's screen interval and the span recorded, which a review shows).
+    /// </summary>
     private static readonly Dictionary<string, Action<ModeRecord, double>> TimeMotionFrame = new Dictionary<string, Action<ModeRecord, double>>
     {
-        // The screen interval moves on with the frames: it ends at the frame's time.
-        ["DopTraceDisp"] = (m, time) => m.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, time)),
+        ["DopTraceDisp"] = (m, time) =>
+        {
+            // The screen interval moves on with the frames: it ends at the frame's time; the span
+            // recorded runs from the first frame to it.
+            m.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, time));
+            m.RenderRecord.SetTimeInterval(string.Empty, new TimeInterval(0.04, time));
+        },
     };
 
     /// <summary>What the host does before each Update of the unit named (the longest name it starts with), or null.</summary>

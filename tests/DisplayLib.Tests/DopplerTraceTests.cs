@@ -157,6 +157,37 @@ namespace DisplayLib.Tests
             Assert.InRange((peak - (invert ? -1 : 1)) / 2, rows - 1.5, rows + 0.5);
         }
 
+        [Fact]
+        public void DopTraceDispReviewFindsTheSystoleStarts()
+        {
+            var host = TraceHost();
+            // Line i at 0.04 (i + 1) of 128 bins: a beat every 0.8 s rising to 48 bins, else 8.
+            for (var i = 0; i < 60; i++)
+            {
+                var line = new byte[128];
+                for (var j = 1; j <= (i % 20 < 6 ? 48 - 6 * System.Math.Abs(i % 20 - 3) : 8); j++)
+                    line[128 - j] = 200;
+                host.Mode.RawInput.CreateFrame(new TimeStamp(0.04 * (i + 1)), new IVector3D(128, 1), SampleTypeEnum.Byte).CopyFrom(line);
+            }
+            // The record's screen interval and the span recorded, which the review shows.
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.4));
+            host.Mode.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 2.4));
+            host.Mode.RenderRecord.SetTimeInterval(string.Empty, new TimeInterval(0.04, 2.4));
+            host.Unit.Update(2.4);
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
+
+            object line0 = null;
+            host.Unit.CalcParameter(host.Mode, RecordParams.DopTraceEvenLine0, 0, ref line0);
+            var starts = (System.Collections.Generic.IList<double>)host.Get(RecordParams.DopTraceStartSystoleTimePoint);
+
+            // The review trace lists two systole starts and two peaks (the first beat has no foot);
+            // the starts, traced 1 s a view, are the last diastole lines: 19 and 39 (0.8, 1.6 s).
+            var header = ((DVector3D[])line0)[1];
+            Assert.Equal((2, 2), ((int)header.X, (int)header.Y));
+            Assert.Equal(new[] { 0.8, 1.6 }, starts.Select(t => System.Math.Round(t, 2)));
+        }
+
         private sealed class AutoVti : Alsaren.UtilityService.IAutoVtiAiService
         {
             public bool IsRunning => true;
