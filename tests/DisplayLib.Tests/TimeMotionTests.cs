@@ -239,5 +239,27 @@ namespace DisplayLib.Tests
                 Assert.Equal(Gray(2 * (23 + x) + 10), Column(host.Unit, x, 64)[0] & 0xFFFFFF);
             Assert.Equal(5.0, host.Get(RecordParams.PixelAtTimePosition));
         }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void MModeDispFrozenKeepsTheCineWithoutAnEraseBar(bool frozen)
+        {
+            var host = new DisplayDrive(Made.Unit<TMDispImpl>(ProcessUnitNames.MModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Live);
+            host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
+            if (frozen)
+                host.Unit.SetScannerCtrl(Alsaren.DataManager.UpdateIdEnum.TmDebugOn);
+            PutLines(host.Mode, 125);
+            host.Record.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, 5.0));
+            for (var i = 1; i <= 25; i++)
+                host.Unit.Update(0.2 * i);
+
+            // The second sweep has reached pixel 24 (5 s); unfrozen an erase bar blanks pixels
+            // 24-28, frozen they keep the first sweep (pixel x: line x - 1).
+            for (var x = 24; x < 29; x++)
+                Assert.Equal(frozen ? Gray(2 * (x - 1) + 10) : 0u, Column(host.Unit, x, 64)[0] & 0xFFFFFF);
+        }
     }
 }

@@ -109,5 +109,28 @@ namespace DisplayLib.Tests
                 Assert.Equal(entry.ValueToDisplay(50 * (p - 1)), pulseY[p], 9);
             }
         }
+
+        [Fact]
+        public void TraceDispReviewAnswersTheHostsQueries()
+        {
+            var (host, ecg) = LiveTrace();
+            for (var i = 0; i < 100; i++)
+                ecg.AddSample(0.04 * i, new TraceDataInfo(i % 20 == 0 ? 800 : 0, 0, 0));
+            host.Mode.SetParameter(RecordParams.LastTimeStamp, 2.0);
+            host.Unit.Update(2.0);
+            // The review: the span recorded, the beats as triggers, scrolled to 0, cine 1-3 s.
+            host.Mode.RenderRecord.SetTimeInterval(string.Empty, new TimeInterval(0, 4.0));
+            host.Mode.RenderRecord.SetParameter(RecordParams.FrameTrigCalibList, new[] { 0.0, 0.8, 1.6, 2.4, 3.2, 4.8 });
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
+            host.Unit.SetParam(host.Mode, RecordParams.FreezeGraphStart, 1.0);
+            host.Unit.SetParam(host.Mode, RecordParams.FreezeGraphEnd, 3.0);
+            host.Unit.Update(3.0);
+
+            // 4 s over 100 pixels: triggers in view at 0.2 x their time, the 4.8 s one left out.
+            var triggers = (List<DPoint>)host.Get(RecordParams.TragerUIList);
+            Assert.Equal(new[] { 0, 0.2, 0.4, 0.6, 0.8 }, triggers.Select(p => System.Math.Round(p.X, 6)));
+            Assert.Equal((25, 75, -1, 4.0), ((int)host.Get(RecordParams.CineStart), (int)host.Get(RecordParams.CineEnd), (int)host.Get(RecordParams.BoldPosition), (double)host.Get(RecordParams.TimeAtRightEdge)));
+        }
     }
 }
