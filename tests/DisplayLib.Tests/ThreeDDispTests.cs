@@ -63,6 +63,34 @@ namespace DisplayLib.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false, 3)] // 4D live: every volume is sent and the newest drawn; going Active keeps its index
+        [InlineData(true, 2)]  // 4D cine review (30205 = false): the volume of the time chosen is drawn
+        public void FourDDrawsTheNewestVolumeLiveAndTheChosenOneInCine(bool cine, int shown)
+        {
+            var (unit, host, mode, volume) = Drive(m => m.Record.SetParameter((RecordParams)30205, !cine), (RecordParams.SP_3D_SCAN_MODE, "RT3D"));
+            host.SetRunMode(cine ? RunModeEnum.Review : RunModeEnum.Live);
+            host.Update(10.0);
+            for (int k = 2; k <= 3; k++)
+            {
+                mode.RawInput.CreateFrame(new TimeStamp(10 * k), new IVector3D(Samples, Beams, Planes), SampleTypeEnum.Byte)
+                    .CopyFrom(volume.Select(b => (byte)(b + 10 * (k - 1))).ToArray());
+                host.Update(10.0 * k);
+            }
+            if (cine)
+            {
+                host.SetParam(mode, RecordParams.MF_3DCINE_FRAME_INDEX, shown - 1);
+                host.Update(10.0 * shown);
+            }
+            else
+                host.SetRunMode(RunModeEnum.Active);
+
+            host.GetParam(mode, RecordParams.VolumeIndex, out var index);
+            // The last pixel: the last beam, sample (Height - 1) * Samples / Height of the middle plane.
+            var expected = (byte)(volume[(Planes / 2) * Samples * Beams + (Beams - 1) * Samples + (Height - 1) * Samples / Height] + 10 * (shown - 1));
+            Assert.Equal((shown - 1, expected), ((int)index, BitmapInfo.Of(unit).BackBuffer[((Height - 1) * Width + Width - 1) * 4]));
+        }
+
         [Fact]
         public void PresetsReachTheEngineOnlyWhenItStartsAndItsStateIsSavedToTheRecord()
         {
