@@ -92,6 +92,43 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void EachThreeDToolValueReachesTheRenderersParameterStore()
+        {
+            var (_, host, mode, _) = Drive(null, (RecordParams.SP_3D_SCAN_MODE, "V3D"));
+            host.Update(10.0);
+            var tools = new (RecordParams Name, object Value, UI_MODULE Module, UI_PROPERTY Property, UI_CTRL Control)[]
+            {
+                (RecordParams.SP_3DDISP_ROI_HALFSIZE_X, 0.25f, UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROIX),
+                (RecordParams.SP_3DDISP_ROI_ORIGIN_Y, 0.5f, UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROICenterY),
+                (RecordParams.SP_ALSAREN_TUI_TYPE, 2, UI_MODULE.eMCUT, UI_PROPERTY.eTUIParam, UI_CTRL.eTUI_DISPLAYFORMAT),
+                (RecordParams.SP_ALSAREN_TUI_SCALE, 3, UI_MODULE.eMCUT, UI_PROPERTY.eTUIParam, UI_CTRL.eTUI_SLICEDIST),
+                (RecordParams.SP_NICHE_MODE, 1, UI_MODULE.eNicheView, UI_PROPERTY.eNicheViewParam, UI_CTRL.eNicheView_ModelType),
+                (RecordParams.SP_OMNIVIEW_MODE, 2, UI_MODULE.eOmniView, UI_PROPERTY.eOmniViewParam, UI_CTRL.eOmniView_DispFormat),
+                (RecordParams.SP_046_CROSSPOINT_3DVOLUMEPOS, new[] { 1, 2, 3 }, UI_MODULE.eFollicleView, UI_PROPERTY.eFollicleViewParam, UI_CTRL.eFollicleView_EditPick),
+                (RecordParams.SP_VOCAL_MEASUREMODE, 1, UI_MODULE.eVocal, UI_PROPERTY.eVocalParam, UI_CTRL.eVocalCalMode),
+                (RecordParams.SP_ENDOSCOPE_OPACITY_THRESHOLD_3D, 40, UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eThresholdLow),
+                (RecordParams.SP_MAGICERASER_ICE_VOLUMEUNDO, true, UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Undo),
+                (RecordParams.SP_3DVOLUMERENDER_FLOW_VIEW_TYPE, 1, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eFlowRenderType),
+                (RecordParams.SP_3DVOLUMERENDER_FLOW_THRESHOLD_MIN, 20, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eThresholdLowFlow),
+                (RecordParams.SP_3DVOLUMERENDER_FLOW_THRESHOLD_MAX, 200, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eTransparencyFlow),
+            };
+
+            foreach (var tool in tools)
+                host.SetParam(mode, tool.Name, tool.Value);
+
+            foreach (var tool in tools)
+            {
+                object stored = null;
+                Assert.True(ThreeDDispImpl.PIA_Alsaren3D_GetParameter(tool.Module, tool.Property, tool.Control, ref stored), tool.Name.ToString());
+                Assert.Equal(tool.Value, stored);
+            }
+            // The host's look-ups of the same groups meet the values.
+            host.GetParam(mode, RecordParams.SP_3DDISP_ROI_HALFSIZE_X, out var roiX);
+            host.GetParam(mode, RecordParams.SP_MAGICERASER_ICE_VOLUMEUNDO, out var undo);
+            Assert.Equal((0.25f, true), ((float)roiX, (bool)undo));
+        }
+
+        [Fact]
         public void PresetsReachTheEngineOnlyWhenItStartsAndItsStateIsSavedToTheRecord()
         {
             var volumeState = Enumerable.Range(0, 16).Select(i => i * 0.5f).ToArray();
