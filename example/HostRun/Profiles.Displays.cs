@@ -40,6 +40,10 @@ internal static partial class Profiles
             mode.RawInput.SetParameter(RecordParams.OrigoZ, 0.0);
             mode.RawInput.SetParameter(RecordParams.DepthStart, 0.01);
             mode.RawInput.SetParameter(RecordParams.DepthEnd, 0.07);
+            // A linear free-3D probe's beams stand at the lateral positions the file gives (m).
+            var positions = mode.GetParameter<double[]>(RecordParams.VectorAngles);
+            if (positions != null)
+                mode.RawInput.SetParameter(RecordParams.VectorAngles, positions);
         }),
     };
 

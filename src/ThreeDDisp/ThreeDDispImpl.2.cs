@@ -551,13 +551,15 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                 case RecordParams.P3MPRMarkPlane:
                     param = true;
                     return paramResult;
-                // The PPM is queried, but nothing is assigned to param, so the case falls through
-                // to the UI lookup.
+                // The active module's PPM once the engine is initialised; before that the case
+                // falls through to the UI lookup.
                 case RecordParams.VmPPM:
                     if (_3DInit.Current)
                     {
                         var ppm = .0f;
                         PIA_Alsaren3D_GetModulePPM(_activeModule, ref ppm);
+                        param = ppm;
+                        return paramResult;
                     }
                     break;
                 case RecordParams.P3UndoStatus:

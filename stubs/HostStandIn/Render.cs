@@ -84,6 +84,8 @@ namespace Alsaren.DataManager.Render
 
         public int RenderCount { get; private set; }
 
+        public override string ToString() => $"{PixelWidth}x{PixelHeight}, {BytesPerPixel} bytes a pixel";
+
         /// <summary>True when the size changed (the back buffer is then new and zeroed).</summary>
         public bool Resize(int width, int height)
         {

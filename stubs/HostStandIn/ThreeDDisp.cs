@@ -36,6 +36,8 @@ namespace Alsaren.DataManager.Infrastructure
         public double CmPerPixel { get; }
 
         public int Index { get; }
+
+        public override string ToString() => FormattableString.Invariant($"{Type} ({Rect.X},{Rect.Y} {Rect.Width}x{Rect.Height}) {CmPerPixel} cm/pixel #{Index}");
     }
 }
 

@@ -129,6 +129,32 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void QueriesAnswerFromTheGeometryAndViewPortAndThePreviewHoldsTheDrawnPlane()
+        {
+            // A linear free-3D probe: its beams at lateral positions 1 cm apart.
+            var (unit, host, mode, _) = Drive(m =>
+            {
+                m.SetParameter(RecordParams.ThreeDScanMode, "FREE3D");
+                m.SetParameter(RecordParams.IsLinearScan, true);
+                m.RawInput.SetParameter(RecordParams.VectorAngles, new[] { -0.015, -0.005, 0.005, 0.015 });
+            }, (RecordParams.SP_3D_SCAN_MODE, "V3D"));
+            host.Update(10.0);
+            var preview = System.IO.Path.GetTempFileName();
+
+            host.SetParam(mode, RecordParams.SP_QUERY_PREVIEW_IMAGE, new[] { preview });
+            host.GetParam(mode, RecordParams.VmPPM, out var ppm);
+            host.GetParam(mode, RecordParams.P3ViewPortRctAll, out var ports);
+
+            // 6 samples over 6 cm drawn 12 pixels high: 200 pixels a metre, 0.5 cm a pixel.
+            var port = ((Alsaren.Collections.VList<D3ViewPort>)ports).Single();
+            Assert.Equal((200f, 0.5, new IntRect(0, 0, Width, Height)), ((float)ppm, port.CmPerPixel, port.Rect));
+            var rgb = System.IO.File.ReadAllBytes(preview)[^(Width * Height * 3)..];
+            var drawn = BitmapInfo.Of(unit).BackBuffer;
+            Assert.Equal(Enumerable.Range(0, Width * Height).Select(p => drawn[p * 4]), rgb.Where((_, i) => i % 3 == 0));
+            System.IO.File.Delete(preview);
+        }
+
+        [Fact]
         public void PresetsReachTheEngineOnlyWhenItStartsAndItsStateIsSavedToTheRecord()
         {
             var volumeState = Enumerable.Range(0, 16).Select(i => i * 0.5f).ToArray();
