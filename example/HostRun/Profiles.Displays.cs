@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
@@ -44,8 +46,45 @@ internal static partial class Profiles
             var positions = mode.GetParameter<double[]>(RecordParams.VectorAngles);
             if (positions != null)
                 mode.RawInput.SetParameter(RecordParams.VectorAngles, positions);
+            // With HostRun/Flow3D = 1 a flow volume mode stands beside the tissue one, of the same
+            // geometry and the file's parameters (its colour map, R32_CF_COLOR_MAP).
+            if (ResourceManager.GetValue("HostRun", "Flow3D", 0) == 1)
+            {
+                var flow = new ModeRecord(ModeType.Flow3D);
+                record.ModeRecords.Add(flow);
+                foreach (var name in new[] { RecordParams.OrigoZ, RecordParams.DepthStart, RecordParams.DepthEnd, RecordParams.VectorAngles })
+                    if (mode.RawInput.TryGetParameter(name, out object value))
+                        flow.RawInput.SetParameter(name, value);
+                foreach (var name in new[] { RecordParams.R32_CF_COLOR_MAP, RecordParams.FlowMode, RecordParams.PwPdDisplayType, RecordParams.ThreeDScanMode })
+                    if (mode.TryGetParameter(name, out object value))
+                        flow.SetParameter(name, value);
+            }
         }),
     };
+
+    /// <summary>
+    /// What the host adds to a display's frame: with a flow volume mode (HostRun/Flow3D), the flow
+    /// volume of the same time, each image sample the velocity code of a 32-bit flow sample.
+    /// </summary>
+    private static readonly Dictionary<string, Action<ModeRecord, Frame>> DisplaysFrame = new Dictionary<string, Action<ModeRecord, Frame>>
+    {
+        ["ThreeDDisp"] = (mode, frame) =>
+        {
+            var flow = mode.Record.ModeRecords.FirstOrDefault(m => m.Kind() == ModeType.Flow3D);
+            if (flow == null)
+                return;
+            var samples = frame.ToArray();
+            var codes = samples.Select(s => (int)s).ToArray();
+            var flowFrame = flow.RawInput.CreateFrame(frame.FrameTime, frame.GridSize, SampleTypeEnum.Alsaren_PwdJK_3D_32);
+            Marshal.Copy(codes, 0, flowFrame.FrameAddress(), codes.Length);
+        },
+    };
+
+    public static Action<ModeRecord, Frame> FrameMadeOf(string name)
+    {
+        return DisplaysFrame.Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
+            .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
+    }
 
     /// <summary>What the host asks of a display after its frames: the results of the measurements switched on.</summary>
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> DisplaysEnd = new Dictionary<string, Action<IProcessUnit, ModeRecord, string>>

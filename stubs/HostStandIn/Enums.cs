@@ -2332,7 +2332,10 @@ namespace Alsaren.DataManager.GraphTransform
     /// encoder and arbitration tables, the two TFA tables, as named by the tables (Ens*), the
     /// saved tables (TISSUE, FLOW, ...), the engine modes (CDE_*) and the parameter commands.
     /// All, Both and ALL_TABLES hold every kind. Data formats and markers that name no kind have
-    /// their own bits above the low 32, so they share no bit with a kind.
+    /// their own bits above the low 32, so they share no bit with a kind. The tables Ens0..Ens7
+    /// have bits 0..7, as the masks the 3D display writes as numbers take them (255 every table,
+    /// 1039 B mode with the flow colour, encoder and arbitration tables); the 3D flow colour map
+    /// is the flow colour table.
     /// </summary>
     [System.Flags]
     public enum CDE_DataType : long
@@ -2349,7 +2352,7 @@ namespace Alsaren.DataManager.GraphTransform
         Fundamental = BMode,
         D = BMode,
         // Tissue page 2.
-        Tissue = 1L << 1,
+        Tissue = 1L << 6,
         Ens6 = Tissue,
         TISSUE = Tissue,
         CDE_TISSUE = Tissue,
@@ -2357,14 +2360,14 @@ namespace Alsaren.DataManager.GraphTransform
         DopplerMap = Tissue,
         Anatomy = Tissue,
         // Tissue page 1 (M mode).
-        MMode = 1L << 2,
+        MMode = 1L << 7,
         Ens7 = MMode,
         TISSUE2 = MMode,
         CDE_TISSUE2 = MMode,
         Harmonic = MMode,
         PdiTissue = MMode,
         Biaoji = MMode,
-        Eisr = 1L << 3,
+        Eisr = 1L << 8,
         CDE_ELASTICITY = Eisr,
         // The TFA tissue table.
         TfaTissue = 1L << 4,
@@ -2373,11 +2376,11 @@ namespace Alsaren.DataManager.GraphTransform
         CDE_MAPT = TfaTissue,
         TissSonoCT = TfaTissue,
         ColorTFAT = TfaTissue,
-        Pmvi = 1L << 5,
+        Pmvi = 1L << 9,
         PMVI = Pmvi,
         CDE_PMVI = Pmvi,
         // The flow colour table.
-        Flow = 1L << 6,
+        Flow = 1L << 1,
         Ens1 = Flow,
         FLOW = Flow,
         CDE_COLOR = Flow,
@@ -2387,7 +2390,7 @@ namespace Alsaren.DataManager.GraphTransform
         ColorVelocity = Flow,
         ColorM = Flow,
         // The flow encoder (code) table.
-        Code = 1L << 7,
+        Code = 1L << 2,
         Ens2 = Code,
         FLOWENC = Code,
         FlowCode = Code,
@@ -2395,7 +2398,7 @@ namespace Alsaren.DataManager.GraphTransform
         PowerDoppler = Code,
         ColorE = Code,
         // The arbitration table.
-        Arb = 1L << 8,
+        Arb = 1L << 3,
         Ens3 = Arb,
         ARBITRATION = Arb,
         CDE_ANGIO = Arb,
@@ -2403,7 +2406,7 @@ namespace Alsaren.DataManager.GraphTransform
         ColorP = Arb,
         ADF = Arb,
         // The TFA flow table.
-        TfaFlow = 1L << 9,
+        TfaFlow = 1L << 5,
         Ens5 = TfaFlow,
         TFA_FLOW = TfaFlow,
         CDE_TFABFLOW2 = TfaFlow,
@@ -2451,7 +2454,7 @@ namespace Alsaren.DataManager.GraphTransform
         TFModeTissue = 1L << 44,
         Unit16Scale = 1L << 45,
         YuvOut = 1L << 46,
-        _3DMODE4dFlowMap = 1L << 47,
+        _3DMODE4dFlowMap = Flow,
         _3DModeRenderMap = 1L << 48,
         unknownDT = 1L << 49,
     }

@@ -168,7 +168,7 @@ namespace Alsaren.DataManager.GraphTransform
         FLOW = 9,
         FLOW_32 = 10,
         FLOW_ENCODER = 11,
-        FlowMap = 12,
+        FlowMap = FLOW_32,
         FlowPreFilterCt = 13,
         Grayscale = 14,
         ITF = 15,

@@ -319,6 +319,7 @@ namespace Alsaren.DataManager.Processing
                 case SampleTypeEnum.Rgb32:
                 case SampleTypeEnum.Color:
                 case SampleTypeEnum.PowerOnlyRGB:
+                case SampleTypeEnum.Alsaren_PwdJK_3D_32:
                     return 4;
                 default:
                     return 1;

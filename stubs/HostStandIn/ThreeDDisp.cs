@@ -138,10 +138,10 @@ namespace Alsaren.DataManager.Data
         }
     }
 
-    /// <summary>Names of sample kinds as the frames report them.</summary>
+    /// <summary>Names of sample kinds as the frames report them: a flow volume's are 32-bit flow samples.</summary>
     public static partial class SampleType
     {
-        public const SampleTypeEnum eFlow = SampleTypeEnum.eFlow;
+        public const SampleTypeEnum eFlow = SampleTypeEnum.Alsaren_PwdJK_3D_32;
     }
 
     /// <summary>A key and a value.</summary>

@@ -154,6 +154,37 @@ namespace DisplayLib.Tests
             System.IO.File.Delete(preview);
         }
 
+        [Theory]
+        [InlineData("Flow3D")]
+        [InlineData("CFIV3D")]
+        [InlineData("PDIFree3D")]
+        [InlineData("CFISTIC")] // review: not a live scan (30205 = false), the volumes go at the second update
+        public void FlowModesDrawTheTissueVolumeWithAFlowVolumeBeside(string scanMode)
+        {
+            ModeRecord flow = null;
+            var (unit, host, mode, volume) = Drive(m =>
+            {
+                m.Record.SetParameter((RecordParams)30205, !scanMode.EndsWith("STIC"));
+                m.SetParameter(RecordParams.STICImageCount, Planes);
+                flow = new ModeRecord(ModeType.Flow3D);
+                m.Record.ModeRecords.Add(flow);
+                flow.SetParameter(RecordParams.R32_CF_COLOR_MAP, "Velocity");
+                flow.RawInput.SetParameter(RecordParams.OrigoZ, 0.0);
+                flow.RawInput.SetParameter(RecordParams.DepthStart, 0.01);
+                flow.RawInput.SetParameter(RecordParams.DepthEnd, 0.07);
+            }, (RecordParams.SP_3D_SCAN_MODE, scanMode), (RecordParams.SP_3DVINNO_FLOW_COLORMAP, "Velocity"));
+            var codes = volume.Select(b => (int)b).ToArray();
+            var flowFrame = flow.RawInput.CreateFrame(new TimeStamp(10), new IVector3D(Samples, Beams, Planes), SampleTypeEnum.Alsaren_PwdJK_3D_32);
+            System.Runtime.InteropServices.Marshal.Copy(codes, 0, flowFrame.FrameAddress(), codes.Length);
+
+            host.Update(10.0);
+            if (scanMode.EndsWith("STIC"))
+                host.Update(10.0);
+
+            var expected = volume[(Planes / 2) * Samples * Beams + (Beams - 1) * Samples + (Height - 1) * Samples / Height];
+            Assert.Equal(expected, BitmapInfo.Of(unit).BackBuffer[((Height - 1) * Width + Width - 1) * 4]);
+        }
+
         [Fact]
         public void PresetsReachTheEngineOnlyWhenItStartsAndItsStateIsSavedToTheRecord()
         {
