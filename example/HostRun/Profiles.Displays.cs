@@ -10,6 +10,8 @@ using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Render;
 using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
+using Alsaren.Infrastructure.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib;
 
 internal static partial class Profiles
 {
@@ -86,9 +88,46 @@ internal static partial class Profiles
             .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
     }
 
+    /// <summary>
+    /// A second display of the name opened on the first one's record and mode (as the host opens
+    /// a saved exam): linked, given the first one's view port and the mode's values of the
+    /// settings named, and drawn at the time of the mode's last frame.
+    /// </summary>
+    private static IProcessUnit Reopen(string name, IProcessUnit first, ModeRecord mode, params RecordParams[] settings)
+    {
+        var second = ProcessModuleFactory.Instance.CreateModule(name, mode.Record);
+        second.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, mode.Record);
+        second.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
+        second.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, new RenderCache());
+        second.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
+        var bitmap = BitmapInfo.Of(first);
+        second.SetViewPort(new IntRect(0, 0, bitmap.PixelWidth, bitmap.PixelHeight));
+        second.Initialize();
+        foreach (var setting in settings)
+            if (mode.TryGetParameter(setting, out object value))
+                second.SetParam(mode, setting, value);
+        second.Update((double)mode.RawInput.Frames.Last().FrameTime);
+        return second;
+    }
+
     /// <summary>What the host asks of a display after its frames: the results of the measurements switched on.</summary>
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> DisplaysEnd = new Dictionary<string, Action<IProcessUnit, ModeRecord, string>>
     {
+        // With HostRun/Reopen = 1 a second 3D display opens on the record the first one saved to
+        // (Link FileStart) and tells the state it restored.
+        ["ThreeDDisp"] = (unit, mode, _) =>
+        {
+            if (ResourceManager.GetValue("HostRun", "Reopen", 0) != 1)
+                return;
+            var second = Reopen("ThreeDDisp", unit, mode, RecordParams.SP_3DVISUAL_ACTIVIATE, RecordParams.SP_3D_SCAN_MODE);
+            string Query(RecordParams name) => second.GetParam(mode, name, out var value) + " " + (value is System.Collections.IEnumerable items
+                ? string.Join(" ", items.Cast<object>()) : value);
+            var bitmap = BitmapInfo.Of(second);
+            var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight).Select(p => (int)bitmap.BackBuffer[p * 4]).ToList();
+            Console.Error.WriteLine("reopened: smart face {0}; camera {1}; volume {2}; rendered {3} x {4}, mean gray {5:F2}",
+                Query(RecordParams.VmVmmSmartFace), Query(RecordParams.SP_3DVINNO_CAMERA_STATUS),
+                Query(RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS), bitmap.PixelWidth, bitmap.PixelHeight, pixels.DefaultIfEmpty().Average());
+        },
         ["TFModeDisp"] = (unit, mode, _) =>
         {
             if (ResourceManager.GetValue(ResourceGroups.OptionalFeatures, Root.StrainRate, 0) == 1)

@@ -64,8 +64,9 @@ namespace Alsaren.DataManager.Infrastructure
     /// <summary>
     /// Record parameters. Where the 3D display routes a parameter under one name and handles,
     /// looks up or saves it under another (ROI size and centre, camera and volume status, TUI,
-    /// niche, omniview, follicle, vocal, endoscope, magic eraser and flow render settings), the
-    /// second name is an alias of the first: one parameter.
+    /// niche, omniview, follicle, vocal, endoscope, magic eraser and flow render settings; the
+    /// smart-face state it saves and restores), the second name is an alias of the first: one
+    /// parameter.
     /// </summary>
     public enum RecordParams
     {
@@ -1577,7 +1578,7 @@ namespace Alsaren.DataManager.Infrastructure
         SlidingPlanePos = 1506,
         SlidingStep = 1507,
         SlidingStepTotalNum = 1508,
-        SmartFaceEnableState = 1509,
+        SmartFaceEnableState = VmVmmSmartFace,
         SmartFocus = 1510,
         SmartFocusEditingEnabled = 1511,
         SmoothFilter = 1512,
@@ -1813,7 +1814,7 @@ namespace Alsaren.DataManager.Infrastructure
         VMIOn = 1742,
         VMIScalingFactor = 1743,
         VOL_3D_FOLLICLEVIEW_STATUS = 1744,
-        VOL_3D_SMART_FACE = 1745,
+        VOL_3D_SMART_FACE = P3MKSticUseCoarse,
         VSharpenExecutionMode = 1746,
         VSharpnessLevel = 1747,
         VSpeckFilterLevel = 1748,

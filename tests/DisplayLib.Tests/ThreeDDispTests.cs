@@ -186,6 +186,42 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void ADisplayReopenedOnTheSavedRecordRestoresVolumeCameraAndSmartFace()
+        {
+            double[] camera = { 1.0, 0, 0, 0.5 }, volumeState = { 2.0, 0, 0, 0.25 };
+            var (_, host, mode, _) = Drive(m =>
+            {
+                m.Record.SetParameter((RecordParams)30205, false);
+                m.Record.SetParameter(RecordParams.SoftwareVersion, 17000);
+            }, (RecordParams.SP_3D_SCAN_MODE, "V3D"), (RecordParams.SP_3DVINNO_CAMERA_STATUS, camera),
+                (RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS, volumeState), (RecordParams.SP_3DVINNO_ENABLE_SMARTFACE, true));
+            host.Update(10.0);
+            host.SetLinkParam(ProcessorCmdEnum.FileStart, null);
+            // The first display moves on after the save.
+            host.SetParam(mode, RecordParams.SP_3DVINNO_CAMERA_STATUS, new[] { 3.0, 0, 0, 0.75 });
+            host.SetParam(mode, RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS, new[] { 4.0, 0, 0, 1.0 });
+            host.SetParam(mode, RecordParams.SP_3DVINNO_ENABLE_SMARTFACE, false);
+
+            IProcessUnit second = Made.Unit<ThreeDDispImpl>(ProcessUnitNames.ThreeDDisp.Name, new Alsaren.DataManager.Process.ImagePP());
+            second.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, mode.Record);
+            second.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
+            second.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, new RenderCache());
+            second.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
+            Assert.True(second.Initialize());
+            ((ThreeDDispImpl)second).SetDisplayViewPort(new IntRect(0, 0, Width, Height));
+            second.SetParam(mode, RecordParams.SP_3DVISUAL_ACTIVIATE, true);
+            second.SetParam(mode, RecordParams.SP_3D_SCAN_MODE, "V3D");
+            second.Update(10.0);
+
+            second.GetParam(mode, RecordParams.SP_3DVINNO_CAMERA_STATUS, out var restoredCamera);
+            second.GetParam(mode, RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS, out var restoredVolume);
+            second.GetParam(mode, RecordParams.VmVmmSmartFace, out var smartFace);
+            Assert.Equal(camera, restoredCamera);
+            Assert.Equal(volumeState, restoredVolume);
+            Assert.True((bool)smartFace);
+        }
+
+        [Fact]
         public void PresetsReachTheEngineOnlyWhenItStartsAndItsStateIsSavedToTheRecord()
         {
             var volumeState = Enumerable.Range(0, 16).Select(i => i * 0.5f).ToArray();
