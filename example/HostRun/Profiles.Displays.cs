@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Render;
 using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
+using Alsaren.Infrastructure.DataTypes;
+using Alsaren.ProcessUnits.DisplayLib;
 
 internal static partial class Profiles
 {
@@ -40,12 +44,85 @@ internal static partial class Profiles
             mode.RawInput.SetParameter(RecordParams.OrigoZ, 0.0);
             mode.RawInput.SetParameter(RecordParams.DepthStart, 0.01);
             mode.RawInput.SetParameter(RecordParams.DepthEnd, 0.07);
+            // A linear free-3D probe's beams stand at the lateral positions the file gives (m).
+            var positions = mode.GetParameter<double[]>(RecordParams.VectorAngles);
+            if (positions != null)
+                mode.RawInput.SetParameter(RecordParams.VectorAngles, positions);
+            // With HostRun/Flow3D = 1 a flow volume mode stands beside the tissue one, of the same
+            // geometry and the file's parameters (its colour map, R32_CF_COLOR_MAP).
+            if (ResourceManager.GetValue("HostRun", "Flow3D", 0) == 1)
+            {
+                var flow = new ModeRecord(ModeType.Flow3D);
+                record.ModeRecords.Add(flow);
+                foreach (var name in new[] { RecordParams.OrigoZ, RecordParams.DepthStart, RecordParams.DepthEnd, RecordParams.VectorAngles })
+                    if (mode.RawInput.TryGetParameter(name, out object value))
+                        flow.RawInput.SetParameter(name, value);
+                foreach (var name in new[] { RecordParams.R32_CF_COLOR_MAP, RecordParams.FlowMode, RecordParams.PwPdDisplayType, RecordParams.ThreeDScanMode })
+                    if (mode.TryGetParameter(name, out object value))
+                        flow.SetParameter(name, value);
+            }
         }),
     };
+
+    /// <summary>
+    /// What the host adds to a display's frame: with a flow volume mode (HostRun/Flow3D), the flow
+    /// volume of the same time, each image sample the velocity code of a 32-bit flow sample.
+    /// </summary>
+    private static readonly Dictionary<string, Action<ModeRecord, Frame>> DisplaysFrame = new Dictionary<string, Action<ModeRecord, Frame>>
+    {
+        ["ThreeDDisp"] = (mode, frame) =>
+        {
+            var flow = mode.Record.ModeRecords.FirstOrDefault(m => m.Kind() == ModeType.Flow3D);
+            if (flow == null)
+                return;
+            var samples = frame.ToArray();
+            var codes = samples.Select(s => (int)s).ToArray();
+            var flowFrame = flow.RawInput.CreateFrame(frame.FrameTime, frame.GridSize, SampleTypeEnum.Alsaren_PwdJK_3D_32);
+            Marshal.Copy(codes, 0, flowFrame.FrameAddress(), codes.Length);
+        },
+    };
+
+    public static Action<ModeRecord, Frame> FrameMadeOf(string name)
+    {
+        return DisplaysFrame.Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
+            .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
+    }
+
+    /// <summary>
+    /// A second display of the name opened on the first one's record and mode (as the host opens
+    /// a saved exam): linked, given the first one's view port and the mode's values of the
+    /// settings named, and drawn at the time of the mode's last frame.
+    /// </summary>
+    private static IProcessUnit Reopen(string name, IProcessUnit first, ModeRecord mode, params RecordParams[] settings)
+    {
+        var bitmap = BitmapInfo.Of(first);
+        var second = Program.OpenDisplay(name, mode.Record, mode, new RenderManager(), new IntRect(0, 0, bitmap.PixelWidth, bitmap.PixelHeight));
+        second.Initialize();
+        foreach (var setting in settings)
+            if (mode.TryGetParameter(setting, out object value))
+                second.SetParam(mode, setting, value);
+        second.Update((double)mode.RawInput.Frames.Last().FrameTime);
+        return second;
+    }
 
     /// <summary>What the host asks of a display after its frames: the results of the measurements switched on.</summary>
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> DisplaysEnd = new Dictionary<string, Action<IProcessUnit, ModeRecord, string>>
     {
+        // With HostRun/Reopen = 1 a second 3D display opens on the record the first one saved to
+        // (Link FileStart) and tells the state it restored.
+        ["ThreeDDisp"] = (unit, mode, _) =>
+        {
+            if (ResourceManager.GetValue("HostRun", "Reopen", 0) != 1)
+                return;
+            var second = Reopen("ThreeDDisp", unit, mode, RecordParams.SP_3DVISUAL_ACTIVIATE, RecordParams.SP_3D_SCAN_MODE);
+            string Query(RecordParams name) => second.GetParam(mode, name, out var value) + " " + (value is System.Collections.IEnumerable items
+                ? string.Join(" ", items.Cast<object>()) : value);
+            var bitmap = BitmapInfo.Of(second);
+            var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight).Select(p => (int)bitmap.BackBuffer[p * 4]).ToList();
+            Console.Error.WriteLine("reopened: smart face {0}; camera {1}; volume {2}; rendered {3} x {4}, mean gray {5:F2}",
+                Query(RecordParams.VmVmmSmartFace), Query(RecordParams.SP_3DVINNO_CAMERA_STATUS),
+                Query(RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS), bitmap.PixelWidth, bitmap.PixelHeight, pixels.DefaultIfEmpty().Average());
+        },
         ["TFModeDisp"] = (unit, mode, output) =>
         {
             ReviewStored(mode, output);

@@ -63,6 +63,164 @@ namespace DisplayLib.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false, 3)] // 4D live: every volume is sent and the newest drawn; going Active keeps its index
+        [InlineData(true, 2)]  // 4D cine review (30205 = false): the volume of the time chosen is drawn
+        public void FourDDrawsTheNewestVolumeLiveAndTheChosenOneInCine(bool cine, int shown)
+        {
+            var (unit, host, mode, volume) = Drive(m => m.Record.SetParameter((RecordParams)30205, !cine), (RecordParams.SP_3D_SCAN_MODE, "RT3D"));
+            host.SetRunMode(cine ? RunModeEnum.Review : RunModeEnum.Live);
+            host.Update(10.0);
+            for (int k = 2; k <= 3; k++)
+            {
+                mode.RawInput.CreateFrame(new TimeStamp(10 * k), new IVector3D(Samples, Beams, Planes), SampleTypeEnum.Byte)
+                    .CopyFrom(volume.Select(b => (byte)(b + 10 * (k - 1))).ToArray());
+                host.Update(10.0 * k);
+            }
+            if (cine)
+            {
+                host.SetParam(mode, RecordParams.MF_3DCINE_FRAME_INDEX, shown - 1);
+                host.Update(10.0 * shown);
+            }
+            else
+                host.SetRunMode(RunModeEnum.Active);
+
+            host.GetParam(mode, RecordParams.VolumeIndex, out var index);
+            // The last pixel: the last beam, sample (Height - 1) * Samples / Height of the middle plane.
+            var expected = (byte)(volume[(Planes / 2) * Samples * Beams + (Beams - 1) * Samples + (Height - 1) * Samples / Height] + 10 * (shown - 1));
+            Assert.Equal((shown - 1, expected), ((int)index, BitmapInfo.Of(unit).BackBuffer[((Height - 1) * Width + Width - 1) * 4]));
+        }
+
+        [Fact]
+        public void EachThreeDToolValueReachesTheRenderersParameterStore()
+        {
+            var (_, host, mode, _) = Drive(null, (RecordParams.SP_3D_SCAN_MODE, "V3D"));
+            host.Update(10.0);
+            var tools = new (RecordParams Name, object Value, UI_MODULE Module, UI_PROPERTY Property, UI_CTRL Control)[]
+            {
+                (RecordParams.SP_3DDISP_ROI_HALFSIZE_X, 0.25f, UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROIX),
+                (RecordParams.SP_3DDISP_ROI_ORIGIN_Y, 0.5f, UI_MODULE.eRender, UI_PROPERTY.eROI, UI_CTRL.eROICenterY),
+                (RecordParams.SP_ALSAREN_TUI_TYPE, 2, UI_MODULE.eMCUT, UI_PROPERTY.eTUIParam, UI_CTRL.eTUI_DISPLAYFORMAT),
+                (RecordParams.SP_ALSAREN_TUI_SCALE, 3, UI_MODULE.eMCUT, UI_PROPERTY.eTUIParam, UI_CTRL.eTUI_SLICEDIST),
+                (RecordParams.SP_NICHE_MODE, 1, UI_MODULE.eNicheView, UI_PROPERTY.eNicheViewParam, UI_CTRL.eNicheView_ModelType),
+                (RecordParams.SP_OMNIVIEW_MODE, 2, UI_MODULE.eOmniView, UI_PROPERTY.eOmniViewParam, UI_CTRL.eOmniView_DispFormat),
+                (RecordParams.SP_046_CROSSPOINT_3DVOLUMEPOS, new[] { 1, 2, 3 }, UI_MODULE.eFollicleView, UI_PROPERTY.eFollicleViewParam, UI_CTRL.eFollicleView_EditPick),
+                (RecordParams.SP_VOCAL_MEASUREMODE, 1, UI_MODULE.eVocal, UI_PROPERTY.eVocalParam, UI_CTRL.eVocalCalMode),
+                (RecordParams.SP_ENDOSCOPE_OPACITY_THRESHOLD_3D, 40, UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eThresholdLow),
+                (RecordParams.SP_MAGICERASER_ICE_VOLUMEUNDO, true, UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Undo),
+                (RecordParams.SP_3DVOLUMERENDER_FLOW_VIEW_TYPE, 1, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eFlowRenderType),
+                (RecordParams.SP_3DVOLUMERENDER_FLOW_THRESHOLD_MIN, 20, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eThresholdLowFlow),
+                (RecordParams.SP_3DVOLUMERENDER_FLOW_THRESHOLD_MAX, 200, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eTransparencyFlow),
+            };
+
+            foreach (var tool in tools)
+                host.SetParam(mode, tool.Name, tool.Value);
+
+            foreach (var tool in tools)
+            {
+                object stored = null;
+                Assert.True(ThreeDDispImpl.PIA_Alsaren3D_GetParameter(tool.Module, tool.Property, tool.Control, ref stored), tool.Name.ToString());
+                Assert.Equal(tool.Value, stored);
+            }
+            // The host's look-ups of the same groups meet the values.
+            host.GetParam(mode, RecordParams.SP_3DDISP_ROI_HALFSIZE_X, out var roiX);
+            host.GetParam(mode, RecordParams.SP_MAGICERASER_ICE_VOLUMEUNDO, out var undo);
+            Assert.Equal((0.25f, true), ((float)roiX, (bool)undo));
+        }
+
+        [Fact]
+        public void QueriesAnswerFromTheGeometryAndViewPortAndThePreviewHoldsTheDrawnPlane()
+        {
+            // A linear free-3D probe: its beams at lateral positions 1 cm apart.
+            var (unit, host, mode, _) = Drive(m =>
+            {
+                m.SetParameter(RecordParams.ThreeDScanMode, "FREE3D");
+                m.SetParameter(RecordParams.IsLinearScan, true);
+                m.RawInput.SetParameter(RecordParams.VectorAngles, new[] { -0.015, -0.005, 0.005, 0.015 });
+            }, (RecordParams.SP_3D_SCAN_MODE, "V3D"));
+            host.Update(10.0);
+            var preview = System.IO.Path.GetTempFileName();
+
+            host.SetParam(mode, RecordParams.SP_QUERY_PREVIEW_IMAGE, new[] { preview });
+            host.GetParam(mode, RecordParams.VmPPM, out var ppm);
+            host.GetParam(mode, RecordParams.P3ViewPortRctAll, out var ports);
+
+            // 6 samples over 6 cm drawn 12 pixels high: 200 pixels a metre, 0.5 cm a pixel.
+            var port = ((Alsaren.Collections.VList<D3ViewPort>)ports).Single();
+            Assert.Equal((200f, 0.5, new IntRect(0, 0, Width, Height)), ((float)ppm, port.CmPerPixel, port.Rect));
+            var rgb = System.IO.File.ReadAllBytes(preview)[^(Width * Height * 3)..];
+            var drawn = BitmapInfo.Of(unit).BackBuffer;
+            Assert.Equal(Enumerable.Range(0, Width * Height).Select(p => drawn[p * 4]), rgb.Where((_, i) => i % 3 == 0));
+            System.IO.File.Delete(preview);
+        }
+
+        [Theory]
+        [InlineData("Flow3D")]
+        [InlineData("CFIV3D")]
+        [InlineData("PDIFree3D")]
+        [InlineData("CFISTIC")] // review: not a live scan (30205 = false), the volumes go at the second update
+        public void FlowModesDrawTheTissueVolumeWithAFlowVolumeBeside(string scanMode)
+        {
+            ModeRecord flow = null;
+            var (unit, host, mode, volume) = Drive(m =>
+            {
+                m.Record.SetParameter((RecordParams)30205, !scanMode.EndsWith("STIC"));
+                m.SetParameter(RecordParams.STICImageCount, Planes);
+                flow = new ModeRecord(ModeType.Flow3D);
+                m.Record.ModeRecords.Add(flow);
+                flow.SetParameter(RecordParams.R32_CF_COLOR_MAP, "Velocity");
+                flow.RawInput.SetParameter(RecordParams.OrigoZ, 0.0);
+                flow.RawInput.SetParameter(RecordParams.DepthStart, 0.01);
+                flow.RawInput.SetParameter(RecordParams.DepthEnd, 0.07);
+            }, (RecordParams.SP_3D_SCAN_MODE, scanMode), (RecordParams.SP_3DVINNO_FLOW_COLORMAP, "Velocity"));
+            var codes = volume.Select(b => (int)b).ToArray();
+            var flowFrame = flow.RawInput.CreateFrame(new TimeStamp(10), new IVector3D(Samples, Beams, Planes), SampleTypeEnum.Alsaren_PwdJK_3D_32);
+            System.Runtime.InteropServices.Marshal.Copy(codes, 0, flowFrame.FrameAddress(), codes.Length);
+
+            host.Update(10.0);
+            if (scanMode.EndsWith("STIC"))
+                host.Update(10.0);
+
+            var expected = volume[(Planes / 2) * Samples * Beams + (Beams - 1) * Samples + (Height - 1) * Samples / Height];
+            Assert.Equal(expected, BitmapInfo.Of(unit).BackBuffer[((Height - 1) * Width + Width - 1) * 4]);
+        }
+
+        [Fact]
+        public void ADisplayReopenedOnTheSavedRecordRestoresVolumeCameraAndSmartFace()
+        {
+            double[] camera = { 1.0, 0, 0, 0.5 }, volumeState = { 2.0, 0, 0, 0.25 };
+            var (_, host, mode, _) = Drive(m =>
+            {
+                m.Record.SetParameter((RecordParams)30205, false);
+                m.Record.SetParameter(RecordParams.SoftwareVersion, 17000);
+            }, (RecordParams.SP_3D_SCAN_MODE, "V3D"), (RecordParams.SP_3DVINNO_CAMERA_STATUS, camera),
+                (RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS, volumeState), (RecordParams.SP_3DVINNO_ENABLE_SMARTFACE, true));
+            host.Update(10.0);
+            host.SetLinkParam(ProcessorCmdEnum.FileStart, null);
+            // The first display moves on after the save.
+            host.SetParam(mode, RecordParams.SP_3DVINNO_CAMERA_STATUS, new[] { 3.0, 0, 0, 0.75 });
+            host.SetParam(mode, RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS, new[] { 4.0, 0, 0, 1.0 });
+            host.SetParam(mode, RecordParams.SP_3DVINNO_ENABLE_SMARTFACE, false);
+
+            IProcessUnit second = Made.Unit<ThreeDDispImpl>(ProcessUnitNames.ThreeDDisp.Name, new Alsaren.DataManager.Process.ImagePP());
+            second.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, mode.Record);
+            second.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
+            second.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, new RenderCache());
+            second.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
+            Assert.True(second.Initialize());
+            ((ThreeDDispImpl)second).SetDisplayViewPort(new IntRect(0, 0, Width, Height));
+            second.SetParam(mode, RecordParams.SP_3DVISUAL_ACTIVIATE, true);
+            second.SetParam(mode, RecordParams.SP_3D_SCAN_MODE, "V3D");
+            second.Update(10.0);
+
+            second.GetParam(mode, RecordParams.SP_3DVINNO_CAMERA_STATUS, out var restoredCamera);
+            second.GetParam(mode, RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS, out var restoredVolume);
+            second.GetParam(mode, RecordParams.VmVmmSmartFace, out var smartFace);
+            Assert.Equal(camera, restoredCamera);
+            Assert.Equal(volumeState, restoredVolume);
+            Assert.True((bool)smartFace);
+        }
+
         [Fact]
         public void SticResortsTheLiveVolumeAndComposesEachImage()
         {
