@@ -108,10 +108,15 @@ internal static partial class Profiles
     /// <summary>What the host asks of a display after its frames: the results of the measurements switched on.</summary>
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> DisplaysEnd = new Dictionary<string, Action<IProcessUnit, ModeRecord, string>>
     {
+        // STIC: the volumes the display resorted from the acquired one, each image as composed.
         // With HostRun/Reopen = 1 a second 3D display opens on the record the first one saved to
         // (Link FileStart) and tells the state it restored.
         ["ThreeDDisp"] = (unit, mode, _) =>
         {
+            if (mode.GetParameter(RecordParams.SP_3D_SCAN_MODE, string.Empty).EndsWith("STIC"))
+                foreach (var cache in new[] { mode.RawInput, mode.ProcessingOutput })
+                    foreach (var frame in cache.GetFrames(new TimeInterval(TimeStamp.FirstTime, TimeStamp.LastTime)).Where(f => f.GridSize.Z > 1))
+                        Console.Error.WriteLine("volume at {0:0.###}: {1}", (double)frame.FrameTime, string.Join(" | ", frame.ToArray().Chunk(frame.GridSize.X * frame.GridSize.Y).Select(i => string.Join(" ", i))));
             if (ResourceManager.GetValue("HostRun", "Reopen", 0) != 1)
                 return;
             var second = Reopen("ThreeDDisp", unit, mode, RecordParams.SP_3DVISUAL_ACTIVIATE, RecordParams.SP_3D_SCAN_MODE);
@@ -146,15 +151,6 @@ internal static partial class Profiles
                 Console.Error.WriteLine("NT ({0}): {1}", run, result is DVector3D[] v
                     ? string.Join(" ", v.Select(p => $"({p.X:0.###},{p.Y:0.###},{p.Z:0.###})")) : "none");
             }
-        },
-        // STIC: the volumes the display resorted from the acquired one, each image as composed.
-        ["ThreeDDisp"] = (unit, mode, _) =>
-        {
-            if (!mode.GetParameter(RecordParams.SP_3D_SCAN_MODE, string.Empty).EndsWith("STIC"))
-                return;
-            foreach (var cache in new[] { mode.RawInput, mode.ProcessingOutput })
-                foreach (var frame in cache.GetFrames(new TimeInterval(TimeStamp.FirstTime, TimeStamp.LastTime)).Where(f => f.GridSize.Z > 1))
-                    Console.Error.WriteLine("volume at {0:0.###}: {1}", (double)frame.FrameTime, string.Join(" | ", frame.ToArray().Chunk(frame.GridSize.X * frame.GridSize.Y).Select(i => string.Join(" ", i))));
         },
     };
 }
