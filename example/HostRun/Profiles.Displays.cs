@@ -24,9 +24,11 @@ internal static partial class Profiles
                 mode.ProcessingOutput.SetParameter(RecordParams.IMAGE_RAW_DEPTH_OFFSET_END, 0.02);
                 // The scan depth the lung analysis is told: 4 cm.
                 mode.ProcessingOutput.SetParameter(RecordParams.Depth, 0.04);
+                SecondMode(record, mode);
             },
             Link: (unit, mode) =>
             {
+                ProcessManager(unit);
                 mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.AQD_MAX_DISTANCE_AND_TIME, new DVector3D(0.04, 1));
                 // The measure scale of the screen: the image is 4 cm wide and deep.
                 mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.CoordTransformScaleForMeasure, new DVector3D(0.04, 0.04));

@@ -279,9 +279,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             }
 
             _flowRefreshMode = (FlowRefreshMode)ResourceManager.GetValue<int>(ResourceGroups.FactoryDebug, Root.FlowRefreshMode, 0);
-            // The interpolation buffer exists only in OnlyColor refresh mode. Starting with length
-            // 0, it is sized later.
-            if (_flowRefreshMode == FlowRefreshMode.OnlyColor)
+            // The interpolation buffer exists only in FlowState refresh mode, which blends the
+            // tissue frames into it. Starting with length 0, it is sized later.
+            if (_flowRefreshMode == FlowRefreshMode.FlowState)
             {
                 _chazhiResult = new NativeArray(0);
             }

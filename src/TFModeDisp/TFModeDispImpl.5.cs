@@ -94,7 +94,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                                 // memory with the new frame's grid, increment, sample size and
                                 // time, so the Resize above must run before this line or the frame
                                 // has no backing large enough.
-                                var chazhiResult = Frame.CreateFrame(frame.FramePtr(), frame.GridSize, frame.VectorIncrement, frame.SampleSize, frame.FrameTime, null);
+                                var chazhiResult = Frame.CreateFrame(_chazhiResult.Start, frame.GridSize, frame.VectorIncrement, frame.SampleSize, frame.FrameTime, null);
                                 // Chazhi reads the previous tissue frame and the current one and
                                 // writes their per-byte average, so the displayed tissue sits
                                 // between the two acquisitions.

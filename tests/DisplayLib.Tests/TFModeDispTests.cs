@@ -9,6 +9,7 @@ using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
+using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
@@ -168,6 +169,43 @@ namespace DisplayLib.Tests
                     Assert.Equal(isFlow ? 200 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 2]);
                     Assert.Equal(isFlow ? 0 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
                 }
+        }
+
+        [Fact]
+        public void FlowStateRefreshShowsTheTissueMidwayBetweenTheLastTwoFramesUnderTheNewestFlow()
+        {
+            ResourceManager.SetValue(ResourceGroups.FactoryDebug, Root.FlowRefreshMode, (int)FlowRefreshMode.FlowState);
+            try
+            {
+                var host = new TwoDHost(8, 6, flow: true);
+                IProcessUnit unit = host.Unit;
+                Assert.True(unit.Initialize());
+                unit.SetRunMode(RunModeEnum.Live);
+                // Frame k: the ramp plus 30 k; its flow at vector k, sample 2 (200 + k).
+                for (int k = 1; k <= 3; k++)
+                {
+                    host.PutFrame(10 * k, new IVector3D(3, 4), Ramp().Select(b => (byte)(b + 30 * k)).ToArray());
+                    var flow = new byte[3 * 4];
+                    flow[k * 3 + 2] = (byte)(200 + k);
+                    host.PutFrame(10 * k, new IVector3D(3, 4), flow, host.Flow);
+                    unit.Update(10.0 * k);
+                }
+
+                // The tissue is the mean of frames 2 and 3 (ramp + 75); vector 3, sample 2 shows flow 203.
+                var bitmap = host.Unit.BitmapInfo;
+                for (int y = 0; y < 6; y++)
+                    for (int x = 0; x < 8; x++)
+                    {
+                        bool isFlow = x / 2 == 3 && y / 2 == 2;
+                        byte gray = (byte)(75 + 10 * (x / 2) + y / 2);
+                        Assert.Equal(isFlow ? 203 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 2]);
+                        Assert.Equal(isFlow ? 0 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
+                    }
+            }
+            finally
+            {
+                ResourceManager.SetValue(ResourceGroups.FactoryDebug, Root.FlowRefreshMode, 0);
+            }
         }
 
         [Fact]
