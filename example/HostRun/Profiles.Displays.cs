@@ -25,6 +25,7 @@ internal static partial class Profiles
                 // The scan depth the lung analysis is told: 4 cm.
                 mode.ProcessingOutput.SetParameter(RecordParams.Depth, 0.04);
                 SecondMode(record, mode);
+                ScanGeometry(mode);
             },
             Link: (unit, mode) =>
             {
@@ -50,6 +51,7 @@ internal static partial class Profiles
     {
         ["TFModeDisp"] = (unit, mode, _) =>
         {
+            Saved(mode);
             if (ResourceManager.GetValue(ResourceGroups.OptionalFeatures, Root.StrainRate, 0) == 1)
                 StrainRate(unit, mode);
             if (mode.GetParameter(PostExplore.Color.LungPneumothorax, false) || mode.GetParameter(PostExplore.Color.LungBLine, false))

@@ -26,6 +26,7 @@ internal static partial class Profiles
     {
         ["TFModeDisp"] = (u, m) =>
         {
+            Callbacks(u, m);
             // The carotid detection answers with the contour of the parameters file (x, y pairs).
             var contour = m.GetParameter(RecordParams.AutoTgcDetectInfo, Array.Empty<int>());
             CarotidDetection.Answer = image => u.SetParam(m, RecordParams.AutoTgcDetectInfo, new CarotidDetectInfo

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
@@ -8,6 +9,7 @@ using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.Infrastructure;
+using VideoStatusInspectorCSLib;
 
 /// <summary>
 /// The host's part in the 2D display beyond one tissue record: a second mode record beside it
@@ -33,6 +35,41 @@ internal static partial class Profiles
         mode.RenderRecord.ReferenceModes.Add(_secondMode);
     }
 
+    /// <summary>
+    /// The scan geometry the data manager keeps with the display's input frames: the steering of
+    /// the parameters file.
+    /// </summary>
+    private static void ScanGeometry(ModeRecord mode)
+    {
+        if (mode.TryGetParameter(RecordParams.Steer, out double steer))
+            mode.ProcessingOutput.SetParameter(RecordParams.Steer, steer);
+    }
+
+    /// <summary>
+    /// The host's callbacks: the frame inspector's result (raised on the render record) and, under
+    /// AutoTri, the auto IVC callback with the drawn bitmap; each written to standard error.
+    /// </summary>
+    private static void Callbacks(IProcessUnit unit, ModeRecord mode)
+    {
+        mode.RenderRecord.TriggerCallbackEvent += (s, e) =>
+        {
+            if (e.Description == UpdateIdEnum.P_Render_VideoFrameInspector_Finished && e.Value is CurrentVideoState state)
+                Console.Error.WriteLine("frame inspector: mean gray {0:0.##}", state.MeanGray);
+        };
+        if (mode.GetParameter(RecordParams.AutoTri, false))
+            unit.SetParam(mode, RecordParams.AutoIvcCallBack, (Action<BitmapInfo>)(b =>
+                Console.Error.WriteLine("auto IVC callback: bitmap {0} x {1}, green of the first pixel {2}", b.PixelWidth, b.PixelHeight, b.BackBuffer[1])));
+    }
+
+    /// <summary>What the file save step left on the render record, if it ran (FileStart, FileStop).</summary>
+    private static void Saved(ModeRecord mode)
+    {
+        var record = mode.RenderRecord;
+        if (record.TryGetParameter(RecordParams.OUTPUT_RADINAT_KA, out double ka))
+            Console.Error.WriteLine("saved with the file: radiant Ka {0}, pneumothorax frames {1}; last flagged {2}", ka,
+                record.GetParameter(RecordParams.OUTPUT_LUNG_PNEUMOOT_FRAMES_NUM, 0), record.GetParameter<object>(RecordParams.OUTPUT_UPDATE_FLAG));
+    }
+
     /// <summary>The data manager's process manager, which the 2D display asks whether flow is suppressed.</summary>
     private static void ProcessManager(IProcessUnit unit)
     {
@@ -51,16 +88,22 @@ internal static partial class Profiles
     }
 
     /// <summary>
+    /// What the host does with each frame of the 2D display before it is drawn: from the time
+    /// HostRun/AutoFreezeAt the view manager freezes the display on its own (P_ViewMan_AutoFreeze).
     /// With a second mode record, the image holds two frames one below the other: the upper half
     /// is the tissue frame (returned, in the display's input), the lower half the second record's
     /// frame of the same time.
     /// </summary>
     public static Func<ModeRecord, Frame, Frame> FrameOf(string name)
     {
-        if (_secondMode == null || !name.StartsWith("TFModeDisp", StringComparison.Ordinal))
+        if (!name.StartsWith("TFModeDisp", StringComparison.Ordinal))
             return null;
         return (mode, frame) =>
         {
+            if (frame.FrameTime.Time >= ResourceManager.GetValue("HostRun", "AutoFreezeAt", double.MaxValue))
+                mode.Raise(UpdateIdEnum.P_ViewMan_AutoFreeze, null);
+            if (_secondMode == null)
+                return frame;
             var bytes = frame.ToArray();
             var grid = new IVector3D(frame.GridSize.X, frame.GridSize.Y / 2);
             int half = grid.X * grid.Y;

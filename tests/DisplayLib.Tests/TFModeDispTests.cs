@@ -209,6 +209,30 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void FrozenDisplayReviewsACachedFrameAndAutoFreezeStopsDrawing()
+        {
+            var host = new TwoDHost(8, 6);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            unit.SetRunMode(RunModeEnum.Live);
+            for (int k = 1; k <= 3; k++)
+            {
+                host.PutFrame(10 * k, new IVector3D(3, 4), Ramp().Select(b => (byte)(b + 30 * k)).ToArray());
+                unit.Update(10.0 * k);
+            }
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal(90, bitmap.BackBuffer[1]);
+
+            // Frozen, the host reviews frame 1; after the view manager's auto freeze nothing is drawn.
+            unit.SetRunMode(RunModeEnum.Freeze);
+            unit.Update(10.0);
+            Assert.Equal(30, bitmap.BackBuffer[1]);
+            host.Mode.Raise(Alsaren.DataManager.UpdateIdEnum.P_ViewMan_AutoFreeze, null);
+            unit.Update(30.0);
+            Assert.Equal(30, bitmap.BackBuffer[1]);
+        }
+
+        [Fact]
         public void SuppressedFlowIsLeftOutWithRealTimeImagingOff()
         {
             var host = new TwoDHost(8, 6, flow: true);
