@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
@@ -21,6 +22,9 @@ internal static partial class Profiles
 {
     /// <summary>The second mode record of the 2D display, if the parameters file asks for one.</summary>
     private static ModeRecord _secondMode;
+
+    /// <summary>The frames of the 2D display so far.</summary>
+    private static int _frameCount;
 
     /// <summary>Adds the second mode record the file names to the record, beside the tissue one.</summary>
     private static void SecondMode(Record record, ModeRecord mode)
@@ -92,7 +96,7 @@ internal static partial class Profiles
     /// HostRun/AutoFreezeAt the view manager freezes the display on its own (P_ViewMan_AutoFreeze).
     /// With a second mode record, the image holds two frames one below the other: the upper half
     /// is the tissue frame (returned, in the display's input), the lower half the second record's
-    /// frame of the same time.
+    /// frame of the same time (none where it is all zero), with the strain of HostRun/Strain.
     /// </summary>
     public static Func<ModeRecord, Frame, Frame> FrameOf(string name)
     {
@@ -109,8 +113,19 @@ internal static partial class Profiles
             int half = grid.X * grid.Y;
             var tissue = mode.ProcessingOutput.CreateFrame(frame.FrameTime, grid, SampleTypeEnum.GrayScale);
             tissue.CopyFrom(bytes.AsSpan(0, half).ToArray());
-            var second = _secondMode.ProcessingOutput.CreateFrame(frame.FrameTime, grid, SampleTypeEnum.GrayScale);
-            second.CopyFrom(bytes.AsSpan(half, half).ToArray());
+            var lower = bytes.AsSpan(half, half).ToArray();
+            // A lower half all zero: no frame for the second record (it keeps its last one).
+            if (lower.Any(b => b != 0))
+            {
+                var second = _secondMode.RawInput.CreateFrame(frame.FrameTime, grid, SampleTypeEnum.GrayScale);
+                second.CopyFrom(lower);
+                _secondMode.ProcessingOutput.Add(second);
+            }
+            // The strain the elastography computes for the frame (HostRun/Strain, one a frame).
+            var strain = ResourceManager.GetValue("HostRun", "Strain", Array.Empty<double>());
+            if (_frameCount < strain.Length)
+                _secondMode.SetParameter(RecordParams.ReferenceStrain, strain[_frameCount], frame.FrameTime);
+            _frameCount++;
             return tissue;
         };
     }

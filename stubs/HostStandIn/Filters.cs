@@ -274,7 +274,7 @@ namespace Alsaren.DataManager.Modes
     {
         public static readonly ModeType CBI = new ModeType(N.CBI, false, true, 2);
         public static readonly ModeType UltrafastCBI = new ModeType(N.UltrafastCBI, false, true, 2);
-        public static readonly ModeType ATI = new ModeType(N.ATI, false, false, 2);
+        public static readonly ModeType ATI = new ModeType(N.ATI, false, true, 2);
     }
 
     public partial class ModeRecord

@@ -38,7 +38,10 @@ namespace Alsaren.DataManager.Records
 
 namespace Alsaren.DataManager.Modes
 {
-    /// <summary>The kind of a mode record, compared by reference.</summary>
+    /// <summary>
+    /// The kind of a mode record, compared by value: a kind made from another (EI and SWEI from
+    /// Flow2D) equals it and keeps a description of its own.
+    /// </summary>
     public sealed partial class ModeType : ModeTypeBase
     {
         public static readonly ModeType BMode = new ModeType("BMode", false, true, 2);
@@ -51,17 +54,34 @@ namespace Alsaren.DataManager.Modes
         public static readonly ModeType Doppler = new ModeType("Doppler", false, false, 1);
         public static readonly ModeType DopplerAudio = new ModeType("DopplerAudio", false, false, 1);
         public static readonly ModeType Trace = new ModeType("Trace", false, false, 1);
+        public static readonly ModeType EI = new ModeType(N.EI, Flow2D);
+        public static readonly ModeType SWEI = new ModeType(N.SWEI, Flow2D);
 
         private readonly bool _isFlow;
         private readonly bool _isTissue;
         private readonly int _dimensions;
+        private readonly ModeType _kind;
 
         private ModeType(string description, bool isFlow, bool isTissue, int dimensions) : base(description)
         {
             _isFlow = isFlow;
             _isTissue = isTissue;
             _dimensions = dimensions;
+            _kind = this;
         }
+
+        private ModeType(string description, ModeType kind) : this(description, kind._isFlow, kind._isTissue, kind._dimensions)
+        {
+            _kind = kind._kind;
+        }
+
+        public override bool Equals(object obj) { return obj is ModeType other && ReferenceEquals(_kind, other._kind); }
+
+        public override int GetHashCode() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(_kind); }
+
+        public static bool operator ==(ModeType a, ModeType b) { return ReferenceEquals(a, b) || (a is not null && a.Equals(b)); }
+
+        public static bool operator !=(ModeType a, ModeType b) { return !(a == b); }
 
         public bool IsFlow() { return _isFlow; }
 

@@ -258,13 +258,16 @@ namespace Alsaren.DataManager.Processing
             }
         }
 
-        /// <summary>The last frame at or before the time, added or allocated from its frame buffer, or null.</summary>
+        /// <summary>
+        /// The last frame at or before the time, added or allocated from its frame buffer, or null;
+        /// at FirstTime the first frame.
+        /// </summary>
         public Frame GetFrame(TimeStamp time)
         {
             lock (_frames)
             {
-                return _frames.Union(_frameBuffer.LiveFrames()).OrderBy(f => f.FrameTime)
-                    .LastOrDefault(f => f.FrameTime <= time && !f.IsDisposed);
+                var frames = _frames.Union(_frameBuffer.LiveFrames()).OrderBy(f => f.FrameTime).Where(f => !f.IsDisposed);
+                return time == TimeStamp.FirstTime ? frames.FirstOrDefault() : frames.LastOrDefault(f => f.FrameTime <= time);
             }
         }
 

@@ -106,7 +106,7 @@ namespace Alsaren.DataManager.Modes
     /// <summary>Mode kinds made from another kind under a name of their own.</summary>
     public static partial class ModeTypeExtension
     {
-        /// <summary>A kind like the base (flow, tissue, dimensions), described as base.name, or the base for an empty name.</summary>
+        /// <summary>A kind equal to the base, described as base.name, or the base for an empty name.</summary>
         public static ModeType CreateInstance(ModeType baseType, string name)
         {
             return ModeType.Derive(baseType, name);
@@ -119,7 +119,7 @@ namespace Alsaren.DataManager.Modes
         {
             return string.IsNullOrEmpty(name)
                 ? baseType
-                : new ModeType(baseType.Description + "." + name, baseType._isFlow, baseType._isTissue, baseType._dimensions);
+                : new ModeType(baseType.Description + "." + name, baseType);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace DisplayLib.Tests
         /// <summary>The host's part for the 2D display: record, tissue mode, render record and cache, manager, view port.</summary>
         internal sealed class TwoDHost
         {
-            public TwoDHost(int width, int height, bool flow = false)
+            public TwoDHost(int width, int height, bool flow = false, ModeType flowKind = null)
             {
                 Unit = Made.Unit<TFModeDispImpl>(ProcessUnitNames.TFModeDisp.Name, new ImagePP());
                 Mode = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
@@ -32,9 +32,9 @@ namespace DisplayLib.Tests
                 Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Tissue2D);
                 if (flow)
                 {
-                    Flow = new ModeRecord(ModeType.Flow2D);
+                    Flow = new ModeRecord(flowKind ?? ModeType.Flow2D);
                     Record.ModeRecords.Add(Flow);
-                    Flow.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Flow2D);
+                    Flow.ProcessingOutput.SetParameter(RecordParams.ModeType, Flow.Kind());
                 }
                 Manager.ProcessManager = Process;
                 IProcessUnit unit = Unit;
@@ -54,10 +54,11 @@ namespace DisplayLib.Tests
             public RenderManager Manager { get; } = new RenderManager();
             public RenderCache Cache { get; } = new RenderCache();
 
-            public void PutFrame(double time, IVector3D grid, byte[] data, ModeRecord mode = null)
+            public Frame PutFrame(double time, IVector3D grid, byte[] data, ModeRecord mode = null)
             {
                 var frame = (mode ?? Mode).ProcessingOutput.CreateFrame(new TimeStamp(time), grid, SampleTypeEnum.GrayScale);
                 Marshal.Copy(data, 0, frame.FrameAddress(), data.Length);
+                return frame;
             }
 
             /// <summary>The data manager's process manager; it says whether flow is suppressed.</summary>
@@ -230,6 +231,32 @@ namespace DisplayLib.Tests
             host.Mode.Raise(Alsaren.DataManager.UpdateIdEnum.P_ViewMan_AutoFreeze, null);
             unit.Update(30.0);
             Assert.Equal(30, bitmap.BackBuffer[1]);
+        }
+
+        [Theory]
+        [InlineData("EI", 1)]
+        [InlineData("SWEI", 2)]
+        [InlineData("ATI", 1)]
+        public void ElastographyAndAttenuationFramesAreDrawnOverTheTissue(string kind, int shownTissue)
+        {
+            var host = new TwoDHost(8, 6, flow: true, kind == "EI" ? ModeType.EI : kind == "SWEI" ? ModeType.SWEI : ModeType.ATI);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            unit.SetRunMode(RunModeEnum.Live);
+            var overlay = new byte[3 * 4];
+            overlay[1 * 3 + 2] = 200;
+            host.Flow.RawInput.Add(host.PutFrame(10, new IVector3D(3, 4), overlay, host.Flow));
+            for (int k = 1; k <= 2; k++)
+            {
+                host.PutFrame(10 * k, new IVector3D(3, 4), Ramp().Select(b => (byte)(b + 30 * k)).ToArray());
+                unit.Update(10.0 * k);
+            }
+
+            // Vector 1, sample 2 shows the overlay of 10 s in red; a new tissue frame alone is
+            // drawn under SWEI only, the others wait for a new overlay frame.
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal((200, 0), (bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 2], bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 1]));
+            Assert.Equal(30 * shownTissue, bitmap.BackBuffer[1]);
         }
 
         [Fact]
