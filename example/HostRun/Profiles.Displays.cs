@@ -24,8 +24,7 @@ internal static partial class Profiles
                 mode.ProcessingOutput.SetParameter(RecordParams.IMAGE_RAW_DEPTH_OFFSET_END, 0.02);
                 // The scan depth the lung analysis is told: 4 cm.
                 mode.ProcessingOutput.SetParameter(RecordParams.Depth, 0.04);
-                SecondMode(record, mode);
-                ScanGeometry(mode);
+                TwoDRecords(record, mode);
             },
             Link: (unit, mode) =>
             {

@@ -9,6 +9,7 @@ using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
+using Alsaren.DataManager.Utilities;
 using Alsaren.Infrastructure;
 using VideoStatusInspectorCSLib;
 
@@ -26,13 +27,40 @@ internal static partial class Profiles
     /// <summary>The frames of the 2D display so far.</summary>
     private static int _frameCount;
 
+    /// <summary>
+    /// What the host's records hold for the 2D display before its first frame: the second mode
+    /// record, the scan geometry and a saved PMVI image.
+    /// </summary>
+    private static void TwoDRecords(Record record, ModeRecord mode)
+    {
+        SecondMode(record, mode);
+        ScanGeometry(mode);
+        SavedPmvi(mode);
+    }
+
+    /// <summary>
+    /// A record saved with its PMVI image (HostRun/SavedPmvi: its samples, one a sample of the
+    /// frame): the accumulated image and the flag that it is there.
+    /// </summary>
+    private static void SavedPmvi(ModeRecord mode)
+    {
+        var samples = ResourceManager.GetValue("HostRun", "SavedPmvi", Array.Empty<int>());
+        if (samples.Length == 0)
+            return;
+        var image = new RecordNativeArray(samples.Length);
+        for (int i = 0; i < samples.Length; i++)
+            image[i] = (byte)samples[i];
+        mode.SetParameter(RecordParams.PMVI_ACC_FRAME, image);
+        mode.SetParameter(RecordParams.HAS_SAVED_PMVI, true);
+    }
+
     /// <summary>Adds the second mode record the file names to the record, beside the tissue one.</summary>
     private static void SecondMode(Record record, ModeRecord mode)
     {
         var name = ResourceManager.GetValue("HostRun", "SecondMode", "");
         if (name.Length == 0)
             return;
-        var kind = (ModeType)typeof(ModeType).GetField(name, BindingFlags.Public | BindingFlags.Static).GetValue(null);
+        var kind = KindOf(name);
         _secondMode = new ModeRecord(kind);
         _secondMode.ProcessingOutput.SetParameter(RecordParams.ModeType, kind);
         record.ModeRecords.Add(_secondMode);
@@ -50,8 +78,8 @@ internal static partial class Profiles
     }
 
     /// <summary>
-    /// The host's callbacks: the frame inspector's result (raised on the render record) and, under
-    /// AutoTri, the auto IVC callback with the drawn bitmap; each written to standard error.
+    /// The host's callbacks: the frame inspector's result (raised on the render record), the MVI
+    /// reset (raised on the record) and, under AutoTri, the auto IVC callback with the drawn bitmap; each written to standard error.
     /// </summary>
     private static void Callbacks(IProcessUnit unit, ModeRecord mode)
     {
@@ -59,6 +87,11 @@ internal static partial class Profiles
         {
             if (e.Description == UpdateIdEnum.P_Render_VideoFrameInspector_Finished && e.Value is CurrentVideoState state)
                 Console.Error.WriteLine("frame inspector: mean gray {0:0.##}", state.MeanGray);
+        };
+        mode.RenderRecord.Record.TriggerCallbackEvent += (s, e) =>
+        {
+            if (e.Description == UpdateIdEnum.MviResetByNotBase)
+                Console.Error.WriteLine("MVI reset at {0:0.##}", e.Value);
         };
         if (mode.GetParameter(RecordParams.AutoTri, false))
             unit.SetParam(mode, RecordParams.AutoIvcCallBack, (Action<BitmapInfo>)(b =>
@@ -72,6 +105,12 @@ internal static partial class Profiles
         if (record.TryGetParameter(RecordParams.OUTPUT_RADINAT_KA, out double ka))
             Console.Error.WriteLine("saved with the file: radiant Ka {0}, pneumothorax frames {1}; last flagged {2}", ka,
                 record.GetParameter(RecordParams.OUTPUT_LUNG_PNEUMOOT_FRAMES_NUM, 0), record.GetParameter<object>(RecordParams.OUTPUT_UPDATE_FLAG));
+    }
+
+    /// <summary>The mode kind of the name (a ModeType field: "Flow2D", "CBI", ...).</summary>
+    private static ModeType KindOf(string name)
+    {
+        return (ModeType)typeof(ModeType).GetField(name, BindingFlags.Public | BindingFlags.Static).GetValue(null);
     }
 
     /// <summary>The data manager's process manager, which the 2D display asks whether flow is suppressed.</summary>

@@ -18,8 +18,11 @@ internal static partial class Profiles
 {
     public static Profile Of(string name)
     {
-        return Filters.Concat(Compounding).Concat(Activitors).Concat(Displays).Concat(TimeMotion)
+        var profile = Filters.Concat(Compounding).Concat(Activitors).Concat(Displays).Concat(TimeMotion)
             .Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
             .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault() ?? new Profile(ModeType.BMode);
+        // The parameters file may name the mode record's kind (HostRun/Kind = "CBI").
+        var kind = Alsaren.Infrastructure.ResourceManager.GetValue("HostRun", "Kind", "");
+        return kind.Length == 0 ? profile : profile with { Kind = KindOf(kind) };
     }
 }

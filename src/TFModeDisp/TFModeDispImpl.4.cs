@@ -300,7 +300,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                             var dataType2 = CDE_DataType.Internal;
                             _imgLutMsg.SetParameterId(ImagelutProxy.RecordToEwCommand(RecordParams.PMVIColorMap), _pmviColorMapName, dataType2);
                             var pmviColorBar = _imgLutMsg.GetPMVITable();
-                            _imgLutMsg.GetParameterId(CodeCommandEnum.COLORPTHRESH_OFFSET, out var colorOffsetObj, dataType2);
+                            _imgLutMsg.GetParameterId(CodeCommandEnum.CODE_PMVI_DELETE_NUM, out var colorOffsetObj, dataType2);
                             PMVIColorOffset = (int)colorOffsetObj;
                             _bcurPMVI = true;
                             if (_bcurPMVI)

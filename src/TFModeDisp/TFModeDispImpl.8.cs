@@ -728,7 +728,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         {
             GraphTransformParam graphTransformParam = CreateGraphTransformParam();
             int[] array = (int[])arg;
-            RecordNativeArray bts = ModeRecords[0].GetParameter<RecordNativeArray>(RecordParams.PMVIData, null, _dataMgrTimeStamp);
+            RecordNativeArray bts = ModeRecords[0].GetParameter<RecordNativeArray>(RecordParams.PMVI_ACC_FRAME, null, _dataMgrTimeStamp);
             int index = _graphTransformer.GetPMVITimeIndex(bts.Start, array[0], array[1]);
             double timeIndex = 0;
             // A nonzero index is mapped linearly onto the cine span, after removing

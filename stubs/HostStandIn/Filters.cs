@@ -346,10 +346,13 @@ namespace Alsaren.DataManager.GraphTransform
         /// <summary>
         /// The look-up table command of the same name as the record parameter once case, underscores
         /// and the CODE prefix or suffix are left aside (TissueColorMap gives TISSUECOLORMAP_CODE,
-        /// taken before CODE_TISSUE_COLORMAP), else CODE_INVALID.
+        /// taken before CODE_TISSUE_COLORMAP), or of the name the command gives the same value
+        /// (PMVIColorMap: CODE_PMVIMAP_CODE), else CODE_INVALID.
         /// </summary>
         public static CodeCommandEnum RecordToEwCommand(RecordParams param)
         {
+            if (param == RecordParams.PMVIColorMap)
+                return CodeCommandEnum.CODE_PMVIMAP_CODE;
             if (System.Enum.TryParse(param.ToString(), out CodeCommandEnum command))
                 return command;
             var name = NormalizeCommand(param.ToString());

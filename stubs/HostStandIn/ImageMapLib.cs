@@ -301,7 +301,7 @@ namespace Alsaren.ImageMapLib
     /// <summary>
     /// The display LUT engine, plain: parameters are stored by (parameter, mode, page) and read
     /// back; instructions and table updates are recorded, no table is computed, so an instruction
-    /// to compute one (a TFA table, a map page) fails. The time filter algorithms of its resource
+    /// to compute one (a TFA table, a map page) fails (and deletes no PMVI table entry). The time filter algorithms of its resource
     /// are the image resources' values of section ImageMapLib (TfaTissueAlgorithmName,
     /// TfaFlowAlgorithmName).
     /// </summary>
@@ -349,6 +349,9 @@ namespace Alsaren.ImageMapLib
         public ProcessMgr.RunResult SetInstruction(int parameter, int mode, int page)
         {
             Instructions.Add((parameter, mode, page));
+            // The PMVI table is not built, so none of its entries is deleted.
+            if (parameter == (int)RecordParams.DlutParIndex && mode == (int)RecordParams.PMVIStoreTable)
+                _values[((int)RecordParams.PMVIDeleteNum, mode, page)] = 0;
             bool computesTable = parameter == (int)RecordParams.FLD_B_TFA_CalcTable_Capture || parameter == (int)RecordParams.DlutParIndex;
             return computesTable ? ProcessMgr.RunResult.Fail : ProcessMgr.RunResult.OK;
         }

@@ -24,12 +24,12 @@ namespace DisplayLib.Tests
         /// <summary>The host's part for the 2D display: record, tissue mode, render record and cache, manager, view port.</summary>
         internal sealed class TwoDHost
         {
-            public TwoDHost(int width, int height, bool flow = false, ModeType flowKind = null)
+            public TwoDHost(int width, int height, bool flow = false, ModeType flowKind = null, ModeType kind = null)
             {
                 Unit = Made.Unit<TFModeDispImpl>(ProcessUnitNames.TFModeDisp.Name, new ImagePP());
-                Mode = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
+                Mode = new ModeRecord(kind ?? ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
                 Record.ModeRecords.Add(Mode);
-                Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Tissue2D);
+                Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, Mode.Kind());
                 if (flow)
                 {
                     Flow = new ModeRecord(flowKind ?? ModeType.Flow2D);
@@ -257,6 +257,33 @@ namespace DisplayLib.Tests
             var bitmap = host.Unit.BitmapInfo;
             Assert.Equal((200, 0), (bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 2], bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 1]));
             Assert.Equal(30 * shownTissue, bitmap.BackBuffer[1]);
+        }
+
+        [Fact]
+        public void PmviAccumulatesBrightSamplesInTheColourOfTheirCineTime()
+        {
+            var host = new TwoDHost(4, 4, kind: ModeType.CBI);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            unit.SetParam(host.Mode, RecordParams.IsRPMVIImagingOn, true);
+            unit.SetParam(host.Mode, ParamPack3.CineStart, 0.0);
+            unit.SetParam(host.Mode, ParamPack3.CineEnd, 40.0);
+            unit.SetRunMode(RunModeEnum.RtiOn);
+            // Frame k: 20, with 200 at vector k, sample k.
+            for (int k = 1; k <= 3; k++)
+            {
+                var data = Enumerable.Repeat((byte)20, 16).ToArray();
+                data[k * 4 + k] = 200;
+                host.PutFrame(10 * k, new IVector3D(4, 4), data);
+                unit.Update(10.0 * k);
+            }
+
+            // Frame 1 as it is, then the bright sample of 20 s in 127 (20 / 40 x 255), of 30 s in 191.
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal(new[] { 20, 200, 127, 191 }, new[] { 0, 1, 2, 3 }.Select(i => (int)bitmap.BackBuffer[i * bitmap.Stride + i * 4 + 1]));
+            object time = null;
+            unit.CalcParameter(host.Mode, RecordParams.PulmonaryVascularityIndex_TimeIndex, new[] { 2, 2 }, ref time);
+            Assert.Equal(127 / 255.0 * 40, (double)time, 9);
         }
 
         [Fact]
