@@ -50,7 +50,7 @@ internal static partial class Profiles
     {
         ["TFModeDisp"] = (unit, mode, _) =>
         {
-            Saved(mode);
+            TwoDResults(unit, mode);
             if (ResourceManager.GetValue(ResourceGroups.OptionalFeatures, Root.StrainRate, 0) == 1)
                 StrainRate(unit, mode);
             if (mode.GetParameter(PostExplore.Color.LungPneumothorax, false) || mode.GetParameter(PostExplore.Color.LungBLine, false))

@@ -79,7 +79,8 @@ internal static partial class Profiles
 
     /// <summary>
     /// The host's callbacks: the frame inspector's result (raised on the render record), the MVI
-    /// reset (raised on the record) and, under AutoTri, the auto IVC callback with the drawn bitmap; each written to standard error.
+    /// reset (raised on the record) and, under AutoTri, the auto IVC callback with the drawn
+    /// bitmap; each written to standard error. And the secondary screen's render manager.
     /// </summary>
     private static void Callbacks(IProcessUnit unit, ModeRecord mode)
     {
@@ -93,14 +94,33 @@ internal static partial class Profiles
             if (e.Description == UpdateIdEnum.MviResetByNotBase)
                 Console.Error.WriteLine("MVI reset at {0:0.##}", e.Value);
         };
+        // The secondary screen (HostRun/SecondaryScreen = true): its render manager.
+        if (ResourceManager.GetValue("HostRun", "SecondaryScreen", false))
+            unit.SetParam(mode, GraphParams.SecondaryCompState, _secondaryScreen = new RenderManager());
         if (mode.GetParameter(RecordParams.AutoTri, false))
             unit.SetParam(mode, RecordParams.AutoIvcCallBack, (Action<BitmapInfo>)(b =>
                 Console.Error.WriteLine("auto IVC callback: bitmap {0} x {1}, green of the first pixel {2}", b.PixelWidth, b.PixelHeight, b.BackBuffer[1])));
     }
 
-    /// <summary>What the file save step left on the render record, if it ran (FileStart, FileStop).</summary>
-    private static void Saved(ModeRecord mode)
+    /// <summary>The render manager of the secondary screen, if the parameters file asks for one.</summary>
+    private static RenderManager _secondaryScreen;
+
+    /// <summary>
+    /// What the host reads after the 2D display's frames: the bitmap of the secondary screen (its
+    /// size, red pixels and mean gray) and what the file save step left on the render record, if
+    /// it ran (FileStart, FileStop).
+    /// </summary>
+    private static void TwoDResults(IProcessUnit unit, ModeRecord mode)
     {
+        if (_secondaryScreen != null && _secondaryScreen.Bitmaps.TryGetValue(unit, out var bitmap))
+        {
+            var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
+                .Select(p => (B: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4],
+                    G: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 1],
+                    R: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 2])).ToList();
+            Console.Error.WriteLine("secondary screen: {0} x {1}, {2} red pixels, mean gray {3:F2}", bitmap.PixelWidth, bitmap.PixelHeight,
+                pixels.Count(p => p.R != p.G), pixels.Average(p => (p.B + p.G + p.R) / 3));
+        }
         var record = mode.RenderRecord;
         if (record.TryGetParameter(RecordParams.OUTPUT_RADINAT_KA, out double ka))
             Console.Error.WriteLine("saved with the file: radiant Ka {0}, pneumothorax frames {1}; last flagged {2}", ka,

@@ -287,6 +287,26 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void TheSecondaryScreenShowsTheTissueWithoutTheFlow()
+        {
+            var host = new TwoDHost(8, 6, flow: true);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            var secondary = new RenderManager();
+            unit.SetParam(host.Mode, GraphParams.SecondaryCompState, secondary);
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
+            host.PutFrame(10, new IVector3D(3, 4), Enumerable.Repeat((byte)200, 12).ToArray(), host.Flow);
+
+            unit.Update(10.0);
+
+            // Pixel (2, 4): flow (red 200) on the main screen, tissue (gray 12) on the secondary one.
+            var main = host.Unit.BitmapInfo;
+            var second = secondary.Bitmaps[host.Unit];
+            Assert.Equal((200, 0), (main.BackBuffer[4 * main.Stride + 2 * 4 + 2], main.BackBuffer[4 * main.Stride + 2 * 4 + 1]));
+            Assert.Equal((12, 12), (second.BackBuffer[4 * second.Stride + 2 * 4 + 2], second.BackBuffer[4 * second.Stride + 2 * 4 + 1]));
+        }
+
+        [Fact]
         public void SuppressedFlowIsLeftOutWithRealTimeImagingOff()
         {
             var host = new TwoDHost(8, 6, flow: true);
