@@ -1,16 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Alsaren.DataManager;
+using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Utilities;
+using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
+using Alsaren.ProcessUnits.DisplayLib;
+using Alsaren.ProcessUnits.DisplayLib.URM;
 using VideoStatusInspectorCSLib;
 
 /// <summary>
@@ -29,13 +35,79 @@ internal static partial class Profiles
 
     /// <summary>
     /// What the host's records hold for the 2D display before its first frame: the second mode
-    /// record, the scan geometry and a saved PMVI image.
+    /// record, the scan geometry, a saved PMVI image and the URM filter.
     /// </summary>
     private static void TwoDRecords(Record record, ModeRecord mode)
     {
         SecondMode(record, mode);
         ScanGeometry(mode);
         SavedPmvi(mode);
+        UrmFilter(record, mode);
+    }
+
+    /// <summary>The host's URM filter on the URM record (the display's or the second one), if HostRun/UrmFilter.</summary>
+    private static IProcessUnit _urmFilter;
+
+    /// <summary>The URM record the filter works on.</summary>
+    private static ModeRecord _urmMode;
+
+    /// <summary>
+    /// The host's part in the URM display (HostRun/UrmFilter = true): the URM filter on the URM
+    /// record, with the pixel sizes and URM geometry of the file, and the SR_Map colour maps of the image resources
+    /// (the record's ColorMapName and SRColorMap:ColorMap4, the measure's): a gray ramp of 256 entries.
+    /// </summary>
+    private static void UrmFilter(Record record, ModeRecord mode)
+    {
+        if (!ResourceManager.GetValue("HostRun", "UrmFilter", false))
+            return;
+        _urmMode = mode.Kind() == ModeType.URM ? mode : _secondMode;
+        // A URM record beside the tissue one takes the file's URM values too.
+        foreach (var name in new[] { RecordParams.HorzLatPixelSize, RecordParams.VertAxialPixelSize, RecordParams.TFOfUrmViewWidth,
+            RecordParams.URMLinearRoiTilt, RecordParams.au32URMLinearStartLine, RecordParams.au32URMLinearEndLine, RenderTimeLineParams.IsTraceMode, URMParams.ColorMapName })
+        {
+            if (mode.TryGetParameter(name, out object value))
+                _urmMode.SetParameter(name, value);
+        }
+        _urmFilter = ProcessModuleFactory.Instance.CreateModule(ProcessUnitNames.URMFilter.Name, record);
+        _urmFilter.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
+        _urmFilter.SetLinkParam(ProcessorCmdEnum.InputItem, _urmMode);
+        _urmFilter.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+        _urmFilter.Initialize();
+        var ramp = Enumerable.Range(0, 256).ToList();
+        foreach (var map in new[] { ((DataModelBase)_urmMode).GetParameter(URMParams.ColorMapName, ""), "SRColorMap:ColorMap4" })
+        {
+            foreach (var tag in new[] { "SR_Map_R", "SR_Map_G", "SR_Map_B" })
+                record.ImagePP.SetValue(map, tag, ramp);
+            record.ImagePP.SetValue(map, "SR_Map_Length", new List<int> { 256 });
+        }
+    }
+
+    /// <summary>
+    /// The screen's geometry in the trace mode of the URM display: the screen shows the URM view
+    /// (TFOfUrmViewWidth across about URMLinearRoiTilt, the URM start to end line down).
+    /// </summary>
+    private static void UrmScreen(ModeRecord mode)
+    {
+        if (_urmMode == null)
+            return;
+        double width = _urmMode.GetParameter(RecordParams.TFOfUrmViewWidth, 0.0), tilt = _urmMode.GetParameter(RecordParams.URMLinearRoiTilt, 0.0);
+        double start = _urmMode.GetParameter(RecordParams.au32URMLinearStartLine, 0.0), end = _urmMode.GetParameter(RecordParams.au32URMLinearEndLine, 0.0);
+        mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.au32HiggingInPrarms, new DVector3D(width, end - start));
+        mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.au32HiggingOutPrarms, new DVector3D(tilt - width / 2, start));
+    }
+
+    /// <summary>The URM image's range and the measure over the whole screen, written to standard error.</summary>
+    private static void UrmMeasure(IProcessUnit unit, ModeRecord mode)
+    {
+        if (_urmMode == null)
+            return;
+        object result = null;
+        var screen = new URMMeasureDataInput { Points = new List<DPoint> { new DPoint(0, 0), new DPoint(1, 0), new DPoint(1, 1), new DPoint(0, 1) } };
+        unit.CalcParameter(mode, RecordParams.AutoMitralvalvetrace1, screen, ref result);
+        if (result is URMMeasureDataOutput m)
+            Console.Error.WriteLine("URM: range {0:0.###} to {1:0.###}; measure: {2} pixels, area {3:0.###}, vessel density {4:0.###}, velocity mean {5:0.###}, max {6:0.###}",
+                ((DataModelBase)_urmMode).GetParameter(URMParams.Min, 0.0), ((DataModelBase)_urmMode).GetParameter(URMParams.Max, 0.0),
+                m.PixelCount, m.Area, m.VesselDensity, m.VelocityMean, m.VelocityMax);
     }
 
     /// <summary>
@@ -112,6 +184,7 @@ internal static partial class Profiles
     /// </summary>
     private static void TwoDResults(IProcessUnit unit, ModeRecord mode)
     {
+        UrmMeasure(unit, mode);
         if (_secondaryScreen != null && _secondaryScreen.Bitmaps.TryGetValue(unit, out var bitmap))
         {
             var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
@@ -134,8 +207,9 @@ internal static partial class Profiles
     }
 
     /// <summary>The data manager's process manager, which the 2D display asks whether flow is suppressed.</summary>
-    private static void ProcessManager(IProcessUnit unit)
+    private static void ProcessManager(IProcessUnit unit, ModeRecord mode)
     {
+        UrmScreen(mode);
         unit.GetLinkParam(ProcessorCmdEnum.RenderManager, out var manager);
         ((RenderManager)manager).ProcessManager = new HostProcessManager { IsFlowSuppressed = ResourceManager.GetValue("HostRun", "FlowSuppressed", false) };
     }
@@ -165,27 +239,34 @@ internal static partial class Profiles
         {
             if (frame.FrameTime.Time >= ResourceManager.GetValue("HostRun", "AutoFreezeAt", double.MaxValue))
                 mode.Raise(UpdateIdEnum.P_ViewMan_AutoFreeze, null);
-            if (_secondMode == null)
-                return frame;
-            var bytes = frame.ToArray();
-            var grid = new IVector3D(frame.GridSize.X, frame.GridSize.Y / 2);
-            int half = grid.X * grid.Y;
-            var tissue = mode.ProcessingOutput.CreateFrame(frame.FrameTime, grid, SampleTypeEnum.GrayScale);
-            tissue.CopyFrom(bytes.AsSpan(0, half).ToArray());
-            var lower = bytes.AsSpan(half, half).ToArray();
-            // A lower half all zero: no frame for the second record (it keeps its last one).
-            if (lower.Any(b => b != 0))
-            {
-                var second = _secondMode.RawInput.CreateFrame(frame.FrameTime, grid, SampleTypeEnum.GrayScale);
-                second.CopyFrom(lower);
-                _secondMode.ProcessingOutput.Add(second);
-            }
-            // The strain the elastography computes for the frame (HostRun/Strain, one a frame).
-            var strain = ResourceManager.GetValue("HostRun", "Strain", Array.Empty<double>());
-            if (_frameCount < strain.Length)
-                _secondMode.SetParameter(RecordParams.ReferenceStrain, strain[_frameCount], frame.FrameTime);
-            _frameCount++;
-            return tissue;
+            var tissue = _secondMode == null ? frame : Split(mode, frame);
+            // The host's URM filter turns the URM record's bubble image into its images and frame.
+            var urm = _urmFilter?.Update(frame.FrameTime.Time);
+            return _urmMode == mode ? urm ?? tissue : tissue;
         };
+    }
+
+    /// <summary>The image's upper half as the tissue frame, its lower half as the second record's frame.</summary>
+    private static Frame Split(ModeRecord mode, Frame frame)
+    {
+        var bytes = frame.ToArray();
+        var grid = new IVector3D(frame.GridSize.X, frame.GridSize.Y / 2);
+        int half = grid.X * grid.Y;
+        var tissue = mode.ProcessingOutput.CreateFrame(frame.FrameTime, grid, SampleTypeEnum.GrayScale);
+        tissue.CopyFrom(bytes.AsSpan(0, half).ToArray());
+        var lower = bytes.AsSpan(half, half).ToArray();
+        // A lower half all zero: no frame for the second record (it keeps its last one).
+        if (lower.Any(b => b != 0))
+        {
+            var second = _secondMode.RawInput.CreateFrame(frame.FrameTime, grid, SampleTypeEnum.GrayScale);
+            second.CopyFrom(lower);
+            _secondMode.ProcessingOutput.Add(second);
+        }
+        // The strain the elastography computes for the frame (HostRun/Strain, one a frame).
+        var strain = ResourceManager.GetValue("HostRun", "Strain", Array.Empty<double>());
+        if (_frameCount < strain.Length)
+            _secondMode.SetParameter(RecordParams.ReferenceStrain, strain[_frameCount], frame.FrameTime);
+        _frameCount++;
+        return tissue;
     }
 }

@@ -447,7 +447,8 @@ namespace Alsaren.DataManager.GraphTransform
     /// The software 2D scan converter. Plain: a frame (GridSize.X samples down each of GridSize.Y
     /// vectors) is drawn nearest-neighbour into the view rectangle, vectors across and samples
     /// down, flipped as the parameter says; a tissue sample gives a gray pixel, a non-zero flow
-    /// sample (when colour is on and the flow's mode record is handed) gives a red pixel of its value. No geometry (sector, tilt) and no
+    /// sample (when colour is on and the flow's mode record, not a URM one, is handed) gives a red
+    /// pixel of its value. No geometry (sector, tilt) and no
     /// look-up table is applied.
     /// </summary>
     public partial class GraphTransformer : IDisposable
@@ -660,8 +661,9 @@ namespace Alsaren.DataManager.GraphTransform
             for (int k = firstFrame; k < Math.Min(2, frames.Length); k++)
             {
                 var frame = frames[k];
-                // The flow frame is drawn only while its mode record is handed with it.
-                if (frame == null || frame.IsDisposed || (k == 1 && (!color || param.ModeRecords?[1] == null)))
+                // The flow frame is drawn only while its mode record is handed with it, and not
+                // for a URM record, whose image the URM library draws.
+                if (frame == null || frame.IsDisposed || (k == 1 && (!color || param.ModeRecords?[1] == null || param.ModeRecords[1].ModeName == Alsaren.DataManager.Infrastructure.N.URM)))
                     continue;
                 var grid = frame.GridSize;
                 var data = (byte*)frame.FrameAddress();

@@ -42,10 +42,11 @@ namespace DisplayLib.Tests
         }
 
         /// <summary>
-        /// A 2D display of the URM record (the host's part): linear trace geometry covering the 6 x 3
-        /// screen, a gray ramp colour map of 256 entries, the URM image of the type shown.
+        /// A 2D display of the URM record, or of a tissue record beside it (the host's part): linear
+        /// trace geometry covering the 6 x 3 screen, a gray ramp colour map of 256 entries, the URM
+        /// image of the type shown.
         /// </summary>
-        private static TFModeDispImpl ShowURM(HostDrive urm, string showType)
+        private static TFModeDispImpl ShowURM(HostDrive urm, string showType, ModeRecord tissue = null)
         {
             var display = Made.Unit<TFModeDispImpl>(ProcessUnitNames.TFModeDisp.Name, urm.Record.ImagePP);
             var cache = new RenderCache();
@@ -67,9 +68,9 @@ namespace DisplayLib.Tests
             }
             IProcessUnit unit = display;
             unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, urm.Record);
-            unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, urm.Mode);
+            unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, tissue ?? urm.Mode);
             unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, cache);
-            unit.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager());
+            unit.SetLinkParam(ProcessorCmdEnum.RenderManager, new RenderManager { ProcessManager = new TFModeDispTests.TwoDHost.ProcessManager() });
             unit.SetViewPort(new IntRect(0, 0, 6, 3));
             Assert.True(unit.Initialize());
             unit.SetParam(urm.Mode, RecordParams.UrmShowType, showType);
@@ -133,6 +134,22 @@ namespace DisplayLib.Tests
             Assert.Equal(2.0 / 18, measure.VesselDensity, 6);
             Assert.Equal(20.0, measure.VelocityMax, 3);
             Assert.Equal(10.0, measure.VelocityMean, 3);
+        }
+
+        [Fact]
+        public void BesideATissueRecordTheURMImageIsDrawnOverTheTissue()
+        {
+            var (urm, _) = FilterTwoFrames();
+            var tissue = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
+            urm.Record.ModeRecords.Add(tissue);
+            tissue.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Tissue2D);
+            var frame = tissue.ProcessingOutput.CreateFrame(new TimeStamp(0.02), new IVector3D(3, 6), SampleTypeEnum.GrayScale);
+            frame.CopyFrom(Enumerable.Repeat((byte)50, 18).ToArray());
+
+            var display = ShowURM(urm, "Velocity", tissue);
+
+            // The velocity image over the tissue (gray 50): the linked bubble in 255, the other in 0.
+            Assert.Equal(new byte[] { 255, 0, 50, 50 }, new[] { Red(display, 4, 1), Red(display, 2, 1), Red(display, 4, 0), Red(display, 0, 2) });
         }
 
         [Fact]
