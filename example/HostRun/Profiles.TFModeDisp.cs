@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
@@ -17,6 +18,7 @@ using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
 using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.URM;
+using Alsaren.Render;
 using VideoStatusInspectorCSLib;
 
 /// <summary>
@@ -152,7 +154,8 @@ internal static partial class Profiles
     /// <summary>
     /// The host's callbacks: the frame inspector's result (raised on the render record), the MVI
     /// reset (raised on the record) and, under AutoTri, the auto IVC callback with the drawn
-    /// bitmap; each written to standard error. And the secondary screen's render manager.
+    /// bitmap, the flow images exported; each written to standard error. And the secondary
+    /// screen's render manager.
     /// </summary>
     private static void Callbacks(IProcessUnit unit, ModeRecord mode)
     {
@@ -169,6 +172,15 @@ internal static partial class Profiles
         // The secondary screen (HostRun/SecondaryScreen = true): its render manager.
         if (ResourceManager.GetValue("HostRun", "SecondaryScreen", false))
             unit.SetParam(mode, GraphParams.SecondaryCompState, _secondaryScreen = new RenderManager());
+        // The flow images the display exports in post-processing (HostRun/DumpFlow = true).
+        if (ResourceManager.GetValue("HostRun", "DumpFlow", false))
+            unit.SetParam(mode, RecordParams.DumpFlowImage, (Action<string, NativeBitmap>)((time, b) =>
+            {
+                var pixels = new byte[b.Length];
+                Marshal.Copy(b.Data, pixels, 0, pixels.Length);
+                Console.Error.WriteLine("flow image {0}: {1} x {2}, {3} red pixels", time, b.Width, b.Height,
+                    Enumerable.Range(0, b.Width * b.Height).Count(p => pixels[p / b.Width * b.Stride + p % b.Width * 4 + 2] != pixels[p / b.Width * b.Stride + p % b.Width * 4 + 1]));
+            }));
         if (mode.GetParameter(RecordParams.AutoTri, false))
             unit.SetParam(mode, RecordParams.AutoIvcCallBack, (Action<BitmapInfo>)(b =>
                 Console.Error.WriteLine("auto IVC callback: bitmap {0} x {1}, green of the first pixel {2}", b.PixelWidth, b.PixelHeight, b.BackBuffer[1])));

@@ -307,6 +307,27 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void PostProcessingExportsEachFlowImageUpToTheLastRawFlowFrame()
+        {
+            var host = new TwoDHost(8, 6, flow: true);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            var exported = new System.Collections.Generic.List<string>();
+            unit.SetParam(host.Mode, RecordParams.DumpFlowImage, (Action<string, Alsaren.Render.NativeBitmap>)((time, _) => exported.Add(time)));
+            for (int k = 1; k <= 2; k++)
+            {
+                host.PutFrame(10 * k, new IVector3D(3, 4), Ramp());
+                host.Flow.RawInput.Add(host.PutFrame(10 * k, new IVector3D(3, 4), Enumerable.Repeat((byte)(100 * k), 12).ToArray(), host.Flow));
+            }
+            unit.SetRunMode(RunModeEnum.PostProcessing);
+
+            foreach (var time in new[] { 10.0, 20.0, 10.0 })
+                unit.Update(time);
+
+            Assert.Equal(new[] { "10.000", "20.000" }, exported);
+        }
+
+        [Fact]
         public void SuppressedFlowIsLeftOutWithRealTimeImagingOff()
         {
             var host = new TwoDHost(8, 6, flow: true);
