@@ -28,7 +28,7 @@ internal static partial class Profiles
             },
             Link: (unit, mode) =>
             {
-                ProcessManager(unit, mode);
+                TwoDLink(unit, mode);
                 mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.AQD_MAX_DISTANCE_AND_TIME, new DVector3D(0.04, 1));
                 // The measure scale of the screen: the image is 4 cm wide and deep.
                 mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.CoordTransformScaleForMeasure, new DVector3D(0.04, 0.04));

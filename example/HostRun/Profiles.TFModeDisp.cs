@@ -22,10 +22,13 @@ using Alsaren.Render;
 using VideoStatusInspectorCSLib;
 
 /// <summary>
-/// The host's part in the 2D display beyond one tissue record: a second mode record beside it
-/// (HostRun/SecondMode = "Flow2D", a kind of ModeType), whose frames are the lower halves of the
-/// input's images (the upper halves are the tissue frames), and the data manager's process manager
-/// on the render manager (HostRun/FlowSuppressed = true suppresses the flow).
+/// The host's part in the 2D display beyond one tissue record, each switched by a setting of the
+/// parameters file: a second mode record beside the tissue one (HostRun/SecondMode = "Flow2D", a
+/// ModeType name), fed with the lower halves of the input's images, with the strain of each frame
+/// (HostRun/Strain); a record saved with its PMVI image (HostRun/SavedPmvi); the URM filter on the
+/// URM record (HostRun/UrmFilter); the process manager (HostRun/FlowSuppressed); the view manager's
+/// auto freeze (HostRun/AutoFreezeAt); the secondary screen (HostRun/SecondaryScreen) and the flow
+/// image export (HostRun/DumpFlow); the host's callbacks and what it reads after the frames.
 /// </summary>
 internal static partial class Profiles
 {
@@ -34,6 +37,15 @@ internal static partial class Profiles
 
     /// <summary>The frames of the 2D display so far.</summary>
     private static int _frameCount;
+
+    /// <summary>The host's URM filter on the URM record (the display's or the second one), if HostRun/UrmFilter.</summary>
+    private static IProcessUnit _urmFilter;
+
+    /// <summary>The URM record the filter works on.</summary>
+    private static ModeRecord _urmMode;
+
+    /// <summary>The render manager of the secondary screen, if the parameters file asks for one.</summary>
+    private static RenderManager _secondaryScreen;
 
     /// <summary>
     /// What the host's records hold for the 2D display before its first frame: the second mode
@@ -47,16 +59,56 @@ internal static partial class Profiles
         UrmFilter(record, mode);
     }
 
-    /// <summary>The host's URM filter on the URM record (the display's or the second one), if HostRun/UrmFilter.</summary>
-    private static IProcessUnit _urmFilter;
+    /// <summary>Adds the second mode record the file names to the record, beside the tissue one.</summary>
+    private static void SecondMode(Record record, ModeRecord mode)
+    {
+        var name = ResourceManager.GetValue("HostRun", "SecondMode", "");
+        if (name.Length == 0)
+            return;
+        var kind = KindOf(name);
+        _secondMode = new ModeRecord(kind);
+        _secondMode.ProcessingOutput.SetParameter(RecordParams.ModeType, kind);
+        record.ModeRecords.Add(_secondMode);
+        mode.RenderRecord.ReferenceModes.Add(_secondMode);
+    }
 
-    /// <summary>The URM record the filter works on.</summary>
-    private static ModeRecord _urmMode;
+    /// <summary>The mode kind of the name (a ModeType field: "Flow2D", "CBI", ...).</summary>
+    private static ModeType KindOf(string name)
+    {
+        return (ModeType)typeof(ModeType).GetField(name, BindingFlags.Public | BindingFlags.Static).GetValue(null);
+    }
+
+    /// <summary>
+    /// The scan geometry the data manager keeps with the display's input frames: the steering of
+    /// the parameters file.
+    /// </summary>
+    private static void ScanGeometry(ModeRecord mode)
+    {
+        if (mode.TryGetParameter(RecordParams.Steer, out double steer))
+            mode.ProcessingOutput.SetParameter(RecordParams.Steer, steer);
+    }
+
+    /// <summary>
+    /// A record saved with its PMVI image (HostRun/SavedPmvi: its samples, one a sample of the
+    /// frame): the accumulated image and the flag that it is there.
+    /// </summary>
+    private static void SavedPmvi(ModeRecord mode)
+    {
+        var samples = ResourceManager.GetValue("HostRun", "SavedPmvi", Array.Empty<int>());
+        if (samples.Length == 0)
+            return;
+        var image = new RecordNativeArray(samples.Length);
+        for (int i = 0; i < samples.Length; i++)
+            image[i] = (byte)samples[i];
+        mode.SetParameter(RecordParams.PMVI_ACC_FRAME, image);
+        mode.SetParameter(RecordParams.HAS_SAVED_PMVI, true);
+    }
 
     /// <summary>
     /// The host's part in the URM display (HostRun/UrmFilter = true): the URM filter on the URM
-    /// record, with the pixel sizes and URM geometry of the file, and the SR_Map colour maps of the image resources
-    /// (the record's ColorMapName and SRColorMap:ColorMap4, the measure's): a gray ramp of 256 entries.
+    /// record, with the pixel sizes and URM geometry of the file, and the SR_Map colour maps of the
+    /// image resources (the record's ColorMapName and SRColorMap:ColorMap4, the measure's): a gray
+    /// ramp of 256 entries.
     /// </summary>
     private static void UrmFilter(Record record, ModeRecord mode)
     {
@@ -85,6 +137,27 @@ internal static partial class Profiles
     }
 
     /// <summary>
+    /// The host's part after linking: the data manager's process manager, which the 2D display asks
+    /// whether flow is suppressed, and the screen's geometry for the URM display.
+    /// </summary>
+    private static void TwoDLink(IProcessUnit unit, ModeRecord mode)
+    {
+        UrmScreen(mode);
+        unit.GetLinkParam(ProcessorCmdEnum.RenderManager, out var manager);
+        ((RenderManager)manager).ProcessManager = new HostProcessManager { IsFlowSuppressed = ResourceManager.GetValue("HostRun", "FlowSuppressed", false) };
+    }
+
+    private sealed class HostProcessManager : IDMProcessManager
+    {
+        public bool IsFlowSuppressed { get; set; }
+
+        public void BacktoNormalFlowRender()
+        {
+            Console.Error.WriteLine("process manager: back to normal flow render");
+        }
+    }
+
+    /// <summary>
     /// The screen's geometry in the trace mode of the URM display: the screen shows the URM view
     /// (TFOfUrmViewWidth across about URMLinearRoiTilt, the URM start to end line down).
     /// </summary>
@@ -96,59 +169,6 @@ internal static partial class Profiles
         double start = _urmMode.GetParameter(RecordParams.au32URMLinearStartLine, 0.0), end = _urmMode.GetParameter(RecordParams.au32URMLinearEndLine, 0.0);
         mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.au32HiggingInPrarms, new DVector3D(width, end - start));
         mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.au32HiggingOutPrarms, new DVector3D(tilt - width / 2, start));
-    }
-
-    /// <summary>The URM image's range and the measure over the whole screen, written to standard error.</summary>
-    private static void UrmMeasure(IProcessUnit unit, ModeRecord mode)
-    {
-        if (_urmMode == null)
-            return;
-        object result = null;
-        var screen = new URMMeasureDataInput { Points = new List<DPoint> { new DPoint(0, 0), new DPoint(1, 0), new DPoint(1, 1), new DPoint(0, 1) } };
-        unit.CalcParameter(mode, RecordParams.AutoMitralvalvetrace1, screen, ref result);
-        if (result is URMMeasureDataOutput m)
-            Console.Error.WriteLine("URM: range {0:0.###} to {1:0.###}; measure: {2} pixels, area {3:0.###}, vessel density {4:0.###}, velocity mean {5:0.###}, max {6:0.###}",
-                ((DataModelBase)_urmMode).GetParameter(URMParams.Min, 0.0), ((DataModelBase)_urmMode).GetParameter(URMParams.Max, 0.0),
-                m.PixelCount, m.Area, m.VesselDensity, m.VelocityMean, m.VelocityMax);
-    }
-
-    /// <summary>
-    /// A record saved with its PMVI image (HostRun/SavedPmvi: its samples, one a sample of the
-    /// frame): the accumulated image and the flag that it is there.
-    /// </summary>
-    private static void SavedPmvi(ModeRecord mode)
-    {
-        var samples = ResourceManager.GetValue("HostRun", "SavedPmvi", Array.Empty<int>());
-        if (samples.Length == 0)
-            return;
-        var image = new RecordNativeArray(samples.Length);
-        for (int i = 0; i < samples.Length; i++)
-            image[i] = (byte)samples[i];
-        mode.SetParameter(RecordParams.PMVI_ACC_FRAME, image);
-        mode.SetParameter(RecordParams.HAS_SAVED_PMVI, true);
-    }
-
-    /// <summary>Adds the second mode record the file names to the record, beside the tissue one.</summary>
-    private static void SecondMode(Record record, ModeRecord mode)
-    {
-        var name = ResourceManager.GetValue("HostRun", "SecondMode", "");
-        if (name.Length == 0)
-            return;
-        var kind = KindOf(name);
-        _secondMode = new ModeRecord(kind);
-        _secondMode.ProcessingOutput.SetParameter(RecordParams.ModeType, kind);
-        record.ModeRecords.Add(_secondMode);
-        mode.RenderRecord.ReferenceModes.Add(_secondMode);
-    }
-
-    /// <summary>
-    /// The scan geometry the data manager keeps with the display's input frames: the steering of
-    /// the parameters file.
-    /// </summary>
-    private static void ScanGeometry(ModeRecord mode)
-    {
-        if (mode.TryGetParameter(RecordParams.Steer, out double steer))
-            mode.ProcessingOutput.SetParameter(RecordParams.Steer, steer);
     }
 
     /// <summary>
@@ -184,56 +204,6 @@ internal static partial class Profiles
         if (mode.GetParameter(RecordParams.AutoTri, false))
             unit.SetParam(mode, RecordParams.AutoIvcCallBack, (Action<BitmapInfo>)(b =>
                 Console.Error.WriteLine("auto IVC callback: bitmap {0} x {1}, green of the first pixel {2}", b.PixelWidth, b.PixelHeight, b.BackBuffer[1])));
-    }
-
-    /// <summary>The render manager of the secondary screen, if the parameters file asks for one.</summary>
-    private static RenderManager _secondaryScreen;
-
-    /// <summary>
-    /// What the host reads after the 2D display's frames: the bitmap of the secondary screen (its
-    /// size, red pixels and mean gray) and what the file save step left on the render record, if
-    /// it ran (FileStart, FileStop).
-    /// </summary>
-    private static void TwoDResults(IProcessUnit unit, ModeRecord mode)
-    {
-        UrmMeasure(unit, mode);
-        if (_secondaryScreen != null && _secondaryScreen.Bitmaps.TryGetValue(unit, out var bitmap))
-        {
-            var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
-                .Select(p => (B: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4],
-                    G: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 1],
-                    R: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 2])).ToList();
-            Console.Error.WriteLine("secondary screen: {0} x {1}, {2} red pixels, mean gray {3:F2}", bitmap.PixelWidth, bitmap.PixelHeight,
-                pixels.Count(p => p.R != p.G), pixels.Average(p => (p.B + p.G + p.R) / 3));
-        }
-        var record = mode.RenderRecord;
-        if (record.TryGetParameter(RecordParams.OUTPUT_RADINAT_KA, out double ka))
-            Console.Error.WriteLine("saved with the file: radiant Ka {0}, pneumothorax frames {1}; last flagged {2}", ka,
-                record.GetParameter(RecordParams.OUTPUT_LUNG_PNEUMOOT_FRAMES_NUM, 0), record.GetParameter<object>(RecordParams.OUTPUT_UPDATE_FLAG));
-    }
-
-    /// <summary>The mode kind of the name (a ModeType field: "Flow2D", "CBI", ...).</summary>
-    private static ModeType KindOf(string name)
-    {
-        return (ModeType)typeof(ModeType).GetField(name, BindingFlags.Public | BindingFlags.Static).GetValue(null);
-    }
-
-    /// <summary>The data manager's process manager, which the 2D display asks whether flow is suppressed.</summary>
-    private static void ProcessManager(IProcessUnit unit, ModeRecord mode)
-    {
-        UrmScreen(mode);
-        unit.GetLinkParam(ProcessorCmdEnum.RenderManager, out var manager);
-        ((RenderManager)manager).ProcessManager = new HostProcessManager { IsFlowSuppressed = ResourceManager.GetValue("HostRun", "FlowSuppressed", false) };
-    }
-
-    private sealed class HostProcessManager : IDMProcessManager
-    {
-        public bool IsFlowSuppressed { get; set; }
-
-        public void BacktoNormalFlowRender()
-        {
-            Console.Error.WriteLine("process manager: back to normal flow render");
-        }
     }
 
     /// <summary>
@@ -280,5 +250,42 @@ internal static partial class Profiles
             _secondMode.SetParameter(RecordParams.ReferenceStrain, strain[_frameCount], frame.FrameTime);
         _frameCount++;
         return tissue;
+    }
+
+    /// <summary>
+    /// What the host reads after the 2D display's frames: the bitmap of the secondary screen (its
+    /// size, red pixels and mean gray) and what the file save step left on the render record, if
+    /// it ran (FileStart, FileStop).
+    /// </summary>
+    private static void TwoDResults(IProcessUnit unit, ModeRecord mode)
+    {
+        UrmMeasure(unit, mode);
+        if (_secondaryScreen != null && _secondaryScreen.Bitmaps.TryGetValue(unit, out var bitmap))
+        {
+            var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
+                .Select(p => (B: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4],
+                    G: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 1],
+                    R: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 2])).ToList();
+            Console.Error.WriteLine("secondary screen: {0} x {1}, {2} red pixels, mean gray {3:F2}", bitmap.PixelWidth, bitmap.PixelHeight,
+                pixels.Count(p => p.R != p.G), pixels.Average(p => (p.B + p.G + p.R) / 3));
+        }
+        var record = mode.RenderRecord;
+        if (record.TryGetParameter(RecordParams.OUTPUT_RADINAT_KA, out double ka))
+            Console.Error.WriteLine("saved with the file: radiant Ka {0}, pneumothorax frames {1}; last flagged {2}", ka,
+                record.GetParameter(RecordParams.OUTPUT_LUNG_PNEUMOOT_FRAMES_NUM, 0), record.GetParameter<object>(RecordParams.OUTPUT_UPDATE_FLAG));
+    }
+
+    /// <summary>The URM image's range and the measure over the whole screen, written to standard error.</summary>
+    private static void UrmMeasure(IProcessUnit unit, ModeRecord mode)
+    {
+        if (_urmMode == null)
+            return;
+        object result = null;
+        var screen = new URMMeasureDataInput { Points = new List<DPoint> { new DPoint(0, 0), new DPoint(1, 0), new DPoint(1, 1), new DPoint(0, 1) } };
+        unit.CalcParameter(mode, RecordParams.AutoMitralvalvetrace1, screen, ref result);
+        if (result is URMMeasureDataOutput m)
+            Console.Error.WriteLine("URM: range {0:0.###} to {1:0.###}; measure: {2} pixels, area {3:0.###}, vessel density {4:0.###}, velocity mean {5:0.###}, max {6:0.###}",
+                ((DataModelBase)_urmMode).GetParameter(URMParams.Min, 0.0), ((DataModelBase)_urmMode).GetParameter(URMParams.Max, 0.0),
+                m.PixelCount, m.Area, m.VesselDensity, m.VelocityMean, m.VelocityMax);
     }
 }

@@ -135,6 +135,7 @@ internal static class Program
                 var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, profile.SampleType);
                 Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
                 TagDataId(frame, mode, i);
+                // The unit's profile may make its frames of the image (a second record's, a host filter's).
                 frame = Profiles.FrameOf(args[0])?.Invoke(mode, frame) ?? frame;
                 // No filter runs between the raw input and the processing output here: a display
                 // that draws the processing output is given the raw frame there.
