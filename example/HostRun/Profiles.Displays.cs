@@ -28,9 +28,11 @@ internal static partial class Profiles
                 mode.ProcessingOutput.SetParameter(RecordParams.IMAGE_RAW_DEPTH_OFFSET_END, 0.02);
                 // The scan depth the lung analysis is told: 4 cm.
                 mode.ProcessingOutput.SetParameter(RecordParams.Depth, 0.04);
+                TwoDRecords(record, mode);
             },
             Link: (unit, mode) =>
             {
+                TwoDLink(unit, mode);
                 mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.AQD_MAX_DISTANCE_AND_TIME, new DVector3D(0.04, 1));
                 // The measure scale of the screen: the image is 4 cm wide and deep.
                 mode.RenderRecord.RenderCaches[0].SetParameter(RecordParams.CoordTransformScaleForMeasure, new DVector3D(0.04, 0.04));
@@ -65,24 +67,27 @@ internal static partial class Profiles
     };
 
     /// <summary>
-    /// What the host adds to a display's frame: with a flow volume mode (HostRun/Flow3D), the flow
-    /// volume of the same time, each image sample the velocity code of a 32-bit flow sample.
+    /// What the host does with a display's frame before it is drawn; the frame the display is
+    /// given. 3D: with a flow volume mode (HostRun/Flow3D), the flow volume of the same time is
+    /// added, each image sample the velocity code of a 32-bit flow sample. 2D: TwoDFrame.
     /// </summary>
-    private static readonly Dictionary<string, Action<ModeRecord, Frame>> DisplaysFrame = new Dictionary<string, Action<ModeRecord, Frame>>
+    private static readonly Dictionary<string, Func<ModeRecord, Frame, Frame>> DisplaysFrame = new Dictionary<string, Func<ModeRecord, Frame, Frame>>
     {
         ["ThreeDDisp"] = (mode, frame) =>
         {
             var flow = mode.Record.ModeRecords.FirstOrDefault(m => m.Kind() == ModeType.Flow3D);
             if (flow == null)
-                return;
+                return frame;
             var samples = frame.ToArray();
             var codes = samples.Select(s => (int)s).ToArray();
             var flowFrame = flow.RawInput.CreateFrame(frame.FrameTime, frame.GridSize, SampleTypeEnum.Alsaren_PwdJK_3D_32);
             Marshal.Copy(codes, 0, flowFrame.FrameAddress(), codes.Length);
+            return frame;
         },
+        ["TFModeDisp"] = TwoDFrame,
     };
 
-    public static Action<ModeRecord, Frame> FrameMadeOf(string name)
+    public static Func<ModeRecord, Frame, Frame> FrameOf(string name)
     {
         return DisplaysFrame.Where(p => name.StartsWith(p.Key, StringComparison.Ordinal))
             .OrderByDescending(p => p.Key.Length).Select(p => p.Value).FirstOrDefault();
@@ -131,6 +136,7 @@ internal static partial class Profiles
         ["TFModeDisp"] = (unit, mode, output) =>
         {
             ReviewStored(mode, output);
+            TwoDResults(unit, mode);
             if (ResourceManager.GetValue(ResourceGroups.OptionalFeatures, Root.StrainRate, 0) == 1)
                 StrainRate(unit, mode);
             if (mode.GetParameter(PostExplore.Color.LungPneumothorax, false) || mode.GetParameter(PostExplore.Color.LungBLine, false))

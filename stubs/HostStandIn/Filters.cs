@@ -274,7 +274,7 @@ namespace Alsaren.DataManager.Modes
     {
         public static readonly ModeType CBI = new ModeType(N.CBI, false, true, 2);
         public static readonly ModeType UltrafastCBI = new ModeType(N.UltrafastCBI, false, true, 2);
-        public static readonly ModeType ATI = new ModeType(N.ATI, false, false, 2);
+        public static readonly ModeType ATI = new ModeType(N.ATI, false, true, 2);
     }
 
     public partial class ModeRecord
@@ -346,10 +346,13 @@ namespace Alsaren.DataManager.GraphTransform
         /// <summary>
         /// The look-up table command of the same name as the record parameter once case, underscores
         /// and the CODE prefix or suffix are left aside (TissueColorMap gives TISSUECOLORMAP_CODE,
-        /// taken before CODE_TISSUE_COLORMAP), else CODE_INVALID.
+        /// taken before CODE_TISSUE_COLORMAP), or of the name the command gives the same value
+        /// (PMVIColorMap: CODE_PMVIMAP_CODE), else CODE_INVALID.
         /// </summary>
         public static CodeCommandEnum RecordToEwCommand(RecordParams param)
         {
+            if (param == RecordParams.PMVIColorMap)
+                return CodeCommandEnum.CODE_PMVIMAP_CODE;
             if (System.Enum.TryParse(param.ToString(), out CodeCommandEnum command))
                 return command;
             var name = NormalizeCommand(param.ToString());

@@ -9,6 +9,7 @@ using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
+using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.ProcessUnits.DisplayLib;
 using Alsaren.ProcessUnits.DisplayLib.TFModeDisp;
@@ -23,17 +24,17 @@ namespace DisplayLib.Tests
         /// <summary>The host's part for the 2D display: record, tissue mode, render record and cache, manager, view port.</summary>
         internal sealed class TwoDHost
         {
-            public TwoDHost(int width, int height, bool flow = false)
+            public TwoDHost(int width, int height, bool flow = false, ModeType flowKind = null, ModeType kind = null)
             {
                 Unit = Made.Unit<TFModeDispImpl>(ProcessUnitNames.TFModeDisp.Name, new ImagePP());
-                Mode = new ModeRecord(ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
+                Mode = new ModeRecord(kind ?? ModeType.Tissue2D) { RenderRecord = new RenderRecord() };
                 Record.ModeRecords.Add(Mode);
-                Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Tissue2D);
+                Mode.ProcessingOutput.SetParameter(RecordParams.ModeType, Mode.Kind());
                 if (flow)
                 {
-                    Flow = new ModeRecord(ModeType.Flow2D);
+                    Flow = new ModeRecord(flowKind ?? ModeType.Flow2D);
                     Record.ModeRecords.Add(Flow);
-                    Flow.ProcessingOutput.SetParameter(RecordParams.ModeType, ModeType.Flow2D);
+                    Flow.ProcessingOutput.SetParameter(RecordParams.ModeType, Flow.Kind());
                 }
                 Manager.ProcessManager = Process;
                 IProcessUnit unit = Unit;
@@ -53,10 +54,11 @@ namespace DisplayLib.Tests
             public RenderManager Manager { get; } = new RenderManager();
             public RenderCache Cache { get; } = new RenderCache();
 
-            public void PutFrame(double time, IVector3D grid, byte[] data, ModeRecord mode = null)
+            public Frame PutFrame(double time, IVector3D grid, byte[] data, ModeRecord mode = null)
             {
                 var frame = (mode ?? Mode).ProcessingOutput.CreateFrame(new TimeStamp(time), grid, SampleTypeEnum.GrayScale);
                 Marshal.Copy(data, 0, frame.FrameAddress(), data.Length);
+                return frame;
             }
 
             /// <summary>The data manager's process manager; it says whether flow is suppressed.</summary>
@@ -208,6 +210,161 @@ namespace DisplayLib.Tests
                     Assert.Equal(isFlow ? 200 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 2]);
                     Assert.Equal(isFlow ? 0 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
                 }
+        }
+
+        [Fact]
+        public void FlowStateRefreshShowsTheTissueMidwayBetweenTheLastTwoFramesUnderTheNewestFlow()
+        {
+            ResourceManager.SetValue(ResourceGroups.FactoryDebug, Root.FlowRefreshMode, (int)FlowRefreshMode.FlowState);
+            try
+            {
+                var host = new TwoDHost(8, 6, flow: true);
+                IProcessUnit unit = host.Unit;
+                Assert.True(unit.Initialize());
+                unit.SetRunMode(RunModeEnum.Live);
+                // Frame k: the ramp plus 30 k; its flow at vector k, sample 2 (200 + k).
+                for (int k = 1; k <= 3; k++)
+                {
+                    host.PutFrame(10 * k, new IVector3D(3, 4), Ramp().Select(b => (byte)(b + 30 * k)).ToArray());
+                    var flow = new byte[3 * 4];
+                    flow[k * 3 + 2] = (byte)(200 + k);
+                    host.PutFrame(10 * k, new IVector3D(3, 4), flow, host.Flow);
+                    unit.Update(10.0 * k);
+                }
+
+                // The tissue is the mean of frames 2 and 3 (ramp + 75); vector 3, sample 2 shows flow 203.
+                var bitmap = host.Unit.BitmapInfo;
+                for (int y = 0; y < 6; y++)
+                    for (int x = 0; x < 8; x++)
+                    {
+                        bool isFlow = x / 2 == 3 && y / 2 == 2;
+                        byte gray = (byte)(75 + 10 * (x / 2) + y / 2);
+                        Assert.Equal(isFlow ? 203 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 2]);
+                        Assert.Equal(isFlow ? 0 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
+                    }
+            }
+            finally
+            {
+                ResourceManager.SetValue(ResourceGroups.FactoryDebug, Root.FlowRefreshMode, 0);
+            }
+        }
+
+        [Fact]
+        public void FrozenDisplayReviewsACachedFrameAndAutoFreezeStopsDrawing()
+        {
+            var host = new TwoDHost(8, 6);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            unit.SetRunMode(RunModeEnum.Live);
+            for (int k = 1; k <= 3; k++)
+            {
+                host.PutFrame(10 * k, new IVector3D(3, 4), Ramp().Select(b => (byte)(b + 30 * k)).ToArray());
+                unit.Update(10.0 * k);
+            }
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal(90, bitmap.BackBuffer[1]);
+
+            // Frozen, the host reviews frame 1; after the view manager's auto freeze nothing is drawn.
+            unit.SetRunMode(RunModeEnum.Freeze);
+            unit.Update(10.0);
+            Assert.Equal(30, bitmap.BackBuffer[1]);
+            host.Mode.Raise(Alsaren.DataManager.UpdateIdEnum.P_ViewMan_AutoFreeze, null);
+            unit.Update(30.0);
+            Assert.Equal(30, bitmap.BackBuffer[1]);
+        }
+
+        [Theory]
+        [InlineData("EI", 1)]
+        [InlineData("SWEI", 2)]
+        [InlineData("ATI", 1)]
+        public void ElastographyAndAttenuationFramesAreDrawnOverTheTissue(string kind, int shownTissue)
+        {
+            var host = new TwoDHost(8, 6, flow: true, kind == "EI" ? ModeType.EI : kind == "SWEI" ? ModeType.SWEI : ModeType.ATI);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            unit.SetRunMode(RunModeEnum.Live);
+            var overlay = new byte[3 * 4];
+            overlay[1 * 3 + 2] = 200;
+            host.Flow.RawInput.Add(host.PutFrame(10, new IVector3D(3, 4), overlay, host.Flow));
+            for (int k = 1; k <= 2; k++)
+            {
+                host.PutFrame(10 * k, new IVector3D(3, 4), Ramp().Select(b => (byte)(b + 30 * k)).ToArray());
+                unit.Update(10.0 * k);
+            }
+
+            // Vector 1, sample 2 shows the overlay of 10 s in red; a new tissue frame alone is
+            // drawn under SWEI only, the others wait for a new overlay frame.
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal((200, 0), (bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 2], bitmap.BackBuffer[4 * bitmap.Stride + 2 * 4 + 1]));
+            Assert.Equal(30 * shownTissue, bitmap.BackBuffer[1]);
+        }
+
+        [Fact]
+        public void PmviAccumulatesBrightSamplesInTheColourOfTheirCineTime()
+        {
+            var host = new TwoDHost(4, 4, kind: ModeType.CBI);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            unit.SetParam(host.Mode, RecordParams.IsRPMVIImagingOn, true);
+            unit.SetParam(host.Mode, ParamPack3.CineStart, 0.0);
+            unit.SetParam(host.Mode, ParamPack3.CineEnd, 40.0);
+            unit.SetRunMode(RunModeEnum.RtiOn);
+            // Frame k: 20, with 200 at vector k, sample k.
+            for (int k = 1; k <= 3; k++)
+            {
+                var data = Enumerable.Repeat((byte)20, 16).ToArray();
+                data[k * 4 + k] = 200;
+                host.PutFrame(10 * k, new IVector3D(4, 4), data);
+                unit.Update(10.0 * k);
+            }
+
+            // Frame 1 as it is, then the bright sample of 20 s in 127 (20 / 40 x 255), of 30 s in 191.
+            var bitmap = host.Unit.BitmapInfo;
+            Assert.Equal(new[] { 20, 200, 127, 191 }, new[] { 0, 1, 2, 3 }.Select(i => (int)bitmap.BackBuffer[i * bitmap.Stride + i * 4 + 1]));
+            object time = null;
+            unit.CalcParameter(host.Mode, RecordParams.PulmonaryVascularityIndex_TimeIndex, new[] { 2, 2 }, ref time);
+            Assert.Equal(127 / 255.0 * 40, (double)time, 9);
+        }
+
+        [Fact]
+        public void TheSecondaryScreenShowsTheTissueWithoutTheFlow()
+        {
+            var host = new TwoDHost(8, 6, flow: true);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            var secondary = new RenderManager();
+            unit.SetParam(host.Mode, GraphParams.SecondaryCompState, secondary);
+            host.PutFrame(10, new IVector3D(3, 4), Ramp());
+            host.PutFrame(10, new IVector3D(3, 4), Enumerable.Repeat((byte)200, 12).ToArray(), host.Flow);
+
+            unit.Update(10.0);
+
+            // Pixel (2, 4): flow (red 200) on the main screen, tissue (gray 12) on the secondary one.
+            var main = host.Unit.BitmapInfo;
+            var second = secondary.Bitmaps[host.Unit];
+            Assert.Equal((200, 0), (main.BackBuffer[4 * main.Stride + 2 * 4 + 2], main.BackBuffer[4 * main.Stride + 2 * 4 + 1]));
+            Assert.Equal((12, 12), (second.BackBuffer[4 * second.Stride + 2 * 4 + 2], second.BackBuffer[4 * second.Stride + 2 * 4 + 1]));
+        }
+
+        [Fact]
+        public void PostProcessingExportsEachFlowImageUpToTheLastRawFlowFrame()
+        {
+            var host = new TwoDHost(8, 6, flow: true);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            var exported = new System.Collections.Generic.List<string>();
+            unit.SetParam(host.Mode, RecordParams.DumpFlowImage, (Action<string, Alsaren.Render.NativeBitmap>)((time, _) => exported.Add(time)));
+            for (int k = 1; k <= 2; k++)
+            {
+                host.PutFrame(10 * k, new IVector3D(3, 4), Ramp());
+                host.Flow.RawInput.Add(host.PutFrame(10 * k, new IVector3D(3, 4), Enumerable.Repeat((byte)(100 * k), 12).ToArray(), host.Flow));
+            }
+            unit.SetRunMode(RunModeEnum.PostProcessing);
+
+            foreach (var time in new[] { 10.0, 20.0, 10.0 })
+                unit.Update(time);
+
+            Assert.Equal(new[] { "10.000", "20.000" }, exported);
         }
 
         [Fact]
