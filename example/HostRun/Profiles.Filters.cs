@@ -16,11 +16,14 @@ internal static partial class Profiles
         ["TissueCorrFilter"] = new Profile(ModeType.Tissue2D, Prepare: (record, mode) =>
             record.ImagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0")),
         // The flow persistence algorithm from the image resources; the time filter maps the flow
-        // grid onto the record's tissue mode.
+        // grid onto the record's tissue mode. VMI takes 32-bit samples (its power in bits 12..19):
+        // with VMI on the host declares them on the input.
         ["FlowCorrFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk, Prepare: (record, mode) =>
         {
             record.ImagePP.SetValue("ImageMapLib", "TfaFlowAlgorithmName", "Radiology");
             record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+            if (mode.GetParameter(RecordParams.VMIOn, false))
+                mode.RawInput.SetSampleType(SampleTypeEnum.Rgb32, 0.0);
         }),
         ["Flow3DCorrFilter"] = new Profile(ModeType.Flow3D, SampleTypeEnum.Flow3DRGB),
         ["FlowInterpolatingFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk),

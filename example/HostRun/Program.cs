@@ -132,7 +132,7 @@ internal static class Program
             }
             else
             {
-                var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, profile.SampleType);
+                var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, mode.RawInput.GetParameter(RecordParams.SampleType, profile.SampleType));
                 Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
                 TagDataId(frame, mode, i);
                 // No filter runs between the raw input and the processing output here: a display

@@ -448,6 +448,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                 }
                 else
                 {
+                    spatialChanged = false;
                     // If a different algorithm type is set, Gn0 hole filtering still runs with
                     // smoothing off, so its output always differs from the input.
                     if (_resource.SpatialFilterAlgorithmType != "LateralSmooth")

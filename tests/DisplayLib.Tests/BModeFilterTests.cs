@@ -75,6 +75,22 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void SmoothFilterOnTheAoOnlyPathGivesTheAxialStageWithoutLateralSmoothing()
+        {
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.SmoothFilter.SmoothFilterImpl>(ProcessUnitNames.SmoothFilter.Name, new ImagePP()), ModeType.BMode);
+            host.Unit.SetLinkOptions(new System.Collections.Generic.List<ProcessUnitOptions> { ProcessUnitOptions.RMSOnlyRender });
+            host.Mode.SetParameter(RecordParams.AxialSmoothLevel, true);
+            host.Mode.SetParameter(RecordParams.DFocusDepth, new[] { 0.01 });
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.SpatialFilterExLevel, 1);
+            var data = new byte[] { 10, 20, 40, 50, 100, 110 };
+            host.PutFrame(1, new IVector3D(2, 3), SampleTypeEnum.GrayScale, data);
+
+            // The axial stage (a copy in its stand-in) alone: the lateral level is not applied.
+            Assert.Equal(data, host.Unit.Update(1.0).ToArray().Take(6).ToArray());
+        }
+
+        [Fact]
         public void AtiFilterCutsTheRoiOutOfTheTissueFrame()
         {
             var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.AttenuationImage.AtiFilter>(ProcessUnitNames.AtiFilter.Name, new ImagePP()), ModeType.ATI);

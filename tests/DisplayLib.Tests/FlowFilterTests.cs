@@ -52,6 +52,33 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void FlowCorrFilterVmiFiltersThePowerBitsOfThirtyTwoBitSamples()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("ImageMapLib", "TfaFlowAlgorithmName", "Radiology");
+            var host = new HostDrive(Made.Unit<FlowCorrFilterImpl>(ProcessUnitNames.FlowCorrFilter.Name, imagePP), ModeType.Flow2D);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+            Assert.True(host.Unit.Initialize());
+            // Weight 1, a low pass one sample wide: the power less half its rise since the last output.
+            foreach (var (name, value) in new (RecordParams, object)[] { (RecordParams.VMIOn, true), (RecordParams.VMICoef1, 0.0),
+                         (RecordParams.VMIScalingFactor, 0.5), (RecordParams.VMIGloTh, -1.0), (RecordParams.VMILocTh, -1.0),
+                         (RecordParams.VMIFilterWidth, 1), (RecordParams.VMIFilterSum, 1) })
+                host.Unit.SetParam(host.Mode, name, value);
+            // Two samples a vector, the power in bits 12..19 (0x20, then 0x60 and 0x41), other bits kept.
+            var powers = new[] { new uint[] { 0x20, 0x20, 0x20, 0x20 }, new uint[] { 0x20, 0x20, 0x20, 0x20 }, new uint[] { 0x60, 0x41, 0x60, 0x41 } };
+            byte[] output = null;
+            for (int i = 0; i < powers.Length; i++)
+            {
+                var data = powers[i].SelectMany(p => System.BitConverter.GetBytes(0xA0300ABCu | p << 12)).ToArray();
+                host.PutFrame(i + 1, new IVector3D(2, 2), SampleTypeEnum.Rgb32, data);
+                output = host.Unit.Update(i + 1.0).ToArray();
+            }
+
+            // The 2-byte output keeps the first 32-bit sample of each vector: (0x60 + 0x20) / 2 = 0x40.
+            Assert.Equal(new byte[] { 0xBC, 0x0A, 0x34, 0xA0, 0xBC, 0x0A, 0x34, 0xA0 }, output.Take(8).ToArray());
+        }
+
+        [Fact]
         public void FilterAnswersOnlyForItsOwnRecordsAndOnlyOnceInitialized()
         {
             var host = new HostDrive(Made.Unit<Flow3DCorrFilterImpl>(ProcessUnitNames.Flow3DCorrFilter.Name, new ImagePP()), ModeType.Flow3D);
