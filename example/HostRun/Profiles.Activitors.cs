@@ -69,7 +69,21 @@ internal static partial class Profiles
             unit.SetParam(mode, RecordParams.StoreDopplerAudio1, args);
             Console.Error.WriteLine("stored audio {0} s to {1} s in {2}: {3} bytes", args.StartTime, args.StopTime, args.FilePath, File.Exists(args.FilePath) ? new FileInfo(args.FilePath).Length : 0);
         },
+        ["Free3DVolumeFilter"] = Volumes,
+        ["FlowFree3DVolumeFilter"] = Volumes,
     };
+
+    /// <summary>
+    /// The volumes a free 3D filter left in the processing output and, after the hand-off to
+    /// acquisition or freeze, in the raw input.
+    /// </summary>
+    private static void Volumes(IProcessUnit unit, ModeRecord mode, string output)
+    {
+        foreach (var (name, cache) in new[] { ("processing output", mode.ProcessingOutput), ("raw input", mode.RawInput) })
+            if (cache.GetFrame(TimeStamp.LastTime) is Frame frame)
+                Console.Error.WriteLine("{0}: volume {1} x {2} x {3}, {4} planes, at {5}, mean {6:F2}", name, frame.GridSize.X, frame.GridSize.Y,
+                    frame.GridSize.Z, frame.Planes, (double)frame.FrameTime, frame.ToArray().Average(b => b));
+    }
 
     public static Action<IProcessUnit, ModeRecord, string> FinishOf(string name)
     {

@@ -71,7 +71,7 @@ internal static partial class Profiles
             };
         }),
         // The volume takes the sample type of the frames the host declares on the input.
-        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D, RunMode: RunModeEnum.Realtime,
+        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D,
             Prepare: (record, mode) => mode.RawInput.SetSampleType(SampleTypeEnum.GrayScale, 0.0)),
         ["FlowFree3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Rgb32, RunMode: RunModeEnum.FreeRun),
         ["FlowV3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Interleaved_UInt16, Live: true, RunMode: RunModeEnum.Realtime,

@@ -61,7 +61,8 @@ internal static class Program
             return 2;
         }
         var profile = Profiles.Of(args[0]);
-        bool live = profile.Live;
+        // The host feeds a unit live where its profile says so, or where HostRun/Live asks for it.
+        bool live = ResourceManager.GetValue("HostRun", "Live", profile.Live);
         ModeRecord mode = live ? new LiveModeRecord(profile.Kind) : new ModeRecord(profile.Kind);
         record.ModeRecords.Add(mode);
         mode.RenderRecord.ReferenceModes.Add(mode);

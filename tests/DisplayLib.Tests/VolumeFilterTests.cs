@@ -12,11 +12,12 @@ namespace DisplayLib.Tests
     public class VolumeFilterTests : NativeCallbackScope
     {
         [Fact]
-        public void Free3DVolumeFilterStacksTheFramesOfASweepIntoPlanes()
+        public void Free3DVolumeFilterStacksTheFramesOfASweepIntoPlanesAndHandsThemToAcquisition()
         {
             var host = new HostDrive(Made.Unit<Free3DVolumeFilterImpl>(ProcessUnitNames.Free3DVolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
-            host.Unit.SetRunMode(RunModeEnum.Realtime);
+            host.Unit.SetLinkOptions(new System.Collections.Generic.List<ProcessUnitOptions> { ProcessUnitOptions.Adapt_VOL_FRAMES });
             Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Realtime);
             host.Mode.SetParameter(RecordParams.FRAME_RATE, 2.0);
             host.Unit.SetParam(host.Mode, RecordParams.FREE3D_PROBEMOVETYPE, "Free3D.Sector");
             host.Unit.SetParam(host.Mode, RecordParams.FREE3D_3DTIMEINSECONDS, 1.0);
@@ -27,8 +28,11 @@ namespace DisplayLib.Tests
 
             var volume = host.Mode.ProcessingOutput.Frames.Last();
             Assert.Equal(new IVector3D(2, 2, 2), volume.GridSize);
-            // Without a positive sweep start position the planes run from the last frame back.
-            Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, volume.ToArray().Take(8).ToArray());
+            // Free 3D (the link option) keeps the planes in the order of the sweep.
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, volume.ToArray().Take(8).ToArray());
+            var planes = volume.ToArray();
+            host.Unit.SetRunMode(RunModeEnum.Acquisition);
+            Assert.Equal(planes, host.Mode.RawInput.GetFrame(TimeStamp.LastTime).ToArray());
         }
 
         [Fact]
@@ -58,7 +62,7 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
-        public void FlowFree3DVolumeFilterStacksTheFlowFramesOfASweep()
+        public void FlowFree3DVolumeFilterStacksTheFlowFramesOfASweepAndHandsThemOnWhenFrozen()
         {
             var host = new HostDrive(Made.Unit<FlowFree3DVolumeFilterImpl>(ProcessUnitNames.FlowFree3DVolumeFilter.Name, new ImagePP()), ModeType.Flow2D);
             host.Mode.SetParameter(RecordParams.FlowImagingMode, (int)FImModesEnum.ColorFlow);
@@ -75,6 +79,9 @@ namespace DisplayLib.Tests
             var volume = host.Mode.ProcessingOutput.Frames.Last();
             Assert.Equal(new IVector3D(1, 2, 2), volume.GridSize);
             Assert.Equal(Enumerable.Range(1, 16).Select(i => (byte)i).ToArray(), volume.ToArray().Take(16).ToArray());
+            host.Unit.SetScannerCtrl(Alsaren.DataManager.UpdateIdEnum.Flush);
+            host.Unit.SetRunMode(RunModeEnum.Freeze);
+            Assert.Equal(Enumerable.Range(1, 16).Select(i => (byte)i).ToArray(), host.Mode.RawInput.GetFrame(TimeStamp.LastTime).ToArray().Take(16).ToArray());
         }
 
         [Fact]
