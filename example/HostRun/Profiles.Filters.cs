@@ -3,7 +3,9 @@ using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
+using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
+using Alsaren.ProcessUnits.DisplayLib;
 
 internal static partial class Profiles
 {
@@ -13,8 +15,17 @@ internal static partial class Profiles
         ["SmoothFilter"] = new Profile(ModeType.BMode),
         // The image resources name the gray persistence algorithm that the look-up tables build
         // the blend table for.
+        // HostRun/SubFilter names a unit the host runs before it (its sub-filter list): the
+        // persistence then runs at the level after it, and rebuilds its history in review through it.
         ["TissueCorrFilter"] = new Profile(ModeType.Tissue2D, Prepare: (record, mode) =>
-            record.ImagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0")),
+            record.ImagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0"),
+            Link: (unit, mode) =>
+            {
+                var name = ResourceManager.GetValue("HostRun", "SubFilter", "");
+                if (name.Length > 0)
+                    unit.SetLinkParam(ProcessorCmdEnum.SubFilterList,
+                        new List<IProcessUnit> { ProcessModuleFactory.Instance.CreateModule(name, mode.RenderRecord.Record) });
+            }),
         // The flow persistence algorithm from the image resources; the time filter maps the flow
         // grid onto the record's tissue mode. VMI takes 32-bit samples (its power in bits 12..19):
         // with VMI on the host declares them on the input.

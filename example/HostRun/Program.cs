@@ -140,7 +140,16 @@ internal static class Program
                 // that draws the processing output is given the raw frame there.
                 if (unit is Visualizer)
                     mode.ProcessingOutput.Add(frame);
-                Keep(unit.Update(time) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()));
+                // A unit after other stages (its process level above 1, as a sub-filter list sets)
+                // is handed what the stage before it gives: the frame at that level, the raw cine kept.
+                Frame handed = null;
+                if (unit.GetLinkParam(ProcessorCmdEnum.ProcessLevel, out var level) && level is byte before && before > 1)
+                {
+                    handed = mode.ProcessingOutput.GetFrameBuffer().AllocateFrame(frame.FrameTime, frame.GridSize, frame.SampleSize, frame.SampleType);
+                    handed.CopyFrameData(frame);
+                    handed.ProcessLevel = (byte)(before - 1);
+                }
+                Keep((handed != null ? unit.Update(handed) : unit.Update(time)) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()));
             }
             RunSteps(i + 1);
         }
@@ -265,7 +274,7 @@ internal static class Program
             case "Update":
                 return unit.Update(double.Parse(name, CultureInfo.InvariantCulture));
             default:
-                unit.SetParam(mode, Enum.Parse<RecordParams>(name), value);
+                Console.Error.WriteLine("SetParam {0}: {1}", name, unit.SetParam(mode, Enum.Parse<RecordParams>(name), value));
                 return null;
         }
     }

@@ -153,6 +153,32 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void TissueCorrFilterRebuildsItsHistoryInReviewThroughItsSubFilters()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0");
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl>(ProcessUnitNames.TissueCorrFilter.Name, imagePP), ModeType.Tissue2D);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.SubFilterList, new System.Collections.Generic.List<IProcessUnit> { Made.Unit<IProcessUnit>(ProcessUnitNames.SmoothFilter.Name) });
+            Assert.True(host.Unit.Initialize());
+            var frames = new[] { new byte[] { 160, 0, 32, 255 }, new byte[] { 0, 160, 32, 255 }, new byte[] { 80, 80, 80, 80 } };
+            for (int i = 0; i < frames.Length; i++)
+            {
+                var raw = host.PutFrame(0.25 * (i + 1), new IVector3D(2, 2), SampleTypeEnum.GrayScale, frames[i]);
+                // At level 2 the unit is handed the frame of level 1 and disposes it; the raw cine stays.
+                var handed = host.Mode.ProcessingOutput.GetFrameBuffer().AllocateFrame(raw.FrameTime, raw.GridSize, 1, SampleTypeEnum.GrayScale);
+                handed.CopyFrameData(raw);
+                handed.ProcessLevel = 1;
+                host.Unit.Update(handed);
+            }
+
+            host.Unit.SetRunMode(RunModeEnum.Review);
+            host.Unit.SetScannerCtrl(Alsaren.DataManager.UpdateIdEnum.Flush);
+
+            // (current x 15 + previous) / 16 over the cine of the last second: 160, 10, 75; 0, 150, 84; 32, 32, 77; 255, 255, 90.
+            Assert.Equal(new byte[] { 75, 84, 77, 90 }, host.Unit.Update(0.75).ToArray().Take(4).ToArray());
+        }
+
+        [Fact]
         public void ContrastImagingFiltersStayOffOutsideContrastModes()
         {
             var imagePP = new ImagePP();
