@@ -48,6 +48,10 @@ internal static partial class Profiles
             mode.SetParameter(RecordParams.AudioDataFormat, "0");
             mode.SetParameter(ParamCategoryEnum.ReceiveCategory, RecordParams.CwDopmode, false);
             mode.RawInput.SetParameter(RecordParams.RawDataSampleType, (int)SampleTypeEnum.IPP_32f);
+            // The host's audio device (of the Doppler library's stand-in): <output file>.played.
+            var device = Environment.GetCommandLineArgs()[^1] + ".played";
+            File.Delete(device);
+            setenv("PDA_AUDIO_DEVICE", device, 1);
             AsIQ(mode, 8);
             ((LiveModeRecord)mode).RealtimeProcessing += (sender, message) =>
             {
@@ -56,6 +60,10 @@ internal static partial class Profiles
             };
         }),
     };
+
+    /// <summary>Sets a variable of the process's environment, where native code reads it.</summary>
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 
     /// <summary>What the host does after the last frame, by unit name; given the output file.</summary>
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> Finishes =
@@ -68,6 +76,10 @@ internal static partial class Profiles
             var args = new StoreDopplerAudioArgs { StartTime = frames[0].FrameTime, StopTime = frames[^1].FrameTime, FilePath = output + ".audio" };
             unit.SetParam(mode, RecordParams.StoreDopplerAudio1, args);
             Console.Error.WriteLine("stored audio {0} s to {1} s in {2}: {3} bytes", args.StartTime, args.StopTime, args.FilePath, File.Exists(args.FilePath) ? new FileInfo(args.FilePath).Length : 0);
+            // What was played: complex floats, the I parts shown.
+            var played = File.Exists(output + ".played") ? File.ReadAllBytes(output + ".played") : Array.Empty<byte>();
+            Console.Error.WriteLine("played {0} samples, I: {1}", played.Length / 8,
+                string.Join(" ", Enumerable.Range(0, played.Length / 8).Select(i => BitConverter.ToSingle(played, i * 8))));
         },
         ["Free3DVolumeFilter"] = Volumes,
         ["FlowFree3DVolumeFilter"] = Volumes,

@@ -4,7 +4,9 @@
  * dataVector32, else complex 32-bit samples through dataVector64, vectorSampleIncrement samples
  * apart): its audio is one complex float sample, the sum over the range gate, and its spectrum
  * line holds |I|+|Q| of each range sample (up to 256, saturating at 255); every line is enough
- * for a spectrum line. Playing audio does nothing. Storing audio writes the complex float samples
+ * for a spectrum line. Playing audio sends the complex float samples it is given to the host's
+ * audio device: the file named by the environment variable PDA_AUDIO_DEVICE, appended in the
+ * layout of stored audio (none where it is not set). Storing audio writes the complex float samples
  * it is given to the file, one array after another (sampleLength samples of 8 bytes each: I then Q,
  * 32-bit floats of the machine's byte order), with no header; the PRFs are not written. The
  * parameters it reports taking are the pulse repetition frequency under the two names the
@@ -116,7 +118,12 @@ EXPORT void PDA_UpdateDopplerDatas(void *handle, int range_samples, int time_sam
 
 EXPORT int PDA_PlayAudio(void *handle, const float *audio, int length, int pass_through_anti_alias)
 {
-    return 1;
+    const char *device = getenv("PDA_AUDIO_DEVICE");
+    FILE *f = device && audio && length > 0 ? fopen(device, "ab") : NULL;
+    if (f == NULL)
+        return 1;
+    int ok = fwrite(audio, 8, (size_t)length, f) == (size_t)length;
+    return fclose(f) == 0 && ok;
 }
 
 EXPORT int PDA_StoreAudio(void *handle, const float **audio, const int *lengths, const float *prfs, int count,

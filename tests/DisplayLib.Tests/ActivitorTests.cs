@@ -253,6 +253,39 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void DopAudioPlayInReplayPlaysTheFramesSinceTheLastOne()
+        {
+            var device = System.IO.Path.GetTempFileName();
+            setenv("PDA_AUDIO_DEVICE", device, 1);
+            Alsaren.Infrastructure.ResourceManager.SetValue("DopplerAudio", "PlayAudioReplay", true);
+            var host = new HostDrive(Made.Unit<DopAudioPlayImpl>(ProcessUnitNames.DopAudioPlay.Name, new ImagePP()), ModeType.DopplerAudio);
+            Alsaren.Infrastructure.ResourceManager.SetValue("DopplerAudio", "PlayAudioReplay", false);
+            host.Record.SetParameter(RecordParams.InstanceId, 6000);
+            host.Mode.SetParameter(RecordParams.AudioDataFormat, "0");
+            host.Mode.SetParameter(RecordParams.UdPriFrequency, 16d);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.EnableTFAudio, true);
+            host.Unit.SetRunMode(RunModeEnum.Replay);
+            float[] Frame(int k) => Enumerable.Range(0, 4).SelectMany(s => new[] { 10f * k + s, -s }).ToArray();
+            for (int k = 0; k < 3; k++)
+            {
+                var frame = host.Mode.RawInput.GetFrameBuffer().AllocateFrame(new TimeStamp(0.25 * (k + 1)), new IVector3D(4), 8, SampleTypeEnum.IPP_32f);
+                frame.CopyFrom(Frame(k).SelectMany(BitConverter.GetBytes).ToArray());
+                host.Mode.RawInput.Add(frame);
+                host.Unit.Update(0.25 * (k + 1));
+            }
+
+            // The first frame has no frame before it; each later one plays what came since.
+            var bytes = System.IO.File.ReadAllBytes(device);
+            setenv("PDA_AUDIO_DEVICE", "", 1);
+            System.IO.File.Delete(device);
+            Assert.Equal(Frame(1).Concat(Frame(2)), Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToSingle(bytes, 4 * i)));
+        }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
+
+        [Fact]
         public void PWVActivitorGivesTheWallDepthsOfEachBeam()
         {
             var host = new ActivitorHost(Made.Unit<PWVActivitorImpl>(ProcessUnitNames.PWVActivitor.Name, new ImagePP()), ModeType.BMode);
