@@ -43,6 +43,8 @@ internal static partial class Profiles
         // reads the tilt as TVFBeamIndex and the valid lengths as VFusionValidLines.
         ["VFusionFilter"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Prepare: (record, mode) =>
         {
+            // The host shows what the unit raises on the record (the needle's coverage).
+            record.TriggerCallbackEvent += (sender, message) => Console.Error.WriteLine("record event {0}: {1}", message.Description, message.Value);
             for (int id = 0; id < Tilts.Length; id++)
             {
                 mode.GetTotalInputIds().Add(id);

@@ -133,23 +133,23 @@ internal static class Program
             }
             else
             {
-                var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, mode.RawInput.GetParameter(RecordParams.SampleType, profile.SampleType));
-                Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
-                TagDataId(frame, mode, i);
+                Frame PutRaw()
+                {
+                    var raw = mode.RawInput.CreateFrame(new TimeStamp(time), grid, mode.RawInput.GetParameter(RecordParams.SampleType, profile.SampleType));
+                    Marshal.Copy(images[i].Samples, 0, raw.FrameAddress(), images[i].Samples.Length);
+                    TagDataId(raw, mode, i);
+                    return raw;
+                }
+                var frame = PutRaw();
                 // No filter runs between the raw input and the processing output here: a display
                 // that draws the processing output is given the raw frame there.
                 if (unit is Visualizer)
                     mode.ProcessingOutput.Add(frame);
-                // A unit after other stages (its process level above 1, as a sub-filter list sets)
-                // is handed what the stage before it gives: the frame at that level, the raw cine kept.
-                Frame handed = null;
-                if (unit.GetLinkParam(ProcessorCmdEnum.ProcessLevel, out var level) && level is byte before && before > 1)
-                {
-                    handed = mode.ProcessingOutput.GetFrameBuffer().AllocateFrame(frame.FrameTime, frame.GridSize, frame.SampleSize, frame.SampleType);
-                    handed.CopyFrameData(frame);
-                    handed.ProcessLevel = (byte)(before - 1);
-                }
-                Keep((handed != null ? unit.Update(handed) : unit.Update(time)) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()));
+                Keep(unit.Update(time) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()));
+                // The host's cine keeps its raw frames: one the unit released after use (at a
+                // process level above 1) is there again for the frames and steps after it.
+                if (frame.IsDisposed)
+                    PutRaw();
             }
             RunSteps(i + 1);
         }

@@ -164,11 +164,10 @@ namespace DisplayLib.Tests
             for (int i = 0; i < frames.Length; i++)
             {
                 var raw = host.PutFrame(0.25 * (i + 1), new IVector3D(2, 2), SampleTypeEnum.GrayScale, frames[i]);
-                // At level 2 the unit is handed the frame of level 1 and disposes it; the raw cine stays.
-                var handed = host.Mode.ProcessingOutput.GetFrameBuffer().AllocateFrame(raw.FrameTime, raw.GridSize, 1, SampleTypeEnum.GrayScale);
-                handed.CopyFrameData(raw);
-                handed.ProcessLevel = 1;
-                host.Unit.Update(handed);
+                host.Unit.Update(0.25 * (i + 1));
+                // At level 2 the unit releases its input after use; the host's cine keeps the frame.
+                if (raw.IsDisposed)
+                    host.PutFrame(0.25 * (i + 1), new IVector3D(2, 2), SampleTypeEnum.GrayScale, frames[i]);
             }
 
             host.Unit.SetRunMode(RunModeEnum.Review);

@@ -75,6 +75,30 @@ namespace DisplayLib.Tests
             Assert.Same(output, host.Mode.ProcessingOutput.GetFrame(new TimeStamp(3)));
         }
 
+        [Theory]
+        [InlineData(RecordParams.NiddleEnhanceOn, RecordParams.NeedleEnhanceAngle, -11.4592)]
+        [InlineData(RecordParams.IsNeedleDetectionV2On, RecordParams.NeedleEnhanceV2AngleIndex, 2)]
+        public void VFusionFilterEnhancesTheNeedleFromTheFrameSteeredTowardsIt(RecordParams on, RecordParams towards, object value)
+        {
+            var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out _);
+            host.Mode.SetParameter(RecordParams.LinearScan, true);
+            var coverage = new System.Collections.Generic.List<object>();
+            host.Record.TriggerCallbackEvent += (sender, message) => { if (message.Description == Alsaren.DataManager.UpdateIdEnum.EnhanceCoverage) coverage.Add(message.Value); };
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, on, true);
+            host.Unit.SetParam(host.Mode, towards, value);
+            host.Unit.SetParam(host.Mode, RecordParams.NiddleEnhanceGain, 0.5);
+
+            var bytes = host.Unit.Update(3.0).ToArray();
+
+            // Needle -0.2 rad (-11.46 degrees), or V2 angle index 2: the frame steered -0.2 rad.
+            // Beam 8 at depth 4: mean 125 raised by 0.5 x (200 - 125); beam 0 there: 20 is below the mean 47.
+            Assert.Equal(163, bytes[8 * 15 + 4]);
+            Assert.Equal(47, bytes[0 * 15 + 4]);
+            // V2 raises the share of samples it raised on the record.
+            Assert.Equal(on == RecordParams.IsNeedleDetectionV2On ? 1 : 0, coverage.Count(c => (float)c > 0 && (float)c < 1));
+        }
+
         [Fact]
         public void VFusionFilterGivesNothingWhileAnAngleOfTheSetIsMissing()
         {

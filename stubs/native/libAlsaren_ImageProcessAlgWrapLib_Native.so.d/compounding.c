@@ -3,11 +3,16 @@
  * Compounding writes the mean of the level's input frames (8-bit samples, input rows Width
  * samples long, output rows OutputWidth long; output samples past Width are 0) plus the offset
  * read through the registered parameter callback (section "VFusionFilter", tag "OutputOffset",
- * default 0), saturating at 0 and 255. The resampler reads each output sample from the input
+ * default 0), saturating at 0 and 255. With needle enhancement on, the frame steered towards the
+ * needle (V1: the input whose frame tilt is nearest the needle angle; V2: the input of the V2
+ * angle index) raises each sample where it is brighter than the mean by the needle gain times the
+ * difference (rounded, before the offset); the needle answer is then the tilt of that frame (V1)
+ * or the share of output samples it raised (V2, the coverage), else 0. The resampler reads each output sample from the input
  * through the address and factor tables it is given: bilinear from the point one beam and one
  * sample past the address (factors in 1/16); a negative address means no source and gives 0,
  * address 0 (the margin) takes the nearest sample of the position maps. Edge enhancement copies
  * its input. */
+#include <math.h>
 #include <stdbool.h>
 #include <stdint.h>
 #include "common.h"
@@ -17,8 +22,15 @@ typedef struct {
     int level, reference_frame_index, width, height, output_width;
     uint8_t cine, smart_focus, needle_on, needle_v2_on, convex_needle, convex_probe, linear_scan,
         tview, plane_wave, ignore_motion;
-    double needle_angle;
+    double needle_angle, needle_adjust_gain, needle_gain, needle_v2_angle;
+    int needle_v2_angle_index, needle_v2_angle_count;
 } vfusion_parameters;
+
+/* Layout of the managed VFusionFrameParam, one per input. */
+typedef struct {
+    double frame_tilt, frame_time, phase_offset, vfusion_angle, frame_offset;
+    int valid_frame, changed_frame;
+} vfusion_frame_param;
 
 typedef struct {
     char type[64];
@@ -62,7 +74,18 @@ EXPORT bool PIA_VFusionFilter_combine(void *handle, uint8_t **inputs, int length
         return false;
     int level = param->level < length ? param->level : length;
     int offset = callbacks_get_int(handle, "VFusionFilter", "OutputOffset", 0);
-    filter->needle_angle = (float)param->needle_angle;
+    const vfusion_frame_param *frames = frame_param;
+    int needle = -1;
+    if (param->needle_v2_on) {
+        needle = param->needle_v2_angle_index;
+    } else if (param->needle_on && frames) {
+        for (int i = 0; i < level; i++)
+            if (needle < 0 || fabs(frames[i].frame_tilt - param->needle_angle) < fabs(frames[needle].frame_tilt - param->needle_angle))
+                needle = i;
+    }
+    if (needle >= level || (needle >= 0 && inputs[needle] == NULL))
+        needle = -1;
+    int raised = 0;
     for (int b = 0; b < param->height; b++) {
         for (int s = 0; s < param->output_width; s++) {
             int sum = 0, count = 0;
@@ -72,10 +95,18 @@ EXPORT bool PIA_VFusionFilter_combine(void *handle, uint8_t **inputs, int length
                     count++;
                 }
             }
-            int value = count ? (sum + count / 2) / count + offset : 0;
+            int value = count ? (sum + count / 2) / count : 0;
+            if (needle >= 0 && count && inputs[needle][b * param->width + s] > value) {
+                value += (int)floor(param->needle_gain * (inputs[needle][b * param->width + s] - value) + 0.5);
+                raised++;
+            }
+            value = count ? value + offset : 0;
             output[b * param->output_width + s] = (uint8_t)(value < 0 ? 0 : value > 255 ? 255 : value);
         }
     }
+    filter->needle_angle = needle < 0 ? 0.0f
+        : param->needle_v2_on ? (float)raised / ((float)param->height * param->output_width)
+        : (float)frames[needle].frame_tilt;
     return true;
 }
 
