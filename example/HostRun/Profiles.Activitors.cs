@@ -83,11 +83,12 @@ internal static partial class Profiles
         },
         ["Free3DVolumeFilter"] = Volumes,
         ["FlowFree3DVolumeFilter"] = Volumes,
+        ["FlowV3DVolumeFilter"] = Volumes,
     };
 
     /// <summary>
-    /// The volumes a free 3D filter left in the processing output and, after the hand-off to
-    /// acquisition or freeze, in the raw input.
+    /// The volumes a 3D filter left in the processing output and, after the hand-off to
+    /// acquisition, freeze or process, in the raw input.
     /// </summary>
     private static void Volumes(IProcessUnit unit, ModeRecord mode, string output)
     {

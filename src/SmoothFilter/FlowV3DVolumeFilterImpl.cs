@@ -80,6 +80,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                 // The later Flow3D assignment overwrites the Flow2D one for the same parameter.
                 _modeRecord.RawInput.SetParameter(RecordParams.ParamMode, ModeTypeExtension.CreateInstance(ModeType.Flow3D, string.Empty));
                 _modeRecord.RawInput.SetParameter(RecordParams.InputGridSize, _localOutputFrame.GridSize);
+                _outputCopy = _localOutputFrame;
 
                 FinishFrameProcessing(_localOutputFrame, true);
                 // A status of 0 is raised after the volume has been handed on.

@@ -83,6 +83,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
         }
 
         /// <summary>
+        /// Like the VFU transformer it takes no realtime frames itself: the compounding filter runs
+        /// it on the frames it gathers, and the frames go on to it unchanged.
+        /// </summary>
+        protected override void DMC_FrameEvent(DataManageMessage m) {}
+
+        /// <summary>
         /// One [1 2 1]/4 pass, rounded, on each byte lane of the samples; the end samples use
         /// themselves in place of the missing neighbour. Example: 0, 40, 80 gives 10, 40, 70.
         /// </summary>

@@ -100,6 +100,40 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void VFusionFilterInThreeDPassesItsLiveOutputOn()
+        {
+            var unit = Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared);
+            var host = new ActivitorHost(unit, ModeType.BMode);
+            var tilts = new[] { 0.0, 0.2, -0.2 };
+            host.Mode.SetParameter(RecordParams.LinearScan, true);
+            host.Mode.SetParameter(RecordParams.SmoothFilterLevel, 1);
+            for (int id = 0; id < tilts.Length; id++)
+            {
+                host.Mode.GetTotalInputIds().Add(id);
+                host.Mode.SetParameter(id, RecordParams.Angle, tilts[id], TimeStamp.FirstTime);
+                host.Mode.SetParameter(id, RecordParams.ScanLineRatio, Enumerable.Repeat(1.0, Beams).ToArray(), TimeStamp.FirstTime);
+                host.Mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, Beams).Select(b => (double)b).ToArray(), TimeStamp.FirstTime);
+                host.Mode.SetParameter(id, RecordParams.ProbeOpeningDeg, tilts[id], TimeStamp.FirstTime);
+            }
+            foreach (var (name, value) in new (RecordParams, object)[] { (RecordParams.SpcTr_acutualImageWidth, 15.0), (RecordParams.SpcTr_lowFreqOrigoDS, 0.0),
+                         (RecordParams.SpcTr_startDepth, 0.0), (RecordParams.SpcTr_endDepth, 15.0), (RecordParams.SpcTr_isLinearArray, true), (RecordParams.TranSp_isCvfBeamsForcedZero, false) })
+                host.Mode.SetParameter(name, value);
+            unit.SetLinkOptions(new System.Collections.Generic.List<ProcessUnitOptions> { ProcessUnitOptions.In3D });
+            Assert.True(host.Unit.Initialize());
+
+            // The sub-filters pass the live frames on; the set is complete with the third.
+            var outputs = tilts.Select((_, id) =>
+            {
+                var frame = host.MakeFrame(id + 1, new IVector3D(Samples, Beams), 1, SteeredData(id), id);
+                frame.SampleType = SampleTypeEnum.Byte;
+                return host.Process(frame);
+            }).ToList();
+
+            Assert.Empty(outputs[0]);
+            AssertResampledMean(Assert.Single(outputs[2]), 15, 23);
+        }
+
+        [Fact]
         public void VFusionFilterGivesNothingWhileAnAngleOfTheSetIsMissing()
         {
             var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out var frames);

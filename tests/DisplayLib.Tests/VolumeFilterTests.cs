@@ -85,7 +85,7 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
-        public void FlowV3DVolumeFilterPlacesFramesByTheirSweepLocation()
+        public void FlowV3DVolumeFilterPlacesFramesByTheirSweepLocationAndHandsTheVolumeOnInProcessMode()
         {
             var host = new HostDrive(Made.Unit<FlowV3DVolumeFilterImpl>(ProcessUnitNames.FlowV3DVolumeFilter.Name, new ImagePP()), ModeType.Flow2D);
             host.Mode.SetParameter(RecordParams.FImMode, (int)FImModesEnum.ColorFlow);
@@ -100,6 +100,8 @@ namespace DisplayLib.Tests
             var volume = host.Mode.ProcessingOutput.Frames.Single(f => f.GridSize.Z == 2);
             // Without a positive sweep step the planes run from the last frame back.
             Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, volume.ToArray().Take(8).ToArray());
+            host.Unit.SetRunMode(RunModeEnum.process);
+            Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, host.Mode.RawInput.GetFrame(TimeStamp.LastTime).ToArray().Take(8).ToArray());
         }
     }
 }
