@@ -30,6 +30,8 @@ internal static partial class Profiles
         {
             mode.SetParameter(RecordParams.PushSetting, new PushSetting(PushStrategy.PWCD));
             AsIQ(mode, 8, DataIDs.IQOdd, DataIDs.IQEven);
+            // The host shows what the unit raises on its mode (pSWE's frame updates).
+            mode.TriggerCallbackEvent += (sender, message) => Console.Error.WriteLine("mode event {0}: {1}", message.Description, message.Value);
         }),
         ["PWVActivitor"] = new Profile(ModeType.BMode, Live: true, Prepare: (record, mode) => AsIQ(mode, 8)),
         // Realtime only, linked to its live mode record: it releases the frames and raises its render.

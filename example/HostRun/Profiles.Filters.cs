@@ -42,8 +42,18 @@ internal static partial class Profiles
         ["FlowSmoothFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk,
             Prepare: (record, mode) => record.ImagePP.SetValue("Flow_Spatial_Smoothing", "Box", 5)),
         // Contrast imaging: a CBI mode record; the boost runs only where the record turns its log stage on.
-        ["CBIboost"] = new Profile(ModeType.CBI, Live: true,
-            Prepare: (record, mode) => mode.SetParameter((RecordParams)62031, true)),
+        // With HostRun/CbiBoost the host follows each image (data id 0) with the angle frame of its
+        // boost pass (data id -1) and gives the boost its parameter block (record parameter 52032).
+        ["CBIboost"] = new Profile(ModeType.CBI, Live: true, Prepare: (record, mode) =>
+        {
+            mode.SetParameter((RecordParams)62031, true);
+            if (ResourceManager.GetValue("HostRun", "CbiBoost", false))
+            {
+                mode.GetTotalInputIds().Add(0);
+                mode.GetTotalInputIds().Add(-1);
+                mode.SetParameter((RecordParams)52032, new byte[] { 1 });
+            }
+        }),
         // The speckle filter's S-curve stage, from the image resources of the CBI section.
         ["CBISpeckleContrast"] = new Profile(ModeType.CBI, Live: true, Prepare: (record, mode) =>
         {

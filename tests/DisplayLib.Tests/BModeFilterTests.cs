@@ -44,6 +44,26 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void CBIboostBoostsTheLogCompressedImageBeforeAnAngleFrame()
+        {
+            var host = new ActivitorHost(Made.Unit<CBIboostFilterImpl>(ProcessUnitNames.CBIboost.Name, new ImagePP()), ModeType.CBI);
+            Assert.True(host.Unit.Initialize());
+            host.Mode.SetParameter((RecordParams)62031, true);
+            host.Mode.SetParameter((RecordParams)52032, new byte[] { 1 });
+            host.Unit.SetParam(host.Mode, RecordParams.LiveGain, 30f);
+            var image = host.PutFrame(1, new IVector3D(4, 1), SampleTypeEnum.GrayScale, new byte[] { 0, 100, 200, 255 });
+            var angle = host.PutFrame(2, new IVector3D(4, 1), SampleTypeEnum.GrayScale, new byte[4]);
+            angle.DataId = -1;
+            host.Process(image);
+
+            var output = Assert.Single(host.Process(angle));
+
+            // The boost (a copy in its stand-in) of the image before, log compressed as in CBIboostLogCompressesFramesWithData.
+            Assert.Equal(new TimeStamp(1), output.FrameTime);
+            Assert.Equal(new byte[] { 0, 185, 233, 250 }, output.ToArray().Take(4).ToArray());
+        }
+
+        [Fact]
         public void LogCompressFilterCompressesAndPassesThroughWhenTurnedOff()
         {
             var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.LogCompressFilter.LogCompressFilterImpl>(ProcessUnitNames.LogCompressFilter.Name, new ImagePP()), ModeType.BMode);
