@@ -30,6 +30,8 @@ internal static partial class Profiles
         {
             mode.SetParameter(RecordParams.PushSetting, new PushSetting(PushStrategy.PWCD));
             AsIQ(mode, 8, DataIDs.IQOdd, DataIDs.IQEven);
+            // The host shows what the unit raises on its mode (pSWE's frame updates).
+            mode.TriggerCallbackEvent += (sender, message) => Console.Error.WriteLine("mode event {0}: {1}", message.Description, message.Value);
         }),
         ["PWVActivitor"] = new Profile(ModeType.BMode, Live: true, Prepare: (record, mode) => AsIQ(mode, 8)),
         // Realtime only, linked to its live mode record: it releases the frames and raises its render.
@@ -48,6 +50,10 @@ internal static partial class Profiles
             mode.SetParameter(RecordParams.AudioDataFormat, "0");
             mode.SetParameter(ParamCategoryEnum.ReceiveCategory, RecordParams.CwDopmode, false);
             mode.RawInput.SetParameter(RecordParams.RawDataSampleType, (int)SampleTypeEnum.IPP_32f);
+            // The host's audio device (of the Doppler library's stand-in): <output file>.played.
+            var device = Environment.GetCommandLineArgs()[^1] + ".played";
+            File.Delete(device);
+            setenv("PDA_AUDIO_DEVICE", device, 1);
             AsIQ(mode, 8);
             ((LiveModeRecord)mode).RealtimeProcessing += (sender, message) =>
             {
@@ -56,6 +62,10 @@ internal static partial class Profiles
             };
         }),
     };
+
+    /// <summary>Sets a variable of the process's environment, where native code reads it.</summary>
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 
     /// <summary>What the host does after the last frame, by unit name; given the output file.</summary>
     private static readonly Dictionary<string, Action<IProcessUnit, ModeRecord, string>> Finishes =
@@ -68,8 +78,27 @@ internal static partial class Profiles
             var args = new StoreDopplerAudioArgs { StartTime = frames[0].FrameTime, StopTime = frames[^1].FrameTime, FilePath = output + ".audio" };
             unit.SetParam(mode, RecordParams.StoreDopplerAudio1, args);
             Console.Error.WriteLine("stored audio {0} s to {1} s in {2}: {3} bytes", args.StartTime, args.StopTime, args.FilePath, File.Exists(args.FilePath) ? new FileInfo(args.FilePath).Length : 0);
+            // What was played: complex floats, the I parts shown.
+            var played = File.Exists(output + ".played") ? File.ReadAllBytes(output + ".played") : Array.Empty<byte>();
+            Console.Error.WriteLine("played {0} samples, I: {1}", played.Length / 8,
+                string.Join(" ", Enumerable.Range(0, played.Length / 8).Select(i => BitConverter.ToSingle(played, i * 8))));
         },
+        ["Free3DVolumeFilter"] = Volumes,
+        ["FlowFree3DVolumeFilter"] = Volumes,
+        ["FlowV3DVolumeFilter"] = Volumes,
     };
+
+    /// <summary>
+    /// The volumes a 3D filter left in the processing output and, after the hand-off to
+    /// acquisition, freeze or process, in the raw input.
+    /// </summary>
+    private static void Volumes(IProcessUnit unit, ModeRecord mode, string output)
+    {
+        foreach (var (name, cache) in new[] { ("processing output", mode.ProcessingOutput), ("raw input", mode.RawInput) })
+            if (cache.GetFrame(TimeStamp.LastTime) is Frame frame)
+                Console.Error.WriteLine("{0}: volume {1} x {2} x {3}, {4} planes, at {5}, mean {6:F2}", name, frame.GridSize.X, frame.GridSize.Y,
+                    frame.GridSize.Z, frame.Planes, (double)frame.FrameTime, frame.ToArray().Average(b => b));
+    }
 
     public static Action<IProcessUnit, ModeRecord, string> FinishOf(string name)
     {

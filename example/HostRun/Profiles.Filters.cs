@@ -5,6 +5,7 @@ using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
+using Alsaren.ProcessUnits.DisplayLib;
 
 internal static partial class Profiles
 {
@@ -14,14 +15,26 @@ internal static partial class Profiles
         ["SmoothFilter"] = new Profile(ModeType.BMode),
         // The image resources name the gray persistence algorithm that the look-up tables build
         // the blend table for.
+        // HostRun/SubFilter names a unit the host runs before it (its sub-filter list): the
+        // persistence then runs at the level after it, and rebuilds its history in review through it.
         ["TissueCorrFilter"] = new Profile(ModeType.Tissue2D, Prepare: (record, mode) =>
-            record.ImagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0")),
+            record.ImagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0"),
+            Link: (unit, mode) =>
+            {
+                var name = ResourceManager.GetValue("HostRun", "SubFilter", "");
+                if (name.Length > 0)
+                    unit.SetLinkParam(ProcessorCmdEnum.SubFilterList,
+                        new List<IProcessUnit> { ProcessModuleFactory.Instance.CreateModule(name, mode.RenderRecord.Record) });
+            }),
         // The flow persistence algorithm from the image resources; the time filter maps the flow
-        // grid onto the record's tissue mode.
+        // grid onto the record's tissue mode. VMI takes 32-bit samples (its power in bits 12..19):
+        // with VMI on the host declares them on the input.
         ["FlowCorrFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk, Prepare: (record, mode) =>
         {
             record.ImagePP.SetValue("ImageMapLib", "TfaFlowAlgorithmName", "Radiology");
             record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+            if (mode.GetParameter(RecordParams.VMIOn, false))
+                mode.RawInput.SetSampleType(SampleTypeEnum.Rgb32, 0.0);
         }),
         ["Flow3DCorrFilter"] = new Profile(ModeType.Flow3D, SampleTypeEnum.Flow3DRGB),
         ["FlowInterpolatingFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk),
@@ -29,8 +42,18 @@ internal static partial class Profiles
         ["FlowSmoothFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.k3Qk,
             Prepare: (record, mode) => record.ImagePP.SetValue("Flow_Spatial_Smoothing", "Box", 5)),
         // Contrast imaging: a CBI mode record; the boost runs only where the record turns its log stage on.
-        ["CBIboost"] = new Profile(ModeType.CBI, Live: true,
-            Prepare: (record, mode) => mode.SetParameter((RecordParams)62031, true)),
+        // With HostRun/CbiBoost the host follows each image (data id 0) with the angle frame of its
+        // boost pass (data id -1) and gives the boost its parameter block (record parameter 52032).
+        ["CBIboost"] = new Profile(ModeType.CBI, Live: true, Prepare: (record, mode) =>
+        {
+            mode.SetParameter((RecordParams)62031, true);
+            if (ResourceManager.GetValue("HostRun", "CbiBoost", false))
+            {
+                mode.GetTotalInputIds().Add(0);
+                mode.GetTotalInputIds().Add(-1);
+                mode.SetParameter((RecordParams)52032, new byte[] { 1 });
+            }
+        }),
         // The speckle filter's S-curve stage, from the image resources of the CBI section.
         ["CBISpeckleContrast"] = new Profile(ModeType.CBI, Live: true, Prepare: (record, mode) =>
         {
@@ -73,7 +96,7 @@ internal static partial class Profiles
             };
         }),
         // The volume takes the sample type of the frames the host declares on the input.
-        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D, RunMode: RunModeEnum.Realtime,
+        ["Free3DVolumeFilter"] = new Profile(ModeType.Tissue2D,
             Prepare: (record, mode) => mode.RawInput.SetSampleType(SampleTypeEnum.GrayScale, 0.0)),
         ["FlowFree3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Rgb32, RunMode: RunModeEnum.FreeRun),
         ["FlowV3DVolumeFilter"] = new Profile(ModeType.Flow2D, SampleTypeEnum.Interleaved_UInt16, Live: true, RunMode: RunModeEnum.Realtime,

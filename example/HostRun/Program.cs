@@ -61,7 +61,8 @@ internal static class Program
             return 2;
         }
         var profile = Profiles.Of(args[0]);
-        bool live = profile.Live;
+        // The host feeds a unit live where its profile says so, or where HostRun/Live asks for it.
+        bool live = ResourceManager.GetValue("HostRun", "Live", profile.Live);
         ModeRecord mode = live ? new LiveModeRecord(profile.Kind) : new ModeRecord(profile.Kind);
         record.ModeRecords.Add(mode);
         mode.RenderRecord.ReferenceModes.Add(mode);
@@ -132,9 +133,14 @@ internal static class Program
             }
             else
             {
-                var frame = mode.RawInput.CreateFrame(new TimeStamp(time), grid, profile.SampleType);
-                Marshal.Copy(images[i].Samples, 0, frame.FrameAddress(), images[i].Samples.Length);
-                TagDataId(frame, mode, i);
+                Frame PutRaw()
+                {
+                    var raw = mode.RawInput.CreateFrame(new TimeStamp(time), grid, mode.RawInput.GetParameter(RecordParams.SampleType, profile.SampleType));
+                    Marshal.Copy(images[i].Samples, 0, raw.FrameAddress(), images[i].Samples.Length);
+                    TagDataId(raw, mode, i);
+                    return raw;
+                }
+                var frame = PutRaw();
                 // The unit's profile may make its frames of the image (a second record's, a host filter's).
                 frame = Profiles.FrameOf(args[0])?.Invoke(mode, frame) ?? frame;
                 // No filter runs between the raw input and the processing output here: a display
@@ -142,6 +148,10 @@ internal static class Program
                 if (unit is Visualizer)
                     mode.ProcessingOutput.Add(frame);
                 Keep(unit.Update(time) ?? (unit is Visualizer ? null : mode.ProcessingOutput.Frames.LastOrDefault()));
+                // The host's cine keeps its raw frames: one the unit released after use (at a
+                // process level above 1) is there again for the frames and steps after it.
+                if (frame.IsDisposed)
+                    PutRaw();
             }
             RunSteps(i + 1);
         }
@@ -284,7 +294,7 @@ internal static class Program
             case "Update":
                 return unit.Update(double.Parse(name, CultureInfo.InvariantCulture));
             default:
-                unit.SetParam(mode, Enum.Parse<RecordParams>(name), value);
+                Console.Error.WriteLine("SetParam {0}: {1}", name, unit.SetParam(mode, Enum.Parse<RecordParams>(name), value));
                 return null;
         }
     }

@@ -44,6 +44,26 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void CBIboostBoostsTheLogCompressedImageBeforeAnAngleFrame()
+        {
+            var host = new ActivitorHost(Made.Unit<CBIboostFilterImpl>(ProcessUnitNames.CBIboost.Name, new ImagePP()), ModeType.CBI);
+            Assert.True(host.Unit.Initialize());
+            host.Mode.SetParameter((RecordParams)62031, true);
+            host.Mode.SetParameter((RecordParams)52032, new byte[] { 1 });
+            host.Unit.SetParam(host.Mode, RecordParams.LiveGain, 30f);
+            var image = host.PutFrame(1, new IVector3D(4, 1), SampleTypeEnum.GrayScale, new byte[] { 0, 100, 200, 255 });
+            var angle = host.PutFrame(2, new IVector3D(4, 1), SampleTypeEnum.GrayScale, new byte[4]);
+            angle.DataId = -1;
+            host.Process(image);
+
+            var output = Assert.Single(host.Process(angle));
+
+            // The boost (a copy in its stand-in) of the image before, log compressed as in CBIboostLogCompressesFramesWithData.
+            Assert.Equal(new TimeStamp(1), output.FrameTime);
+            Assert.Equal(new byte[] { 0, 185, 233, 250 }, output.ToArray().Take(4).ToArray());
+        }
+
+        [Fact]
         public void LogCompressFilterCompressesAndPassesThroughWhenTurnedOff()
         {
             var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.LogCompressFilter.LogCompressFilterImpl>(ProcessUnitNames.LogCompressFilter.Name, new ImagePP()), ModeType.BMode);
@@ -72,6 +92,22 @@ namespace DisplayLib.Tests
 
             // Level 1: each sample is the mean of the same sample on the beams beside it.
             Assert.Equal(new byte[] { 25, 35, 50, 60, 70, 80 }, output.ToArray().Take(6).ToArray());
+        }
+
+        [Fact]
+        public void SmoothFilterOnTheAoOnlyPathGivesTheAxialStageWithoutLateralSmoothing()
+        {
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.SmoothFilter.SmoothFilterImpl>(ProcessUnitNames.SmoothFilter.Name, new ImagePP()), ModeType.BMode);
+            host.Unit.SetLinkOptions(new System.Collections.Generic.List<ProcessUnitOptions> { ProcessUnitOptions.RMSOnlyRender });
+            host.Mode.SetParameter(RecordParams.AxialSmoothLevel, true);
+            host.Mode.SetParameter(RecordParams.DFocusDepth, new[] { 0.01 });
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.SpatialFilterExLevel, 1);
+            var data = new byte[] { 10, 20, 40, 50, 100, 110 };
+            host.PutFrame(1, new IVector3D(2, 3), SampleTypeEnum.GrayScale, data);
+
+            // The axial stage (a copy in its stand-in) alone: the lateral level is not applied.
+            Assert.Equal(data, host.Unit.Update(1.0).ToArray().Take(6).ToArray());
         }
 
         [Fact]
@@ -134,6 +170,31 @@ namespace DisplayLib.Tests
             // the first frame is blended with itself, the second with the first output.
             Assert.Equal(new byte[] { 160, 0, 32, 255, 16, 100 }, first.ToArray().Take(6).ToArray());
             Assert.Equal(new byte[] { 10, 150, 32, 255, 31, 53 }, second.ToArray().Take(6).ToArray());
+        }
+
+        [Fact]
+        public void TissueCorrFilterRebuildsItsHistoryInReviewThroughItsSubFilters()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0");
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl>(ProcessUnitNames.TissueCorrFilter.Name, imagePP), ModeType.Tissue2D);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.SubFilterList, new System.Collections.Generic.List<IProcessUnit> { Made.Unit<IProcessUnit>(ProcessUnitNames.SmoothFilter.Name) });
+            Assert.True(host.Unit.Initialize());
+            var frames = new[] { new byte[] { 160, 0, 32, 255 }, new byte[] { 0, 160, 32, 255 }, new byte[] { 80, 80, 80, 80 } };
+            for (int i = 0; i < frames.Length; i++)
+            {
+                var raw = host.PutFrame(0.25 * (i + 1), new IVector3D(2, 2), SampleTypeEnum.GrayScale, frames[i]);
+                host.Unit.Update(0.25 * (i + 1));
+                // At level 2 the unit releases its input after use; the host's cine keeps the frame.
+                if (raw.IsDisposed)
+                    host.PutFrame(0.25 * (i + 1), new IVector3D(2, 2), SampleTypeEnum.GrayScale, frames[i]);
+            }
+
+            host.Unit.SetRunMode(RunModeEnum.Review);
+            host.Unit.SetScannerCtrl(Alsaren.DataManager.UpdateIdEnum.Flush);
+
+            // (current x 15 + previous) / 16 over the cine of the last second: 160, 10, 75; 0, 150, 84; 32, 32, 77; 255, 255, 90.
+            Assert.Equal(new byte[] { 75, 84, 77, 90 }, host.Unit.Update(0.75).ToArray().Take(4).ToArray());
         }
 
         [Fact]
