@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
@@ -55,16 +53,7 @@ internal static partial class Profiles
         review.SetParam(storedMode, RecordParams.EFOV_REVIEW_TSMAXVALUES_SETTINGS, settings);
         review.Update((double)last.FrameTime);
         var bitmap = manager.Bitmaps.GetValueOrDefault(review) ?? BitmapInfo.Of(review);
-        var pixels = new byte[bitmap.Stride * bitmap.PixelHeight];
-        Marshal.Copy(bitmap.BackBuffer.Start, pixels, 0, pixels.Length);
-        File.WriteAllBytes(output + ".review", pixels);
-        var gray = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
-            .Select(p => (byte)((pixels[p * 4] + pixels[p * 4 + 1] + pixels[p * 4 + 2]) / 3)).ToArray();
-        using (var file = File.Create(output + ".review.pgm"))
-        {
-            file.Write(System.Text.Encoding.ASCII.GetBytes($"P5\n{bitmap.PixelWidth} {bitmap.PixelHeight}\n255\n"));
-            file.Write(gray);
-        }
-        Console.Error.WriteLine("review of the stored record: rendered {0} x {1}, mean gray {2:F2}", bitmap.PixelWidth, bitmap.PixelHeight, gray.Average(b => b));
+        Console.Error.WriteLine("review of the stored record: rendered {0} x {1}, mean gray {2:F2}", bitmap.PixelWidth, bitmap.PixelHeight,
+            Program.WriteBitmap(bitmap, output + ".review"));
     }
 }

@@ -171,15 +171,8 @@ internal static class Program
         }
         else if (bitmap != null && bitmap.PixelWidth > 0)
         {
-            var pixels = new byte[bitmap.Stride * bitmap.PixelHeight];
-            Marshal.Copy(bitmap.BackBuffer.Start, pixels, 0, pixels.Length);
-            File.WriteAllBytes(args[3], pixels);
-            // The gray of each BGRA pixel, as an image.
-            var gray = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
-                .Select(p => (byte)((pixels[p * 4] + pixels[p * 4 + 1] + pixels[p * 4 + 2]) / 3)).ToArray();
-            WritePgm(args[3] + ".pgm", bitmap.PixelWidth, bitmap.PixelHeight, gray);
             Console.WriteLine("{0}: {1} frames in, rendered {2} x {3}, mean gray {4:F2}", args[0], images.Count,
-                bitmap.PixelWidth, bitmap.PixelHeight, gray.Average(b => b));
+                bitmap.PixelWidth, bitmap.PixelHeight, WriteBitmap(bitmap, args[3]));
         }
         else
         {
@@ -391,6 +384,19 @@ internal static class Program
         if (images.Count == 0)
             throw new InvalidDataException(path + " holds no binary PGM image");
         return images;
+    }
+
+    /// <summary>The bitmap's BGRA pixels written raw to the path and their gray as PGM beside it; the mean gray.</summary>
+    internal static double WriteBitmap(BitmapInfo bitmap, string path)
+    {
+        var pixels = new byte[bitmap.Stride * bitmap.PixelHeight];
+        Marshal.Copy(bitmap.BackBuffer.Start, pixels, 0, pixels.Length);
+        File.WriteAllBytes(path, pixels);
+        // The gray of each BGRA pixel, as an image.
+        var gray = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
+            .Select(p => (byte)((pixels[p * 4] + pixels[p * 4 + 1] + pixels[p * 4 + 2]) / 3)).ToArray();
+        WritePgm(path + ".pgm", bitmap.PixelWidth, bitmap.PixelHeight, gray);
+        return gray.Average(b => b);
     }
 
     private static void WritePgm(string path, int width, int height, byte[] samples)
