@@ -11,6 +11,7 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Process.ProcessManagers;
+using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Utilities;
@@ -143,8 +144,33 @@ internal static partial class Profiles
     private static void TwoDLink(IProcessUnit unit, ModeRecord mode)
     {
         UrmScreen(mode);
+        SubUnits(unit, mode);
         unit.GetLinkParam(ProcessorCmdEnum.RenderManager, out var manager);
         ((RenderManager)manager).ProcessManager = new HostProcessManager { IsFlowSuppressed = ResourceManager.GetValue("HostRun", "FlowSuppressed", false) };
+    }
+
+    /// <summary>
+    /// The process units of the tissue mode's chain that the data manager hands the display
+    /// (HostRun/SubUnits: their names, in the chain's order), linked on the display's mode; out of
+    /// live the display makes the lung analysis' frames of a time through them.
+    /// </summary>
+    private static void SubUnits(IProcessUnit unit, ModeRecord mode)
+    {
+        var value = ResourceManager.GetValue<object>("HostRun", "SubUnits", null);
+        var names = value as string[] ?? (value is string one ? new[] { one } : Array.Empty<string>());
+        if (names.Length == 0)
+            return;
+        var chain = new List<IProcessUnit>();
+        foreach (var name in names)
+        {
+            var sub = ProcessModuleFactory.Instance.CreateModule(name, mode.Record);
+            sub.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, mode.Record);
+            sub.SetLinkParam(ProcessorCmdEnum.InputItem, mode);
+            sub.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+            sub.Initialize();
+            chain.Add(sub);
+        }
+        ((ISubProcessUnit)unit).SetSubProcessUnits(new Dictionary<ModeType, IList<IProcessUnit>> { [mode.Kind()] = chain });
     }
 
     private sealed class HostProcessManager : IDMProcessManager
@@ -255,6 +281,7 @@ internal static partial class Profiles
     private static void TwoDResults(IProcessUnit unit, ModeRecord mode)
     {
         UrmMeasure(unit, mode);
+        PmviReopen(unit, mode);
         if (_secondaryScreen != null && _secondaryScreen.Bitmaps.TryGetValue(unit, out var bitmap))
         {
             var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
@@ -268,6 +295,25 @@ internal static partial class Profiles
         if (record.TryGetParameter(RecordParams.OUTPUT_RADINAT_KA, out double ka))
             Console.Error.WriteLine("saved with the file: radiant Ka {0}, pneumothorax frames {1}; last flagged {2}", ka,
                 record.GetParameter(RecordParams.OUTPUT_LUNG_PNEUMOOT_FRAMES_NUM, 0), record.GetParameter<object>(RecordParams.OUTPUT_UPDATE_FLAG));
+    }
+
+    /// <summary>
+    /// The PMVI review of the record as the host saves it (HostRun/PmviReopen = true): the record
+    /// marked as saved with its PMVI image (HAS_SAVED_PMVI), a second display opened on it and drawn
+    /// at the last frame's time. Written to standard error: the first frame and accumulated image
+    /// the first display saved with the record, and the green of each pixel the second one drew.
+    /// </summary>
+    private static void PmviReopen(IProcessUnit unit, ModeRecord mode)
+    {
+        if (!ResourceManager.GetValue("HostRun", "PmviReopen", false))
+            return;
+        mode.SetParameter(RecordParams.HAS_SAVED_PMVI, true);
+        var second = Reopen("TFModeDisp", unit, mode);
+        string Samples(RecordParams name) => mode.GetParameter<RecordNativeArray>(name) is { } a ? string.Join(" ", Enumerable.Range(0, a.Length).Select(i => a[i])) : "none";
+        var bitmap = BitmapInfo.Of(second);
+        Console.Error.WriteLine("PMVI saved: first frame {0}; accumulated {1}; reopened display drew {2}", Samples(RecordParams.PMVI_FIRST_FRAME),
+            Samples(RecordParams.PMVI_ACC_FRAME), string.Join(" ", Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
+                .Select(p => bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 1])));
     }
 
     /// <summary>The URM image's range and the measure over the whole screen, written to standard error.</summary>

@@ -361,7 +361,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                             _imgLutMsg.SetParameterId(ImagelutProxy.RecordToEwCommand(RecordParams.PMVIColorMap), _pmviColorMapName, dataType2);
                             var pmviColorBar = _imgLutMsg.GetPMVITable();
                             _graphTransformer.SetPMVIColorBar(pmviColorBar.Address);
-                            var pmviFirstFrame = ModeRecords[0].GetParameter<RecordNativeArray>(RecordParams.PMVI).Start;
+                            var pmviFirstFrame = ModeRecords[0].GetParameter<RecordNativeArray>(RecordParams.PMVI_FIRST_FRAME).Start;
                             _graphTransformer.SetPMVIFirstFrame(pmviFirstFrame);
                         }
                         // A cached tissue frame leaves init pending, so the next live frame

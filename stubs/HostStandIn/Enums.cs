@@ -978,7 +978,6 @@ namespace Alsaren.DataManager.Infrastructure
         P3UndoStatus = 906,
         P3ViewPortRctAll = 907,
         PARAM_TYPE_ERR = 908,
-        PMVI = 909,
         PMVIColorMap = 910,
         PMVIColorMapName = 911,
         PMVIData = 912,

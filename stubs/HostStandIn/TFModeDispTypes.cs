@@ -731,7 +731,11 @@ namespace Alsaren.DataManager.Processing
 {
     public partial interface ITFModeDisp { }
 
-    public partial interface ISubProcessUnit { }
+    /// <summary>A display the data manager hands the process units of its modes' chains (per mode kind), to make a frame of a time.</summary>
+    public partial interface ISubProcessUnit
+    {
+        void SetSubProcessUnits(Dictionary<Alsaren.DataManager.Modes.ModeType, IList<Alsaren.DataManager.Infrastructure.IProcessUnit>> subProcessUnits);
+    }
 }
 
 namespace Alsaren.Infrastructure.AI

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -93,8 +94,11 @@ namespace DisplayLib.Tests
                 Assert.Equal((9.0, 7.0), (result[c + 2].X, result[c + 2].Y));
         }
 
-        [Fact]
-        public void LungAiFindsThePleuralLineAndColoursWhereTheLungSlides()
+        /// <summary>Live the display analyses the frames it drew; in replay it makes them of the raw input through the sub-units the host hands it.</summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LungAiFindsThePleuralLineAndColoursWhereTheLungSlides(bool replay)
         {
             ServiceManager.Instance.AddService<IImageTransformer>(new ImageTransformer());
             try
@@ -102,6 +106,16 @@ namespace DisplayLib.Tests
                 // A view wider than tall: 20 x 16.
                 var host = TwoD(20);
                 IProcessUnit unit = host.Unit;
+                if (replay)
+                {
+                    unit.SetRunMode(RunModeEnum.Replay);
+                    var smooth = Made.Unit<IProcessUnit>(ProcessUnitNames.SmoothFilter.Name);
+                    smooth.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, host.Record);
+                    smooth.SetLinkParam(ProcessorCmdEnum.InputItem, host.Mode);
+                    smooth.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+                    Assert.True(smooth.Initialize());
+                    host.Unit.SetSubProcessUnits(new Dictionary<ModeType, IList<IProcessUnit>> { [ModeType.Tissue2D] = new List<IProcessUnit> { smooth } });
+                }
                 unit.SetParam(host.Mode, PostExplore.Color.LungPneumothorax, true);
                 unit.SetParam(host.Mode, PostExplore.Color.LungBLine, true);
                 unit.SetParam(host.Mode, PostExplore.Color.LungPneumothoraxFramesNum, 4);
@@ -110,7 +124,9 @@ namespace DisplayLib.Tests
                 // (columns 10-19) change by 40 a frame.
                 for (var i = 0; i < 4; i++)
                 {
-                    host.PutFrame(0.04 * (i + 1), new IVector3D(20, 16), Frame((v, s) => s == 5 ? 220 : s >= 8 && v >= 8 && i % 2 == 1 ? 100 : 60, 20));
+                    var data = Frame((v, s) => s == 5 ? 220 : s >= 8 && v >= 8 && i % 2 == 1 ? 100 : 60, 20);
+                    host.PutFrame(0.04 * (i + 1), new IVector3D(20, 16), data);
+                    host.Mode.RawInput.CreateFrame(new TimeStamp(0.04 * (i + 1)), new IVector3D(20, 16), SampleTypeEnum.GrayScale).CopyFrom(data);
                     unit.Update(0.04 * (i + 1));
                 }
 

@@ -300,7 +300,7 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
-        public void PmviAccumulatesBrightSamplesInTheColourOfTheirCineTime()
+        public void PmviAccumulatesBrightSamplesInTheColourOfTheirCineTimeAndIsRestoredFromTheRecord()
         {
             var host = new TwoDHost(4, 4, kind: ModeType.CBI);
             IProcessUnit unit = host.Unit;
@@ -324,6 +324,21 @@ namespace DisplayLib.Tests
             object time = null;
             unit.CalcParameter(host.Mode, RecordParams.PulmonaryVascularityIndex_TimeIndex, new[] { 2, 2 }, ref time);
             Assert.Equal(127 / 255.0 * 40, (double)time, 9);
+
+            // Saved with the record, the PMVI image is restored by a display opened on it (its
+            // first frame and colour map, as the first display saved them) and drawn.
+            host.Mode.SetParameter(RecordParams.HAS_SAVED_PMVI, true);
+            host.Mode.SetParameter(RecordParams.PMVIEnable, true);
+            IProcessUnit reopened = Made.Unit<TFModeDispImpl>(ProcessUnitNames.TFModeDisp.Name);
+            reopened.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, host.Record);
+            reopened.SetLinkParam(ProcessorCmdEnum.ConnInputItem, host.Mode);
+            reopened.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, new RenderCache());
+            reopened.SetLinkParam(ProcessorCmdEnum.RenderManager, host.Manager);
+            reopened.SetViewPort(new IntRect(0, 0, 4, 4));
+            Assert.True(reopened.Initialize());
+            reopened.Update(30.0);
+            var restored = ((TFModeDispImpl)reopened).BitmapInfo;
+            Assert.Equal(new[] { 20, 200, 127, 191 }, new[] { 0, 1, 2, 3 }.Select(i => (int)restored.BackBuffer[i * restored.Stride + i * 4 + 1]));
         }
 
         [Fact]
