@@ -1,6 +1,6 @@
 // Stands in for the host's image-map library (the display LUT engine) and the look-up table
-// base class: plain, it stores what is set and returns it; it computes no tables of its own and
-// answers an instruction to compute one with failure.
+// base class: plain, it stores what is set and returns it; of the tables it computes only the
+// flow code table and answers an instruction to compute another with failure.
 using System;
 using System.Collections.Generic;
 using Alsaren.DataManager.Data;
@@ -154,6 +154,10 @@ namespace Alsaren.DataManager.GraphTransform
         VID_colorMap = 135,
     }
 
+    /// <summary>
+    /// The look-up tables by kind. The 3D display's flow map is the flow code table: a 16-bit code
+    /// for each 20-bit flow sample, as the flow conversion reads it.
+    /// </summary>
     public enum CodeTableEnum
     {
         ALGORITHM = 0,
@@ -168,7 +172,7 @@ namespace Alsaren.DataManager.GraphTransform
         FLOW = 9,
         FLOW_32 = 10,
         FLOW_ENCODER = 11,
-        FlowMap = FLOW_32,
+        FlowMap = FLOW_ENCODER,
         FlowPreFilterCt = 13,
         Grayscale = 14,
         ITF = 15,
@@ -300,8 +304,9 @@ namespace Alsaren.ImageMapLib
 
     /// <summary>
     /// The display LUT engine, plain: parameters are stored by (parameter, mode, page) and read
-    /// back; instructions and table updates are recorded, no table is computed, so an instruction
-    /// to compute one (a TFA table, a map page) fails (and deletes no PMVI table entry). The time filter algorithms of its resource
+    /// back; instructions and table updates are recorded; the flow code table alone is computed
+    /// (the library has no table of its own for it), an instruction to compute another (a TFA
+    /// table, a map page) fails (and deletes no PMVI table entry). The time filter algorithms of its resource
     /// are the image resources' values of section ImageMapLib (TfaTissueAlgorithmName,
     /// TfaFlowAlgorithmName).
     /// </summary>
@@ -346,15 +351,28 @@ namespace Alsaren.ImageMapLib
             return _values.TryGetValue((parameter, mode, page), out value) ? ProcessMgr.RunResult.OK : ProcessMgr.RunResult.Fail;
         }
 
-        public ProcessMgr.RunResult SetInstruction(int parameter, int mode, int page)
+        public unsafe ProcessMgr.RunResult SetInstruction(int parameter, int mode, int page)
         {
             Instructions.Add((parameter, mode, page));
             // The PMVI table is not built, so none of its entries is deleted.
             if (parameter == (int)RecordParams.DlutParIndex && mode == (int)RecordParams.PMVIStoreTable)
                 _values[((int)RecordParams.PMVIDeleteNum, mode, page)] = 0;
+            // The flow code table is the one it computes, the plainest code: each 20-bit flow
+            // sample keeps its low 16 bits (its frequency the low byte, its bandwidth the next).
+            if (parameter == (int)RecordParams.DlutParIndex && mode == (int)RecordParams.DLUTFlowCodePageIdx
+                && _values.TryGetValue(((int)CF_Order.GAddr, mode, page), out var address))
+            {
+                var table = (ushort*)(nint)address;
+                for (int k = 0; k < FlowCodeEntries; k++)
+                    table[k] = (ushort)k;
+                return ProcessMgr.RunResult.OK;
+            }
             bool computesTable = parameter == (int)RecordParams.FLD_B_TFA_CalcTable_Capture || parameter == (int)RecordParams.DlutParIndex;
             return computesTable ? ProcessMgr.RunResult.Fail : ProcessMgr.RunResult.OK;
         }
+
+        /// <summary>Entries of a flow code table: one for each 20-bit flow sample.</summary>
+        private const int FlowCodeEntries = 1 << 20;
 
         public void UpdateFBTfaFlow(FBTfaFlowArg arg, IFlowValueAccessor flowValueAccessor) { Updates[nameof(UpdateFBTfaFlow)] = arg; }
 

@@ -3,7 +3,8 @@
  * each stream (copied), the parameters set per module, property and control (numbers, booleans
  * or arrays of numbers; a value read back is a copy the caller frees), and the callbacks handed
  * in. A render result is the plainest view of the tissue volume: its middle plane, samples down
- * and beams across, scaled nearest-neighbour to the render size as gray BGRA pixels. Each new
+ * and beams across, scaled nearest-neighbour to the render size as gray BGRA pixels, with the
+ * flow volume's non-zero samples there in red (as the 2D converter stand-in draws flow). Each new
  * volume and each parameter set with showImage calls the image callback. Follicle and vocal
  * results report nothing found; smoothing averages each sample with its two neighbours along the
  * vector, level times. */
@@ -131,7 +132,17 @@ EXPORT int PIA_Alsaren3D_InitRenderEngine(int width, int height)
     return 1;
 }
 
-/* The middle plane of the tissue volume, scaled to the render size, as gray BGRA. */
+/* The flow volume: the last stream after the tissue one holding a volume of the tissue's size. */
+static const uint8_t *flow_volume(void)
+{
+    for (int s = STREAMS - 1; s > 0; s--)
+        if (engine.volume[s] && !memcmp(engine.dims[s], engine.dims[0], sizeof(engine.dims[0])))
+            return engine.volume[s];
+    return NULL;
+}
+
+/* The middle plane of the tissue volume, scaled to the render size, as gray BGRA; where the
+ * flow volume's sample there is not 0, that sample in red. */
 EXPORT int PIA_Alsaren3D_GetRenderResult(uint8_t *bitmap, uint32_t length)
 {
     int w = engine.width, h = engine.height;
@@ -139,14 +150,17 @@ EXPORT int PIA_Alsaren3D_GetRenderResult(uint8_t *bitmap, uint32_t length)
     if (!bitmap || !vol || w <= 0 || h <= 0 || length < (uint32_t)w * h * 4)
         return 0;
     int samples = engine.dims[0][0], shots = engine.dims[0][1], slices = engine.dims[0][2];
-    const uint8_t *plane = vol + (size_t)(slices / 2) * samples * shots;
+    size_t middle = (size_t)(slices / 2) * samples * shots;
+    const uint8_t *plane = vol + middle, *flow = flow_volume();
     for (int y = 0; y < h; y++) {
         int sample = (int)((int64_t)y * samples / h);
         for (int x = 0; x < w; x++) {
             int shot = (int)((int64_t)x * shots / w);
             uint8_t v = plane[(size_t)shot * samples + sample];
+            uint8_t f = flow ? flow[middle + (size_t)shot * samples + sample] : 0;
             uint8_t *p = bitmap + ((size_t)y * w + x) * 4;
-            p[0] = p[1] = p[2] = v;
+            p[0] = p[1] = f ? 0 : v;
+            p[2] = f ? f : v;
             p[3] = 255;
         }
     }

@@ -154,12 +154,14 @@ namespace DisplayLib.Tests
             System.IO.File.Delete(preview);
         }
 
+        // The last pixel: tissue 73 (sample 47 of the volume, 47 * 7 & 0xFF); the flow sample there,
+        // through the flow code table (its low byte) and smoothed with its neighbours 66, 73, 73: 70.
         [Theory]
-        [InlineData("Flow3D")]
-        [InlineData("CFIV3D")]
-        [InlineData("PDIFree3D")]
-        [InlineData("CFISTIC")] // review: not a live scan (30205 = false), the volumes go at the second update
-        public void FlowModesDrawTheTissueVolumeWithAFlowVolumeBeside(string scanMode)
+        [InlineData("Flow3D", 0, 70)]    // the flow in red over the tissue
+        [InlineData("CFIV3D", 0, 70)]    // velocity
+        [InlineData("PDIFree3D", 0, 70)] // power
+        [InlineData("CFISTIC", 73, 73)]  // review (30205 = false): the flow goes unconverted, its bytes there 0
+        public void FlowModesDrawTheTissueVolumeWithAFlowVolumeBeside(string scanMode, int blue, int red)
         {
             ModeRecord flow = null;
             var (unit, host, mode, volume) = Drive(m =>
@@ -181,8 +183,8 @@ namespace DisplayLib.Tests
             if (scanMode.EndsWith("STIC"))
                 host.Update(10.0);
 
-            var expected = volume[(Planes / 2) * Samples * Beams + (Beams - 1) * Samples + (Height - 1) * Samples / Height];
-            Assert.Equal(expected, BitmapInfo.Of(unit).BackBuffer[((Height - 1) * Width + Width - 1) * 4]);
+            var last = ((Height - 1) * Width + Width - 1) * 4;
+            Assert.Equal((blue, red), ((int)BitmapInfo.Of(unit).BackBuffer[last], (int)BitmapInfo.Of(unit).BackBuffer[last + 2]));
         }
 
         [Fact]
