@@ -50,9 +50,9 @@ internal static partial class Profiles
             var positions = mode.GetParameter<double[]>(RecordParams.VectorAngles);
             if (positions != null)
                 mode.RawInput.SetParameter(RecordParams.VectorAngles, positions);
-            // With HostRun/Flow3D = 1 a flow volume mode stands beside the tissue one, of the same
-            // geometry and the file's parameters (its colour map, R32_CF_COLOR_MAP).
-            if (ResourceManager.GetValue("HostRun", "Flow3D", 0) == 1)
+            // With HostRun/Flow3D = 1 (or 2) a flow volume mode stands beside the tissue one, of the
+            // same geometry and the file's parameters (its colour map, R32_CF_COLOR_MAP).
+            if (ResourceManager.GetValue("HostRun", "Flow3D", 0) != 0)
             {
                 var flow = new ModeRecord(ModeType.Flow3D);
                 record.ModeRecords.Add(flow);
@@ -69,7 +69,9 @@ internal static partial class Profiles
     /// <summary>
     /// What the host does with a display's frame before it is drawn; the frame the display is
     /// given. 3D: with a flow volume mode (HostRun/Flow3D), the flow volume of the same time is
-    /// added, each image sample the velocity code of a 32-bit flow sample. 2D: TwoDFrame.
+    /// added, each image sample the velocity code of a 32-bit flow sample; with HostRun/Flow3D = 2
+    /// (colour STIC) 8-bit flow samples, as the flow processor leaves them, on a coarser grid: every
+    /// second sample of every second vector. 2D: TwoDFrame.
     /// </summary>
     private static readonly Dictionary<string, Func<ModeRecord, Frame, Frame>> DisplaysFrame = new Dictionary<string, Func<ModeRecord, Frame, Frame>>
     {
@@ -79,6 +81,14 @@ internal static partial class Profiles
             if (flow == null)
                 return frame;
             var samples = frame.ToArray();
+            if (ResourceManager.GetValue("HostRun", "Flow3D", 0) == 2)
+            {
+                var (x, y, z) = frame.GridSize;
+                var grid = new IVector3D(x / 2, Math.Max(y / 2, 1), z);
+                flow.RawInput.CreateFrame(frame.FrameTime, grid, SampleTypeEnum.Byte).CopyFrom(Enumerable.Range(0, grid.X * grid.Y * z)
+                    .Select(i => samples[i / (grid.X * grid.Y) * x * y + i / grid.X % grid.Y * 2 * x + i % grid.X * 2]).ToArray());
+                return frame;
+            }
             var codes = samples.Select(s => (int)s).ToArray();
             var flowFrame = flow.RawInput.CreateFrame(frame.FrameTime, frame.GridSize, SampleTypeEnum.Alsaren_PwdJK_3D_32);
             Marshal.Copy(codes, 0, flowFrame.FrameAddress(), codes.Length);
@@ -118,10 +128,12 @@ internal static partial class Profiles
         // (Link FileStart) and tells the state it restored.
         ["ThreeDDisp"] = (unit, mode, _) =>
         {
+            // Colour STIC: the flow volumes too.
             if (mode.GetParameter(RecordParams.SP_3D_SCAN_MODE, string.Empty).EndsWith("STIC"))
-                foreach (var cache in new[] { mode.RawInput, mode.ProcessingOutput })
+                foreach (var cache in new[] { mode.RawInput, mode.ProcessingOutput }.Concat(mode.Record.ModeRecords.Where(m => m.Kind() == ModeType.Flow3D).Select(m => m.RawInput)))
                     foreach (var frame in cache.GetFrames(new TimeInterval(TimeStamp.FirstTime, TimeStamp.LastTime)).Where(f => f.GridSize.Z > 1))
-                        Console.Error.WriteLine("volume at {0:0.###}: {1}", (double)frame.FrameTime, string.Join(" | ", frame.ToArray().Chunk(frame.GridSize.X * frame.GridSize.Y).Select(i => string.Join(" ", i))));
+                        Console.Error.WriteLine("{0}volume at {1:0.###}: {2}", cache == mode.RawInput || cache == mode.ProcessingOutput ? "" : "flow ", (double)frame.FrameTime,
+                            string.Join(" | ", frame.ToArray().Chunk(frame.GridSize.X * frame.GridSize.Y).Select(i => string.Join(" ", i))));
             if (ResourceManager.GetValue("HostRun", "Reopen", 0) != 1)
                 return;
             var second = Reopen("ThreeDDisp", unit, mode, RecordParams.SP_3DVISUAL_ACTIVIATE, RecordParams.SP_3D_SCAN_MODE);
