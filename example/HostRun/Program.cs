@@ -2,7 +2,8 @@
 // HostRun <unit name | lut> <parameters file> <input file> <output file>
 //   parameters file: "RecordParams name = value" or a resource "Group/Name = value", one a line
 //   ('#' starts a comment; "1, 2, 3" is a list of integers, "0.5, 1.0" of decimals, "\"a\", \"b\""
-//   of strings, a mixed list an object[]; "1.5f" is a float; a quoted value a string)
+//   of strings, a mixed list an object[]; "1.5f" is a float; a quoted value a string; "{out}"
+//   in a line stands for the output file's path)
 //   host steps: "<when>: name = value" sets it on the unit, "<when>: Step [name] [= value]" does a
 //   step, Step one of RunMode, ScannerCtrl, Link, LinkOptions, GetParam, CalcParameter, Update
 //   (answers go to standard error); <when> is "link" (before Initialize), "start" (after it),
@@ -41,6 +42,7 @@ internal static class Program
             Console.Error.WriteLine("usage: HostRun <unit name | lut> <parameters file> <input file> <output file>");
             return 2;
         }
+        OutputPath = args[3];
         var parameters = ReadParameters(args[1]);
         var record = new LiveRecord { ImagePP = new ImagePP() };
         foreach (var (name, value) in parameters)
@@ -328,12 +330,15 @@ internal static class Program
             : bool.TryParse(text, out bool b) ? b : text;
     }
 
+    /// <summary>The output file's path, which "{out}" in a parameters line stands for.</summary>
+    private static string OutputPath = string.Empty;
+
     private static List<(RecordParams, object)> ReadParameters(string path)
     {
         var result = new List<(RecordParams, object)>();
         foreach (var raw in File.ReadAllLines(path))
         {
-            var line = raw.Split('#')[0].Trim();
+            var line = raw.Split('#')[0].Replace("{out}", OutputPath).Trim();
             if (line.Length == 0) continue;
             int? when = null;
             var at = line.Split(':', 2);
