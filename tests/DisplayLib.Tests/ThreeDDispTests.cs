@@ -249,6 +249,35 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void ColourSticResortsTheFlowVolumeAsTheTissueOneItsShiftScaledToItsGrid()
+        {
+            // Planes 2 and 0, turned 180 and 0 degrees, shifted 2 tissue samples right; the flow on
+            // half the tissue's grid (3 samples of 2 vectors), so shifted 1 sample, unmirrored.
+            ModeRecord flow = null;
+            var (_, host, _, _) = Drive(m =>
+            {
+                m.SetParameter(RecordParams.STICImageCount, 2);
+                foreach (var (id, value) in new (int, object)[] { (61104, 1), (61105, 2), (61107, 1.0), (61109, new[] { 2, 0 }),
+                             (61150, new uint[] { 180, 0 }), (61151, new uint[] { 2, 0, 0, 0 }) })
+                    m.SetParameter((RecordParams)id, value);
+                flow = new ModeRecord(ModeType.Flow3D);
+                m.Record.ModeRecords.Add(flow);
+            }, (RecordParams.SP_3D_SCAN_MODE, "CFISTIC"));
+            var flowVolume = Enumerable.Range(1, 3 * 2 * Planes).Select(i => (byte)i).ToArray();
+            flow.RawInput.CreateFrame(new TimeStamp(10), new IVector3D(3, 2, Planes), SampleTypeEnum.Byte).CopyFrom(flowVolume);
+
+            host.Update(10.0);
+
+            var resorted = flow.RawInput.GetFrame(new TimeStamp(0)).ToArray();
+            for (int y = 0; y < 2; y++)
+                for (int x = 0; x < 3; x++)
+                {
+                    Assert.Equal(x == 0 ? 0 : flowVolume[2 * 6 + (1 - y) * 3 + 3 - x], resorted[y * 3 + x]);
+                    Assert.Equal(x == 0 ? 0 : flowVolume[y * 3 + x - 1], resorted[6 + y * 3 + x]);
+                }
+        }
+
+        [Fact]
         public void PresetsReachTheEngineOnlyWhenItStartsAndItsStateIsSavedToTheRecord()
         {
             var volumeState = Enumerable.Range(0, 16).Select(i => i * 0.5f).ToArray();
