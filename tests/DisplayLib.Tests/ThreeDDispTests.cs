@@ -154,12 +154,14 @@ namespace DisplayLib.Tests
             System.IO.File.Delete(preview);
         }
 
+        // The last pixel: tissue 73 (sample 47 of the volume, 47 * 7 & 0xFF); the flow sample there,
+        // through the flow code table (its low byte) and smoothed with its neighbours 66, 73, 73: 70.
         [Theory]
-        [InlineData("Flow3D")]
-        [InlineData("CFIV3D")]
-        [InlineData("PDIFree3D")]
-        [InlineData("CFISTIC")] // review: not a live scan (30205 = false), the volumes go at the second update
-        public void FlowModesDrawTheTissueVolumeWithAFlowVolumeBeside(string scanMode)
+        [InlineData("Flow3D", 0, 70)]    // the flow in red over the tissue
+        [InlineData("CFIV3D", 0, 70)]    // velocity
+        [InlineData("PDIFree3D", 0, 70)] // power
+        [InlineData("CFISTIC", 73, 73)]  // review (30205 = false): the flow goes unconverted, its bytes there 0
+        public void FlowModesDrawTheTissueVolumeWithAFlowVolumeBeside(string scanMode, int blue, int red)
         {
             ModeRecord flow = null;
             var (unit, host, mode, volume) = Drive(m =>
@@ -181,8 +183,8 @@ namespace DisplayLib.Tests
             if (scanMode.EndsWith("STIC"))
                 host.Update(10.0);
 
-            var expected = volume[(Planes / 2) * Samples * Beams + (Beams - 1) * Samples + (Height - 1) * Samples / Height];
-            Assert.Equal(expected, BitmapInfo.Of(unit).BackBuffer[((Height - 1) * Width + Width - 1) * 4]);
+            var last = ((Height - 1) * Width + Width - 1) * 4;
+            Assert.Equal((blue, red), ((int)BitmapInfo.Of(unit).BackBuffer[last], (int)BitmapInfo.Of(unit).BackBuffer[last + 2]));
         }
 
         [Fact]
@@ -243,6 +245,35 @@ namespace DisplayLib.Tests
                 {
                     Assert.Equal(volume[2 * size + (Beams - 1 - y) * Samples + x], resorted[y * Samples + x]);
                     Assert.Equal(volume[y * Samples + Samples - 1 - x], resorted[size + y * Samples + x]);
+                }
+        }
+
+        [Fact]
+        public void ColourSticResortsTheFlowVolumeAsTheTissueOneItsShiftScaledToItsGrid()
+        {
+            // Planes 2 and 0, turned 180 and 0 degrees, shifted 2 tissue samples right; the flow on
+            // half the tissue's grid (3 samples of 2 vectors), so shifted 1 sample, unmirrored.
+            ModeRecord flow = null;
+            var (_, host, _, _) = Drive(m =>
+            {
+                m.SetParameter(RecordParams.STICImageCount, 2);
+                foreach (var (id, value) in new (int, object)[] { (61104, 1), (61105, 2), (61107, 1.0), (61109, new[] { 2, 0 }),
+                             (61150, new uint[] { 180, 0 }), (61151, new uint[] { 2, 0, 0, 0 }) })
+                    m.SetParameter((RecordParams)id, value);
+                flow = new ModeRecord(ModeType.Flow3D);
+                m.Record.ModeRecords.Add(flow);
+            }, (RecordParams.SP_3D_SCAN_MODE, "CFISTIC"));
+            var flowVolume = Enumerable.Range(1, 3 * 2 * Planes).Select(i => (byte)i).ToArray();
+            flow.RawInput.CreateFrame(new TimeStamp(10), new IVector3D(3, 2, Planes), SampleTypeEnum.Byte).CopyFrom(flowVolume);
+
+            host.Update(10.0);
+
+            var resorted = flow.RawInput.GetFrame(new TimeStamp(0)).ToArray();
+            for (int y = 0; y < 2; y++)
+                for (int x = 0; x < 3; x++)
+                {
+                    Assert.Equal(x == 0 ? 0 : flowVolume[2 * 6 + (1 - y) * 3 + 3 - x], resorted[y * 3 + x]);
+                    Assert.Equal(x == 0 ? 0 : flowVolume[y * 3 + x - 1], resorted[6 + y * 3 + x]);
                 }
         }
 
