@@ -138,6 +138,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             
 
             GetStartSystole(visualizer, rawData);
+            // Index 0 is the pixel after EndPos, one sweep back: the times are moved as the PWV pass moves its own.
+            ShiftStartSystoleForPWV(visualizer.PixelToTime(endPointIndex) - visualizer.PixelToTime(viewWidth - 1));
   
             Array.Resize(ref rawData, 0);
             _allValidPeaks.AddRange(_validPeaks);

@@ -63,6 +63,9 @@ namespace DisplayLib.Tests
             Assert.Equal((4, 4, 1), ((int)line[1].X, (int)line[1].Y, (int)line[1].Z));
             Assert.Equal(new[] { 20, 40, 60, 80, 23, 43, 63, 83 }, events.Take(8).Select(p => (int)p.X));
             Assert.Equal((0, 99), ((int)events[8].X, (int)events[8].Y));
+            // Their times (no span recorded, so the review pass cannot run): 0.04 s a pixel.
+            var times = (System.Collections.Generic.IList<double>)host.Get(RecordParams.DopTraceStartSystoleTimePoint);
+            Assert.Equal(new[] { 0.8, 1.6, 2.4, 3.2 }, times.Select(t => System.Math.Round(t, 2)));
         }
 
         [Fact]
