@@ -19,7 +19,7 @@ internal static partial class Profiles
     private static readonly Dictionary<string, Profile> TimeMotion = new Dictionary<string, Profile>
     {
         ["MModeDisp"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Prepare: Recorded),
-        ["MAMModeDisp"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Prepare: (r, m) => { Recorded(r, m); WithModes(r, ModeType.Tissue2D); }),
+        ["MAMModeDisp"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte, Prepare: (r, m) => { Recorded(r, m); WithModes(r, ModeType.Tissue2D); MamChannels(r, m); }),
         ["FlowMAMModeDisp"] = new Profile(ModeType.BMode, SampleTypeEnum.Byte,
             Prepare: (r, m) => { Recorded(r, m); WithModes(r, ModeType.Tissue2D, ModeType.Flow2D, ModeType.FlowMAM); Flow(r); }),
         ["DopDisp"] = new Profile(ModeType.Doppler, SampleTypeEnum.Byte, Prepare: Recorded),
@@ -75,6 +75,13 @@ internal static partial class Profiles
             m.SetParameter(RecordParams.RntTimeInterval, new TimeInterval(0, time));
             m.RenderRecord.SetTimeInterval(string.Empty, new TimeInterval(0.04, time));
         },
+        ["MAMModeDisp"] = (m, time) =>
+        {
+            // With more M channels the host reads which channels' input is to be processed anew.
+            var channels = m.RenderRecord.GetReferenceModes();
+            if (channels.Count > 1)
+                Console.Error.WriteLine("{0} s: input changed {1}", time, string.Join(" ", channels.Select(c => c.GetParameter(RecordParams.IsInputChanged, false))));
+        },
     };
 
     /// <summary>What the host does before each Update of the unit named (the longest name it starts with), or null.</summary>
@@ -121,6 +128,17 @@ internal static partial class Profiles
     {
         foreach (var kind in kinds)
             record.ModeRecords.Add(new ModeRecord(kind));
+    }
+
+    /// <summary>The further M channels the render record draws (the start's setting HostRun/MamChannels), after the first.</summary>
+    private static void MamChannels(Record record, ModeRecord mode)
+    {
+        for (int i = 1; i < ResourceManager.GetValue("HostRun", "MamChannels", 1); i++)
+        {
+            var channel = new ModeRecord(mode.Kind());
+            record.ModeRecords.Add(channel);
+            mode.RenderRecord.ReferenceModes.Add(channel);
+        }
     }
 
     /// <summary>The colour flow beside the tissue frames: none at 0.04 s, at 0.08 s in the deeper half.</summary>

@@ -87,6 +87,20 @@ namespace DisplayLib.Tests
             }
         }
 
+        [Fact]
+        public void MamModeDispFileStartMarksTheOtherChannelsInputChanged()
+        {
+            var second = new ModeRecord(ModeType.BMode);
+            var host = new DisplayDrive(Made.Unit<MAMDisplayImpl>(ProcessUnitNames.MAMModeDisp.Name + "0", new ImagePP()), ModeType.BMode, 100, 64, second);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+            Assert.True(host.Unit.Initialize());
+
+            // The channels after the first are to be processed anew; FileStop leaves the marks.
+            host.Unit.SetLinkParam(ProcessorCmdEnum.FileStart, null);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.FileStop, null);
+            Assert.Equal((false, true), (host.Mode.GetParameter(RecordParams.IsInputChanged, false), second.GetParameter(RecordParams.IsInputChanged, false)));
+        }
+
         /// <summary>
         /// A FlowMAM display along column 3 of 50 tissue frames (gray 2i + 10), 0.04 s apart; the
         /// flow frame of frame i, where there is one, is put by the caller.
