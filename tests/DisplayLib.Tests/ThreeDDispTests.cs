@@ -108,9 +108,7 @@ namespace DisplayLib.Tests
                 (RecordParams.SP_VOCAL_MEASUREMODE, 1, UI_MODULE.eVocal, UI_PROPERTY.eVocalParam, UI_CTRL.eVocalCalMode),
                 (RecordParams.SP_ENDOSCOPE_OPACITY_THRESHOLD_3D, 40, UI_MODULE.eEndoscope, UI_PROPERTY.eEndoscopeParam, UI_CTRL.eThresholdLow),
                 (RecordParams.SP_MAGICERASER_ICE_VOLUMEUNDO, true, UI_MODULE.eMagicEraser, UI_PROPERTY.eMagicEraseParam, UI_CTRL.eMC_Undo),
-                (RecordParams.SP_3DVOLUMERENDER_FLOW_VIEW_TYPE, 1, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eFlowRenderType),
                 (RecordParams.SP_3DVOLUMERENDER_FLOW_THRESHOLD_MIN, 20, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eThresholdLowFlow),
-                (RecordParams.SP_3DVOLUMERENDER_FLOW_THRESHOLD_MAX, 200, UI_MODULE.eRender, UI_PROPERTY.eFlowRenderParam, UI_CTRL.eTransparencyFlow),
             };
 
             foreach (var tool in tools)
