@@ -606,21 +606,31 @@ namespace Alsaren.DataManager.GraphTransform
             }
         }
 
-        private int _pmviLength;
+        private int _pmviLength, _pmviSamples;
 
         public unsafe void SetPMVIAccFirst(IntPtr first, IntPtr accumulated, int width, int height)
         {
             _pmviLength = width * height;
+            _pmviSamples = width;
             NativeMemory.Copy(accumulated, first, _pmviLength);
         }
 
-        /// <summary>The colour index (time index) at a point of the accumulated image, or -1.</summary>
+        /// <summary>
+        /// The colour index (time index) at a point of the view port: the accumulated sample drawn
+        /// there (vectors across, samples down, flipped as drawn), or -1.
+        /// </summary>
         public unsafe int GetPMVITimeIndex(IntPtr accumulated, int x, int y)
         {
-            int width = ViewPort.Width;
-            if (accumulated == IntPtr.Zero || x < 0 || y < 0 || width <= 0 || y * width + x >= _pmviLength)
+            var view = ViewPort;
+            if (accumulated == IntPtr.Zero || _pmviSamples <= 0 || x < 0 || y < 0 || x >= view.Width || y >= view.Height)
                 return -1;
-            return ((byte*)accumulated)[y * width + x];
+            int vectors = _pmviLength / _pmviSamples;
+            int sample = (int)((long)y * _pmviSamples / view.Height), vector = (int)((long)x * vectors / view.Width);
+            if (_convert?.UpDown.Current ?? false)
+                sample = _pmviSamples - 1 - sample;
+            if (_convert?.LeftRight.Current ?? false)
+                vector = vectors - 1 - vector;
+            return ((byte*)accumulated)[vector * _pmviSamples + sample];
         }
 
         public void SetPMVI(bool on) { Set("PMVI", on); }
