@@ -310,6 +310,7 @@ namespace Alsaren.DataManager.Processing
                 case SampleTypeEnum.Interleaved_UInt16:
                 case SampleTypeEnum.PowerOnlyMapRGB:
                 case SampleTypeEnum.k3Qk:
+                case SampleTypeEnum.k3DFrame:
                     return 2;
                 case SampleTypeEnum.Int8x3:
                 case SampleTypeEnum.Flow3DRGB:

@@ -79,6 +79,26 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void FlowCorrFilterLinkedForFlow3DCopiesEachVolume()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("ImageMapLib", "TfaFlowAlgorithmName", "Radiology");
+            var host = new HostDrive(Made.Unit<FlowCorrFilterImpl>(ProcessUnitNames.FlowCorrFilter.Name, imagePP), ModeType.Flow2D);
+            host.Record.ModeRecords.Add(new ModeRecord(ModeType.Tissue2D));
+            host.Unit.SetLinkOptions(new System.Collections.Generic.List<ProcessUnitOptions> { ProcessUnitOptions.Flow3D });
+            Assert.True(host.Unit.Initialize());
+            for (int i = 1; i <= 2; i++)
+            {
+                // Two 16-bit samples a vector, four vectors; each volume taken as a first frame.
+                var data = Enumerable.Range(0, 16).Select(b => (byte)(40 * i + b)).ToArray();
+                host.PutFrame(i, new IVector3D(2, 4), SampleTypeEnum.k3Qk, data);
+                var output = host.Unit.Update(i);
+                Assert.Equal(SampleTypeEnum.k3DFrame, output.SampleType);
+                Assert.Equal(data, output.ToArray());
+            }
+        }
+
+        [Fact]
         public void FilterAnswersOnlyForItsOwnRecordsAndOnlyOnceInitialized()
         {
             var host = new HostDrive(Made.Unit<Flow3DCorrFilterImpl>(ProcessUnitNames.Flow3DCorrFilter.Name, new ImagePP()), ModeType.Flow3D);
