@@ -193,7 +193,7 @@ EXPORT int PIA_AutoMeasureImportFollicles(follicle_handle *h, float pixel_per_me
     float area;
     if (h == 0 || pixel_per_meter <= 0)
         return 0;
-    h->shape_count = 0;
+    h->shape_count = h->roi_shapes = 0;
     for (int i = 0; i < *geometry_count && i < FOLLICLE_SHAPES; i++) {
         follicle_shape *s = &h->shapes[h->shape_count++];
         s->type = geometries[i].type;

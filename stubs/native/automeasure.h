@@ -40,6 +40,7 @@ typedef struct {
     int_size size;
     int_rect roi;
     int shape_count;
+    int roi_shapes; /* 1 where shape 0 is the detection's ROI, which edits keep */
     follicle_shape shapes[FOLLICLE_SHAPES];
 } follicle_handle;
 

@@ -14,7 +14,8 @@
  *   top to bottom then the right edges back, the apex its top point.
  * - Follicles: a handle keeps the image, the ROI and shapes. Detection: the ROI (a trace of its
  *   corners) and the ellipse of the box of the ROI's dark pixels; an edit adds the trace of the
- *   points (Add) or drops the shapes whose box holds the first point (Delete), others leave them.
+ *   points (Add) or drops the shapes (the ROI kept) whose box holds the first point (Delete), others
+ *   leave them.
  *   The shapes are given back with the values of follicle_report. */
 #include "automeasure.h"
 
@@ -136,7 +137,7 @@ EXPORT int PIA_AutoMeasureDoDetectionFol2D(follicle_handle *h, int level, float 
     roi->points[1] = (fpoint){ (float)(r.x + r.width), (float)r.y };
     roi->points[2] = (fpoint){ (float)(r.x + r.width), (float)(r.y + r.height) };
     roi->points[3] = (fpoint){ (float)r.x, (float)(r.y + r.height) };
-    h->shape_count = 1;
+    h->shape_count = h->roi_shapes = 1;
     int box[4] = { 0, 0, 0, 0 };
     if (region_box(h->image, h->size.width, r, 0, box)) {
         box_ellipse(box, h->shapes[1].points);
@@ -169,7 +170,7 @@ EXPORT int PIA_AutoMeasureDoEditFol2D(follicle_handle *h, int edit_mode, float p
                 left = fminf(left, s->points[j].x); right = fmaxf(right, s->points[j].x);
                 top = fminf(top, s->points[j].y); bottom = fmaxf(bottom, s->points[j].y);
             }
-            if (points[0].x < left || points[0].x > right || points[0].y < top || points[0].y > bottom)
+            if (i < h->roi_shapes || points[0].x < left || points[0].x > right || points[0].y < top || points[0].y > bottom)
                 h->shapes[kept++] = *s;
         }
         h->shape_count = kept;
