@@ -198,6 +198,40 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void TissueCorrFilterFrozenDropsItsHistory()
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0");
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl>(ProcessUnitNames.TissueCorrFilter.Name, imagePP), ModeType.Tissue2D);
+            Assert.True(host.Unit.Initialize());
+            host.PutFrame(1, new IVector3D(2, 2), SampleTypeEnum.GrayScale, new byte[] { 160, 0, 32, 255 });
+            host.Unit.Update(1.0);
+
+            host.Unit.SetScannerCtrl(Alsaren.DataManager.UpdateIdEnum.Freeze);
+            host.PutFrame(2, new IVector3D(2, 2), SampleTypeEnum.GrayScale, new byte[] { 0, 160, 32, 255 });
+
+            // Not blended with the first frame (10, 150, 32, 255): the history starts again.
+            Assert.Equal(new byte[] { 0, 160, 32, 255 }, host.Unit.Update(2.0).ToArray().Take(4).ToArray());
+        }
+
+        [Theory]
+        [InlineData(false, ProcessMgr.ParamResult.NeedUpdate, ProcessMgr.ParamResult.Success)]
+        [InlineData(true, ProcessMgr.ParamResult.Success, ProcessMgr.ParamResult.NeedUpdate)]
+        public void TissueCorrFilterTakesTheVfuPersistenceOnlyWhenLinkedForCri(bool cri, ProcessMgr.ParamResult fb, ProcessMgr.ParamResult vfu)
+        {
+            var imagePP = new ImagePP();
+            imagePP.SetValue("ImageMapLib", "TfaTissueAlgorithmName", "BpersistAlgorithm0");
+            var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter.CPersistenceGrayScaleFilterImpl>(ProcessUnitNames.TissueCorrFilter.Name, imagePP), ModeType.Tissue2D);
+            if (cri)
+                host.Unit.SetLinkOptions(new System.Collections.Generic.List<ProcessUnitOptions> { ProcessUnitOptions.CRI });
+            Assert.True(host.Unit.Initialize());
+
+            // Only the persistence that goes to the look-up tables asks for an update.
+            Assert.Equal(fb, host.Unit.SetParam(host.Mode, RecordParams.PersistenceFb, 5.0));
+            Assert.Equal(vfu, host.Unit.SetParam(host.Mode, RecordParams.PersistenceVfu, 2.0));
+        }
+
+        [Fact]
         public void ContrastImagingFiltersStayOffOutsideContrastModes()
         {
             var imagePP = new ImagePP();

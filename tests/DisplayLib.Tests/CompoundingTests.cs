@@ -100,6 +100,25 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void VFusionFilterInCineRestoresTheNeedleStateSavedLive()
+        {
+            var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out _);
+            host.Mode.SetParameter(RecordParams.LinearScan, true);
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetParam(host.Mode, RecordParams.IsNeedleDetectionV2On, true);
+            host.Unit.SetParam(host.Mode, RecordParams.NeedleEnhanceV2AngleIndex, 2);
+            host.Unit.SetParam(host.Mode, RecordParams.NiddleEnhanceGain, 0.5);
+            host.Unit.Update(3.0);
+
+            host.Unit.SetParam(host.Mode, RecordParams.IsNeedleDetectionV2On, false);
+            host.Unit.SetRunMode(RunModeEnum.Cine);
+            host.Unit.SetScannerCtrl(Alsaren.DataManager.UpdateIdEnum.Flush);
+
+            // The set at 2 s enhanced as V2 was saved live, not the plain mean 125 of V2 off.
+            Assert.Equal(163, host.Unit.Update(2.0).ToArray()[8 * 15 + 4]);
+        }
+
+        [Fact]
         public void VFusionFilterInThreeDPassesItsLiveOutputOn()
         {
             var unit = Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared);

@@ -160,11 +160,15 @@ namespace DisplayLib.Tests
             Assert.InRange((peak - (invert ? -1 : 1)) / 2, rows - 1.5, rows + 0.5);
         }
 
-        [Fact]
-        public void DopTraceDispReviewFindsTheSystoleStarts()
+        /// <summary>
+        /// 2.4 s of beats drawn live, then reviewed from its start: line i at 0.04 (i + 1) of 128
+        /// bins, a beat every 0.8 s rising to 48 bins, else 8.
+        /// </summary>
+        private static DisplayDrive ReviewedBeats(double sweep = 0)
         {
             var host = TraceHost();
-            // Line i at 0.04 (i + 1) of 128 bins: a beat every 0.8 s rising to 48 bins, else 8.
+            if (sweep > 0)
+                host.Unit.SetParam(host.Mode, RecordParams.DefaultHorizontalSweep, sweep);
             for (var i = 0; i < 60; i++)
             {
                 var line = new byte[128];
@@ -179,7 +183,13 @@ namespace DisplayLib.Tests
             host.Unit.Update(2.4);
             host.Unit.SetRunMode(RunModeEnum.Replay);
             host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 0.0, true });
+            return host;
+        }
 
+        [Fact]
+        public void DopTraceDispReviewFindsTheSystoleStarts()
+        {
+            var host = ReviewedBeats();
             object line0 = null;
             host.Unit.CalcParameter(host.Mode, RecordParams.DopTraceEvenLine0, 0, ref line0);
             var starts = (System.Collections.Generic.IList<double>)host.Get(RecordParams.DopTraceStartSystoleTimePoint);
@@ -189,6 +199,20 @@ namespace DisplayLib.Tests
             var header = ((DVector3D[])line0)[1];
             Assert.Equal((2, 2), ((int)header.X, (int)header.Y));
             Assert.Equal(new[] { 0.8, 1.6 }, starts.Select(t => System.Math.Round(t, 2)));
+        }
+
+        [Fact]
+        public void DopTraceDispReviewKeepsTheLiveTraceWhileTheFileIsSaved()
+        {
+            // A 1 s sweep: live, the 2.4 s wrapped; a review pass would trace the first second.
+            var host = ReviewedBeats(1.0);
+            var live = (DVector3D[])host.Get(RecordParams.DopTraceEvenLine0);
+            host.Unit.SetLinkParam(ProcessorCmdEnum.FileStart, null);
+
+            object saving = null;
+            host.Unit.CalcParameter(host.Mode, RecordParams.DopTraceEvenLine0, 0, ref saving);
+
+            Assert.Equal(live, (DVector3D[])saving);
         }
 
         private sealed class AutoVti : Alsaren.UtilityService.IAutoVtiAiService

@@ -51,8 +51,10 @@ namespace DisplayLib.Tests
             Assert.Equal(frames, outputs);
         }
 
-        [Fact]
-        public void FlowCorrFilterVmiFiltersThePowerBitsOfThirtyTwoBitSamples()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FlowCorrFilterVmiFiltersThePowerBitsOfThirtyTwoBitSamples(bool review)
         {
             var imagePP = new ImagePP();
             imagePP.SetValue("ImageMapLib", "TfaFlowAlgorithmName", "Radiology");
@@ -64,6 +66,9 @@ namespace DisplayLib.Tests
                          (RecordParams.VMIScalingFactor, 0.5), (RecordParams.VMIGloTh, -1.0), (RecordParams.VMILocTh, -1.0),
                          (RecordParams.VMIFilterWidth, 1), (RecordParams.VMIFilterSum, 1) })
                 host.Unit.SetParam(host.Mode, name, value);
+            // In review (run mode Process) each update rebuilds the VMI history from the raw cine.
+            if (review)
+                host.Unit.SetRunMode(RunModeEnum.Process);
             // Two samples a vector, the power in bits 12..19 (0x20, then 0x60 and 0x41), other bits kept.
             var powers = new[] { new uint[] { 0x20, 0x20, 0x20, 0x20 }, new uint[] { 0x20, 0x20, 0x20, 0x20 }, new uint[] { 0x60, 0x41, 0x60, 0x41 } };
             byte[] output = null;

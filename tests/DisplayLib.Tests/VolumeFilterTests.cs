@@ -36,6 +36,25 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void Free3DVolumeFilterNotFlushStacksTheLiveFramesAndHandsThemToAcquisition()
+        {
+            // Fed live: with Free3DVolumeNotFlush the unit starts only when linked for frame processing.
+            var host = new ActivitorHost(Made.Unit<Free3DVolumeFilterImpl>(ProcessUnitNames.Free3DVolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
+            host.Unit.SetLinkOptions(new System.Collections.Generic.List<ProcessUnitOptions> { ProcessUnitOptions.Adapt_VOL_FRAMES, ProcessUnitOptions.Free3DVolumeNotFlush });
+            Assert.True(host.Unit.Initialize());
+            host.Unit.SetRunMode(RunModeEnum.Realtime);
+            host.Mode.SetParameter(RecordParams.FRAME_RATE, 2.0);
+            host.Unit.SetParam(host.Mode, RecordParams.FREE3D_PROBEMOVETYPE, "Free3D.Sector");
+            host.Unit.SetParam(host.Mode, RecordParams.FREE3D_3DTIMEINSECONDS, 1.0);
+            host.Process(host.MakeFrame(0, new IVector3D(2, 2), 1, new byte[] { 1, 2, 3, 4 }));
+            host.Process(host.MakeFrame(1, new IVector3D(2, 2), 1, new byte[] { 5, 6, 7, 8 }));
+
+            host.Unit.SetRunMode(RunModeEnum.Acquisition);
+
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, host.Mode.RawInput.GetFrame(TimeStamp.LastTime).ToArray().Take(8).ToArray());
+        }
+
+        [Fact]
         public void VolumeFilterBuildsAFourDVolumeFromTheSweepLocations()
         {
             var host = new ActivitorHost(Made.Unit<VolumeFilterImpl>(ProcessUnitNames.VolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
