@@ -140,7 +140,7 @@ internal static partial class Profiles
             string Query(RecordParams name) => second.GetParam(mode, name, out var value) + " " + (value is System.Collections.IEnumerable items
                 ? string.Join(" ", items.Cast<object>()) : value);
             var bitmap = BitmapInfo.Of(second);
-            var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight).Select(p => (int)bitmap.BackBuffer[p * 4]).ToList();
+            var pixels = Pixels(bitmap).Select(p => (int)p.B).ToList();
             Console.Error.WriteLine("reopened: smart face {0}; camera {1}; volume {2}; rendered {3} x {4}, mean gray {5:F2}",
                 Query(RecordParams.VmVmmSmartFace), Query(RecordParams.SP_3DVINNO_CAMERA_STATUS),
                 Query(RecordParams.SP_3DVINNO_UPDATE_VOLUME_DATA_STATUS), bitmap.PixelWidth, bitmap.PixelHeight, pixels.DefaultIfEmpty().Average());

@@ -123,11 +123,7 @@ internal static partial class Profiles
             if (mode.TryGetParameter(name, out object value))
                 _urmMode.SetParameter(name, value);
         }
-        _urmFilter = ProcessModuleFactory.Instance.CreateModule(ProcessUnitNames.URMFilter.Name, record);
-        _urmFilter.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
-        _urmFilter.SetLinkParam(ProcessorCmdEnum.InputItem, _urmMode);
-        _urmFilter.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
-        _urmFilter.Initialize();
+        _urmFilter = HostFilter(ProcessUnitNames.URMFilter.Name, record, _urmMode);
         var ramp = Enumerable.Range(0, 256).ToList();
         foreach (var map in new[] { ((DataModelBase)_urmMode).GetParameter(URMParams.ColorMapName, ""), "SRColorMap:ColorMap4" })
         {
@@ -160,17 +156,19 @@ internal static partial class Profiles
         var names = value as string[] ?? (value is string one ? new[] { one } : Array.Empty<string>());
         if (names.Length == 0)
             return;
-        var chain = new List<IProcessUnit>();
-        foreach (var name in names)
-        {
-            var sub = ProcessModuleFactory.Instance.CreateModule(name, mode.Record);
-            sub.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, mode.Record);
-            sub.SetLinkParam(ProcessorCmdEnum.InputItem, mode);
-            sub.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
-            sub.Initialize();
-            chain.Add(sub);
-        }
+        var chain = names.Select(name => HostFilter(name, mode.Record, mode)).ToList();
         ((ISubProcessUnit)unit).SetSubProcessUnits(new Dictionary<ModeType, IList<IProcessUnit>> { [mode.Kind()] = chain });
+    }
+
+    /// <summary>A filter of the host's chain on the mode: made, linked at process level 1 and initialized.</summary>
+    private static IProcessUnit HostFilter(string name, Record record, ModeRecord mode)
+    {
+        var filter = ProcessModuleFactory.Instance.CreateModule(name, record);
+        filter.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
+        filter.SetLinkParam(ProcessorCmdEnum.InputItem, mode);
+        filter.SetLinkParam(ProcessorCmdEnum.ProcessLevel, (byte)1);
+        filter.Initialize();
+        return filter;
     }
 
     private sealed class HostProcessManager : IDMProcessManager
@@ -284,10 +282,7 @@ internal static partial class Profiles
         PmviReopen(unit, mode);
         if (_secondaryScreen != null && _secondaryScreen.Bitmaps.TryGetValue(unit, out var bitmap))
         {
-            var pixels = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
-                .Select(p => (B: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4],
-                    G: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 1],
-                    R: bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 2])).ToList();
+            var pixels = Pixels(bitmap);
             Console.Error.WriteLine("secondary screen: {0} x {1}, {2} red pixels, mean gray {3:F2}", bitmap.PixelWidth, bitmap.PixelHeight,
                 pixels.Count(p => p.R != p.G), pixels.Average(p => (p.B + p.G + p.R) / 3));
         }
@@ -312,8 +307,15 @@ internal static partial class Profiles
         string Samples(RecordParams name) => mode.GetParameter<RecordNativeArray>(name) is { } a ? string.Join(" ", Enumerable.Range(0, a.Length).Select(i => a[i])) : "none";
         var bitmap = BitmapInfo.Of(second);
         Console.Error.WriteLine("PMVI saved: first frame {0}; accumulated {1}; reopened display drew {2}", Samples(RecordParams.PMVI_FIRST_FRAME),
-            Samples(RecordParams.PMVI_ACC_FRAME), string.Join(" ", Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
-                .Select(p => bitmap.BackBuffer[p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4 + 1])));
+            Samples(RecordParams.PMVI_ACC_FRAME), string.Join(" ", Pixels(bitmap).Select(p => p.G)));
+    }
+
+    /// <summary>The blue, green and red of each pixel of the bitmap, row by row.</summary>
+    private static List<(byte B, byte G, byte R)> Pixels(BitmapInfo bitmap)
+    {
+        int Offset(int p) => p / bitmap.PixelWidth * bitmap.Stride + p % bitmap.PixelWidth * 4;
+        return Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
+            .Select(p => (bitmap.BackBuffer[Offset(p)], bitmap.BackBuffer[Offset(p) + 1], bitmap.BackBuffer[Offset(p) + 2])).ToList();
     }
 
     /// <summary>The URM image's range and the measure over the whole screen, written to standard error.</summary>

@@ -76,14 +76,7 @@ internal static class Program
         unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
         var renderManager = new RenderManager();
         if (unit is Visualizer)
-        {
-            var cache = new RenderCache();
-            mode.RenderRecord.RenderCaches.Add(cache);
-            unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
-            unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, cache);
-            unit.SetLinkParam(ProcessorCmdEnum.RenderManager, renderManager);
-            unit.SetViewPort(new IntRect(0, 0, images[0].Width, images[0].Height));
-        }
+            LinkDisplay(unit, mode, renderManager, new IntRect(0, 0, images[0].Width, images[0].Height));
         else
         {
             unit.SetLinkParam(ProcessorCmdEnum.InputItem, mode);
@@ -184,6 +177,17 @@ internal static class Program
         return 0;
     }
 
+    /// <summary>A display's links after its record: its mode record, a new render cache, the render manager and the view port.</summary>
+    private static void LinkDisplay(IProcessUnit unit, ModeRecord mode, RenderManager renderManager, IntRect viewPort)
+    {
+        var cache = new RenderCache();
+        mode.RenderRecord.RenderCaches.Add(cache);
+        unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
+        unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, cache);
+        unit.SetLinkParam(ProcessorCmdEnum.RenderManager, renderManager);
+        unit.SetViewPort(viewPort);
+    }
+
     /// <summary>
     /// A second display made by the factory on a record (the stored one, say), linked as the first:
     /// its mode record, a render cache, the render manager and the view port.
@@ -191,13 +195,8 @@ internal static class Program
     internal static IProcessUnit OpenDisplay(string name, Record record, ModeRecord mode, RenderManager renderManager, IntRect viewPort)
     {
         var unit = ProcessModuleFactory.Instance.CreateModule(name, record);
-        var cache = new RenderCache();
-        mode.RenderRecord.RenderCaches.Add(cache);
         unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, record);
-        unit.SetLinkParam(ProcessorCmdEnum.ConnInputItem, mode);
-        unit.SetLinkParam(ProcessorCmdEnum.ConnOutputItem, cache);
-        unit.SetLinkParam(ProcessorCmdEnum.RenderManager, renderManager);
-        unit.SetViewPort(viewPort);
+        LinkDisplay(unit, mode, renderManager, viewPort);
         Profiles.Of(name).Link?.Invoke(unit, mode);
         return unit;
     }
