@@ -260,7 +260,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
                             continue;
                         }
                         var framePtr = frame.FramePtr();
-                        var samples = frame.GridSize.Samples;
+                        var samples = _isDataFmt_0 ? frame.GridSize.Samples : frame.GridSize.Beams;
                         _algorithm.PlayAudio(framePtr, samples, false);
                     }
                 }
@@ -307,11 +307,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
                     }
 
                 // For any other parameter the algorithm depends on, an update is scheduled but
-                // NoMatch is still returned. Any other name clears a flag that is already pending.
+                // NoMatch is still returned. Any other name leaves a pending flag as it is.
                 default:
                     {
                         var paramsEnum = _algorithm.GetParamsEnum(!_isDataFmt_0, _isCWDmode);
-                        _updateParameters = paramsEnum.Contains(name);
+                        _updateParameters |= paramsEnum.Contains(name);
                         result = ParamResult.NoMatch;
                         break;
                     }
