@@ -678,8 +678,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             }
             // vmean is the intensity-weighted centroid index of [minVelPos, maxVelPos]. For
             // example, values 10, 30 and 20 at indices 2, 3 and 4 give 170 / 60 + 0.5, truncated
-            // to 3. A zero total gives NaN or infinity before the cast.
-            vmean = (int)(vmeanSum2 / sumSpecter + 0.5);
+            // to 3. A zero total keeps minVelPos as the centroid index.
+            vmean = (sumSpecter == 0) ? minVelPos : (int)(vmeanSum2 / sumSpecter + 0.5);
             // Converts the profile index back to a row offset from the baseline, then rounds the
             // row by vSpan and keeps its sign, the same way as the original tracer.
             a = baseline - (int)(maxVelPos * vSpan + 0.5);
@@ -778,7 +778,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
                 sumSpecter += srcArray[k];
                 vmeanSum2 += (k * srcArray[k]);
             }
-            vmean = (int)(vmeanSum2 / sumSpecter + 0.5);
+            vmean = (sumSpecter == 0) ? minVelPos : (int)(vmeanSum2 / sumSpecter + 0.5);
             a = baseline + (int)(maxVelPos * VSpan + 0.5);
             if (a != 0)
                 a = (int)(Math.Floor(Math.Abs((double)a) / VSpan + 0.5) * a / Math.Abs((double)a));
@@ -1056,7 +1056,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
                 sumSpecter = sumSpecter + srcArray[k];               
                 vmeanSum1 += (k * srcArray[k]);
             }
-            vmeanSum2 = (int)(vmeanSum1 / sumSpecter + 0.5);
+            vmeanSum2 = (sumSpecter == 0) ? minVelPos : (int)(vmeanSum1 / sumSpecter + 0.5);
             a = baseline - (int)(maxVelPos * vSpan + 0.5);
             if (a != 0)
                 a = (int)(Math.Floor(Math.Abs((double)a) / vSpan + 0.5) * a / Math.Abs((double)a));
@@ -1318,7 +1318,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
                 sumSpecter = sumSpecter + srcArray[k];
                 vmeanSum1 += (k * srcArray[k]);
             }
-            vmeanSum2 = (int)(vmeanSum1 / sumSpecter + 0.5);
+            vmeanSum2 = (sumSpecter == 0) ? minVelPos : (int)(vmeanSum1 / sumSpecter + 0.5);
             a = baseline + (int)(maxVelPos * VSpan + 0.5);
             if (a != 0)
                 a = (int)(Math.Floor(Math.Abs((double)a) / VSpan + 0.5) * a / Math.Abs((double)a));
