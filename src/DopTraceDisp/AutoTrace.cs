@@ -219,8 +219,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
 
         /// <summary>
         /// PWV replay smooths the whole polyline with a 27-point mean for peak finding, then finds
-        /// the foot on the unsmoothed trace. _numDataPoints is the segment length, so GetPeak scans
-        /// only indices 0..length-1 of the full-width trace rather than the segment itself.
+        /// the foot on the unsmoothed trace. _numDataPoints is the segment end and smoothed samples
+        /// before the segment start are zeroed, so GetPeak scans only the segment.
         /// </summary>
         public bool AutoTraceReplayPWV(ProcData pData, DopTraceDispImpl visualizer, IVector3D[] polyLine)
         {
@@ -249,7 +249,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
                 double endTime = visualizer.PixelToTime(end);
                 if ((endTime - startTime) < 0.4)
                     continue;
-                _numDataPoints = end - start;
+                _numDataPoints = end;
                 Array.Resize<int>(ref _peakIndexes, 0);
                 _validPeaks.Clear();
                 if ((end - start) < WinSize)
@@ -267,6 +267,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
                 }
                 List<int> rawDataSmoothed = new List<int>();
                 MeanSmoothRawData(rawData, rawDataSmoothed, 27);
+                for (int k = 0; k < start; k++)
+                    rawDataSmoothed[k] = 0;
                 
 
                 if (GetPeak(visualizer, rawDataSmoothed) == false)
@@ -277,14 +279,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
                 
 
                 GetPWVFoot(visualizer, rawData);
-                // Start times are moved by the time offset of StartPos. The shift is applied to
-                // every collected time each time through the loop, so earlier segments get shifted
-                // again.
-                ShiftStartSystoleForPWV(visualizer.PixelToTime(pData.StartPos) - visualizer.PixelToTime(0));
 
                 rawData.Clear();
                 _allValidPeaks.AddRange(_validPeaks);
             }
+            // Start times are moved by the time offset of StartPos. The shift is applied once to
+            // every collected time after all segments are processed.
+            ShiftStartSystoleForPWV(visualizer.PixelToTime(pData.StartPos) - visualizer.PixelToTime(0));
             return true;
         }
 
