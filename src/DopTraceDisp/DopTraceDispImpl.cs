@@ -566,9 +566,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
                 return false;
             }
             // The left edge is saved and moved to the recording start for the calculation, then
-            // restored at the end of a successful run; early returns leave it moved.
+            // restored on every exit from the calculation.
             double temp = TimeMotionPixelCalculater.NewTimeAtLeftEdge;
             TimeMotionPixelCalculater.InitTimeAtLeftEdge(replayDataStart);
+            try
+            {
 
             //Calculate the new interval to be drawn
             double firsttime;
@@ -686,8 +688,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             _traceList.ProcessReplayFramesPWV(traces);
 
             traces.ReplayProcessingPWV(_traceList);
-            TimeMotionPixelCalculater.InitTimeAtLeftEdge(temp);
             return true;
+            }
+            finally
+            {
+                TimeMotionPixelCalculater.InitTimeAtLeftEdge(temp);
+            }
         }
 
         unsafe int GetDopplerData(int vector, int point) => ((byte*)_procData.DopplerData[vector].ToPointer())[point];
