@@ -251,6 +251,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
                 m_NoiseLow *= 1.2;
                 m_NoiseHigh *= 0.8;
             }
+            m_noiseThreshldGain = value;
         }
     }
 }
