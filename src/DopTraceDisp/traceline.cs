@@ -256,6 +256,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
 
             // The caller must supply at least 2 * filterOrder + 1 points from start; there is no
             // bounds clamp here.
+            int[] raw = new int[_polyLine.Length];
+            for (int i = 0; i < raw.Length; i++)
+                raw[i] = _polyLine[i].Y;
             int sum = 0;
             for (int i = start; i < (start + totalOrder); i++)
                 sum += _polyLine[i].Y;
@@ -265,7 +268,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             // and the first halfOrder, keep their values.
             for (int i = start + halfOrder + 1; i < end - halfOrder; i++)
             {
-                sum = sum - _polyLine[i - halfOrder - 1].Y + _polyLine[i + halfOrder].Y;
+                sum = sum - raw[i - halfOrder - 1] + _polyLine[i + halfOrder].Y;
                 _polyLine[i].Y = sum / totalOrder;
             }
 

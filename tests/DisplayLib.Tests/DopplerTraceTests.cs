@@ -94,12 +94,12 @@ namespace DisplayLib.Tests
         public void TheMovingAverageSmoothsAStepOfTheTrace()
         {
             // The peak steps from 4 bins (row 28 from the top, 0.07) to 24 bins (row 8, 0.47) at
-            // pixel 26. At a 4 s sweep the average runs over 3 rows, the sum giving up rows already
-            // averaged: pixel 25 (28+28+8)/3 = 21, then 44/3 = 14, 31/3 = 10, 25/3 = 8, 23/3 = 7, 7, 8.
+            // pixel 26. At a 4 s sweep the average runs over 3 rows of the unsmoothed trace:
+            // pixel 25 (28+28+8)/3 = 21, then 44/3 = 14, then 8.
             var host = LiveTrace(i => i < 25 ? 4 : 24, 50);
 
             var line = (DVector3D[])host.Get(RecordParams.DopTraceEvenLine0);
-            Assert.Equal(new[] { 7, 21, 35, 43, 47, 49, 49, 47 }, line.Skip(2 + 24).Take(8).Select(p => (int)System.Math.Round(p.Y)));
+            Assert.Equal(new[] { 7, 21, 35, 47, 47, 47, 47, 47 }, line.Skip(2 + 24).Take(8).Select(p => (int)System.Math.Round(p.Y)));
         }
 
         [Fact]
