@@ -319,10 +319,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.ElastoActivitor
                 SetupEILibRad(time, inputVectorIncrement2, beams);
             }
 
-            // A pair is only usable when both frames share grid and line stride and the previous
-            // one is strictly earlier; otherwise no strain is produced and strength is NaN.
+            // A pair is only usable when both frames share grid and line stride, the previous
+            // one is strictly earlier and the library is initialized; otherwise no strain is
+            // produced and strength is NaN.
             if (prevInputFrame == null || prevInputFrame.GridSize != inputFrame.GridSize || inputVectorIncrement != inputVectorIncrement2
-                || prevInputFrame.FrameTime >= inputFrame.FrameTime)
+                || prevInputFrame.FrameTime >= inputFrame.FrameTime || !_elastoAlgorithm.Initialized)
             {
                 strengthIndex = float.NaN;
                 return false;

@@ -81,10 +81,15 @@ namespace Alsaren.ProcessUnits.DisplayLib.ElastoActivitor
         [DllImport(LibName, EntryPoint = "ElastoAlgLib_Initialize")]
         private static extern bool ElastoAlgLib_Initialize(IntPtr pHandle, ref ElastoLibParams param);
 
+        /// <summary>
+        /// True once the native library has accepted the parameters last given; frames are
+        /// processed only then.
+        /// </summary>
+        public bool Initialized { get; private set; }
+
         public void Initialize(ref ElastoLibParams param)
         {
-            // The native result is ignored, so a failed initialization goes unreported.
-            ElastoAlgLib_Initialize(_handle, ref param);
+            Initialized = ElastoAlgLib_Initialize(_handle, ref param);
         }
 
 
