@@ -296,11 +296,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
                     }
                 }
 
-                // The null check comes after SetVolumeLocation, so a null frame from
-                // SetupOutputFrame fails before the check is reached.
+                // The null check comes before SetVolumeLocation, so a null frame from
+                // SetupOutputFrame returns early.
                 outputFrame = SetupOutputFrame(_inputFrame.FrameTime, _inputFrame.GridSize, _outputSampleType);
-                outputFrame.SetVolumeLocation(_inputFrame.GetVolumeLocation());
                 if (outputFrame == null) return null;
+                outputFrame.SetVolumeLocation(_inputFrame.GetVolumeLocation());
 
                 // Switching VMI on or off clears both caches, because the earlier output was made
                 // by the other path and must not be blended with new frames.
@@ -475,7 +475,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
                             _freqBwFrame.Resize(frameBytesCount);
                         }
 
-                        ConvertToFreqBw(inputPtr, frameSize, _inputFrame.VectorIncrement, outputVectorIncrement, _freqBwFrame.Start, _inputFrame.FrameTime);
+                        ConvertToFreqBw(inputPtr, frameSize, _inputFrame.VectorIncrement, frameSize.X * 2, _freqBwFrame.Start, _inputFrame.FrameTime);
 
                         inputPtr = _freqBwFrame.Start;
                         // The converted frame is packed at 2 bytes per beam, so its stride no
@@ -495,14 +495,14 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
                         temp2 = temp1;
                         temp1 = tempPtr;
 
-                        FilterFrame(temp2, inputVectorIncrement, inputPtr, inputVectorIncrement, temp1, outputVectorIncrement, frame.FrameTime);
+                        FilterFrame(temp2, outputVectorIncrement, inputPtr, inputVectorIncrement, temp1, outputVectorIncrement, frame.FrameTime);
                     }
 
                     inputFrames.Pop();
                 }
-                // This copy uses the input stride; the scratch buffers were written with the
-                // output stride. The two match only when no conversion took place.
-                Frame.CopyData(outputPtr, outputVectorIncrement, temp1, inputVectorIncrement, frameSize.Beams);
+                // This copy uses the output stride, the same stride the scratch buffers were
+                // written with.
+                Frame.CopyData(outputPtr, outputVectorIncrement, temp1, outputVectorIncrement, frameSize.Beams);
             }
             VerifyHeap(outputFrame, "VerifyHeap 5");
             return true;
@@ -550,7 +550,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
                 {
                     _freqBwFrame.Resize(frameBytesCount);
                 }
-                ConvertToFreqBw(inputPtr, frameSize, inputVectorIncrement, outputVectorIncrement, _freqBwFrame.Start, inputTime);
+                ConvertToFreqBw(inputPtr, frameSize, inputVectorIncrement, frameSize.X * 2, _freqBwFrame.Start, inputTime);
                 inputPtr = _freqBwFrame.Start;
                 inputVectorIncrement = frameSize.X * 2;
             }
@@ -897,9 +897,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 
 			var ret = DoPowFilter(_vmiCache.Output.Start, _vmiCache.Output, _powData, powOutOutVectorIncrement, powInputVectorIncrement, frameSize);
 		    
-		    // The wrapper shares the input frame's memory, so ReplacePowData writes the filtered
-		    // power straight into the input sample data before the normal time filter runs.
-		    var frame = Frame.CreateFrame(inputFrame.FramePtr(), inputFrame.GridSize, inputFrame.VectorIncrement, inputFrame.SampleSize, inputFrame.FrameTime);
+		    // The wrapper uses a copy of the input frame's memory, so ReplacePowData writes the
+		    // filtered power into the copy before the normal time filter runs.
+		    int rawCopySize = inputFrame.VectorIncrement * inputFrame.GridSize.Y;
+		    var rawCopy = new NativeArray(rawCopySize);
+		    NativeMemory.Copy(rawCopy.Start, inputFrame.FramePtr(), rawCopySize);
+		    var frame = Frame.CreateFrame(rawCopy.Start, inputFrame.GridSize, inputFrame.VectorIncrement, inputFrame.SampleSize, inputFrame.FrameTime);
             ReplacePowData(frame, _vmiCache.Output.Start, ret);
             ProcessBasedOnPrevOutput(frame, outputFrame);
 			// The time stamp is stored only after a frame is fully processed, so the next call can
@@ -908,6 +911,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 			_vmiCache.GridSize = frameSize;
 
 			frame.Dispose();
+			rawCopy.Dispose();
 		}
 
 	    private void ProcessVMI(Frame outputFrame)
@@ -1062,9 +1066,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.FlowCorrFilter
 	            double w = Math.Min(Math.Max(Math.Pow(Math.E, -1.0 * coef1 * beta), Math.Pow(beta + coef3, coef2)), 1);
 	            double deltaBeta = factor * (dataCur - dataPre) * _bataCoefficient;
 	            // A weight near 1 takes the current pixel minus a rise-based correction; a weight
-	            // near 0 keeps the previous output. A negative blend wraps when cast to ushort,
-	            // and the mask on the next line keeps only the low byte.
-	            ushort pixel = (ushort) Math.Round(_vmiCoefficient * ((1 - w) * prev + w * (curv - deltaBeta)));
+	            // near 0 keeps the previous output. The blend is clamped to 0..255 before the
+	            // cast to ushort.
+	            ushort pixel = (ushort) Math.Max(0, Math.Min(255, Math.Round(_vmiCoefficient * ((1 - w) * prev + w * (curv - deltaBeta)))));
 
 	            // Output power is kept to one byte so ReplacePowData can put it back into the
 	            // 8-bit field of the raw sample.
