@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Alsaren.DataManager.Process;
@@ -326,18 +327,18 @@ namespace Alsaren.ProcessUnits.DisplayLib
             else if (dataType == FLOAT_VECTOR_DATA_TYPE)
             {
                 List<float> values = new List<float>();
-                // For float and double lists, the decimal separator in def must match the current
-                // culture, because Convert is called without a format provider.
-                List<float> defs = def.Split(new string[] { "," }, StringSplitOptions.None).Select(q => Convert.ToSingle(q)).ToList();
+                // For float and double lists, def is parsed and the result is written with the
+                // invariant culture, so the decimal separator is always a period.
+                List<float> defs = def.Split(new string[] { "," }, StringSplitOptions.None).Select(q => Convert.ToSingle(q, CultureInfo.InvariantCulture)).ToList();
                 _imagePtr.GetParameter(section, tag, values, defs);
-                value = String.Join(",", values);
+                value = String.Join(",", values.Select(v => v.ToString(CultureInfo.InvariantCulture)));
             }
             else if (dataType == DOUBLE_VECTOR_DATA_TYPE)
             {
                 List<double> values = new List<double>();
-                List<double> defs = def.Split(new string[] { "," }, StringSplitOptions.None).Select(q => Convert.ToDouble(q)).ToList();
+                List<double> defs = def.Split(new string[] { "," }, StringSplitOptions.None).Select(q => Convert.ToDouble(q, CultureInfo.InvariantCulture)).ToList();
                 _imagePtr.GetParameter<double>(section, tag, values, defs);
-                value = String.Join(",", values);
+                value = String.Join(",", values.Select(v => v.ToString(CultureInfo.InvariantCulture)));
             }
 
             return value;
