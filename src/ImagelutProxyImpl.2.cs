@@ -445,10 +445,9 @@ namespace Alsaren.ProcessUnits.DisplayLib
                             if (EnabledParamFor(dataType, CDE_DataType.Fundamental))
                             {
                                 DoUpdateTissue(0, true, true);
-                                // Unlike the Doppler and Harmonic cases, the fundamental compress
-                                // value is fixed at 1.0 and the incoming value is only passed on
-                                // to the data manager.
-                                _tissueCompress[0] = 1.0;
+                                // As in the Doppler and Harmonic cases, the incoming value is
+                                // applied locally and passed on to the data manager.
+                                _tissueCompress[0] = ConvertDouble(param);
                                 _useRsvTissue[0] = false;
                                 ParamToDataManager(RecordParams.T_TOPBRIGHTNESS_LEVEL, param, true);
                                 _anyChanges.Set(CDE_DataType.Fundamental);
