@@ -318,7 +318,7 @@ namespace Alsaren.ProcessUnits.DisplayLib {
 					// missing table does not keep retriggering the save.
 					_anyChanges.Clear(CDE_DataType.FLOWENC);
 					// RSV
-					if (IsRsvFlow(CDE_DataType.FLOWENC))
+					if (!IsRsvFlow(CDE_DataType.FLOWENC))
 					{
 						rsvFlagMask.Clear(CDE_DataType.FLOWENC);
 					}
