@@ -500,13 +500,8 @@ namespace Alsaren.ProcessUnits.DisplayLib
                     }
                 }
 
-                _useRsvTfaFlow = false;
                 _doUpdateTfaFlow = true;
                 DoUpdateFlowColor(true);
-
-                UseEpFlow(false, CDE_DataType.Ens1);
-                UseEpFlow(false, CDE_DataType.Ens2);
-                UseEpFlow(false, CDE_DataType.Ens3);
             }
         }
 
