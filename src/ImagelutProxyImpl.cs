@@ -610,7 +610,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
                 {
                     _tfaFlowAlgorithmName = res.TfaFlowAlgorithmName;
                     if (!_tfaFlowAlgorithms.isValid(_tfaFlowAlgorithmName))
-                        _tfaFlowAlgorithmName = "BpersistAlgorithm0";
+                        _tfaFlowAlgorithmName = ImageLutDefines.cstrRadiology;
                 }
 
                 // Every data type is flagged as changed so that the following reads and writes
