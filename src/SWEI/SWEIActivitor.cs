@@ -418,6 +418,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SWEI
                 if (!matchOutputSize)
                 {
                     Logger.WriteLineError("jdoe frame:sweiTransGridSizeBeams mismatch");
+                    inputFrame.Dispose();
                     return null;
                 }
             }
