@@ -200,7 +200,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                         _data._drValueB = Convert.ToSingle(obj);
 
                         suc = modeRecord.TryGetParameter(RecordParams.Ext_UsedDRZipFactor_posted, out obj);
-                        _data._drZipFactorB = Convert.ToSingle(obj);
+                        if (suc)
+                            _data._drZipFactorB = Convert.ToSingle(obj);
                     }
                 }
             }
@@ -317,8 +318,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                     for (int i = 0; i < spliceIndexArray.Length; i++)
                     {
                         if (spliceIndexArray[i] != splice_link[i])
+                        {
                             newTGC = true;
-                        _data._isPostTGC = true;
+                            _data._isPostTGC = true;
+                        }
                     }
                 }
             }
@@ -344,8 +347,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                     for (int i = 0; i < newfocus.Length; i++)
                     {
                         if (newfocus[i] != focus_link[i])
+                        {
                             newTGC = true;
-                        _data._isPostTGC = true;
+                            _data._isPostTGC = true;
+                        }
                     }
                 }
             }
