@@ -527,7 +527,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                     byte* outData = (byte*)outVectorPtr.ToPointer();
                     ushort* inData = (ushort*)inVectorPtr.ToPointer();
 
-                    for (int j = 0; j < outVectorIncrement; ++j)
+                    for (int j = 0; j < lineWidth; ++j)
                     {
                         // Colour flow keeps the high byte of each 16-bit sample; the other modes
                         // keep the low byte.
@@ -545,7 +545,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                     byte* outData = (byte*)outVectorPtr.ToPointer();
                     ushort* inData = (ushort*)inVectorPtr.ToPointer();
 
-                    for (int j = 0; j < outVectorIncrement; ++j)
+                    for (int j = 0; j < lineWidth; ++j)
                     {
                         outData[j] = (byte)((inData[j] & 0x00ff));
                     }
