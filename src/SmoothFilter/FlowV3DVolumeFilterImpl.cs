@@ -163,6 +163,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                
 
                 ReleaseLocalOutputFrame();
+                Array.Clear(_framesInsertedIntoVolume, (int)0, _framesInsertedIntoVolume.Length);
                 _localOutputFrame = _outputProcessCache.CreateFrame(TimeStamp.Zero, _outputGridSize, this._outputSampleType);
                 if (_localOutputFrame == null)
                 {
@@ -271,6 +272,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                 _outputCopy = null;
             }
             _volumeLocation = 0; // volume is at the start.
+            _firstFrame = true;
             return true;
         }
 
