@@ -355,6 +355,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
             {
                _renderRecord.SetParameter(ParamCategoryEnum.Generic_Display_Runtime, RecordParams.ComputedVol3Direction, volumeDirection, inputFrame.FrameTime);
                ReleaseLocalOutputFrame();
+               System.Array.Clear(_framesInsertedIntoVolume, 0, _framesInsertedIntoVolume.Length);
                _localOutputFrame = _outputProcessCache.CreateFrame(inputFrame.FrameTime, _outputGridSize, _outputSampleType);
                if (_localOutputFrame == null)
                {
@@ -370,6 +371,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                Logger.WriteLineError("Alex Check:  add missed first image (volumeLocation == 1) for 3D mode");
                _renderRecord.SetParameter(ParamCategoryEnum.Generic_Display_Runtime, RecordParams.ComputedVol3Direction, volumeDirection, inputFrame.FrameTime);
                ReleaseLocalOutputFrame();
+               System.Array.Clear(_framesInsertedIntoVolume, 0, _framesInsertedIntoVolume.Length);
                _localOutputFrame = _outputProcessCache.CreateFrame(inputFrame.FrameTime, _outputGridSize, _outputSampleType);
                if (_localOutputFrame == null)
                {
