@@ -958,10 +958,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.AutoNT
                         metaWriter.Write(leftRight);
                     }
 
+                    var imageBytes = new byte[imageSize.Width * imageSize.Height];
+                    Buffer.BlockCopy(convertedImage, 0, imageBytes, 0, imageBytes.Length);
                     var imageData = new byte[2][]
                     {
                     metaStream.ToArray(),
-                    convertedImage
+                    imageBytes
                     };
                     returnValue = imageData;
                 }
