@@ -179,22 +179,22 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         }
 
         /// <summary>
-        /// The native success flag is dropped here too. Outputs are written only through the
-        /// caller's pointers, which must stay valid for the call.
+        /// Returns the native success flag. Outputs are written only through the caller's
+        /// pointers, which must stay valid for the call.
         /// </summary>
-        public unsafe void CardiacMotionParamsCalculation(SegmentInfo* srcdst, SegmentInfo[] endTruthSegs, ref CalcParams param,
+        public unsafe bool CardiacMotionParamsCalculation(SegmentInfo* srcdst, SegmentInfo[] endTruthSegs, ref CalcParams param,
                                                       float* weights0, SimpsonVolumeInfo* volumeInfos, float* output_strain_glb, float* output_strain_fw) {
-            CMQ_MotionParamsCalculation(_CMQHandle, srcdst, endTruthSegs, ref param, weights0, volumeInfos, output_strain_glb, output_strain_fw);
+            return CMQ_MotionParamsCalculation(_CMQHandle, srcdst, endTruthSegs, ref param, weights0, volumeInfos, output_strain_glb, output_strain_fw);
         }
 
         /// <summary>
         /// edFrms must point to at least edCount ints. The count is not checked here.
         /// </summary>
-        public unsafe void CalcStrainLARV(SegmentInfo* srcdst, SegmentInfo[] endTruthSegs, ref CalcParams param,
+        public unsafe bool CalcStrainLARV(SegmentInfo* srcdst, SegmentInfo[] endTruthSegs, ref CalcParams param,
                                           int maxKey, int* edFrms, int edCount,
                                           float* weights0, float* output_strain_glb, float* output_strain_fw) {
 
-            CMQ_CalcStrainLARV(_CMQHandle, srcdst, endTruthSegs, ref param, maxKey, edFrms, edCount, weights0, output_strain_glb, output_strain_fw);
+            return CMQ_CalcStrainLARV(_CMQHandle, srcdst, endTruthSegs, ref param, maxKey, edFrms, edCount, weights0, output_strain_glb, output_strain_fw);
         }
 
 

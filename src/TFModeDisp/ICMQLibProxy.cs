@@ -145,7 +145,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         /// <param name="volumeInfos">volume info</param>
         /// <param name="output_strain_glb">output strain strengh</param>
         /// <param name="output_strain_fw">output strain fw</param>
-        unsafe void CardiacMotionParamsCalculation(
+        unsafe bool CardiacMotionParamsCalculation(
             SegmentInfo* srcdst,
             SegmentInfo[] endTruthSegs,
             ref CalcParams param,
@@ -166,7 +166,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         /// <param name="weights0">warping weights</param>
         /// <param name="output_strain_glb">output strain strengh</param>
         /// <param name="output_strain_fw">output strain fw</param>
-        unsafe void CalcStrainLARV(
+        unsafe bool CalcStrainLARV(
             SegmentInfo* srcdst,
             SegmentInfo[] endTruthSegs,
             ref CalcParams param,
