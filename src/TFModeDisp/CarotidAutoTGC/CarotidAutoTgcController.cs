@@ -140,11 +140,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.CarotidAutoTGC
                 // Room for four DPoint corners of the vessel rectangle, which the native call
                 // fills in.
                 IntPtr rectPointAddress = Marshal.AllocHGlobal(ptSize*4);
-                // The bool result is ignored, so the angle and corners are published even when the
-                // call returns false. An exception here would skip the three FreeHGlobal calls
+                // The angle and corners are published only when the call returns true. An
+                // exception here would skip the three FreeHGlobal calls
                 // below.
-                CarotidAutoTgcProxy.PIA_GetAngleOfVessel(_handler, bitmapInfo.BackBuffer.Start, bitmapInfo.PixelWidth, bitmapInfo.PixelHeight, detectInfoPtr, out angle, rectPointAddress);
-                ParseVesselTrackingResult(renderRecord, angle, rectPointAddress, bitmapInfo);
+                if (CarotidAutoTgcProxy.PIA_GetAngleOfVessel(_handler, bitmapInfo.BackBuffer.Start, bitmapInfo.PixelWidth, bitmapInfo.PixelHeight, detectInfoPtr, out angle, rectPointAddress))
+                    ParseVesselTrackingResult(renderRecord, angle, rectPointAddress, bitmapInfo);
                 Marshal.FreeHGlobal(detectInfoPtr);
                 Marshal.FreeHGlobal(pointsPtr);
                 Marshal.FreeHGlobal(rectPointAddress);
