@@ -222,7 +222,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
             _status = EFOVStatusEnum.Exit;
             _originalFramePpm = 0;
 
-            if (parameter.Record != null)
+            if (parameter.Record is LiveRecord)
             {
                 // Live records drop the panorama and its configuration mark when EFOV ends.
                 parameter.Record.SetParameter(ParamCategoryEnum.Common,
