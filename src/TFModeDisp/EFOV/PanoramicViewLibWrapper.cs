@@ -65,7 +65,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
         /// </summary>
         public byte[] ToByte()
         {
-            if ((Buffer.Start == IntPtr.Zero) || (Buffer.Length == 0))
+            if ((Buffer == null) || (Buffer.Start == IntPtr.Zero) || (Buffer.Length == 0))
                 return new byte[0];
 
             int length = Width * Height * Marshal.SizeOf(typeof(RGBQUAD));
