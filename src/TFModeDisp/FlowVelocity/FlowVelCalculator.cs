@@ -539,7 +539,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.FlowVelocity
         private static double CalculateE(double velScale, double e)
         {
             // Grey 255 maps to 3·velScale²; with velScale 10 and grey 51 this gives 3·(2)² = 12.
-            return 3d * e * (velScale / 255d) * (velScale / 255d);
+            return 3d * (e * velScale / 255d) * (e * velScale / 255d);
         }
 
         /// <summary>
@@ -548,7 +548,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.FlowVelocity
         private static double CalculateG(double velScale, double g)
         {
             // The same scale as E without the factor 3; grey 51 with velScale 10 gives 4.
-            return g * (velScale / 255d) * (velScale / 255d);
+            return (g * velScale / 255d) * (g * velScale / 255d);
         }
 
         public void Disable()
