@@ -128,9 +128,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                             {
                                 NativeMemory.MemZero(currPPTSArray.Start, imageLength);
 
-                                // Offsets the already shifted viewport again by the same amounts;
-                                // the result differs from the first shift unless the viewport
-                                // starts at the origin.
+                                // Shifts a fresh copy of the viewport to start at the origin,
+                                // the same as for the previous frame.
+                                viewPortTr = viewPort;
                                 viewPortTr.Offset(-viewPort.Left, -viewPort.Top);
                                 lock (_mutex)
                                 {
