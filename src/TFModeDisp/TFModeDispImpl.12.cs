@@ -62,9 +62,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             res = res && _record.ImagePP.GetParameter(colorMap, "SR_Map_G", g);
             res = res && _record.ImagePP.GetParameter(colorMap, "SR_Map_B", b);
             res = res && _record.ImagePP.GetParameter(colorMap, "SR_Map_Length", length);
-            // length[0] is read before res is checked, so a failed SR_Map_Length lookup that
-            // leaves the list empty throws here instead of returning an empty table.
-            var colorTable = new ColorTable(length[0] * 4);
+            // length[0] is read only when res is true, so a failed lookup that leaves the
+            // list empty returns an empty table.
+            var colorTable = new ColorTable(res ? length[0] * 4 : 0);
             if (res)
             {
                 IValueAccessor<uint> accessor = colorTable;
