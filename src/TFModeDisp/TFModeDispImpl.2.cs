@@ -477,7 +477,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             // range-checked values become Current.
             if (_convertParamter.NeedCheckZoomParams)
             {
-                CheckZoomParams();
+                if (CheckZoomParams() == ProcessMgr.RunResult.Fail)
+                {
+                    _convertParamter.LeftRight.DoTransaction();
+                    _convertParamter.UpDown.DoTransaction();
+                    return ProcessMgr.CopyParamResult.NoAccept;
+                }
                 ParamsChanged(true, true);
             }
 
