@@ -654,11 +654,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 ParamsChanged(false, true);
                 ret = ParamResult.ChangeColorMap | ParamResult.Async;
             }
-            else if (ret == ParamResult.OK || encRet == ParamResult.OK)
+            else if (encRet == ParamResult.OK)
             {
                 return ParamResult.OK;
             }
-            else if (ret == ParamResult.NotSupport)
+            else
             {
                 return encRet;
             }
