@@ -296,7 +296,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                                 segInfoS, ref _srSegCount, (float)_strainRoiInputAngle, 0);
                         }
                     }
-                    else
+                    else if (xy0 != null && xy0.Length > 0)
                     {
                         _srCmqLibProxy.AiRoiPostProcess(bmpSize, xy0[0], xy0[0].Length, segInfoS, segInfoCount, ref _srSegCount);
                     } 
@@ -415,7 +415,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                         var data = *srcDataPtr++;
                         *dstDataPointer++ = (byte)(data & 0xFF);
                         *dstDataPointer++ = (byte)((data >> 8) & 0xFF);
-                        *dstDataPointer++ = (byte)((data >> RzTiltMask) & 0xFF);
+                        *dstDataPointer++ = (byte)((data >> 16) & 0xFF);
                     }
                 }
             }
