@@ -360,7 +360,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
         /// <param name="dest">destination address</param>
         /// <param name="src">source address</param>
         /// <param name="count">count of member to copy</param>
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern void CopyMemory(IntPtr dest, IntPtr src, uint count);
     }
 
