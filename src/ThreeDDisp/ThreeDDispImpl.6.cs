@@ -603,8 +603,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                     PIA_Alsaren3D_SetRenderModule(UI_MODULE.eOmniView);
                     break;
                 case 9://follicle
-                    // Follicle only attaches its callback; _activeModule and the render module
-                    // stay as before.
+                    _activeModule = UI_MODULE.eFollicleView;
+                    UpdateCommonPresets(true);
+                    UpdateFollicleModulePresets();
+                    PIA_Alsaren3D_SetRenderModule(UI_MODULE.eFollicleView);
+                    // The follicle callback is attached after the module switch.
                     PIA_Alsaren3D_SetFollicleInfoCallback(_follicleInfoToScreenCallback);
                     break;
                 case 8://vocal
