@@ -99,7 +99,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
 
         /// <summary>
         /// Fills the two native angle tables the render engine reads through the pointers stored in
-        /// ScanGeoParam. Each table is disposed and reallocated on every call, so pointers from an
+        /// ScanGeoParam; the flow stream uses the CF tables. Each table of the selected stream is
+        /// disposed and reallocated on every call, so pointers from an
         /// earlier call are no longer usable afterwards. The image table holds one double per
         /// elevation plane and the shots table one double per scan line.
         /// </summary>
@@ -131,17 +132,21 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             // into sample units.
             double beamElementSizeMeters = (depthEnd - depthStart) / numBImages;
 
-            if (_imageAngleTable != null)
+            NativeArray imageAngleTable = type == flowI ? _imageAngleTableCF : _imageAngleTable;
+            if (imageAngleTable != null)
             {
-                _imageAngleTable.Dispose();
+                imageAngleTable.Dispose();
             }
-            _imageAngleTable = new NativeArray(numBelements * sizeof(double));   // in radians
+            imageAngleTable = new NativeArray(numBelements * sizeof(double));   // in radians
+            if (type == flowI) _imageAngleTableCF = imageAngleTable; else _imageAngleTable = imageAngleTable;
 
-            if (_shotsAngleTable != null)
+            NativeArray shotsAngleTable = type == flowI ? _shotsAngleTableCF : _shotsAngleTable;
+            if (shotsAngleTable != null)
             {
-                _shotsAngleTable.Dispose();
+                shotsAngleTable.Dispose();
             }
-            _shotsAngleTable = new NativeArray(numBShots * sizeof(double));      // in beam elements
+            shotsAngleTable = new NativeArray(numBShots * sizeof(double));      // in beam elements
+            if (type == flowI) _shotsAngleTableCF = shotsAngleTable; else _shotsAngleTable = shotsAngleTable;
 
             string scanMode = ModeRecords[tissueI].GetDirectValue<string>(RecordParams.ThreeDScanMode);
             if (scanMode == N.FREE3D || scanMode == N.CFIFree3D || scanMode == N.PDIFree3D)
@@ -155,7 +160,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                     unsafe
                     {
                         double[] angles = beamSpaceGeometry.VectorAngles;
-                        double* shotLine = (double*)_shotsAngleTable.Start.ToPointer();
+                        double* shotLine = (double*)shotsAngleTable.Start.ToPointer();
                         for (int bi = 0; bi < numBShots; bi++)
                             shotLine[bi] = angles[bi] / beamElementSizeMeters;
                     }
@@ -164,7 +169,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                 {
                     unsafe
                     {
-                        double*  shotLine = (double*)_shotsAngleTable.Start.ToPointer();
+                        double*  shotLine = (double*)shotsAngleTable.Start.ToPointer();
                         for (int bi = 0; bi < numBShots; bi++)
                             shotLine[bi] = beamSpaceGeometry.GetScanLineAngleXK(bi);
                     }
@@ -172,7 +177,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
 
                 unsafe
                 {
-                    double* imageLine = (double*)_imageAngleTable.Start.ToPointer();
+                    double* imageLine = (double*)imageAngleTable.Start.ToPointer();
                     // Only a sector probe movement keeps elevation values as angles. Every other
                     // movement type is converted into sample units like the linear shot table.
                     switch (_probeMoveType)
@@ -197,11 +202,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             {
                 unsafe
                 {
-                    double* line = (double*)_shotsAngleTable.Start.ToPointer();
+                    double* line = (double*)shotsAngleTable.Start.ToPointer();
                     for (int bi = 0; bi < numBShots; bi++)
                         line[bi] = beamSpaceGeometry.GetScanLineAngleXK(bi);
 
-                    line = (double*)_imageAngleTable.Start.ToPointer();
+                    line = (double*)imageAngleTable.Start.ToPointer();
                     // In STIC the output plane count can differ from the acquired grid Z. The
                     // acquired elevation span is therefore spread evenly over the STIC count. For
                     // example, if the first and last real planes are at -0.3 and 0.3 rad and there
@@ -290,8 +295,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             volumeData.dAbdominalConstant = (beamSpaceGeometry.OriginalAngle - (_ROCX - _origoZ)) / beamElementSizeMeters;
             // These hold raw pointers into the NativeArrays. The arrays must stay alive and
             // unreallocated while the engine uses this geometry.
-            volumeData.pdBImageAngleTable = _imageAngleTable.Start;
-            volumeData.pdShotsAngleTable = _shotsAngleTable.Start;
+            volumeData.pdBImageAngleTable = type == flowI ? _imageAngleTableCF.Start : _imageAngleTable.Start;
+            volumeData.pdShotsAngleTable = type == flowI ? _shotsAngleTableCF.Start : _shotsAngleTable.Start;
             volumeData.dVoxelSizeMeters = beamElementSizeMeters;
             // The volume shift is applied only in RT3D. Every other scan mode forces it to zero.
             if (_3DScanMode.Current == "RT3D")
