@@ -715,9 +715,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             int imgCnt     = modeRecord.GetParameter<int>((RecordParams)61104);
             int framesPerShot = modeRecord.GetParameter<int>((RecordParams)61105);
             double duration = modeRecord.GetParameter<double>((RecordParams)61107);
-            // In this method imageSize is X * Y with no sample size, and this value is used both
+            // In this method imageSize is X * Y times the sample size, and this value is used both
             // as the byte stride and as the copy length.
-            int imageSize = inputFrame.GridSize.X * inputFrame.GridSize.Y;
+            int imageSize = inputFrame.GridSize.X * inputFrame.GridSize.Y * inputFrame.SampleSize;
 
             uint[] rotateAngle = modeRecord.GetParameter<uint[]>((RecordParams)61150);
             uint[] gridOffsets = modeRecord.GetParameter<uint[]>((RecordParams)61151);
