@@ -203,20 +203,20 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
             // lines land on each pixel.
             double coef = _viewPort.Right - _viewPort.Left;
 
-            // This compares the grid spacing read above against the PRF thresholds; the PRF value
-            // itself is only used in timeSpeed.
-            if (gridSpacing < _lowPrf)
+            // This compares the PRF read above against the PRF thresholds; the PRF value is also
+            // used in timeSpeed.
+            if (prf < _lowPrf)
                 _dopplerSmoothing = (int)(256 * _lowPrfSmoothing);
-            else if (gridSpacing > _highPrf)
+            else if (prf > _highPrf)
                 _dopplerSmoothing = (int)(256 * _highPrfSmoothing);
             else
             {
                 // Between the two PRF bounds the smoothing blends linearly. With the defaults 1500
-                // and 7500 and a spacing of 4500, the ratio is 0.5 and the weight is 256 *
-                // (0.5*0.3 + 0.5*0.75) = 134. Spacing below LowPRF uses the low-PRF constant alone
-                // and spacing above HighPRF uses the high-PRF constant alone, so this division
+                // and 7500 and a PRF of 4500, the ratio is 0.5 and the weight is 256 *
+                // (0.5*0.3 + 0.5*0.75) = 134. A PRF below LowPRF uses the low-PRF constant alone
+                // and a PRF above HighPRF uses the high-PRF constant alone, so this division
                 // only runs when HighPRF is larger than LowPRF.
-                var ratio = (gridSpacing - _lowPrf) / (_highPrf - _lowPrf);
+                var ratio = (prf - _lowPrf) / (_highPrf - _lowPrf);
                 _dopplerSmoothing =
                     (int)(256 * (ratio * _highPrfSmoothing + (1 - ratio) * _lowPrfSmoothing));
             }
