@@ -619,7 +619,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 
                     var n = 0;
 
-                    while (frame != null && frame.FrameTime.Time <= tLarge.Time)
+                    while (frame != null && frame.FrameTime.Time <= tLarge.Time && (n + 1) * noBeams <= MaxFrames)
                     {
                         var diaArray = (float*) vArray.Start.ToPointer();
                         var f = (float*) frame.FramePtr().ToPointer();
