@@ -1627,8 +1627,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
         }
 
         /// <summary>
-        /// Returns false when there is no tissue input or frame, and drawing then skips the
-        /// segment. The sample count for flow is updated only while flow is visible.
+        /// Returns false when there is no tissue input or frame, or, while flow is visible, no
+        /// flow frame; drawing then skips the segment. The sample count for flow is updated
+        /// only while flow is visible.
         /// </summary>
         protected virtual bool UpdateSample(double dmTimeStamp)
         {
@@ -1649,8 +1650,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 
             if (InputProcessCaches[(int)InputEnum.FLOW] != null && Visible[1].Current)
             {
-                _samplesPerVectorInFlow = InputProcessCaches[(int)InputEnum.FLOW].GetFrame(
-                                              new TimeStamp(dmTimeStamp), false).GridSize.Samples;
+                Frame flowFrame = InputProcessCaches[(int)InputEnum.FLOW].GetFrame(new TimeStamp(dmTimeStamp), false);
+                if (flowFrame == null)
+                {
+                    Logger.WriteLineInfo("filter:" + GetName() + " flow input frame is null.");
+                    return false;
+                }
+                _samplesPerVectorInFlow = flowFrame.GridSize.Samples;
             }
 
             return true;
@@ -1683,7 +1689,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 
         protected void SetInputFlowSampleType(SampleTypeEnum sampleType)
         {
-            _inputFlowSampleType = SampleTypeEnum.VTI;
+            _inputFlowSampleType = sampleType;
         }
 
         #endregion
