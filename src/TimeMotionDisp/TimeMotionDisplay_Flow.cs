@@ -261,8 +261,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 			base.UpdateSampleRatioCache();
 
 			// Rebuilt from AmmSamplePoints, so this array must stay index-aligned with that list.
-			// MyMethodFlow indexes it with the flow point index, so it has to be at least as long
-			// as _AMMFlowPoints.
+			// MyMethodFlow indexes it with the flow point index and leaves points past its end
+			// unscaled.
 			_flowSampleRatioCache = new double[AmmSamplePoints.Length];
 
 			for (int i = 0; i < AmmSamplePoints.Length; i++)
@@ -304,6 +304,14 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 				}
 				else
 				{
+					// As in the tissue sampler, the ratio is applied before clamping, so the
+					// scaled x stays within the row.
+					double ratio = i < _flowSampleRatioCache.Length ? _flowSampleRatioCache[i] : double.MinValue;
+					if (!NumericTools.AlmostEquals(ratio, double.MinValue, 1.0E-6))
+					{
+						x = ratio * x;
+					}
+
 					if (y < 0)
 					{
 						y = 0;
@@ -317,18 +325,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 					{
 						x = 0;
 					}
-					else if (x >= vectorIncrement)
+					else if (x >= vectorIncrement / 2)
 					{
-						x = vectorIncrement - 1;
-					}
-
-					// In this method the ratio is applied after clamping, so a scaled x can pass
-					// vectorIncrement - 1. In the tissue sampler the ratio is applied before
-					// clamping.
-					double ratio = _flowSampleRatioCache[i];
-					if (!NumericTools.AlmostEquals(ratio, double.MinValue, 1.0E-6))
-					{
-						x = ratio * x;
+						x = vectorIncrement / 2 - 1;
 					}
 
 					// Math.floor 함수 use
@@ -765,7 +764,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 					{
 						// Scaling comes before clamping, so the scaled x always stays within the
 						// row.
-						double ratio = _sampleRatioCache[i];
+						double ratio = i < _sampleRatioCache.Length ? _sampleRatioCache[i] : double.MinValue;
 						if (!NumericTools.AlmostEquals(ratio, double.MinValue, 1.0E-6))
 						{
 							x = ratio * x;
