@@ -230,7 +230,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionPixelCalculator
             // Pixel shift for the change of left edge time, rounded away from zero for positive
             // values. Example: Current 10.0, New 9.0, 0.25 per pixel gives 4.0 + 0.9999, which
             // truncates to 4. A positive shift means the left edge moved back in time.
-            int dataShift = (int) ((_timeAtLeftEdge.Current - _timeAtLeftEdge.New)/timePerPixel + 0.9999);
+            int dataShift = (int) Math.Floor((_timeAtLeftEdge.Current - _timeAtLeftEdge.New)/timePerPixel + 0.9999);
             return dataShift;
         }
 

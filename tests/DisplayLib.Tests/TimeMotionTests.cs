@@ -247,10 +247,10 @@ namespace DisplayLib.Tests
             host.Unit.SetLinkParam(ProcessorCmdEnum.ConnScrollTimeMotion, new object[] { 1.0, true });
             host.Unit.Update(1.5);
 
-            // The left edge 1.0 s on, the live columns move 24 pixels left (live pixel x shows line
-            // x - 1): pixel x shows line 23 + x; the right edge is at 1.0 + 4 s.
+            // The left edge 1.0 s on, the live columns move 25 pixels left (live pixel x shows line
+            // x - 1): pixel x shows line 24 + x; the right edge is at 1.0 + 4 s.
             for (var x = 0; x < 24; x++)
-                Assert.Equal(Gray(2 * (23 + x) + 10), Column(host.Unit, x, 64)[0] & 0xFFFFFF);
+                Assert.Equal(Gray(2 * (24 + x) + 10), Column(host.Unit, x, 64)[0] & 0xFFFFFF);
             Assert.Equal(5.0, host.Get(RecordParams.PixelAtTimePosition));
         }
 
