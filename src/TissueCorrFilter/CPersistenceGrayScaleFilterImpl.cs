@@ -111,10 +111,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.TissueCorrFilter
 
         protected override void Dispose(bool disposeMe)
         {
-            // Both output caches are created in Enable; disposing before any Enable would reach
-            // them while they are still null.
-            _outputCache.Dispose();
-            _outputneedleCache.Dispose();
+            // Both output caches are created in Enable; they are still null if no Enable
+            // happened before disposing.
+            _outputCache?.Dispose();
+            _outputneedleCache?.Dispose();
 
             base.Dispose(disposeMe);
             if (disposeMe)
