@@ -713,10 +713,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.V2SFilter
                                 // overlap, so only the block's own dataSamples are stitched into
                                 // the output row.
                                 IntPtr threadResultWidth = _filterThreads[i]._pOut.Start + (int)allBlocks[i].Width() * j + cutPreNum;
-                                // Output rows are addressed with gridSize.Samples as the stride,
-                                // while the filter input used inputVectorIncrement, so these two
-                                // must agree for the stitched rows to line up.
-                                IntPtr totalResult = outputPtr + gridSize.Samples * j + firstSamples;
+                                // Output rows are addressed with the output frame's vector
+                                // increment as the stride, so the stitched rows line up with the
+                                // output frame layout.
+                                IntPtr totalResult = outputPtr + outputVectorIncrement * j + firstSamples;
                                 NativeMemory.Copy(totalResult, threadResultWidth, dataSamples);
                             }
                             firstSamples += dataSamples;
