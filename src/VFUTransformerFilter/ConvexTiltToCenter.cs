@@ -41,9 +41,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 
         /// <summary>
         /// Keeps the rented buffers sized to len1 and len2, and a length of zero leaves the pair
-        /// unrented. Arrays that already exist are handed back only when their length differs, yet
-        /// a fresh pair is rented on every call with a positive length, so the old reference is
-        /// replaced whether or not the size matched.
+        /// unrented. Arrays that already exist are handed back only when their length differs, and
+        /// a fresh pair is rented only when none is held and the length is positive.
         /// </summary>
         private void ResizeIf(Int32 len1, Int32 len2)
         {
@@ -54,7 +53,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 this._samplePosV = null; this._anglePosV = null;
             }
 
-            if (len1 > 0)
+            if (len1 > 0 && this._samplePosV == null)
             {
                 this._samplePosV = ArrayCache.Double.Rent(len1);
                 this._anglePosV = ArrayCache.Double.Rent(len1);
@@ -67,7 +66,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 this._samplePosV_otvf = null; this._anglePosV_otvf = null;
             }
 
-            if (len2 > 0)
+            if (len2 > 0 && this._samplePosV_otvf == null)
             {
                 this._samplePosV_otvf = ArrayCache.Double.Rent(len2);
                 this._anglePosV_otvf = ArrayCache.Double.Rent(len2);
@@ -590,10 +589,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                                 so.Find(0, 0, out depthPos_0, out angle_0);
 
                                 double depthPos_stage;
-                                // This value comes from beam index m_dstBeamNum − 1 and is used as
-                                // the upper limit on the angle. Both that index and beam 0 must
-                                // exist in the source.
-                                si.Find(m_dstBeamNum - 1, out depthPos_stage);
+                                // This value comes from the last source beam and is used as the
+                                // upper limit on the angle, with source beam 0 as the lower limit.
+                                si.Find(m_srcBeamNum - 1, out depthPos_stage);
 
                                 double angle_stageLeft;
                                 si.Find(0, out angle_stageLeft);
