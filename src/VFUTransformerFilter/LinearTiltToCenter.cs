@@ -120,9 +120,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 float beam = _mapHelper.m_beamPosMap[row] - 1, sample = _mapHelper.m_samplePosMap[row] - 1;
                 // Strict bounds keep one cell of margin on each side, so the neighbours the
                 // interpolation reads stay inside the map. Positions are shifted down by one
-                // first. Note the beam limit is checked against the destination beam count, not
-                // the source count.
-                if (beam > 0 && sample > 0 && beam < m_dstBeamNum - 3 && sample < m_dstSampleNum - 3)
+                // first. The limits are checked against the source beam and sample counts.
+                if (beam > 0 && sample > 0 && beam < m_srcBeamNum - 3 && sample < m_srcSampleNum - 3)
                 {
                     // The address packs the integer beam into the high 16 bits and the sample into
                     // the low 16 bits. Both must stay below 65536 or the fields overlap.
