@@ -83,6 +83,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 			[DllImport(DLLName)]
 			internal static extern void PIA_VFUTiltToCenter_CalcOutImage_optm(IntPtr handle, IntPtr input, int vectorIncrement, IntPtr output, int beamStart, int beamEnd, int srcBeamNum, int dstSampleNum
 				, IntPtr adressImg, IntPtr factorImg, IntPtr beamPosMap, IntPtr samplePosMap);
+
+			[DllImport(DLLName)]
+			internal static extern void PIA_VFUTiltToCenter_CalcOutImage(IntPtr handle, IntPtr input, int vectorIncrement, IntPtr output, int beamStart, int beamEnd, int srcBeamNum, int dstSampleNum
+				, IntPtr beamPosMap, IntPtr samplePosMap);
 			#endregion
 		}
 
@@ -165,11 +169,15 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 		}
 
 		/// <summary>
-		/// This path binds only to the Windows library, whatever platform check applies.
+		/// This path binds to the Windows library or to the other shared library by platform.
 		/// </summary>
 		public void CalcOutImage(IntPtr input, int srcBeamStep, IntPtr output, int beamStart, int beamEnd)
 		{
-			PIA_VFUTiltToCenter_CalcOutImage(_handle, input, srcBeamStep, output, beamStart, beamEnd, m_srcBeamNum, m_dstSampleNum,
+			if (_win)
+				PIA_VFUTiltToCenter_CalcOutImage(_handle, input, srcBeamStep, output, beamStart, beamEnd, m_srcBeamNum, m_dstSampleNum,
+					(IntPtr)_mapHelper.m_beamPosMap, (IntPtr)_mapHelper.m_samplePosMap);
+			else
+				Other.PIA_VFUTiltToCenter_CalcOutImage(_handle, input, srcBeamStep, output, beamStart, beamEnd, m_srcBeamNum, m_dstSampleNum,
 					(IntPtr)_mapHelper.m_beamPosMap, (IntPtr)_mapHelper.m_samplePosMap);
 		}
 
