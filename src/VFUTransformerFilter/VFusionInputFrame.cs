@@ -163,7 +163,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
             var result = this.ModeRecord.TryGetParameter(modeDataId, RecordParams.SpcTr_lineScanAngles, out angles, curTimeStamp);
             if (_otvfTilts.Length!=0)
             {
-                _=this.ModeRecord.TryGetParameter(RecordParams.InPlane_OTVF_ShiftOrTilt_Parameters, out step, curTimeStamp);
+                result &= this.ModeRecord.TryGetParameter(RecordParams.InPlane_OTVF_ShiftOrTilt_Parameters, out step, curTimeStamp);
             }
 
             if (result)
@@ -255,9 +255,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
             else
             {
                 // An unchanged value also arrives here, but then result is true; success becomes
-                // false only when the read fails. A later successful read resets success to true,
-                // so only the last of these reads decides it.
-                success = result;
+                // false only when the read fails. A later successful read does not reset success,
+                // so any failed read decides it.
+                success = success && result;
             }
 
             result = this.ModeRecord.TryGetParameter(RecordParams.SpcTr_lowFreqOrigoDS, out value, curTimeStamp);
@@ -268,7 +268,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
             }
             else
             {
-                success = result;
+                success = success && result;
             }
 
             // The grid size overrides the beam count taken from the angle array; the length check
@@ -288,7 +288,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
             }
             else
             {
-                success = result;
+                success = success && result;
             }
 
             result = this.ModeRecord.TryGetParameter(RecordParams.SpcTr_endDepth, out value, curTimeStamp);
@@ -299,7 +299,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
             }
             else
             {
-                success = result;
+                success = success && result;
             }
             var type = "Linear";
             result = this.ModeRecord.TryGetParameter(RecordParams.SpcTr_isLinearArray, out value, curTimeStamp);
@@ -369,9 +369,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 }
             }
 
-            if (this.VectorAngles.Length != this.NoOfBeams)
+            if (this.VectorAngles?.Length != this.NoOfBeams)
             {
-                Logger.WriteLineError("VFusionInputFrame.Initialize failed, VectorAngles.Length={0}, NoOfBeams={1}.", this.VectorAngles.Length,this.NoOfBeams);
+                Logger.WriteLineError("VFusionInputFrame.Initialize failed, VectorAngles.Length={0}, NoOfBeams={1}.", this.VectorAngles?.Length,this.NoOfBeams);
                 success = false;
             }
 
