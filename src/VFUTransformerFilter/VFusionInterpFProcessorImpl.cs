@@ -168,7 +168,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 				var timeStamp = AdjustInitTime(_inputFrame, 10);
 				if (_modeRecord.GetParameter(RecordParams.OTVFStrategy, OTVFStrategy.Custom, _inputFrame.FrameTime) != OTVFStrategy.AdvC)
 					OtvfTilt = OtvfOffset = 0;
-				InitializeVFusionInputFramesCaches(_inputFrame.FrameTime);
+				InitializeVFusionInputFramesCaches(timeStamp);
 				var isInit = true;
 				double radiusConvex = 0;
 				foreach (var vFusionInputFrame in _vFusionInputFramesCaches)
@@ -340,7 +340,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 					else if (otvfStrategy == OTVFStrategy.Adv) 
 					{
 						_vFusionInputFramesCaches.Add(new VFusionInputFrame(
-							id, 0, vFusionParms.Count > (id - centerId) ? vFusionParms[id - centerId] : 0, vFusionInputFrame));
+							id, 0, id - centerId >= 0 && vFusionParms.Count > (id - centerId) ? vFusionParms[id - centerId] : 0, vFusionInputFrame));
 					}
 					else
 						_vFusionInputFramesCaches.Add(new VFusionInputFrame(id, 0, 0, vFusionInputFrame));
