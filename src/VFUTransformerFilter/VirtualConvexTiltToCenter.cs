@@ -47,7 +47,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
             this.m_dstSampleNum = so.GetVertSize();
 
             // Despite the Inv suffix this is depth per output sample. Line 1039 adds it to the
-            // source start depth.
+            // display start depth.
             double deltaDepthDstInv = (inDepthEnd - inDepthStart) / (this.m_dstSampleNum - 1);
 
             double inClockwise = angleS;
@@ -93,9 +93,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 if (OuterIndex >= this.m_srcBeamNum - 1)
                     OuterIndex = this.m_srcBeamNum - 2;
 
-                // The angle is read from _srcVectorAngles with a display beam index, which assumes
-                // m_dstBeamNum does not exceed m_srcBeamNum.
-                inSinPart = this._srcVectorAngles[ib];
+                // The display beam angles are spread evenly across the scan width.
+                inSinPart = inClockwise + ib * (this.m_dstBeamNum > 1 ? (inClockwiseEnd - inClockwise) / (this.m_dstBeamNum - 1) : 0);
 
                 double sinB = Math.Sin(inSinPart);
                 double cosB = Math.Cos(inSinPart);
@@ -106,7 +105,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 {
                     Boolean dj = false;
 
-                    double pd = inDepthStartAtP5 + ir * (deltaDepthDstInv);
+                    double pd = inDepthStart + ir * (deltaDepthDstInv);
 
                     // With cosB equal to 0, the r / cosB terms below are undefined.
                     if (cosB == 0)
@@ -213,9 +212,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
 
                     if (dj)
                     {
-                        // At dk = −tilt the cosine at line 1139 would be taken at zero, and a zero
-                        // source spacing would divide by zero.
-                        if (dk == -tilt || deltaDepthSrcInv == 0)
+                        // A zero cosine at line 1139, or a zero source spacing, would divide by
+                        // zero.
+                        if (Math.Cos(dk + tilt) == 0 || deltaDepthSrcInv == 0)
                         {
                             break;
                         }
@@ -250,7 +249,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
             {
                 Single bkim = this._mapHelper.m_beamPosMap[ir] - 1;
                 Single skim = this._mapHelper.m_samplePosMap[ir] - 1;
-                if (bkim > 0 && skim > 0 && bkim < (this.m_dstBeamNum - 3) && skim < (this.m_dstSampleNum - 3))
+                if (bkim > 0 && skim > 0 && bkim < (this.m_srcBeamNum - 3) && skim < (this.m_srcSampleNum - 3))
                 {
                     _mapHelper.m_adressImg[ir] = ((int)bkim << 16) | (int)skim;
                     _mapHelper.m_factorImg[ir] = ((int)((bkim - (int)bkim) * 16) << 16) | (((int)((skim - (int)skim) * 16)));   //插值系数0~15↓1/16
