@@ -392,7 +392,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
         {
             if (_measureModuleHandler != IntPtr.Zero)
             {
-                PIA_ReleaseMeasureModule(_handler);
+                PIA_ReleaseMeasureModule(_measureModuleHandler);
                 _measureModuleHandler = IntPtr.Zero;
                 _isEnableMeasure = false;
                 Logger.ForceWriteLineIf(VFetusDebug, $"VFetus: Release measure module!");
