@@ -102,7 +102,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 // Without depth parameters the output shrinks by the cosine of the largest tilt so
                 // the most steered frame still fits.
                 double maxFrameTilt =
-                    _frameParm.Select(x => Math.Abs(x.FrameTilt)).Max();
+                    _frameParm.Take(_vfusionParams.VFusionLevel).Select(x => Math.Abs(x.FrameTilt))
+                        .DefaultIfEmpty(0.0).Max();
                 outputSampleCount = (int)(gridSize.Samples * Math.Cos(maxFrameTilt));
             }
 

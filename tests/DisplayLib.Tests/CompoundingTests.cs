@@ -262,7 +262,7 @@ namespace DisplayLib.Tests
             Assert.Equal(ProcessMgr.ParamResult.Success, host.Unit.SetParam(host.Mode, RecordParams.UseVFuSmartFocus, true));
 
             // Not smoothed: sample 0 of beam 5 is (0 + 20 + 20 + 1) / 3.
-            AssertResampledMean(host.Unit.Update(3.0), Samples, 13);
+            AssertResampledMean(host.Unit.Update(3.0), 15, 13);
         }
 
         [Fact]
