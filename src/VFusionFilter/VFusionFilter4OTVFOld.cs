@@ -121,9 +121,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             switch (m.Description)
             {
                 case UpdateIdEnum.OTVFStrategyChanged:
-                    // Selecting any strategy other than RotationError forces a rebuild so the
+                    // Selecting a strategy other than the one last applied forces a rebuild so the
                     // algorithm is reinitialised with the new strategy.
-                    if (_modeRecord.GetParameter(RecordParams.OTVFStrategySelector, OTVFStrategy.RotationError) != OTVFStrategy.RotationError)
+                    if (_modeRecord.GetParameter(RecordParams.OTVFStrategySelector, OTVFStrategy.RotationError) != _vfusionParams.OtvfStrategy)
                     {
                         _geometryChanged = true;
                     }
@@ -280,8 +280,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 _frameParm[i].FrameTilt    = _otvfTilts[otvfCount * _inputFrame.DataId + i];
                 _frameParm[i].VFusionAngle = VFusionAngle;
                 // The offset table wraps by modulo, so a short table repeats its entries; an empty
-                // table makes the modulo divide by zero.
-                _frameParm[i].FrameOffSet  = otvfOffset[(otvfCount * _inputFrame.DataId + i) % otvfOffset.Length];
+                // table gives no offset.
+                _frameParm[i].FrameOffSet  = otvfOffset.Length > 0 ? otvfOffset[(otvfCount * _inputFrame.DataId + i) % otvfOffset.Length] : 0.0;
             }
 
             // If geometry changed then we are doing a complete update. Otherwise we're 
@@ -295,7 +295,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             _geometryChanged   = false;
             _lastExecuteTime   = _outputFrame.FrameTime;
 
-            return success ? _outputFrame : null;
+            if (!success)
+            {
+                _outputFrame.Dispose();
+                _outputFrame = null;
+            }
+            return _outputFrame;
         }
 
         /// <summary>
