@@ -97,18 +97,19 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 _inputProcessCache.TryGetParameter(RecordParams.DepthEnd, out double depthEnd, _dataMgrTimeStamp) &&
                 _inputProcessCache.TryGetParameter(RecordParams.OutDepthStart, out double outDepthEnd, _dataMgrTimeStamp))
             {
-                // Output depth range over input depth range, measured from OutDepthStart. Example:
-                // depthStart 10, depthEnd 50, OutDepthStart 0 gives scale 0.2, so 200 samples
-                // become 1000. If depthEnd equals OutDepthStart the divisor is zero.
-                double scale = (depthStart - outDepthEnd) / (depthEnd - outDepthEnd);
+                // Input depth range over output depth range, the output measured from
+                // OutDepthStart. Example:
+                // depthStart 10, depthEnd 50, OutDepthStart 0 gives scale 0.8, so 200 samples
+                // become 250. If depthEnd equals OutDepthStart the divisor is zero.
+                double scale = (depthEnd - depthStart) / (depthEnd - outDepthEnd);
                 samples = (Int32)((Double)gridSize.Samples / scale);
             }
             else
             {
                 // With no depth parameters, the widest steering tilt (in radians) sets the size.
-                // Unused slots hold either 0 or 6.2832, and cos(6.2832) is about 1, so they never
-                // shrink the grid.
-                double radians = _frameParm.Max(x => Math.Abs(x.FrameTilt));
+                // Only the active slots up to VFusionLevel are considered, so unused slots never
+                // affect the grid.
+                double radians = _frameParm.Take(_vfusionParams.VFusionLevel).Select(x => Math.Abs(x.FrameTilt)).DefaultIfEmpty(0).Max();
                 // Example: 1000 samples at a largest tilt of 0.35 rad gives (int)(1000 * 0.939) =
                 // 939 samples.
                 samples = (Int32)(gridSize.Samples * Math.Cos(radians));
@@ -554,8 +555,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
                 }
                 else
                 {
-                    // Unused slots get a tilt of about 2π, so their cosine is about 1 and they do
-                    // not affect the grid calculation.
+                    // Unused slots get a tilt of about 2π; the grid calculation reads only the
+                    // first VFusionLevel slots.
                     _frameParm[k].FrameTilt = 6.2832;
                 }
                 _frameParm[k].ChangedFrame = false;
