@@ -118,9 +118,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             }
             else
             {
-                // Covers all MaxFramesVFU slots, including unused ones, which
-                // InitializeVFusionFrameAngles fills with fixed tilts.
-                var maxValue = _frameParm.Max(x => Math.Abs(x.FrameTilt));
+                // Covers only the first VFusionLevel slots; unused ones, which
+                // InitializeVFusionFrameAngles fills with fixed tilts, are skipped.
+                var maxValue = _frameParm.Take(_vfusionParams.VFusionLevel)
+                        .Select(x => Math.Abs(x.FrameTilt)).DefaultIfEmpty(0).Max();
                 newWidth = (int) (gridSize.Samples * Math.Cos(maxValue));
             }
 
