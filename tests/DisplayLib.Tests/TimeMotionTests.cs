@@ -103,9 +103,10 @@ namespace DisplayLib.Tests
 
         /// <summary>
         /// A FlowMAM display along column 3 of 50 tissue frames (gray 2i + 10), 0.04 s apart; the
-        /// flow frame of frame i, where there is one, is put by the caller.
+        /// flow frame of frame i, where there is one, is put by the caller; the line's samples start
+        /// at <paramref name="first"/>.
         /// </summary>
-        private static DisplayDrive FlowMam(Action<ModeRecord, TimeStamp, int> putFlow)
+        private static DisplayDrive FlowMam(Action<ModeRecord, TimeStamp, int> putFlow, int first = 0)
         {
             var host = new DisplayDrive(Made.Unit<FlowMAMDisplayImpl>(ProcessUnitNames.FlowMAMModeDisp.Name, new ImagePP()), ModeType.BMode, 100, 64);
             var tissue = new ModeRecord(ModeType.Tissue2D);
@@ -116,7 +117,7 @@ namespace DisplayLib.Tests
             Assert.True(host.Unit.Initialize());
             host.Unit.SetRunMode(RunModeEnum.Replay);
             host.Unit.SetParam(host.Mode, RecordParams.TissueColorMap, "LinearMap");
-            var line = Enumerable.Range(0, 64).Select(r => new DVector3D(r, 3)).ToArray();
+            var line = Enumerable.Range(first, 64).Select(r => new DVector3D(r, 3)).ToArray();
             host.Unit.SetParam(host.Mode, RecordParams.MamPoints, line);
             host.Unit.SetParam(host.Mode, RecordParams.MamPoints2, line);
             host.Unit.SetParam(host.Mode, RecordParams.FlowMAMPoints, line);
@@ -145,6 +146,18 @@ namespace DisplayLib.Tests
                 Assert.InRange((int)(Column(host.Unit, x, 64)[5] & 0xFF), 2 * x + 8, 2 * x + 10);
             for (var x = 27; x < 49; x++)
                 Assert.All(Column(host.Unit, x, 64), p => Assert.Equal(0u, p));
+        }
+
+        [Fact]
+        public void FlowMamModeDispTakesPointsPastTheColumnEndFromItsLastSample()
+        {
+            // Flow only in column 4; the line's samples 64-127 lie past the end of column 3, so each
+            // takes column 3's last sample (no flow) and the tissue line shows in gray.
+            var host = FlowMam((flow, time, i) => flow.ProcessingOutput.CreateFrame(time, new IVector3D(64, 16), SampleTypeEnum.Byte2422)
+                .CopyFrom(Enumerable.Range(0, 64 * 16 * 2).Select(j => (byte)(j / 128 == 4 ? 40 : 0)).ToArray()), 64);
+
+            for (var x = 1; x < 49; x++)
+                Assert.InRange((int)(Column(host.Unit, x, 64)[5] & 0xFF), 2 * x + 8, 2 * x + 10);
         }
 
         [Fact]
