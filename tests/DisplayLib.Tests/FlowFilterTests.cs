@@ -52,9 +52,12 @@ namespace DisplayLib.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void FlowCorrFilterVmiFiltersThePowerBitsOfThirtyTwoBitSamples(bool review)
+        [InlineData(false, 0x20u, 0x40u)]
+        [InlineData(true, 0x20u, 0x40u)]
+        // The raw cine keeps its powers, so review rebuilds the live result:
+        // (0x60 + (0x60 + 0x20) / 2) / 2 = 0x50.
+        [InlineData(true, 0x60u, 0x50u)]
+        public void FlowCorrFilterVmiFiltersThePowerBitsOfThirtyTwoBitSamples(bool review, uint second, uint expected)
         {
             var imagePP = new ImagePP();
             imagePP.SetValue("ImageMapLib", "TfaFlowAlgorithmName", "Radiology");
@@ -69,8 +72,8 @@ namespace DisplayLib.Tests
             // In review (run mode Process) each update rebuilds the VMI history from the raw cine.
             if (review)
                 host.Unit.SetRunMode(RunModeEnum.Process);
-            // Two samples a vector, the power in bits 12..19 (0x20, then 0x60 and 0x41), other bits kept.
-            var powers = new[] { new uint[] { 0x20, 0x20, 0x20, 0x20 }, new uint[] { 0x20, 0x20, 0x20, 0x20 }, new uint[] { 0x60, 0x41, 0x60, 0x41 } };
+            // Two samples a vector, the power in bits 12..19 (0x20, the second, then 0x60 and 0x41), other bits kept.
+            var powers = new[] { new uint[] { 0x20, 0x20, 0x20, 0x20 }, new uint[] { second, second, second, second }, new uint[] { 0x60, 0x41, 0x60, 0x41 } };
             byte[] output = null;
             for (int i = 0; i < powers.Length; i++)
             {
@@ -79,8 +82,10 @@ namespace DisplayLib.Tests
                 output = host.Unit.Update(i + 1.0).ToArray();
             }
 
-            // The 2-byte output keeps the first 32-bit sample of each vector: (0x60 + 0x20) / 2 = 0x40.
-            Assert.Equal(new byte[] { 0xBC, 0x0A, 0x34, 0xA0, 0xBC, 0x0A, 0x34, 0xA0 }, output.Take(8).ToArray());
+            // The 2-byte output keeps the first 32-bit sample of each vector: after 0x20 twice,
+            // (0x60 + 0x20) / 2 = 0x40.
+            var sample = System.BitConverter.GetBytes(0xA0300ABCu | expected << 12);
+            Assert.Equal(sample.Concat(sample).ToArray(), output.Take(8).ToArray());
         }
 
         [Fact]
