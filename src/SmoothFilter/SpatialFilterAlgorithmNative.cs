@@ -63,16 +63,20 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
         }
 
         /// <summary>
-        /// The handle is cleared before it is released, so a second Dispose does nothing.
+        /// The handle is cleared before it is released, so a second Dispose does nothing. This is
+        /// locked so it waits for a FilterFrame call still running.
         /// </summary>
         public void Dispose()
         {
-            if (_handle != IntPtr.Zero)
+            lock (_mutex)
             {
-                var handle = _handle;
-                _handle = IntPtr.Zero;
-                ImagePPNetCallBack.UnRegisterCallback(handle, ImagePPNetCallBack.NativeAlgType.SpatialFilter_Alg);
-                PIA_SpatialFilter_Release(handle);
+                if (_handle != IntPtr.Zero)
+                {
+                    var handle = _handle;
+                    _handle = IntPtr.Zero;
+                    ImagePPNetCallBack.UnRegisterCallback(handle, ImagePPNetCallBack.NativeAlgType.SpatialFilter_Alg);
+                    PIA_SpatialFilter_Release(handle);
+                }
             }
         }
     }
