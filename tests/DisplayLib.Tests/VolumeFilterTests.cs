@@ -81,6 +81,31 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void VolumeFilterFillsEverySliceOfASweepThatFollowsAnInterruptedOne()
+        {
+            var host = new ActivitorHost(Made.Unit<VolumeFilterImpl>(ProcessUnitNames.VolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
+            host.Unit.SetRunMode(RunModeEnum.Normal);
+            Assert.True(host.Unit.Initialize());
+            var input = host.Mode.RawInput;
+            input.SetParameter(RecordParams.VIS_TotalFrameCount, 2);
+            input.SetParameter(RecordParams.CurvedLinearGeometry, false);
+            foreach (var name in new[] { RecordParams.PitchLateralDirection, RecordParams.PitchAxialDirection,
+                         RecordParams.RadiusCurvatureLateralDirection, RecordParams.RadiusCurvatureElevationalDirection })
+                input.SetParameter(name, 0.001);
+            // A sweep broken off after its first slice (location 0), then a whole one.
+            var locations = new[] { 1, 0, 1, 2 };
+            var volumes = Enumerable.Range(0, locations.Length).SelectMany(n =>
+            {
+                var frame = host.PutFrame(n + 1, new IVector3D(2, 2), SampleTypeEnum.GrayScale, Enumerable.Repeat((byte)(n + 1), 4).ToArray());
+                frame.SetVolumeLocation(locations[n]);
+                return host.Process(frame);
+            }).ToList();
+
+            // The second sweep's planes, from the last frame back.
+            Assert.Equal(new byte[] { 4, 4, 4, 4, 3, 3, 3, 3 }, Assert.Single(volumes).ToArray().Take(8).ToArray());
+        }
+
+        [Fact]
         public void VolumeFilterStitchingSortsTheSlicesIntoVolumesByTheHeartPeriod()
         {
             var host = new ActivitorHost(Made.Unit<VolumeFilterImpl>(ProcessUnitNames.VolumeFilter.Name, new ImagePP()), ModeType.Tissue2D);
@@ -149,6 +174,26 @@ namespace DisplayLib.Tests
             Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, volume.ToArray().Take(8).ToArray());
             host.Unit.SetRunMode(RunModeEnum.process);
             Assert.Equal(new byte[] { 5, 6, 7, 8, 1, 2, 3, 4 }, host.Mode.RawInput.GetFrame(TimeStamp.LastTime).ToArray().Take(8).ToArray());
+        }
+
+        [Fact]
+        public void FlowV3DVolumeFilterFillsEverySliceOfASweepThatFollowsAnInterruptedOne()
+        {
+            var host = new HostDrive(Made.Unit<FlowV3DVolumeFilterImpl>(ProcessUnitNames.FlowV3DVolumeFilter.Name, new ImagePP()), ModeType.Flow2D);
+            host.Mode.SetParameter(RecordParams.FImMode, (int)FImModesEnum.ColorFlow);
+            host.Mode.RawInput.SetParameter(RecordParams.OutputVolumeFrames, 2);
+            host.Unit.SetRunMode(RunModeEnum.Realtime);
+            Assert.True(host.Unit.Initialize());
+            // A sweep broken off after its first slice (location 0), then a whole one.
+            var locations = new[] { 1, 0, 1, 2 };
+            for (int n = 0; n < locations.Length; n++)
+            {
+                host.PutFrame(n + 1, new IVector3D(2, 1), SampleTypeEnum.Interleaved_UInt16, Enumerable.Repeat((byte)(n + 1), 4).ToArray()).SetVolumeLocation(locations[n]);
+                host.Unit.Update(n + 1.0);
+            }
+
+            var volume = host.Mode.ProcessingOutput.Frames.Single(f => f.GridSize.Z == 2);
+            Assert.Equal(new byte[] { 4, 4, 4, 4, 3, 3, 3, 3 }, volume.ToArray().Take(8).ToArray());
         }
     }
 }
