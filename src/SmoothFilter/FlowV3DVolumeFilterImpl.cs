@@ -484,9 +484,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
 
                         byte* volVectorPtr = (byte*)outputVectorPtr.ToPointer();
                         ushort* frameVectorPtr = (ushort*)intputVectorPtr.ToPointer();
-                        // The loop runs over the output increment, which is counted in bytes, and
-                        // reads that many 16-bit input samples per row.
-                        for (int j = 0; j < outputVectorIncrement; j++)
+                        for (int j = 0; j < frameNum; j++)
                         {
                             // In Frame_3D flow mode the high byte of each 16-bit sample is kept.
                             volVectorPtr[j] = (byte)((frameVectorPtr[j] & 0xff00) >> 8);
@@ -502,7 +500,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
 
                         byte* volVectorPtr = (byte*)outputVectorPtr.ToPointer();
                         ushort* frameVectorPtr = (ushort*)intputVectorPtr.ToPointer();
-                        for (int j = 0; j < outputVectorIncrement; j++)
+                        for (int j = 0; j < frameNum; j++)
                         {
                             // In other flow modes the low byte of each 16-bit sample is kept.
                             volVectorPtr[j] = (byte)((frameVectorPtr[j] & 0xff));
