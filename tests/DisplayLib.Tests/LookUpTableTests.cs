@@ -64,6 +64,42 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void SavedFlowMapOfAReviewedRecordIsTheFlowTable()
+        {
+            // 65536 RGB triples, one per flow and energy index: entry i is gray i & 0xFF.
+            var saved = new byte[3 * 65536];
+            for (int i = 0; i < saved.Length; i++)
+                saved[i] = (byte)(i / 3);
+            var record = new Record();
+            record.SetParameter(RecordParams.RsvFlowColorTable, saved);
+            record.SetParameter(ParamCategoryEnum.Color, RecordParams.FunctionMask, (int)CDE_DataType.Flow); // only the flow map saved
+            var lut = CreateTables(record, CDE_DataType.All);
+            lut.Initialize();
+
+            Assert.True(lut.GetTable(CodeTableEnum.FLOW_32, out ColorTable table));
+            IValueAccessor<uint> entries = table;
+            for (int i = 0; i < 65536; i += 97)
+            {
+                uint v = (uint)(i & 0xFF);
+                Assert.Equal(v | v << 8 | v << 16, entries[i] & 0xFFFFFF);
+            }
+        }
+
+        [Fact]
+        public void FundamentalBrightnessAndFlowPersistenceTableFollowTheirSettings()
+        {
+            var lut = CreateTables(new Record(), CDE_DataType.All);
+            lut.Initialize();
+
+            lut.SetParameterId(CodeCommandEnum.COMPRESS_CODE, 0.5, CDE_DataType.Fundamental);
+            lut.GetParameterId(CodeCommandEnum.CODE_COMPRESS, out object brightness, CDE_DataType.Fundamental);
+
+            // No flow persistence algorithm configured: the flow one is used, its table made.
+            Assert.Equal(0.5, (double)brightness);
+            Assert.True(lut.GetTable(CodeTableEnum.PROCESSED_FLOW, out ColorTable _));
+        }
+
+        [Fact]
         public void EngineParametersOfEveryKindAreReadUnderAKnownMode()
         {
             var errors = new System.Collections.Generic.List<string>();

@@ -127,6 +127,21 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void ChoosingTheFollicleOverviewTurnsTheFollicleModulesCamera()
+        {
+            var (_, host, mode, _) = Drive(null, (RecordParams.SP_3D_SCAN_MODE, "V3D"));
+            host.Update(10.0);
+            var turn = new[] { 0.5, 0.25, 0.125, 1.0 };
+
+            host.SetParam(mode, RecordParams.SP_OVERVIEW_STATE, 9);
+            host.SetParam(mode, RecordParams.SCRIPT_3D4D_OFFLINE_CAMERA_STATUS, turn);
+
+            object stored = null;
+            Assert.True(ThreeDDispImpl.PIA_Alsaren3D_GetParameter(UI_MODULE.eFollicleView, UI_PROPERTY.eCamera, UI_CTRL.eTrackBallRotate, ref stored));
+            Assert.Equal(turn, stored);
+        }
+
+        [Fact]
         public void QueriesAnswerFromTheGeometryAndViewPortAndThePreviewHoldsTheDrawnPlane()
         {
             // A linear free-3D probe: its beams at lateral positions 1 cm apart.
