@@ -11,6 +11,8 @@ using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Utilities;
 using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
+using Alsaren.Infrastructure.AI;
+using Alsaren.Infrastructure.Collections;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.Interfaces;
 using Xunit;
@@ -36,6 +38,8 @@ namespace DisplayLib.Tests
             _features.ForEach(f => ResourceManager.SetValue(ResourceGroups.OptionalFeatures, f, 0));
             ServiceManager.Instance.AddService<IImageTransformer>(null);
             ServiceManager.Instance.AddService<ICarotidDetectService>(null);
+            ServiceManager.Instance.AddService<IStrainAiService>(null);
+            ServiceManager.Instance.AddService<IStatusInfoDisplay>(null);
             Dispose();
         }
 
@@ -97,6 +101,36 @@ namespace DisplayLib.Tests
                     Assert.Equal(velocity[f], segment.VelocityR, 3);
                 }
             }
+        }
+
+        /// <summary>The host's strain AI, which finds no contour, and its status line.</summary>
+        private sealed class NoContour : IStrainAiService, IStatusInfoDisplay
+        {
+            public string StatusKey { get; set; }
+            public bool CanProcessEfContours => false;
+            public void CardiacEventDetect(int sliceIndex, int frameCount, object imageFrames, double fps, out IReadableList<TimeStamp> edTimeStamps, out IReadableList<TimeStamp> esTimeStamps) => edTimeStamps = esTimeStamps = null;
+            public int[][] DetectContours(object image, IntRect rect, int channels, bool isShortAxis, bool needSegment) => null;
+            public int[] ProcessEfContours(object image, IntRect viewPort, int channels, object type) => null;
+            public void SaveImageFile(int width, int height, object image, string path) { }
+        }
+
+        [Fact]
+        public void StrainRateRoiWithoutPointsTellsWhereTheAiFindsNoContour()
+        {
+            SwitchOn(Root.StrainRate);
+            var ai = new NoContour();
+            ServiceManager.Instance.AddService<IImageTransformer>(new ImageTransformer());
+            ServiceManager.Instance.AddService<IStrainAiService>(ai);
+            ServiceManager.Instance.AddService<IStatusInfoDisplay>(ai);
+            var host = new TFModeDispTests.TwoDHost(16, 16);
+            IProcessUnit unit = host.Unit;
+            Assert.True(unit.Initialize());
+            host.PutFrame(0.04, new IVector3D(16, 16), Block(0));
+            unit.Update(0.04);
+
+            unit.SetParam(host.Mode, TFMode.PinnedSegments, new[] { 1, 2 });
+            unit.SetParam(host.Mode, TFMode.StrainRateRoiPoints, new DPoint[0]);
+            Assert.Equal("AutoDrawRoiFailed", ai.StatusKey);
         }
 
         /// <summary>The host's carotid detection: it answers each pushed image with the contour (2,3)-(12,6).</summary>
