@@ -171,6 +171,25 @@ namespace DisplayLib.Tests
             Assert.All(nt.Skip(2), p => Assert.Equal((5 / 16.0, 9 / 16.0, 10.0), (p.X, p.Y, p.Z)));
         }
 
+        [Fact]
+        public void AutoImageGivesEachCallAnImageOfItsOwn()
+        {
+            var host = TwoD();
+            IProcessUnit unit = host.Unit;
+            object first = null, second = null;
+            host.PutFrame(0.04, new IVector3D(16, 16), Frame((v, s) => 40 + s));
+            unit.Update(0.04);
+            Assert.Equal(ProcessMgr.RunResult.Success, unit.CalcParameter(host.Mode, RecordParams.AM_MEASURE_IMAGE, new[] { 0.04 }, ref first));
+            var pixels = ((byte[][])first)[1].ToArray();
+
+            // A later call on another frame leaves the first call's image as it was.
+            host.PutFrame(0.08, new IVector3D(16, 16), Frame((v, s) => 200 - s));
+            unit.Update(0.08);
+            unit.CalcParameter(host.Mode, RecordParams.AM_MEASURE_IMAGE, new[] { 0.04 }, ref second);
+            Assert.NotEqual(pixels, ((byte[][])second)[1]);
+            Assert.Equal(pixels, ((byte[][])first)[1]);
+        }
+
         /// <summary>
         /// Each kind of auto measurement on the outline (200 on 40) of the box of columns 3-12 and
         /// rows 4-8 of a 16 x 16 view 4 cm deep (2.5 mm a pixel): the result the library forms from
