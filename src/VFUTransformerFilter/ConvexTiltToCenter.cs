@@ -805,10 +805,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                     Single bkim = this._mapHelper.m_beamPosMap[ir] - 1;
                     Single skim = this._mapHelper.m_samplePosMap[ir] - 1;
 
-                    // Both bounds come from the output dimensions, not the source dimensions. A
-                    // mapped pixel that falls outside this margin gets address 0, and an unmapped
-                    // one gets -1.
-                    if (bkim > 0 && skim > 0 && bkim < (this.m_dstBeamNum - 3) && skim < (this.m_dstSampleNum - 3))
+                    // Both bounds come from the source dimensions. A mapped pixel that falls
+                    // outside this margin gets address 0, and an unmapped one gets -1.
+                    if (bkim > 0 && skim > 0 && bkim < (this.m_srcBeamNum - 3) && skim < (this.m_srcSampleNum - 3))
                     {
                         _mapHelper.m_adressImg[ir] = ((int)bkim << 16) | (int)skim;
                         // Fractions are truncated, not rounded, into the range 0 to 15.
@@ -1019,7 +1018,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 Single bkim = this._mapHelper.m_beamPosMap[ir] - 1;
                 Single skim = this._mapHelper.m_samplePosMap[ir] - 1;
 
-                if (bkim > 0 && skim > 0 && bkim < (this.m_dstBeamNum - 3) && skim < (this.m_dstSampleNum - 3))
+                if (bkim > 0 && skim > 0 && bkim < (this.m_srcBeamNum - 3) && skim < (this.m_srcSampleNum - 3))
                 {
                     _mapHelper.m_adressImg[ir] = ((int)bkim << 16) | (int)skim;
                     _mapHelper.m_factorImg[ir] = ((int)((bkim - (int)bkim) * 16) << 16) | (((int)((skim - (int)skim) * 16)));
