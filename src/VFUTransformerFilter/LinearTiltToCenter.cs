@@ -23,7 +23,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
         }
 
         /// <summary>
-        /// A nonzero length always rents new arrays, even when the size has not changed.
+        /// A nonzero length rents new arrays only when none are held at that size.
         /// </summary>
         void ResizeIf(int length)
         {
@@ -35,7 +35,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 ArrayCache.Double.Return(_beamPosDiff);
                 _samplePos = _beamPosDiff = null;
             }
-            if (length > 0)
+            if (length > 0 && _samplePos == null)
             {
                 _samplePos = ArrayCache.Double.Rent(length);
                 _beamPosDiff = ArrayCache.Double.Rent(length);
