@@ -25,7 +25,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 this._srcVectorAngles = null;
             }
 
-            if (length > 0)
+            if (length > 0 && this._srcVectorAngles == null)
             {
                 this._srcVectorAngles = ArrayCache.Double.Rent(length);
             }
