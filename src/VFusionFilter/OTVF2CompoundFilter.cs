@@ -68,7 +68,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFusionFilter
             }
             else
             {
-                outputSampleCount = (int)(gridSize.Samples * Math.Cos(_frameParm.Select(x => Math.Abs(x.FrameTilt)).Max()));
+                outputSampleCount = (int)(gridSize.Samples * Math.Cos(_frameParm.Take(_vfusionParams.VFusionLevel).Select(x => Math.Abs(x.FrameTilt)).DefaultIfEmpty(0.0).Max()));
             }
 
             if (0 == outputSampleCount || outputSampleCount == gridSize.Samples)

@@ -296,11 +296,12 @@ namespace DisplayLib.Tests
             // tan 0.5: at depth 4 the beams of sub-frames 1 and 2 that reach beam 9 start at
             // 9 - 2 + 0.5 = 7.5 and 9 + 2 + 0.5 = 11.5, giving (8 * 20 + 8 * 200) / 16 = 110 and 200:
             // (120 + 110 + 200 + 1) / 3 = 143 (OTVF1: 173). Beam 0 has no source in sub-frame 1 (-1.5).
-            // Depth 14 lies past both steered frames (14 / cos / (15 / 16) = 16.7 samples of 16).
+            // The output keeps (int)(16 * cos) = 14 samples. Depth 13 lies past both steered frames
+            // (13 / cos / (15 / 16) = 15.5 samples of 16, outside the transformer's margin).
             var bytes = host.Unit.Update(3.0).ToArray();
-            Assert.Equal(143, bytes[9 * Samples + 4]);
-            Assert.Equal((120 + 0 + 20 + 1) / 3, bytes[0 * Samples + 4]);
-            Assert.Equal((120 + 1) / 3, bytes[9 * Samples + 14]);
+            Assert.Equal(143, bytes[9 * 14 + 4]);
+            Assert.Equal((120 + 0 + 20 + 1) / 3, bytes[0 * 14 + 4]);
+            Assert.Equal((120 + 1) / 3, bytes[9 * 14 + 13]);
         }
 
         [Fact]
