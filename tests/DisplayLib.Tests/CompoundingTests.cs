@@ -75,6 +75,19 @@ namespace DisplayLib.Tests
             Assert.Same(output, host.Mode.ProcessingOutput.GetFrame(new TimeStamp(3)));
         }
 
+        [Fact]
+        public void VFusionFilterKeepsTheSampleCountWhenTheOutputStartsAtTheInputDepth()
+        {
+            var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out _);
+            host.Mode.SetParameter(RecordParams.LinearScan, true);
+            host.Mode.RawInput.SetParameter(RecordParams.DepthStart, 0.0);
+            host.Mode.RawInput.SetParameter(RecordParams.DepthEnd, 15.0);
+            host.Mode.RawInput.SetParameter(RecordParams.OutDepthStart, 0.0);
+            Assert.True(host.Unit.Initialize());
+
+            AssertResampledMean(host.Unit.Update(3.0), Samples, 23);
+        }
+
         [Theory]
         [InlineData(RecordParams.NiddleEnhanceOn, RecordParams.NeedleEnhanceAngle, -11.4592)]
         [InlineData(RecordParams.IsNeedleDetectionV2On, RecordParams.NeedleEnhanceV2AngleIndex, 2)]
