@@ -776,67 +776,67 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
                 end = start;
             }
 
-            var num = _procData.StartPos2.Length;
+            var spanCount = _procData.StartPos2.Length;
             var baseline = _procData.Baseline;
 
-            var num2 = 0;
+            var peakX = 0;
 
-            for (var i = 0; i < num; i++)
+            for (var i = 0; i < spanCount; i++)
             {
-                var num3 = _procData.StartPos2[i];
-                var num4 = _procData.EndPos2[i];
+                var spanStart = _procData.StartPos2[i];
+                var spanEnd = _procData.EndPos2[i];
                 // Negative start positions mark unused slots and are skipped.
-                if (num3 < 0)
+                if (spanStart < 0)
                 {
                 }
                 else
                 {
-                    if (num3 < start)
+                    if (spanStart < start)
                     {
-                        num3 = start;
+                        spanStart = start;
                     }
-                    else if (num3 > end)
+                    else if (spanStart > end)
                     {
-                        num3 = end;
+                        spanStart = end;
                     }
 
-                    if (num4 < start)
+                    if (spanEnd < start)
                     {
-                        num4 = start;
+                        spanEnd = start;
                     }
-                    else if (num4 > end)
+                    else if (spanEnd > end)
                     {
-                        num4 = end;
+                        spanEnd = end;
                     }
 
                     //注意
                     //下記のStartとEndは逆転している可能性がある。
-                    if (num3 > num4)
+                    if (spanStart > spanEnd)
                     {
                         int x;
-                        var num7 = CalcMaxVelocity(_visualizer.Invert, num3, end, baseline, out x);
+                        var wrapPeakY = CalcMaxVelocity(_visualizer.Invert, spanStart, end, baseline, out x);
                         // The returned index is used only when it lies inside the searched span.
-                        if (num3 <= x && x <= end)
+                        if (spanStart <= x && x <= end)
                         {
-                            var num8 = _visualizer.PixelToVelocity(x, num7, _procData.Baseline);
-                            if (Math.Abs(num8) > Math.Abs(pval))
+                            var wrapPeakVelocity = _visualizer.PixelToVelocity(x, wrapPeakY, _procData.Baseline);
+                            if (Math.Abs(wrapPeakVelocity) > Math.Abs(pval))
                             {
-                                pval = num8;
-                                num2 = x;
+                                pval = wrapPeakVelocity;
+                                peakX = x;
                             }
                         }
 
-                        num3 = start;
+                        spanStart = start;
                     }
 
-                    var num5 = CalcMaxVelocity(_visualizer.Invert, num3, num4, baseline, out var num6);
-                    if (num3 <= num6 && num6 <= num4)
+                    var spanPeakY = CalcMaxVelocity(_visualizer.Invert, spanStart, spanEnd, baseline, out var spanPeakX);
+                    if (spanStart <= spanPeakX && spanPeakX <= spanEnd)
                     {
-                        var num9 = _visualizer.PixelToVelocity(num6, num5, _procData.Baseline);
-                        if (Math.Abs(num9) > Math.Abs(pval))
+                        var spanPeakVelocity = _visualizer.PixelToVelocity(spanPeakX, spanPeakY, _procData.Baseline);
+                        if (Math.Abs(spanPeakVelocity) > Math.Abs(pval))
                         {
-                            pval = num9;
-                            num2 = num6;
+                            pval = spanPeakVelocity;
+                            peakX = spanPeakX;
                         }
                     }
                 }
@@ -845,10 +845,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
             // No peak found leaves pval at 0, and the peak point is marked absent with -1, -1.
             if (pval != 0.0)
             {
-                var num10 = line[num2].Y;
-                var x = num2;
+                var peakY = line[peakX].Y;
+                var x = peakX;
                 var ipoint = default(IVector3D);
-                ipoint.Set(x, num10);
+                ipoint.Set(x, peakY);
                 SetMAPoint(_peakValue, ipoint, false, 0);
             }
             else
@@ -926,17 +926,17 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
                 return false;
             }
 
-            var num = 0;
-            var num2 = _averagecycle;
+            var firstSlot = 0;
+            var endSlot = _averagecycle;
             // A negative index checks all averaged cycles; a non-negative one checks only that
             // slot.
             if (index >= 0)
             {
-                num = index;
-                num2 = index + 1;
+                firstSlot = index;
+                endSlot = index + 1;
             }
 
-            for (var i = num; i < num2; i++)
+            for (var i = firstSlot; i < endSlot; i++)
             {
                 var x = tracePoint.GetPoint(i).X;
                 var time = tracePoint.GetTime(i);
@@ -1083,11 +1083,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
             }
 
             // Max側が前提となっている
-            var val = CalcMinVelocity(_visualizer.Invert, start, end, _procData.Baseline, out var num);
-            md = _visualizer.PixelToVelocity(num, val, _procData.Baseline);
+            var val = CalcMinVelocity(_visualizer.Invert, start, end, _procData.Baseline, out var minX);
+            md = _visualizer.PixelToVelocity(minX, val, _procData.Baseline);
 
-            var x2 = num;
-            var y = lineMax[num].Y;
+            var x2 = minX;
+            var y = lineMax[minX].Y;
             var ipoint = default(IVector3D);
             ipoint.Set(x2, y);
             SetMAPoint(_minDiastole, ipoint, false, index);
@@ -1144,16 +1144,16 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
             }
 
             //Max側が前提となっている
-            var num = CalcMaxVelocity(_visualizer.Invert, start, end, _procData.Baseline, out var num2);
+            var peakY = CalcMaxVelocity(_visualizer.Invert, start, end, _procData.Baseline, out var peakX);
             // at is time from cycle start to the peak, not an absolute time.
             var time = _visualizer.PixelToTime(start);
-            at = _visualizer.PixelToTime(num2);
+            at = _visualizer.PixelToTime(peakX);
             at -= time;
-            vps = _visualizer.PixelToVelocity(num2, num, _procData.Baseline);
+            vps = _visualizer.PixelToVelocity(peakX, peakY, _procData.Baseline);
 
             //ピーク値を見つける
-            var y = line[num2].Y;
-            var x = num2;
+            var y = line[peakX].Y;
+            var x = peakX;
             var value = default(IVector3D);
 
             value.Set(x, y);
@@ -1198,17 +1198,17 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
             // the trace list.
             var averageCycle = 5;
             traceList.DopAutoTrace.AutoTraceReplayPWV(_procData, _visualizer, GetTrace("Max").GetPolyLine());
-            var flag = traceList.DopAutoTrace.GetNumCycle(averageCycle) != 0;
+            var hasCycles = traceList.DopAutoTrace.GetNumCycle(averageCycle) != 0;
 
-            if (!flag)
+            if (!hasCycles)
             {
                 return false;
             }
 
             GlobalPeak(0, _procData.DrawWidth - 1, out _vpval);
 
-            var num2 = traceList.DopAutoTrace.GetNumCycle(averageCycle);
-            if (num2 < 1)
+            var cycleCount = traceList.DopAutoTrace.GetNumCycle(averageCycle);
+            if (cycleCount < 1)
             {
                 Logger.WriteLineErrorIf(false, "DTrace.ReplayProcessingPWV. There is one error on Heart Cycle");
                 return false;
@@ -1219,9 +1219,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
             {
                 cycleIndex = 0;
             }
-            else if (num2 - cycleIndex - 1 < 0)
+            else if (cycleCount - cycleIndex - 1 < 0)
             {
-                cycleIndex = num2 - 1;
+                cycleIndex = cycleCount - 1;
             }
 
             traceList.SetCycleIndex(cycleIndex);
@@ -1258,14 +1258,14 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
             }
 
             traceList.DopAutoTrace.AutoTraceReplay(_procData, _visualizer, GetTrace("Max").GetPolyLine());
-            var flag = traceList.DopAutoTrace.GetNumCycle(_averagecycle) != 0;
-            var flag2 = keepCalc;
-            var flag3 = keepCalc;
+            var hasCycles = traceList.DopAutoTrace.GetNumCycle(_averagecycle) != 0;
+            var keepPeakValue = keepCalc;
+            var keepCyclePoints = keepCalc;
 
             if (keepCalc)
             {
                 //トレースを再計算した場合は、作成した最新のインデックスが古い参照と比較して変化を比較する
-                if (flag)
+                if (hasCycles)
                 {
                     var cycleTime2 = 0.0;
                     var cycleTime3 = 0.0;
@@ -1274,8 +1274,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
                     // cycles moved, so all hand-edited points are dropped.
                     if (Math.Abs(cycleTime3 - globalPeakXPos) > _visualizer.TimePerPixel())
                     {
-                        flag2 = false;
-                        flag3 = false;
+                        keepPeakValue = false;
+                        keepCyclePoints = false;
                         ResetSetFlags();
                     }
                 }
@@ -1285,16 +1285,16 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
                 var time2 = _visualizer.PixelToTime(_procData.DrawWidth - 1);
                 // The peak value stays only if still edited and still inside the displayed time
                 // span; otherwise it is recomputed.
-                if (!flag2 || !_peakValue.IsEdit(0) || !IsMAPointBetween(_peakValue, time, time2, 0))
+                if (!keepPeakValue || !_peakValue.IsEdit(0) || !IsMAPointBetween(_peakValue, time, time2, 0))
                 {
                     _peakValue.ClearEdit();
-                    flag2 = false;
+                    keepPeakValue = false;
                 }
 
 
                 // All per-cycle points are kept together or dropped together: if any slot falls
                 // outside the displayed span, every edit is cleared.
-                if (!flag3 ||
+                if (!keepCyclePoints ||
                     !IsMAPointBetween(_startSystole, time, time2) ||
                     !IsMAPointBetween(_endDiastole, time, time2) ||
                     !IsMAPointBetween(_peakSystole, time, time2) ||
@@ -1310,11 +1310,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
                     _accelStart.ClearEdit();
                     _accelEnd.ClearEdit();
                     _endDiastolePoint.ClearEdit();
-                    flag3 = false;
+                    keepCyclePoints = false;
                 }
             }
 
-            if (flag2)
+            if (keepPeakValue)
             {
                 MoveMAPoint(_peakValue, 0);
                 _vpval = _visualizer.PixelToVelocity(_peakValue.GetPoint(0).X,
@@ -1328,19 +1328,19 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
 
             // When kept points survive, the values are recomputed from them instead of from
             // freshly detected cycles.
-            if (flag3)
+            if (keepCyclePoints)
             {
                 return ReCalcAutoValues();
             }
 
-            if (!flag)
+            if (!hasCycles)
             {
                 return false;
             }
 
             var averageCycle = traceList.GetAverageCycle();
-            var num2 = traceList.DopAutoTrace.GetNumCycle(averageCycle);
-            if (num2 < 1)
+            var cycleCount = traceList.DopAutoTrace.GetNumCycle(averageCycle);
+            if (cycleCount < 1)
             {
                 Logger.WriteLineErrorIf(false, "DTrace.ReplayProcessing. There is one error on Heart Cycle");
                 return false;
@@ -1351,9 +1351,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
             {
                 cycleIndex = 0;
             }
-            else if (num2 - cycleIndex - 1 < 0)
+            else if (cycleCount - cycleIndex - 1 < 0)
             {
-                cycleIndex = num2 - 1;
+                cycleIndex = cycleCount - 1;
             }
 
             traceList.SetCycleIndex(cycleIndex);
@@ -1485,16 +1485,16 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
                 // is clamped into [start, end] of the beat.
                 var sysTime = pixelToTime2 + systoleTime(hr) / 1000.0;
                 sysTime = Math.Min(Math.Max(sysTime, pixelToTime2), pixelToTime);
-                var num = _visualizer.TimeToPixel(sysTime);
+                var sysPixel = _visualizer.TimeToPixel(sysTime);
                 // Rounding in TimeToPixel can land before start, so the result is kept no earlier
                 // than start.
-                if (num < start)
+                if (sysPixel < start)
                 {
                     sd = start;
                 }
                 else
                 {
-                    sd = num;
+                    sd = sysPixel;
                 }
             }
 
@@ -1514,9 +1514,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
         private bool VTI(int start, int end, out double VTI, out double tamax, out double tamean)
         {
             VTI = (tamax = (tamean = 0.0));
-            var mputl = GetTrace("Max").GetPolyLine();
-            var mnputl = GetTrace("Mean").GetPolyLine();
-            if (mputl.Length == 0 || mnputl.Length == 0)
+            var maxLine = GetTrace("Max").GetPolyLine();
+            var meanLine = GetTrace("Mean").GetPolyLine();
+            if (maxLine.Length == 0 || meanLine.Length == 0)
             {
                 return false;
             }
@@ -1526,9 +1526,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
                 start = 0;
             }
 
-            if (!(end < mputl.Length))
+            if (!(end < maxLine.Length))
             {
-                end = mputl.Length - 1;
+                end = maxLine.Length - 1;
             }
 
             if (start > end)
@@ -1536,22 +1536,22 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
                 return false;
             }
 
-            var num = 0.0;
+            var maxIntegral = 0.0;
             // Rectangle-rule integral over [start, end): the end pixel itself is excluded, so a
             // one-pixel span yields zero VTI.
             for (var i = start; i < end; i++)
             {
-                num += _visualizer.PixelToVelocity(mputl[i].X, mputl[i].Y, _procData.Baseline) *
+                maxIntegral += _visualizer.PixelToVelocity(maxLine[i].X, maxLine[i].Y, _procData.Baseline) *
                        _visualizer.TimePerPixel();
             }
 
-            VTI = num;
-            var num2 = 0.0;
+            VTI = maxIntegral;
+            var meanIntegral = 0.0;
             // Same integral over the Mean polyline, indexed with the bounds clamped against the
             // Max polyline length, so both polylines are assumed to be the same length.
             for (var j = start; j < end; j++)
             {
-                num2 += _visualizer.PixelToVelocity(mnputl[j].X, mnputl[j].Y, _procData.Baseline) *
+                meanIntegral += _visualizer.PixelToVelocity(meanLine[j].X, meanLine[j].Y, _procData.Baseline) *
                         _visualizer.TimePerPixel();
             }
 
@@ -1560,7 +1560,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
             // Time-averaged velocities divide by the span duration; when start equals end this
             // divides by zero and yields NaN or infinity rather than failing.
             tamax = VTI / (time2 - time);
-            tamean = num2 / (time2 - time);
+            tamean = meanIntegral / (time2 - time);
             return true;
         }
 
