@@ -184,7 +184,7 @@ namespace Alsaren.DataManager.Modes
     }
 }
 
-// The members below are also declared by the stand-in of issue6 (time-motion displays); keep one.
+// The members below are also declared by the time-motion displays' stand-in (TimeMotion.cs); keep one.
 namespace Alsaren.DataManager.Render
 {
     using Alsaren.DataManager.Modes;

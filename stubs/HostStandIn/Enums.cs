@@ -2040,7 +2040,7 @@ namespace Alsaren.DataManager.Infrastructure
         windowType = 1969,
         xaxis_max = 1970,
         xaxis_min = 1971,
-        // Beam geometry of a scan (BeamLevelGeometry), issue 8; numbers kept apart from the rest.
+        // Beam geometry of a scan (BeamLevelGeometry); numbers kept apart from the rest.
         BeamWidth = 8801,
         BeamTilt = 8802,
         ElevationWidth = 8803,
