@@ -403,7 +403,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
 
             UpdateColorTableTissueBase(page);
             var value = GetBaseColorTableTissue(page);
-            ConvertColorTable(value, 256, ref _colorTableTissue[page][0], ref _colorTableTissue[page][1]);
+            ConvertColorTable(value, ColorTableLengthTissue, ref _colorTableTissue[page][0], ref _colorTableTissue[page][1]);
             ReverseColorTable(page);      
             _doUpdateTissue[page] = false;
             // The flow map reads the page 0 tissue table, so any change to page 0 also marks the
@@ -589,7 +589,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
             ParamToDataMgr(RecordParams.AutoTissueMapOptimize, _tissueATO, true);
             // The 32-bit path only aliases the base table, so the views used for display now point
             // at the adjusted entries.
-            ConvertColorTable(_colorTableTissueBase[0], 256, ref _colorTableTissue[0][0], ref _colorTableTissue[0][1]);
+            ConvertColorTable(_colorTableTissueBase[0], ColorTableLengthTissue, ref _colorTableTissue[0][0], ref _colorTableTissue[0][1]);
             return ProcessMgr.RunResult.Success;
         }
 
@@ -626,7 +626,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
         {
             UpdateColorTableTissueCompBase();
 
-            ConvertColorTable(_colorTableTissueCompBase, 65536, ref _colorTableTissueComp[0], ref _colorTableTissueComp[1]);
+            ConvertColorTable(_colorTableTissueCompBase, ColorTableLengthTissueComp, ref _colorTableTissueComp[0], ref _colorTableTissueComp[1]);
         }
 
         /// <summary>
@@ -673,7 +673,7 @@ namespace Alsaren.ProcessUnits.DisplayLib
                 return;
             }
             UpdateColorTableFlowBase(idx);  
-            ConvertColorTable(GetBaseColorTableFlow(idx), 65536, ref _colorTableFlow[idx][0], ref _colorTableFlow[idx][1]);
+            ConvertColorTable(GetBaseColorTableFlow(idx), ColorTableLengthFlow, ref _colorTableFlow[idx][0], ref _colorTableFlow[idx][1]);
             DoUpdateFlowColor(false);
         }
 

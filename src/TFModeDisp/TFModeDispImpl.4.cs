@@ -585,13 +585,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     // Each bit of the mask marks a pinch-window field as valid: 1 is end depth, 2
                     // is start depth, 4 is origin X, 8 is width. An unset bit reports a bad
                     // parameter instead of a stale value.
-                    if ((_convertParamter.RzHasValueMask.New & 1) != 0)
+                    if ((_convertParamter.RzHasValueMask.New & RzDepthEndMask) != 0)
                         param = _convertParamter.RzDepthEnd.New;
                     else
                         rlt = ProcessMgr.ParamResult.FailBadParam;
                     break;
                 case RecordParams.PinchWindowStart:
-                    if ((_convertParamter.RzHasValueMask.New & 2) != 0)
+                    if ((_convertParamter.RzHasValueMask.New & RzDepthStartMask) != 0)
                         param = _convertParamter.RzDepthStart.New;
                     else
                         rlt = ProcessMgr.ParamResult.FailBadParam;
@@ -600,7 +600,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     param = _convertParamter.RzOn.New;
                     break;
                 case RecordParams.PinchWindowMinBeam:
-                    if ((_convertParamter.RzHasValueMask.New & 4) != 0)
+                    if ((_convertParamter.RzHasValueMask.New & RzOrigoXMask) != 0)
                         param = _convertParamter.RzOrigoX.New;
                     else
                         rlt = ProcessMgr.ParamResult.FailBadParam;
@@ -612,7 +612,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                         rlt = ProcessMgr.ParamResult.FailBadParam;
                     break;
                 case RecordParams.PinchWindowSectorAngle:
-                    if ((_convertParamter.RzHasValueMask.New & 8) != 0)
+                    if ((_convertParamter.RzHasValueMask.New & RzWidthMask) != 0)
                     {
                         // Linear width is given in elements: 19.2 over a pitch of 0.3 gives 64. If
                         // the pitch is absent, param stays null with an OK result.

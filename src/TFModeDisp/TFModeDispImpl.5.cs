@@ -462,18 +462,18 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         private void ReportZoomError(int mask)
         {
             //assume that there at least exist a lack.
-            string mis = String.Empty;
-            if ((mask & 1) != 0 && ((_convertParamter.RzHasValueMask.New & 1) == 0))
-                mis += " LiveZoo_DepthEnd";
-            if ((mask & 2) != 0 && ((_convertParamter.RzHasValueMask.New & 2) == 0))
-                mis += " LiveZoo_DepthStart";
-            if ((mask & 4) != 0 && ((_convertParamter.RzHasValueMask.New & 4) == 0))
-                mis += " LiveZoo_OriginCoord";
+            string missing = String.Empty;
+            if ((mask & RzDepthEndMask) != 0 && ((_convertParamter.RzHasValueMask.New & RzDepthEndMask) == 0))
+                missing += " LiveZoo_DepthEnd";
+            if ((mask & RzDepthStartMask) != 0 && ((_convertParamter.RzHasValueMask.New & RzDepthStartMask) == 0))
+                missing += " LiveZoo_DepthStart";
+            if ((mask & RzOrigoXMask) != 0 && ((_convertParamter.RzHasValueMask.New & RzOrigoXMask) == 0))
+                missing += " LiveZoo_OriginCoord";
             if ((mask & RzTiltMask) != 0 && ((_convertParamter.RzHasValueMask.New & RzTiltMask) == 0))
-                mis += " LiveZoo_AdditionalCenterBias";
-            if ((mask & 8) != 0 && ((_convertParamter.RzHasValueMask.New & 8) == 0))
-                mis += " LiveZoo_ScanWidth";
-            Logger.WriteLineError("Miss the parameter: {0} for the zoom", mis);
+                missing += " LiveZoo_AdditionalCenterBias";
+            if ((mask & RzWidthMask) != 0 && ((_convertParamter.RzHasValueMask.New & RzWidthMask) == 0))
+                missing += " LiveZoo_ScanWidth";
+            Logger.WriteLineError("Miss the parameter: {0} for the zoom", missing);
         }
 
         private void SetAto()

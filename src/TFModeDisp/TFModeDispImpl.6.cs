@@ -106,7 +106,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     // depth start, 4 for origin X, 8 for width, and RzTiltMask for tilt. The bit
                     // is set even when the value itself is unchanged, so the mask records that the
                     // field was supplied.
-                    _convertParamter.RzHasValueMask.New |= 1;
+                    _convertParamter.RzHasValueMask.New |= RzDepthEndMask;
                     if (_convertParamter.RzDepthEnd.New.NearlyEqual(depthEnd) == false)
                     {
                         _convertParamter.RzDepthEnd.New = depthEnd;
@@ -115,7 +115,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     break;
                 case GraphParams.RzDepthStart:
                     var depthStart = (double)param;
-                    _convertParamter.RzHasValueMask.New |= 2;
+                    _convertParamter.RzHasValueMask.New |= RzDepthStartMask;
                     // Unlike RzDepthEnd and RzTilt, this compares against Current rather than New.
                     // A second change to the same pending value is therefore still written and
                     // still raises ParamsChanged.
@@ -141,7 +141,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     break;
                 case GraphParams.RzOrigoX:
                     var origoX = (double)param;
-                    _convertParamter.RzHasValueMask.New |= 4;
+                    _convertParamter.RzHasValueMask.New |= RzOrigoXMask;
                     if (_convertParamter.RzOrigoX.Current.NearlyEqual(origoX) == false)
                     {
                         _convertParamter.RzOrigoX.New = origoX;
@@ -180,7 +180,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     {
                         width = (double)param / 180.0 * Math.PI;
                     }
-                    _convertParamter.RzHasValueMask.New |= 8;
+                    _convertParamter.RzHasValueMask.New |= RzWidthMask;
                     if (_convertParamter.RzWidth.New.NearlyEqual(width) == false)
                     {
                         _convertParamter.RzWidth.New = width;

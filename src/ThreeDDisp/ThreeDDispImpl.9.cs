@@ -150,7 +150,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                             int mode = (int)var;
                             if (mode >= (int)RenderMode3D.NewHQ)
                             {
-                                var = (int)0;
+                                var = (int)RenderMode3D.SurfSmooth;
                                 Logger.ForceWriteLine("3D.NewHQ not supported, fallback to SurfSmooth");
                             }
                         }
@@ -437,7 +437,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                         {
                             // Only the local copy of the boxed value is replaced. The caller's
                             // object still holds the requested mode.
-                            var = (int)0;
+                            var = (int)RenderMode3D.SurfSmooth;
                             Logger.ForceWriteLine("3D.NewHQ not supported, fallback to SurfSmooth");
                         }
                     }
