@@ -45,19 +45,19 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         {
             // The previous mask is released before it is replaced, because it is native memory.
             _mask?.Dispose();
-            NativeArray na1 = new NativeArray(_lungFrameGridSize.Current.X * _lungFrameGridSize.Current.Y);
-            NativeMemory.MemSet(na1.Start, na1.Length, 255);
+            NativeArray maskData = new NativeArray(_lungFrameGridSize.Current.X * _lungFrameGridSize.Current.Y);
+            NativeMemory.MemSet(maskData.Start, maskData.Length, 255);
             IVector3D size = _lungFrameGridSize.Current;
             GraphTransformParam param = CreateGraphTransformParam();
             // Only the first mode's frame is transformed. The second slot is cleared so no other
             // mode record or frame is mixed in.
             param.ModeRecords[1] = null;
             param.Frames[1] = null;
-            Frame frame = Frame.CreateFrame(na1.Start, size, size.X, 1, _dataMgrTimeStamp, null);
+            Frame frame = Frame.CreateFrame(maskData.Start, size, size.X, 1, _dataMgrTimeStamp, null);
             param.Frames[0] = frame;
             _mask = SwSconvPneumothoraxGrayTransform(param, new IntRect(0, 0, _lungViewPort.Current.Width, _lungViewPort.Current.Height));
             ((IDisposable)frame).Dispose();
-            na1.Dispose();
+            maskData.Dispose();
         }
 
         private void CacheLungAiProcessedFrame(IntRect dirtyRect)
@@ -202,9 +202,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             IntPtr[] croppedFrames = new IntPtr[bitmapCaches.Count];
             for (int i = 0; i < croppedFrames.Length; i++)
             {
-                NativeArray na = bitmapCaches[i].GetCroppedData(boundary, _convertParamter.UpDown.Current,
+                NativeArray croppedData = bitmapCaches[i].GetCroppedData(boundary, _convertParamter.UpDown.Current,
                     _convertParamter.LeftRight.Current);
-                croppedFrames[i] = na.Start;
+                croppedFrames[i] = croppedData.Start;
             }
 
             IntPtr output = _lungAiCache.PneumothoraxOutputFrame.Buffer.Start;

@@ -331,7 +331,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
 
             _imgLutProxy.SetTablesToDataMgr(CDE_DataType.SyP_BadType);
             ProcessMgr.ParamResult colorMapUpdate = _imgLutProxy.SetParameterId(CodeCommandEnum.DsI_CfgBfI3D4dFlowColor_ti, _4DFlowColorMap.Current, CDE_DataType.ImP_Imaging3DFM);
-            bool fgot = _imgLutProxy.GetColorTable(CDE_DataType._3DMODE4dFlowMap, out var lut, BfColorFormat.PixRGBA64);
+            bool gotTable = _imgLutProxy.GetColorTable(CDE_DataType._3DMODE4dFlowMap, out var lut, BfColorFormat.PixRGBA64);
             Dump("flowcolortbl", lut.Address, lut.Length);
 
             var flowMode = (FImModesEnum)ModeRecords[1].GetParameter<int>(RecordParams.FIMMODE);
@@ -350,7 +350,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
             // without an immediate image update.
             bool bChanged = (_flowType.Current == StreamType.eSingedPower) ^ (_flowType.New == StreamType.eSingedPower);
 
-            if (fgot) // Fw renader index: 256.
+            if (gotTable) // Fw renader index: 256.
             {
                 byte lutR, lutG, lutB, lutA;
                 IValueAccessor<uint> accessor = lut;
@@ -394,8 +394,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
 
             _imgLutProxy.SetParameterId(CodeCommandEnum.DsI_CfgBfI3D4dRenderingShp_ti, _4DColorMap.Current, CDE_DataType._3DModeRenderMap);
             _imgLutProxy.SetTablesToDataMgr(CDE_DataType._3DModeRenderMap);
-            bool fgot = _imgLutProxy.GetColorTable(CDE_DataType._3DModeRenderMap, out var lut, BfColorFormat.PixRGBA64);
-            if (fgot) // Fw renader index: 256.
+            bool gotTable = _imgLutProxy.GetColorTable(CDE_DataType._3DModeRenderMap, out var lut, BfColorFormat.PixRGBA64);
+            if (gotTable) // Fw renader index: 256.
             {
                 byte lutR, lutG, lutB, lutA;
                 IValueAccessor<uint> accessor = lut;
@@ -433,8 +433,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
 
             _imgLutProxy.SetParameterId(CodeCommandEnum.DsI_CfgBfI3DTissueMap_ti, _tissueColorMap.Current, CDE_DataType.TFModeTissue);
             _imgLutProxy.SetTablesToDataMgr(CDE_DataType.SyP_BadType);
-            bool fgot = _imgLutProxy.GetColorTable(CDE_DataType.TFModeTissue, out var lut, BfColorFormat.PixRGBA64);
-            if (fgot) // Fw renader index: 256.
+            bool gotTable = _imgLutProxy.GetColorTable(CDE_DataType.TFModeTissue, out var lut, BfColorFormat.PixRGBA64);
+            if (gotTable) // Fw renader index: 256.
             {
                 byte lutR, lutG, lutB, lutA;
                 IValueAccessor<uint> accessor = lut;

@@ -123,9 +123,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp.Traces
 
             // A direct cast: this throws if GetPeakSystole leaves the value null or of another
             // type.
-            var value2 = (IVector3D) value;
+            var peakSystole = (IVector3D) value;
 
-            var peakSystoleHeight = value2.Y;
+            var peakSystoleHeight = peakSystole.Y;
 
             var traceMax = GetTrace("Max");
             var buf = traceMax.GetPolyLine();
