@@ -200,7 +200,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.AttenuationImage
 			if (_last == null || _last.TotalSeconds >= 2)
 			{
 				_last = CpuClock.Now;
-				_ave = _r.Next(ResourceManager.GetValue("FactoryDebug", "ATI_Min", (int)85), ResourceManager.GetValue("FactoryDebug", "ATI_Max", (int)90) + 1) / 100.0f;
+				_ave = _r.Next(ResourceManager.GetValue("FactoryDebug", "ATI_Min", 85), ResourceManager.GetValue("FactoryDebug", "ATI_Max", 90) + 1) / 100.0f;
 			}
 			var r2 = ResourceManager.GetValue("FactoryDebug", "ATI_R^2", (float)0.92);
 
