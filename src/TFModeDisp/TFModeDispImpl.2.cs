@@ -249,7 +249,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 
             _secondaryVisualGraphicsHandler = new SecondaryVisualGraphicsHandle(this);
 
-            _imgLutMsg = new ImagelutProxyImpl(ImagePPres);
+            _imgLutProxy = new ImagelutProxyImpl(ImagePPres);
             _graphTransformer = new Alsaren.DataManager.GraphTransform.GraphTransformer(ImagePPres, BfColorFormat.Bgra32);
             // Geometry size errors from the transformer are routed to this unit's handler.
             _graphTransformer.GeometrySizeErrored += SwSconverterOnGeometrySizeErrored;
@@ -517,7 +517,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                         _convertParamter.RzOn.Current,
                         _frames.ToArray(),
                         modeRecords,
-                        _imgLutMsg,
+                        _imgLutProxy,
                         _dataMgrTimeStamp,
                         true);
         }
@@ -534,7 +534,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 // call below commits everything except a change to frame 0 visibility.
                 Visible[0].New = Visible[0].Current;
                 ProcessMgr.CopyParamResult copyResult = CopyParams(true, out bool otherOutOfRange);
-                bool tableChanged = _imgLutMsg.ChangedTable(CodeTableEnum.ITF);
+                bool tableChanged = _imgLutProxy.ChangedTable(CodeTableEnum.ITF);
                 // The render cache is updated only when the copy was accepted and either a
                 // parameter went out of range or the ITF table changed.
                 if ((copyResult != ProcessMgr.CopyParamResult.NoAccept)
@@ -573,9 +573,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             _hasValidDataItems = false;
             _isGeometryCallback = false;
             _graphTransformer.Disable();
-            if (_imgLutMsg != null)
+            if (_imgLutProxy != null)
             {
-                _imgLutMsg.Clear();
+                _imgLutProxy.Clear();
             }
             
             _viewPort.Reset();
@@ -622,10 +622,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 // depend on the state left by Release.
                 Disable();
                 _secondaryVisualGraphicsHandler.Dispose();
-                if (_imgLutMsg != null)
+                if (_imgLutProxy != null)
                 {
-                    _imgLutMsg.Dispose();
-                    _imgLutMsg = null;
+                    _imgLutProxy.Dispose();
+                    _imgLutProxy = null;
                 }
 
                 _flowVelCalculator?.Dispose();

@@ -332,9 +332,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 
             #region 创建图象Lut
 
-            _imgLutMsg.SetRecord(_record);
-            _imgLutMsg.SetParameterId(CodeCommandEnum.VID_colorMap, "", CDE_DataType.CDE_None);
-            _imgLutMsg.SetModeRecord(ModeRecords[0]);
+            _imgLutProxy.SetRecord(_record);
+            _imgLutProxy.SetParameterId(CodeCommandEnum.VID_colorMap, "", CDE_DataType.CDE_None);
+            _imgLutProxy.SetModeRecord(ModeRecords[0]);
             // When there is no flow input, only tissue gray is used, plus PMVI when saved PMVI
             // will be replayed. The replay condition here must match the one in DrawImage.
             if (InputProcessCaches[1] == null)
@@ -345,7 +345,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 {
                     _codeDataType |= CDE_DataType.CDE_PMVI;
                 }
-                _imgLutMsg.SetDataTypes(_codeDataType);
+                _imgLutProxy.SetDataTypes(_codeDataType);
             }
             else
             {
@@ -356,11 +356,11 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 if (scanlineAi)
                     _codeDataType |= CDE_DataType.CDE_Flow_Direction; //Scanline Mode中增加方向
 
-                _imgLutMsg.SetDataTypes(_codeDataType);
-                _imgLutMsg.SetFlowModeRecord(ModeRecords[1]); // Flow;
+                _imgLutProxy.SetDataTypes(_codeDataType);
+                _imgLutProxy.SetFlowModeRecord(ModeRecords[1]); // Flow;
             }
-            _imgLutMsg.SetProcessCacheOut(_renderCache);// NOTE: TFD模式下不会进入CachingManager，设置该参数无意义，TFD模式下缓存由ProbeUnit管理;
-            _imgLutMsg.Initialize(CDE_DataType.CDE_None);
+            _imgLutProxy.SetProcessCacheOut(_renderCache);// NOTE: TFD模式下不会进入CachingManager，设置该参数无意义，TFD模式下缓存由ProbeUnit管理;
+            _imgLutProxy.Initialize(CDE_DataType.CDE_None);
             #endregion
 
             // The initialized flag is set before ParamsChanged and CopyParams. DrawImage and

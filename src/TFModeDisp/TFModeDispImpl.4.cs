@@ -133,12 +133,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     {
                         StartGeometryCallback();
                     }
-                    bool trigGtInit = _imgLutMsg.ChangedTable(CodeTableEnum.ALGORITHM);
+                    bool trigGtInit = _imgLutProxy.ChangedTable(CodeTableEnum.ALGORITHM);
                     if (_colormapCallback)
                     {
                         trigGtInit = StartColorMapCallBack();
                     }
-                    _imgLutMsg.SetDMTime(_dataMgrTimeStamp.Time);
+                    _imgLutProxy.SetDMTime(_dataMgrTimeStamp.Time);
                     bool frameChanged = false;
                     _graphTransformInitNoGeomChange = false;
                     if (InputProcessCaches[1] != null && Visible[1].Changed())
@@ -243,9 +243,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                         // The third colour table is reloaded only when the code data type carries
                         // that bit and the table changed since the last time.
                         if ((_codeDataType & CodeDataTypeMask.ThirdTableBIT) != 0 &&
-                            _imgLutMsg.ChangedTable(CodeTableEnum.THIRD_TABLE, TimeStamp.LastTime))
+                            _imgLutProxy.ChangedTable(CodeTableEnum.THIRD_TABLE, TimeStamp.LastTime))
                         {
-                            if (_imgLutMsg.GetTable(CodeTableEnum.THIRD_TABLE, out var thirdColorTable))
+                            if (_imgLutProxy.GetTable(CodeTableEnum.THIRD_TABLE, out var thirdColorTable))
                                 _graphTransformer.SetArbtable(thirdColorTable);
                         }
                         _graphTransformInitNoGeomChange = true; // 仅参数改变时，继续GT初始化
@@ -263,7 +263,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 
                     #region Auto Tissue Optimization
                     bool adjustGainCurve =
-                        _imgLutMsg.GetParameterId(CodeCommandEnum.AUTO_RELATED_PARA, out var ato) == ProcessMgr.ParamResult.OK && (bool)ato;
+                        _imgLutProxy.GetParameterId(CodeCommandEnum.AUTO_RELATED_PARA, out var ato) == ProcessMgr.ParamResult.OK && (bool)ato;
                     // Automatic tissue adjustment needs real frame memory. The range passed skips
                     // the first and last row and column, so a 10x8 grid uses rows 1..9 and columns
                     // 1..7.
@@ -272,7 +272,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     {
                         var vInc = _frames[0].VectorIncrement;
                         var grid = _frames[0].GridSize;
-                        _imgLutMsg.AutoAdjustColorTableTissue(_frames[0].FrameAddress(), grid.X, vInc, grid.Y,
+                        _imgLutProxy.AutoAdjustColorTableTissue(_frames[0].FrameAddress(), grid.X, vInc, grid.Y,
                             1, grid.Y - 1, 1, grid.X - 1);
                         SetAto();
                     }
@@ -298,9 +298,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                         if (!_bcurPMVI && dmTimeStamp.Time >= curFirstTimeDimPMVI)
                         {
                             var dataType2 = CDE_DataType.Internal;
-                            _imgLutMsg.SetParameterId(ImagelutProxy.RecordToEwCommand(RecordParams.PMVIColorMap), _pmviColorMapName, dataType2);
-                            var pmviColorBar = _imgLutMsg.GetPMVITable();
-                            _imgLutMsg.GetParameterId(CodeCommandEnum.CODE_PMVI_DELETE_NUM, out var colorOffsetObj, dataType2);
+                            _imgLutProxy.SetParameterId(ImagelutProxy.RecordToEwCommand(RecordParams.PMVIColorMap), _pmviColorMapName, dataType2);
+                            var pmviColorBar = _imgLutProxy.GetPMVITable();
+                            _imgLutProxy.GetParameterId(CodeCommandEnum.CODE_PMVI_DELETE_NUM, out var colorOffsetObj, dataType2);
                             PMVIColorOffset = (int)colorOffsetObj;
                             _bcurPMVI = true;
                             if (_bcurPMVI)
@@ -358,8 +358,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                             _graphTransformer.SetPMVI(true);
                             _pmviColorMapName = ModeRecords[0].GetParameter<string>(RecordParams.PMVIColorMap);
                             var dataType2 = CDE_DataType.Internal;
-                            _imgLutMsg.SetParameterId(ImagelutProxy.RecordToEwCommand(RecordParams.PMVIColorMap), _pmviColorMapName, dataType2);
-                            var pmviColorBar = _imgLutMsg.GetPMVITable();
+                            _imgLutProxy.SetParameterId(ImagelutProxy.RecordToEwCommand(RecordParams.PMVIColorMap), _pmviColorMapName, dataType2);
+                            var pmviColorBar = _imgLutProxy.GetPMVITable();
                             _graphTransformer.SetPMVIColorBar(pmviColorBar.Address);
                             var pmviFirstFrame = ModeRecords[0].GetParameter<RecordNativeArray>(RecordParams.PMVI_FIRST_FRAME).Start;
                             _graphTransformer.SetPMVIFirstFrame(pmviFirstFrame);
@@ -792,7 +792,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             else if (!IsFlowObj(dmObj))
                 dataType = CDE_DataType.Tissue;
 
-            var trans = _imgLutMsg.GetParameterId(ImagelutProxy.RecordToEwCommand(paramName), out param, dataType);
+            var trans = _imgLutProxy.GetParameterId(ImagelutProxy.RecordToEwCommand(paramName), out param, dataType);
 
             // Success from either source wins. Otherwise a local NotSupported yields the proxy
             // result, and any other local failure is kept.

@@ -445,13 +445,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                         // or removed. Initialize is called only when PMVI turns on, and nothing is
                         // torn down when it turns off.
                         _codeDataType |= CDE_DataType.PMVI;
-                        _imgLutMsg.SetDataTypes(_codeDataType);
-                        _imgLutMsg.Initialize(CDE_DataType.PMVI);
+                        _imgLutProxy.SetDataTypes(_codeDataType);
+                        _imgLutProxy.Initialize(CDE_DataType.PMVI);
                     }
                     else
                     {
                         _codeDataType &= ~CDE_DataType.PMVI;
-                        _imgLutMsg.SetDataTypes(_codeDataType);
+                        _imgLutProxy.SetDataTypes(_codeDataType);
                     }
                     break;
                 case RecordParams.IPMVIThresh:
@@ -463,7 +463,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                     // the encoder for all data types.
                     _pmviColorMapName = "PMVIPure" + param;
                     ModeRecords[0].SetParameter(RecordParams.PMVIColorMap, _pmviColorMapName);
-                    _imgLutMsg.SetParameterId(ImagelutProxy.RecordToEwCommand(RecordParams.PMVIColorMap), _pmviColorMapName, CDE_DataType.All);
+                    _imgLutProxy.SetParameterId(ImagelutProxy.RecordToEwCommand(RecordParams.PMVIColorMap), _pmviColorMapName, CDE_DataType.All);
                     break;
                 case RecordParams.IsMVIImagingOn:
                     _isResetMvi = (bool)param;
@@ -640,7 +640,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             {
                 codeDataType = CDE_DataType.Tissue;
             }
-            var encRet = _imgLutMsg.SetParameterId(ImagelutProxy.RecordToEwCommand(paramName), param, codeDataType);
+            var encRet = _imgLutProxy.SetParameterId(ImagelutProxy.RecordToEwCommand(paramName), param, codeDataType);
             // A colour map change marks the display parameters as changed and always returns
             // ChangeColorMap together with Async. The transform is also raised on the first mode
             // record, but only when the colour map name itself changed.
@@ -698,7 +698,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             // The lookup tables are written first. The orientation and gain values below are then
             // copied to both the render cache and the render record, and only the cache is raised
             // afterwards.
-            _imgLutMsg.SetTablesToDataMgr(CDE_DataType.All);
+            _imgLutProxy.SetTablesToDataMgr(CDE_DataType.All);
 
             _renderCache.SetParameter(GraphParams.LeftRight, _convertParamter.LeftRight.New);
             _renderRecord.SetParameter(GraphParams.LeftRight, _convertParamter.LeftRight.New);

@@ -135,7 +135,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             }
             // The LUT message and EFOV controller save or flag their own parameters after this
             // unit's; the base call comes last.
-            _imgLutMsg.SetConnFileSave(start);
+            _imgLutProxy.SetConnFileSave(start);
             _efovController.SetConnFileSave(CreateEfovParameter(), start);
             base.SetConnFileSave(start);
         }
@@ -148,7 +148,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             // modes keep the current state.
             _colormapCallback = false;
             if (_runMode == RunModeEnum.Live)
-                _imgLutMsg.SetChangedState(CDE_DataType.CDE_DATATYPE_UNKNOWN, true);
+                _imgLutProxy.SetChangedState(CDE_DataType.CDE_DATATYPE_UNKNOWN, true);
             return true;
         }
         #endregion
@@ -218,7 +218,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 Visible[i].DoTransaction();
             }
             // RGB accept stays on in live mode even when Visible[1] is false.
-            _imgLutMsg.SetParameterId(CodeCommandEnum.CCE_DISPID_RGBACCEPT, Visible[1].Current || _runMode == RunModeEnum.Live, CDE_DataType.CDE_DATATYPE_UNKNOWN);
+            _imgLutProxy.SetParameterId(CodeCommandEnum.CCE_DISPID_RGBACCEPT, Visible[1].Current || _runMode == RunModeEnum.Live, CDE_DataType.CDE_DATATYPE_UNKNOWN);
             _graphTransformInitNoGeomChange = true;
         }
         #endregion

@@ -387,7 +387,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 modeRecords[1] = null;
                 Frame[] frames = {frame, null};
                 GraphTransformParam graphTransformParam = new GraphTransformParam(_convertParamter.RzOn.Current,
-                    frames, modeRecords, _imgLutMsg, _dataMgrTimeStamp, true);
+                    frames, modeRecords, _imgLutProxy, _dataMgrTimeStamp, true);
                 NativeArray result = SwSconvPneumothoraxGrayTransform(graphTransformParam, viewPort);
                 return new LungFrameCache(result, new IntSize(viewPort.Width, viewPort.Height), timeStamp)
                 {

@@ -97,7 +97,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         private TimeStamp _pmviTimeStamp;
         private RecordNativeArray PMVIFirstFrmae;
         private RecordNativeArray PMVIAccFrmae;
-        private ImagelutProxy _imgLutMsg;
+        private ImagelutProxy _imgLutProxy;
         private CDE_DataType _codeDataType;
         private IVector3D _oldURMOutSize;
         #endregion
