@@ -186,8 +186,6 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
 
         private void GetAllParams()
         {
-            var ss = !_isDataFmt_0;
-
             // If the CW flag is missing, an error is logged and the default false from
             // TryGetParameter is used.
             if (!_modeRecord.TryGetParameter<bool>(RecordParams.CwDopmode, out var Dop_isCWDMode, _dataMgrTimeStamp, ParamCategoryEnum.ReceiveCategory))
@@ -196,7 +194,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopActivitor
             }
             _isCWDmode = Dop_isCWDMode;
 
-            var parameters = _algorithm.GetParamsEnum(ss, _isCWDmode);
+            var parameters = _algorithm.GetParamsEnum(!_isDataFmt_0, _isCWDmode);
 
             // Each parameter is looked up in this order: mode record, input cache, render record,
             // then the general record. The first value that is not null is used.

@@ -1321,7 +1321,6 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             for (int i = 0; i < numMaxPoints - 1; i++)
             {
                 maxPoint = tmp_maxPoints[i];
-                int tmppppp = _rawData[maxPoint];
                 if (Math.Abs(_rawData[maxPoint]) < threshold)
                     removeIdx.Add(i);
             }

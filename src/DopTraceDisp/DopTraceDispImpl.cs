@@ -560,8 +560,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             // When directly replaying, the start time of the data should reset.
             double replayDataStart;
             double replayDataEnd;
-            bool goodtimegetter = _renderRecord.GetTimeInterval("", out replayDataStart, out replayDataEnd);
-            if (!goodtimegetter)
+            bool hasReplayRange = _renderRecord.GetTimeInterval("", out replayDataStart, out replayDataEnd);
+            if (!hasReplayRange)
             {
                 return false;
             }
@@ -577,7 +577,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             double lasttime;
             int DeltaPixShift;
 
-            bool firsttimebgetter = TimeMotionPixelCalculater.ComputeReplayDisplayRange(CreateTimeMotionParam(dataMgrLastTime, replayDataStart, replayDataEnd), ref _redrawAll, out firsttime, out lasttime, out DeltaPixShift);
+            TimeMotionPixelCalculater.ComputeReplayDisplayRange(CreateTimeMotionParam(dataMgrLastTime, replayDataStart, replayDataEnd), ref _redrawAll, out firsttime, out lasttime, out DeltaPixShift);
 
             if (!ReadGeomSetupFromDataManager())
             {
@@ -873,8 +873,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
 
             double replayDataStart;
             double replayDataEnd;
-            bool goodtimegetter = _renderRecord.GetTimeInterval("", out replayDataStart, out replayDataEnd);
-            if (!goodtimegetter)
+            bool hasReplayRange = _renderRecord.GetTimeInterval("", out replayDataStart, out replayDataEnd);
+            if (!hasReplayRange)
             {
                 return false;
             }

@@ -193,9 +193,6 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
         private void ComputeDopplerFilteringParams(double dmTimeStamp)
         {
             double prf = 500.0;
-            double gridSpacing = 10000.0;
-
-            gridSpacing = ModeRecords[0].GetParameter(RecordParams.GridSpacing, gridSpacing, new TimeStamp(dmTimeStamp));
             if (ModeRecords[0].TryGetParameter(RecordParams.PRF, out var value))
                 prf = (double)value;
 
