@@ -97,7 +97,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
             _inputFrame = null;
             ReleaseLocalOutputFrame();
             // Clearing the flags lets every slot be filled again in the next volume.
-            Array.Clear(_framesInsertedIntoVolume, (int)0, _framesInsertedIntoVolume.Length);
+            Array.Clear(_framesInsertedIntoVolume, 0, _framesInsertedIntoVolume.Length);
            
         }
 
@@ -163,7 +163,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                
 
                 ReleaseLocalOutputFrame();
-                Array.Clear(_framesInsertedIntoVolume, (int)0, _framesInsertedIntoVolume.Length);
+                Array.Clear(_framesInsertedIntoVolume, 0, _framesInsertedIntoVolume.Length);
                 _localOutputFrame = _outputProcessCache.CreateFrame(TimeStamp.Zero, _outputGridSize, this._outputSampleType);
                 if (_localOutputFrame == null)
                 {
@@ -363,7 +363,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                         {
                             angleList.AddRange(AngleArray);
                             _framesPerVolume = angleList.Count;
-                            Array.Clear(_framesInsertedIntoVolume, (int)0, _framesInsertedIntoVolume.Length);
+                            Array.Clear(_framesInsertedIntoVolume, 0, _framesInsertedIntoVolume.Length);
                         }
                         else
                         Logger.WriteLineError("No ImageAngle setting");

@@ -71,8 +71,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                 for (int i = 0; i < length[0]; i = i + 1)
                 {
                     // Alpha is forced to 0xff so every entry is opaque; green goes into bits 8-15
-                    // and blue into bits 0-7, with red shifted by RzTiltMask.
-                    long temp = r[i] << RzTiltMask | g[i] << 8 | b[i] | 0xff000000L;
+                    // and blue into bits 0-7, with red in bits 16-23.
+                    long temp = r[i] << 16 | g[i] << 8 | b[i] | 0xff000000L;
                     accessor[i] = (uint)(temp);
                 }
             }

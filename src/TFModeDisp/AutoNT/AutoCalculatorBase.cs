@@ -916,7 +916,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.AutoNT
                 {
                     for (var h = 0; h < height; h++)
                     {
-                        var sourcePtr = (byte*)(IntPtr)IntPtr.Add(sourceArray.Start, h * width);
+                        var sourcePtr = (byte*)IntPtr.Add(sourceArray.Start, h * width);
                         var tempDstPtr = dstPtr + h * width;
                         for (var w = 0; w < width; w++)
                         {
