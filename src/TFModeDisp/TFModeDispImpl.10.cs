@@ -519,7 +519,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         /// Removes linear drift per heart cycle: within each span between consecutive ED frames,
         /// subtracts the straight line from the first to the last displacement so both ends become
         /// zero relative, then adds the offset that makes the ED frame read zero. Example: span
-        /// values 0,2,5 give slope part1=5 over part3=2, so subtracted 0,2.5,5 and result 0,-0.5,0.
+        /// values 0,2,5 give slope drift=5 over spanLength=2, so subtracted 0,2.5,5 and result 0,-0.5,0.
         /// </summary>
         private static void Compensate_disps_drifts_vet(float[] disps, IReadOnlyList<int> EDfrms, float FPS,
             out float[] disps_correct, out float[] velocities_correct)
@@ -551,15 +551,15 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
             for (var iburst = 0; iburst < ed_num - 1; ++iburst)
             {
                 // The span includes both ED frames, so its length is the frame gap plus one; a
-                // repeated ED index gives a single-element span and part3 becomes zero.
+                // repeated ED index gives a single-element span and spanLength becomes zero.
                 var tmp_disps = disps.Skip(EDfrms[iburst]).Take(EDfrms[iburst + 1] - EDfrms[iburst] + 1).ToArray();
-                var part1 = tmp_disps.Last() - tmp_disps.First();
-                var part2 = Enumerable.Range(0, tmp_disps.Length);
-                var part3 = tmp_disps.Length - 1;
+                var drift = tmp_disps.Last() - tmp_disps.First();
+                var steps = Enumerable.Range(0, tmp_disps.Length);
+                var spanLength = tmp_disps.Length - 1;
 
-                var part4 = part2.Select(p2 => part1 * p2 / part3);
+                var driftLine = steps.Select(p2 => drift * p2 / spanLength);
 
-                tmp_disps = tmp_disps.Zip(part4, (o, p) => (o - p)).ToArray();
+                tmp_disps = tmp_disps.Zip(driftLine, (o, p) => (o - p)).ToArray();
                 var ct = 0;
                 for (var i = EDfrms[iburst]; i <= EDfrms[iburst + 1]; ++i)
                 {

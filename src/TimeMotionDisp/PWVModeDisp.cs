@@ -258,7 +258,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 	        if (_timeVesselInfo == null)return;
 	        // Line 0 traces the lower walls and line 1 the upper walls of the most recent frame
 	        // only.
-	        for (var son = 0; son < 2; son++)
+	        for (var wall = 0; wall < 2; wall++)
 	        {
 	            var lines = new VList<DPoint>();
 	            for (var i = 0; i < _timeVesselInfo.VesserInfos.Count; i++)
@@ -266,7 +266,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TimeMotionDisp
 	                var vesPos = new DPoint
 	                    {
 	                        X = (-_scanMaxWidth/2.0 + _scanMaxWidth/(_scanLines - 1)*i) * 100,
-	                        Y = (son == 0 ?  _timeVesselInfo.VesserInfos[i].Lower : _timeVesselInfo.VesserInfos[i].Upper) / 10
+	                        Y = (wall == 0 ?  _timeVesselInfo.VesserInfos[i].Lower : _timeVesselInfo.VesserInfos[i].Upper) / 10
 	                    };
                     lines.Add(vesPos);
 	            }

@@ -533,18 +533,17 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.EFOV
                         var pixelPerCM = _originalFramePpm / 100;
 
                         //RenderedPixelWidth
-                        var renderggpixel = _efovViewPort;
+                        var renderViewPort = _efovViewPort;
                         // In zoom the measurement area is the zoom viewport, not the panorama
                         // viewport.
                         if (_reviewMode == ReviewModeEnum.Zoom)
                         {
-                            renderggpixel = _zoomViewPort;
+                            renderViewPort = _zoomViewPort;
                         }
-                        double widthpixels = renderggpixel.Right - renderggpixel.Left;
-                        double heightpixels = renderggpixel.Bottom - renderggpixel.Top;
+                        double widthpixels = renderViewPort.Right - renderViewPort.Left;
+                        double heightpixels = renderViewPort.Bottom - renderViewPort.Top;
 
                         var pixelPermeter = new double[3];
-                        // #39728
                         PanoramicImage image = GetPanoramicImage();
                         if (_status == EFOVStatusEnum.Review &&
                             (_reviewMode == ReviewModeEnum.AutoFitPanorama || _reviewMode == ReviewModeEnum.FullResolutionPanorama))
