@@ -572,123 +572,123 @@ namespace Alsaren.ProcessUnits.DisplayLib.DopTraceDisp
             try
             {
 
-            //Calculate the new interval to be drawn
-            double firsttime;
-            double lasttime;
-            int DeltaPixShift;
+                //Calculate the new interval to be drawn
+                double firsttime;
+                double lasttime;
+                int DeltaPixShift;
 
-            TimeMotionPixelCalculater.ComputeReplayDisplayRange(CreateTimeMotionParam(dataMgrLastTime, replayDataStart, replayDataEnd), ref _redrawAll, out firsttime, out lasttime, out DeltaPixShift);
+                TimeMotionPixelCalculater.ComputeReplayDisplayRange(CreateTimeMotionParam(dataMgrLastTime, replayDataStart, replayDataEnd), ref _redrawAll, out firsttime, out lasttime, out DeltaPixShift);
 
-            if (!ReadGeomSetupFromDataManager())
-            {
-                return false;
-            }
-
-
-            // Read from the DataManager
-            TmLineBuffer lineBuffer;
-            if (!ReadDataFromDataManager(replayDataStart, replayDataEnd, Doppler, out lineBuffer))
-                return false;
-
-            int vectors = lineBuffer.Vectors.Length;
-
-            if (vectors <= 0)
-                return true;
-
-            //Copy data from buffer
-
-            // Copy the Doppler data from the DataManager to the process unit.
-            _procData.Vectors = vectors;
-            if (!CopyProcData(lineBuffer.Vectors, lineBuffer.Times))
-                return false;
+                if (!ReadGeomSetupFromDataManager())
+                {
+                    return false;
+                }
 
 
-            // Compute the number of pixels added
-            int startPos = TimeToPixel(_procData.DopplerTimeData[0]);
-            int endPos = TimeToPixel(_procData.DopplerTimeData[_procData.Vectors - 1]);
+                // Read from the DataManager
+                TmLineBuffer lineBuffer;
+                if (!ReadDataFromDataManager(replayDataStart, replayDataEnd, Doppler, out lineBuffer))
+                    return false;
+
+                int vectors = lineBuffer.Vectors.Length;
+
+                if (vectors <= 0)
+                    return true;
+
+                //Copy data from buffer
+
+                // Copy the Doppler data from the DataManager to the process unit.
+                _procData.Vectors = vectors;
+                if (!CopyProcData(lineBuffer.Vectors, lineBuffer.Times))
+                    return false;
+
+
+                // Compute the number of pixels added
+                int startPos = TimeToPixel(_procData.DopplerTimeData[0]);
+                int endPos = TimeToPixel(_procData.DopplerTimeData[_procData.Vectors - 1]);
             
-            _procData.StartPos = startPos;
-            _procData.EndPos = endPos;
-            // The replay trace spans from the first vector's pixel to the last, so its length is
-            // end - start with no + 1, and the polylines are sized to match.
-            _procData.DrawWidth = endPos - startPos;
+                _procData.StartPos = startPos;
+                _procData.EndPos = endPos;
+                // The replay trace spans from the first vector's pixel to the last, so its length is
+                // end - start with no + 1, and the polylines are sized to match.
+                _procData.DrawWidth = endPos - startPos;
 
-            Invert = _renderRecord.GetParameter(RecordParams.DopTraceInvert, false);
+                Invert = _renderRecord.GetParameter(RecordParams.DopTraceInvert, false);
 
-            double storedBaseline;
-            double dopplerBaseline = 0.5;
-            if (_dopDispCache.TryGetParameter(RecordParams.Baseline, out storedBaseline, new TimeStamp(replayDataEnd)))
-                dopplerBaseline = storedBaseline;
+                double storedBaseline;
+                double dopplerBaseline = 0.5;
+                if (_dopDispCache.TryGetParameter(RecordParams.Baseline, out storedBaseline, new TimeStamp(replayDataEnd)))
+                    dopplerBaseline = storedBaseline;
 
-            int cgPerViewPortHeight = ViewPortHeight();
-            int baselineY = (int)((cgPerViewPortHeight - 1) * dopplerBaseline);
-            _procData.Baseline = baselineY;
+                int cgPerViewPortHeight = ViewPortHeight();
+                int baselineY = (int)((cgPerViewPortHeight - 1) * dopplerBaseline);
+                _procData.Baseline = baselineY;
 
-            TimeInterval renderDirectionTimeInterval = new TimeInterval(replayDataStart, replayDataEnd);
-            object changeTimes = renderDirectionTimeInterval;
+                TimeInterval renderDirectionTimeInterval = new TimeInterval(replayDataStart, replayDataEnd);
+                object changeTimes = renderDirectionTimeInterval;
 
-            if (!InputProcessCaches[0].TryGetParameter<object>(RecordParams.GeomChangeTimes1, renderDirectionTimeInterval, ref changeTimes, new TimeStamp(0.000000)))
-            {
-                return false;
-            }
+                if (!InputProcessCaches[0].TryGetParameter<object>(RecordParams.GeomChangeTimes1, renderDirectionTimeInterval, ref changeTimes, new TimeStamp(0.000000)))
+                {
+                    return false;
+                }
 
-            int cycleBegin = (int)changeTimes;
-            System.Array.Resize(ref _procData.StartPos2, cycleBegin + 1);
-            System.Array.Resize(ref _procData.EndPos2, cycleBegin + 1);
-            _procData.StartPos2[0] = 0;
-            _procData.EndPos2[0] = _procData.DrawWidth;
+                int cycleBegin = (int)changeTimes;
+                System.Array.Resize(ref _procData.StartPos2, cycleBegin + 1);
+                System.Array.Resize(ref _procData.EndPos2, cycleBegin + 1);
+                _procData.StartPos2[0] = 0;
+                _procData.EndPos2[0] = _procData.DrawWidth;
 
-            int maxTracelineLength = endPos - startPos;
-            _procData.Valid = true;
+                int maxTracelineLength = endPos - startPos;
+                _procData.Valid = true;
 
-            // In replay the trace side is detected from the data instead of using the current
-            // trace selection.
-            string replayCheckAboveBelow = AutoCheckAboveBelow(Invert);
+                // In replay the trace side is detected from the data instead of using the current
+                // trace selection.
+                string replayCheckAboveBelow = AutoCheckAboveBelow(Invert);
 
-            Trace traces = _traceList.GetTrace(replayCheckAboveBelow);
-            if (traces == null)
-                return false;
-            var max = traces.GetTrace("Max");
-            var mean = traces.GetTrace("Mean");
-            if (max == null || mean == null)
-                return false;
+                Trace traces = _traceList.GetTrace(replayCheckAboveBelow);
+                if (traces == null)
+                    return false;
+                var max = traces.GetTrace("Max");
+                var mean = traces.GetTrace("Mean");
+                if (max == null || mean == null)
+                    return false;
 
 
-            bool samesize = false;
-            if (!_updateAll && _horizontalSweepBuffer == TimeMotionPixelCalculater.CurrentHorizontalSweep && _baselineBuffer == dopplerBaseline && _viewPortRect.Top == _viewPort.Top && _viewPortRect.Left == _viewPort.Left && 
-                             _viewPortRect.Bottom == _viewPort.Bottom && _viewPortRect.Right == _viewPort.Right && Invert == _invertBuffer)
-            {
-                samesize = true;
-            }
-            else
-            {
-                _horizontalSweepBuffer = TimeMotionPixelCalculater.CurrentHorizontalSweep;
-                _baselineBuffer = dopplerBaseline;
-                _viewPortRect = _viewPort;
-                _invertBuffer = Invert;
-                traces.ResetSetFlags();
-            }
+                bool samesize = false;
+                if (!_updateAll && _horizontalSweepBuffer == TimeMotionPixelCalculater.CurrentHorizontalSweep && _baselineBuffer == dopplerBaseline && _viewPortRect.Top == _viewPort.Top && _viewPortRect.Left == _viewPort.Left && 
+                                 _viewPortRect.Bottom == _viewPort.Bottom && _viewPortRect.Right == _viewPort.Right && Invert == _invertBuffer)
+                {
+                    samesize = true;
+                }
+                else
+                {
+                    _horizontalSweepBuffer = TimeMotionPixelCalculater.CurrentHorizontalSweep;
+                    _baselineBuffer = dopplerBaseline;
+                    _viewPortRect = _viewPort;
+                    _invertBuffer = Invert;
+                    traces.ResetSetFlags();
+                }
 
-            if (!_savingFile && !samesize)
-            {
-                ClearTraces();
-            }
-            else
-            {
-                ClearTrace(max);
-                ClearTrace(mean);
-            }
+                if (!_savingFile && !samesize)
+                {
+                    ClearTraces();
+                }
+                else
+                {
+                    ClearTrace(max);
+                    ClearTrace(mean);
+                }
 
-            if (max.GetPolyLine().Length != maxTracelineLength)
-            {
-                Array.Resize(ref max._polyLine, maxTracelineLength);
-                Array.Resize(ref mean._polyLine, maxTracelineLength);
-            }
+                if (max.GetPolyLine().Length != maxTracelineLength)
+                {
+                    Array.Resize(ref max._polyLine, maxTracelineLength);
+                    Array.Resize(ref mean._polyLine, maxTracelineLength);
+                }
 
-            _traceList.ProcessReplayFramesPWV(traces);
+                _traceList.ProcessReplayFramesPWV(traces);
 
-            traces.ReplayProcessingPWV(_traceList);
-            return true;
+                traces.ReplayProcessingPWV(_traceList);
+                return true;
             }
             finally
             {
