@@ -287,15 +287,14 @@ namespace Alsaren.ProcessUnits.DisplayLib
                     return;
                 }
                 // Output from every input frame is collected here and replaces m.Value, so the
-                // caller gets the processed frames instead of its inputs. Because
-                // RealtimeProcessingOutput is cleared only once, before the loop, each AddRange
-                // copies everything added so far, not just this frame's output.
+                // caller gets the processed frames instead of its inputs. RealtimeProcessingOutput
+                // is cleared before each frame, so each AddRange copies only that frame's output.
                 var clonedList = new NotificationList<Frame>();
                 var frames = (IReadableList<Frame>)(m.Value);
-                RealtimeProcessingOutput.Clear();
 
                 foreach (var item in frames)
                 {
+                    RealtimeProcessingOutput.Clear();
                     Execute(item);
                     if (RealtimeProcessingOutput.Count > 0)
                     {
@@ -1264,17 +1263,17 @@ namespace Alsaren.ProcessUnits.DisplayLib
             out double scaleY,
             TimeStamp time)
         {
-            // Visible limits are preferred for minX, but for maxX the full range comes first, with
-            // the visible limit only as a fallback.
+            // Visible limits are preferred for minX and maxX, with the full range only as a
+            // fallback.
             minX = modeRecord?.GetParameter(RecordParams.VisibleMinX, double.NegativeInfinity, time) ??
                    double.NegativeInfinity;
             if (double.IsNegativeInfinity(minX))
                 minX = modeRecord?.GetParameter(RecordParams.MinX, double.NegativeInfinity, time) ??
                        double.NegativeInfinity;
-            maxX = modeRecord?.GetParameter(RecordParams.MaxX, double.PositiveInfinity, time) ??
+            maxX = modeRecord?.GetParameter(RecordParams.VisibleMaxX, double.PositiveInfinity, time) ??
                    double.PositiveInfinity;
             if (double.IsPositiveInfinity(maxX))
-                maxX = modeRecord?.GetParameter(RecordParams.VisibleMaxX, double.PositiveInfinity, time) ??
+                maxX = modeRecord?.GetParameter(RecordParams.MaxX, double.PositiveInfinity, time) ??
                        double.PositiveInfinity;
             var baseY = modeRecord?.GetParameter(RecordParams.BaseY, 0d, time) ?? 0d;
             // A base of 0 (within 1e-6) counts as unset, so the gate location and then the focus

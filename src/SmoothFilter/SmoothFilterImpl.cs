@@ -95,6 +95,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
             }
 
             _echoboost?.Dispose();
+            _echoboost = null;
         }
 
         public override bool Enable()
@@ -413,20 +414,23 @@ namespace Alsaren.ProcessUnits.DisplayLib.SmoothFilter
                 var changed = false;
 				//axial filter
 				var axialChanged = false;
-                if (axialSmoothLevel && _axialFilter != null)
+                lock (_mutex)
                 {
-                    // try tissueboost
-                    if (_echoboost != null && _echoboost.Level > 0 && _axialFilter.LowGray >= 0 && _axialFilter.UpGray > 0)
+                    if (axialSmoothLevel && _axialFilter != null)
                     {
-                        var echoBoostFrame = _echoboost.FilterFrame(inputFrame, _axialFilter.LowGray, _axialFilter.UpGray);
-                        if (echoBoostFrame != null)
+                        // try tissueboost
+                        if (_echoboost != null && _echoboost.Level > 0 && _axialFilter.LowGray >= 0 && _axialFilter.UpGray > 0)
                         {
-                            inputFrame = echoBoostFrame;
+                            var echoBoostFrame = _echoboost.FilterFrame(inputFrame, _axialFilter.LowGray, _axialFilter.UpGray);
+                            if (echoBoostFrame != null)
+                            {
+                                inputFrame = echoBoostFrame;
+                            }
                         }
+                        _axialFilter.ProcessFrame(inputFrame, aoOutputFrame);
+                        _aoOutputFrameData.VerifyHeap(@"VerifyHeap 8");
+                        axialChanged = true;
                     }
-                    _axialFilter.ProcessFrame(inputFrame, aoOutputFrame);
-                    _aoOutputFrameData.VerifyHeap(@"VerifyHeap 8");
-                    axialChanged = true;
                 }
                 changed |= axialChanged;
                 if (!axialChanged)

@@ -41,6 +41,11 @@ namespace DisplayLib.Tests
 
             // Default CBI parameters: max 250, min 0, mu 30: 250 * ln(1 + 30 x / 255) / ln 31.
             Assert.Equal(new byte[] { 0, 185, 233, 250 }, output.ToArray().Take(4).ToArray());
+
+            // Two frames of one event give one output each.
+            var next = host.PutFrame(3, new IVector3D(4, 1), SampleTypeEnum.GrayScale, new byte[4]);
+            var last = host.PutFrame(4, new IVector3D(4, 1), SampleTypeEnum.GrayScale, new byte[4]);
+            Assert.Equal(new[] { new TimeStamp(3), new TimeStamp(4) }, host.Process(next, last).Select(f => f.FrameTime));
         }
 
         [Fact]
@@ -108,6 +113,33 @@ namespace DisplayLib.Tests
 
             // The axial stage (a copy in its stand-in) alone: the lateral level is not applied.
             Assert.Equal(data, host.Unit.Update(1.0).ToArray().Take(6).ToArray());
+        }
+
+        [Fact]
+        public void SmoothFilterClearedAndStartedForAProbeOutsideTheTissueboostListHasNoTissueboost()
+        {
+            Alsaren.Infrastructure.ResourceManager.SetValue("Product-GeneralSpecification", "TissueboostProbeTypes", "C5");
+            try
+            {
+                var host = new HostDrive(Made.Unit<Alsaren.ProcessUnits.DisplayLib.SmoothFilter.SmoothFilterImpl>(ProcessUnitNames.SmoothFilter.Name, new ImagePP()), ModeType.BMode);
+                host.Unit.SetLinkOptions(new System.Collections.Generic.List<ProcessUnitOptions> { ProcessUnitOptions.RMSOnlyRender });
+                host.Record.SetParameter(RecordParams.ImageEvaluation, "C5_Abdomen");
+                Assert.True(host.Unit.Initialize());
+                Assert.Equal(ProcessMgr.ParamResult.Async, host.Unit.SetParam(host.Mode, RecordParams.TissueboostAccelerationLevel, 0));
+
+                host.Unit.Clear();
+                host.Record.SetParameter(RecordParams.ImageEvaluation, "L12_Vascular");
+                host.Unit.SetLinkParam(ProcessorCmdEnum.ConnectedRecord, host.Record);
+                host.Unit.SetLinkParam(ProcessorCmdEnum.InputItem, host.Mode);
+                Assert.True(host.Unit.Initialize());
+
+                // The tissueboost released by Clear is not used again: its level is not supported.
+                Assert.Equal(ProcessMgr.ParamResult.ParamNotSupported, host.Unit.SetParam(host.Mode, RecordParams.TissueboostAccelerationLevel, 0));
+            }
+            finally
+            {
+                Alsaren.Infrastructure.ResourceManager.SetValue("Product-GeneralSpecification", "TissueboostProbeTypes", string.Empty);
+            }
         }
 
         [Fact]
