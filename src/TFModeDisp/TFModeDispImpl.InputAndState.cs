@@ -61,12 +61,13 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
 
                 if (!isFreezed&&_flowRefreshMode == FlowRefreshMode.FlowState)
                 {
-                    if (InputProcessCaches[index].ModeType.IsFlow())
+                    // A skipped tissue slot leaves slot index-1 empty; the flow frame then stays the
+                    // one fetched at the requested time.
+                    if (InputProcessCaches[index].ModeType.IsFlow() && frameHandles[index - 1] != null)
                     {
                         // Flow is pulled at the time of the frame already stored in slot index-1,
-                        // so this branch assumes flow sits at index 1 with tissue at index 0 and
-                        // that slot 0 was filled on an earlier pass; if flow ever reached index 0
-                        // the array access at -1 would throw.
+                        // so this branch assumes flow sits at index 1 with tissue at index 0; if
+                        // flow ever reached index 0 the array access at -1 would throw.
                         dataMgrTime = frameHandles[index-1].FrameTime;
                         frame = InputProcessCaches[index].GetFrame(dataMgrTime, true);
                     }

@@ -242,6 +242,12 @@ namespace DisplayLib.Tests
                         Assert.Equal(isFlow ? 203 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 2]);
                         Assert.Equal(isFlow ? 0 : gray, bitmap.BackBuffer[y * bitmap.Stride + x * 4 + 1]);
                     }
+
+                // With the tissue channel locked no tissue frame leads the flow: nothing new is drawn.
+                host.Mode.SetParameter(RecordParams.ColorFlowLock, true);
+                host.PutFrame(40, new IVector3D(3, 4), new byte[3 * 4], host.Flow);
+                Assert.Null(unit.Update(40.0));
+                Assert.Equal(203, bitmap.BackBuffer[4 * bitmap.Stride + 6 * 4 + 2]);
             }
             finally
             {
