@@ -171,11 +171,10 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         }
 
         /// <summary>
-        /// The native call returns a bool, but this wrapper drops it, so callers cannot see a
-        /// tracking failure from the result.
+        /// Returns the native success flag, so callers can see a tracking failure.
         /// </summary>
-        public unsafe void CardiacMotionTracking(IntPtr prevImage, IntSize prevSize, SegmentInfo[] src, IntPtr currImage, IntSize currSize, [In, Out] SegmentInfo[] dst, int capability, int segCount, IntPtr mask, float* weights0, InterestRegion region) {
-            CMQ_CardiacMotionTracking(_CMQHandle, prevImage, prevSize, src, currImage, currSize, dst, capability, segCount, mask, weights0, region);
+        public unsafe bool CardiacMotionTracking(IntPtr prevImage, IntSize prevSize, SegmentInfo[] src, IntPtr currImage, IntSize currSize, [In, Out] SegmentInfo[] dst, int capability, int segCount, IntPtr mask, float* weights0, InterestRegion region) {
+            return CMQ_CardiacMotionTracking(_CMQHandle, prevImage, prevSize, src, currImage, currSize, dst, capability, segCount, mask, weights0, region);
         }
 
         /// <summary>

@@ -122,7 +122,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
         /// <param name="mask">interpolated index mask</param>
         /// <param name="weights0">warping weights</param>
         /// <param name="region">calculation region</param>
-        unsafe void CardiacMotionTracking(
+        /// <returns>false when the tracking failed</returns>
+        unsafe bool CardiacMotionTracking(
             IntPtr start,
             IntSize imageSize,
             SegmentInfo[] innerArray,

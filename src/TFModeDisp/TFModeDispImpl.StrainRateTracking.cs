@@ -141,11 +141,12 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp
                                 if (trans)
                                 {
                                     srDstSegmentInfos=new CMQLibProxy.SegmentInfos(7);
-									_srCmqLibProxy.CardiacMotionTracking(
+									if (!_srCmqLibProxy.CardiacMotionTracking(
 										prevPPTPArray.Start, imageSize, _srPrevSegmentInfos.InnerArray,
 										currPPTSArray.Start, imageSize, srDstSegmentInfos.InnerArray,
 										srDstSegmentInfos.InnerArray.Length, _srSegCount,
-										elasticArrayPtr, weights0, region);
+										elasticArrayPtr, weights0, region))
+										return false;
                                     _srPrevSegmentInfos = srDstSegmentInfos;
                                     return true;
                                 }
