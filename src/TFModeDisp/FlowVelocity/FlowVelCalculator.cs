@@ -408,7 +408,7 @@ namespace Alsaren.ProcessUnits.DisplayLib.TFModeDisp.FlowVelocity
                 max = CalculateSwvValue(velScale, tempShearWaveResult.MaxValue);
                 min = CalculateSwvValue(velScale, tempShearWaveResult.MinValue);
                 stdDev = CalculateSwvValue(velScale, tempShearWaveResult.StdDev);
-                median = CalculateSwvValue(velScale, tempShearWaveResult.MeanValue);
+                median = CalculateSwvValue(velScale, tempShearWaveResult.MedValue);
                 iqr = CalculateSwvValue(velScale, tempShearWaveResult.IQR);
                 iqrMedRatio = tempShearWaveResult.IQR_MED_Ratio1;
                 for (var i = 0; i < tempShearWaveResult.value1Percent.Length; i++)
