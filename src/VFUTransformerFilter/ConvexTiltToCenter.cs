@@ -129,7 +129,8 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                 // The per-depth buffers take one entry for each output sample, and the OTVF
                 // buffers take one entry for each output pixel.
                 this.ResizeIf(this.m_dstSampleNum, this.m_dstSampleNum * this.m_dstBeamNum);
-                if (_probeType == ProbeType.Curve)
+                // The phased linear path reads these per-depth values too.
+                if (_probeType == ProbeType.Curve || OtvfStrategy != Alsaren.DataManager.Infrastructure.OTVFStrategy.intp)
                 {
                     // The depth and angle for each output row are computed once from beam 0 and
                     // then shared by all beams. This assumes every beam samples the same depths.
@@ -167,7 +168,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                         this._samplePosV[ir] = inSamplePos;
                         this._anglePosV[ir] = inAnglePos;
                     }
-
+                }
+                if (_probeType == ProbeType.Curve)
+                {
                     if(OtvfStrategy == Alsaren.DataManager.Infrastructure.OTVFStrategy.OTVF)
                     {
                         // In this block ir walks the beams and ib walks the samples, which is the
@@ -724,9 +727,6 @@ namespace Alsaren.ProcessUnits.DisplayLib.VFUTransformerFilter
                             int ib = 0;
                             for(; ib < this.m_dstSampleNum; ++ib)
                             {
-                                // The phased linear path reads _samplePosV and _anglePosV, which
-                                // are filled only by the curve loop at line 113. Here they keep
-                                // whatever contents they already had.
                                 double inSamplePos = _samplePosV[ib];
                                 bool isInSide = true;
                                 if(inSamplePos < 0) isInSide = false;

@@ -62,6 +62,31 @@ namespace DisplayLib.Tests
         }
 
         [Fact]
+        public void VfuTransformerResamplesASteeredSectorFrameAlongItsTilt()
+        {
+            // A sector probe, apex at the origin (r = 0), beams 1/8 rad apart, depths 1 to 16 mm:
+            // tilting by 5/16 rad turns every depth by -5/16 rad, so output beam b reads source
+            // beam b - 2.5 at the same sample: beam 8 gives 70 + 10 * 8 / 16 = 75 (halfway to 80),
+            // beam 15 gives 140 + 5 = 145, and beam 2 (-0.5) has no source.
+            var host = LinearScan(Made.Unit<VFusionInterpFProcessorImpl>(ProcessUnitNames.VFUTransformerFilter.Name, new ImagePP()), (0, 0.0), (1, 0.3125));
+            host.Record.SetParameter(RecordParams.System_ProductCode, "SectorTest");
+            host.Mode.SetParameter(RecordParams.SpcTr_isLinearArray, false);
+            host.Mode.SetParameter(RecordParams.InPlane_TransSp_StrategyOTVF, OTVFStrategy.None);
+            host.Mode.SetParameter(RecordParams.SpcTr_startDepth, 1.0);
+            host.Mode.SetParameter(RecordParams.SpcTr_endDepth, 16.0);
+            foreach (var id in new[] { 0, 1 })
+                host.Mode.SetParameter(id, RecordParams.SpcTr_lineScanAngles, Enumerable.Range(0, Beams).Select(b => (b - 7.5) / 8).ToArray(), TimeStamp.FirstTime);
+            Assert.True(host.Unit.Initialize());
+            host.PutFrame(5, new IVector3D(Samples, Beams), SampleTypeEnum.Byte, BeamRamp).DataId = 1;
+
+            var output = host.Unit.Update(5.0).ToArray();
+
+            Assert.Equal(75, output[8 * Samples + 8]);
+            Assert.Equal(145, output[15 * Samples + 12]);
+            Assert.Equal(0, output[2 * Samples + 8]);
+        }
+
+        [Fact]
         public void VFusionFilterCompoundsTheResampledSmoothedFramesOfOneSet()
         {
             var host = SteeredSet(Made.Unit<VFusionFilterImpl>(ProcessUnitNames.VFusionFilter.Name, Shared), RecordParams.Angle, RecordParams.ScanLineRatio, out _);
