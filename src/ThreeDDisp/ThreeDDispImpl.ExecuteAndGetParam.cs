@@ -104,9 +104,9 @@ namespace Alsaren.ProcessUnits.DisplayLib.ThreeDDisp
                 }
 
                 // RT3D keeps going without frames unless its 4D geometry has changed, so the
-                // renderer can still be driven; every other mode stops here when a frame fetch
-                // failed.
-                if ((_3DScanMode.Current != "RT3D" || _FourDGeoChanged) && !frameSucceed)
+                // renderer can still be driven; in live mode every other mode stops here when a
+                // frame fetch failed, and out of live mode the screen is cleared below.
+                if (_runMode == RunModeEnum.Live && (_3DScanMode.Current != "RT3D" || _FourDGeoChanged) && !frameSucceed)
                 {
                     return null;
                 }
