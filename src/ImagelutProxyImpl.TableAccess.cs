@@ -373,7 +373,7 @@ namespace Alsaren.ProcessUnits.DisplayLib {
 								ParamToDataMgr(RecordParams.COLOR_TABLE_TFALUT_FLOW, bytesForSave, false);
 							}
 						}
-						else ParamToDataMgr(RecordParams.PSEUDO_TFA_TISSUE_COLOR_TABLE, RecordParams.COLOR_TABLE_TFALUT_FLOW, false);
+						else ParamToDataMgr(RecordParams.PSEUDO_TFA_FLOW_COLOR_TABLE, RecordParams.COLOR_TABLE_TFALUT_FLOW, false);
 
 						_anyChanges.Clear(CDE_DataType.TFA_FLOW);
 						// RSV

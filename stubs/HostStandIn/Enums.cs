@@ -989,6 +989,7 @@ namespace Alsaren.DataManager.Infrastructure
         PPMP_Anatomy_Record_Video = 918,
         PPMP_enable = 919,
         PRF = 920,
+        PSEUDO_TFA_FLOW_COLOR_TABLE = 1972,
         PSEUDO_TFA_TISSUE_COLOR_TABLE = 921,
         PWSamplePos = 922,
         PWV_CC = 923,
